@@ -1,0 +1,164 @@
+using MeldaRix.Api.Models;
+using MeldaRix.StorageCenter.Common.Configuration;
+using MeldaRix.StorageCenter.Common.Security;
+using System;
+using System.Net;
+using System.Net.Configuration;
+using System.Net.Http;
+using System.Net.Http.Formatting;
+using System.Net.Mime;
+using System.Security.Cryptography;
+using System.Text;
+using MeldaRix.StorageCenter.Common;
+using MeldaRix.Libraries.V6Compatibility;
+
+namespace MeldaRix.Libraries.StorageCenter
+{
+    /// <summary>
+    /// the purpose of this class is to encapsualte common web service calls
+    /// for use by other .NET applications.
+    /// </summary>
+    public class ProxyServiceHelpers: IProxyServiceHelpers 
+    {
+        private static string URL = String.Empty;
+
+        /// <summary>
+        /// This method returns the hashed version of the zone specfic against the input URL
+        /// </summary>
+        /// <param name="uri">request URL</param>
+        /// <param name="urlencode">to required URL encoding or not</param>
+        /// <returns></returns>
+        public static string GetSignedUrl(string uri, bool urlencode)
+        {
+            // Keep the log on this line: it records the address before signing, without the hash.
+            LogManager.WriteLog1(LogLevel.Normal, LogMessageType.Information, String.Format("StorageCenter.ProxyServiceHelpers::GetSignedUrl({0}): {1}", urlencode, uri));
+
+            string retval_url = uri;
+
+            // Everything from the first "&h=" onward is dropped, so signing an already signed URL
+            // replaces the old hash instead of signing it. Any parameters after that hash are lost
+            // too.
+            if (uri.IndexOf("&h=") >= 0)
+            {
+                retval_url = uri.Substring(0, uri.IndexOf("&h="));
+            }
+
+            string h = Sign(retval_url);
+            // Base64 output can contain '+', '/' and '=', so pass urlencode when the result goes
+            // into a query string unescaped.
+            retval_url = retval_url + "&h=" + (urlencode ? System.Web.HttpUtility.UrlEncode(h) : h);
+            return retval_url;
+        }
+
+        public static string Sign(string uri) //sign path and query only. uri may contain scheme/authority but we will grab just path and query for signing. 
+        {
+            var uriBuilder = new Uri(uri);
+            var data = uriBuilder.PathAndQuery;
+            // The zone secret must be valid Base64 or FromBase64String throws FormatException.
+            var token = System.Convert.FromBase64String(OnPremise.GetZoneSecret());
+            var hmacsha256 = new HMACSHA256(token);
+            return Convert.ToBase64String(hmacsha256.ComputeHash(new UTF8Encoding().GetBytes(data)));
+        }
+
+        /// <summary>
+        /// URL is static, so this sets the endpoint for every instance and for the static
+        /// PostRequest and PatchRequest.
+        /// </summary>
+        public void SetUrl(string uri)
+        {
+            URL = uri;
+        }
+
+        public HttpResponseMessage GetRequest(HttpClient client, string uriparams = null)
+        {
+            // A null or empty uriparams sends the request to URL with no query string.
+            var EndpointUri = string.IsNullOrEmpty(uriparams) ? URL : String.Format("{0}?{1}", URL, uriparams);
+            return client.GetAsync(EndpointUri).Result;
+        }
+        public static HttpResponseMessage PostRequest<T>(HttpClient client, string uriparams, T body)
+        {
+            var EndpointUri = URL + (string.IsNullOrEmpty(uriparams) ? "" : "?" + uriparams);
+            return client.PostAsJsonAsync<T>(EndpointUri, body).Result;
+        }
+
+        public static HttpResponseMessage PatchRequest<T>(HttpClient client, string uriparams, T body)
+        {
+            var EndpointUri = URL + (string.IsNullOrEmpty(uriparams) ? "" : "?" + uriparams);
+            // The body's runtime type picks the serializer, so a null body throws here.
+            var Content = new ObjectContent(body.GetType(), body, new System.Net.Http.Formatting.JsonMediaTypeFormatter());
+            // HttpClient on .NET Framework 4.8 has no PATCH helper, so the method is built by
+            // name.
+            HttpRequestMessage obj = new HttpRequestMessage(new HttpMethod("PATCH"), EndpointUri);
+            obj.Content = Content;
+            var response = client.SendAsync(obj);
+            return response.Result;
+        }
+
+        /// <summary>
+        /// return a proxy object if one is defined in webconfig... This is necessary because the HttpClient
+        /// webmethod within the add item will not inherit out proxy setting from the .config. It needs to be set 
+        /// explicitely when calling HttpClient.PostAsync or HttpClient.SetAsync
+        /// 
+        /// NOTE: other addtional customization to proxy behavior can be found at the url below
+        /// 
+        /// https://msdn.microsoft.com/en-us/library/system.net.httpclient%28v=vs.110%29.aspx?cs-save-lang=1&cs-lang=csharp#code-snippet-3
+        /// 
+        /// </summary>
+        /// <returns></returns>
+        public IWebProxy GetProxyObject()
+        {
+            // Null means no explicit proxy. This is returned when no proxy is configured and also
+            // when building one fails.
+            IWebProxy webpProxy = null;
+
+            if (OnPremise.IsProxyConfigured())
+            {
+                try
+                {
+                    StorageCenterOptions options = V6Config.Get<StorageCenterOptions>();
+                    HttpProxyConfiguration proxyConfig = options.Proxy;
+
+                    ICredentials proxyCreds = CreateProxyCredentials(
+                        proxyConfig.AuthType,
+                        proxyConfig.UserName,
+                        proxyConfig.Domain,
+                        () => PlatformEncryption.UnprotectBase64(proxyConfig.Password));
+
+                    // Entries are separated by ';' and empty ones are dropped. A null list stays
+                    // null.
+                    string[] bypassAddresses = proxyConfig.BypassList?.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+
+                    webpProxy = new WebProxy(String.Format("{0}:{1}", proxyConfig.Address, proxyConfig.Port), proxyConfig.BypassOnLocal, bypassAddresses, proxyCreds);
+                }
+                catch (Exception ex)
+                {
+                    LogManager.WriteLog(LogLevel.High, LogMessageType.Error, String.Format("OnPremise.GetProxyObject() Exception: {0}", ex));
+                }
+            }
+
+            return webpProxy;
+        }
+
+        internal static ICredentials CreateProxyCredentials(
+            HttpProxyAuthType authType,
+            string username,
+            string domain,
+            Func<string> getPassword)
+        {
+            // An unknown auth type throws. GetProxyObject catches and logs that, then returns no
+            // proxy.
+            switch (authType)
+            {
+                case HttpProxyAuthType.None:
+                    return null;
+
+                case HttpProxyAuthType.Basic:
+                case HttpProxyAuthType.Default:
+                    return new NetworkCredential(username, getPassword(), domain);
+
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(authType));
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using static EncryptionService.Constants.Enums;
+
+namespace EncryptionService.Services
+{
+    public interface IFileEncryptionQueueManagementService
+    {
+        /// <summary>
+        /// Queues unencrypted files in batches and returns the resulting status.
+        /// </summary>
+        Task<EncryptionStatus> EnqueueItemsAsync();
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Security.Principal;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
+
+namespace MeldaRix.StorageCenter.Web.Shared.Authentication
+{
+    /// <summary>
+    /// Runs work as a Windows identity: the one passed in, or else the current request user's.
+    /// </summary>
+    public class AuthService : IAuthService
+    {
+        private readonly IHttpContextWrapper _httpContext = new HttpContextWrapper();
+        private readonly ILogger<AuthService> _logger = new Libraries.Logging.SzcLogger<AuthService>();
+
+        public void RunImpersonated(Action action)
+        {
+            if (action == null) throw new ArgumentNullException(nameof(action));
+            RunImpersonatedInternal(action);
+        }
+
+        public void RunImpersonated(Action action, WindowsIdentity identity)
+        {
+            if (action == null) throw new ArgumentNullException(nameof(action));
+            RunImpersonatedInternal(action, identity);
+        }
+
+        /// <summary>
+        /// The delegate's result is captured in a local because the impersonation helper takes only
+        /// an Action.
+        /// </summary>
+        public T RunImpersonated<T>(Func<T> func, WindowsIdentity identity = null)
+        {
+            if (func == null) throw new ArgumentNullException(nameof(func));
+
+            var result = default(T);
+
+            RunImpersonatedInternal(() =>
+            {
+                result = func();
+            }, identity);
+
+            return result;
+        }
+
+        /// <summary>
+        /// The Func&lt;Task&gt; binds to the generic RunImpersonated&lt;T&gt;, so only the start of
+        /// the task, up to its first await, runs impersonated; later parts of the task do not.
+        /// </summary>
+        public Task RunImpersonatedAsync(Func<Task> func, WindowsIdentity identity = null)
+        {
+            return RunImpersonated(func, identity);
+        }
+
+        public Task<T> RunImpersonatedAsync<T>(Func<Task<T>> func, WindowsIdentity identity = null)
+        {
+            return RunImpersonated(func, identity);
+        }
+
+        private WindowsIdentity GetUserIdentity()
+        {
+            return _httpContext.User.Identity as WindowsIdentity;
+        }
+
+        private void LogBefore()
+        {
+            var windowsIdentity = WindowsIdentity.GetCurrent();
+            _logger.LogDebug("Identity before impersonation: " + windowsIdentity.Name);
+        }
+
+        private void LogAfter()
+        {
+            var windowsIdentity = WindowsIdentity.GetCurrent();
+            _logger.LogDebug("Identity after unimpersonation: " + windowsIdentity.Name);
+        }
+
+        private void RunImpersonatedInternal(Action action, WindowsIdentity identity = null)
+        {
+            LogBefore();
+
+            // An explicitly passed identity wins over the request user; a user that isn't a
+            // WindowsIdentity counts as null.
+            var identityToUse = identity ?? GetUserIdentity();
+
+            // A missing or unauthenticated identity is not an error: the action still runs, but
+            // under the process identity.
+            if (identityToUse == null)
+            {
+                _logger.LogWarning("No WindowsIdentity available for impersonation, executing without impersonation");
+                action();
+                return;
+            }
+
+            if (!identityToUse.IsAuthenticated)
+            {
+                _logger.LogWarning("WindowsIdentity is not authenticated, executing without impersonation");
+                action();
+                return;
+            }
+
+            // Only a bad token throws, and in that case the action is never run.
+            if (identityToUse.AccessToken == null || identityToUse.AccessToken.IsClosed || identityToUse.AccessToken.IsInvalid)
+            {
+                _logger.LogError("AccessToken is null, closed, or invalid - cannot impersonate");
+                throw new InvalidOperationException("Cannot impersonate with invalid access token");
+            }
+
+            WindowsIdentity.RunImpersonated(identityToUse.AccessToken, action);
+
+            // LogAfter is skipped when the action throws, and also on both early-return paths.
+            LogAfter();
+        }
+    }
+}

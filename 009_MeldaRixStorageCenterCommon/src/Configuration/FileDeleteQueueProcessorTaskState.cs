@@ -1,0 +1,11 @@
+using System;
+
+namespace MeldaRix.StorageCenter.Common.Configuration;
+
+public class FileDeleteQueueProcessorTaskState : ComponentStateBase
+{
+    /// <summary>
+    /// Null until assigned; the DateTimeKind is not fixed here.
+    /// </summary>
+    public DateTime? LastRunTime { get; set; }
+}

@@ -1,0 +1,10 @@
+namespace MeldaRix.StorageCenter.Common.Configuration {
+
+	/// <summary>
+	/// Urls for the preview server and the editing server, carried as text.
+	/// </summary>
+	public class FilePreviewsConfig {
+		public string owaUrl { get; set; }
+		public string wopiUrl { get; set; }            
+	}
+}

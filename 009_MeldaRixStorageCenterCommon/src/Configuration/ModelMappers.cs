@@ -1,0 +1,53 @@
+using MeldaRix.StorageCenter.Common.Infrastructure.Configuration.WritableOptions;
+using MeldaRix.StorageCenter.Common.Utilities;
+
+namespace MeldaRix.StorageCenter.Common.Configuration
+{
+	/// <summary>
+	/// Converts between the options classes and the legacy zone configuration messages.
+	/// </summary>
+	public static class ModelMappers
+	{
+		/// <summary>
+		/// A null server uri becomes a null url in the message.
+		/// </summary>
+		public static FilePreviewsConfig ToV5ApiModel(this WopiServerOptions options)
+		{
+			return new()
+			{
+				wopiUrl = options.ServerUri?.ToString(),
+				owaUrl = options.OfficeOnlineServerUri?.ToString()
+			};
+		}
+		
+		/// <summary>
+		/// Both setters run in one update. A url that fails to parse leaves its current value
+		/// unchanged.
+		/// </summary>
+		public static CallResult UpdateFrom(this IWritableOptions<WopiServerOptions> options, FilePreviewsConfig source)
+		{
+			var result = options.TryUpdate(
+				x => x.SetServerUri(source.wopiUrl),
+				x => x.SetOfficeOnlineServerUri(source.owaUrl));
+
+			return result;
+		}
+		
+		public static CIFSConfig ToV5ApiModel(NetworkShareConnectorOptions nsOptions, CicoServiceOptions cicoOptions)
+		{
+			// Flags are sent as lowercase "true" or "false" strings, because the message carries
+			// text, not booleans.
+			return new()
+			{
+				CICOConfigChangeTime = cicoOptions.ConfigurationChangeTimestamp.ToString(),
+				CICOforCIFSenabled = cicoOptions.IsEnabled.ToString().ToLower(),
+				ServiceAccountUserName = cicoOptions.ServiceAccountUserName,
+				ServiceAccountDomain = cicoOptions.ServiceAccountDomain,
+				TempData4 = cicoOptions.TempData4,
+				ReadEnabled = nsOptions.IsReadEnabled.ToString().ToLower(),
+				WriteEnabled = nsOptions.IsWriteEnable.ToString().ToLower(),
+				TempData3 = nsOptions.TempData3
+			};
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace MeldaRix.StorageCenter.Common.Configuration;
+
+/// <summary>
+/// Configuration for the monitoring service
+/// </summary>
+public class MonitoringTaskOptions : ServiceTaskOptionsBase
+{
+}

@@ -1,0 +1,103 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using MeldaRix.StorageCenter.Common.Utilities;
+
+namespace MeldaRix.StorageCenter.Common.Configuration
+{
+	/// <summary>
+	/// Settings for Office document preview and editing.
+	/// </summary>
+	public class WopiServerOptions : ComponentOptionsBase
+	{
+		#region ISSUE(auto-documented):Public Members
+		
+		public bool IsEditingEnabled       
+		{
+			get => _isEditingEnabled;
+			init => _isEditingEnabled = value;
+		}
+		
+		public bool IsPreviewEnabled
+		{ 
+			get => _isPreviewEnabled;
+			init => _isPreviewEnabled = value;
+		}
+
+		
+		public Uri ServerUri
+		{
+			get => _serverUri;
+			init => _serverUri = value;
+		}
+		
+		/// <summary>
+		/// Empty is allowed, but the value must not be null.
+		/// </summary>
+		[Required(AllowEmptyStrings = true)]
+		public string WhitelistedSubdomains { get; init; }
+		
+		public int LockExpiryTimeInMinutes { get; init; }
+
+		public int OfficeOnlineRequestExpiryTimeInMinutes { get; init; }
+	
+		public bool? CoAuthEnabled { get; init; }
+		
+		public bool? DownloadFileFromSC { get; init; }
+
+		public Uri OfficeOnlineServerUri
+		{
+			get => _officeOnlineServerUri;
+			init => _officeOnlineServerUri = value;
+		}
+		
+		public int UnlockDelayInSeconds { get; init; }
+
+		public bool EnforceDateTimeForOOS { get; init; }
+
+		public int SignatureTTLInMinutes
+		{ get; init; }
+
+		public int DownloadUrlTTLInMinutes { get; init; }
+		
+		public int AccessTokenTTLInMinutes { get; init; }
+		
+		public bool SignDownloadUrls { get; init; }
+		#endregion ISSUE(auto-documented):Public Members
+
+		#region ISSUE(auto-documented):Setters
+
+		public VoidCallResult SetIsEditingEnabled(bool isEditingEnabled) => (VoidCallResult)(_isEditingEnabled = isEditingEnabled);
+
+		public VoidCallResult SetIsPreviewEnabled(bool isPreviewEnabled) => (VoidCallResult)(_isPreviewEnabled = isPreviewEnabled);
+		
+		/// <summary>
+		/// Relative input is accepted as well as absolute. Input that does not parse, including
+		/// null, leaves the current value unchanged.
+		/// </summary>
+		public VoidCallResult SetServerUri(string serverUri) =>
+			Uri.TryCreate(serverUri, UriKind.RelativeOrAbsolute, out var value) switch
+			{
+				false => (VoidCallResult)(Uri)null,
+				_ => (VoidCallResult)(_serverUri = value)
+			};
+
+		/// <summary>
+		/// This uses the same parsing rule as SetServerUri.
+		/// </summary>
+		public VoidCallResult SetOfficeOnlineServerUri(string oosUri) =>
+			Uri.TryCreate(oosUri, UriKind.RelativeOrAbsolute, out var value) switch
+			{
+				false => (VoidCallResult)(Uri)null,
+				_ => (VoidCallResult)(_officeOnlineServerUri = value)
+			};
+		#endregion ISSUE(auto-documented):Setters
+
+		#region ISSUE(auto-documented):Private and Backing Members
+
+		private bool _isEditingEnabled;
+		private bool _isPreviewEnabled;
+		private Uri _serverUri;
+		private Uri _officeOnlineServerUri;
+		#endregion ISSUE(auto-documented):Private and Backing Members
+	}
+}

@@ -1,0 +1,10 @@
+namespace MeldaRix.StorageCenter.Wopi.Operations
+{
+    /// <summary>
+    /// Supplies the current and old proof keys, matching the two proof headers.
+    /// </summary>
+    public interface IWopiDiscoveryService
+    {
+        (string CurrentProofKey, string OldProofKey) GetProofKeys();
+    }
+}

@@ -1,0 +1,11 @@
+namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic
+{
+    public enum IcapFeatureType
+    {
+        /// <summary>
+        /// DLP is the zero value and the default in IcapServerStatusTest.
+        /// </summary>
+        DLP,
+        Antivirus
+    }
+}

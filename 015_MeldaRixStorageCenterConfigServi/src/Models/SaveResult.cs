@@ -1,0 +1,27 @@
+namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Models
+{
+    /// <summary>
+    /// Returns the stored values after a save, with StoragePassword as a plain string.
+    /// </summary>
+    public class SaveResult : BaseActionResult
+    {
+        public bool IsCifsEnabled { get; set; }
+        public bool IsSPEnabled { get; set; }
+
+        public string ExtAddress { get; set; }
+        public bool IsStorageCenterEnabled { get; set; }
+        public bool IsPrimaryConfigServer { get; set; }
+
+        public string StorageUserName { get; set; }
+        public string StoragePassword { get; set; }
+
+        public string StorageLocation { get; set; }
+        public string PrimaryCS { get; set; }
+
+        public string StorageCenterId { get; set; }
+
+        public string OwaUrl { get; set; }
+
+        public string ZoneName { get; set; }
+    }
+}

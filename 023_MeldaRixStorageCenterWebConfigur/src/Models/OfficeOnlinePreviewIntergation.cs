@@ -1,0 +1,8 @@
+namespace MeldaRix.StorageCenter.Web.Configuration.Models
+{
+    public class OfficeOnlinePreviewIntergation : ServiceIntegration
+    {
+        public bool EnableOnlineOfficeEditing { get; set; }
+        public string PreviewProvider  { get; set; } = "OOS";
+    }
+}

@@ -1,0 +1,51 @@
+using System.Collections.Concurrent;
+using System.Threading;
+
+namespace CICOHostLibrary.Common
+{
+    /// <summary>
+    /// One SemaphoreSlim of count 1 per key. Callers sharing a key run one at a time, while
+    /// different keys proceed concurrently.
+    /// </summary>
+    public class KeyLevelSafeCacheForLocking
+    {
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> S3CacheLock = new ConcurrentDictionary<string, SemaphoreSlim>();
+
+        // Use to get locker against any key.
+        public SemaphoreSlim ObtainLockerFor(string key)
+        {
+            // GetOrAdd returns the existing semaphore when the key is present, so all callers
+            // share one and the newly built one is discarded.
+            return S3CacheLock.GetOrAdd(key, new SemaphoreSlim(1));
+        }
+
+        public SemaphoreSlim? RemoveLockerFor(string key)
+        {
+            S3CacheLock.TryGetValue(key, out SemaphoreSlim? semaphoreSlim);
+            // Removes only when nobody holds the semaphore (count not 0). A missing key also gets
+            // here because null != 0, and TryRemove then returns null.
+            if (semaphoreSlim?.CurrentCount != 0)
+            {
+                S3CacheLock.TryRemove(key, out SemaphoreSlim? semaphoreSlimNew);
+                return semaphoreSlimNew;
+            }
+            return null;
+        }
+
+        public int GetSize()
+        {
+            return S3CacheLock.Count;
+        }
+
+        public bool ContainsKey(string key)
+        {
+            return S3CacheLock.ContainsKey(key);
+        }
+
+        public void Clear()
+        {
+            S3CacheLock.Clear();
+        }
+
+    }
+}

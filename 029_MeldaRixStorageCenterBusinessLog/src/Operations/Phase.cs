@@ -1,0 +1,9 @@
+namespace MeldaRix.StorageCenter.BusinessLogic.Operations;
+
+public enum Phase
+{
+    Error,
+    Prep,
+    Downloading,
+    Done
+}

@@ -1,0 +1,6 @@
+namespace MeldaRix.StorageCenter.BusinessLogic.Utils;
+
+public interface IFilePathValidator
+{
+    bool IsPathTraversal(string filePath);
+}

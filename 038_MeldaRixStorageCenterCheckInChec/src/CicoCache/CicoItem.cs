@@ -1,0 +1,95 @@
+using Newtonsoft.Json;
+using MeldaRix.StorageCenter.CheckInCheckOutService.Enums;
+using System;
+using System.IO;
+
+namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
+{
+    /// <summary>
+    /// One checked-out file; identity for Equals and GetHashCode is file name, folder, owner and
+    /// user id, not lock time, IP or status.
+    /// </summary>
+    [Serializable]
+    public class CicoItem
+    {
+        public string FileName { get; set; }
+
+        public string Ip { get; set; }
+
+        public string FilePath { get; set; }
+
+        public string LockOwner { get; set; }
+
+        /// <summary>
+        /// Derived from FilePath and FileName, so it is left out of JSON to avoid storing a copy
+        /// that could drift from them.
+        /// </summary>
+        [JsonIgnore]
+        public string GetFullPath
+        {
+            get
+            {
+                return Path.Combine(FilePath, FileName);
+            }
+        }
+
+        public string LockInfoFileFullPath { get; set; }
+
+        public DateTime LockedTime { get; private set; } = DateTime.UtcNow;
+
+        public string SFUserId { get; set; }
+
+        public CicoItemStatus Status { get; private set; }
+
+        public DateTime StatusUpdateTime { get; private set; } = DateTime.UtcNow;
+
+        /// <summary>
+        /// StatusUpdateTime changes only when the status actually changes, so setting the same
+        /// status twice keeps the earlier time.
+        /// </summary>
+        public void UpdateStatus(CicoItemStatus cicoItemStatus)
+        {
+            if (this.Status != cicoItemStatus)
+            {
+                this.Status = cicoItemStatus;
+                this.StatusUpdateTime = DateTime.UtcNow;
+            }
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null)
+            {
+                return false;
+            }
+            CicoItem other = obj as CicoItem;
+
+            if (other != null)
+            {
+                return other.FileName == this.FileName
+                        && other.FilePath == this.FilePath
+                        && other.LockOwner == this.LockOwner
+                        && other.SFUserId == this.SFUserId;
+            }
+            else
+            {
+                // A plain string also compares equal when it matches the full path, e.g. folder
+                // "C:\A" plus name "b.txt" equals "C:\A\b.txt"; this is case-sensitive, unlike the
+                // cache dictionaries.
+                string filePath = obj as string;
+
+                return (filePath != null) && (filePath == this.GetFullPath);
+            }
+        }
+
+        public override int GetHashCode()
+        {
+            // Throws if any of the four fields is null, so items must have them set before being
+            // used as hash keys.
+            return FileName.GetHashCode()
+                    + FilePath.GetHashCode()
+                    + LockOwner.GetHashCode()
+                    + SFUserId.GetHashCode();
+        }
+    }
+}
