@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Builds Backend.sln and runs every test: net10.0 builds with `dotnet test`, net48 builds under Mono with xunit's
+# console runner. Ends with one line "N passed, N failed"; exits non-zero when the build or any test fails.
+set -uo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+dotnet build Backend.sln -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
+pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+runner="$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+sum() { awk '{ s += $1 } END { print s + 0 }'; }
+passed=0; failed=0; log=$(mktemp)
+for proj in tests/*/*.csproj; do
+  dir=$(dirname "$proj"); name=$(basename "$proj" .csproj)
+  if [ -f "$dir/bin/Debug/net10.0/$name.dll" ]; then
+    dotnet test "$proj" --no-build -f net10.0 -nologo 2>&1 | tee "$log"
+    p=$(grep -oE 'Passed: +[0-9]+' "$log" | grep -oE '[0-9]+' | sum); f=$(grep -oE 'Failed: +[0-9]+' "$log" | grep -oE '[0-9]+' | sum)
+    grep -qE 'Total: +[0-9]+' "$log" || f=$((f + 1))
+    passed=$((passed + p)); failed=$((failed + f))
+  fi
+  if [ -f "$dir/bin/Debug/net48/$name.dll" ]; then
+    mono "$runner" "$dir/bin/Debug/net48/$name.dll" -noshadow -noappdomain 2>&1 | tee "$log"
+    t=$(grep -oE 'Total: [0-9]+' "$log" | grep -oE '[0-9]+' | tail -1); f=$(grep -oE '(Failed|Errors): [0-9]+' "$log" | grep -oE '[0-9]+' | sum)
+    [ -n "$t" ] || { t=0; f=$((f + 1)); }
+    passed=$((passed + t - f)); failed=$((failed + f))
+  fi
+done
+rm -f "$log"
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ]
