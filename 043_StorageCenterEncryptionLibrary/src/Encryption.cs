@@ -8,7 +8,6 @@ using MeldaRix.Extensions.Security;
 using StorageCenter.EncryptionLibrary.AES;
 using StorageCenter.EncryptionLibrary.Extensions;
 using StorageCenter.EncryptionLibrary.KMS;
-using StorageCenter.EncryptionLibrary.KMSProvider;
 using StorageCenter.EncryptionLibrary.Model;
 using StorageCenter.EncryptionLibrary.RC4;
 using System;
@@ -426,6 +425,11 @@ namespace StorageCenter.EncryptionLibrary
         public Stream GetEncryptionObject(Stream baseStream, string bucketName, string objectKey, string encryptionKey, CryptoStreamMode mode)
         {
             return this.GetEncryptionObject(baseStream, bucketName, objectKey, encryptionKey, mode, null);
+        }
+
+        public Stream GetEncryptionObject(Stream baseStream, string bucketName, string objectKey, string encryptionKey, CryptoStreamMode mode, string stateFilePath)
+        {
+            return this.GetEncryptionObject(baseStream, bucketName, objectKey, encryptionKey, mode, stateFilePath, false);
         }
 
         public Stream GetEncryptionObject(Stream baseStream, string bucketName, string objectKey, string encryptionKey, CryptoStreamMode mode, bool disposeBaseStream)

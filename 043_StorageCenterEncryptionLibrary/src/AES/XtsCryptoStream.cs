@@ -574,7 +574,7 @@ namespace StorageCenter.EncryptionLibrary.AES
                 {
                     return; //EOF, hopefully!
                 }
-                else if(_mode == CryptoStreamMode.Write && _flushedFinalBlock) //Flush called
+                else if(_mode == CryptoStreamMode.Write) //Nothing to load past the end
                 {
                     return;
                 }
@@ -664,15 +664,15 @@ namespace StorageCenter.EncryptionLibrary.AES
             }
 
             // At the end of the base stream, read mode returns without marking a sector loaded.
-            // Write mode returns only once the final block was flushed; otherwise it goes on with
-            // zero bytes.
+            // Write mode returns too: the sector being written starts empty, and its final block is
+            // written on dispose.
             if (bytesRead == 0)
             {
                 if (_mode.HasFlag(CryptoStreamMode.Read)) //OnRead
                 {
                     return; //EOF, hopefully!
                 }
-                else if(_mode == CryptoStreamMode.Write && _flushedFinalBlock) //Flush called
+                else if(_mode == CryptoStreamMode.Write) //Nothing to load past the end
                 {
                     return;
                 }

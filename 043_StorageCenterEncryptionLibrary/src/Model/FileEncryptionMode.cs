@@ -41,6 +41,11 @@ namespace StorageCenter.EncryptionLibrary.Model
         /// <summary>
         /// This will cause the client to request that the AWS KMS service encrypt the data.
         /// </summary>
-        ServerSideWithKMS = 6
+        ServerSideWithKMS = 6,
+
+        /// <summary>
+        /// The name Encryption uses for <see cref="ServerSideWithKMS"/>.
+        /// </summary>
+        ServerSideKms = ServerSideWithKMS
     }
 }

@@ -4,7 +4,7 @@ namespace Microsoft.CodeAnalysis
     /// <summary>   
     /// Marks a type that is embedded by the compiler into this assembly.   
     /// </summary>   
-    internal sealed class EmbeddedAttribute : global::System.Attribute   
+    internal sealed partial class EmbeddedAttribute : global::System.Attribute   
     {   
         /// <summary>
         /// Declared locally so the compiler can use the attribute on a framework that does not
