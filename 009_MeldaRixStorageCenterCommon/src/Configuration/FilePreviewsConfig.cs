@@ -6,5 +6,6 @@ namespace MeldaRix.StorageCenter.Common.Configuration {
 	public class FilePreviewsConfig {
 		public string owaUrl { get; set; }
 		public string wopiUrl { get; set; }            
+		public string previewProvider { get; set; }
 	}
 }

@@ -141,7 +141,7 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 
             // A username and a password are needed only when authentication is required. The
             // domain is never checked and may be empty.
-            if (type != HttpProxyAuthType.NoAuthentication)
+            if (type != HttpProxyAuthType.None)
             {
                 if (!userName.HasValue())
                 {

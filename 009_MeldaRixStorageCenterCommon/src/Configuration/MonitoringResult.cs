@@ -12,5 +12,14 @@ public enum MonitoringResult
     NotConfigured,
     Error,
     Degraded,
-    Warning
+    Warning,
+    // Results the preflight checks (config service) and the monitoring task (management service)
+    // also report.
+    Unknown,
+    Exception,
+    Fail,
+    Major,
+    Severe,
+    Critical,
+    OK = Ok
 }

@@ -161,6 +161,12 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 
 		public bool QueueSDKRestricted { get; init; }
 
+		/// <summary>
+		/// Hosts a discovery url may name besides the resolved addresses, separated as the
+		/// discovery url validator splits them.
+		/// </summary>
+		public string TrustedDiscoveryHosts { get; init; } = string.Empty;
+
 		[Required(AllowEmptyStrings = true)]
 		public string DownloadBlockedIPs { get; init; } = string.Empty;
 		

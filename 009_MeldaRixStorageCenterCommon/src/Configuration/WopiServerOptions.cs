@@ -62,6 +62,11 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 		public int AccessTokenTTLInMinutes { get; init; }
 		
 		public bool SignDownloadUrls { get; init; }
+
+		/// <summary>
+		/// The preview provider chosen with the discovery url (config service).
+		/// </summary>
+		public string PreviewProvider { get; init; }
 		#endregion ISSUE(auto-documented):Public Members
 
 		#region ISSUE(auto-documented):Setters

@@ -13,6 +13,7 @@ using log4net.Repository.Hierarchy;
 using MeldaRix.StorageCenter.Common.Extensions;
 using MeldaRix.StorageCenter.Common.Infrastructure.ConfigurationExtensions;
 using FileAppenderLockingModelBase = log4net.Appender.FileAppender.LockingModelBase;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace MeldaRix.StorageCenter.Common.Infrastructure.Logging;
 

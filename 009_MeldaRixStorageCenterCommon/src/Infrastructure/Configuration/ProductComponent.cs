@@ -6,11 +6,6 @@ using MeldaRix.StorageCenter.Common.Extensions;
 
 namespace MeldaRix.StorageCenter.Common.Infrastructure.Configuration;
 
-/// <summary>
-/// Record equality lets ConfigurationStorage drop duplicate type/path/section triples.
-/// </summary>
-public record ProductComponentConfigurationStorageItem(Type Type, string Path, string Section);
-
 public class ProductComponent<TOptions> : ProductComponent where TOptions : ComponentOptionsBase, new()
 {
     public string TOptionsSectionPrefix { get; init; } = string.Empty;

@@ -6,7 +6,7 @@ using MeldaRix.StorageCenter.Common.Extensions;
 
 namespace MeldaRix.StorageCenter.Common.Infrastructure.ConfigurationExtensions
 {
-    public static class ProductComponentConfigurationExtensions
+    public static partial class ProductComponentConfigurationExtensions
     {
         public static IConfigurationBuilder AddDefaultConfiguration(this IConfigurationBuilder builder)
         {

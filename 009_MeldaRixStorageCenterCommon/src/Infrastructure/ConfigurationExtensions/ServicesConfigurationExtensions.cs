@@ -72,7 +72,7 @@ namespace MeldaRix.StorageCenter.Common.Infrastructure.ConfigurationExtensions
 
             var optsType = typeof(WritableOptions<>).MakeGenericType(type);
 
-            var iwoType = optsType.GetInterfaces().First(x => x.GetGenericTypeDefinition() == typeof(IWritableOptions<>));
+            var iwoType = optsType.GetInterfaces().First(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IWritableOptions<>));
             var optsMonInt = typeof(IOptionsMonitor<>).MakeGenericType(type);
 
             var loggerType = typeof(ILogger<>).MakeGenericType(type);
