@@ -16,12 +16,7 @@ public class StorageLocationSecurityPolicyTests
         var result = StorageLocationSecurityPolicy.Validate(programFolder);
 
         Assert.False(result.IsValid);
-        // Off Windows nothing can be resolved to a final path, so every location is refused.
-        Assert.Equal(
-            RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                ? StorageLocationValidationFailure.ProtectedPathOverlap
-                : StorageLocationValidationFailure.UnableToResolve,
-            result.Failure);
+        Assert.Equal(StorageLocationValidationFailure.ProtectedPathOverlap, result.Failure);
         Assert.Throws<UnauthorizedAccessException>(() => StorageLocationSecurityPolicy.EnsureValidForWrite(programFolder));
     }
 

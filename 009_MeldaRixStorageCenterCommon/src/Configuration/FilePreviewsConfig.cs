@@ -7,5 +7,8 @@ namespace MeldaRix.StorageCenter.Common.Configuration {
 		public string owaUrl { get; set; }
 		public string wopiUrl { get; set; }            
 		public string previewProvider { get; set; }
+		public string approvedDiscoveryUrl { get; set; }
+		public string[] approvedDiscoveryAddresses { get; set; }
+		public string approvedDiscoveryRevision { get; set; }
 	}
 }

@@ -32,8 +32,21 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 
 			return result;
 		}
+
+		/// <summary>
+		/// Like UpdateFrom, and also stores the preview provider and the addresses the discovery check approved for
+		/// the url (null when it was not validated).
+		/// </summary>
+		public static CallResult UpdateFrom(this IWritableOptions<WopiServerOptions> options, FilePreviewsConfig source, string[] approvedDiscoveryAddresses)
+		{
+			return options.TryUpdate(
+				x => x.SetServerUri(source.wopiUrl),
+				x => x.SetOfficeOnlineServerUri(source.owaUrl),
+				x => x.SetPreviewProvider(source.previewProvider),
+				x => x.SetApprovedDiscoveryAddresses(approvedDiscoveryAddresses));
+		}
 		
-		public static CIFSConfig ToV5ApiModel(NetworkShareConnectorOptions nsOptions, CicoServiceOptions cicoOptions)
+		public static CIFSConfig ToV5ApiModel(this NetworkShareConnectorOptions nsOptions, CicoServiceOptions cicoOptions)
 		{
 			// Flags are sent as lowercase "true" or "false" strings, because the message carries
 			// text, not booleans.

@@ -165,7 +165,24 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 		/// Hosts a discovery url may name besides the resolved addresses, separated as the
 		/// discovery url validator splits them.
 		/// </summary>
-		public string TrustedDiscoveryHosts { get; init; } = string.Empty;
+		public string TrustedDiscoveryHosts
+		{
+			get => _trustedDiscoveryHosts;
+			init => _trustedDiscoveryHosts = value;
+		}
+
+		public bool TrustDiscoveryProxyEgressPolicy
+		{
+			get => _trustDiscoveryProxyEgressPolicy;
+			init => _trustDiscoveryProxyEgressPolicy = value;
+		}
+
+		public VoidCallResult SetTrustedDiscoveryHosts(string value) => (VoidCallResult)(_trustedDiscoveryHosts = value ?? string.Empty);
+
+		public VoidCallResult SetTrustDiscoveryProxyEgressPolicy(bool value) => (VoidCallResult)(_trustDiscoveryProxyEgressPolicy = value);
+
+		private string _trustedDiscoveryHosts = string.Empty;
+		private bool _trustDiscoveryProxyEgressPolicy;
 
 		[Required(AllowEmptyStrings = true)]
 		public string DownloadBlockedIPs { get; init; } = string.Empty;

@@ -7,5 +7,9 @@ public enum StorageProviderType
     /// <summary>
     /// Values are explicit, so existing members must keep their numbers if new providers are added.
     /// </summary>
-    AmazonS3 = 2
+    AmazonS3 = 2,
+    // The names the configuration site and the config modules use for the same providers.
+    Unknown = LocalStorage,
+    Azure = WindowsAzure,
+    S3 = AmazonS3
 }

@@ -66,7 +66,20 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 		/// <summary>
 		/// The preview provider chosen with the discovery url (config service).
 		/// </summary>
-		public string PreviewProvider { get; init; }
+		public string PreviewProvider
+		{
+			get => _previewProvider;
+			init => _previewProvider = value;
+		}
+
+		/// <summary>
+		/// The addresses the discovery check approved for the discovery url (null when it was not validated).
+		/// </summary>
+		public string[] ApprovedDiscoveryAddresses
+		{
+			get => _approvedDiscoveryAddresses;
+			init => _approvedDiscoveryAddresses = value;
+		}
 		#endregion ISSUE(auto-documented):Public Members
 
 		#region ISSUE(auto-documented):Setters
@@ -95,6 +108,10 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 				false => (VoidCallResult)(Uri)null,
 				_ => (VoidCallResult)(_officeOnlineServerUri = value)
 			};
+
+		public VoidCallResult SetPreviewProvider(string previewProvider) => (VoidCallResult)(_previewProvider = previewProvider);
+
+		public VoidCallResult SetApprovedDiscoveryAddresses(string[] addresses) => (VoidCallResult)((_approvedDiscoveryAddresses = addresses) == null);
 		#endregion ISSUE(auto-documented):Setters
 
 		#region ISSUE(auto-documented):Private and Backing Members
@@ -103,6 +120,8 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 		private bool _isPreviewEnabled;
 		private Uri _serverUri;
 		private Uri _officeOnlineServerUri;
+		private string _previewProvider;
+		private string[] _approvedDiscoveryAddresses;
 		#endregion ISSUE(auto-documented):Private and Backing Members
 	}
 }

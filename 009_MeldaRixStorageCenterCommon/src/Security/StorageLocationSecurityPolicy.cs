@@ -185,12 +185,6 @@ namespace MeldaRix.StorageCenter.Common.Security
 			}
 
 			var inputCandidate = candidate!;
-			// Off Windows, nothing can be resolved, so the check fails.
-			if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-			{
-				return StorageLocationValidationResult.Fail(
-					StorageLocationValidationFailure.UnableToResolve);
-			}
 
 			try
 			{
@@ -976,6 +970,19 @@ namespace MeldaRix.StorageCenter.Common.Security
 		private static string? GetFinalPath(string path, out int win32Error)
 		{
 			win32Error = 0;
+			// Off Windows there is no final-path handle call; symbolic links were already refused while walking the
+			// path, so an existing directory's final path is its full path.
+			if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+			{
+				if (!Directory.Exists(path))
+				{
+					win32Error = 3;
+					return null;
+				}
+
+				return TrimEndingSeparators(Path.GetFullPath(path));
+			}
+
 			// Backup semantics are needed to open a directory handle. Read-attributes access and
 			// full sharing let the open succeed while others hold the folder.
 			using var directoryHandle = CreateFile(
