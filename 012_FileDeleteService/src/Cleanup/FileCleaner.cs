@@ -13,7 +13,7 @@ using MeldaRix.Libraries.StorageCenter.FileOperations;
 
 namespace Cleanup
 {
-    internal class FileCleaner
+    internal partial class FileCleaner
     {
         /// <summary>
         /// Outcome of checking an upload record against the service. Ignore means the answer could
@@ -578,37 +578,6 @@ namespace Cleanup
         {
             queueItem.IsProcessed = true;
             FileOperations.WriteFile(tempFile.FullName, queueItem);
-        }
-
-        /// <summary>
-        /// Sorts by local last-write time. FileInfoAgeComparerLastModified uses the same timestamp
-        /// in UTC.
-        /// </summary>
-        public class FileInfoLastWriteTimeComparer : IComparer<FileInfo>
-        {
-            public int Compare(FileInfo x, FileInfo y)
-            {
-                return x.LastWriteTime.CompareTo(y.LastWriteTime);
-            }
-        }
-
-        public class FileInfoAgeComparerLastModified : IComparer<FileInfo>
-        {
-            public int Compare(FileInfo x, FileInfo y)
-            {
-                return x.LastWriteTimeUtc.CompareTo(y.LastWriteTimeUtc);
-            }
-        }
-
-        /// <summary>
-        /// Orders by creation time in UTC, oldest first.
-        /// </summary>
-        public class FileInfoAgeComparer : IComparer<FileInfo>
-        {
-            public int Compare(FileInfo x, FileInfo y)
-            {
-                return x.CreationTimeUtc.CompareTo(y.CreationTimeUtc);
-            }
         }
 
         /// <summary>
