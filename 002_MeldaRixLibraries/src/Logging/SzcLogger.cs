@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using MeldaRix.Libraries.V6Compatibility;
 using System;
 using System.Diagnostics.CodeAnalysis;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace MeldaRix.Libraries.Logging
 {

@@ -40,7 +40,7 @@ namespace MeldaRix.Libraries.ScanService
             InternalMeldaRixClient client;
             lock (SpinLock)
             {
-                var configuration = Configuration.Default();
+                var configuration = MeldaRix.Api.Client.Configuration.Default();
                 configuration.ProxyConfiguration = OnPremise.GetProxyObject();
                 client = new InternalMeldaRixClient(apiUrl, configuration);
                 //For Avbot, API calls need to be an admin, forcing this by passing in a null userid.

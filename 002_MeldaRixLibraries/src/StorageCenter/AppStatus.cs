@@ -5,6 +5,7 @@ using System.Xml;
 
 namespace MeldaRix.Libraries.StorageCenter {
 
+#if APPSTATUS_APPCONFIGHELPER_COPY // repeats AppConfigHelper.cs, which is the copy built
     public class AppConfigHelper : IAppConfigHelper
     {
         private const string CONFIG_XML_RES_NAME = "MeldaRix.Libraries.AppConfig.xml";
@@ -41,6 +42,7 @@ namespace MeldaRix.Libraries.StorageCenter {
         }
 
     }
+#endif
 
 	/// <summary>
 	///  Singleton class for helper to track background thread state.

@@ -1,13 +1,7 @@
 using log4net;
 using Microsoft.AspNetCore.Cryptography.KeyDerivation;
 using Newtonsoft.Json;
-using RemoteStorage;
 using MeldaRix.Api.Client.Models;
-using MeldaRix.CloudStorage.Common;
-using MeldaRix.CloudStorage.Common.Methods;
-using MeldaRix.Libraries.Common.Cryptography;
-using MeldaRix.Libraries.StorageCenter.Helpers;
-using MeldaRix.Libraries.StorageCenter.RemoteStorage;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.Security.ZoneAuthentication;
 using StorageCenter.EncryptionLibrary;
@@ -15,7 +9,6 @@ using System;
 using System.IO.Compression;
 using System.Net;
 using WebClient = System.Net.WebClient;
-using HttpMethod = MeldaRix.Libraries.StorageCenter.Helpers.HttpMethod;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -23,15 +16,11 @@ using System.Web;
 using V6Config = MeldaRix.Libraries.V6Compatibility.V6Config;
 using WebProxy = System.Net.WebProxy;
 using WebRequest = System.Net.WebRequest;
-using File = RemoteStorage.File;
-using Folder = RemoteStorage.Folder;
 using MeldaRix.Api.Client;
 
-using MeldaRix.Libraries.StorageCenter.StorageFilter;
 using System.Net.Mail;
 using MeldaRix.Security.ZoneAuthentication.UrlSigning;
 using MeldaRix.StorageCenter.Common.Configuration;
-using MeldaRix.Libraries.StorageCenter.Methods;
 
 namespace MeldaRix.Libraries.StorageCenter
 {

@@ -14,9 +14,7 @@ using MeldaRix.StorageCenter.Common.Utilities;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.Libraries.ConfigService;
 using MeldaRix.Libraries.Security;
-using MeldaRix.StorageCenter.Common.Constants;
 using MeldaRix.Libraries.Exceptions;
-using MeldaRix.StorageCenter.Common.Interfaces;
 using MeldaRix.StorageCenter.Common.Security;
 using MeldaRix.StorageCenter.Common.Infrastructure.Configuration.WritableOptions;
 
@@ -499,7 +497,7 @@ namespace MeldaRix.Libraries.StorageCenter
             // Empty input returns an empty string without reading the passphrase. Otherwise the
             // input is AES-decrypted with the stored passphrase and re-protected as base64.
             var srcKey = OnPremise.GetPassPhraseFromRegistry();
-            return str.DecryptKeyAES(srcKey, true).ProtectBase64();
+            return OnPremise.DecryptKeyAES(str, srcKey, true).ProtectBase64();
         }
 
         public static bool UpdateQueueServerBindingUsingCS(string sHostname, string sStorageCenterID, string sExtAddress, string sQSdkAddress)

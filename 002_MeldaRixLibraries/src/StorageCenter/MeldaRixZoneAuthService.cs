@@ -6,9 +6,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using MeldaRix.Libraries.Common;
 using MeldaRix.StorageCenter.Common.Configuration;
-using StorageCenter.ApplicationHost.Abstractions;
-using StorageCenter.ApplicationHost.Logging;
-using StorageCenter.Domain.Abstractions;
 
 namespace MeldaRix.Libraries.StorageCenter
 {

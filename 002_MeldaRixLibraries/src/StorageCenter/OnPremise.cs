@@ -302,8 +302,8 @@ namespace MeldaRix.Libraries.StorageCenter
         {
             StorageProviderType storageProviderType = GetStorageProviderType();
             // S3-compatible storage also counts as cloud storage.
-            return storageProviderType == StorageProviderType.AzureStorage ||
-                storageProviderType == StorageProviderType.S3Compatible;
+            return storageProviderType == StorageProviderType.WindowsAzure ||
+                storageProviderType == StorageProviderType.AmazonS3;
         }
 
         /// <summary>
@@ -1505,12 +1505,12 @@ namespace MeldaRix.Libraries.StorageCenter
 
                 zoneServicesList.Add("DirectToFile");
 
-                if (providerType == StorageProviderType.AzureStorage)
+                if (providerType == StorageProviderType.WindowsAzure)
                 {
                     zoneServicesList.Add("AzureStorageZone");
                 }
                 // For SC's S3-Compatible provider, we want to remain a Storage Zone
-                else if (providerType == StorageProviderType.S3Compatible)
+                else if (providerType == StorageProviderType.AmazonS3)
                 {
                     zoneServicesList.Add("AzureStorageZone");
                 }

@@ -6,7 +6,6 @@ using MeldaRix.Libraries.RemoteStorage;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.StorageCenter.Common;
 using MeldaRix.StorageCenter.Common.Configuration;
-using MeldaRix.StorageCenter.Common.MeldaRixZoneAuthService;
 
 namespace MeldaRix.Libraries.StorageCenter
 {

@@ -3,7 +3,6 @@ using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Security;
 using System;
 using System.Net;
-using System.Net.Configuration;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Net.Mime;
@@ -153,7 +152,7 @@ namespace MeldaRix.Libraries.StorageCenter
                     return null;
 
                 case HttpProxyAuthType.Basic:
-                case HttpProxyAuthType.Default:
+                case HttpProxyAuthType.NTLM:
                     return new NetworkCredential(username, getPassword(), domain);
 
                 default:

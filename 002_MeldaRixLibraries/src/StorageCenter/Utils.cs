@@ -8,6 +8,7 @@ using MeldaRix.Security.ZoneAuthentication.QueryEncryption;
 using MeldaRix.Security.ZoneAuthentication.UrlSigning;
 using MeldaRix.StorageCenter.Common.Configuration;
 using System.Collections.Specialized;
+using System.IO;
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;

@@ -35,12 +35,10 @@ namespace MeldaRix.Libraries.V6Compatibility
             _serviceProvider = new ServiceCollection()
                 .AddSingleton<IConfiguration>(sp => (IConfiguration)optionsManager)
                 .AddSingleton(typeof(ILogger<>), typeof(SzcLoggerInternal<>))
-                .AddConfigurationManagers()
-                .AddComponentOptions(
+                .AddConfigurationManagers(
                     new SzcConfigurationManager((ConfigurationManager)optionsManager),
-                    new SzcConfigurationManager((ConfigurationManager)stateManager),
-                    Product.V6
-                ).BuildServiceProvider(true);
+                    new SzcConfigurationManager((ConfigurationManager)stateManager))
+                .AddComponentOptions(Product.V6).BuildServiceProvider(true);
 
         }
 

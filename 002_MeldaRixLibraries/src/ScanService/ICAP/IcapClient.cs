@@ -30,6 +30,9 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         private const string IcapUserAgent = "MeldaRix ICAP Client/1.0";
         private const string IcapHeaderTerminator = "\r\n\r\n";
         private const string IcapNewlineDelimiter = "\r\n";
+
+        // AppendLine writes Environment.NewLine, which is "\n" off Windows; ICAP and HTTP lines end in CRLF.
+        private static string Crlf(string text) => text.Replace(IcapNewlineDelimiter, "\n").Replace("\n", IcapNewlineDelimiter);
         private const string HttpHeaderTerminator = "0\r\n\r\n";
         private const string IcapReqmod = "REQMOD";
         private const string IcapRespmod = "RESPMOD";
@@ -147,15 +150,15 @@ namespace MeldaRix.Libraries.ScanService.ICAP
                     Name = "file",
                     FileName = Uri.UnescapeDataString(uploadUri.Segments.Last())
                 }.ToString();
-                httpBodyHeader = new StringBuilder(delimiter).AppendLine(boundary)
+                httpBodyHeader = Crlf(new StringBuilder(delimiter).AppendLine(boundary)
                     .Append("Content-Disposition: ").AppendLine(contentDisposition)
                     .Append("Content-Type: ").AppendLine(httpContentType)
                     .AppendLine()
-                    .ToString();
-                httpBodyFooter = new StringBuilder().AppendLine()
+                    .ToString());
+                httpBodyFooter = Crlf(new StringBuilder().AppendLine()
                     .Append(delimiter).Append(boundary).Append(delimiter)
                     .AppendLine()
-                    .ToString();
+                    .ToString());
                 httpContentType = new ContentType("multipart/form-data")
                 {
                     Boundary = boundary
@@ -700,12 +703,12 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         {
             // Built first because its length becomes the req-body offset in the Encapsulated
             // header.
-            var httpHeader = new StringBuilder()
+            var httpHeader = Crlf(new StringBuilder()
                 .AppendFormat("{0} {1} HTTP/1.1", _reqmodHttpVerb, httpRequestUri.AbsoluteUri).AppendLine()
                 .AppendFormat("Host: {0}", httpRequestUri.Authority).AppendLine()
                 .AppendFormat("Content-Type: {0}", httpContentType).AppendLine()
                 .AppendFormat("Content-Length: {0}", httpContentLength).AppendLine()
-                .AppendLine();
+                .AppendLine().ToString());
 
             // "Allow: 204" lets the server answer 204 without echoing the content back, which
             // ScanStream treats as passing.
@@ -754,7 +757,7 @@ namespace MeldaRix.Libraries.ScanService.ICAP
                     .AppendLine()
                     .Append(httpHeader);
 
-            return stringBuilder.ToString();
+            return Crlf(stringBuilder.ToString());
         }
 
         /// <summary>
@@ -770,18 +773,18 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         private string GetResponseHeader(Uri httpRequestUri, string userEmail, long httpContentLength, long previewSize, string httpContentType, string userIpAddress)
         {
             // Request part of HTTP response
-            var httpHeaderRequest = new StringBuilder()
+            var httpHeaderRequest = Crlf(new StringBuilder()
                 .AppendFormat("GET {0} HTTP/1.1", httpRequestUri.AbsoluteUri).AppendLine()
                 .AppendFormat("Host: {0}", httpRequestUri.Authority).AppendLine()
-                .AppendLine();
+                .AppendLine().ToString());
 
             // Response part of HTTP response
-            var httpHeaderResponse = new StringBuilder()
+            var httpHeaderResponse = Crlf(new StringBuilder()
                 .Append(httpHeaderRequest.ToString())
                 .AppendFormat("HTTP/1.1 200 OK").AppendLine()
                 .AppendFormat("Content-Type: {0}", httpContentType).AppendLine()
                 .AppendFormat("Content-Length: {0}", httpContentLength).AppendLine()
-                .AppendLine();
+                .AppendLine().ToString());
 
             var stringBuilder = new StringBuilder()
                     .AppendFormat("{0} {1} ICAP/{2}", IcapRespmod, _uri, IcapProtocolVersion).AppendLine()
@@ -824,7 +827,7 @@ namespace MeldaRix.Libraries.ScanService.ICAP
                     .AppendLine()
                     .Append(httpHeaderResponse);
 
-            return stringBuilder.ToString();
+            return Crlf(stringBuilder.ToString());
         }
 
         /// <summary>
@@ -856,7 +859,7 @@ namespace MeldaRix.Libraries.ScanService.ICAP
                     .AppendLine("Encapsulated: null-body=0")
                     .AppendLine();
 
-            this.Send(stringBuilder.ToString());
+            this.Send(Crlf(stringBuilder.ToString()));
 
             var responseHeaders = this.GetResponseHeaders();
             var optionsResponse = this.GetHeaderValues(responseHeaders);

@@ -192,7 +192,7 @@ namespace MeldaRix.Libraries.StorageCenter.Connectors
             // outside it.
             lock (_lock)
             {
-                var odataConfig = Configuration.Default();
+                var odataConfig = MeldaRix.Api.Client.Configuration.Default();
                 odataConfig.ProxyConfiguration = OnPremise.GetProxyObject();
                 sfClient = new InternalMeldaRixClient(apiUrl, odataConfig)
                 {

@@ -5,6 +5,7 @@ using MeldaRix.Libraries.StorageCenter;
 using StorageCenter.EncryptionLibrary;
 using StorageCenter.EncryptionLibrary.Model;
 using StorageCenter.EncryptionLibrary.RC4;
+using CryptoStreamMode = StorageCenter.EncryptionLibrary.Model.CryptoStreamMode;
 
 namespace StorageCenter.Libraries
 {
@@ -32,8 +33,8 @@ namespace StorageCenter.Libraries
             }
             else if (objectKey.EndsWith(AES_Encryption_Ext))
             {
-                encrMethod = EncryptionMethod.AES256;
-                if (mode == CryptoStreamMode.Read) mode = CryptoStreamMode.ReadWriteWithAuth; //Add auth to Read operations
+                encrMethod = EncryptionMethod.XtsAes256;
+                if (mode == CryptoStreamMode.Read) mode = CryptoStreamMode.ReadAndWrite; //Read operations use the read/write mode (the encryption library has no authenticated-read mode)
             }
             else
             {
@@ -44,21 +45,21 @@ namespace StorageCenter.Libraries
         }
 
         /// <summary>
-        /// Gets the current system's default encryption stream with read/write while authenticating ciphertext on read
+        /// Gets the current system's default encryption stream with read/write
         /// </summary>
         /// <param name="baseStream">The filestream we want to encrypt</param>
         /// <param name="key">The encryption key</param>
         /// <returns>An encryption stream based off of the current system's default encryption method</returns>
-        public static System.IO.Stream GetDefaultEncryptionStream(System.IO.Stream baseStream, byte[] key, CryptoStreamMode mode = CryptoStreamMode.ReadWriteWithAuth)
+        public static System.IO.Stream GetDefaultEncryptionStream(System.IO.Stream baseStream, byte[] key, CryptoStreamMode mode = CryptoStreamMode.ReadAndWrite)
         {
             if (MeldaRix.Libraries.StorageCenter.Configuration.UseAESEncryptionByDefault)
             {
-                if (mode == CryptoStreamMode.Read) mode = CryptoStreamMode.ReadWriteWithAuth; //Add auth to Read operations
-                return GetEncryptionStream(baseStream, key, EncryptionMethod.AES256, mode);
+                if (mode == CryptoStreamMode.Read) mode = CryptoStreamMode.ReadAndWrite; //Read operations use the read/write mode (the encryption library has no authenticated-read mode)
+                return GetEncryptionStream(baseStream, key, EncryptionMethod.XtsAes256, mode);
             }
             else
             {
-                return GetEncryptionStream(baseStream, key, EncryptionMethod.RC4, CryptoStreamMode.ReadWriteWithAuth); //Rc4 don't support authtenticating ciphertext
+                return GetEncryptionStream(baseStream, key, EncryptionMethod.RC4, CryptoStreamMode.ReadAndWrite); //Rc4 don't support authtenticating ciphertext
             }
         }
 
@@ -68,7 +69,7 @@ namespace StorageCenter.Libraries
             {
                 case EncryptionMethod.RC4:
                     return new RC4Stream(baseStream, key);
-                case EncryptionMethod.AES256:
+                case EncryptionMethod.XtsAes256:
                     return Wrapper.CreateXtsCryptoStream(baseStream, key, SectorSize, mode);
                 default:
                     throw new ArgumentException("Invalid EncryptionMethod!", nameof(method));

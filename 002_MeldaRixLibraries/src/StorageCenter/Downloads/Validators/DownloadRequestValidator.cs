@@ -121,7 +121,7 @@ namespace MeldaRix.Libraries.StorageCenter.Downloads.Validators
 
             try
             {
-                var apiUrl = meldaRixLogApiUrl.TrimEnd('/') + Model.Configuration.DownloadBlockedLogAPI;
+                var apiUrl = meldaRixLogApiUrl.TrimEnd('/') + Configuration.DownloadBlockedLogAPI;
                 var url = _utilsWrapper.GetAuthURL(apiUrl, downloadRequest.ServerParameters, downloadRequest.ClientParameters, downloadRequest.FormKeys);
                 _onPremiseWrapper.Send(url, downloadBlockedLog);
             }

@@ -1,0 +1,7 @@
+namespace MeldaRix.Libraries.ScanService
+{
+    public interface IQueueProcessor
+    {
+        void Process();
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using MeldaRix.Libraries.V6Compatibility;
+using MeldaRix.StorageCenter.Common.Configuration;
+using MeldaRix.StorageCenter.Common.Security;
+
+namespace MeldaRix.Libraries.StorageCenter
+{
+    /// <summary>
+    /// Storage center settings as static properties, read from the V6 options on every access so
+    /// a changed setting is seen without a restart. Parts derive from it to add their own.
+    /// </summary>
+    public class Configuration
+    {
+        protected Configuration()
+        {
+        }
+
+        private static StorageCenterOptions Options => V6Config.Get<StorageCenterOptions>();
+
+        public static bool UseAESEncryptionByDefault => Options.UseAESEncryptionByDefault;
+
+        public static bool FipsOnly => Options.IsFIPSOnlyModeEnabled;
+
+        /// <summary>
+        /// The key shared by all storage center machines; stored DPAPI-protected when the shared
+        /// encryption settings say the configuration is protected.
+        /// </summary>
+        public static string SharedEncryptionSecretKey
+        {
+            get
+            {
+                var shared = Options.SharedEncryption;
+                if (shared == null || string.IsNullOrEmpty(shared.SecretKey))
+                {
+                    return string.Empty;
+                }
+                return shared.ProtectedConfig ? PlatformEncryption.UnprotectBase64(shared.SecretKey) : shared.SecretKey;
+            }
+        }
+
+        /// <summary>
+        /// Folder of the download token records, under the storage location; ends in a separator.
+        /// </summary>
+        public static string PermaTokensDir => Path.Combine(Options.StorageLocation ?? string.Empty, "permatokens") + Path.DirectorySeparatorChar;
+
+        public static TimeSpan UrlTimeout => Options.UrlTimeout;
+
+        public static bool ValidateRequests => Options.ValidateRequests;
+
+        public static bool IsMultiTenant => Options.IsMultiTenant;
+
+        public static List<string> DomainControllers => Options.GetDomainControllers();
+
+        public static string DownloadBlockedLogAPI => Options.DownloadBlockedLogAPI;
+
+        public static string OverridableUploadEncParams => Options.OverridableUploadEncParams ?? string.Empty;
+    }
+}

@@ -1,0 +1,7 @@
+namespace MeldaRix.Libraries.StorageCenter
+{
+    public interface IMeldaRixZoneAuthService
+    {
+        bool IsAuthorizedToConfigure();
+    }
+}

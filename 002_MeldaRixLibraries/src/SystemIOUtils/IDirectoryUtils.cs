@@ -1,0 +1,7 @@
+namespace MeldaRix.Libraries.SystemIOUtils
+{
+    public interface IDirectoryUtils
+    {
+        void CreateDirectoryIfNotExists(string directoryPath);
+    }
+}

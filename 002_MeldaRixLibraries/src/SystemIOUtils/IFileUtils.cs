@@ -1,0 +1,7 @@
+namespace MeldaRix.Libraries.SystemIOUtils
+{
+    public interface IFileUtils
+    {
+        void DeleteFileIfExists(string filePath);
+    }
+}

@@ -1,0 +1,609 @@
+// Plain stand-in for the maker's cloud API: the OData requests under /sf/v3, after the zone signature
+// check. Answers are built from what was stored.
+using System.Net;
+using System.Text.RegularExpressions;
+using MeldaRix.Api.Models;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace CloudApiStandIn
+{
+    public class ApiHandler
+    {
+        private static readonly Regex PathPattern = new Regex(@"^/sf/v3/(?<entity>\w+)(\((?<id>[^)]*)\))?(/(?<nav>\w+))?(/(?<nav2>[\w-]+))?/?$", RegexOptions.IgnoreCase);
+        private readonly Store _store;
+
+        public ApiHandler(Store store)
+        {
+            _store = store;
+        }
+
+        public async Task HandleAsync(HttpContext context)
+        {
+            Match m = PathPattern.Match(context.Request.Path.Value ?? string.Empty);
+            if (!m.Success)
+            {
+                await Http.Error(context, HttpStatusCode.NotFound, "Unknown resource");
+                return;
+            }
+
+            var (zone, error) = ZoneSignature.CheckApi(context, _store);
+            if (zone == null)
+            {
+                await Http.Error(context, HttpStatusCode.Unauthorized, error);
+                return;
+            }
+
+            string entity = m.Groups["entity"].Value.ToLowerInvariant();
+            string id = m.Groups["id"].Success ? Uri.UnescapeDataString(m.Groups["id"].Value).Trim('\'') : null;
+            string nav = m.Groups["nav"].Success ? m.Groups["nav"].Value.ToLowerInvariant() : null;
+            string nav2 = m.Groups["nav2"].Success ? m.Groups["nav2"].Value.ToLowerInvariant() : null;
+            string method = context.Request.Method.ToUpperInvariant();
+            var request = new ApiRequest(context, zone, entity, id, nav, nav2, method);
+
+            try
+            {
+                switch (entity)
+                {
+                    case "items": await Items(request); break;
+                    case "users": await Users(request); break;
+                    case "shares": await Shares(request); break;
+                    case "zones": await Zones(request); break;
+                    case "accounts": await Accounts(request); break;
+                    case "storagecenters": await StorageCenters(request); break;
+                    case "connectorsso": await ConnectorSso(request); break;
+                    case "eventpipeline": await EventPipeline(request); break;
+                    case "upload": await UploadChunk(request); break;
+                    case "wopiecosystem": await WopiBootstrapper(request); break;
+                    default: await Http.Error(context, HttpStatusCode.NotFound, "Unknown entity " + entity); break;
+                }
+            }
+            catch (JsonException ex)
+            {
+                await Http.Error(context, HttpStatusCode.BadRequest, "Invalid body: " + ex.Message);
+            }
+        }
+
+        public sealed record ApiRequest(HttpContext Context, ZoneRecord Zone, string Entity, string Id, string Nav, string Nav2, string Method)
+        {
+            public string UserId => Context.Request.Query["zuid"];
+            public string Query(string key) => Context.Request.Query[key];
+            public bool Expands(string property) => ((string)Context.Request.Query["$expand"] ?? string.Empty)
+                .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(e => e.Equals(property, StringComparison.OrdinalIgnoreCase));
+        }
+
+        // ---- Items -------------------------------------------------------------------------------
+
+        private async Task Items(ApiRequest r)
+        {
+            HttpContext c = r.Context;
+            string id = _store.Resolve(r.Id);
+            if (!_store.Items.TryGetValue(id, out StoredItem stored))
+            {
+                await Http.Error(c, HttpStatusCode.NotFound, "The item that you requested could not be found in the system.");
+                return;
+            }
+
+            switch (r.Nav, r.Method)
+            {
+                case (null, "GET"):
+                    await Http.Json(c, Present(stored, r));
+                    return;
+                case (null, "PATCH"):
+                case (null, "PUT"):
+                    string body = await Http.Body(c);
+                    var patch = JObject.Parse(body);
+                    patch.Remove("odata.type");
+                    patch.Remove("Id");
+                    JsonConvert.PopulateObject(patch.ToString(), stored.Item);
+                    await Http.Json(c, Present(stored, r));
+                    return;
+                case (null, "DELETE"):
+                    Delete(id, r.Zone.Id);
+                    c.Response.StatusCode = 204;
+                    return;
+                case ("children", "GET"):
+                    await Http.Json(c, Feed(_store.ChildrenOf(id).Select(i => Present(i, r)), r));
+                    return;
+                case ("breadcrumbs", "GET"):
+                    var crumbs = new List<Item>();
+                    for (string p = stored.ParentId; p != null && _store.Items.TryGetValue(p, out StoredItem parent); p = parent.ParentId)
+                    {
+                        crumbs.Insert(0, Copy(parent.Item));
+                    }
+                    if (crumbs.Count > 0 && crumbs[0].Id == Store.RootId)
+                    {
+                        crumbs[0].Id = "top";
+                    }
+                    await Http.Json(c, Feed(crumbs, r));
+                    return;
+                case ("folder", "POST"):
+                    await CreateChild(r, id, await Http.Body(c), "fo");
+                    return;
+                case ("symboliclink", "POST"):
+                    await CreateChild(r, id, await Http.Body(c), "sl");
+                    return;
+                case ("download", "GET"):
+                    if (stored.Content == null)
+                    {
+                        await Http.Error(c, HttpStatusCode.NotFound, "The item has no content");
+                        return;
+                    }
+                    c.Response.ContentType = "application/octet-stream";
+                    await c.Response.Body.WriteAsync(stored.Content);
+                    return;
+                case ("upload2", "POST"):
+                case ("upload", "POST"):
+                    var spec = JObject.Parse(await Http.Body(c));
+                    string uploadId = Store.NewId("up");
+                    _store.Uploads[uploadId] = (id, (string)spec["FileName"] ?? "upload.bin", r.UserId, (bool?)spec["Overwrite"] ?? false);
+                    string chunk = $"{c.Request.Scheme}://{c.Request.Host}/sf/v3/Upload({uploadId})";
+                    await Http.Json(c, new UploadSpecification { Method = UploadMethod.Standard, ChunkUri = new Uri(chunk), FinishUri = new Uri(chunk + "?finish=true") });
+                    return;
+                case ("dlpinfo", "GET"):
+                    await Http.Json(c, stored.DlpInfo ?? new ItemDlpInfo { Status = DlpStatus.Unknown });
+                    return;
+                case ("dlpinfo", "PATCH"):
+                case ("dlpinfo", "PUT"):
+                    var dlp = JsonConvert.DeserializeObject<ItemDlpInfo>(await Http.Body(c));
+                    stored.DlpInfo = dlp;
+                    await Http.Json(c, dlp);
+                    return;
+                case ("filelock", "GET"):
+                    if (stored.Lock == null)
+                    {
+                        await Http.Error(c, HttpStatusCode.NotFound, "The item is not locked");
+                        return;
+                    }
+                    await Http.Json(c, stored.Lock);
+                    return;
+                case ("filelock", "PATCH"):
+                case ("filelock", "PUT"):
+                case ("filelock", "POST"):
+                    var fileLock = JsonConvert.DeserializeObject<FileLock>(await Http.Body(c));
+                    fileLock.Id ??= id;
+                    fileLock.LockId ??= Store.NewId("lk");
+                    stored.Lock = fileLock;
+                    await Http.Json(c, fileLock);
+                    return;
+                case ("filelock", "DELETE"):
+                    stored.Lock = null;
+                    c.Response.StatusCode = 204;
+                    return;
+                case ("checkifpreviewable", "POST"):
+                    var asked = JArray.Parse(await Http.Body(c));
+                    var known = asked.Select(a => (string)a["Id"]).Where(i => i != null && _store.Items.ContainsKey(i)).Select(i => Present(_store.Items[i], r));
+                    await Http.Json(c, Feed(known, r));
+                    return;
+                default:
+                    await Http.Error(c, HttpStatusCode.NotFound, $"Unknown navigation {r.Nav} for {r.Method}");
+                    return;
+            }
+        }
+
+        private async Task CreateChild(ApiRequest r, string parentId, string body, string prefix)
+        {
+            JObject json = JObject.Parse(body);
+            string name = (string)json["Name"] ?? (string)json["FileName"];
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                await Http.Error(r.Context, HttpStatusCode.BadRequest, "Name is mandatory");
+                return;
+            }
+            StoredItem existing = _store.ChildrenOf(parentId).FirstOrDefault(i => string.Equals(i.Item.Name, name, StringComparison.OrdinalIgnoreCase));
+            bool overwrite = string.Equals(r.Query("overwrite"), "true", StringComparison.OrdinalIgnoreCase);
+            if (existing != null && !overwrite)
+            {
+                await Http.Error(r.Context, HttpStatusCode.Conflict, "An item with this name already exists");
+                return;
+            }
+            if (existing != null)
+            {
+                Delete(existing.Item.Id, r.Zone.Id);
+            }
+            Item item = prefix == "fo" ? new Folder() : new SymbolicLink();
+            json.Remove("odata.type");
+            JsonConvert.PopulateObject(json.ToString(), item);
+            item.Id = Store.NewId(prefix);
+            item.Name = name;
+            item.CreationDate = DateTime.UtcNow;
+            var stored = new StoredItem { Item = item, ParentId = parentId, OwnerId = r.UserId };
+            _store.Items[item.Id] = stored;
+            await Http.Json(r.Context, Present(stored, r), 200);
+        }
+
+        /// <summary>Removes the item and what it holds; a removed file's stream goes on the zone's file-cleanup list.</summary>
+        private void Delete(string id, string zoneId)
+        {
+            foreach (StoredItem child in _store.ChildrenOf(id).ToList())
+            {
+                Delete(child.Item.Id, zoneId);
+            }
+            if (_store.Items.TryRemove(id, out StoredItem removed) && removed.Item is MeldaRix.Api.Models.File file)
+            {
+                lock (_store.Cleanup)
+                {
+                    _store.Cleanup.Add(new CleanupEntry
+                    {
+                        ZoneId = zoneId,
+                        InsertDate = DateTime.Now.Ticks,
+                        Data = { ["PrimaryStorageBasePath"] = string.Empty, ["FilePath"] = file.StreamID ?? file.Id, ["Source"] = "delete" }
+                    });
+                }
+            }
+        }
+
+        /// <summary>A copy of the stored item with its address and the expansions asked for.</summary>
+        private Item Present(StoredItem stored, ApiRequest r, bool expand = true)
+        {
+            Item item = Copy(stored.Item);
+            item.url = new Uri($"{r.Context.Request.Scheme}://{r.Context.Request.Host}/sf/v3/Items({item.Id})");
+            if (item is Folder folder)
+            {
+                folder.Children = expand && r.Expands("Children") ? _store.ChildrenOf(stored.Item.Id).Select(ch => Present(ch, r, false)).ToList() : null;
+            }
+            if (expand && r.Expands("Owner") && stored.OwnerId != null && _store.Users.TryGetValue(stored.OwnerId, out User owner))
+            {
+                item.Owner = owner;
+            }
+            if (expand && r.Expands("Parent") && stored.ParentId != null && _store.Items.TryGetValue(stored.ParentId, out StoredItem parent))
+            {
+                item.Parent = Present(parent, r, false);
+            }
+            if (expand && r.Expands("Zone"))
+            {
+                item.Zone = new Zone { Id = r.Zone.Id, ZoneType = ZoneType.Zone };
+            }
+            return item;
+        }
+
+        private static T Copy<T>(T value)
+        {
+            var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None, NullValueHandling = NullValueHandling.Ignore };
+            return (T)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(value, settings), value.GetType(), settings);
+        }
+
+        private static object Feed<T>(IEnumerable<T> items, ApiRequest r)
+        {
+            var list = items.ToList();
+            int skip = int.TryParse(r.Query("$skip"), out int s) ? s : 0;
+            int top = int.TryParse(r.Query("$top"), out int t) ? t : int.MaxValue;
+            return new JObject
+            {
+                ["odata.metadata"] = $"{r.Context.Request.Scheme}://{r.Context.Request.Host}/sf/v3/$metadata#{r.Entity}",
+                ["odata.count"] = list.Count,
+                ["value"] = JArray.FromObject(list.Skip(skip).Take(top), JsonSerializer.Create(Http.Settings))
+            };
+        }
+
+        private async Task UploadChunk(ApiRequest r)
+        {
+            if (r.Id == null || !_store.Uploads.TryRemove(r.Id, out var upload))
+            {
+                await Http.Error(r.Context, HttpStatusCode.NotFound, "Unknown upload");
+                return;
+            }
+            using var ms = new MemoryStream();
+            await r.Context.Request.Body.CopyToAsync(ms);
+            StoredItem existing = _store.ChildrenOf(upload.ParentId).FirstOrDefault(i => string.Equals(i.Item.Name, upload.FileName, StringComparison.OrdinalIgnoreCase));
+            if (existing != null && upload.Overwrite)
+            {
+                Delete(existing.Item.Id, r.Zone.Id);
+            }
+            string name = existing != null && !upload.Overwrite ? Path.GetFileNameWithoutExtension(upload.FileName) + " (1)" + Path.GetExtension(upload.FileName) : upload.FileName;
+            byte[] content = ms.ToArray();
+            string hash = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(content)).ToLowerInvariant();
+            var file = new MeldaRix.Api.Models.File { Id = Store.NewId("fi"), Name = name, FileName = name, FileSizeBytes = content.Length, CreationDate = DateTime.UtcNow, StreamID = Store.NewId("st"), VirusStatus = FileVirusStatus.NotScanned };
+            _store.Items[file.Id] = new StoredItem { Item = file, ParentId = upload.ParentId, OwnerId = upload.OwnerId ?? r.UserId, Content = content };
+            await Http.Json(r.Context, new[] { new { Id = file.Id, Hash = hash, FileName = name, DisplayName = name, Size = content.LongLength, ParentID = upload.ParentId, StreamID = file.StreamID } });
+        }
+
+        // ---- Users, favorites ------------------------------------------------------------------------
+
+        private async Task Users(ApiRequest r)
+        {
+            HttpContext c = r.Context;
+            if (r.Id == null && r.Method == "POST")
+            {
+                var posted = JsonConvert.DeserializeObject<User>(await Http.Body(c));
+                if (string.IsNullOrEmpty(posted.Email))
+                {
+                    await Http.Error(c, HttpStatusCode.BadRequest, "Email is mandatory");
+                    return;
+                }
+                if (_store.FindUserByEmail(posted.Email) != null)
+                {
+                    await Http.Error(c, HttpStatusCode.Conflict, "A user with this e-mail address already exists");
+                    return;
+                }
+                await Http.Json(c, WithUrl(_store.AddUser(posted.Email), r));
+                return;
+            }
+
+            User user;
+            if (r.Id == null)
+            {
+                string email = r.Query("emailaddress");
+                user = email != null ? _store.FindUserByEmail(email) : (r.UserId != null && _store.Users.TryGetValue(r.UserId, out User me) ? me : null);
+            }
+            else
+            {
+                _store.Users.TryGetValue(r.Id, out user);
+            }
+            if (user == null)
+            {
+                await Http.Error(c, HttpStatusCode.NotFound, "The user that you requested could not be found in the system.");
+                return;
+            }
+
+            switch (r.Nav, r.Method)
+            {
+                case (null, "GET"):
+                    await Http.Json(c, WithUrl(user, r));
+                    return;
+                case ("favorites", "GET"):
+                    var favorites = _store.Favorites.GetOrAdd(user.Id, _ => new List<Favorite>());
+                    List<Favorite> list;
+                    lock (favorites)
+                    {
+                        list = favorites.Select(f => Copy(f)).ToList();
+                    }
+                    foreach (Favorite f in list.Where(f => f.Item?.Id != null && _store.Items.ContainsKey(f.Item.Id)))
+                    {
+                        f.Item = Present(_store.Items[f.Item.Id], r, false);
+                    }
+                    await Http.Json(c, Feed(list, r));
+                    return;
+                case ("favorites", "POST"):
+                    var favorite = JsonConvert.DeserializeObject<Favorite>(await Http.Body(c), new ODataConverter());
+                    favorite.Id ??= Store.NewId("fv");
+                    var favs = _store.Favorites.GetOrAdd(user.Id, _ => new List<Favorite>());
+                    lock (favs)
+                    {
+                        favs.Add(favorite);
+                    }
+                    await Http.Json(c, favorite);
+                    return;
+                default:
+                    await Http.Error(c, HttpStatusCode.NotFound, $"Unknown navigation {r.Nav}");
+                    return;
+            }
+        }
+
+        private static User WithUrl(User user, ApiRequest r)
+        {
+            User copy = Copy(user);
+            copy.url = new Uri($"{r.Context.Request.Scheme}://{r.Context.Request.Host}/sf/v3/Users({user.Id})");
+            return copy;
+        }
+
+        // ---- Shares -------------------------------------------------------------------------------
+
+        private async Task Shares(ApiRequest r)
+        {
+            HttpContext c = r.Context;
+            if (r.Id == null && r.Method == "POST" && r.Nav == null)
+            {
+                var share = JsonConvert.DeserializeObject<Share>(await Http.Body(c), new ODataConverter());
+                share.Id = Store.NewId("s");
+                share.CreationDate = DateTime.UtcNow;
+                share.Creator = r.UserId != null && _store.Users.TryGetValue(r.UserId, out User creator) ? creator : null;
+                share.Uri = new Uri($"{c.Request.Scheme}://{c.Request.Host}/d-{share.Id}");
+                share.url = new Uri($"{c.Request.Scheme}://{c.Request.Host}/sf/v3/Shares({share.Id})");
+                _store.Shares[share.Id] = share;
+                await Http.Json(c, share);
+                return;
+            }
+            if (r.Id == null && r.Method == "POST" && r.Nav == "resend")
+            {
+                var resend = JObject.Parse(await Http.Body(c));
+                string shareId = (string)resend["ShareId"] ?? (string)resend["Id"];
+                if (shareId == null || !_store.Shares.TryGetValue(shareId, out Share resent))
+                {
+                    await Http.Error(c, HttpStatusCode.NotFound, "The share that you requested could not be found in the system.");
+                    return;
+                }
+                resent.LastDateSent = DateTime.UtcNow;
+                await Http.Json(c, resent);
+                return;
+            }
+            if (r.Id == null || !_store.Shares.TryGetValue(r.Id, out Share stored))
+            {
+                await Http.Error(c, HttpStatusCode.NotFound, "The share that you requested could not be found in the system.");
+                return;
+            }
+            switch (r.Method)
+            {
+                case "GET":
+                    await Http.Json(c, stored);
+                    return;
+                case "PATCH":
+                case "PUT":
+                    var patch = JObject.Parse(await Http.Body(c));
+                    patch.Remove("odata.type");
+                    patch.Remove("Id");
+                    JsonConvert.PopulateObject(patch.ToString(), stored, new JsonSerializerSettings { Converters = { new ODataConverter() } });
+                    await Http.Json(c, stored);
+                    return;
+                case "DELETE":
+                    _store.Shares.TryRemove(r.Id, out _);
+                    c.Response.StatusCode = 204;
+                    return;
+            }
+            await Http.Error(c, HttpStatusCode.MethodNotAllowed, "Method not allowed");
+        }
+
+        // ---- Zones, accounts, storage centers ---------------------------------------------------------
+
+        private async Task Zones(ApiRequest r)
+        {
+            HttpContext c = r.Context;
+            if (r.Id == null)
+            {
+                if (r.Method == "POST")
+                {
+                    var posted = JObject.Parse(await Http.Body(c));
+                    ZoneRecord created = _store.AddZone(Store.NewId("zo"), Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)), (string)posted["Name"]);
+                    await Http.Json(c, ZoneJson(created, r, true));
+                    return;
+                }
+                await Http.Json(c, Feed(_store.Zones.Values.Select(z => ZoneJson(z, r, false)), r));
+                return;
+            }
+            if (!_store.Zones.TryGetValue(r.Id, out ZoneRecord zone))
+            {
+                await Http.Error(c, HttpStatusCode.NotFound, "The zone that you requested could not be found in the system.");
+                return;
+            }
+            switch (r.Nav, r.Method)
+            {
+                case (null, "GET"):
+                    await Http.Json(c, ZoneJson(zone, r, string.Equals(zone.Id, r.Zone.Id, StringComparison.OrdinalIgnoreCase)));
+                    return;
+                case ("tenants", "GET"):
+                    await Http.Json(c, Feed(new[] { new JObject { ["odata.type"] = "MeldaRix.Api.Models.Account", ["Id"] = _store.AccountId, ["Subdomain"] = _store.Subdomain, ["IsCancelled"] = false } }, r));
+                    return;
+                case ("metadata", "GET"):
+                    await Http.Json(c, Feed(zone.Metadata.Select(kv => new Metadata { Name = kv.Key, Value = kv.Value }), r));
+                    return;
+                case ("metadata", "POST"):
+                    var md = JsonConvert.DeserializeObject<Metadata>(await Http.Body(c));
+                    zone.Metadata[md.Name] = md.Value;
+                    await Http.Json(c, md);
+                    return;
+                case ("secretrotationtelemetry", "GET"):
+                    await Http.Json(c, new JObject { ["odata.type"] = "MeldaRix.Api.Models.ZoneSecretRotationTelemetryEntry", ["Id"] = zone.Id });
+                    return;
+            }
+            await Http.Error(c, HttpStatusCode.NotFound, $"Unknown navigation {r.Nav}");
+        }
+
+        private static JObject ZoneJson(ZoneRecord zone, ApiRequest r, bool withSecret)
+        {
+            var json = new JObject
+            {
+                ["odata.type"] = "MeldaRix.Api.Models.Zone",
+                ["Id"] = zone.Id,
+                ["Name"] = zone.Name,
+                ["ZoneType"] = zone.ZoneType,
+                ["url"] = $"{r.Context.Request.Scheme}://{r.Context.Request.Host}/sf/v3/Zones({zone.Id})"
+            };
+            if (withSecret)
+            {
+                json["Secret"] = zone.Secret;
+            }
+            return json;
+        }
+
+        private async Task Accounts(ApiRequest r)
+        {
+            if (r.Nav == "preferences" || r.Id == "preferences")
+            {
+                var prefs = new JObject { ["odata.type"] = "MeldaRix.Api.Models.AccountPreferences" };
+                foreach (var kv in _store.AccountPreferences)
+                {
+                    prefs[kv.Key] = bool.TryParse(kv.Value, out bool b) ? b : kv.Value;
+                }
+                await Http.Json(r.Context, prefs);
+                return;
+            }
+            await Http.Json(r.Context, new JObject { ["odata.type"] = "MeldaRix.Api.Models.Account", ["Id"] = _store.AccountId, ["Subdomain"] = _store.Subdomain, ["IsCancelled"] = false });
+        }
+
+        private async Task StorageCenters(ApiRequest r)
+        {
+            HttpContext c = r.Context;
+            if (r.Method == "POST" || r.Method == "PATCH" || r.Method == "PUT")
+            {
+                var posted = JObject.Parse(await Http.Body(c));
+                string id = r.Id ?? (string)posted["Id"] ?? Store.NewId("sc");
+                var record = _store.StorageCenters.GetOrAdd(id, _ => new Dictionary<string, string>());
+                foreach (var p in posted.Properties())
+                {
+                    record[p.Name] = p.Value.Type == JTokenType.String ? (string)p.Value : p.Value.ToString(Formatting.None);
+                }
+                record["Id"] = id;
+                await Http.Json(c, record);
+                return;
+            }
+            if (r.Id == null)
+            {
+                await Http.Json(c, Feed(_store.StorageCenters.Values, r));
+                return;
+            }
+            if (!_store.StorageCenters.TryGetValue(r.Id, out var sc))
+            {
+                await Http.Error(c, HttpStatusCode.NotFound, "The storage center that you requested could not be found in the system.");
+                return;
+            }
+            if (r.Method == "DELETE")
+            {
+                _store.StorageCenters.TryRemove(r.Id, out _);
+                c.Response.StatusCode = 204;
+                return;
+            }
+            await Http.Json(c, sc);
+        }
+
+        // ---- Connector SSO, events, WOPI bootstrapper -------------------------------------------------
+
+        private async Task ConnectorSso(ApiRequest r)
+        {
+            if (r.Id == null || !_store.ConnectorSso.TryGetValue(r.Id, out var ticket))
+            {
+                await Http.Error(r.Context, HttpStatusCode.NotFound, "Unknown SSO ticket");
+                return;
+            }
+            if (r.Method == "POST" && r.Nav == "exchange")
+            {
+                _store.ConnectorSso.TryRemove(r.Id, out _);
+                await Http.Json(r.Context, new JObject
+                {
+                    ["odata.type"] = "MeldaRix.Api.Models.ConnectorSSOCredential",
+                    ["EncryptedCredentials"] = ticket.GetValueOrDefault("EncryptedCredentials"),
+                    ["DsAuthUser"] = new JObject { ["UserPrincipalName"] = ticket.GetValueOrDefault("UserPrincipalName") }
+                });
+                return;
+            }
+            await Http.Error(r.Context, HttpStatusCode.NotFound, "Unknown navigation");
+        }
+
+        private async Task EventPipeline(ApiRequest r)
+        {
+            if (r.Method == "POST")
+            {
+                _store.Events.Enqueue(JObject.Parse(await Http.Body(r.Context)));
+                r.Context.Response.StatusCode = 204;
+                return;
+            }
+            await Http.Json(r.Context, new JArray(_store.Events.ToArray()));
+        }
+
+        /// <summary>
+        /// POST WopiEcosystem/wopibootstrapper: answers the WOPI source and a one-hour access token for
+        /// the item named in X-WOPI-WopiSrc (or the SF_FILE_ID header).
+        /// </summary>
+        private async Task WopiBootstrapper(ApiRequest r)
+        {
+            HttpContext c = r.Context;
+            string fileId = (string)c.Request.Headers["X-WOPI-WopiSrc"] ?? (string)c.Request.Headers["SF_FILE_ID"];
+            StoredItem stored = fileId != null && _store.Items.TryGetValue(fileId, out StoredItem s) ? s : null;
+            if (fileId != null && stored == null)
+            {
+                await Http.Error(c, HttpStatusCode.NotFound, "The item that you requested could not be found in the system.");
+                return;
+            }
+            string token = ZoneSignature.Sign(r.Zone.Secret, $"{r.Zone.Id}|{r.UserId}|{fileId}|{DateTime.UtcNow.Ticks}");
+            await Http.Json(c, new JObject
+            {
+                ["Operation"] = (string)c.Request.Headers["X-WOPI-EcosystemOperation"],
+                ["AccessToken"] = token,
+                ["AccessTokenTTL"] = new DateTimeOffset(DateTime.UtcNow.AddHours(1)).ToUnixTimeMilliseconds(),
+                ["WopiSrc"] = fileId,
+                ["FileName"] = stored?.Item.Name,
+                ["UserId"] = r.UserId,
+                ["ShareId"] = r.Query("shareid")
+            });
+        }
+    }
+}

@@ -1,0 +1,108 @@
+// Plain stand-in for the maker's cloud API: the in-memory state (zones and their secrets, users, items
+// and their contents, shares, locks, favorites, DLP results, events, storage centers, the file-cleanup
+// list). Nothing is kept across runs.
+using System.Collections.Concurrent;
+using MeldaRix.Api.Models;
+
+namespace CloudApiStandIn
+{
+    public class ZoneRecord
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Secret { get; set; }
+        public string ZoneType { get; set; } = "Zone";
+        public Dictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
+    }
+
+    public class StoredItem
+    {
+        public Item Item { get; set; }
+        public string ParentId { get; set; }
+        public string OwnerId { get; set; }
+        public byte[] Content { get; set; }
+        public ItemDlpInfo DlpInfo { get; set; }
+        public FileLock Lock { get; set; }
+    }
+
+    public class CleanupEntry
+    {
+        public string ZoneId { get; set; }
+        public long InsertDate { get; set; }
+        public Dictionary<string, string> Data { get; set; } = new Dictionary<string, string>();
+    }
+
+    public class Store
+    {
+        public const string RootId = "fotop";
+
+        public ConcurrentDictionary<string, ZoneRecord> Zones { get; } = new ConcurrentDictionary<string, ZoneRecord>(StringComparer.OrdinalIgnoreCase);
+        public ConcurrentDictionary<string, User> Users { get; } = new ConcurrentDictionary<string, User>(StringComparer.OrdinalIgnoreCase);
+        public ConcurrentDictionary<string, StoredItem> Items { get; } = new ConcurrentDictionary<string, StoredItem>(StringComparer.OrdinalIgnoreCase);
+        public ConcurrentDictionary<string, Share> Shares { get; } = new ConcurrentDictionary<string, Share>(StringComparer.OrdinalIgnoreCase);
+        public ConcurrentDictionary<string, List<Favorite>> Favorites { get; } = new ConcurrentDictionary<string, List<Favorite>>(StringComparer.OrdinalIgnoreCase);
+        public ConcurrentDictionary<string, Dictionary<string, string>> StorageCenters { get; } = new ConcurrentDictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+        public ConcurrentDictionary<string, string> AuthIds { get; } = new ConcurrentDictionary<string, string>();
+        public ConcurrentDictionary<string, Dictionary<string, string>> ConnectorSso { get; } = new ConcurrentDictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+        public ConcurrentQueue<Newtonsoft.Json.Linq.JObject> Events { get; } = new ConcurrentQueue<Newtonsoft.Json.Linq.JObject>();
+        public List<CleanupEntry> Cleanup { get; } = new List<CleanupEntry>();
+        public ConcurrentDictionary<string, (string ParentId, string FileName, string OwnerId, bool Overwrite)> Uploads { get; } = new ConcurrentDictionary<string, (string, string, string, bool)>();
+        public Dictionary<string, string> AccountPreferences { get; } = new Dictionary<string, string> { ["EnableSharingConnectorItems"] = "true" };
+
+        public string AccountId { get; set; } = "acstandin";
+        public string Subdomain { get; set; } = "standin";
+
+        public Store()
+        {
+            Items[RootId] = new StoredItem { Item = new Folder { Id = RootId, Name = "Root", Children = null }, ParentId = null };
+        }
+
+        public ZoneRecord AddZone(string id, string secret, string name = null)
+        {
+            var zone = new ZoneRecord { Id = id, Secret = secret, Name = name ?? id };
+            Zones[id] = zone;
+            return zone;
+        }
+
+        public User AddUser(string email, string id = null)
+        {
+            var user = new User { Id = id ?? "us" + Guid.NewGuid().ToString("N").Substring(0, 12), Email = email, Username = email };
+            Users[user.Id] = user;
+            return user;
+        }
+
+        public User FindUserByEmail(string email)
+        {
+            return Users.Values.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public static string NewId(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 16);
+        }
+
+        /// <summary>Resolves the aliases (top, root, home, box) to the root folder.</summary>
+        public string Resolve(string id)
+        {
+            if (id == null)
+            {
+                return RootId;
+            }
+            switch (id.ToLowerInvariant())
+            {
+                case "top":
+                case "root":
+                case "home":
+                case "box":
+                    return RootId;
+                default:
+                    return id;
+            }
+        }
+
+        public IEnumerable<StoredItem> ChildrenOf(string id)
+        {
+            return Items.Values.Where(i => string.Equals(i.ParentId, id, StringComparison.OrdinalIgnoreCase)).OrderBy(i => i.Item.Name, StringComparer.OrdinalIgnoreCase);
+        }
+    }
+}
