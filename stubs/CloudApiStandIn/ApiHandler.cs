@@ -28,6 +28,13 @@ namespace CloudApiStandIn
             }
 
             var (zone, error) = ZoneSignature.CheckApi(context, _store);
+            if (zone == null && context.Request.Cookies.TryGetValue("SFAPI_AuthId", out string authId) && _store.AuthIds.ContainsKey(authId))
+            {
+                // An administrator signed in through getAuthID.aspx acts for the zone named in the query,
+                // or the first zone.
+                string named = ((string)context.Request.Query["zoneid"] ?? string.Empty).Split('*')[0];
+                zone = _store.Zones.TryGetValue(named, out ZoneRecord z) ? z : _store.Zones.Values.FirstOrDefault() ?? new ZoneRecord { Id = string.Empty, Secret = string.Empty };
+            }
             if (zone == null)
             {
                 await Http.Error(context, HttpStatusCode.Unauthorized, error);
@@ -79,6 +86,12 @@ namespace CloudApiStandIn
             HttpContext c = r.Context;
             string id = _store.Resolve(r.Id);
             if (!_store.Items.TryGetValue(id, out StoredItem stored))
+            {
+                // Items are also addressed by their stream id.
+                stored = _store.Items.Values.FirstOrDefault(i => string.Equals(i.Item.StreamID, id, StringComparison.OrdinalIgnoreCase));
+                id = stored?.Item.Id ?? id;
+            }
+            if (stored == null)
             {
                 await Http.Error(c, HttpStatusCode.NotFound, "The item that you requested could not be found in the system.");
                 return;
@@ -472,7 +485,16 @@ namespace CloudApiStandIn
                     await Http.Json(c, md);
                     return;
                 case ("secretrotationtelemetry", "GET"):
-                    await Http.Json(c, new JObject { ["odata.type"] = "MeldaRix.Api.Models.ZoneSecretRotationTelemetryEntry", ["Id"] = zone.Id });
+                    var telemetry = (JObject)zone.Telemetry.DeepClone();
+                    telemetry["odata.type"] = "MeldaRix.Api.Models.ZoneSecretRotationTelemetryEntry";
+                    telemetry["ZoneId"] = zone.Id;
+                    await Http.Json(c, telemetry);
+                    return;
+                case ("secretrotationtelemetry", "PATCH"):
+                case ("secretrotationtelemetry", "POST"):
+                    zone.Telemetry.Merge(JObject.Parse(await Http.Body(c)));
+                    zone.Telemetry["ZoneId"] = zone.Id;
+                    await Http.Json(c, zone.Telemetry);
                     return;
             }
             await Http.Error(c, HttpStatusCode.NotFound, $"Unknown navigation {r.Nav}");
@@ -486,6 +508,7 @@ namespace CloudApiStandIn
                 ["Id"] = zone.Id,
                 ["Name"] = zone.Name,
                 ["ZoneType"] = zone.ZoneType,
+                ["IsMultiTenant"] = false,
                 ["url"] = $"{r.Context.Request.Scheme}://{r.Context.Request.Host}/sf/v3/Zones({zone.Id})"
             };
             if (withSecret)
@@ -549,6 +572,15 @@ namespace CloudApiStandIn
 
         private async Task ConnectorSso(ApiRequest r)
         {
+            if (r.Id == null && r.Method == "POST")
+            {
+                // A sign-on ticket: {"EncryptedCredentials": ..., "UserPrincipalName": ...}; exchanged once.
+                var posted = JObject.Parse(await Http.Body(r.Context));
+                string ticketId = Store.NewId("sso");
+                _store.ConnectorSso[ticketId] = posted.Properties().ToDictionary(p => p.Name, p => (string)p.Value, StringComparer.OrdinalIgnoreCase);
+                await Http.Json(r.Context, new JObject { ["Id"] = ticketId });
+                return;
+            }
             if (r.Id == null || !_store.ConnectorSso.TryGetValue(r.Id, out var ticket))
             {
                 await Http.Error(r.Context, HttpStatusCode.NotFound, "Unknown SSO ticket");
@@ -580,30 +612,82 @@ namespace CloudApiStandIn
         }
 
         /// <summary>
-        /// POST WopiEcosystem/wopibootstrapper: answers the WOPI source and a one-hour access token for
-        /// the item named in X-WOPI-WopiSrc (or the SF_FILE_ID header).
+        /// POST WopiEcosystem/wopibootstrapper: the operation is in X-WOPI-EcosystemOperation, the item (id
+        /// or stream id) in X-WOPI-WopiSrc or SF_STREAM_ID/SF_FILE_ID. Answers the fields the WOPI server
+        /// reads (access token, lock id, latest file id and hash, a signed download link, the item's
+        /// details, the root container); LOCK and UNLOCK change the item's lock.
         /// </summary>
         private async Task WopiBootstrapper(ApiRequest r)
         {
             HttpContext c = r.Context;
-            string fileId = (string)c.Request.Headers["X-WOPI-WopiSrc"] ?? (string)c.Request.Headers["SF_FILE_ID"];
-            StoredItem stored = fileId != null && _store.Items.TryGetValue(fileId, out StoredItem s) ? s : null;
-            if (fileId != null && stored == null)
+            string operation = ((string)c.Request.Headers["X-WOPI-EcosystemOperation"] ?? string.Empty).ToUpperInvariant();
+            string wanted = (string)c.Request.Headers["X-WOPI-WopiSrc"] ?? (string)c.Request.Headers["SF_STREAM_ID"] ?? (string)c.Request.Headers["SF_FILE_ID"];
+            StoredItem stored = wanted == null ? null : _store.Items.Values.FirstOrDefault(i =>
+                string.Equals(i.Item.Id, wanted, StringComparison.OrdinalIgnoreCase) || string.Equals(i.Item.StreamID, wanted, StringComparison.OrdinalIgnoreCase));
+            if (wanted != null && stored == null)
             {
                 await Http.Error(c, HttpStatusCode.NotFound, "The item that you requested could not be found in the system.");
                 return;
             }
-            string token = ZoneSignature.Sign(r.Zone.Secret, $"{r.Zone.Id}|{r.UserId}|{fileId}|{DateTime.UtcNow.Ticks}");
-            await Http.Json(c, new JObject
+
+            string userId = r.UserId;
+            string baseUrl = $"{c.Request.Scheme}://{c.Request.Host}";
+            var result = new JObject
             {
-                ["Operation"] = (string)c.Request.Headers["X-WOPI-EcosystemOperation"],
-                ["AccessToken"] = token,
-                ["AccessTokenTTL"] = new DateTimeOffset(DateTime.UtcNow.AddHours(1)).ToUnixTimeMilliseconds(),
-                ["WopiSrc"] = fileId,
-                ["FileName"] = stored?.Item.Name,
-                ["UserId"] = r.UserId,
-                ["ShareId"] = r.Query("shareid")
-            });
+                ["BootStrapAccessTokenInfo"] = new JObject
+                {
+                    ["AccessTokenInfo"] = new JObject { ["AccessToken"] = ZoneSignature.Sign(r.Zone.Secret, $"{r.Zone.Id}|{userId}|{wanted}|{DateTime.UtcNow.Ticks}") }
+                },
+                ["SFHostContext"] = baseUrl
+            };
+
+            if (operation == "GET_ROOT_CONTAINER" || operation == "GET_WOPI_SRC_WITH_ACCESS_TOKEN")
+            {
+                StoredItem root = _store.Items[Store.RootId];
+                result["BootStrapRootContainerInfo"] = new JObject { ["RootContainerInfo"] = new JObject { ["Name"] = root.Item.Name, ["Url"] = baseUrl + "/sf/v3/Items(" + root.Item.Id + ")" } };
+                result["BootStrapWopiSrcInfo"] = new JObject { ["WopiSrcInfo"] = new JObject { ["WopiSrc"] = stored?.Item.Id ?? root.Item.Id } };
+            }
+
+            if (stored != null)
+            {
+                if (operation == "LOCK")
+                {
+                    stored.Lock ??= new FileLock { Id = stored.Item.Id, LockId = Store.NewId("lk"), LockType = LockType.Lock, Owner = userId == null ? null : new Principal { Id = userId }, ExpirationDate = DateTime.UtcNow.AddMinutes(30) };
+                }
+                else if (operation == "UNLOCK")
+                {
+                    stored.Lock = null;
+                }
+                string hash = stored.Content == null ? null : Convert.ToHexString(System.Security.Cryptography.MD5.HashData(stored.Content)).ToLowerInvariant();
+                string downloadPath = $"/sf/v3/Items({stored.Item.Id})/Download?zoneid={Uri.EscapeDataString(r.Zone.Id)}&exp={DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeSeconds()}";
+                string download = baseUrl + downloadPath + "&h=" + Uri.EscapeDataString(ZoneSignature.Sign(r.Zone.Secret, downloadPath));
+                result["SFLockId"] = stored.Lock?.LockId;
+                result["SFLatestFileId"] = stored.Item.Id;
+                result["SFLatestFileHash"] = hash;
+                result["SFDownloadUrl"] = download;
+                result["SFItemStreamId"] = stored.Item.StreamID ?? stored.Item.Id;
+                result["ItemName"] = stored.Item.Name;
+                result["BaseFileInfo"] = new JObject
+                {
+                    ["FileId"] = stored.Item.Id,
+                    ["ItemId"] = stored.Item.Id,
+                    ["StreamId"] = stored.Item.StreamID ?? stored.Item.Id,
+                    ["FileName"] = stored.Item.Name,
+                    ["Title"] = stored.Item.Name,
+                    ["FileSizeInBytes"] = (stored.Content?.LongLength ?? stored.Item.FileSizeBytes ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    ["FileHash"] = hash,
+                    ["FolderId"] = stored.ParentId,
+                    ["FileDirectDownloadUrl"] = download,
+                    ["UserId"] = userId,
+                    ["UserName"] = userId != null && _store.Users.TryGetValue(userId, out User user) ? user.Email : null,
+                    ["CanUserEdit"] = true,
+                    ["CanUserRename"] = true,
+                    ["ZoneId"] = r.Zone.Id,
+                    ["MeldaRixUrl"] = baseUrl,
+                    ["DateTimeRequestMade"] = DateTime.UtcNow
+                };
+            }
+            await Http.Json(c, result);
         }
     }
 }

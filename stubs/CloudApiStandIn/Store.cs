@@ -13,6 +13,7 @@ namespace CloudApiStandIn
         public string Secret { get; set; }
         public string ZoneType { get; set; } = "Zone";
         public Dictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
+        public Newtonsoft.Json.Linq.JObject Telemetry { get; set; } = new Newtonsoft.Json.Linq.JObject();
     }
 
     public class StoredItem

@@ -8,20 +8,15 @@ namespace CloudApiStandIn
     /// <summary>
     /// Checks the two signatures the on-premises side sends:
     /// - API (/sf/v3) requests: query zoneid (a zone id, or "zoneid*bot"), optional zuid, timestamp
-    ///   (UTC ticks, within five minutes of now) and, last, h = base64(HMAC-SHA256(zone secret, the full
-    ///   URL up to "&amp;h=")).
-    /// - v1 REST requests (queue.aspx): zoneid and h = base64(HMAC-SHA256(zone secret, path and query up
-    ///   to "&amp;h=")).
+    ///   (UTC ticks, within five minutes of now) and, last, h = base64(HMAC-SHA256(zone secret, path and
+    ///   query up to "&amp;h=")).
+    /// - links the on-premises side builds itself (downloads, the WOPI bootstrapper) and v1 REST requests
+    ///   (queue.aspx): zoneid, an optional exp (Unix seconds, not yet passed) and h = base64(HMAC-SHA256(
+    ///   zone secret, path and query up to "&amp;h=")).
     /// </summary>
     public static class ZoneSignature
     {
         public static readonly TimeSpan Window = TimeSpan.FromMinutes(5);
-
-        public static string RawUrl(HttpContext context)
-        {
-            string target = context.Features.Get<IHttpRequestFeature>()?.RawTarget ?? (context.Request.Path + context.Request.QueryString);
-            return context.Request.Scheme + "://" + context.Request.Host + target;
-        }
 
         public static string RawPathAndQuery(HttpContext context)
         {
@@ -34,6 +29,10 @@ namespace CloudApiStandIn
             string zoneParam = context.Request.Query["zoneid"];
             string h = context.Request.Query["h"];
             string ts = context.Request.Query["timestamp"];
+            if (!string.IsNullOrEmpty(zoneParam) && !string.IsNullOrEmpty(h) && string.IsNullOrEmpty(ts))
+            {
+                return CheckRest(context, store);
+            }
             if (string.IsNullOrEmpty(zoneParam) || string.IsNullOrEmpty(h) || string.IsNullOrEmpty(ts))
             {
                 return (null, "Missing zone authentication");
@@ -47,7 +46,7 @@ namespace CloudApiStandIn
             {
                 return (null, "Request timestamp outside the allowed window");
             }
-            string url = RawUrl(context);
+            string url = RawPathAndQuery(context);
             int at = url.IndexOf("&h=", StringComparison.Ordinal);
             if (at < 0 || !Matches(zone.Secret, url.Substring(0, at), h))
             {
@@ -58,7 +57,7 @@ namespace CloudApiStandIn
 
         public static (ZoneRecord Zone, string Error) CheckRest(HttpContext context, Store store)
         {
-            string zoneId = context.Request.Query["zoneid"];
+            string zoneId = ((string)context.Request.Query["zoneid"] ?? string.Empty).Split('*')[0];
             string h = context.Request.Query["h"];
             if (string.IsNullOrEmpty(zoneId) || string.IsNullOrEmpty(h) || !store.Zones.TryGetValue(zoneId, out ZoneRecord zone))
             {
@@ -69,6 +68,11 @@ namespace CloudApiStandIn
             if (at < 0 || !Matches(zone.Secret, pq.Substring(0, at), h))
             {
                 return (null, "Invalid zone signature");
+            }
+            string exp = context.Request.Query["exp"];
+            if (!string.IsNullOrEmpty(exp) && (!long.TryParse(exp, out long seconds) || DateTimeOffset.FromUnixTimeSeconds(seconds) < DateTimeOffset.UtcNow))
+            {
+                return (null, "The link has expired");
             }
             return (zone, null);
         }

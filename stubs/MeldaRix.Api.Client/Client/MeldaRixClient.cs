@@ -202,7 +202,9 @@ namespace MeldaRix.Api.Client
                         request.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     }
                 }
-                if (CustomAuthentication != null)
+                // Only the API itself is signed; a redirect to another host (e.g. a storage center's
+                // download link) already carries its own signature and is followed as it is.
+                if (CustomAuthentication != null && Uri.Compare(uri, BaseUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     request = CustomAuthentication.SignBeforeSending(request);
                 }

@@ -845,6 +845,15 @@ namespace MeldaRix.Api.Client.Models
 
     public partial class ZoneSecretRotationTelemetryEntry : ODataObject
     {
+        public string ZoneId { get; set; }
+        public bool IsEncryptionNeeded { get; set; }
+        public bool IsMultitenant { get; set; }
+        public long TotalNumberOfUnencryptedFiles { get; set; }
+        public bool WasEncryptionToggledBack { get; set; }
+        public DateTime ZoneSecretRotationToolRunTime { get; set; }
+        public long SuccessFileCount { get; set; }
+        public long FailureFileCount { get; set; }
+        public string LastItemIdInBatch { get; set; }
     }
 
 }

@@ -17,8 +17,9 @@ namespace MeldaRix.Api.Client.Security
     /// <summary>
     /// Signs a request as the zone (or as a user of the zone when UserId is set). The query gets
     /// zoneid, zuid (when a user is set), zsid (when a secret id is set) and timestamp (UTC ticks); then
-    /// h = base64(HMAC-SHA256(zone secret, the URL up to "&amp;h=")), percent-escaped, is appended last.
-    /// The zone secret is base64 text, as the zone keeps it.
+    /// h = base64(HMAC-SHA256(zone secret, path and query up to "&amp;h=")), percent-escaped, is appended
+    /// last, the form the zone's own services check (OnPremise.Sign). The zone secret is base64 text, as
+    /// the zone keeps it.
     /// </summary>
     public class ZoneAuthentication : ICustomAuthentication
     {
@@ -61,7 +62,7 @@ namespace MeldaRix.Api.Client.Security
             }
             sb.Append("&timestamp=").Append(utcNow.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture));
             string unsigned = sb.ToString();
-            string h = HmacSha256Provider.ComputeBase64(Convert.FromBase64String(ZoneSecret ?? string.Empty), unsigned);
+            string h = HmacSha256Provider.ComputeBase64(Convert.FromBase64String(ZoneSecret ?? string.Empty), new Uri(unsigned).PathAndQuery);
             return new Uri(unsigned + "&h=" + Uri.EscapeDataString(h));
         }
 
