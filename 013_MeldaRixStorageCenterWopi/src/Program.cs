@@ -4,6 +4,7 @@ using System.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using MeldaRix.StorageCenter.Common.Infrastructure;
 using MeldaRix.StorageCenter.Common.Infrastructure.Configuration;
 using MeldaRix.StorageCenter.Common.Infrastructure.ConfigurationExtensions;
 using MeldaRix.StorageCenter.Wopi.Extensions;
@@ -41,8 +42,8 @@ namespace MeldaRix.StorageCenter.Wopi
             builder.Services.AddWopiServer();
             
             // Configure for Product Component
-            builder.ConfigureForProductComponent(ProductComponent.WopiServer);
-            builder.AddConfigurationForProductComponent(ProductComponent.StorageCenter);
+            builder.ConfigureForProductComponent(Product.V6.WopiServer);
+            builder.AddConfigurationForProductComponent(Product.V6.StorageCenter);
             
             // Configure Kestlrel for large uploads
             builder.Services.Configure<KestrelServerOptions>(options =>

@@ -41,7 +41,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic
         /// </summary>
         bool? IsShareRequest(string userName);
 
-        (bool isShareRequest, string userId, string shareId) ExtractUserInfo(string userInfo);
+        (bool isValidUser, string shareId, string sessionId) ExtractUserInfo(string userInfo);
 
         bool IsShareViewRequest(bool isShareRequest, string wopiAction);
 

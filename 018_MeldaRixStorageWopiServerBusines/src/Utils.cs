@@ -13,13 +13,11 @@ using MeldaRix.StorageCenter.Common.Security;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.Api.Client.Models;
 using log4net;
-using MeldaRix.Common.Logging.Extensions;
 using MeldaRix.Storage.Wopi.Models;
 using MeldaRix.Storage.Wopi.Models.OfficeModels;
 using MeldaRix.Libraries.Common;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Configuration;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Extensions;
-using MeldaRix.Storage.Wopi.Server.BusinessLogic.Helpers;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Security;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Security.Jwt;
@@ -36,7 +34,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic
         private static readonly IAccessTokenGeneratorFactory _tokenGeneratorFactory =
             new AccessTokenGeneratorFactory(new Config());
         private static readonly IAccessTokenGenerator _tokenGenerator = _tokenGeneratorFactory.Create();
-        private static ILog Log = LogManager.GetLogger(typeof(Utils));
+        private static ILog Log = log4net.LogManager.GetLogger(typeof(Utils));
 
         /// <summary>
         /// Runs on any removal of a discovery entry, including the daily expiry. The entry is

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace MeldaRix.StorageCenter.Wopi.Context
 {
-    public class WopiActionState
+    public class WopiActionState : IWopiActionState
     {
         internal const string RequestPropertyName = "ActionState";
 

@@ -159,12 +159,12 @@ namespace MeldaRix.StorageCenter.Wopi.Controllers
                         if (!string.IsNullOrEmpty(suggestedTargetHeader)) 
                         {
                             createContainerResponse = await _containerService.CreateChildItem(this.HttpContext.Request.Body,
-                                id, logId, operationContext.WopiOverride, baseContainerInfo, suggestedTargetHeader, overwriteHeader, isRelativeTarget: false);
+                                id, logId, operationContext.WopiOverride, baseContainerInfo, suggestedTargetHeader, overwriteHeader, relativeMode: false);
                         }
                         else
                         {
                             createContainerResponse = await _containerService.CreateChildItem(this.HttpContext.Request.Body,
-                                id, logId, operationContext.WopiOverride, baseContainerInfo, relativeTargetHeader, overwriteHeader, isRelativeTarget: true);
+                                id, logId, operationContext.WopiOverride, baseContainerInfo, relativeTargetHeader, overwriteHeader, relativeMode: true);
                         }
 
                         HttpStatusCode containerResponseStatusCode = createContainerResponse.StatusCode;

@@ -3,7 +3,6 @@ using MeldaRix.StorageCenter.Wopi.Configuration;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Services;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Configuration;
 
-using MeldaRix.StorageCenter.Wopi.EnterpriseMetrics;
 using MeldaRix.StorageCenter.Wopi.Extensions;
 using MeldaRix.Storage.Wopi.Models;
 using MeldaRix.StorageCenter.Wopi.Context;
@@ -41,7 +40,7 @@ namespace MeldaRix.StorageCenter.Wopi.Controllers
             _domainConfig = wopiConfig.ToDomainConfig();
             // A new service is built for each controller instance, so the correlation id that the
             // actions set on its apiHelper is not shared between controller instances.
-            _ecoSystemService = new EcoSystemService(_domainConfig, null!);
+            _ecoSystemService = new EcoSystemService(_domainConfig);
         }
 
         [HttpGet]

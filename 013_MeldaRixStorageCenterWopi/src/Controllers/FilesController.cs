@@ -75,7 +75,7 @@ public class FilesController : ControllerBase
     // One domain config feeds all three services built below, so they all see the same settings.
     _domainConfig = wopiConfig.ToDomainConfig();
     _utils = new Storage.Wopi.Server.BusinessLogic.Utils(_domainConfig, null);
-    _ecoSystemService = new EcoSystemService(_domainConfig, null);
+    _ecoSystemService = new EcoSystemService(_domainConfig);
     _fileService = new FileService(_domainConfig, null, null, null);
   }
 
@@ -507,7 +507,7 @@ public class FilesController : ControllerBase
     {
       Response.Headers.Append("X-WOPI-ItemVersion", fileHash);
       _logger.LogDebug($"Returning success from GetFile. id: {id}, logId: {logId}, zoneId: {baseFileInfo.ZoneId}");
-      return HttpContext.OkStream(stream);
+      return HttpContext.OkStream(stream, "application/octet-stream");
     }
 
     _logger.LogError($"Downloaded stream from S3 is null for streamId: {id}, logId: {logId}, zoneId: {baseFileInfo.ZoneId}");

@@ -5,6 +5,6 @@ namespace MeldaRix.StorageCenter.Wopi.Operations
     /// </summary>
     public interface IWopiDiscoveryService
     {
-        (string CurrentProofKey, string OldProofKey) GetProofKeys();
+        (string ProofKey, string OldProofKey) GetProofKeys();
     }
 }

@@ -1,23 +1,5 @@
 namespace MeldaRix.StorageCenter.Wopi.Security
 {
-    /// <summary>
-    /// A missing binding is kept separate from a mismatched one.
-    /// </summary>
-    internal enum PartialBindingResult
-    {
-        Match,
-        BindingMismatch,
-        BindingMissing
-    }
-
-    internal enum FileBindingResult
-    {
-        Match,
-        Binding,
-        BindingAlternateId,
-        BindingMissing
-    }
-
     internal enum WopiTokenKind
     {
         /// <summary>

@@ -48,7 +48,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
         {
             // Bootstrap url will be a file url for owner's access.
             var sfBootStrapperApiUrl = utils.CreateMeldaRixWopiBootStrapperApiUrl(meldaRixUrl,
-                    new CreateBootstrapperUrlRequest(zoneId, lockInfo.OwnerId, streamId, shareId, logId, CorrelationId: CorrelationId));
+                    new CreateBootstrapperUrlRequest(zoneId, lockInfo.OwnerId, streamId, shareId, logId, parentStreamId: null, meldaRixCorrelationId: CorrelationId));
             if (string.IsNullOrWhiteSpace(sfBootStrapperApiUrl)) return null;
             var lockingUser = new Principal { Id = lockInfo.OwnerId };
             var fileLock = new FileLock
@@ -123,7 +123,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
         {
             //Bootstrap url will be a file url for owner's access
             var sfBootStrapperApiUrl = utils.CreateMeldaRixWopiBootStrapperApiUrl(meldaRixUrl,
-                    new CreateBootstrapperUrlRequest(zoneId, ownerId, streamId, shareId, logId, CorrelationId:  CorrelationId));
+                    new CreateBootstrapperUrlRequest(zoneId, ownerId, streamId, shareId, logId, parentStreamId: null, meldaRixCorrelationId: CorrelationId));
             if (string.IsNullOrWhiteSpace(sfBootStrapperApiUrl)) return null;
             var request = CreateSfWopiBootStrapperRequest(sfBootStrapperApiUrl, streamId, "UNLOCK");
             request = AddAddtionalHeadersForSfWopiBootStrapper(request, fileId, streamId, null, null, false);
@@ -344,7 +344,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
         public async Task<BootStrapOperationsResult> GetFileHashAsync(string streamId, string meldaRixUrl, string zoneId, string userId, string shareId,string fileId, string logId, bool isShareRequest, bool isShareViewRequest)
         {
             var sfBootStrapperApiUrl = utils.CreateMeldaRixWopiBootStrapperApiUrl(meldaRixUrl,
-                    new CreateBootstrapperUrlRequest(zoneId, userId, streamId, shareId, logId, CorrelationId: CorrelationId));
+                    new CreateBootstrapperUrlRequest(zoneId, userId, streamId, shareId, logId, parentStreamId: null, meldaRixCorrelationId: CorrelationId));
             if (string.IsNullOrWhiteSpace(sfBootStrapperApiUrl)) return null;
             var request = CreateSfWopiBootStrapperRequest(sfBootStrapperApiUrl, isShareViewRequest ? fileId : streamId, "GET_FILE_HASH");
             request = AddAddtionalHeadersForSfWopiBootStrapper(request, fileId, streamId,string.Empty, shareId, isShareRequest);
@@ -619,7 +619,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             myConfig.LogFullResponse = false;
             myConfig.LogCookiesAndHeaders = false;
             myConfig.LogPersonalInformation = false;
-            myConfig.Logger = new MeldaRixClientLogger(LogLevel.Error | LogLevel.Fatal);
+            myConfig.Logger = new MeldaRixClientLogger(Api.Client.Logging.LogLevel.Error | Api.Client.Logging.LogLevel.Fatal);
             var client = new InternalMeldaRixClient(meldaRixApiUrl, myConfig);
             client.RegisterRequestExecutor(new WopiControlPlaneRequestExecutor(Api.Client.Requests.Executors.RequestExecutorFactory.GetRequestExecutor()));
             return client;

@@ -13,7 +13,7 @@ using System;
 /// </summary>
 public class AccessTokenValidator : IAccessTokenValidator
 {
-    private static readonly ILog _log = LogManager.GetLogger(typeof(AccessTokenValidator));
+    private static readonly ILog _log = log4net.LogManager.GetLogger(typeof(AccessTokenValidator));
     private readonly IConfig _config;
     private readonly IUtils _utils;
     private readonly IAccessTokenCrypter _crypter;
@@ -21,7 +21,7 @@ public class AccessTokenValidator : IAccessTokenValidator
     public AccessTokenValidator(IConfig config, IAccessTokenCrypter crypter)
     {
         _config = config;
-        _utils = new Utils(_config, null);
+        _utils = new BusinessLogic.Utils(_config, null);
         _crypter = crypter ?? throw new ArgumentNullException(nameof(crypter));
     }
 

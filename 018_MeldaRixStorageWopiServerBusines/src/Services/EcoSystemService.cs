@@ -5,7 +5,6 @@ using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Requests;
 using MeldaRix.Libraries.Common;
 using MeldaRix.Storage.Wopi.Models.BaseInfo;
-using MeldaRix.Storage.Wopi.Models.Constants;
 using MeldaRix.Storage.Wopi.Models.Http;
 using MeldaRix.Storage.Wopi.Models.OfficeModels;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Configuration;
@@ -45,23 +44,24 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Services
         /// The link points at this server's ecosystem endpoint. If no token is produced, the query
         /// ends in an empty access_token.
         /// </summary>
-        public UrlInfo GetEcosystem(string streamId, string meldarixUrl, string zoneId, string userId)
+        public UrlInfo GetEcosystem(string streamId, string meldarixUrl, string zoneId, string userId, string meldaRixCorrelationId)
         {
             var entrypoint = new UrlInfo();
-            string accessToken = GetEcoSystemAccessToken(streamId, meldarixUrl, zoneId, userId);
+            string accessToken = GetEcoSystemAccessToken(streamId, meldarixUrl, zoneId, userId, meldaRixCorrelationId);
             entrypoint.Url = _config.WopiServerUrl.TrimEnd(new char[] { '\\', '/' }) + "/WopiServer/wopi/ecosystem?access_token=" + accessToken;
             return entrypoint;
         }
 
-        private string GetEcoSystemAccessToken(string streamId, string meldaRixUrl, string zoneId, string userId)
+        private string GetEcoSystemAccessToken(string streamId, string meldaRixUrl, string zoneId, string userId, string meldaRixCorrelationId)
         {
-            // The token carries only owner, account URL and zone, with no folder or permission
+            // The token carries only owner, account URL, zone and correlation id, with no folder or permission
             // flags.
             var containerInfo = new BaseEcoSystemInfo()
             {
                 OwnerId = userId,
                 MeldaRixUrl = meldaRixUrl,
                 ZoneId = zoneId,
+                MeldaRixCorrelationId = meldaRixCorrelationId,
             };
 
             // generate a self-contained accessToken

@@ -9,16 +9,15 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Net;
 using MeldaRix.Storage.Wopi.Models.OfficeModels;
+using ItemInfo = MeldaRix.Storage.Wopi.Models.OfficeModels.ItemInfo;
 using System.IO;
 using MeldaRix.Api.Client;
 using System.Linq;
 using MeldaRix.Storage.Wopi.Models.BaseInfo;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Configuration;
-using MeldaRix.Storage.Wopi.Server.BusinessLogic.Controllers;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations.DBHelper;
 using MeldaRix.Libraries.Common;
-using MeldaRix.Storage.Wopi.Server.BusinessLogic.ExtensionMethods;
 
 namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Services
 {
@@ -420,7 +419,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Services
         /// <param name="baseFileInfo">Basefileinfo.</param>
         /// <param name="correlationId">an id carried across all handlers and request's lifetime for a given request. helps in tracing all activities happened for a given request.</param>
         /// <returns>200 if operation succeeded else 400/409 in case of exception or no lock found.</returns>
-        public async Task<(bool, bool, string, string, string)> WriteContentsForExistingFile(Stream inputStream,
+        public async Task<(bool success, bool isTargetRenameConflictFile, string existinglockId, string errorMsg, string hash)> WriteContentsForExistingFile(Stream inputStream,
                                                                             string streamId,
                                                                             BaseFileInfo baseFileInfo,
                                                                             string officeLockId,
@@ -513,7 +512,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Services
         /// <param name="baseFileInfo">Basefileinfo.</param>
         /// <param name="correlationId">an id carried across all handlers and request's lifetime for a given request. helps in tracing all activities happened for a given request.</param>
         /// <returns>200 if operation succeeded else 400/409 in case of exception or no lock found.</returns>
-        public async Task<(bool, string, string, string)> WriteContentsForNewFile(Stream inputStream,
+        public async Task<(bool success, string existingLockId, string exceptionMessage, string hash)> WriteContentsForNewFile(Stream inputStream,
                                                                             string streamId,
                                                                             BaseFileInfo baseFileInfo,
                                                                             string officeLockId,
