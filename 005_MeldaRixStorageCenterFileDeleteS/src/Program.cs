@@ -64,6 +64,8 @@ public class Program
 
         var host = builder.Build();
 
+        host.HandleSettingsInitCommand();
+
         // The static provider is set after Build so it holds the built container; it is set before
         // Run, so it is in place when the hosted tasks start.
         V6Config.SetServiceProvider(host.Services);

@@ -22,7 +22,9 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic
         /// <summary>
         /// Used when the zone is not yet configured, sending the UI to the admin page.
         /// </summary>
-        NotConfigured
+        NotConfigured,
+        InvalidStorageCenterSecret,
+        PassphraseWithoutPrimarySF
 
     }
 }

@@ -6,6 +6,8 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic
         /// DLP is the zero value and the default in IcapServerStatusTest.
         /// </summary>
         DLP,
-        Antivirus
+        Antivirus,
+        Dlp = DLP,
+        Av = Antivirus
     }
 }

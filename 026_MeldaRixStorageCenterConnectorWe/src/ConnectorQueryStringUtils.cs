@@ -12,7 +12,7 @@ public static class ConnectorQueryStringUtils
     /// With no tool the upload is tagged as an API upload; otherwise the tool value is appended as
     /// given, without URL encoding.
     /// </summary>
-    public static void AppendTool(StringBuilder sb, string tool)
+    public static void AppendTool(this StringBuilder sb, string tool)
     {
         if (string.IsNullOrEmpty(tool))
         {
@@ -24,7 +24,7 @@ public static class ConnectorQueryStringUtils
         }
     }
 
-    public static void AppendIsBatchLast(StringBuilder sb, string batchId, bool isBatchLast)
+    public static void AppendIsBatchLast(this StringBuilder sb, string batchId, bool isBatchLast)
     {
         // The flag is written only when a batch id exists; an empty id still counts.
         if (batchId != null)
@@ -40,7 +40,7 @@ public static class ConnectorQueryStringUtils
         }
     }
 
-    public static void AppendOverwrite(StringBuilder sb, bool overwrite)
+    public static void AppendOverwrite(this StringBuilder sb, bool overwrite)
     {
         if (overwrite)
         {
@@ -48,7 +48,7 @@ public static class ConnectorQueryStringUtils
         }
     }
 
-    public static void AppendIsRaw(StringBuilder sb, bool isRaw)
+    public static void AppendIsRaw(this StringBuilder sb, bool isRaw)
     {
         if (isRaw)
         {
@@ -56,7 +56,7 @@ public static class ConnectorQueryStringUtils
         }
     }
 
-    public static void AppendDetails(StringBuilder sb, string details)
+    public static void AppendDetails(this StringBuilder sb, string details)
     {
         // An empty string still produces "&details=".
         if (details != null)
@@ -65,7 +65,7 @@ public static class ConnectorQueryStringUtils
         }
     }
 
-    public static void AppendTitle(StringBuilder sb, string title)
+    public static void AppendTitle(this StringBuilder sb, string title)
     {
         // Whitespace-only titles are skipped, so "   " adds nothing.
         if (!IsNullOrWhiteSpace(title))

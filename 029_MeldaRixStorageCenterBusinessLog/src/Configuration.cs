@@ -7,7 +7,6 @@ using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Extensions;
 using MeldaRix.Libraries.Logging;
 using MeldaRix.StorageCenter.BusinessLogic.Operations;
-using MeldaRix.StorageCenter.Common.Models.Zone;
 
 namespace MeldaRix.StorageCenter.BusinessLogic
 {

@@ -13,7 +13,6 @@ using MeldaRix.StorageCenter.CloudStorageUploaderService.Models;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Extensions;
 using MeldaRix.StorageCenter.Common.Infrastructure.ServiceTask;
-using MeldaRix.StorageCenter.Common.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -598,8 +597,8 @@ namespace MeldaRix.StorageCenter.CloudStorageUploaderService
             var isEncrypted = false;
 
             // This avoids a doubled separator whether or not StorageLocation ends with a
-            // backslash.
-            var filesrc = string.Format(_storageCenterOptions.StorageLocation.EndsWith('\\') ? "{0}persistentstorage\\{1}\\{2}\\{3}" : "{0}\\persistentstorage\\{1}\\{2}\\{3}", _storageCenterOptions.StorageLocation, bucket, filestoreroot, keyFileName);
+            // separator, and joins with the platform's separator.
+            var filesrc = Path.Combine(_storageCenterOptions.StorageLocation, "persistentstorage", bucket, filestoreroot, keyFileName);
 
 
 

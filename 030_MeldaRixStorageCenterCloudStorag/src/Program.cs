@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Hosting;
 using MeldaRix.StorageCenter.Common.Configuration;
-using MeldaRix.StorageCenter.Common.Configuration.OnPremise;
 using MeldaRix.StorageCenter.Common.Infrastructure.ServiceTask;
 using MeldaRix.Libraries;
 using MeldaRix.Libraries.V6Compatibility;
@@ -28,6 +27,8 @@ namespace MeldaRix.StorageCenter.CloudStorageUploaderService
                 .ForComponent(Product.V6.CloudStorageUploaderService.CloudStorageUploaderTask);
 
             var app = builder.Build();
+
+            app.HandleSettingsInitCommand();
 
             // The service provider is handed over before Run starts, so anything that resolves
             // through V6Config already sees the built container.

@@ -4,7 +4,7 @@ using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.StorageCenter.Common.Infrastructure.ConfigurationExtensions;
 using MeldaRix.StorageCenter.Common.Infrastructure.Configuration;
 using MeldaRix.StorageCenter.Common.Configuration;
-using MeldaRix.StorageCenter.Common.Infrastructure.Product;
+using static MeldaRix.StorageCenter.Common.Infrastructure.Product;
 
 namespace MeldaRix.StorageCenter.DataLossPreventionService
 {
@@ -30,6 +30,9 @@ namespace MeldaRix.StorageCenter.DataLossPreventionService
             // The V6 configuration layer reads from this provider, so it is set after Build and
             // before RunAsync, when any service task can first resolve options.
             V6Config.SetServiceProvider(app.Services);
+
+            // `init` writes the default settings files and exits, as in the other workers.
+            app.HandleSettingsInitCommand();
 
             await app.RunAsync();
         }

@@ -41,6 +41,8 @@ public class Program
 
     var app = builder.Build();
 
+    app.HandleSettingsInitCommand();
+
     // Needs the built provider, so it can only follow Build; it is set before Run starts the
     // hosted work.
     V6Config.SetServiceProvider(app.Services);

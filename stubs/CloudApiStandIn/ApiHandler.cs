@@ -28,7 +28,8 @@ namespace CloudApiStandIn
             }
 
             var (zone, error) = ZoneSignature.CheckApi(context, _store);
-            if (zone == null && context.Request.Cookies.TryGetValue("SFAPI_AuthId", out string authId) && _store.AuthIds.ContainsKey(authId))
+            string sessionUser = null;
+            if (zone == null && context.Request.Cookies.TryGetValue("SFAPI_AuthId", out string authId) && _store.AuthIds.TryGetValue(authId, out sessionUser))
             {
                 // An administrator signed in through getAuthID.aspx acts for the zone named in the query,
                 // or the first zone.
@@ -46,7 +47,7 @@ namespace CloudApiStandIn
             string nav = m.Groups["nav"].Success ? m.Groups["nav"].Value.ToLowerInvariant() : null;
             string nav2 = m.Groups["nav2"].Success ? m.Groups["nav2"].Value.ToLowerInvariant() : null;
             string method = context.Request.Method.ToUpperInvariant();
-            var request = new ApiRequest(context, zone, entity, id, nav, nav2, method);
+            var request = new ApiRequest(context, zone, entity, id, nav, nav2, method, sessionUser);
 
             try
             {
@@ -71,9 +72,11 @@ namespace CloudApiStandIn
             }
         }
 
-        public sealed record ApiRequest(HttpContext Context, ZoneRecord Zone, string Entity, string Id, string Nav, string Nav2, string Method)
+        /// <param name="SessionUserId">The user signed in through getAuthID.aspx when the request came with its cookie.</param>
+        public sealed record ApiRequest(HttpContext Context, ZoneRecord Zone, string Entity, string Id, string Nav, string Nav2, string Method, string SessionUserId = null)
         {
-            public string UserId => Context.Request.Query["zuid"];
+            /// <summary>The user the request acts for: zuid of a zone-signed request, else the signed-in user.</summary>
+            public string UserId => (string)Context.Request.Query["zuid"] ?? SessionUserId;
             public string Query(string key) => Context.Request.Query[key];
             public bool Expands(string property) => ((string)Context.Request.Query["$expand"] ?? string.Empty)
                 .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(e => e.Equals(property, StringComparison.OrdinalIgnoreCase));
@@ -240,7 +243,7 @@ namespace CloudApiStandIn
                     {
                         ZoneId = zoneId,
                         InsertDate = DateTime.Now.Ticks,
-                        Data = { ["PrimaryStorageBasePath"] = string.Empty, ["FilePath"] = file.StreamID ?? file.Id, ["Source"] = "delete" }
+                        Data = { ["PrimaryStorageBasePath"] = string.Empty, ["FilePath"] = file.StreamID ?? file.Id, ["Source"] = "FileCleanup" }
                     });
                 }
             }
@@ -352,7 +355,12 @@ namespace CloudApiStandIn
             switch (r.Nav, r.Method)
             {
                 case (null, "GET"):
-                    await Http.Json(c, WithUrl(user, r));
+                    JObject json = JObject.FromObject(WithUrl(user, r), JsonSerializer.Create(Http.Settings));
+                    if (_store.Roles.TryGetValue(user.Id, out List<string> roles))
+                    {
+                        json["Roles"] = new JArray(roles);
+                    }
+                    await Http.Json(c, json);
                     return;
                 case ("favorites", "GET"):
                     var favorites = _store.Favorites.GetOrAdd(user.Id, _ => new List<Favorite>());
@@ -457,6 +465,7 @@ namespace CloudApiStandIn
                 {
                     var posted = JObject.Parse(await Http.Body(c));
                     ZoneRecord created = _store.AddZone(Store.NewId("zo"), Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)), (string)posted["Name"]);
+                    MergeZone(created, posted);
                     await Http.Json(c, ZoneJson(created, r, true));
                     return;
                 }
@@ -472,6 +481,25 @@ namespace CloudApiStandIn
             {
                 case (null, "GET"):
                     await Http.Json(c, ZoneJson(zone, r, string.Equals(zone.Id, r.Zone.Id, StringComparison.OrdinalIgnoreCase)));
+                    return;
+                case (null, "PATCH"):
+                case (null, "PUT"):
+                    MergeZone(zone, JObject.Parse(await Http.Body(c)));
+                    await Http.Json(c, ZoneJson(zone, r, false));
+                    return;
+                case ("storagecenters", "POST"):
+                    // A storage center joining the zone: its fields as posted, under a new id.
+                    var joined = JObject.Parse(await Http.Body(c));
+                    string scId = Store.NewId("sc");
+                    var center = new Dictionary<string, string>();
+                    foreach (var p in joined.Properties())
+                    {
+                        center[p.Name] = p.Value.Type == JTokenType.String ? (string)p.Value : p.Value.ToString(Formatting.None);
+                    }
+                    center["Id"] = scId;
+                    center["ZoneId"] = zone.Id;
+                    _store.StorageCenters[scId] = center;
+                    await Http.Json(c, center);
                     return;
                 case ("tenants", "GET"):
                     await Http.Json(c, Feed(new[] { new JObject { ["odata.type"] = "MeldaRix.Api.Models.Account", ["Id"] = _store.AccountId, ["Subdomain"] = _store.Subdomain, ["IsCancelled"] = false } }, r));
@@ -500,6 +528,27 @@ namespace CloudApiStandIn
             await Http.Error(c, HttpStatusCode.NotFound, $"Unknown navigation {r.Nav}");
         }
 
+        /// <summary>Keeps what a zone's services post or patch: its name, type and the other fields as sent.</summary>
+        private static void MergeZone(ZoneRecord zone, JObject posted)
+        {
+            foreach (var p in posted.Properties().Where(p => p.Name != "Id" && p.Name != "odata.type" && p.Name != "Secret"))
+            {
+                string value = p.Value.Type == JTokenType.String ? (string)p.Value : p.Value.ToString(Formatting.None);
+                if (p.Name.Equals("Name", StringComparison.OrdinalIgnoreCase))
+                {
+                    zone.Name = value;
+                }
+                else if (p.Name.Equals("ZoneType", StringComparison.OrdinalIgnoreCase))
+                {
+                    zone.ZoneType = value;
+                }
+                else
+                {
+                    zone.Properties[p.Name] = value;
+                }
+            }
+        }
+
         private static JObject ZoneJson(ZoneRecord zone, ApiRequest r, bool withSecret)
         {
             var json = new JObject
@@ -508,9 +557,13 @@ namespace CloudApiStandIn
                 ["Id"] = zone.Id,
                 ["Name"] = zone.Name,
                 ["ZoneType"] = zone.ZoneType,
-                ["IsMultiTenant"] = false,
+                ["IsMultiTenant"] = string.Equals(zone.Properties.GetValueOrDefault("IsMultiTenant"), "true", StringComparison.OrdinalIgnoreCase),
                 ["url"] = $"{r.Context.Request.Scheme}://{r.Context.Request.Host}/sf/v3/Zones({zone.Id})"
             };
+            foreach (var kv in zone.Properties.Where(kv => !kv.Key.Equals("IsMultiTenant", StringComparison.OrdinalIgnoreCase)))
+            {
+                json[kv.Key] = kv.Value;
+            }
             if (withSecret)
             {
                 json["Secret"] = zone.Secret;
@@ -613,7 +666,8 @@ namespace CloudApiStandIn
 
         /// <summary>
         /// POST WopiEcosystem/wopibootstrapper: the operation is in X-WOPI-EcosystemOperation, the item (id
-        /// or stream id) in X-WOPI-WopiSrc or SF_STREAM_ID/SF_FILE_ID. Answers the fields the WOPI server
+        /// or stream id) in X-WOPI-WopiSrc, SF_STREAM_ID/SF_FILE_ID or X-WOPI-HostNativeFileName (also a share
+        /// link). Answers the fields the WOPI server
         /// reads (access token, lock id, latest file id and hash, a signed download link, the item's
         /// details, the root container); LOCK and UNLOCK change the item's lock.
         /// </summary>
@@ -621,7 +675,14 @@ namespace CloudApiStandIn
         {
             HttpContext c = r.Context;
             string operation = ((string)c.Request.Headers["X-WOPI-EcosystemOperation"] ?? string.Empty).ToUpperInvariant();
-            string wanted = (string)c.Request.Headers["X-WOPI-WopiSrc"] ?? (string)c.Request.Headers["SF_STREAM_ID"] ?? (string)c.Request.Headers["SF_FILE_ID"];
+            string wanted = (string)c.Request.Headers["X-WOPI-WopiSrc"] ?? (string)c.Request.Headers["SF_STREAM_ID"] ?? (string)c.Request.Headers["SF_FILE_ID"] ?? (string)c.Request.Headers["X-WOPI-HostNativeFileName"];
+            if (wanted != null && Uri.TryCreate(wanted, UriKind.Absolute, out Uri link))
+            {
+                // A share link (…/d-{share id}) stands for the first item of that share.
+                string shareId = link.Segments.Last().Trim('/');
+                shareId = shareId.StartsWith("d-", StringComparison.OrdinalIgnoreCase) ? shareId.Substring(2) : shareId;
+                wanted = _store.Shares.TryGetValue(shareId, out Share share) ? share.Items?.FirstOrDefault()?.Id ?? wanted : wanted;
+            }
             StoredItem stored = wanted == null ? null : _store.Items.Values.FirstOrDefault(i =>
                 string.Equals(i.Item.Id, wanted, StringComparison.OrdinalIgnoreCase) || string.Equals(i.Item.StreamID, wanted, StringComparison.OrdinalIgnoreCase));
             if (wanted != null && stored == null)
@@ -644,8 +705,8 @@ namespace CloudApiStandIn
             if (operation == "GET_ROOT_CONTAINER" || operation == "GET_WOPI_SRC_WITH_ACCESS_TOKEN")
             {
                 StoredItem root = _store.Items[Store.RootId];
-                result["BootStrapRootContainerInfo"] = new JObject { ["RootContainerInfo"] = new JObject { ["Name"] = root.Item.Name, ["Url"] = baseUrl + "/sf/v3/Items(" + root.Item.Id + ")" } };
-                result["BootStrapWopiSrcInfo"] = new JObject { ["WopiSrcInfo"] = new JObject { ["WopiSrc"] = stored?.Item.Id ?? root.Item.Id } };
+                result["BootStrapRootContainerInfo"] = new JObject { ["RootContainerInfo"] = new JObject { ["ContainerPointer"] = new JObject { ["Name"] = root.Item.Name, ["Url"] = baseUrl + "/sf/v3/Items(" + root.Item.Id + ")" } } };
+                result["BootStrapWopiSrcInfo"] = new JObject { ["WopiSrcInfo"] = new JObject { ["Url"] = baseUrl + "/sf/v3/Items(" + (stored?.Item.Id ?? root.Item.Id) + ")" } };
             }
 
             if (stored != null)

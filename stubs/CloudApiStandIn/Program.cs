@@ -3,10 +3,15 @@
 //   /sf/v3/...            the OData API the client replacement sends (zone-signed): Items, Users, Shares,
 //                         Zones, Favorites, FileLock, DlpInfo, Accounts, StorageCenters, ConnectorSSO,
 //                         EventPipeline, uploads, downloads, WopiEcosystem/wopibootstrapper
-//   /getAuthID.aspx, /zone.aspx, /storagecenter.aspx, /rest/storagecenter.aspx   the v1 form posts
+//   /getAuthID.aspx, /zone.aspx, /storagecenter.aspx, /rest/storagecenter.aspx   the v1 form posts and
+//                         the zone's signed notices (recoverycomplete, copycomplete)
+//   /rest/file.aspx?op=getex|download           a file's details and a link to its content (v1-signed)
 //   /queue.aspx?op=list|clear&id=filecleanup    the file-cleanup list (v1-signed)
 // Settings (command line or environment, "StandIn:" prefix): ZoneId, ZoneSecret (base64), AdminUser,
-// AdminPassword, Users (comma-separated e-mail addresses to create at start).
+// AdminPassword, AdminRoles (comma-separated; default AdminZones,AdminCanAdministerCustomerAccount), Users
+// (comma-separated e-mail addresses to create at start), AccountPreferences:<Name> (e.g.
+// AccountPreferences:EnableStorageZoneConnectors=true), DownloadScheme (scheme of
+// the file.aspx content links; the request's own when unset, https behind a TLS front).
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -46,9 +51,16 @@ namespace CloudApiStandIn
             }
             string adminUser = app.Configuration["StandIn:AdminUser"] ?? "admin";
             string adminPassword = app.Configuration["StandIn:AdminPassword"] ?? "admin";
+            User admin = store.FindUserByEmail(adminUser) ?? store.AddUser(adminUser);
+            store.Roles[admin.Id] = (app.Configuration["StandIn:AdminRoles"] ?? "AdminZones,AdminCanAdministerCustomerAccount")
+                .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            foreach (var preference in app.Configuration.GetSection("StandIn:AccountPreferences").GetChildren())
+            {
+                store.AccountPreferences[preference.Key] = preference.Value;
+            }
 
             var api = new ApiHandler(store);
-            var rest = new RestHandler(store, adminUser, adminPassword);
+            var rest = new RestHandler(store, adminUser, adminPassword, app.Configuration["StandIn:DownloadScheme"]);
 
             app.Use(async (context, next) =>
             {
@@ -58,7 +70,7 @@ namespace CloudApiStandIn
                     await api.HandleAsync(context);
                     return;
                 }
-                if (Regex.IsMatch(path, @"^(/rest)?/(getAuthID|zone|storagecenter|queue)\.aspx$", RegexOptions.IgnoreCase))
+                if (Regex.IsMatch(path, @"^(/rest)?/(getAuthID|zone|storagecenter|queue|file)\.aspx$", RegexOptions.IgnoreCase))
                 {
                     await rest.HandleAsync(context);
                     return;

@@ -1,6 +1,10 @@
-// Plain stand-in for the maker's cloud API: the v1 form endpoints (getAuthID.aspx, zone.aspx,
-// storagecenter.aspx) and the file-cleanup list (queue.aspx), answered from the in-memory state.
+// Plain stand-in for the maker's cloud API: the v1 endpoints (getAuthID.aspx, zone.aspx,
+// storagecenter.aspx, file.aspx) and the file-cleanup list (queue.aspx), answered from the in-memory state.
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
+using MeldaRix.Api.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -11,16 +15,29 @@ namespace CloudApiStandIn
         private readonly Store _store;
         private readonly string _adminUser;
         private readonly string _adminPassword;
+        private readonly string _downloadScheme;
 
-        public RestHandler(Store store, string adminUser, string adminPassword)
+        /// <param name="downloadScheme">Scheme of the file links handed out (file.aspx op=download); the
+        /// request's own scheme when null (set it to https when a TLS front ends the connection).</param>
+        public RestHandler(Store store, string adminUser, string adminPassword, string downloadScheme = null)
         {
             _store = store;
             _adminUser = adminUser;
             _adminPassword = adminPassword;
+            _downloadScheme = downloadScheme;
         }
 
         public async Task HandleAsync(HttpContext context)
         {
+            // The raw body is kept: the signed storage-center notices post plain text or XML.
+            context.Request.EnableBuffering();
+            string rawBody;
+            using (var reader = new StreamReader(context.Request.Body, Encoding.UTF8, false, 4096, leaveOpen: true))
+            {
+                rawBody = await reader.ReadToEndAsync();
+            }
+            context.Request.Body.Position = 0;
+
             var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var q in context.Request.Query)
             {
@@ -30,7 +47,7 @@ namespace CloudApiStandIn
             {
                 foreach (var f in await context.Request.ReadFormAsync())
                 {
-                    values[f.Key] = f.Value;
+                    values.TryAdd(f.Key, f.Value);
                 }
             }
             string page = Path.GetFileNameWithoutExtension(context.Request.Path.Value ?? string.Empty).ToLowerInvariant();
@@ -41,12 +58,12 @@ namespace CloudApiStandIn
                 if (op == "login" && values.GetValueOrDefault("username") == _adminUser && values.GetValueOrDefault("password") == _adminPassword)
                 {
                     string authId = Guid.NewGuid().ToString("N");
-                    _store.AuthIds[authId] = _adminUser;
-                    await Http.Json(context, new Dictionary<string, string> { ["authid"] = authId });
+                    _store.AuthIds[authId] = _store.FindUserByEmail(_adminUser).Id;
+                    await V1Json(context, new Dictionary<string, string> { ["authid"] = authId });
                 }
                 else
                 {
-                    await Http.Json(context, new Dictionary<string, string> { ["authid"] = string.Empty });
+                    await V1Json(context, new Dictionary<string, string> { ["authid"] = string.Empty });
                 }
                 return;
             }
@@ -57,9 +74,21 @@ namespace CloudApiStandIn
                 return;
             }
 
-            // zone.aspx and storagecenter.aspx need a login (authid), except the signed recovery notice.
-            bool signedRecovery = page == "storagecenter" && op == "recoverycomplete" && ZoneSignature.CheckRest(context, _store).Zone != null;
-            if (!signedRecovery && (values.GetValueOrDefault("authid") == null || !_store.AuthIds.ContainsKey(values["authid"])))
+            if (page == "file")
+            {
+                await FilePage(context, values, op);
+                return;
+            }
+
+            // zone.aspx and storagecenter.aspx need a login (authid), except the zone-signed notices of
+            // finished recoveries and copies.
+            ZoneRecord signer = page == "storagecenter" && (op == "recoverycomplete" || op == "copycomplete") ? ZoneSignature.CheckRest(context, _store).Zone : null;
+            if (signer != null)
+            {
+                await Notice(context, values, op, signer, rawBody);
+                return;
+            }
+            if (values.GetValueOrDefault("authid") == null || !_store.AuthIds.ContainsKey(values["authid"]))
             {
                 await Text(context, "ERROR: not logged in", HttpStatusCode.Unauthorized);
                 return;
@@ -73,6 +102,189 @@ namespace CloudApiStandIn
             {
                 await StorageCenter(context, values, op);
             }
+        }
+
+        /// <summary>
+        /// The zone's notices on storagecenter.aspx: recoverycomplete (body "SUCCESS" or, with error=1,
+        /// the reason) and copycomplete (an UploadNotification as XML, whose files are registered as new
+        /// items under the metadata's pid and acknowledged; or, with error={code}, the failure as text).
+        /// Each is recorded as an event (read back through GET /sf/v3/EventPipeline).
+        /// </summary>
+        private async Task Notice(HttpContext context, Dictionary<string, string> values, string op, ZoneRecord zone, string body)
+        {
+            var notice = new JObject
+            {
+                ["Op"] = op,
+                ["OpId"] = values.GetValueOrDefault("opid"),
+                ["ZoneId"] = zone.Id,
+                ["Error"] = values.GetValueOrDefault("error"),
+                ["Body"] = body
+            };
+            if (op == "recoverycomplete")
+            {
+                _store.Events.Enqueue(notice);
+                await Http.Json(context, new { error = false, value = values.GetValueOrDefault("opid") });
+                return;
+            }
+
+            notice["FilePath"] = values.GetValueOrDefault("filepath");
+            if (values.ContainsKey("error"))
+            {
+                _store.Events.Enqueue(notice);
+                context.Response.StatusCode = 200;
+                return;
+            }
+
+            XmlElement root;
+            try
+            {
+                var document = new XmlDocument { XmlResolver = null };
+                document.LoadXml(body);
+                root = document.DocumentElement;
+            }
+            catch (XmlException ex)
+            {
+                await Text(context, "ERROR: invalid notification: " + ex.Message, HttpStatusCode.BadRequest);
+                return;
+            }
+            var metadata = root.SelectNodes("Metadata/Entry").OfType<XmlElement>()
+                .GroupBy(e => e.GetAttribute("Key"), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Last().GetAttribute("Value"), StringComparer.OrdinalIgnoreCase);
+            string parentId = _store.Resolve(metadata.GetValueOrDefault("pid"));
+            if (!_store.Items.TryGetValue(parentId, out StoredItem parent) || parent.Item is not Folder)
+            {
+                await Text(context, "ERROR: parent folder not found", HttpStatusCode.NotFound);
+                return;
+            }
+            bool overwrite = string.Equals(metadata.GetValueOrDefault("overwrite"), "true", StringComparison.OrdinalIgnoreCase);
+
+            var ack = new XmlDocument();
+            XmlElement ackRoot = ack.CreateElement("UploadAcknowledgement");
+            ack.AppendChild(ackRoot);
+            ackRoot.SetAttribute("ShareID", string.Empty);
+            XmlElement savedFiles = ack.CreateElement("SavedFiles");
+            XmlElement savedItems = ack.CreateElement("SavedItems");
+            ackRoot.AppendChild(savedFiles);
+            ackRoot.AppendChild(savedItems);
+            var saved = new JArray();
+            foreach (XmlElement file in root.SelectNodes("Items/File").OfType<XmlElement>())
+            {
+                string name = file.GetAttribute("Filename");
+                long.TryParse(file.GetAttribute("Size"), out long size);
+                StoredItem existing = _store.ChildrenOf(parentId).FirstOrDefault(i => string.Equals(i.Item.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (existing != null && overwrite)
+                {
+                    _store.Items.TryRemove(existing.Item.Id, out _);
+                }
+                else if (existing != null)
+                {
+                    name = Path.GetFileNameWithoutExtension(name) + " (1)" + Path.GetExtension(name);
+                }
+                var item = new MeldaRix.Api.Models.File
+                {
+                    Id = Store.NewId("fi"),
+                    Name = name,
+                    FileName = name,
+                    FileSizeBytes = size,
+                    Description = metadata.GetValueOrDefault("details"),
+                    CreationDate = DateTime.UtcNow,
+                    StreamID = Store.NewId("st"),
+                    VirusStatus = FileVirusStatus.NotScanned
+                };
+                _store.Items[item.Id] = new StoredItem { Item = item, ParentId = parentId, Hash = file.GetAttribute("Hash") };
+
+                XmlElement id = ack.CreateElement("FileID");
+                id.InnerText = item.Id;
+                savedFiles.AppendChild(id);
+                XmlElement savedItem = ack.CreateElement("File");
+                savedItem.SetAttribute("Filename", name);
+                savedItem.SetAttribute("Size", size.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                savedItem.SetAttribute("FilePath", file.GetAttribute("FilePath"));
+                savedItem.SetAttribute("Hash", file.GetAttribute("Hash"));
+                savedItem.SetAttribute("FileID", item.Id);
+                savedItem.SetAttribute("Details", file.GetAttribute("Details"));
+                savedItems.AppendChild(savedItem);
+                saved.Add(item.Id);
+            }
+            notice["SavedFiles"] = saved;
+            _store.Events.Enqueue(notice);
+            context.Response.StatusCode = 200;
+            context.Response.ContentType = "text/xml; charset=utf-8";
+            await context.Response.WriteAsync(ack.OuterXml);
+        }
+
+        /// <summary>
+        /// file.aspx, zone-signed: op=getex (a file's details) and op=download (a
+        /// link to the content, good for ten minutes); op=content answers that link with the bytes.
+        /// Errors come back as {"Error":true,...} with status 200, as the v1 API answers them.
+        /// </summary>
+        private async Task FilePage(HttpContext context, Dictionary<string, string> values, string op)
+        {
+            string id = values.GetValueOrDefault("id");
+            if (op == "content")
+            {
+                string token = values.GetValueOrDefault("t");
+                if (token == null || !_store.DownloadTokens.TryGetValue(token, out var link) || !string.Equals(link.ItemId, id, StringComparison.OrdinalIgnoreCase) || link.Expires < DateTime.UtcNow)
+                {
+                    await Text(context, "ERROR: invalid or expired link", HttpStatusCode.Forbidden);
+                    return;
+                }
+                if (!_store.Items.TryGetValue(id, out StoredItem withContent) || withContent.Content == null)
+                {
+                    await Text(context, "ERROR: item not found", HttpStatusCode.NotFound);
+                    return;
+                }
+                context.Response.ContentType = "application/octet-stream";
+                context.Response.ContentLength = withContent.Content.LongLength;
+                await context.Response.Body.WriteAsync(withContent.Content);
+                return;
+            }
+
+            var (zone, error) = ZoneSignature.CheckRest(context, _store);
+            if (zone == null)
+            {
+                await Http.Json(context, new { Error = true, ErrorMessage = error, ErrorCode = 401 }, 401);
+                return;
+            }
+            StoredItem stored = id == null ? null : _store.Items.TryGetValue(id, out StoredItem byId) ? byId
+                : _store.Items.Values.FirstOrDefault(i => string.Equals(i.Item.StreamID, id, StringComparison.OrdinalIgnoreCase));
+            if (stored == null || stored.Item is not MeldaRix.Api.Models.File)
+            {
+                await Http.Json(context, new { Error = true, ErrorMessage = "Item not found", ErrorCode = 404 });
+                return;
+            }
+            switch (op)
+            {
+                case "getex":
+                    await Http.Json(context, new
+                    {
+                        Error = false,
+                        ErrorMessage = (string)null,
+                        ErrorCode = 0,
+                        Value = new JObject
+                        {
+                            ["Id"] = stored.Item.Id,
+                            ["Name"] = stored.Item.Name,
+                            ["ParentId"] = stored.ParentId,
+                            ["ZoneId"] = zone.Id,
+                            ["Size"] = stored.Content?.LongLength ?? stored.Item.FileSizeBytes ?? 0,
+                            ["MD5"] = stored.Content != null ? Convert.ToHexString(MD5.HashData(stored.Content)).ToLowerInvariant() : stored.Hash,
+                            ["Description"] = stored.Item.Description ?? string.Empty
+                        }
+                    });
+                    return;
+                case "download":
+                    if (stored.Content == null)
+                    {
+                        await Http.Json(context, new { Error = true, ErrorMessage = "The item has no content", ErrorCode = 404 });
+                        return;
+                    }
+                    string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+                    _store.DownloadTokens[token] = (stored.Item.Id, DateTime.UtcNow.AddMinutes(10));
+                    string url = $"{_downloadScheme ?? context.Request.Scheme}://{context.Request.Host}/rest/file.aspx?op=content&id={Uri.EscapeDataString(stored.Item.Id)}&t={token}";
+                    await Http.Json(context, new { Error = false, ErrorMessage = (string)null, ErrorCode = 0, Value = url });
+                    return;
+            }
+            await Http.Json(context, new { Error = true, ErrorMessage = "Unknown operation", ErrorCode = 400 });
         }
 
         private async Task Zone(HttpContext context, Dictionary<string, string> values, string op)
@@ -97,10 +309,10 @@ namespace CloudApiStandIn
             switch (op)
             {
                 case "get":
-                    await Http.Json(context, new Dictionary<string, string> { ["id"] = zone.Id, ["name"] = zone.Name, ["zonetype"] = zone.ZoneType });
+                    await V1Json(context, new Dictionary<string, string> { ["id"] = zone.Id, ["name"] = zone.Name, ["zonetype"] = zone.ZoneType });
                     return;
                 case "getex":
-                    await Http.Json(context, new Dictionary<string, string> { ["id"] = zone.Id, ["name"] = zone.Name, ["secret"] = zone.Secret });
+                    await V1Json(context, new Dictionary<string, string> { ["id"] = zone.Id, ["name"] = zone.Name, ["secret"] = zone.Secret });
                     return;
                 case "delete":
                     _store.Zones.TryRemove(zone.Id, out _);
@@ -137,9 +349,6 @@ namespace CloudApiStandIn
                     return;
                 case "delete":
                     await Text(context, id != null && _store.StorageCenters.TryRemove(id, out _) ? "SUCCESS" : "ERROR: storage center not found");
-                    return;
-                case "recoverycomplete":
-                    await Http.Json(context, new { error = false, value = values.GetValueOrDefault("opid") });
                     return;
             }
             await Text(context, "ERROR: unknown op", HttpStatusCode.BadRequest);
@@ -180,6 +389,12 @@ namespace CloudApiStandIn
                 }
             }
             await Http.Json(context, answer);
+        }
+
+        /// <summary>A v1 answer in its envelope: {"Error":false,"ErrorMessage":null,"ErrorCode":0,"Value":..}.</summary>
+        private static Task V1Json(HttpContext context, object value)
+        {
+            return Http.Json(context, new { Error = false, ErrorMessage = (string)null, ErrorCode = 0, Value = value });
         }
 
         private static Task Text(HttpContext context, string text, HttpStatusCode status = HttpStatusCode.OK)

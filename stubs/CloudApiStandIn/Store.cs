@@ -14,6 +14,8 @@ namespace CloudApiStandIn
         public string ZoneType { get; set; } = "Zone";
         public Dictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
         public Newtonsoft.Json.Linq.JObject Telemetry { get; set; } = new Newtonsoft.Json.Linq.JObject();
+        /// <summary>The other fields the zone's services post or patch (ZoneServices, Version, ...).</summary>
+        public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
 
     public class StoredItem
@@ -22,6 +24,8 @@ namespace CloudApiStandIn
         public string ParentId { get; set; }
         public string OwnerId { get; set; }
         public byte[] Content { get; set; }
+        /// <summary>The MD5 (hex) a zone reported for a file whose content it keeps itself.</summary>
+        public string Hash { get; set; }
         public ItemDlpInfo DlpInfo { get; set; }
         public FileLock Lock { get; set; }
     }
@@ -43,11 +47,15 @@ namespace CloudApiStandIn
         public ConcurrentDictionary<string, Share> Shares { get; } = new ConcurrentDictionary<string, Share>(StringComparer.OrdinalIgnoreCase);
         public ConcurrentDictionary<string, List<Favorite>> Favorites { get; } = new ConcurrentDictionary<string, List<Favorite>>(StringComparer.OrdinalIgnoreCase);
         public ConcurrentDictionary<string, Dictionary<string, string>> StorageCenters { get; } = new ConcurrentDictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Sessions of getAuthID.aspx: authid to the id of the signed-in user.</summary>
         public ConcurrentDictionary<string, string> AuthIds { get; } = new ConcurrentDictionary<string, string>();
+        /// <summary>The account roles of a user (by id), e.g. AdminZones.</summary>
+        public ConcurrentDictionary<string, List<string>> Roles { get; } = new ConcurrentDictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         public ConcurrentDictionary<string, Dictionary<string, string>> ConnectorSso { get; } = new ConcurrentDictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
         public ConcurrentQueue<Newtonsoft.Json.Linq.JObject> Events { get; } = new ConcurrentQueue<Newtonsoft.Json.Linq.JObject>();
         public List<CleanupEntry> Cleanup { get; } = new List<CleanupEntry>();
         public ConcurrentDictionary<string, (string ParentId, string FileName, string OwnerId, bool Overwrite)> Uploads { get; } = new ConcurrentDictionary<string, (string, string, string, bool)>();
+        public ConcurrentDictionary<string, (string ItemId, DateTime Expires)> DownloadTokens { get; } = new ConcurrentDictionary<string, (string, DateTime)>();
         public Dictionary<string, string> AccountPreferences { get; } = new Dictionary<string, string> { ["EnableSharingConnectorItems"] = "true" };
 
         public string AccountId { get; set; } = "acstandin";

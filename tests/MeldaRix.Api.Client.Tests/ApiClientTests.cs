@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using MeldaRix.Api.Client.Exceptions;
+using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Transfers;
 using MeldaRix.Security.ZoneAuthentication;
@@ -48,6 +49,22 @@ namespace MeldaRix.Api.Client.Tests
 
             Assert.Equal(FileVirusStatus.Infected, file.VirusStatus);
             Assert.Equal(content, ReadAll(download));
+        }
+
+        [Fact]
+        public async Task PropertiesTheModelLacksAreReadThroughTryGetProperty()
+        {
+            var seeded = new MeldaRix.Api.Models.Folder { Id = "fowopi", Name = "Office" };
+            seeded.ExtensionData["Properties"] = new Newtonsoft.Json.Linq.JObject { ["WopiEndpoint"] = "https://sc.example.test/WopiServer" };
+            _standIn.Store.Items[seeded.Id] = new CloudApiStandIn.StoredItem { Item = seeded, ParentId = CloudApiStandIn.Store.RootId };
+            var client = _standIn.Client();
+
+            ODataFeed<Item> children = await client.Items.GetChildren(client.Items.GetAlias(ItemAlias.Top)).ExecuteAsync();
+            Item child = children.Feed.Single(i => i.Id == "fowopi");
+
+            Assert.True(child.TryGetProperty("Properties", out Dictionary<string, string> properties));
+            Assert.Equal("https://sc.example.test/WopiServer", properties["WopiEndpoint"]);
+            Assert.False(child.TryGetProperty("Missing", out Dictionary<string, string> _));
         }
 
         [Fact]

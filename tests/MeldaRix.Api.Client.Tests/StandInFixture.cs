@@ -25,6 +25,9 @@ namespace MeldaRix.Api.Client.Tests
             BaseUrl = address.TrimEnd('/') + "/sf/v3";
         }
 
+        /// <summary>The stand-in's state, for seeding what only the cloud sets.</summary>
+        public Store Store => _app.Services.GetRequiredService<Store>();
+
         public InternalMeldaRixClient Client(string secret = null)
         {
             var client = new InternalMeldaRixClient(BaseUrl, Configuration.Default());

@@ -35,6 +35,16 @@ namespace MeldaRix.Libraries.Common
         }
 
         /// <summary>
+        /// Deserializes with the caller's settings (converters, formats), keeping type names off.
+        /// </summary>
+        public static T Deserialize<T>(string value, JsonSerializerSettings settings)
+        {
+            settings.TypeNameHandling = TypeNameHandling.None;
+            settings.MetadataPropertyHandling = MetadataPropertyHandling.Ignore;
+            return JsonConvert.DeserializeObject<T>(value, settings);
+        }
+
+        /// <summary>
         /// Parses into the untyped JSON tree (objects become JObject), for dynamic access.
         /// </summary>
         public static object Deserialize(string value)

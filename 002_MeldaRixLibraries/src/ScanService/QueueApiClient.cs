@@ -64,7 +64,7 @@ namespace MeldaRix.Libraries.ScanService
         public void DeleteQueueItem( string itemid )
         {
             var requestUri = $"{QueueEndpointUri}?op=deleteqitem&qid={QueueId}&itemid={itemid}&fmt=json";
-            GetQueueResponse<string>( requestUri, throwExceptionOnError: true );
+            GetQueueResponse<string>( requestUri, new QueueItem { id = itemid }, throwExceptionOnError: true );
         }
 
         public QueueItem GetQueueItem( string itemid )

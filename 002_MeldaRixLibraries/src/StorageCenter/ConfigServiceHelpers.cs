@@ -900,7 +900,14 @@ namespace MeldaRix.Libraries.StorageCenter
         public enum ConfigServerType
         {
             Localhost = 0,
-            PrimaryConfigServer
+            PrimaryConfigServer,
+            // Names the config site (015/023) uses for the same two sources.
+            Primary = PrimaryConfigServer,
+            CSOnly = PrimaryConfigServer,
+            Meldarix = PrimaryConfigServer,
+            SQL = PrimaryConfigServer,
+            RegistryOnly = Localhost,
+            StorageCenterControlPanel = Localhost
         };
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.StorageCenter.Common.Configuration;
+using MeldaRix.StorageCenter.Common.Infrastructure;
 using MeldaRix.StorageCenter.Common.Security;
 
 namespace MeldaRix.Libraries.StorageCenter
@@ -51,10 +52,40 @@ namespace MeldaRix.Libraries.StorageCenter
 
         public static bool IsMultiTenant => Options.IsMultiTenant;
 
+        public static bool QueueSDKRestricted => Options.QueueSDKRestricted;
+
         public static List<string> DomainControllers => Options.GetDomainControllers();
 
         public static string DownloadBlockedLogAPI => Options.DownloadBlockedLogAPI;
 
         public static string OverridableUploadEncParams => Options.OverridableUploadEncParams ?? string.Empty;
+
+        public static string OriginClientIpRequestHeaderName => Options.GetOriginClientIpRequestHeaderName();
+
+        public static string ClientHostIpRequestHeaderName => Options.GetClientHostIpRequestHeaderName();
+
+        /// <summary>
+        /// A plain setting by key: the application's appSettings on .NET Framework, the V6 configuration
+        /// elsewhere; defaultValue when the key is absent.
+        /// </summary>
+        public static string Get(string key, string defaultValue = "")
+        {
+#if NETFRAMEWORK
+            var value = System.Configuration.ConfigurationManager.AppSettings[key];
+#else
+            var value = (V6Config.ServiceProvider?.GetService(typeof(Microsoft.Extensions.Configuration.IConfiguration)) as Microsoft.Extensions.Configuration.IConfiguration)?[key];
+#endif
+            return value ?? defaultValue;
+        }
+
+        /// <summary>
+        /// On only when the setting is exactly "1".
+        /// </summary>
+        public static bool EnableExtendedLogging => Get("enable-extended-logging") == "1";
+
+        /// <summary>
+        /// The log file prefix: the "logFile" setting, else the program's name in the common logs folder.
+        /// </summary>
+        public static string LogFile => Get("logFile", Path.Combine(CommonAppFolders.LogsFolder, (System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "storagecenter") + "-"));
     }
 }

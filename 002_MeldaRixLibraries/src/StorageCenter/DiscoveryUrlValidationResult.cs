@@ -28,4 +28,15 @@ namespace MeldaRix.Libraries.StorageCenter
 
         public string Reason { get; }
     }
+
+    /// <summary>
+    /// Thrown where discovery would leave through a proxy whose egress policy the admin does not trust.
+    /// </summary>
+    [Serializable]
+    public class DiscoveryProxyPolicyException : Exception
+    {
+        public DiscoveryProxyPolicyException(string message) : base(message)
+        {
+        }
+    }
 }

@@ -26,12 +26,13 @@ namespace MeldaRix.Libraries.StorageCenter
         List<Zone> GetZoneList(bool multiTenant);
         StorageProviderType GetStorageProviderType();
         bool IsProxyConfigured();
-        IWebProxy GetProxyObject(bool fromCache = true);
+        IWebProxy GetProxyObject(bool fromCache = true, bool applyDiscoveryTrust = false);
         bool IsStorageCenterConfigured(ConfigServiceHelpers.ConfigServerType csType = ConfigServiceHelpers.ConfigServerType.PrimaryConfigServer);
         bool CheckFilePermissions(bool checkIfStorageCenterConfigured = true);
         bool IsMeldaRixReachable();
         string GetPassPhraseFromRegistry();
         XmlDocument LoadXmlDoc(string xmlUrl);
+        XmlDocument LoadXmlDocForApproval(string xmlUrl, IPAddress[] approvedAddresses);
         bool IsDLPEnabled(ConfigServiceHelpers.ConfigServerType type = ConfigServiceHelpers.ConfigServerType.PrimaryConfigServer);
         bool IsEncrDisabled();
         string GetStorageCenterId();

@@ -592,6 +592,11 @@ namespace MeldaRix.Libraries.StorageCenter
             return PlatformEncryption.UnprotectBase64(encryptedSecret);
         }
 
+        public static string ReadKeyFromFile(string keyname, string storageLocation)
+        {
+            return ReadKeyFromFile(keyname, storageLocation, SCKeysFileName);
+        }
+
         /// <summary>
         /// Returns an empty string when the file lacks the "initialized" marker. Any exception is
         /// logged and also yields an empty string, unless throwExecption is set, in which case it

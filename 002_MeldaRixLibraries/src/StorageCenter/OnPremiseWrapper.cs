@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Xml;
 using MeldaRix.Libraries.ConfigService.Model;
@@ -116,8 +118,16 @@ namespace MeldaRix.Libraries.StorageCenter
             return OnPremise.IsProxyConfigured();
         }
 
-        public IWebProxy GetProxyObject(bool fromCache = true)
+        /// <summary>
+        /// With applyDiscoveryTrust, the configured proxy is returned only when the admin trusts its egress
+        /// policy for discovery; otherwise discovery goes direct (null), so address validation applies.
+        /// </summary>
+        public IWebProxy GetProxyObject(bool fromCache = true, bool applyDiscoveryTrust = false)
         {
+            if (applyDiscoveryTrust && !V6Config.Get<StorageCenterOptions>().TrustDiscoveryProxyEgressPolicy)
+            {
+                return null;
+            }
             return OnPremise.GetProxyObject();
         }
 
@@ -144,6 +154,29 @@ namespace MeldaRix.Libraries.StorageCenter
 
         public XmlDocument LoadXmlDoc(string xmlUrl)
         {
+            return OnPremise.LoadXmlDoc(xmlUrl);
+        }
+
+        /// <summary>
+        /// Loads discovery XML only from where the approval check allowed: a request that would leave
+        /// through a proxy whose egress policy is not trusted is refused, and the host is checked again
+        /// against the approved addresses just before the load.
+        /// </summary>
+        public XmlDocument LoadXmlDocForApproval(string xmlUrl, IPAddress[] approvedAddresses)
+        {
+            var options = V6Config.Get<StorageCenterOptions>();
+            var proxy = OnPremise.GetProxyObject() ?? WebRequest.DefaultWebProxy;
+            var viaProxy = DiscoveryUrlValidator.IsProxied(proxy, new Uri(xmlUrl));
+            if (viaProxy && !options.TrustDiscoveryProxyEgressPolicy)
+            {
+                throw new DiscoveryProxyPolicyException("Discovery through a proxy whose egress policy is not trusted: " + new Uri(xmlUrl).Host);
+            }
+            var validation = DiscoveryUrlValidator.ValidateApproved(xmlUrl, Dns.GetHostAddresses, viaProxy ? proxy : null,
+                options.TrustedDiscoveryHosts, approvedAddresses?.Select(a => a.ToString()).ToArray());
+            if (!validation.IsValid)
+            {
+                throw new DiscoveryUrlValidationException(validation.Reason);
+            }
             return OnPremise.LoadXmlDoc(xmlUrl);
         }
 

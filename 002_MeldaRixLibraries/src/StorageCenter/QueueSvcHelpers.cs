@@ -177,10 +177,10 @@ namespace MeldaRix.Libraries.StorageCenter
 		/// <summary>
 		/// Reads the queue service address from configuration on every call, then delegates.
 		/// </summary>
-		public static string sendQSvcRequest(string op, string param, SFQItem sfqitem, string qname, string qop, int topNumber = 0)
+		public static string sendQSvcRequest(string op, string param = null, SFQItem sfqitem = null, string qname = null, string action = null, int batchSize = 0)
 		{
             var queueUrl = V6Config.Get<StorageCenterOptions>().QueueServiceUrl.ToString();
-            return SendQueueServiceRequest(queueUrl, op, param, sfqitem, qname, qop, topNumber);
+            return SendQueueServiceRequest(queueUrl, op, param, sfqitem, qname, action, batchSize);
 		}
 
 		/// <summary>

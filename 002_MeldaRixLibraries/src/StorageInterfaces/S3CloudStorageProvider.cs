@@ -47,7 +47,8 @@ namespace MeldaRix.Libraries.StorageInterfaces
             {
                 BucketName = request.BucketName,
                 Key = request.Key,
-                FilePath = request.FilePath
+                FilePath = request.FilePath,
+                UseChunkEncoding = false
             }).ConfigureAwait(false);
         }
 

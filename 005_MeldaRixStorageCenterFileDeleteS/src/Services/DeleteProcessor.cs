@@ -6,6 +6,7 @@ using MeldaRix.Libraries;
 using MeldaRix.Libraries.FileCleanup.Model;
 using MeldaRix.Libraries.StorageCenter.FileOperations;
 using MeldaRix.Libraries.StorageCenter.V3APIUtils;
+using static Cleanup.FileCleaner;
 
 namespace MeldaRix.StorageCenter.FileDeleteService.Services;
 

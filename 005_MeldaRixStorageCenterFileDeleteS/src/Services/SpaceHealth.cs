@@ -68,9 +68,14 @@ public class SpaceHealth
         long freeBytesAvailable = 0;
         long freeSpace = 0;
         long totalSpace = 0;
+        // kernel32 exists only on Windows; elsewhere DriveInfo gives the same total free bytes.
+        if (!OperatingSystem.IsWindows())
+        {
+            freeSpace = new DriveInfo(pathRoot).TotalFreeSpace;
+        }
         // Argument order is available, total, then total free; a zero return means failure, and
         // SetLastError lets the error code be read.
-        if (GetDiskFreeSpaceEx(pathRoot, ref freeBytesAvailable, ref totalSpace, ref freeSpace) == 0)
+        else if (GetDiskFreeSpaceEx(pathRoot, ref freeBytesAvailable, ref totalSpace, ref freeSpace) == 0)
         {
             throw new IOException(
                 $"GetDiskFreeSpaceEx returned failure with an error code of {Marshal.GetLastWin32Error()}");

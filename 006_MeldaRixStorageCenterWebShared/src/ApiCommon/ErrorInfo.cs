@@ -3,7 +3,6 @@ using System.Web;
 using System.Xml;
 using System.Xml.Schema;
 using MeldaRix.Libraries;
-using MeldaRix.StorageCenter.Common.Logger.EventSource;
 using MeldaRix.StorageCenter.Web.Shared.ApiCommon;
 using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
 

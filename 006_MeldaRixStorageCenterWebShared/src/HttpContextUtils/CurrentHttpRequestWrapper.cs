@@ -67,6 +67,8 @@ namespace MeldaRix.StorageCenter.Web.Shared.HttpContextUtils
 
         public string HttpMethod => CurrentHttpRequest.Method;
 
+        public string ContentType => CurrentHttpRequest.ContentType;
+
         public bool IsSecureConnection => CurrentHttpRequest.IsHttps;
 
         public string RawUrl => CurrentHttpRequest.GetEncodedUrl();

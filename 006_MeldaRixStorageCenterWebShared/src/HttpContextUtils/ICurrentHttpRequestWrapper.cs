@@ -27,6 +27,7 @@ namespace MeldaRix.StorageCenter.Web.Shared.HttpContextUtils
         int TotalBytes { get; }
         BrowserInfo Browser { get; }
         string HttpMethod { get; }
+        string ContentType { get; }
         bool IsSecureConnection { get; }
         string RawUrl { get; }
         bool IsLocal { get; }

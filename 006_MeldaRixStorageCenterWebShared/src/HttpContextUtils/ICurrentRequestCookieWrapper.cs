@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Web;
-using MeldaRix.Libraries.LogExtensions;
 using Microsoft.AspNetCore.Http;
 
 namespace MeldaRix.StorageCenter.Web.Shared.HttpContextUtils

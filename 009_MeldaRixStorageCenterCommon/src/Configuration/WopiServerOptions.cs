@@ -64,6 +64,17 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 		public bool SignDownloadUrls { get; init; }
 
 		/// <summary>
+		/// The WOPI site's token checks; a setting left out enforces.
+		/// </summary>
+		public TokenTypeGateMode TokenTypeGateMode { get; init; } = TokenTypeGateMode.Enforce;
+
+		public FileTokenBindingMode FileTokenBindingMode { get; init; } = FileTokenBindingMode.Enforce;
+
+		public PartialTokenBindingMode PartialTokenBindingMode { get; init; } = PartialTokenBindingMode.Enforce;
+
+		public int PartialAccessTokenMaxAgeMinutes { get; init; }
+
+		/// <summary>
 		/// The preview provider chosen with the discovery url (config service).
 		/// </summary>
 		public string PreviewProvider

@@ -23,6 +23,56 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Authentication
         /// </summary>
         private static readonly UTF8Encoding StrictUtf8 = new(false, true);
 
+        /// <summary>
+        /// The query carries the request URI the NetScaler passed on ("uri") and its signature
+        /// ("h"): base64 HMAC-SHA256, keyed with the secret, of the URI's normalized path and query.
+        /// </summary>
+        public static NetScalerValidationResult Validate(IQueryCollection query, Func<byte[]> readSecret)
+        {
+            if (!TryGetSingleValue(query, "uri", out var requestUri) || !TryGetSingleValue(query, "h", out var signature) ||
+                requestUri.Length == 0 || signature.Length == 0)
+            {
+                return new NetScalerValidationResult(NetScalerValidationStatus.MissingParameters);
+            }
+
+            byte[] secretBytes;
+            try
+            {
+                secretBytes = readSecret();
+            }
+            catch (Exception exception) when (IsSecretReadException(exception))
+            {
+                return new NetScalerValidationResult(NetScalerValidationStatus.SecretUnavailable);
+            }
+
+            if (secretBytes == null || secretBytes.Length == 0)
+            {
+                return new NetScalerValidationResult(NetScalerValidationStatus.SecretUnavailable);
+            }
+
+            return IsValidNormalizedUri(requestUri, signature, secretBytes, IsValidSignature)
+                ? new NetScalerValidationResult(NetScalerValidationStatus.Valid, requestUri)
+                : new NetScalerValidationResult(NetScalerValidationStatus.InvalidSignature);
+        }
+
+        private static bool IsValidSignature(string pathAndQuery, string signature, byte[] secretBytes)
+        {
+            byte[] expected;
+            byte[] received;
+            try
+            {
+                using var hmac = new HMACSHA256(secretBytes);
+                expected = hmac.ComputeHash(StrictUtf8.GetBytes(pathAndQuery));
+                received = Convert.FromBase64String(signature);
+            }
+            catch (Exception exception) when (exception is FormatException or ArgumentException)
+            {
+                return false;
+            }
+
+            return CryptographicOperations.FixedTimeEquals(expected, received);
+        }
+
         private static bool TryGetSingleValue(IQueryCollection query, string key, out string value)
         {
             value = string.Empty;

@@ -616,14 +616,14 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
         /// Errors travel in the body in the requested format; the result is still built with
         /// ApiResult.Ok. Only the 405 and 415 paths in Handle set an error status code.
         /// </summary>
-        private static IResult ErrorResponse(OutputFormat outputFormat, string errorMessage, ApiErrorCode errorCode = ApiErrorCode.GeneralError)
+        private static IResult ErrorResponse(OutputFormat outputFormat, string errorMessage, ApiErrorCode errorCode = ApiErrorCode.SF_General)
         {
             return ApiResult.Ok(ApiHelper.ConvertError(outputFormat, errorMessage, errorCode), ApiHelper.GetContentType(outputFormat));
         }
 
         private static IResult BadRequestResponse(OutputFormat outputFormat, string errorMessage)
         {
-            return ErrorResponse(outputFormat, errorMessage, ApiErrorCode.InvalidInputParam);
+            return ErrorResponse(outputFormat, errorMessage, ApiErrorCode.Op_InvalidParam);
         }
 
         #endregion

@@ -13,6 +13,7 @@ using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
 using MeldaRix.StorageCenter.Web.StorageCenter.Authentication;
 using StorageCenter;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -130,7 +131,7 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
                     try
                     {
                         if (OnPremise.IsCloudStorageEnabled())
-                            storageCenterProvider.CopyToLocalCache(basePath, filePath, tempfile, null);
+                            storageCenterProvider.CopyToLocalCache(new List<string> { basePath }, filePath, false, null);
 
                         storageCenterProvider.CopyToLocalFile(basePath, filePath, tempfile, null);
 
@@ -276,7 +277,8 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
                 _logger.LogError(e, "Exception thrown.");
             }
 
-            return ApiResult.Ok();
+            // A streamed file has already started the response; there is nothing left to write.
+            return _httpContext.Response.Started ? ApiResult.DoNothing() : ApiResult.Ok();
         }
 
         private void SaveStats(int fileCount, long bytesSent)

@@ -15,18 +15,17 @@ using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Utilities;
 using MeldaRix.Libraries.ScanService.ICAP;
 using MeldaRix.Libraries.Common;
-using MeldaRix.StorageCenter.Common.Configuration.Validation;
 using MeldaRix.StorageCenter.Common.Extensions;
 using MeldaRix.StorageCenter.Common.Security;
 using MeldaRix.Libraries.Viewers.Wopi;
 using MeldaRix.Libraries.RegistryUtils;
 using MeldaRix.Libraries.StorageCenter.StorageConfig;
-using MeldaRix.Libraries.StorageCenter.V3Utilities;
 using MeldaRix.Libraries.StorageInterfaces;
 using MeldaRix.StorageCenter.Common.Infrastructure.Configuration.WritableOptions;
-using MeldaRix.StorageCenter.Common.Infrastructure.Configuration.SectionAccess;
 using Microsoft.Extensions.Options;
 using MeldaRix.Libraries.V6Compatibility;
+using LogLevel = MeldaRix.Libraries.StorageCenter.LogLevel;
+using ZoneStorageConfig = MeldaRix.Libraries.StorageCenter.OnPremise.ZoneStorageConfig;
 
 namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
 {
@@ -121,12 +120,12 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
 
         public BaseActionResult ValidateIcapDlpUrl(string icapUrlInput)
         {
-            return ValidateIcapServerUrl(icapUrlInput, IcapMode.DLP);
+            return ValidateIcapServerUrl(icapUrlInput, IcapMode.requestModification);
         }
 
         public BaseActionResult ValidateIcapAVUrl(string icapUrlInput)
         {
-            return ValidateIcapServerUrl(icapUrlInput, IcapMode.AV);
+            return ValidateIcapServerUrl(icapUrlInput, IcapMode.responseModification);
         }
 
         /// <summary>
@@ -276,11 +275,11 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
 
             if (!Enum.TryParse(config.StorageProvider, out StorageProviderType storageProviderType))
             {
-                LogManager.WriteLog(LogLevel.Error, LogMessageType.General, $"Provider '{config.StorageProvider}' is not supported");
+                LogManager.WriteLog(LogLevel.High, LogMessageType.Error, $"Provider '{config.StorageProvider}' is not supported");
                 return false;
             }
 
-            var result = V6Config.GetWritable<StorageCenterOptions>()
+            bool result = V6Config.GetWritable<StorageCenterOptions>()
                 .TryUpdate(x => x.SetStorageProvider(storageProviderType.ToString()));
 
             if (result && (storageProviderType != StorageProviderType.Unknown))
@@ -1417,15 +1416,15 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                 // the form value.
                 passphrase = OnPremise.GetPassPhraseFromRegistry();
                  
-                var result1 = HandleFeaturesSelection(szcp, storageLocFromState, passphrase, zoneName, zoneId, isCifsEnabled, isSPEnabled,
+                var featuresResult = HandleFeaturesSelection(szcp, storageLocFromState, passphrase, zoneName, zoneId, isCifsEnabled, isSPEnabled,
                     context.IsEncryptionEnabled, isStorageCenterEnabled, context.IsAzureEnabled, context.IsS3Enabled,
                     context.EnableCicoForCifs, context.ServiceAccountDomain, context.ServiceAccountUserName, context.ServiceAccountPassword,
                     context.IsFilePreviewingEnabled, context.IsFileEditingEnabled, context.OwaUrl, extAddressFromState, context.PreviewProvider,
                     ref encryptedKey, ref testKey, ref metaEncryptedKey, ref encryptionSettings);
 
-                if (!result1.IsSuccess)
+                if (!featuresResult.IsSuccess)
                 {
-                    return result1;
+                    return featuresResult;
                 }
 
                 szcp.MeldaRixUrl = _meldaRixAuthService.GetMeldaRixUrl();
@@ -1884,10 +1883,10 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                 ConfigureConnectors(whiteList, blackList);
             }
 
-            var result1 = AddBindings(hostnameSaved, hostName, extAddressFromState, storageCenterIdFromState, context.QSdkAddress, isStorageCenterEnabled);
-            if (!result1.IsSuccess)
+            var bindingsResult = AddBindings(hostnameSaved, hostName, extAddressFromState, storageCenterIdFromState, context.QSdkAddress, isStorageCenterEnabled);
+            if (!bindingsResult.IsSuccess)
             {
-                return result1;
+                return bindingsResult;
             }
 
             if (isStorageCenterEnabled)

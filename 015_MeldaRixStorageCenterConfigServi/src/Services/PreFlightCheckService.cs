@@ -12,7 +12,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MeldaRix.Libraries.ScanService.ICAP;
 using MeldaRix.Libraries.StorageCenter;
-using MeldaRix.Libraries.StorageCenter.ConfigServiceHelpers;
+using static MeldaRix.Libraries.StorageCenter.ConfigServiceHelpers;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Infrastructure.Configuration.WritableOptions;
@@ -630,7 +630,7 @@ public class PreFlightCheckService : IPreFlightCheckService
             var uri = new Uri(icapServerUri);
             var connectivityTimeout = TimeSpan.FromSeconds(30);
             var responseTimeout = TimeSpan.FromSeconds(60);
-            var mode = icapFeatureType == IcapFeatureType.DLP ? IcapMode.REQMOD : IcapMode.RESPMOD;
+            var mode = icapFeatureType == IcapFeatureType.DLP ? IcapMode.requestModification : IcapMode.responseModification;
 
             using (var icapClient =
                    new IcapClient(uri, connectivityTimeout, responseTimeout, false, null, "PUT", mode))

@@ -34,7 +34,7 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.API;
         var outputStream = (Stream)stream ?? outputFileStream;
         // The queue item is fetched before any bytes are copied, so a removed item stops the copy
         // before anything is written.
-        var refreshedFromServer = QueueSvcHelpers.GetValuesFromJSON(QueueSvcHelpers.sendQSvcRequest("getQItem", "<queue-service-key>", localDiskQueueItem), "getQItem", null, out string states) as MeldaRix.Libraries.StorageCenter.QueueSvcHelpers.SFQItem;
+        var refreshedFromServer = QueueSvcHelpers.GetValuesFromJSON(QueueSvcHelpers.sendQSvcRequest("getQItem", FileCopyTask.QueueServiceId, localDiskQueueItem), "getQItem", null, out string states) as MeldaRix.Libraries.StorageCenter.QueueSvcHelpers.SFQItem;
 
         var refreshHelperFailureString = "Item " + localDiskQueueItem.QItemID + " not found";
         // A missing queue item is recognised only by this exact text in the returned states
@@ -80,7 +80,7 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.API;
         if (localDiskQitemRetrievedFromServer != null)
         {
           localDiskQitemRetrievedFromServer.AddToItemBlob("uploadedsize", bytesUploaded.ToString());
-          QueueSvcHelpers.sendQSvcRequest("updateQItem", "<queue-service-key>", localDiskQitemRetrievedFromServer);
+          QueueSvcHelpers.sendQSvcRequest("updateQItem", FileCopyTask.QueueServiceId, localDiskQitemRetrievedFromServer);
         }
       }
       catch (Exception ex)

@@ -54,7 +54,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Utils
             // This follows the DLP pattern: a fallback instance is used when none is set and is
             // written back at the end.
             var antiVirusService = model.Config.ZoneConfig.StorageRepositoryConfig.AntivirusService ?? new ServiceIntegration();
-            var requestStatus = _adminService.ValidateIcapDlpUrl(antiVirusService.URL);
+            var requestStatus = _adminService.ValidateIcapAVUrl(antiVirusService.URL);
             antiVirusService.RequestStatus = new ICAPRequestStatus()
             {
                 ServiceName = "DLPService",

@@ -136,7 +136,7 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.SSO
 		{
 			// A configured domain takes priority. When none is configured, the domain of the
 			// process account is used.
-			string adDomain = Common.Configuration.Get(AD_DOMAIN);
+			string adDomain = Configuration.Get(AD_DOMAIN);
 			if(string.IsNullOrEmpty(adDomain))
 			{
 				adDomain = Environment.UserDomainName;

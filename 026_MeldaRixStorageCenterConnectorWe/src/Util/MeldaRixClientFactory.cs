@@ -16,7 +16,6 @@ using ODataException = MeldaRix.Api.Models.ODataException;
 using MeldaRix.Libraries.Logging;
 using MeldaRix.Libraries.Common.Extensions;
 using MeldaRix.Libraries.StorageCenter;
-using MeldaRix.Libraries.StorageCenter.Logging;
 using MeldaRix.Libraries.Security.Cryptography;
 using SzcConfiguration = MeldaRix.Libraries.StorageCenter.Configuration;
 using MeldaRix.Libraries.V6Compatibility;
@@ -25,7 +24,6 @@ using MeldaRix.StorageCenter.Connector.Web.Shared.MultiTenant;
 using MeldaRix.StorageCenter.Common.Configuration;
 
 using MeldaRix.StorageCenter.Web.Shared.Authentication;
-using MeldaRix.Libraries.StorageCenter.LogMessagesUtils;
 
 namespace MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 

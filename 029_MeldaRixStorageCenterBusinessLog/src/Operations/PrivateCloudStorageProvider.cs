@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using MeldaRix.Libraries.cs.BusinessLogic.Exceptions;
 using MeldaRix.Libraries.Common.Extensions;
 using MeldaRix.Libraries.Logging;
 using MeldaRix.Libraries.StorageCenter;
@@ -10,13 +9,13 @@ using MeldaRix.Libraries.StorageCenter.StorageConfig;
 using MeldaRix.Libraries.StorageInterfaces;
 using MeldaRix.Libraries.StorageInterfaces.Model;
 using MeldaRix.Libraries.SystemIOUtils;
-using MeldaRix.Serialization.Extensions;
 using MeldaRix.StorageCenter.BusinessLogic.Exceptions;
 using MeldaRix.StorageCenter.BusinessLogic.Utils;
 using StorageCenter.EncryptionLibrary;
 using StorageCenter.EncryptionLibrary.Extensions;
 using StorageCenter.Libraries;
-using StorageCenter.Libraries.Encryption;
+using Encryption = StorageCenter.Libraries.Encryption;
+using SplitFileName = MeldaRix.Libraries.StorageCenter.SplitFile.SplitFileName;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -422,7 +421,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
             }
             else
             {
-                return SplitFile.Reconstruct(cachedFiles, localFile, statusUpdater);
+                return (long)SplitFile.Reconstruct(cachedFiles, localFile, statusUpdater);
             }
         }
 

@@ -8,11 +8,8 @@ using System.Threading.Tasks;
 using log4net;
 using Microsoft.Extensions.Logging;
 using MeldaRix.StorageCenter.BusinessLogic.Models.Download;
-using MeldaRix.StorageCenter.BusinessLogic.Models.Upload;
-using MeldaRix.StorageCenter.BusinessLogic.Operations.Encryption;
 using MeldaRix.Libraries;
 using MeldaRix.Libraries.Logging;
-using MeldaRix.Libraries.S3;
 using MeldaRix.Libraries.StorageCenter.Model;
 using MeldaRix.StorageCenter.BusinessLogic.Exceptions;
 

@@ -17,6 +17,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Enums
         /// is 1, so new members go only at the end.
         /// </summary>
         Locked,
-        TemporarilyUnlocked
+        TemporarilyUnlocked,
+        Unlocked
     }
 }

@@ -39,6 +39,6 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.PersistenceManager
         /// <summary>
         /// Lets callers check access to the folder before writing lock records into it.
         /// </summary>
-        bool ServiceAccountHasReadWritePermission(string parentFolderPath, CicoServiceOptions options);
+        bool ServiceAccountHasReadWritePermission(string directoryPath, CicoServiceOptions options);
     }
 }

@@ -9,8 +9,10 @@ using Microsoft.Extensions.Options;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries;
 using MeldaRix.Libraries.Common;
+using MeldaRix.Libraries.Common.Models;
 using MeldaRix.Libraries.Security;
 using MeldaRix.Libraries.StorageCenter;
+using MeldaRix.Libraries.StorageCenter.AdminUtils;
 using MeldaRix.Libraries.StorageCenter.StorageConfig;
 using MeldaRix.Libraries.StorageCenter.V3APIUtils;
 using MeldaRix.Libraries.StorageInterfaces;
@@ -48,7 +50,7 @@ public class MonitoringTask : IServiceTask
     {
         {
             ((ProductComponent)Product.V6.AntivirusService.FileScanTask).Id,
-            [nameof(AntivirusServiceOptions.UseCommandLineScanner), nameof(AntivirusServiceOptions.IsEnabled)]
+            [nameof(AntivirusFileScanTaskOptions.UseCommandLineScanner), nameof(AntivirusFileScanTaskOptions.IsEnabled)]
         },
         {
             ((ProductComponent)Product.V6.CicoService).Id, [nameof(CicoServiceOptions.IsEnabled)]
@@ -57,17 +59,17 @@ public class MonitoringTask : IServiceTask
         {
             ((ProductComponent)Product.V6.CloudStorageUploaderService).Id,
             [
-                nameof(CloudStorageUploaderOptions.AzureEndpointSuffix), nameof(CloudStorageUploaderOptions.AzureNumberOfRetries),
-                nameof(CloudStorageUploaderOptions.AzureRetryBackoffTime), nameof(CloudStorageUploaderOptions.S3EndpointAddress),
-                nameof(CloudStorageUploaderOptions.S3ForcePathStyle)
+                nameof(CloudStorageUploaderServiceOptions.AzureEndpointSuffix), nameof(CloudStorageUploaderServiceOptions.AzureNumberOfRetries),
+                nameof(CloudStorageUploaderServiceOptions.AzureRetryBackoffTime), nameof(CloudStorageUploaderServiceOptions.S3EndpointAddress),
+                nameof(CloudStorageUploaderServiceOptions.S3ForcePathStyle)
             ]
         },
         {
             ((ProductComponent)Product.V6.DataLossPreventionService.FileScanTask).Id,
-            [nameof(DataLossPreventionServiceOptions.IsEnabled)]
+            [nameof(DlpFileScanTaskOptions.IsEnabled)]
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":Proxy", [nameof(ProxyOptions.IsEnabled)]
+            ((ProductComponent)Product.V6.StorageCenter).Id + ":Proxy", [nameof(HttpProxyConfiguration.IsEnabled)]
         },
         {
             ((ProductComponent)Product.V6.StorageCenter).Id + ":StorageCenterInfo", []
@@ -100,9 +102,9 @@ public class MonitoringTask : IServiceTask
         },
         {
             ((ProductComponent)Product.V6.SharePointShareConnector).Id, [
-                nameof(SharePointShareConnectorOptions.BlackList), 
-                nameof(SharePointShareConnectorOptions.WhiteList),
-                nameof(SharePointShareConnectorOptions.TempData4)
+                nameof(SharePointConnectorOptions.BlackList), 
+                nameof(SharePointConnectorOptions.WhiteList),
+                nameof(SharePointConnectorOptions.TempData4)
             ]
         },
         {
@@ -117,8 +119,8 @@ public class MonitoringTask : IServiceTask
         },
         {
             ((ProductComponent)Product.V6.WopiServer).Id, [
-                nameof(WopiOptions.OfficeOnlineServerUri), 
-                nameof(WopiOptions.ServerUri)
+                nameof(WopiServerOptions.OfficeOnlineServerUri), 
+                nameof(WopiServerOptions.ServerUri)
             ]
         },
     };
@@ -308,7 +310,7 @@ public class MonitoringTask : IServiceTask
 
         // Only Azure and S3 providers are probed. Any other provider reports a Warning, not a
         // failure.
-        if (_scOptions.StorageProvider is StorageProviderType.Azure or StorageProviderType.S3)
+        if (_scOptions.StorageProvider is StorageProviderType.WindowsAzure or StorageProviderType.AmazonS3)
         {
             var cloudConnectionCheck = string.Empty;
             try
@@ -373,7 +375,7 @@ public class MonitoringTask : IServiceTask
     /// </summary>
     private CallResult<string> SendUpdateZoneServicesToMeldaRix()
     {
-        var result = OnPremise.GetZoneServices(ConfigServiceHelpers.GetConfigfromCS());
+        var result = OnPremise.GetZoneServices(ConfigServiceHelpers.GetConfigfromCS(ConfigServiceHelpers.ConfigServerType.Localhost));
         var updated = OnPremise.UpdateZoneServices(_scOptions.ZoneId, result);
         if (!updated)
         {

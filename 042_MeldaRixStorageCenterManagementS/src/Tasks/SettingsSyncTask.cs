@@ -30,7 +30,7 @@ namespace MeldaRix.StorageCenter.ManagementService.Tasks
             if (_scOptions.Value.PrimaryConfigServiceUrl.HasValue()
              && _scOptions.Value.PrimaryConfigServiceUrl != _scOptions.Value.ConfigServiceUrl)
                 {
-                    ConfigServiceHelpers.GetAllConfigfromCS(ConfigServiceHelpers.ConfigServerType.Primary, false, null, null, false);
+                    ConfigServiceHelpers.GetAllConfigfromCS(ConfigServiceHelpers.ConfigServerType.PrimaryConfigServer, false, null, null, false);
                 }
             
             // The pull runs synchronously, so the returned task is already complete and the token

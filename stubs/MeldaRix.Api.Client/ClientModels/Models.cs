@@ -422,7 +422,7 @@ namespace MeldaRix.Api.Client.Models
     public partial class FileLock : ODataObject
     {
         public string LockId { get; set; }
-        public LockType? LockType { get; set; }
+        public SafeEnum<LockType> LockType { get; set; }
         public DateTime? ExpirationDate { get; set; }
         public int? ExpirationTimeInMinutes { get; set; }
         public Principal Owner { get; set; }
@@ -463,6 +463,7 @@ namespace MeldaRix.Api.Client.Models
         public bool? IsHidden { get; set; }
         public long? FileSizeBytes { get; set; }
         public DateTime? CreationDate { get; set; }
+        public DateTime? ClientModifiedDate { get; set; }
         public Favorite Favorite { get; set; }
         public DateTime? ProgenyEditDate { get; set; }
     }

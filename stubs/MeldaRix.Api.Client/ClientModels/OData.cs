@@ -28,6 +28,10 @@ namespace MeldaRix.Api.Client.Models
 
         [JsonProperty("url", NullValueHandling = NullValueHandling.Ignore)]
         public Uri url { get; set; }
+
+        /// <summary>Properties of the JSON that no member of the class holds (read through TryGetProperty).</summary>
+        [JsonExtensionData]
+        internal IDictionary<string, JToken> ExtensionData { get; set; } = new Dictionary<string, JToken>();
     }
 
     public class ODataFeed<T> : ODataObject where T : ODataObject

@@ -256,6 +256,8 @@ namespace MeldaRix.Api.Models
         }
 
         public bool? EnableSharingConnectorItems { get; set; }
+
+        public string PrimaryStorageBasePath { get; set; }
     }
 
     public partial class AccountUser : ODataObject

@@ -19,6 +19,11 @@ namespace MeldaRix.Libraries.Common.Caching
         /// </summary>
         void Remove<T>(string key);
 
+        /// <summary>
+        /// Drops every entry whose key starts with prefix (ordinal comparison).
+        /// </summary>
+        void RemoveKeysWithPrefix(string prefix);
+
         void ClearAll();
     }
 }

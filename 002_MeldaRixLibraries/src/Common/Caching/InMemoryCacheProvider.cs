@@ -53,6 +53,21 @@ namespace MeldaRix.Libraries.Common.Caching
             }
         }
 
+        public void RemoveKeysWithPrefix(string prefix)
+        {
+            if (prefix == null)
+            {
+                return;
+            }
+            foreach (var key in _entries.Keys)
+            {
+                if (key.StartsWith(prefix, StringComparison.Ordinal))
+                {
+                    _entries.TryRemove(key, out _);
+                }
+            }
+        }
+
         public void ClearAll()
         {
             _entries.Clear();

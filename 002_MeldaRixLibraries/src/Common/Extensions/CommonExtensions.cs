@@ -17,5 +17,10 @@ namespace MeldaRix.Libraries.Common.Extensions
         {
             return Task.Run(() => task).ConfigureAwait(false).GetAwaiter().GetResult();
         }
+
+        public static bool IsNullOrEmpty(this string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
     }
 }

@@ -1,14 +1,18 @@
+using Newtonsoft.Json;
+
 namespace MeldaRix.Libraries.Common.Models
 {
     /// <summary>
-    /// An item of the local queue service, as its JSON carries it; every field travels as text.
+    /// An item of the local queue service, as its JSON carries it (the queue page's keys); every field travels as text.
     /// </summary>
     public class MeldaRixApiV1QItem
     {
+        [JsonProperty("id")]
         public string QItemID { get; set; }
 
         public string QId { get; set; }
 
+        [JsonProperty("operation")]
         public string SourceOpr { get; set; }
 
         public string CreateTimeStamp { get; set; }
@@ -19,6 +23,7 @@ namespace MeldaRix.Libraries.Common.Models
 
         public string UserID { get; set; }
 
+        [JsonProperty("DataBlob")]
         public string ItemBlob { get; set; }
 
         public string ErrorCode { get; set; }

@@ -1,14 +1,15 @@
 namespace MeldaRix.Libraries.ScanService.Models
 {
     /// <summary>
-    /// Verdict of a classification provider: Clean/Infected from antivirus scans, Allow/Deny from DLP scans.
+    /// Verdict of a classification provider: Clean/Infected from antivirus scans, Allow/Deny from DLP scans. A file
+    /// that passes is Clean (Allow); one that fails is Rejected (Infected, Deny).
     /// </summary>
     public enum FileClassificationLevel
     {
         Clean,
-        Infected,
-        Allow,
-        Deny,
-        Rejected
+        Allow = Clean,
+        Rejected,
+        Infected = Rejected,
+        Deny = Rejected
     }
 }

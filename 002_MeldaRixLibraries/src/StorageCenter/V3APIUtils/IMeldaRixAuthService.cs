@@ -19,5 +19,15 @@ namespace MeldaRix.Libraries.StorageCenter.V3APIUtils
         /// A client for baseUrl through the configured proxy that sends authId as the API auth cookie.
         /// </summary>
         HttpClient CreateHttpClient(string baseUrl, string authId);
+
+        /// <summary>
+        /// Stores the account's host as the MeldaRix URL when it passes the authority policy.
+        /// </summary>
+        bool TrySetSfAccountUrl(string sfAccountUrl);
+
+        /// <summary>
+        /// A v3 API client for the configured account that authenticates as the zone.
+        /// </summary>
+        MeldaRix.Api.Client.IInternalMeldaRixClient GetMeldaRixClient();
     }
 }

@@ -68,5 +68,41 @@ namespace MeldaRix.Libraries.StorageCenter.V3APIUtils
             }
             return new HttpClient(handler) { BaseAddress = baseUri };
         }
+
+        /// <summary>
+        /// Stores https://host/ as the MeldaRix URL when the host passes the authority policy. A stored URL
+        /// that already names this host is kept as it is (so a configured scheme/port stays).
+        /// </summary>
+        public bool TrySetSfAccountUrl(string sfAccountUrl)
+        {
+            if (string.IsNullOrWhiteSpace(sfAccountUrl))
+            {
+                return false;
+            }
+            var stored = GetMeldaRixUrl();
+            if (!string.IsNullOrEmpty(stored) && Uri.TryCreate(stored, UriKind.Absolute, out var storedUri) &&
+                string.Equals(storedUri.Host, sfAccountUrl, StringComparison.OrdinalIgnoreCase))
+            {
+                return true;
+            }
+            try
+            {
+                var authority = new MeldaRixAuthorityPolicy().ValidateAuthority(sfAccountUrl);
+                return V6Config.GetWritable<StorageCenterOptions>()
+                    .TryUpdate(x => x.SetMeldaRixUrl(authority.GetLeftPart(UriPartial.Authority) + "/"));
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The zone-authenticated v3 client, built as SfApiClient builds it.
+        /// </summary>
+        public MeldaRix.Api.Client.IInternalMeldaRixClient GetMeldaRixClient()
+        {
+            return MeldaRix.Libraries.ScanService.SfApiClient.GetMeldaRixClient();
+        }
     }
 }

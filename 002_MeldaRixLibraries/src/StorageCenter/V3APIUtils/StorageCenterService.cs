@@ -40,5 +40,24 @@ namespace MeldaRix.Libraries.StorageCenter.V3APIUtils
                 return string.IsNullOrEmpty(json) ? null : SafeJsonConverter.Deserialize<Common.Models.StorageCenter>(json);
             }
         }
+
+        /// <summary>
+        /// A reply that is not a success throws, so the caller's check reports the failure.
+        /// </summary>
+        public async Task SendStorageCenterHeartbeatAsync(string storageCenterId, string version, System.Collections.Generic.Dictionary<string, object> insights)
+        {
+            var baseUrl = _meldaRixAuthService.GetMeldaRixV3ApiBaseUrl();
+            var zoneId = V6Config.Get<StorageCenterOptions>().ZoneId;
+            var url = ProxyServiceHelpers.GetSignedUrl(
+                baseUrl + string.Format("/StorageCenters({0})/Heartbeat?zoneid={1}", Uri.EscapeDataString(storageCenterId ?? string.Empty), Uri.EscapeDataString(zoneId ?? string.Empty)),
+                true);
+            var body = SafeJsonConverter.Serialize(new { Version = version, Insights = insights });
+            using (HttpClient httpClient = _meldaRixAuthService.CreateHttpClient(baseUrl, null))
+            using (var content = new StringContent(body, System.Text.Encoding.UTF8, "application/json"))
+            using (HttpResponseMessage response = await httpClient.PostAsync(url, content).ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+            }
+        }
     }
 }

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Options;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Infrastructure.Configuration.WritableOptions;
 using MeldaRix.StorageCenter.Common.Infrastructure.ServiceTask;
-using MeldaRix.StorageCenter.Common.Net;
 using MeldaRix.StorageCenter.Common.Security;
 using MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.API;
 using MeldaRix.Libraries.Common;
@@ -26,7 +25,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
 {
     public class FileCopyTask : IServiceTask
     {
-        private const string QueueServiceId = "17CC9C70-0486-4D5E-BD25-42C6F8074482";
+        internal const string QueueServiceId = "17CC9C70-0486-4D5E-BD25-42C6F8074482";
 
         private readonly ILogger<FileCopyTask> _logger;
         private readonly IWritableOptions<FileCopyTaskState> _state;

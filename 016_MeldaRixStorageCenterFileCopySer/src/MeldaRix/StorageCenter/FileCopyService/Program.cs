@@ -32,6 +32,8 @@ public class Program
 
         var host = builder.Build();
 
+        host.HandleSettingsInitCommand();
+
         // Gives V6Config the built service provider. This must come after Build, which creates the
         // provider, and before Run, which blocks until the host shuts down.
         MeldaRix.Libraries.V6Compatibility.V6Config.SetServiceProvider(host.Services);

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MeldaRix.Libraries.ScanService;
+using MeldaRix.Libraries.StorageCenter.V3APIUtils;
 using MeldaRix.StorageCenter.AntivirusService.Providers;
 using MeldaRix.StorageCenter.Common;
 using MeldaRix.StorageCenter.Common.Configuration;

@@ -129,7 +129,8 @@ public class IcapAntivirusProvider : FileClassificationProviderBase, IAntivirusP
             _options.IcapClientSettings.IcapResponseTimeout,
             _options.IcapClientSettings.OptionsTTL,
             _options.IcapClientSettings.SendIetfCompatibleUserIdentity,
-            _logger
+            _logger,
+            icapMode: IcapMode.responseModification
         );
     }
 }

@@ -1,0 +1,7 @@
+namespace MeldaRix.Libraries.StorageCenter.V3APIUtils
+{
+    public interface IAccountsService
+    {
+        bool IsStorageZoneConnectorEnabled();
+    }
+}

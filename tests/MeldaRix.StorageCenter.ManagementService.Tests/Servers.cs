@@ -1,0 +1,294 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using MeldaRix.Libraries.StorageCenter;
+using MeldaRix.Libraries.V6Compatibility;
+using MeldaRix.StorageCenter.Common.Infrastructure;
+using MeldaRix.StorageCenter.Common.Security;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MeldaRix.StorageCenter.Tests;
+
+/// <summary>
+/// What a worker test runs against: a throw-away common folder (settings written by hand), the worker's own
+/// Program.Main on a background thread, the queue service (site 011 as its Program joins it, on Kestrel), the
+/// cloud-API stand-in (its own process) and a plain config-service stand-in that hands out the zone secret
+/// (AES-encrypted with the pass phrase kept protected in TempData1, as in production).
+/// </summary>
+public static class Servers
+{
+    public const string ZoneId = "zotest";
+    public const string PassPhrase = "worker-test-pass-phrase";
+    public static readonly string ZoneSecret = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+
+    public static string Root { get; private set; } = string.Empty;
+
+    public static string Configs => CommonAppFolders.ConfigsFolder;
+
+    public static string Storage => Path.Combine(Root, "storage");
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "sc-worker-" + Guid.NewGuid().ToString("n"));
+        CommonAppFolders.SetRoot(Root);
+        Directory.CreateDirectory(Configs);
+        Directory.CreateDirectory(CommonAppFolders.LogsFolder);
+        Directory.CreateDirectory(Path.Combine(Storage, "Queue"));
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static void WaitFor(Func<bool> condition, TimeSpan timeout, string what)
+    {
+        var end = DateTime.UtcNow + timeout;
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException(what);
+            Thread.Sleep(250);
+        }
+    }
+
+    public static void Write(string fileName, JObject content) => File.WriteAllText(Path.Combine(Configs, fileName), content.ToString());
+
+    public static JObject Read(string fileName)
+    {
+        var path = Path.Combine(Configs, fileName);
+        return File.Exists(path) ? JObject.Parse(File.ReadAllText(path)) : new JObject();
+    }
+
+    /// <summary>The storage center's settings file, as an administrator leaves it.</summary>
+    public static void WriteStorageCenter(JObject? extra = null)
+    {
+        var storageCenter = new JObject
+        {
+            ["StorageLocation"] = Storage,
+            ["StorageCenterId"] = "sctest",
+            ["ZoneId"] = ZoneId,
+            ["TempData1"] = PassPhrase.ProtectBase64(),
+            ["TempData2"] = ZoneSecret.ProtectBase64()
+        };
+        storageCenter.Merge(extra ?? new JObject());
+        Write("storage-center.settings.json", new JObject { ["storage-center"] = storageCenter });
+    }
+
+    /// <summary>Runs a worker's Program.Main until the returned handle is disposed.</summary>
+    public static IDisposable RunWorker(Action<string[]> main)
+    {
+        V6Config.SetServiceProvider(null!);
+        var thread = new Thread(() => main(Array.Empty<string>())) { IsBackground = true };
+        thread.Start();
+        WaitFor(() => V6Config.ServiceProvider != null, TimeSpan.FromSeconds(30), "the worker's host was not built");
+        var lifetime = V6Config.ServiceProvider.GetRequiredService<IHostApplicationLifetime>();
+        return new Stopper(() =>
+        {
+            lifetime.StopApplication();
+            thread.Join(TimeSpan.FromSeconds(30));
+            // Static helpers of the library resolve through V6Config; the stopped host's provider is disposed.
+            V6Config.SetServiceProvider(null!);
+        });
+    }
+
+    private sealed class Stopper(Action stop) : IDisposable
+    {
+        public void Dispose() => stop();
+    }
+}
+
+/// <summary>The queue service, the cloud-API stand-in and the config-service stand-in, started for one test class.</summary>
+public sealed class Backends : IDisposable
+{
+    public int CloudPort { get; } = Servers.FreePort();
+    public int QueuePort { get; } = Servers.FreePort();
+    public string ConfigServiceUrl { get; } = $"http://127.0.0.1:{Servers.FreePort()}/";
+    public HttpClient Queue { get; }
+    public HttpClient Cloud { get; } = new();
+
+    private readonly Process _standIn;
+    private readonly WebApplication _configService;
+    private int _zoneConfigRequests;
+
+    public int ZoneConfigRequests => _zoneConfigRequests;
+
+    /// <summary>The cloud storage settings the config service hands out (secrets AES-encrypted with the pass phrase).</summary>
+    public MeldaRix.StorageCenter.Common.Configuration.CloudStorageUploaderConfig CloudSettings { get; set; } = new();
+#if !SCRATCH
+    private readonly WebApplicationFactory<global::Program> _queueSite;
+#endif
+
+    public Backends()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+#if SCRATCH
+        root = new DirectoryInfo("/work/main");
+#endif
+        while (!File.Exists(Path.Combine(root.FullName, "Backend.sln"))) root = root.Parent!;
+        _standIn = Process.Start(new ProcessStartInfo("dotnet",
+            $"{Path.Combine(root.FullName, "stubs/CloudApiStandIn/bin/Debug/net10.0/CloudApiStandIn.dll")} --urls http://127.0.0.1:{CloudPort} --StandIn:ZoneId={Servers.ZoneId} --StandIn:ZoneSecret={Servers.ZoneSecret}")
+            { RedirectStandardOutput = true })!;
+        _standIn.OutputDataReceived += (_, _) => { };
+        _standIn.BeginOutputReadLine();
+
+        var configService = WebApplication.CreateBuilder();
+        configService.WebHost.UseUrls(ConfigServiceUrl);
+        _configService = configService.Build();
+        var encryptedSecret = OnPremise.EncryptKeyAES(Servers.ZoneSecret, Servers.PassPhrase);
+        _configService.MapGet("/api/StorageCenterConfig", () => Results.Json(new { TempData2 = encryptedSecret }));
+        _configService.MapGet("/api/CloudStorageUploaderConfig/GetCloudStorageUploaderServiceConfig",
+            () => Results.Text(Newtonsoft.Json.JsonConvert.SerializeObject(CloudSettings), "application/json"));
+        // The primary config service's zone settings (settings sync pulls them).
+        _configService.MapGet("/api/StroageZoneConfig", () =>
+        {
+            Interlocked.Increment(ref _zoneConfigRequests);
+            return Results.Json(new { });
+        });
+        // The zone web app's health endpoint, signed with the zone secret over its path and query.
+        _configService.MapGet("/healthstats.ashx", (HttpContext context) =>
+        {
+            var pathAndQuery = context.Request.Path.Value + context.Request.QueryString.Value;
+            var signed = pathAndQuery.Substring(0, pathAndQuery.IndexOf("&h=", StringComparison.Ordinal));
+            using var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(Servers.ZoneSecret));
+            var valid = Convert.ToBase64String(hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(signed))) == context.Request.Query["h"];
+            return Results.Json(valid ? new { error = false, value = "***ONLINE***" } : (object)new { error = true, errorMessage = "bad signature" });
+        });
+        _configService.StartAsync().GetAwaiter().GetResult();
+
+        Servers.WriteStorageCenter(StorageCenterSettings());
+#if !SCRATCH
+        _queueSite = new WebApplicationFactory<global::Program>();
+        _queueSite.UseKestrel(QueuePort);
+        _queueSite.StartServer();
+#endif
+        Queue = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{QueuePort}/") };
+
+        Servers.WaitFor(() =>
+        {
+            try { return Cloud.GetAsync($"http://127.0.0.1:{CloudPort}/").Result.IsSuccessStatusCode; }
+            catch (AggregateException) { return false; }
+        }, TimeSpan.FromSeconds(30), "the cloud-API stand-in did not start");
+    }
+
+    /// <summary>The storage-center settings that point at these servers.</summary>
+    public JObject StorageCenterSettings() => new()
+    {
+        ["QueueServiceUrl"] = $"http://127.0.0.1:{QueuePort}/rest/queue.aspx",
+        ["ConfigServiceUrl"] = ConfigServiceUrl,
+        ["PrimaryConfigServiceUrl"] = ConfigServiceUrl,
+        ["QueueSDKRestricted"] = true
+    };
+
+    public async Task<JObject> QueueCall(string op, params (string Key, string Value)[] form)
+    {
+        var text = await (await Queue.PostAsync("rest/queue.aspx?op=" + op + "&fmt=json",
+            new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Key, f.Value))))).Content.ReadAsStringAsync();
+        Assert.True(text.StartsWith('{'), op + ": " + text);
+        var reply = JObject.Parse(text);
+        Assert.False((bool)reply["error"]!, op + ": " + reply);
+        return reply;
+    }
+
+    public async Task<JObject> QueueGet(string query) => JObject.Parse(await Queue.GetStringAsync("rest/queue.aspx?" + query + "&fmt=json"));
+
+    public Task CreateQueue(string id, string name) => QueueCall("create", ("qid", id), ("name", name), ("operation", name));
+
+    public Task CreateItem(string queueId, string itemId, string operation, string itemBlob) => QueueCall("createqitem",
+        ("qid", queueId), ("itemID", itemId), ("Operation", operation), ("CreateTimeStamp", DateTime.UtcNow.Ticks.ToString()),
+        ("UserID", ""), ("ErrorCode", "0"), ("ErrorMsg", ""), ("ItemBlob", itemBlob));
+
+    public async Task<bool> ItemExists(string queueId, string itemId) =>
+        !(bool)(await QueueGet($"op=getqitem&qid={queueId}&itemID={itemId}"))["error"]!;
+
+    public void Dispose()
+    {
+        Queue.Dispose();
+        Cloud.Dispose();
+#if !SCRATCH
+        _queueSite.Dispose();
+#endif
+        _configService.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        _standIn.Kill(true);
+        _standIn.WaitForExit(10000);
+        _standIn.Dispose();
+    }
+}
+
+public static class BackendsExtensions
+{
+    /// <summary>A v3 API address signed for the test zone, as the client replacement signs it.</summary>
+    public static string Signed(this Backends _, string url)
+    {
+        url += (url.Contains('?') ? "&" : "?") + $"zoneid={Servers.ZoneId}&timestamp={DateTime.UtcNow.Ticks}";
+        using var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(Servers.ZoneSecret));
+        var signed = hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(new Uri(url).PathAndQuery));
+        return url + "&h=" + Uri.EscapeDataString(Convert.ToBase64String(signed));
+    }
+}
+
+public static class CloudFiles
+{
+    /// <summary>Uploads a file to the stand-in and deletes it again, which puts its stream on the zone's file-cleanup list.</summary>
+    public static async Task<string> DeletedCloudFile(this Backends backends, string name)
+    {
+        var api = $"http://127.0.0.1:{backends.CloudPort}/sf/v3";
+        var spec = JObject.Parse(await (await backends.Cloud.PostAsync(backends.Signed($"{api}/Items(fotop)/Upload2"),
+            new StringContent(new JObject { ["FileName"] = name }.ToString()))).Content.ReadAsStringAsync());
+        var saved = JArray.Parse(await (await backends.Cloud.PostAsync(backends.Signed((string)spec["ChunkUri"]!),
+            new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("old content")))).Content.ReadAsStringAsync());
+        var id = (string)saved[0]["Id"]!;
+        var item = JObject.Parse(await backends.Cloud.GetStringAsync(backends.Signed($"{api}/Items({id})")));
+        (await backends.Cloud.DeleteAsync(backends.Signed($"{api}/Items({id})"))).EnsureSuccessStatusCode();
+        return (string?)item["StreamID"] ?? id;
+    }
+}
+
+/// <summary>npm's azurite (blob service) on a free port of 127.0.0.1, with its well-known development account.</summary>
+public sealed class Azurite : IDisposable
+{
+    public const string Account = "devstoreaccount1";
+    public const string Key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
+    private readonly Process _process;
+
+    public Azurite()
+    {
+        var port = Servers.FreePort();
+        Endpoint = $"http://127.0.0.1:{port}/{Account}";
+        _process = Process.Start(new ProcessStartInfo("azurite-blob",
+            $"--blobHost 127.0.0.1 --blobPort {port} --location {Servers.Root}/azurite-{port} --silent --skipApiVersionCheck") { RedirectStandardOutput = true })!;
+        _process.OutputDataReceived += (_, _) => { };
+        _process.BeginOutputReadLine();
+        Servers.WaitFor(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } },
+            TimeSpan.FromSeconds(30), "azurite did not start");
+    }
+
+    public string Endpoint { get; }
+
+    public async Task<Azure.Storage.Blobs.BlobContainerClient> Container(string name)
+    {
+        var container = new Azure.Storage.Blobs.BlobContainerClient(new Uri($"{Endpoint}/{name}"), new Azure.Storage.StorageSharedKeyCredential(Account, Key));
+        await container.CreateIfNotExistsAsync();
+        return container;
+    }
+
+    public void Dispose()
+    {
+        _process.Kill(true);
+        _process.WaitForExit(10000);
+        _process.Dispose();
+    }
+}
