@@ -68,6 +68,38 @@ namespace MeldaRix.Api.Client.Tests
         }
 
         [Fact]
+        public async Task RedirectionAnswerIsFollowedOrRefusedAsTheChangeDomainHandlerDecides()
+        {
+            var following = _standIn.Client();
+            following.RegisterRequestExecutor(new MovedItemExecutor(following.Items.GetAlias(ItemAlias.Top)));
+            following.AddChangeDomainHandler((request, redirection) => EventHandlerResponse.Ignore);
+            following.AddChangeDomainHandler((request, redirection) => EventHandlerResponse.Redirect(redirection));
+            var refusing = _standIn.Client();
+            refusing.RegisterRequestExecutor(new MovedItemExecutor(refusing.Items.GetAlias(ItemAlias.Top)));
+            refusing.AddChangeDomainHandler((request, redirection) => EventHandlerResponse.Throw);
+
+            Item followed = await following.Items.Get(following.Items.GetAlias("moved")).ExecuteAsync();
+            var refused = await Assert.ThrowsAsync<ODataException>(() => refusing.Items.Get(refusing.Items.GetAlias("moved")).ExecuteAsync());
+
+            Assert.Equal(CloudApiStandIn.Store.RootId, followed.Id);
+            Assert.Equal(HttpStatusCode.Forbidden, refused.Code);
+        }
+
+        /// <summary>Answers Items(moved) with a Redirection to <c>target</c>; sends everything else on.</summary>
+        private sealed class MovedItemExecutor(Uri target) : Requests.Executors.IRequestExecutor
+        {
+            private readonly Requests.Executors.DefaultRequestExecutor _inner = new();
+
+            public HttpResponseMessage Send(HttpClient client, HttpRequestMessage request, HttpCompletionOption option, CancellationToken token) =>
+                SendAsync(client, request, option, token).GetAwaiter().GetResult();
+
+            public Task<HttpResponseMessage> SendAsync(HttpClient client, HttpRequestMessage request, HttpCompletionOption option, CancellationToken token) =>
+                request.RequestUri!.AbsolutePath.EndsWith("Items(moved)")
+                    ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { RequestMessage = request, Content = new StringContent($"{{\"odata.type\":\"MeldaRix.Api.Models.Redirection\",\"Uri\":\"{target}\"}}") })
+                    : _inner.SendAsync(client, request, option, token);
+        }
+
+        [Fact]
         public async Task WrongZoneSecretIsRefusedAsODataException()
         {
             var client = _standIn.Client(Convert.ToBase64String(new byte[32]));

@@ -78,8 +78,9 @@ public abstract class ScanRig : IDisposable
         _configService.StartAsync().GetAwaiter().GetResult();
 
         // The site runs as its Program starts it; it stays up until the test process ends.
-        var site = typeof(MeldaRix.StorageCenter.Web.StorageCenter.Controllers.QueueController).Assembly.EntryPoint!;
-        new Thread(() => site.Invoke(null, [new[] { "--urls", siteUrl }])) { IsBackground = true }.Start();
+        // (applicationName: the site's controllers are found in the application's own assembly, not the test host's).
+        var site = typeof(MeldaRix.StorageCenter.Web.StorageCenter.Controllers.QueueController).Assembly;
+        new Thread(() => site.EntryPoint!.Invoke(null, [new[] { "--urls", siteUrl, "--applicationName", site.GetName().Name! }])) { IsBackground = true }.Start();
         for (int i = 0; i < 100; i++)
         {
             try { Http.GetStringAsync(QueueServiceUrl + "?op=list&fmt=json").GetAwaiter().GetResult(); break; }
@@ -95,7 +96,7 @@ public abstract class ScanRig : IDisposable
     {
         var response = await Http.PostAsync(QueueServiceUrl + "?op=" + op + "&fmt=json",
             new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Key, f.Value))));
-        var text = await response.Content.ReadAsStringAsync(); if (text == "") throw new Exception("DIAG " + response.StatusCode + " " + op); return JObject.Parse(text);
+        return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
     public async Task<int> CountItems(string qid) =>
@@ -168,5 +169,7 @@ public abstract class ScanRig : IDisposable
             Process.Start("kill", pid.ToString())!.WaitForExit();
         }
         try { Directory.Delete(Root, true); } catch (IOException) { }
+        // Loggers of the programs still running in the process may create the logs folder again.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
     }
 }

@@ -41,7 +41,14 @@ srv_content_filtering.Profile dlp block score{Secret>5}
 srv_content_filtering.ProfileOption dlp AnyContentType on
 srv_content_filtering.ProfileAccess dlp localclients
 CONF
-if [ -f "$dir/c-icap.pid" ]; then kill "$(cat "$dir/c-icap.pid")" 2>/dev/null && sleep 1; rm -f "$dir/c-icap.pid"; fi
+# Stops the server a previous run started on this port (its pid file is here) and waits until the port is free.
+if [ -f "$dir/c-icap.pid" ]; then
+  pid=$(cat "$dir/c-icap.pid")
+  if kill "$pid" 2>/dev/null; then for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done; fi
+  rm -f "$dir/c-icap.pid"
+fi
+for _ in $(seq 25); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null || break; sleep 0.2; done
+if (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null; then echo "port $port is in use by another program" >&2; exit 1; fi
 c-icap -f "$dir/c-icap.conf"
 for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null && exit 0; sleep 0.2; done
 echo "c-icap did not start; see $dir/server.log" >&2; exit 1

@@ -23,6 +23,11 @@ namespace MeldaRix.Libraries.ScanService
         /// Maximum number of time a queue item is retried if failed.
         /// </summary>
         public int MaxQueueItemRetries { get; set; }
+
+        /// <summary>
+        /// The largest file the classification provider scans, in bytes (0: no limit); the provider applies it.
+        /// </summary>
+        public long MaxFileSizeBytes { get; set; }
     }
 
     public class FileData

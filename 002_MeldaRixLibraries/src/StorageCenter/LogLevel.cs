@@ -6,7 +6,14 @@ namespace MeldaRix.Libraries.StorageCenter
     public enum LogLevel
     {
         Normal,
-        High
+        High,
+        // Names the older services pass; the message type still decides the log level.
+        Error,
+        ERROR,
+        error,
+        Info,
+        DebugExtra,
+        debug
     }
 
     /// <summary>
@@ -18,6 +25,19 @@ namespace MeldaRix.Libraries.StorageCenter
         Warning,
         Error,
         FatalError,
-        Verbose
+        Verbose,
+        // Names the older services pass.
+        Informational,
+        ApplicationInformation,
+        AuditSecurity,
+        SecurityAuditFailure,
+        API,
+        DatabaseOperationError,
+        DatabaseOperationWarning,
+        DebugInfo,
+        DebugWarning,
+        EnterExit,
+        ErrorInfo,
+        Trace
     }
 }

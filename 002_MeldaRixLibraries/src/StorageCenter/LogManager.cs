@@ -38,10 +38,20 @@ namespace MeldaRix.Libraries.StorageCenter
                         _logger.LogCritical(message);
                         break;
                     case LogMessageType.Error:
+                    case LogMessageType.ErrorInfo:
+                    case LogMessageType.DatabaseOperationError:
+                    case LogMessageType.SecurityAuditFailure:
                         _logger.LogError(message);
                         break;
                     case LogMessageType.Warning:
+                    case LogMessageType.DatabaseOperationWarning:
+                    case LogMessageType.DebugWarning:
                         _logger.LogWarning(message);
+                        break;
+                    case LogMessageType.DebugInfo:
+                    case LogMessageType.EnterExit:
+                    case LogMessageType.Trace:
+                        _logger.LogDebug(message);
                         break;
                     case LogMessageType.Information:
                     // Unknown message types log at information level.

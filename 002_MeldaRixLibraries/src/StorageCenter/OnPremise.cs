@@ -37,6 +37,7 @@ namespace MeldaRix.Libraries.StorageCenter
     using MeldaRix.StorageCenter.Common.Security;
     using MeldaRix.StorageCenter.Common.Utilities;
     using SzcJsonConverter = MeldaRix.Libraries.Common.SafeJsonConverter;
+    using MeldaRix.Libraries.RegistryUtils;
 
     public static class OnPremise
     {
@@ -772,6 +773,23 @@ namespace MeldaRix.Libraries.StorageCenter
         /// Blocks on the async call. Any exception, including one wrapped by .Result, is reported
         /// as FailedConnect.
         /// </summary>
+        /// <summary>
+        /// Checks the MeldaRix API as IsMeldaRixReachable() does and records the outcome (an SFConnectStatus text) in the
+        /// registry value statusValueName; after a successful check, also the time in its "SFConnectLastSent" companion
+        /// (DeleteSvcStatus -> DeleteSvcSFConnectLastSent, see SFConnectSvcType).
+        /// </summary>
+        public static CallResult<string> IsMeldaRixReachable(string statusValueName)
+        {
+            var result = IsMeldaRixReachable();
+            setRegistryValue(statusValueName, result.IsSuccess ? result.Result : result.FailureMessage);
+            if (result.IsSuccess && statusValueName.EndsWith("Status", StringComparison.Ordinal))
+            {
+                setRegistryValue(statusValueName.Substring(0, statusValueName.Length - "Status".Length) + "SFConnectLastSent",
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            }
+            return result;
+        }
+
         public static CallResult<string> IsMeldaRixReachable()
         {
             using (_logger.LogBeginScope("IsMeldaRixReachable"))
@@ -1893,6 +1911,28 @@ namespace MeldaRix.Libraries.StorageCenter
             return true;
         }
 
+        /// <summary>
+        /// The old generation's state and status values live under this key (the one 009's
+        /// StorageLocationSecurityPolicy reads); under Mono, in Mono's own registry.
+        /// </summary>
+        private const string StorageCenterRegistryKey = @"SOFTWARE\MeldaRix\StorageCenter";
+
+        /// <summary>
+        /// A value of the storage center key as text; defaultValue when the key or the value is absent.
+        /// </summary>
+        public static string getRegistryValue(string valueName, string defaultValue = "")
+        {
+            return new RegistryUtil().GetValue(StorageCenterRegistryKey, valueName, defaultValue);
+        }
+
+        /// <summary>
+        /// Writes a text value to the storage center key, creating the key when it is absent; false when it cannot.
+        /// </summary>
+        public static bool setRegistryValue(string valueName, string value)
+        {
+            return new RegistryUtil().SetValue(StorageCenterRegistryKey, valueName, value ?? string.Empty);
+        }
+
         public static bool IsProxyConfigured()        
         {
             bool isProxyConfigured = V6Config.Get<StorageCenterOptions>().Proxy.IsEnabled;
@@ -1903,6 +1943,11 @@ namespace MeldaRix.Libraries.StorageCenter
         public static IWebProxy GetProxyObject()
         {
             return _proxyServiceHelpers.GetProxyObject();
+        }
+
+        public static IWebProxy GetProxyObject(bool fromCache)
+        {
+            return GetProxyObject();
         }
 
         /// <summary>

@@ -22,6 +22,9 @@ namespace MeldaRix.Libraries.StorageCenter
 			public string StorageLocation { get; set; }
 			public string StorageUserName { get; set; }
 			public string StorageTempData { get; set; }
+			public string ZoneID { get; set; }
+			public string InstallDir { get; set; }
+			public string StorageCenterUrl { get; set; }
 		}
 
 		public class Queue
@@ -367,7 +370,10 @@ namespace MeldaRix.Libraries.StorageCenter
                 StorageTempData = string.IsNullOrEmpty(szcp.StorageTempData) ? string.Empty : OnPremise.DecryptKeyAES(szcp.StorageTempData, passPhrase, true),
                 StorageUserName = szcp.StorageUserName,
                 TempData1 = passPhrase,
-                StorageCenterID = V6Config.Get<StorageCenterOptions>().StorageCenterId
+                StorageCenterID = V6Config.Get<StorageCenterOptions>().StorageCenterId,
+                ZoneID = szcp.ZoneID,
+                StorageCenterUrl = V6Config.Get<StorageCenterOptions>().StorageCenterUrl,
+                InstallDir = AppDomain.CurrentDomain.BaseDirectory
             };
 
             (bool isValid, string keyName) = ValidateScConfig(SCConfig);

@@ -26,9 +26,22 @@ namespace MeldaRix.Api.Client
     /// <summary>Called when the API answers that the account lives on another domain.</summary>
     public delegate EventHandlerResponse ChangeDomainCallback(HttpRequestMessage requestMessage, Redirection redirect);
 
+    /// <summary>What a change-domain handler decides about a redirection the API answered.</summary>
     public class EventHandlerResponse
     {
+        /// <summary>This handler has no say; the next one is asked (and, if none decides, the answer is read as it is).</summary>
         public static readonly EventHandlerResponse Ignore = new EventHandlerResponse();
+
+        /// <summary>The request fails: the client throws instead of following the redirection.</summary>
+        public static readonly EventHandlerResponse Throw = new EventHandlerResponse();
+
+        /// <summary>The client follows the redirection (the request is sent again to its Uri).</summary>
+        public static EventHandlerResponse Redirect(Redirection redirection)
+        {
+            return new EventHandlerResponse { Redirection = redirection };
+        }
+
+        public Redirection Redirection { get; private set; }
     }
 
     public interface IMeldaRixClient
@@ -149,38 +162,80 @@ namespace MeldaRix.Api.Client
             Converters = { new ODataTypeConverter(), new Newtonsoft.Json.Converters.StringEnumConverter() }
         };
 
-        /// <summary>Sends a query and parses its answer; an error status becomes an ODataException.</summary>
+        /// <summary>
+        /// Sends a query and parses its answer; an error status becomes an ODataException. An answer that
+        /// is a Redirection (the account lives on another domain) goes to the change-domain handlers in
+        /// the order they were added: the first that does not answer Ignore decides whether the request
+        /// fails (Throw) or is sent again to the redirection's Uri (Redirect).
+        /// </summary>
         internal async Task<T> SendAsync<T>(Query<T> query, CancellationToken token) where T : class
         {
             Uri uri = query.BuildUri();
-            HttpContent content = null;
-            if (query.Body is Stream bodyStream)
+            for (int hop = 0; ; hop++)
             {
-                content = new StreamContent(bodyStream);
-            }
-            else if (query.Body != null)
-            {
-                content = new StringContent(JsonConvert.SerializeObject(query.Body, JsonSettings), Encoding.UTF8, "application/json");
-            }
-
-            HttpResponseMessage response = await SendRawAsync(query.Method, uri, content, query.Headers, typeof(T) == typeof(Stream), token).ConfigureAwait(false);
-            if (typeof(T) == typeof(Stream))
-            {
-                return (T)(object)await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-            }
-
-            using (response)
-            {
-                string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                if (string.IsNullOrWhiteSpace(body) || typeof(T) == typeof(object))
+                HttpContent content = null;
+                if (query.Body is Stream bodyStream)
                 {
-                    return null;
+                    content = new StreamContent(bodyStream);
                 }
-                if (typeof(T) == typeof(string))
+                else if (query.Body != null)
                 {
-                    return (T)(object)body;
+                    content = new StringContent(JsonConvert.SerializeObject(query.Body, JsonSettings), Encoding.UTF8, "application/json");
                 }
-                return JsonConvert.DeserializeObject<T>(body, JsonSettings);
+
+                HttpResponseMessage response = await SendRawAsync(query.Method, uri, content, query.Headers, typeof(T) == typeof(Stream), token).ConfigureAwait(false);
+                if (typeof(T) == typeof(Stream))
+                {
+                    return (T)(object)await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+                }
+
+                using (response)
+                {
+                    string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    if (string.IsNullOrWhiteSpace(body))
+                    {
+                        return null;
+                    }
+                    Redirection redirection = typeof(T).IsAssignableFrom(typeof(Redirection)) ? null : ReadRedirection(body);
+                    if (redirection != null && _changeDomainHandlers.Count > 0)
+                    {
+                        EventHandlerResponse decision = _changeDomainHandlers.Select(h => h(response.RequestMessage, redirection) ?? EventHandlerResponse.Ignore)
+                            .FirstOrDefault(d => d != EventHandlerResponse.Ignore);
+                        if (decision == EventHandlerResponse.Throw || (decision != null && hop >= 5))
+                        {
+                            throw new ODataException(HttpStatusCode.Forbidden, "The request was redirected to " + redirection.Uri + ", which the client does not follow.");
+                        }
+                        if (decision?.Redirection?.Uri != null)
+                        {
+                            uri = decision.Redirection.Uri;
+                            continue;
+                        }
+                    }
+                    if (typeof(T) == typeof(object))
+                    {
+                        return null;
+                    }
+                    if (typeof(T) == typeof(string))
+                    {
+                        return (T)(object)body;
+                    }
+                    return JsonConvert.DeserializeObject<T>(body, JsonSettings);
+                }
+            }
+        }
+
+        /// <summary>The answer as a Redirection when its "odata.type" names one; null otherwise.</summary>
+        private static Redirection ReadRedirection(string body)
+        {
+            try
+            {
+                JObject json = JObject.Parse(body);
+                string type = (string)json["odata.type"];
+                return type != null && type.EndsWith(".Redirection", StringComparison.Ordinal) ? json.ToObject<Redirection>(JsonSerializer.Create(JsonSettings)) : null;
+            }
+            catch (JsonException)
+            {
+                return null;
             }
         }
 
