@@ -8,7 +8,6 @@ using System.Net;
 using System.Net.Security;
 using System.Xml;
 using MeldaRix.Libraries.Common;
-using MeldaRix.Libraries.ConfigService.Auth;
 using MeldaRix.Libraries.StorageCenter;
 
 namespace SfConfig
@@ -394,7 +393,7 @@ namespace SfConfig
                 return result;
             }
 
-            MeldaRix.Libraries.ConfigService.Models.StorageCenterConfig storagecenterConfig = new MeldaRix.Libraries.ConfigService.Models.StorageCenterConfig();
+            MeldaRix.StorageCenter.Common.Configuration.StorageCenterConfig storagecenterConfig = new MeldaRix.StorageCenter.Common.Configuration.StorageCenterConfig();
             // General Config
             storagecenterConfig.CIFSEnabled = "true";
             storagecenterConfig.SPEnabled = "true";
@@ -402,11 +401,11 @@ namespace SfConfig
 
             string basePath = OnPremise.getRegistryValue("InstallDir", null);
 
-            result = ConfigServiceHelpers.UpdateConfigUsingCS(storagecenterConfig, basePath);
+            result = ConfigServiceHelpers.UpdateConfigUsingCS(storagecenterConfig);
             // Connector Config
             if (result)
             {
-                MeldaRix.Libraries.ConfigService.Models.ConnectorsConfig connectorConfig = new MeldaRix.Libraries.ConfigService.Models.ConnectorsConfig();
+                MeldaRix.StorageCenter.Common.Configuration.ConnectorsConfig connectorConfig = new MeldaRix.StorageCenter.Common.Configuration.ConnectorsConfig();
                 // "*" with an empty blacklist allows every path.
                 connectorConfig.WhiteList = "*";
                 connectorConfig.BlackList = string.Empty;
@@ -424,7 +423,7 @@ namespace SfConfig
         public bool CreateCIFSConnector()
         {
             bool result = false;
-            MeldaRix.Libraries.ConfigService.Models.CIFSConfig cifsConfig = new MeldaRix.Libraries.ConfigService.Models.CIFSConfig();
+            MeldaRix.StorageCenter.Common.Configuration.CIFSConfig cifsConfig = new MeldaRix.StorageCenter.Common.Configuration.CIFSConfig();
             string cifsEncryptionKey = OnPremise.CreateEncryptionKey();
             if (string.IsNullOrEmpty(cifsEncryptionKey))
             {
@@ -469,7 +468,7 @@ namespace SfConfig
         public bool CreateSPConnector()
         {
             bool result = false;
-            MeldaRix.Libraries.ConfigService.Models.SharePointConfig spConfig = new MeldaRix.Libraries.ConfigService.Models.SharePointConfig();
+            MeldaRix.StorageCenter.Common.Configuration.SharePointConfig spConfig = new MeldaRix.StorageCenter.Common.Configuration.SharePointConfig();
             string spEncryptionKey = OnPremise.CreateEncryptionKey();
             if (string.IsNullOrEmpty(spEncryptionKey))
             {
