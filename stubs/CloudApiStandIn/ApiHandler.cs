@@ -12,10 +12,14 @@ namespace CloudApiStandIn
     {
         private static readonly Regex PathPattern = new Regex(@"^/sf/v3/(?<entity>\w+)(\((?<id>[^)]*)\))?(/(?<nav>\w+))?(/(?<nav2>[\w-]+))?/?$", RegexOptions.IgnoreCase);
         private readonly Store _store;
+        private readonly string _linkScheme;
 
-        public ApiHandler(Store store)
+        /// <param name="linkScheme">Scheme of the links the WOPI bootstrapper hands out; the request's own
+        /// scheme when null (set it to https when a TLS front ends the connection).</param>
+        public ApiHandler(Store store, string linkScheme = null)
         {
             _store = store;
+            _linkScheme = linkScheme;
         }
 
         public async Task HandleAsync(HttpContext context)
@@ -168,7 +172,7 @@ namespace CloudApiStandIn
                 case ("filelock", "GET"):
                     if (stored.Lock == null)
                     {
-                        await Http.Error(c, HttpStatusCode.NotFound, "The item is not locked");
+                        await Http.Error(c, HttpStatusCode.NotFound, "FileLock not found");
                         return;
                     }
                     await Http.Json(c, stored.Lock);
@@ -254,6 +258,7 @@ namespace CloudApiStandIn
         {
             Item item = Copy(stored.Item);
             item.url = new Uri($"{r.Context.Request.Scheme}://{r.Context.Request.Host}/sf/v3/Items({item.Id})");
+            item.Path = PathOf(stored);
             if (item is Folder folder)
             {
                 folder.Children = expand && r.Expands("Children") ? _store.ChildrenOf(stored.Item.Id).Select(ch => Present(ch, r, false)).ToList() : null;
@@ -271,6 +276,17 @@ namespace CloudApiStandIn
                 item.Zone = new Zone { Id = r.Zone.Id, ZoneType = ZoneType.Zone };
             }
             return item;
+        }
+
+        /// <summary>"/root" followed by the ids of the item's folders, root first, ending with its parent.</summary>
+        private string PathOf(StoredItem stored)
+        {
+            var ids = new List<string>();
+            for (string p = stored.ParentId; p != null && _store.Items.TryGetValue(p, out StoredItem parent) && !ids.Contains(p); p = parent.ParentId)
+            {
+                ids.Insert(0, p);
+            }
+            return "/root" + string.Concat(ids.Select(id => "/" + id));
         }
 
         private static T Copy<T>(T value)
@@ -683,6 +699,7 @@ namespace CloudApiStandIn
                 shareId = shareId.StartsWith("d-", StringComparison.OrdinalIgnoreCase) ? shareId.Substring(2) : shareId;
                 wanted = _store.Shares.TryGetValue(shareId, out Share share) ? share.Items?.FirstOrDefault()?.Id ?? wanted : wanted;
             }
+            wanted = wanted == null ? null : _store.Resolve(wanted);
             StoredItem stored = wanted == null ? null : _store.Items.Values.FirstOrDefault(i =>
                 string.Equals(i.Item.Id, wanted, StringComparison.OrdinalIgnoreCase) || string.Equals(i.Item.StreamID, wanted, StringComparison.OrdinalIgnoreCase));
             if (wanted != null && stored == null)
@@ -692,7 +709,7 @@ namespace CloudApiStandIn
             }
 
             string userId = r.UserId;
-            string baseUrl = $"{c.Request.Scheme}://{c.Request.Host}";
+            string baseUrl = $"{_linkScheme ?? c.Request.Scheme}://{c.Request.Host}";
             var result = new JObject
             {
                 ["BootStrapAccessTokenInfo"] = new JObject
@@ -728,6 +745,8 @@ namespace CloudApiStandIn
                 result["SFDownloadUrl"] = download;
                 result["SFItemStreamId"] = stored.Item.StreamID ?? stored.Item.Id;
                 result["ItemName"] = stored.Item.Name;
+                // The WOPI server the item is opened with: the endpoint in the item's own properties.
+                result["WopiEndpoint"] = stored.Item.ExtensionData.TryGetValue("Properties", out JToken properties) && properties is JObject bag ? (string)bag["WopiEndpoint"] : null;
                 result["BaseFileInfo"] = new JObject
                 {
                     ["FileId"] = stored.Item.Id,

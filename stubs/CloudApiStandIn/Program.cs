@@ -11,7 +11,8 @@
 // AdminPassword, AdminRoles (comma-separated; default AdminZones,AdminCanAdministerCustomerAccount), Users
 // (comma-separated e-mail addresses to create at start), AccountPreferences:<Name> (e.g.
 // AccountPreferences:EnableStorageZoneConnectors=true), DownloadScheme (scheme of
-// the file.aspx content links; the request's own when unset, https behind a TLS front).
+// the file.aspx content links and of the WOPI bootstrapper's links; the request's own when unset, https
+// behind a TLS front).
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -59,7 +60,7 @@ namespace CloudApiStandIn
                 store.AccountPreferences[preference.Key] = preference.Value;
             }
 
-            var api = new ApiHandler(store);
+            var api = new ApiHandler(store, app.Configuration["StandIn:DownloadScheme"]);
             var rest = new RestHandler(store, adminUser, adminPassword, app.Configuration["StandIn:DownloadScheme"]);
 
             app.Use(async (context, next) =>

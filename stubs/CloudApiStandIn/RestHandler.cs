@@ -155,7 +155,6 @@ namespace CloudApiStandIn
                 await Text(context, "ERROR: parent folder not found", HttpStatusCode.NotFound);
                 return;
             }
-            bool overwrite = string.Equals(metadata.GetValueOrDefault("overwrite"), "true", StringComparison.OrdinalIgnoreCase);
 
             var ack = new XmlDocument();
             XmlElement ackRoot = ack.CreateElement("UploadAcknowledgement");
@@ -170,12 +169,8 @@ namespace CloudApiStandIn
             {
                 string name = file.GetAttribute("Filename");
                 long.TryParse(file.GetAttribute("Size"), out long size);
-                StoredItem existing = _store.ChildrenOf(parentId).FirstOrDefault(i => string.Equals(i.Item.Name, name, StringComparison.OrdinalIgnoreCase));
-                if (existing != null && overwrite)
-                {
-                    _store.Items.TryRemove(existing.Item.Id, out _);
-                }
-                else if (existing != null)
+                // The copy never overwrites (it sends overwrite=false): a taken name gets " (1)".
+                if (_store.ChildrenOf(parentId).Any(i => string.Equals(i.Item.Name, name, StringComparison.OrdinalIgnoreCase)))
                 {
                     name = Path.GetFileNameWithoutExtension(name) + " (1)" + Path.GetExtension(name);
                 }

@@ -1,7 +1,4 @@
-using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Libraries.StorageCenter.PathSelection;
-using MeldaRix.StorageCenter.Common.Configuration;
-using MeldaRix.StorageCenter.Common.Infrastructure;
 using Newtonsoft.Json.Linq;
 
 namespace MeldaRix.StorageCenter.Tests;
@@ -26,12 +23,6 @@ public class FileDeleteJobsTests
         Servers.Write("file-delete-service.state.json", state ?? new JObject());
     }
 
-    private static string LogText() => string.Concat(Directory.GetFiles(CommonAppFolders.LogsFolder, "*.log").Select(f =>
-    {
-        using var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-        return reader.ReadToEnd();
-    }));
-
     /// <summary>The cache file that the site keeps for a cloud path, where the worker looks for it.</summary>
     private static string CacheFile(string sfPath)
     {
@@ -43,27 +34,35 @@ public class FileDeleteJobsTests
     }
 
     [Fact]
-    public void DiskSpaceCleanup_BelowTheThreshold_ReachesTheCacheCleanup_WhichTheStorageLocationPolicyRefusesOffWindows()
+    public async Task DiskSpaceCleanup_BelowTheThreshold_DeletesOldCacheFilesThatTheCloudHolds()
     {
-        Servers.WriteStorageCenter(new JObject { ["StorageProvider"] = "WindowsAzure" });
-        EnableOnly("disk-space-threshold-cleanup-task", new JObject { ["DiskSpaceDropoutThreshold"] = 1e9, ["CacheCleanupFileThresholdPeriodUnexpected"] = "00:00:00" });
-        var cached = CacheFile(@"\azure\bk1\fi0000disk");
-        File.SetLastWriteTime(cached, DateTime.Now.AddDays(-10));
+        using var backends = new Backends(settings: _ => new JObject { ["StorageProvider"] = "WindowsAzure" });
+        var container = await Azurite.Shared.Container();
+        backends.CloudSettings = Azurite.Shared.Settings();
+        EnableOnly("disk-space-threshold-cleanup-task", new JObject { ["DiskSpaceDropoutThreshold"] = 1e9, ["CacheCleanupFileThresholdPeriodUnexpected"] = "1.00:00:00" });
+        var inCloud = CacheFile(@"\azure\bk1\fi0000incloud");
+        var onlyHere = CacheFile(@"\azure\bk1\fi0000onlyhere");
+        var recent = CacheFile(@"\azure\bk1\fi0000recent");
+        foreach (var old in new[] { inCloud, onlyHere })
+        {
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-10));
+        }
+        await container.UploadBlobAsync("bk1/fi0000incloud", BinaryData.FromString("cloud copy"));
+        await container.UploadBlobAsync("bk1/fi0000recent", BinaryData.FromString("cloud copy"));
 
         using (Servers.RunWorker(FileDeleteService.Program.Main))
         {
-            Servers.WaitFor(() => LogText().Contains("Threshold reached, triggering cleanup") && LogText().Contains("persistent-storage cleanup is blocked"),
-                TimeSpan.FromSeconds(30), "the cleanup was not triggered and refused");
+            Servers.WaitFor(() => !File.Exists(inCloud), TimeSpan.FromSeconds(30), "the cached copy was not cleaned up");
         }
 
-        Assert.True(File.Exists(cached));
+        Assert.True(File.Exists(onlyHere));
+        Assert.True(File.Exists(recent));
     }
 
     [Fact]
-    public async Task Processor_DeletesEachQueuedFileFromLocalStorage_AndRemovesItsItem()
+    public async Task Processor_DeletesEachQueuedFileFromLocalStorage_RemovesItsItem_AndClearsOldTempFiles()
     {
         using var backends = new Backends();
-        Servers.WriteStorageCenter(backends.StorageCenterSettings());
         EnableOnly("delete-queue-processor-task", new JObject { ["BatchSize"] = 10 });
         await backends.CreateQueue(DeleteQueue, "delete");
         var first = CacheFile(@"\s3\bk3\fi0000first");
@@ -71,56 +70,61 @@ public class FileDeleteJobsTests
         var kept = CacheFile(@"\s3\bk3\fi0000kept");
         await backends.CreateItem(DeleteQueue, "d1", "delete", @"filepath=\s3\bk3\fi0000first|");
         await backends.CreateItem(DeleteQueue, "d2", "delete", @"filepath=\s3\bk3\fi0000second|");
+        // Download tokens are temp files, cleared after 18 hours.
+        var tokens = Directory.CreateDirectory(Path.Combine(Servers.Storage, "tokens")).FullName;
+        File.WriteAllText(Path.Combine(tokens, "old.token"), "t");
+        File.SetLastWriteTime(Path.Combine(tokens, "old.token"), DateTime.Now.AddDays(-2));
+        File.WriteAllText(Path.Combine(tokens, "new.token"), "t");
 
         using (Servers.RunWorker(FileDeleteService.Program.Main))
         {
-            Servers.WaitFor(() => !backends.ItemExists(DeleteQueue, "d1").Result && !backends.ItemExists(DeleteQueue, "d2").Result,
-                TimeSpan.FromSeconds(30), "the delete items were not removed");
+            Servers.WaitFor(() => !backends.ItemExists(DeleteQueue, "d1").Result && !backends.ItemExists(DeleteQueue, "d2").Result
+                    && !File.Exists(Path.Combine(tokens, "old.token")),
+                TimeSpan.FromSeconds(30), "the delete items were not removed and the temp folders not cleared");
         }
 
         Assert.False(File.Exists(first));
         Assert.False(File.Exists(second));
         Assert.True(File.Exists(kept));
+        Assert.True(File.Exists(Path.Combine(tokens, "new.token")));
+        // Each task stamps its state when it runs; the switched-off producer never did.
+        var state = Servers.Read("file-delete-service.state.json");
+        Assert.NotNull(state["state.delete-queue-processor-task"]?["LastRunTime"]);
+        Assert.Null(state["state.delete-queue-producer-task"]?["LastRunTime"]);
     }
 
     [Fact]
-    public async Task Producer_PagesTheCloudsCleanupList_IntoTheDeleteQueue()
+    public async Task Producer_PagesTheCloudsCleanupList_IntoTheDeleteQueue_AndClearsIt()
     {
-        using var backends = new Backends();
-        var settings = backends.StorageCenterSettings();
-        settings["MeldaRixUrl"] = $"http://127.0.0.1:{backends.CloudPort}/";
-        Servers.WriteStorageCenter(settings);
+        using var backends = new Backends(settings: b => new JObject { ["MeldaRixUrl"] = $"http://127.0.0.1:{b.CloudPort}/" });
         EnableOnly("delete-queue-producer-task",
             new JObject { ["PopulateQueueOnAllNodes"] = true, ["TopLimitItemsPerRequest"] = 100, ["RetrieveInterval"] = "1.00:00:00", ["HttpRequestTimeout"] = 10000 },
             new JObject { ["state.delete-queue-producer-task"] = new JObject { ["StartDate"] = DateTime.Now.AddHours(-1) } });
         await backends.CreateQueue(DeleteQueue, "delete");
         var streamId = await backends.DeletedCloudFile("old.txt");
 
+        var cleanupList = $"http://127.0.0.1:{backends.CloudPort}/queue.aspx?op=list&id=filecleanup&fmt=json";
+        Assert.NotEmpty((JArray)JObject.Parse(await backends.Cloud.GetStringAsync(backends.Signed(cleanupList)))["value"]!);
+
         using (Servers.RunWorker(FileDeleteService.Program.Main))
         {
-            Servers.WaitFor(() => ((JArray)backends.QueueGet($"op=getqitems&qid={DeleteQueue}").Result["value"]!).Count > 0,
-                TimeSpan.FromSeconds(30), "nothing reached the delete queue");
+            // The window is acknowledged (op=clear) once its entries are queued.
+            Servers.WaitFor(() => ((JArray)backends.QueueGet($"op=getqitems&qid={DeleteQueue}").Result["value"]!).Count > 0
+                    && !((JArray)JObject.Parse(backends.Cloud.GetStringAsync(backends.Signed(cleanupList)).Result)["value"]!).Any(),
+                TimeSpan.FromSeconds(30), "the cleanup list was not queued and cleared");
         }
 
         var item = ((JArray)(await backends.QueueGet($"op=getqitems&qid={DeleteQueue}"))["value"]!).First();
         Assert.Contains("filepath=" + streamId, (string)item["DataBlob"]!);
-        [Fact]
+    }
+
+    [Fact]
     public async Task Processor_InAZoneThatKeepsFilesInTheCloud_DeletesTheBlobToo()
     {
-        using var backends = new Backends();
-        using var azurite = new Azurite();
-        var container = await azurite.Container("delete-azure");
+        using var backends = new Backends(settings: _ => new JObject { ["StorageProvider"] = "WindowsAzure" });
+        var container = await Azurite.Shared.Container();
         await container.UploadBlobAsync("fi0000cloud", BinaryData.FromString("cloud copy"));
-        backends.CloudSettings = new CloudStorageUploaderConfig
-        {
-            AzureAccountName = Azurite.Account,
-            AzureSecretKey = OnPremise.EncryptKeyAES(Azurite.Key, Servers.PassPhrase),
-            AzureContainerName = OnPremise.EncryptKeyAES("delete-azure", Servers.PassPhrase),
-            AzureEndpointSuffix = azurite.Endpoint
-        };
-        var settings = backends.StorageCenterSettings();
-        settings["StorageProvider"] = "WindowsAzure";
-        Servers.WriteStorageCenter(settings);
+        backends.CloudSettings = Azurite.Shared.Settings();
         EnableOnly("delete-queue-processor-task", new JObject { ["BatchSize"] = 10 });
         await backends.CreateQueue(DeleteQueue, "delete");
         var local = CacheFile(@"\azure\bk3\fi0000cloud");
@@ -134,5 +138,4 @@ public class FileDeleteJobsTests
         Assert.False(File.Exists(local));
         Assert.False((await container.GetBlobClient("fi0000cloud").ExistsAsync()).Value);
     }
-}
 }

@@ -58,11 +58,12 @@ public class ManagementJobsTests
     [Fact]
     public async Task FileRecovery_NotifiesTheCloudOfFinishedRecoveries_AndRemovesOnlyThoseItems()
     {
-        using var backends = new Backends();
-        using var front = new TlsFront(backends.CloudPort);
-        var settings = backends.StorageCenterSettings();
-        settings["Proxy"] = new JObject { ["IsEnabled"] = true, ["Address"] = "127.0.0.1", ["Port"] = front.Port, ["BypassOnLocal"] = false };
-        Servers.WriteStorageCenter(settings);
+        var cloudPort = Servers.FreePort();
+        using var front = new TlsFront(cloudPort);
+        using var backends = new Backends(cloudPort, _ => new JObject
+        {
+            ["Proxy"] = new JObject { ["IsEnabled"] = true, ["Address"] = "127.0.0.1", ["Port"] = front.Port, ["BypassOnLocal"] = false }
+        });
         EnableOnly("file-recovery-task");
         ServicePointManager.ServerCertificateValidationCallback = (_, certificate, _, _) =>
             certificate != null && certificate.GetCertHashString() == front.Certificate.GetCertHashString();
@@ -73,6 +74,7 @@ public class ManagementJobsTests
             await backends.CreateItem(queue, "done", "recovery", $"recovered=1|subdomain=acme.meldarix.test|opid=op1|zoneid={Servers.ZoneId}|");
             await backends.CreateItem(queue, "failed", "recovery", $"recovered=-1|subdomain=acme.meldarix.test|opid=op2|zoneid={Servers.ZoneId}|reason=gone|");
             await backends.CreateItem(queue, "pending", "recovery", $"recovered=0|subdomain=acme.meldarix.test|opid=op3|zoneid={Servers.ZoneId}|");
+            await backends.CreateItem(queue, "garbled", "recovery", $"recovered=x|subdomain=acme.meldarix.test|opid=op4|zoneid={Servers.ZoneId}|");
 
             using (Servers.RunWorker(ManagementService.Program.Main))
             {
@@ -80,7 +82,9 @@ public class ManagementJobsTests
                     TimeSpan.FromSeconds(30), "the finished recoveries were not removed");
             }
 
+            // Only 1 and -1 are final; anything else, even an unreadable value, stays queued for a later run.
             Assert.True(await backends.ItemExists(queue, "pending"));
+            Assert.True(await backends.ItemExists(queue, "garbled"));
             var events = JArray.Parse(await backends.Cloud.GetStringAsync(backends.Signed($"http://127.0.0.1:{backends.CloudPort}/sf/v3/EventPipeline")));
             var notices = events.Where(e => (string?)e["Op"] == "recoverycomplete").ToList();
             Assert.Contains(notices, e => (string?)e["OpId"] == "op1" && (string?)e["Error"] == null);
@@ -94,14 +98,14 @@ public class ManagementJobsTests
     [Fact]
     public async Task Monitoring_ChecksConfigurationZoneHealthAndCloudReach_SendsTheHeartbeat_AndReachesTheStorage()
     {
-        using var backends = new Backends();
-        var settings = backends.StorageCenterSettings();
-        settings["MeldaRixUrl"] = $"http://127.0.0.1:{backends.CloudPort}/";
-        settings["StorageCenterUrl"] = backends.ConfigServiceUrl;
-        settings["StorageUserName"] = "storeuser";
-        settings["StorageTempData"] = "store-password".ProtectBase64();
-        settings["IsEnabled"] = true;
-        Servers.WriteStorageCenter(settings);
+        using var backends = new Backends(settings: b => new JObject
+        {
+            ["MeldaRixUrl"] = $"http://127.0.0.1:{b.CloudPort}/",
+            ["StorageCenterUrl"] = b.ConfigServiceUrl,
+            ["StorageUserName"] = "storeuser",
+            ["StorageTempData"] = "store-password".ProtectBase64(),
+            ["IsEnabled"] = true
+        });
         EnableOnly("monitoring-task");
         var api = $"http://127.0.0.1:{backends.CloudPort}/sf/v3";
         (await backends.Cloud.PostAsync(backends.Signed($"{api}/StorageCenters"), new StringContent(new JObject { ["Id"] = "sctest" }.ToString()))).EnsureSuccessStatusCode();
@@ -128,10 +132,7 @@ public class ManagementJobsTests
     [Fact]
     public void SettingsSync_PullsTheZoneSettingsFromThePrimaryConfigService()
     {
-        using var backends = new Backends();
-        var settings = backends.StorageCenterSettings();
-        settings["ConfigServiceUrl"] = "http://127.0.0.1:9/";
-        Servers.WriteStorageCenter(settings);
+        using var backends = new Backends(settings: _ => new JObject { ["ConfigServiceUrl"] = "http://127.0.0.1:9/" });
         Servers.Write("configuration-service.settings.json", new JObject { ["configuration-service"] = new JObject { ["RequestToPrimaryTimeout"] = "00:00:30" } });
         EnableOnly("settings-sync-task");
 

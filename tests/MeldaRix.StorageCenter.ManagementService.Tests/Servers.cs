@@ -44,6 +44,12 @@ public static class Servers
         Directory.CreateDirectory(Configs);
         Directory.CreateDirectory(CommonAppFolders.LogsFolder);
         Directory.CreateDirectory(Path.Combine(Storage, "Queue"));
+        // The library's static settings proxy reads the files once it is first used, so they exist from the start.
+        WriteStorageCenter();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        };
     }
 
     public static int FreePort()
@@ -91,6 +97,8 @@ public static class Servers
     /// <summary>Runs a worker's Program.Main until the returned handle is disposed.</summary>
     public static IDisposable RunWorker(Action<string[]> main)
     {
+        // The library's static settings proxy; the queue service site in this process reads through it as well.
+        var previous = V6Config.ServiceProvider;
         V6Config.SetServiceProvider(null!);
         var thread = new Thread(() => main(Array.Empty<string>())) { IsBackground = true };
         thread.Start();
@@ -100,8 +108,8 @@ public static class Servers
         {
             lifetime.StopApplication();
             thread.Join(TimeSpan.FromSeconds(30));
-            // Static helpers of the library resolve through V6Config; the stopped host's provider is disposed.
-            V6Config.SetServiceProvider(null!);
+            // The stopped host's provider is disposed: hand the proxy back.
+            V6Config.SetServiceProvider(previous);
         });
     }
 
@@ -111,7 +119,7 @@ public static class Servers
     }
 }
 
-/// <summary>The queue service, the cloud-API stand-in and the config-service stand-in, started for one test class.</summary>
+/// <summary>The queue service, the cloud-API stand-in and the config-service stand-in, started for one test.</summary>
 public sealed class Backends : IDisposable
 {
     public int CloudPort { get; } = Servers.FreePort();
@@ -128,60 +136,72 @@ public sealed class Backends : IDisposable
 
     /// <summary>The cloud storage settings the config service hands out (secrets AES-encrypted with the pass phrase).</summary>
     public MeldaRix.StorageCenter.Common.Configuration.CloudStorageUploaderConfig CloudSettings { get; set; } = new();
-#if !SCRATCH
     private readonly WebApplicationFactory<global::Program> _queueSite;
-#endif
 
-    public Backends()
+    /// <param name="cloudPort">The stand-in's port, when the test needs it before the servers start (0: any free port).</param>
+    /// <param name="settings">Storage-center settings beyond those that point at these servers, written before the queue
+    /// service starts.</param>
+    public Backends(int cloudPort = 0, Func<Backends, JObject>? settings = null)
     {
+        if (cloudPort != 0)
+        {
+            CloudPort = cloudPort;
+        }
+        // Written before anything reads the settings: the library's static settings proxy loads them on first use.
+        var storageCenter = StorageCenterSettings();
+        storageCenter.Merge(settings?.Invoke(this) ?? new JObject());
+        Servers.WriteStorageCenter(storageCenter);
+
         var root = new DirectoryInfo(AppContext.BaseDirectory);
-#if SCRATCH
-        root = new DirectoryInfo("/work/main");
-#endif
         while (!File.Exists(Path.Combine(root.FullName, "Backend.sln"))) root = root.Parent!;
         _standIn = Process.Start(new ProcessStartInfo("dotnet",
             $"{Path.Combine(root.FullName, "stubs/CloudApiStandIn/bin/Debug/net10.0/CloudApiStandIn.dll")} --urls http://127.0.0.1:{CloudPort} --StandIn:ZoneId={Servers.ZoneId} --StandIn:ZoneSecret={Servers.ZoneSecret}")
             { RedirectStandardOutput = true })!;
         _standIn.OutputDataReceived += (_, _) => { };
         _standIn.BeginOutputReadLine();
-
-        var configService = WebApplication.CreateBuilder();
-        configService.WebHost.UseUrls(ConfigServiceUrl);
-        _configService = configService.Build();
-        var encryptedSecret = OnPremise.EncryptKeyAES(Servers.ZoneSecret, Servers.PassPhrase);
-        _configService.MapGet("/api/StorageCenterConfig", () => Results.Json(new { TempData2 = encryptedSecret }));
-        _configService.MapGet("/api/CloudStorageUploaderConfig/GetCloudStorageUploaderServiceConfig",
-            () => Results.Text(Newtonsoft.Json.JsonConvert.SerializeObject(CloudSettings), "application/json"));
-        // The primary config service's zone settings (settings sync pulls them).
-        _configService.MapGet("/api/StroageZoneConfig", () =>
+        try
         {
-            Interlocked.Increment(ref _zoneConfigRequests);
-            return Results.Json(new { });
-        });
-        // The zone web app's health endpoint, signed with the zone secret over its path and query.
-        _configService.MapGet("/healthstats.ashx", (HttpContext context) =>
-        {
-            var pathAndQuery = context.Request.Path.Value + context.Request.QueryString.Value;
-            var signed = pathAndQuery.Substring(0, pathAndQuery.IndexOf("&h=", StringComparison.Ordinal));
-            using var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(Servers.ZoneSecret));
-            var valid = Convert.ToBase64String(hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(signed))) == context.Request.Query["h"];
-            return Results.Json(valid ? new { error = false, value = "***ONLINE***" } : (object)new { error = true, errorMessage = "bad signature" });
-        });
-        _configService.StartAsync().GetAwaiter().GetResult();
+            var configService = WebApplication.CreateBuilder();
+            configService.WebHost.UseUrls(ConfigServiceUrl);
+            _configService = configService.Build();
+            var encryptedSecret = OnPremise.EncryptKeyAES(Servers.ZoneSecret, Servers.PassPhrase);
+            _configService.MapGet("/api/StorageCenterConfig", () => Results.Json(new { TempData2 = encryptedSecret }));
+            _configService.MapGet("/api/CloudStorageUploaderConfig/GetCloudStorageUploaderServiceConfig",
+                () => Results.Text(Newtonsoft.Json.JsonConvert.SerializeObject(CloudSettings), "application/json"));
+            // The primary config service's zone settings (settings sync pulls them).
+            _configService.MapGet("/api/StroageZoneConfig", () =>
+            {
+                Interlocked.Increment(ref _zoneConfigRequests);
+                return Results.Json(new { });
+            });
+            // The zone web app's health endpoint, signed with the zone secret over its path and query.
+            _configService.MapGet("/healthstats.ashx", (HttpContext context) =>
+            {
+                var pathAndQuery = context.Request.Path.Value + context.Request.QueryString.Value;
+                var signed = pathAndQuery.Substring(0, pathAndQuery.IndexOf("&h=", StringComparison.Ordinal));
+                using var hmac = new System.Security.Cryptography.HMACSHA256(Convert.FromBase64String(Servers.ZoneSecret));
+                var valid = Convert.ToBase64String(hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(signed))) == context.Request.Query["h"];
+                return Results.Json(valid ? new { error = false, value = "***ONLINE***" } : (object)new { error = true, errorMessage = "bad signature" });
+            });
+            _configService.StartAsync().GetAwaiter().GetResult();
 
-        Servers.WriteStorageCenter(StorageCenterSettings());
-#if !SCRATCH
-        _queueSite = new WebApplicationFactory<global::Program>();
-        _queueSite.UseKestrel(QueuePort);
-        _queueSite.StartServer();
-#endif
-        Queue = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{QueuePort}/") };
+            _queueSite = new WebApplicationFactory<global::Program>();
+            _queueSite.UseKestrel(QueuePort);
+            _queueSite.StartServer();
+            Queue = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{QueuePort}/") };
 
-        Servers.WaitFor(() =>
+            Servers.WaitFor(() =>
+            {
+                try { return Cloud.GetAsync($"http://127.0.0.1:{CloudPort}/").Result.IsSuccessStatusCode; }
+                catch (AggregateException) { return false; }
+            }, TimeSpan.FromSeconds(30), "the cloud-API stand-in did not start");
+        }
+        catch
         {
-            try { return Cloud.GetAsync($"http://127.0.0.1:{CloudPort}/").Result.IsSuccessStatusCode; }
-            catch (AggregateException) { return false; }
-        }, TimeSpan.FromSeconds(30), "the cloud-API stand-in did not start");
+            // A server that failed to start leaves no stand-in process behind.
+            _standIn.Kill(true);
+            throw;
+        }
     }
 
     /// <summary>The storage-center settings that point at these servers.</summary>
@@ -205,22 +225,29 @@ public sealed class Backends : IDisposable
 
     public async Task<JObject> QueueGet(string query) => JObject.Parse(await Queue.GetStringAsync("rest/queue.aspx?" + query + "&fmt=json"));
 
-    public Task CreateQueue(string id, string name) => QueueCall("create", ("qid", id), ("name", name), ("operation", name));
+    /// <summary>A new, empty queue (one an earlier test left is removed first).</summary>
+    public async Task CreateQueue(string id, string name)
+    {
+        await Queue.PostAsync("rest/queue.aspx?op=delete&fmt=json", new FormUrlEncodedContent(new Dictionary<string, string> { ["qid"] = id }));
+        await QueueCall("create", ("qid", id), ("name", name), ("operation", name));
+    }
 
     public Task CreateItem(string queueId, string itemId, string operation, string itemBlob) => QueueCall("createqitem",
         ("qid", queueId), ("itemID", itemId), ("Operation", operation), ("CreateTimeStamp", DateTime.UtcNow.Ticks.ToString()),
         ("UserID", ""), ("ErrorCode", "0"), ("ErrorMsg", ""), ("ItemBlob", itemBlob));
 
-    public async Task<bool> ItemExists(string queueId, string itemId) =>
-        !(bool)(await QueueGet($"op=getqitem&qid={queueId}&itemID={itemId}"))["error"]!;
+    public async Task<bool> ItemExists(string queueId, string itemId)
+    {
+        var reply = await (await Queue.GetAsync($"rest/queue.aspx?op=getqitem&qid={queueId}&itemID={itemId}&fmt=json")).Content.ReadAsStringAsync();
+        Assert.True(reply.StartsWith('{'), "getqitem: " + reply);
+        return !(bool)JObject.Parse(reply)["error"]!;
+    }
 
     public void Dispose()
     {
         Queue.Dispose();
         Cloud.Dispose();
-#if !SCRATCH
         _queueSite.Dispose();
-#endif
         _configService.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _standIn.Kill(true);
         _standIn.WaitForExit(10000);
@@ -257,14 +284,21 @@ public static class CloudFiles
     }
 }
 
-/// <summary>npm's azurite (blob service) on a free port of 127.0.0.1, with its well-known development account.</summary>
-public sealed class Azurite : IDisposable
+/// <summary>
+/// npm's azurite (blob service) on a free port of 127.0.0.1, with its well-known development account; one per test run,
+/// since the library keeps the zone's cloud settings once read.
+/// </summary>
+public sealed class Azurite
 {
     public const string Account = "devstoreaccount1";
     public const string Key = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
+    public const string ContainerName = "zone-cloud";
+    private static readonly Lazy<Azurite> _shared = new(() => new Azurite());
     private readonly Process _process;
 
-    public Azurite()
+    public static Azurite Shared => _shared.Value;
+
+    private Azurite()
     {
         var port = Servers.FreePort();
         Endpoint = $"http://127.0.0.1:{port}/{Account}";
@@ -274,21 +308,24 @@ public sealed class Azurite : IDisposable
         _process.BeginOutputReadLine();
         Servers.WaitFor(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } },
             TimeSpan.FromSeconds(30), "azurite did not start");
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => _process.Kill(true);
     }
 
     public string Endpoint { get; }
 
-    public async Task<Azure.Storage.Blobs.BlobContainerClient> Container(string name)
+    /// <summary>The zone's cloud storage settings, as the config service hands them out.</summary>
+    public MeldaRix.StorageCenter.Common.Configuration.CloudStorageUploaderConfig Settings() => new()
     {
-        var container = new Azure.Storage.Blobs.BlobContainerClient(new Uri($"{Endpoint}/{name}"), new Azure.Storage.StorageSharedKeyCredential(Account, Key));
+        AzureAccountName = Account,
+        AzureSecretKey = OnPremise.EncryptKeyAES(Key, Servers.PassPhrase),
+        AzureContainerName = OnPremise.EncryptKeyAES(ContainerName, Servers.PassPhrase),
+        AzureEndpointSuffix = Endpoint
+    };
+
+    public async Task<Azure.Storage.Blobs.BlobContainerClient> Container()
+    {
+        var container = new Azure.Storage.Blobs.BlobContainerClient(new Uri($"{Endpoint}/{ContainerName}"), new Azure.Storage.StorageSharedKeyCredential(Account, Key));
         await container.CreateIfNotExistsAsync();
         return container;
-    }
-
-    public void Dispose()
-    {
-        _process.Kill(true);
-        _process.WaitForExit(10000);
-        _process.Dispose();
     }
 }

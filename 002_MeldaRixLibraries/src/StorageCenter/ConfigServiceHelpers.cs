@@ -215,6 +215,61 @@ namespace MeldaRix.Libraries.StorageCenter
         }
 
 
+        /// <summary>
+        /// Restricted-zone settings (SMTP for the proxy e-mail service). Null when the config service is not
+        /// configured, cannot be signed for or does not answer.
+        /// </summary>
+        public static MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig GetRestrictedZonesConfigfromCS(ConfigServerType csType = ConfigServerType.PrimaryConfigServer, bool fromCache = true)
+        {
+            string cacheKey = "ConfigServiceHelpers_RestrictedZonesConfig_" + csType.ToString();
+            var cachedValue = GetCachedConfigUtil<MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig>(cacheKey, fromCache);
+            if (cachedValue != null)
+            {
+                return cachedValue;
+            }
+            MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig restrictedZonesConfig = null;
+            if (IsCSConfigured() && !string.IsNullOrEmpty(ConfigServiceUrl))
+            {
+                var configServiceUrl = GetConfigServiceUrl(csType);
+                if (string.IsNullOrEmpty(configServiceUrl))
+                {
+                    return null;
+                }
+                var signer = _configServiceUrlSignerFactory.GetConfigServiceUrlSigner(configServiceUrl);
+                HttpClient client = new HttpClient();
+                client.BaseAddress = new Uri(configServiceUrl);
+                client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
+
+                var request = configServiceUrl + "api/RestrictedZonesConfig";
+                var hash = signer.GetHash(request, null);
+                if (!string.IsNullOrEmpty(hash))
+                {
+                    var req = string.Format("{0}?&h={1}", request, hash);
+                    try
+                    {
+                        HttpResponseMessage response = client.GetAsync(req).Result;
+                        if (response.IsSuccessStatusCode)
+                        {
+                            restrictedZonesConfig = response.Content.ReadAsAsync<MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig>().Result;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("GetRestrictedZonesConfigfromCS:: Failed to get config. Exception: {0}", ex));
+                    }
+                }
+                else
+                {
+                    LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("GetRestrictedZonesConfigfromCS:: unable to sign {0}", request));
+                }
+            }
+            if (restrictedZonesConfig != null)
+            {
+                ConfigServiceCache.Set(cacheKey, restrictedZonesConfig);
+            }
+            return restrictedZonesConfig;
+        }
+
         public static SharePointConfig GetSharePointConfigfromCS(ConfigServerType csType = ConfigServerType.PrimaryConfigServer, bool fromCache = true)
         {
             string cacheKey = "ConfigServiceHelpers_SharePointConfig_" + csType.ToString();
@@ -484,6 +539,18 @@ namespace MeldaRix.Libraries.StorageCenter
             }
             string value = SafeJsonConverter.Serialize(szcp, Newtonsoft.Json.Formatting.Indented);
             return SetInfoUsingCS(ConfigSrvInfoType.SharePointConfig, value);
+        }
+
+        public static bool UpdateCIFSConfigUsingCS(CIFSConfig cifsConfig)
+        {
+            // A null config is rejected before anything is serialized or posted.
+            if (cifsConfig == null)
+            {
+                LogManager.WriteLog(LogLevel.High, LogMessageType.Error, "ConfigServiceHelpers::UpdateCIFSConfigUsingCS: CIFSConfig is null");
+                return false;
+            }
+            string value = SafeJsonConverter.Serialize(cifsConfig, Newtonsoft.Json.Formatting.Indented);
+            return SetInfoUsingCS(ConfigSrvInfoType.CIFSConnectors, value);
         }
 
         public static bool UpdateCloudStorageUploaderConfigUsingCS(CloudStorageUploaderConfig cloudStorageUploaderServiceConfig)
@@ -906,8 +973,12 @@ namespace MeldaRix.Libraries.StorageCenter
             CSOnly = PrimaryConfigServer,
             Meldarix = PrimaryConfigServer,
             SQL = PrimaryConfigServer,
+            SQLService = PrimaryConfigServer,
             RegistryOnly = Localhost,
-            StorageCenterControlPanel = Localhost
+            StorageCenterControlPanel = Localhost,
+            // Names the proxy e-mail service (028) uses for the same two sources.
+            LocalConfigServer = Localhost,
+            RemoteConfigServer = PrimaryConfigServer
         };
 
         /// <summary>

@@ -13,7 +13,17 @@ namespace MeldaRix.Libraries.StorageCenter
         error,
         Info,
         DebugExtra,
-        debug
+        debug,
+        Debug,
+        verbose,
+        important,
+        DEBUG,
+        WARN,
+        INFO,
+        Informational,
+        LOG_ERROR,
+        LOG_INFORMATION,
+        VERBOSE_INFO
     }
 
     /// <summary>
@@ -38,6 +48,17 @@ namespace MeldaRix.Libraries.StorageCenter
         DebugWarning,
         EnterExit,
         ErrorInfo,
-        Trace
+        Trace,
+        Info,
+        StorageCenterLog,
+        Exception,
+        Normal,
+        Fatal,
+        INFO,
+        ERROR,
+        WARNING,
+        INFORMATION,
+        DebugMessage,
+        VERBOSE_LOGGING
     }
 }

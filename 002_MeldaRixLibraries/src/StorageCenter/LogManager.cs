@@ -35,22 +35,28 @@ namespace MeldaRix.Libraries.StorageCenter
                 switch (messageType)
                 {
                     case LogMessageType.FatalError:
+                    case LogMessageType.Fatal:
                         _logger.LogCritical(message);
                         break;
                     case LogMessageType.Error:
                     case LogMessageType.ErrorInfo:
                     case LogMessageType.DatabaseOperationError:
                     case LogMessageType.SecurityAuditFailure:
+                    case LogMessageType.Exception:
+                    case LogMessageType.ERROR:
                         _logger.LogError(message);
                         break;
                     case LogMessageType.Warning:
                     case LogMessageType.DatabaseOperationWarning:
                     case LogMessageType.DebugWarning:
+                    case LogMessageType.WARNING:
                         _logger.LogWarning(message);
                         break;
                     case LogMessageType.DebugInfo:
                     case LogMessageType.EnterExit:
                     case LogMessageType.Trace:
+                    case LogMessageType.DebugMessage:
+                    case LogMessageType.VERBOSE_LOGGING:
                         _logger.LogDebug(message);
                         break;
                     case LogMessageType.Information:

@@ -101,6 +101,7 @@ namespace MeldaRix.Libraries.StorageCenter
             Public,
             ObrotroManaged,
             PrivateObrotroManaged,
+            StorageAccelerator,
         }
 
         /// <summary>
@@ -1931,6 +1932,32 @@ namespace MeldaRix.Libraries.StorageCenter
         public static bool setRegistryValue(string valueName, string value)
         {
             return new RegistryUtil().SetValue(StorageCenterRegistryKey, valueName, value ?? string.Empty);
+        }
+
+        /// <summary>
+        /// Writes a text value to a sub-key of the storage center key (created when absent); false when it cannot.
+        /// </summary>
+        public static bool setRegistryValueWithinSubFolder(string subFolder, string valueName, string value)
+        {
+            return new RegistryUtil().SetValue(StorageCenterRegistryKey + @"\" + subFolder, valueName, value ?? string.Empty);
+        }
+
+        /// <summary>
+        /// A restricted zone is one whose storage center config has the proxy service on. False when the
+        /// config cannot be read.
+        /// </summary>
+        public static bool IsRZEnabled(ConfigServiceHelpers.ConfigServerType csType = ConfigServiceHelpers.ConfigServerType.PrimaryConfigServer)
+        {
+            try
+            {
+                StorageCenterConfig storageCenterConfig = ConfigServiceHelpers.GetConfigfromCS(csType, false, null, true);
+                return string.Equals(storageCenterConfig?.ProxyServiceEnabled, "true", StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception ex)
+            {
+                LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("OnPremise::IsRZEnabled Exception: {0}", ex));
+                return false;
+            }
         }
 
         public static bool IsProxyConfigured()        

@@ -49,6 +49,19 @@ namespace MeldaRix.Libraries.StorageCenter
             return retval_url;
         }
 
+        /// <summary>
+        /// Decrypts a value the cloud sent encrypted for this zone (AES, Base64, keyed with the zone secret).
+        /// Empty in, empty out.
+        /// </summary>
+        public static string DecryptString(string encryptedString)
+        {
+            if (string.IsNullOrEmpty(encryptedString))
+            {
+                return encryptedString;
+            }
+            return MeldaRix.Libraries.Security.Cryptography.EncryptionService.Instance.DecryptFromBase64(encryptedString, OnPremise.GetZoneSecret());
+        }
+
         public static string Sign(string uri) //sign path and query only. uri may contain scheme/authority but we will grab just path and query for signing. 
         {
             var uriBuilder = new Uri(uri);

@@ -206,6 +206,7 @@ namespace MeldaRix.Api.Client.Models
     public partial class AccountPreferences : ODataObject
     {
         public bool? EnableSharingConnectorItems { get; set; }
+        public string PrimaryStorageBasePath { get; set; }
     }
 
     public partial class AccountUser : ODataObject
