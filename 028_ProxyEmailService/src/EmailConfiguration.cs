@@ -8,7 +8,7 @@ namespace ProxyEmailService
 {
     public class EmailConfiguration
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof (EmailConfiguration));
+        private static readonly ILog Log = log4net.LogManager.GetLogger(typeof (EmailConfiguration));
 
         public string ServerAddress { get; private set; }
         public int ServerPort { get; private set; }

@@ -10,7 +10,7 @@ namespace ProxyEmailService
 {
     static class Program
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(Program));
+        private static readonly ILog Log = log4net.LogManager.GetLogger(typeof(Program));
 
         public static string Version
         {

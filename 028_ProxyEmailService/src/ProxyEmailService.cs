@@ -17,7 +17,7 @@ namespace ProxyEmailService
     {
         private string _zoneid;
         private IContainer components;
-        private static readonly ILog Log = LogManager.GetLogger(typeof(ProxyEmailService));
+        private static readonly ILog Log = log4net.LogManager.GetLogger(typeof(ProxyEmailService));
         private static readonly StatusMonitor _monitor = new StatusMonitor();
 
         private static int TimerIntervalSeconds

@@ -23,7 +23,7 @@ namespace ProxyEmailService
 
     public class StatusMonitor
     {
-        private static readonly ILog Log = LogManager.GetLogger(typeof(StatusMonitor));
+        private static readonly ILog Log = log4net.LogManager.GetLogger(typeof(StatusMonitor));
         private static readonly object Baton = new object();
         private DateTime _lastWriteTime = DateTime.MinValue;
         private readonly TimeSpan _minDelayBetweenRegUpdates = TimeSpan.FromMinutes(1);

@@ -149,6 +149,13 @@ namespace CloudApiStandIn
                         await Http.Error(c, HttpStatusCode.NotFound, "The item has no content");
                         return;
                     }
+                    if (string.Equals(r.Query("redirect"), "false", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The link to the content instead of the content: zone-signed, good for ten minutes.
+                        string linkPath = $"/sf/v3/Items({stored.Item.Id})/Download?zoneid={Uri.EscapeDataString(r.Zone.Id)}&exp={DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeSeconds()}";
+                        await Http.Json(c, new JObject { ["DownloadUrl"] = $"{c.Request.Scheme}://{c.Request.Host}{linkPath}&h={Uri.EscapeDataString(ZoneSignature.Sign(r.Zone.Secret, linkPath))}" });
+                        return;
+                    }
                     c.Response.ContentType = "application/octet-stream";
                     await c.Response.Body.WriteAsync(stored.Content);
                     return;
@@ -528,6 +535,40 @@ namespace CloudApiStandIn
                     zone.Metadata[md.Name] = md.Value;
                     await Http.Json(c, md);
                     return;
+                case ("expiredsecrets", "GET"):
+                    await Http.Json(c, Feed(ListOf(zone, "ExpiredSecrets"), r));
+                    return;
+                case ("expiredsecrets", "POST"):
+                case ("filemetadata", "POST"):
+                    // Kept as posted (one object or an array); the cloud learns these from elsewhere.
+                    JToken posted = JToken.Parse(await Http.Body(c));
+                    var list = zone.Lists.GetOrAdd(r.Nav, _ => new List<JObject>());
+                    lock (list)
+                    {
+                        list.AddRange(posted is JArray many ? many.OfType<JObject>() : new[] { (JObject)posted });
+                    }
+                    c.Response.StatusCode = 204;
+                    return;
+                case ("filemetadata", "GET"):
+                    await Http.Json(c, FileMetadata(zone, r));
+                    return;
+                case ("subdomains", "GET"):
+                    await Http.Json(c, new JObject { ["value"] = new JArray(_store.Subdomain) });
+                    return;
+                case ("encryptionstatus", "POST"):
+                case ("encryptedfilesstatus", "POST"):
+                    zone.Reports[r.Nav] = JToken.Parse(await Http.Body(c));
+                    c.Response.StatusCode = 204;
+                    return;
+                case ("encryptionstatus", "GET"):
+                case ("encryptedfilesstatus", "GET"):
+                    if (!zone.Reports.TryGetValue(r.Nav, out JToken report))
+                    {
+                        await Http.Error(c, HttpStatusCode.NotFound, "Nothing was reported");
+                        return;
+                    }
+                    await Http.Json(c, report);
+                    return;
                 case ("secretrotationtelemetry", "GET"):
                     var telemetry = (JObject)zone.Telemetry.DeepClone();
                     telemetry["odata.type"] = "MeldaRix.Api.Models.ZoneSecretRotationTelemetryEntry";
@@ -542,6 +583,38 @@ namespace CloudApiStandIn
                     return;
             }
             await Http.Error(c, HttpStatusCode.NotFound, $"Unknown navigation {r.Nav}");
+        }
+
+        private static List<JObject> ListOf(ZoneRecord zone, string name)
+        {
+            var list = zone.Lists.GetOrAdd(name, _ => new List<JObject>());
+            lock (list)
+            {
+                return list.Select(o => (JObject)o.DeepClone()).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The zone's stored files after minItemId (ordinal), by ItemId, at most batchSize; an entry with a
+        /// CreationDate outside creationMinDate..creationMaxDate is left out. IsBackgroundEncryptionEnabled
+        /// is the zone's setting of that name (patched on the zone), true unless set to false.
+        /// </summary>
+        private static JObject FileMetadata(ZoneRecord zone, ApiRequest r)
+        {
+            string minItemId = r.Query("minItemId") ?? string.Empty;
+            int batchSize = int.TryParse(r.Query("batchSize"), out int b) && b > 0 ? b : int.MaxValue;
+            DateTime? min = DateTime.TryParse(r.Query("creationMinDate"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime from) ? from : null;
+            DateTime? max = DateTime.TryParse(r.Query("creationMaxDate"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTime to) ? to : null;
+            var files = ListOf(zone, "FileMetadata")
+                .Where(f => string.CompareOrdinal((string)f["ItemId"] ?? string.Empty, minItemId) > 0)
+                .Where(f => f["CreationDate"] == null || ((min == null || (DateTime)f["CreationDate"] >= min) && (max == null || (DateTime)f["CreationDate"] <= max)))
+                .OrderBy(f => (string)f["ItemId"], StringComparer.Ordinal)
+                .Take(batchSize);
+            return new JObject
+            {
+                ["ZoneFiles"] = new JArray(files),
+                ["IsBackgroundEncryptionEnabled"] = !string.Equals(zone.Properties.GetValueOrDefault("IsBackgroundEncryptionEnabled"), "false", StringComparison.OrdinalIgnoreCase)
+            };
         }
 
         /// <summary>Keeps what a zone's services post or patch: its name, type and the other fields as sent.</summary>

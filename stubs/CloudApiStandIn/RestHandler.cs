@@ -29,12 +29,14 @@ namespace CloudApiStandIn
 
         public async Task HandleAsync(HttpContext context)
         {
-            // The raw body is kept: the signed storage-center notices post plain text or XML.
+            // The raw body is kept: the signed storage-center notices post plain text or XML, the
+            // threaded upload posts the parts' bytes.
             context.Request.EnableBuffering();
-            string rawBody;
-            using (var reader = new StreamReader(context.Request.Body, Encoding.UTF8, false, 4096, leaveOpen: true))
+            byte[] rawBody;
+            using (var buffer = new MemoryStream())
             {
-                rawBody = await reader.ReadToEndAsync();
+                await context.Request.Body.CopyToAsync(buffer);
+                rawBody = buffer.ToArray();
             }
             context.Request.Body.Position = 0;
 
@@ -76,7 +78,7 @@ namespace CloudApiStandIn
 
             if (page == "file")
             {
-                await FilePage(context, values, op);
+                await FilePage(context, values, op, rawBody);
                 return;
             }
 
@@ -85,7 +87,7 @@ namespace CloudApiStandIn
             ZoneRecord signer = page == "storagecenter" && (op == "recoverycomplete" || op == "copycomplete") ? ZoneSignature.CheckRest(context, _store).Zone : null;
             if (signer != null)
             {
-                await Notice(context, values, op, signer, rawBody);
+                await Notice(context, values, op, signer, Encoding.UTF8.GetString(rawBody));
                 return;
             }
             if (values.GetValueOrDefault("authid") == null || !_store.AuthIds.ContainsKey(values["authid"]))
@@ -212,9 +214,14 @@ namespace CloudApiStandIn
         /// link to the content, good for ten minutes); op=content answers that link with the bytes.
         /// Errors come back as {"Error":true,...} with status 200, as the v1 API answers them.
         /// </summary>
-        private async Task FilePage(HttpContext context, Dictionary<string, string> values, string op)
+        private async Task FilePage(HttpContext context, Dictionary<string, string> values, string op, byte[] body)
         {
             string id = values.GetValueOrDefault("id");
+            if (op == "uploadpart" || op == "uploadfinish")
+            {
+                await ThreadedUpload(context, values, op, body);
+                return;
+            }
             if (op == "content")
             {
                 string token = values.GetValueOrDefault("t");
@@ -238,6 +245,11 @@ namespace CloudApiStandIn
             if (zone == null)
             {
                 await Http.Json(context, new { Error = true, ErrorMessage = error, ErrorCode = 401 }, 401);
+                return;
+            }
+            if (op == "upload-threaded")
+            {
+                await StartThreadedUpload(context, values, zone);
                 return;
             }
             StoredItem stored = id == null ? null : _store.Items.TryGetValue(id, out StoredItem byId) ? byId
@@ -384,6 +396,114 @@ namespace CloudApiStandIn
                 }
             }
             await Http.Json(context, answer);
+        }
+
+        /// <summary>
+        /// file.aspx op=upload-threaded (zone-signed): where to post the parts of a file (filename, filesize)
+        /// for the folder pid, and where to finish. An unfinished upload of the same file into the same
+        /// folder is resumed (CanResume, the index of the last part of the bytes received without a gap
+        /// from the start, their size and MD5) unless startOver=true, which drops it.
+        /// </summary>
+        private async Task StartThreadedUpload(HttpContext context, Dictionary<string, string> values, ZoneRecord zone)
+        {
+            string parentId = _store.Resolve(values.GetValueOrDefault("pid"));
+            string fileName = values.GetValueOrDefault("filename");
+            if (!_store.Items.TryGetValue(parentId, out StoredItem parent) || parent.Item is not Folder || string.IsNullOrWhiteSpace(fileName)
+                || !long.TryParse(values.GetValueOrDefault("filesize"), out long fileSize) || fileSize < 0)
+            {
+                await Http.Json(context, new { Error = true, ErrorMessage = "Invalid upload: folder, file name and size are required", ErrorCode = 400 });
+                return;
+            }
+            bool startOver = string.Equals(values.GetValueOrDefault("startOver"), "true", StringComparison.OrdinalIgnoreCase);
+            PartedUpload upload;
+            lock (_store.PartedUploads)
+            {
+                upload = _store.PartedUploads.Values.FirstOrDefault(u => u.ZoneId == zone.Id && u.ParentId == parentId && u.FileName == fileName && u.FileSize == fileSize);
+                if (upload != null && startOver)
+                {
+                    _store.PartedUploads.Remove(upload.Id);
+                    upload = null;
+                }
+                if (upload == null)
+                {
+                    upload = new PartedUpload { Id = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(), ZoneId = zone.Id, ParentId = parentId, FileName = fileName, FileSize = fileSize };
+                    _store.PartedUploads[upload.Id] = upload;
+                }
+            }
+            var (count, lastIndex, received) = upload.Leading();
+            string baseUrl = $"{_downloadScheme ?? context.Request.Scheme}://{context.Request.Host}/rest/file.aspx";
+            await V1Json(context, new
+            {
+                Uploadurl = $"{baseUrl}?op=uploadpart&id={upload.Id}",
+                Finishurl = $"{baseUrl}?op=uploadfinish&id={upload.Id}",
+                CanResume = count > 0,
+                ResumeIndex = count > 0 ? lastIndex : 0,
+                ResumeFileSize = received.LongLength,
+                ResumeFileHash = count > 0 ? Convert.ToHexString(MD5.HashData(received)).ToLowerInvariant() : string.Empty
+            });
+        }
+
+        /// <summary>
+        /// The links op=upload-threaded hands out: op=uploadpart (POST, the part's bytes at index and
+        /// byteOffset, checked against hash, the part's MD5, when given) and op=uploadfinish (GET: the parts
+        /// must cover the file without a gap and match filehash, the whole file's MD5; the file is then
+        /// stored in the folder).
+        /// </summary>
+        private async Task ThreadedUpload(HttpContext context, Dictionary<string, string> values, string op, byte[] body)
+        {
+            string uploadId = values.GetValueOrDefault("id");
+            PartedUpload upload;
+            lock (_store.PartedUploads)
+            {
+                upload = uploadId == null ? null : _store.PartedUploads.GetValueOrDefault(uploadId);
+            }
+            if (upload == null)
+            {
+                await Http.Json(context, new { Error = true, ErrorMessage = "Unknown upload", ErrorCode = 404 });
+                return;
+            }
+            if (op == "uploadpart")
+            {
+                string hash = values.GetValueOrDefault("hash");
+                if (!int.TryParse(values.GetValueOrDefault("index"), out int index) || !long.TryParse(values.GetValueOrDefault("byteOffset"), out long offset)
+                    || offset < 0 || offset + body.LongLength > upload.FileSize)
+                {
+                    await Http.Json(context, new { Error = true, ErrorMessage = "Invalid part", ErrorCode = 400 });
+                    return;
+                }
+                if (!string.IsNullOrEmpty(hash) && !string.Equals(hash, Convert.ToHexString(MD5.HashData(body)), StringComparison.OrdinalIgnoreCase))
+                {
+                    await Http.Json(context, new { Error = true, ErrorMessage = "The part does not match its hash", ErrorCode = 400 });
+                    return;
+                }
+                lock (upload)
+                {
+                    upload.Parts[offset] = (index, body);
+                }
+                await Http.Json(context, new { Error = false, ErrorCode = 0 });
+                return;
+            }
+
+            byte[] content = upload.Assemble();
+            string md5 = content == null ? null : Convert.ToHexString(MD5.HashData(content)).ToLowerInvariant();
+            string fileHash = values.GetValueOrDefault("filehash");
+            if (content == null || (!string.IsNullOrEmpty(fileHash) && !string.Equals(fileHash, md5, StringComparison.OrdinalIgnoreCase)))
+            {
+                await Http.Json(context, new { Error = true, ErrorMessage = content == null ? "The parts do not cover the file" : "The file does not match its hash", ErrorCode = 400 });
+                return;
+            }
+            lock (_store.PartedUploads)
+            {
+                _store.PartedUploads.Remove(upload.Id);
+            }
+            string name = upload.FileName;
+            if (_store.ChildrenOf(upload.ParentId).Any(i => string.Equals(i.Item.Name, name, StringComparison.OrdinalIgnoreCase)))
+            {
+                name = Path.GetFileNameWithoutExtension(name) + " (1)" + Path.GetExtension(name);
+            }
+            var file = new MeldaRix.Api.Models.File { Id = Store.NewId("fi"), Name = name, FileName = name, FileSizeBytes = content.LongLength, CreationDate = DateTime.UtcNow, StreamID = Store.NewId("st"), VirusStatus = FileVirusStatus.NotScanned };
+            _store.Items[file.Id] = new StoredItem { Item = file, ParentId = upload.ParentId, Content = content };
+            await V1Json(context, new[] { new { file.Id, Name = name, ParentId = upload.ParentId, ZoneId = upload.ZoneId, Size = content.LongLength, MD5 = md5 } });
         }
 
         /// <summary>A v1 answer in its envelope: {"Error":false,"ErrorMessage":null,"ErrorCode":0,"Value":..}.</summary>

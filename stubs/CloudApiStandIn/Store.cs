@@ -16,6 +16,10 @@ namespace CloudApiStandIn
         public Newtonsoft.Json.Linq.JObject Telemetry { get; set; } = new Newtonsoft.Json.Linq.JObject();
         /// <summary>The other fields the zone's services post or patch (ZoneServices, Version, ...).</summary>
         public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Lists kept for the zone's services (ExpiredSecrets, FileMetadata), as posted.</summary>
+        public ConcurrentDictionary<string, List<Newtonsoft.Json.Linq.JObject>> Lists { get; } = new ConcurrentDictionary<string, List<Newtonsoft.Json.Linq.JObject>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The last report the zone's services posted, by name (EncryptionStatus, EncryptedFilesStatus).</summary>
+        public ConcurrentDictionary<string, Newtonsoft.Json.Linq.JToken> Reports { get; } = new ConcurrentDictionary<string, Newtonsoft.Json.Linq.JToken>(StringComparer.OrdinalIgnoreCase);
     }
 
     public class StoredItem
@@ -28,6 +32,46 @@ namespace CloudApiStandIn
         public string Hash { get; set; }
         public ItemDlpInfo DlpInfo { get; set; }
         public FileLock Lock { get; set; }
+    }
+
+    /// <summary>A file posted in parts (file.aspx op=upload-threaded), kept until it is finished.</summary>
+    public class PartedUpload
+    {
+        public string Id { get; set; }
+        public string ZoneId { get; set; }
+        public string ParentId { get; set; }
+        public string FileName { get; set; }
+        public long FileSize { get; set; }
+        /// <summary>The parts received, by byte offset.</summary>
+        public SortedDictionary<long, (int Index, byte[] Bytes)> Parts { get; } = new SortedDictionary<long, (int, byte[])>();
+
+        /// <summary>The parts that follow each other without a gap from offset 0: their count, the last one's index and their bytes.</summary>
+        public (int Count, int LastIndex, byte[] Bytes) Leading()
+        {
+            lock (this)
+            {
+                using var bytes = new MemoryStream();
+                int count = 0, lastIndex = 0;
+                foreach (var part in Parts)
+                {
+                    if (part.Key != bytes.Length)
+                    {
+                        break;
+                    }
+                    bytes.Write(part.Value.Bytes);
+                    count++;
+                    lastIndex = part.Value.Index;
+                }
+                return (count, lastIndex, bytes.ToArray());
+            }
+        }
+
+        /// <summary>The whole file, or null while the parts do not cover it.</summary>
+        public byte[] Assemble()
+        {
+            byte[] leading = Leading().Bytes;
+            return leading.LongLength == FileSize ? leading : null;
+        }
     }
 
     public class CleanupEntry
@@ -55,6 +99,7 @@ namespace CloudApiStandIn
         public ConcurrentQueue<Newtonsoft.Json.Linq.JObject> Events { get; } = new ConcurrentQueue<Newtonsoft.Json.Linq.JObject>();
         public List<CleanupEntry> Cleanup { get; } = new List<CleanupEntry>();
         public ConcurrentDictionary<string, (string ParentId, string FileName, string OwnerId, bool Overwrite)> Uploads { get; } = new ConcurrentDictionary<string, (string, string, string, bool)>();
+        public Dictionary<string, PartedUpload> PartedUploads { get; } = new Dictionary<string, PartedUpload>();
         public ConcurrentDictionary<string, (string ItemId, DateTime Expires)> DownloadTokens { get; } = new ConcurrentDictionary<string, (string, DateTime)>();
         public Dictionary<string, string> AccountPreferences { get; } = new Dictionary<string, string> { ["EnableSharingConnectorItems"] = "true" };
 

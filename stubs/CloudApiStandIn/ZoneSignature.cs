@@ -33,6 +33,10 @@ namespace CloudApiStandIn
             {
                 return CheckRest(context, store);
             }
+            if (string.IsNullOrEmpty(zoneParam) && !string.IsNullOrEmpty(context.Request.Query["zsid"]))
+            {
+                return CheckUrlSigned(context, store);
+            }
             if (string.IsNullOrEmpty(zoneParam) || string.IsNullOrEmpty(h) || string.IsNullOrEmpty(ts))
             {
                 return (null, "Missing zone authentication");
@@ -71,6 +75,33 @@ namespace CloudApiStandIn
             }
             string exp = context.Request.Query["exp"];
             if (!string.IsNullOrEmpty(exp) && (!long.TryParse(exp, out long seconds) || DateTimeOffset.FromUnixTimeSeconds(seconds) < DateTimeOffset.UtcNow))
+            {
+                return (null, "The link has expired");
+            }
+            return (zone, null);
+        }
+
+        /// <summary>
+        /// The form the replacement's UrlSigner makes: zsid (the zone), ht, exp (Unix seconds, required, not
+        /// yet passed), token, optional zuid/acp, and last h = base64(HMAC-SHA256(zone secret, path and
+        /// query up to "&amp;h=")).
+        /// </summary>
+        public static (ZoneRecord Zone, string Error) CheckUrlSigned(HttpContext context, Store store)
+        {
+            string zoneId = context.Request.Query["zsid"];
+            string h = context.Request.Query["h"];
+            string exp = context.Request.Query["exp"];
+            if (string.IsNullOrEmpty(zoneId) || string.IsNullOrEmpty(h) || string.IsNullOrEmpty(exp) || !store.Zones.TryGetValue(zoneId, out ZoneRecord zone))
+            {
+                return (null, "Missing or unknown zone");
+            }
+            string pq = RawPathAndQuery(context);
+            int at = pq.IndexOf("&h=", StringComparison.Ordinal);
+            if (at < 0 || !Matches(zone.Secret, pq.Substring(0, at), h))
+            {
+                return (null, "Invalid zone signature");
+            }
+            if (!long.TryParse(exp, out long seconds) || DateTimeOffset.FromUnixTimeSeconds(seconds) < DateTimeOffset.UtcNow)
             {
                 return (null, "The link has expired");
             }

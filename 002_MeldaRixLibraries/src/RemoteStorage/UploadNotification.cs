@@ -64,6 +64,38 @@ namespace MeldaRix.Libraries.RemoteStorage
     }
 
     /// <summary>
+    /// A folder named in an upload notification, with the files and folders inside it.
+    /// </summary>
+    public class ItemFolder : IDownloadItem
+    {
+        public const string ElementName = "Folder";
+
+        public string Name { get; set; }
+        public List<IDownloadItem> Items { get; } = new List<IDownloadItem>();
+
+        public XmlElement ToXml(XmlDocument document)
+        {
+            var element = document.CreateElement(ElementName);
+            element.SetAttribute("Name", Name ?? string.Empty);
+            foreach (var item in Items)
+            {
+                element.AppendChild(item.ToXml(document));
+            }
+            return element;
+        }
+
+        public static ItemFolder FromXml(XmlElement element)
+        {
+            var folder = new ItemFolder { Name = element.GetAttribute("Name") };
+            foreach (var child in element.ChildNodes.OfType<XmlElement>())
+            {
+                folder.Items.Add(child.Name == ElementName ? (IDownloadItem)FromXml(child) : ItemUpload.FromXml(child));
+            }
+            return folder;
+        }
+    }
+
+    /// <summary>
     /// The items the cloud saved, in the order it lists them.
     /// </summary>
     public class UploadItemList
@@ -158,11 +190,19 @@ namespace MeldaRix.Libraries.RemoteStorage
             {
                 notification.AddMetadata(entry.GetAttribute("Key"), entry.GetAttribute("Value"));
             }
-            foreach (var file in root.SelectNodes("Items/" + ItemUpload.ElementName).OfType<XmlElement>())
+            foreach (var item in root.SelectNodes("Items/*").OfType<XmlElement>())
             {
-                notification.Add(ItemUpload.FromXml(file));
+                notification.Add(item.Name == ItemFolder.ElementName ? (IDownloadItem)ItemFolder.FromXml(item) : ItemUpload.FromXml(item));
             }
             return notification;
+        }
+
+        /// <summary>
+        /// Parses a notification from a request body; utf8 false reads it in the system's default encoding.
+        /// </summary>
+        public static MeldaRixUploadNotification FromBytes(byte[] data, bool utf8)
+        {
+            return FromXmlString((utf8 ? System.Text.Encoding.UTF8 : System.Text.Encoding.Default).GetString(data ?? new byte[0]));
         }
     }
 

@@ -79,6 +79,19 @@ namespace MeldaRix.Libraries.StorageCenter
         }
 
         /// <summary>
+        /// An integer setting; defaultValue when absent or not a number.
+        /// </summary>
+        public static int Get(string key, int defaultValue)
+        {
+            return int.TryParse(Get(key, string.Empty), out var value) ? value : defaultValue;
+        }
+
+        /// <summary>
+        /// Share signatures are checked unless the setting "validate-share-signatures" is "0".
+        /// </summary>
+        public static bool ValidateShareSignatures => Get("validate-share-signatures", 1) != 0;
+
+        /// <summary>
         /// On only when the setting is exactly "1".
         /// </summary>
         public static bool EnableExtendedLogging => Get("enable-extended-logging") == "1";

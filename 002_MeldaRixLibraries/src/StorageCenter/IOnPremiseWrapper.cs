@@ -37,5 +37,8 @@ namespace MeldaRix.Libraries.StorageCenter
         bool IsEncrDisabled();
         string GetStorageCenterId();
         bool? GetIsPrimaryConfigServer();
+        string GetRegistryValue(string valueName, string defaultValue = "");
+        string GetStorageLocation();
+        string GetZoneID();
     }
 }

@@ -363,6 +363,23 @@ namespace MeldaRix.Libraries.StorageCenter
         /// CreateEncryptionKey such as "0AFF..." comes back as "0aff...". It returns null while
         /// nothing has been loaded.
         /// </summary>
+        /// <summary>The id of the zone this storage center serves (the ZoneId setting).</summary>
+        public static string GetZoneID()
+        {
+            return V6Config.Get<StorageCenterOptions>().ZoneId;
+        }
+
+        /// <summary>
+        /// The key a restricted zone encrypts item metadata (names, paths, links) with before it leaves the zone:
+        /// SCData4 of the keys file, decrypted with the pass phrase. Empty when the zone has none.
+        /// </summary>
+        public static string GetMetaEncryptionKey()
+        {
+            string storageLocation = V6Config.Get<StorageCenterOptions>().StorageLocation;
+            string encryptedKey = string.IsNullOrEmpty(storageLocation) ? null : ReadKeyFromFile("SCData4", storageLocation, SCKeysFileName);
+            return string.IsNullOrEmpty(encryptedKey) ? string.Empty : DecryptKeyAES(encryptedKey, GetPassPhraseFromRegistry());
+        }
+
         public static string GetEncryptionKey()
         {
             if (string.IsNullOrEmpty(EncryptionKey))

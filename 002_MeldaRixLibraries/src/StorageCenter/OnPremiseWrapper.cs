@@ -202,5 +202,20 @@ namespace MeldaRix.Libraries.StorageCenter
             // The nullable value is passed through without a default.
             return V6Config.Get<StorageCenterOptions>().IsPrimaryConfigServer;
         }
+
+        public string GetRegistryValue(string valueName, string defaultValue = "")
+        {
+            return OnPremise.getRegistryValue(valueName, defaultValue);
+        }
+
+        public string GetStorageLocation()
+        {
+            return V6Config.Get<StorageCenterOptions>().StorageLocation;
+        }
+
+        public string GetZoneID()
+        {
+            return V6Config.Get<StorageCenterOptions>().ZoneId;
+        }
     }
 }

@@ -2,6 +2,12 @@ using MeldaRix.Api.Models;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Security;
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Web;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
@@ -50,16 +56,181 @@ namespace MeldaRix.Libraries.StorageCenter
         }
 
         /// <summary>
-        /// Decrypts a value the cloud sent encrypted for this zone (AES, Base64, keyed with the zone secret).
-        /// Empty in, empty out.
+        /// Decrypts a value that this zone encrypted with its metadata key before it went to the cloud (the
+        /// inverse of EncryptAES(value, GetEncryptionKey(), true)); a value that does not decrypt is returned as it is.
         /// </summary>
         public static string DecryptString(string encryptedString)
         {
-            if (string.IsNullOrEmpty(encryptedString))
+            return EncryptAES(encryptedString, GetEncryptionKey(), false);
+        }
+
+        /// <summary>
+        /// Lower-case names of the extra OData properties that carry names and are encrypted like item names; read
+        /// from the "ProxyPropertyBlackList" setting (comma separated).
+        /// </summary>
+        public static List<string> BlackList
+        {
+            get
             {
-                return encryptedString;
+                return Configuration.Get("ProxyPropertyBlackList", string.Empty)
+                    .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Select(s => s.Trim().ToLowerInvariant()).ToList();
             }
-            return MeldaRix.Libraries.Security.Cryptography.EncryptionService.Instance.DecryptFromBase64(encryptedString, OnPremise.GetZoneSecret());
+        }
+
+        /// <summary>
+        /// The metadata key (OnPremise.GetMetaEncryptionKey).
+        /// </summary>
+        public static string GetEncryptionKey()
+        {
+            return OnPremise.GetMetaEncryptionKey();
+        }
+
+        /// <summary>
+        /// encrypt: AES of value with key, Base64 (EncryptionService); otherwise the reverse. Empty stays empty; a value that
+        /// does not decrypt (it was never encrypted) is returned as it is.
+        /// </summary>
+        public static string EncryptAES(string value, string key, bool encrypt)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                return value;
+            }
+            var service = MeldaRix.Libraries.Security.Cryptography.EncryptionService.Instance;
+            if (encrypt)
+            {
+                return service.EncryptToBase64(value, key);
+            }
+            try
+            {
+                return service.DecryptFromBase64(value, key);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is CryptographicException || ex is MeldaRix.Libraries.Exceptions.EncryptionException)
+            {
+                return value;
+            }
+        }
+
+        /// <summary>
+        /// The query string as one encrypted value "encparams=..." (Utils.EncryptQueryParameter with this zone's secret);
+        /// urlencode escapes the value for use in a URL.
+        /// </summary>
+        public static string EncryptUriString(string query, bool urlencode = false)
+        {
+            if (string.IsNullOrEmpty(query))
+            {
+                return string.Empty;
+            }
+            var value = Utils.EncryptQueryParameter(query, OnPremise.GetZoneSecret(), OnPremise.GetZoneID(), true).Substring("encparams=".Length);
+            return "encparams=" + (urlencode ? Uri.EscapeDataString(value) : value);
+        }
+
+        /// <summary>
+        /// The parameters as one encrypted "encparams" parameter.
+        /// </summary>
+        public static NameValueCollection EncryptUriParams(NameValueCollection parameters, bool urlencode)
+        {
+            var query = string.Join("&", parameters.AllKeys.Where(k => k != null).Select(k => k + "=" + HttpUtility.UrlEncode(parameters[k])));
+            return HttpUtility.ParseQueryString(EncryptUriString(query, urlencode));
+        }
+
+        /// <summary>
+        /// encrypt: the URI's query becomes one "encparams" parameter; otherwise an "encparams" query is decrypted back
+        /// into plain parameters. A URI without a query is returned as it is.
+        /// </summary>
+        public static Uri EncryptUri(Uri uri, bool encrypt)
+        {
+            if (uri == null || string.IsNullOrEmpty(uri.Query) || uri.Query == "?")
+            {
+                return uri;
+            }
+            var builder = new UriBuilder(uri);
+            var query = uri.Query.TrimStart('?');
+            var parameters = HttpUtility.ParseQueryString(query);
+            if (encrypt == (parameters["encparams"] != null))
+            {
+                return uri;
+            }
+            builder.Query = encrypt ? EncryptUriString(query, true) : Utils.GetDecryptedEncParamsString(parameters, false);
+            return builder.Uri;
+        }
+
+        /// <summary>
+        /// Each value encrypted (or decrypted) with the metadata key; the keys stay as they are.
+        /// </summary>
+        public static Dictionary<string, string> EncryptStringDictionary(Dictionary<string, string> values, bool encrypt)
+        {
+            if (values == null)
+            {
+                return null;
+            }
+            var key = GetEncryptionKey();
+            return values.ToDictionary(p => p.Key, p => EncryptAES(p.Value, key, encrypt));
+        }
+
+        /// <summary>
+        /// The storage center's own address (StorageCenterUrl), without a trailing slash.
+        /// </summary>
+        public static string getStorageCenterUrl()
+        {
+            return (V6Config.Get<StorageCenterOptions>().StorageCenterUrl ?? string.Empty).TrimEnd('/');
+        }
+
+        /// <summary>
+        /// The URI with name=value added to its query.
+        /// </summary>
+        public static Uri AppendQueryParameter(Uri uri, string name, string value)
+        {
+            var builder = new UriBuilder(uri);
+            var query = builder.Query.TrimStart('?');
+            builder.Query = (query.Length > 0 ? query + "&" : "") + name + "=" + Uri.EscapeDataString(value ?? string.Empty);
+            return builder.Uri;
+        }
+
+        /// <summary>
+        /// The URI without the query parameter name (any case).
+        /// </summary>
+        public static Uri RemoveQueryParameter(Uri uri, string name)
+        {
+            var builder = new UriBuilder(uri);
+            builder.Query = string.Join("&", builder.Query.TrimStart('?').Split('&')
+                .Where(p => p.Length > 0 && !p.Split('=')[0].Equals(name, StringComparison.OrdinalIgnoreCase)));
+            return builder.Uri;
+        }
+
+        /// <summary>
+        /// POSTs body (contentType) to url and returns the response text; timeout in milliseconds.
+        /// </summary>
+        public static string SendRequest(string url, string body, string contentType, int timeout)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = "POST";
+            request.ContentType = contentType;
+            request.Timeout = timeout;
+            request.Proxy = OnPremise.GetProxyObject() ?? request.Proxy;
+            var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
+            request.ContentLength = bytes.Length;
+            using (var stream = request.GetRequestStream())
+            {
+                stream.Write(bytes, 0, bytes.Length);
+            }
+            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// GETs url and drops the answer (send and forget).
+        /// </summary>
+        public static async Task SendOnlyAsync(string url)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Proxy = OnPremise.GetProxyObject() ?? request.Proxy;
+            using (await request.GetResponseAsync().ConfigureAwait(false))
+            {
+            }
         }
 
         public static string Sign(string uri) //sign path and query only. uri may contain scheme/authority but we will grab just path and query for signing. 

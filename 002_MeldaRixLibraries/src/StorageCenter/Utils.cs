@@ -196,6 +196,46 @@ public static class Utils
         return decryptedData;
     }
 
+    /// <summary>
+    /// The decrypted "encparams" of the set as a query string ("" when there is none).
+    /// </summary>
+    public static string GetDecryptedEncParamsString(NameValueCollection parameters, bool extraEncryption)
+    {
+        NameValueCollection decrypted = GetDecryptedEncParams(parameters);
+        return string.Join("&", decrypted.AllKeys.Where(k => k != null).Select(k => k + "=" + Uri.EscapeDataString(decrypted[k] ?? string.Empty)));
+    }
+
+    /// <summary>
+    /// The decrypted "encparams" of the set (see GetDecryptedEncParams above).
+    /// </summary>
+    public static NameValueCollection GetDecryptedEncParams(NameValueCollection parameters, bool canUseAes)
+    {
+        return GetDecryptedEncParams(parameters);
+    }
+
+    /// <summary>
+    /// The inverse of the AES query decrypter: "encparams=" + URL-safe base64 of IV (16 bytes) + AES-CBC (PKCS7) of the
+    /// UTF-8 query, the key being SHA-256 of the zone secret's bytes (the secret is base64).
+    /// </summary>
+    public static string EncryptQueryParameter(string query, string zoneSecret, string zoneId, bool canUseAes)
+    {
+        using (var sha = SHA256.Create())
+        using (var aes = Aes.Create())
+        {
+            aes.Key = sha.ComputeHash(Convert.FromBase64String(zoneSecret));
+            aes.GenerateIV();
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
+            byte[] plain = Encoding.UTF8.GetBytes(query ?? string.Empty);
+            byte[] cipher;
+            using (var encryptor = aes.CreateEncryptor())
+            {
+                cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
+            }
+            return "encparams=" + Convert.ToBase64String(aes.IV.Concat(cipher).ToArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        }
+    }
+
     public static string GetNewFileName()
     {
         // "fi" replaces the first two hex digits, so the name stays 36 characters long.

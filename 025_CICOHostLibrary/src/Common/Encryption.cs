@@ -1,5 +1,6 @@
 using MeldaRix.Libraries;
 using MeldaRix.Libraries.Security;
+using MeldaRix.StorageCenter.Common.Security;
 using log4net;
 using System;
 using System.Security.Cryptography;

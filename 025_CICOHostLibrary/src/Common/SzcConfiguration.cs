@@ -13,7 +13,7 @@ namespace CICOHostLibrary.Common
     {
         private IRegistryHelper registryHelper;
         private IEncryption encryption;
-        private static ILog log = LogManager.GetLogger(typeof(SzcConfiguration));
+        private static ILog log = log4net.LogManager.GetLogger(typeof(SzcConfiguration));
         /// <summary>
         /// Process-wide singleton. volatile lets the unlocked null check in GetInstance see a fully
         /// built instance.

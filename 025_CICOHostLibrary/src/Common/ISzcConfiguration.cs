@@ -1,0 +1,10 @@
+using CICOHostLibrary.Model;
+
+namespace CICOHostLibrary.Common
+{
+    public interface ISzcConfiguration
+    {
+        string? GetZoneSecret();
+        CicoServiceAccount GetServiceAccount();
+    }
+}

@@ -1,0 +1,7 @@
+namespace CICOHostLibrary.SystemWrapper
+{
+    public interface IRegistry
+    {
+        IRegistryKey LocalMachine { get; }
+    }
+}
