@@ -24,7 +24,6 @@ using MeldaRix.Libraries;
 using MeldaRix.Libraries.Security;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Api.Web.Common.MessageHandlers;
-using MeldaRix.Api.Web.Common.Services;
 
 namespace StorageCenter.Api.Proxy.Server
 {

@@ -1,11 +1,10 @@
 using log4net;
+using LogManager = log4net.LogManager;
 using StorageCenter.Api.Proxy.Server.Utility;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.Common.Caching;
-using MeldaRix.Libraries.Mocks.ExceptionInjection;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Libraries.StorageCenter.V3APIUtils;
-using MeldaRix.Libraries.Tracing;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,7 +21,7 @@ using System.Web.Http;
 
 namespace StorageCenter.Api.Proxy.Server
 {
-    public class ProxyBackendProcessing
+    public partial class ProxyBackendProcessing
     {
         #region Fields / Variables
 
@@ -69,7 +68,7 @@ namespace StorageCenter.Api.Proxy.Server
             var getURL = MeldaRixUrl + HttpUtility.UrlDecode(relativeUrl) + "?" + uri;
             // Signing must come after every query parameter is appended, because anything added
             // afterwards would not be covered by the signature.
-            getURL = ProxyServiceHelpers.GetSignedUrl(getURL);
+            getURL = ProxyServiceHelpers.GetSignedUrl(getURL, true);
 
             Log.DebugFormat("SendToMeldaRixAsync() Outbound: {0} {1}", method, getURL);
 
@@ -169,7 +168,7 @@ namespace StorageCenter.Api.Proxy.Server
                 getURL = getURL + "?" + uri;
             }
 
-            getURL = ProxyServiceHelpers.GetSignedUrl(getURL);
+            getURL = ProxyServiceHelpers.GetSignedUrl(getURL, true);
 
             Log.DebugFormat("SendToStorageCenterAsync() Outbound: {0} {1}", method, getURL);
 
@@ -725,7 +724,7 @@ namespace StorageCenter.Api.Proxy.Server
 
             if (string.IsNullOrEmpty(id))
             {
-                if (!OnPremise.GetEmailIdFromADContext(ref emailAddress, username, false))
+                if (!OnPremise.GetEmailIdFromADContext(out emailAddress, username, false))
                 {
                     Log.ErrorFormat("GetZoneUserIdAsync() Failed to acquire email address. If the user account is in a different domain from the StorageZones Controller, check the Active Directory access configuration in the StorageZones Controller.");
                     throw new ODataException(HttpStatusCode.Forbidden,

@@ -11,6 +11,7 @@ using System.Web.Caching;
 using System.Web.Http.Filters;
 using System.Web.Http.Controllers;
 using log4net;
+using LogManager = log4net.LogManager;
 using MeldaRix.Api.Client.Security.Authentication.Identity.Pki;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.RemoteStorage;

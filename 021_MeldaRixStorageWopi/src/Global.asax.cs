@@ -1,4 +1,4 @@
-using MeldaRix.Storage.Wopi.Handlers;
+using MeldaRix.Api.Web.Common.MessageHandlers;
 using System.Web.Http;
 using System.Web.Mvc;
 using System.Web.Routing;

@@ -23,7 +23,8 @@ namespace MeldaRix.Libraries.StorageCenter
         Informational,
         LOG_ERROR,
         LOG_INFORMATION,
-        VERBOSE_INFO
+        VERBOSE_INFO,
+        Errors
     }
 
     /// <summary>
@@ -59,6 +60,7 @@ namespace MeldaRix.Libraries.StorageCenter
         WARNING,
         INFORMATION,
         DebugMessage,
-        VERBOSE_LOGGING
+        VERBOSE_LOGGING,
+        General
     }
 }

@@ -177,6 +177,15 @@ namespace MeldaRix.Libraries.StorageCenter
         }
 
         /// <summary>
+        /// The query part of a URL (after '?'), "" when there is none.
+        /// </summary>
+        public static string GetQueryString(string url)
+        {
+            var index = url?.IndexOf('?') ?? -1;
+            return index < 0 ? string.Empty : url.Substring(index + 1);
+        }
+
+        /// <summary>
         /// The URI with name=value added to its query.
         /// </summary>
         public static Uri AppendQueryParameter(Uri uri, string name, string value)

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using StorageCenter.Api.Proxy.Server.ActionFilters;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries;
 using MeldaRix.Libraries.StorageCenter;

@@ -7,7 +7,6 @@ using System.Web.Http;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using StorageCenter.Api.Proxy.Server.ActionFilters;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries;
 using MeldaRix.Libraries.StorageCenter;

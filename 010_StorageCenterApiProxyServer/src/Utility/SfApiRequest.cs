@@ -7,9 +7,6 @@ using System.Net.Http.Formatting;
 using System.Net.Http.Headers;
 using System.Web;
 using System.Web.Http;
-using StorageCenter.Api.Proxy.Server.ContentHandlers;
-using StorageCenter.Api.Proxy.Server.Json.Readers;
-using StorageCenter.Api.Proxy.Server.Json.Writers;
 using Newtonsoft.Json;
 using MeldaRix.Api.Client.Security;
 using MeldaRix.Api.Client.Security.Cryptography;
@@ -23,7 +20,7 @@ namespace StorageCenter.Api.Proxy.Server.Utility
     /// <summary>
     /// Wrapper for contacting MeldaRix api.
     /// </summary>
-    public class SfApiRequest<T>: IDisposable where T : ODataObject
+    public partial class SfApiRequest<T>: IDisposable where T : ODataObject
     {
         /// <summary>
         /// Keys must be unique. AddParam and the Query setter throw on a repeated key.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using log4net;
+using LogManager = log4net.LogManager;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Security;
 using MeldaRix.Api.Client.Security.Cryptography;
@@ -65,7 +66,7 @@ namespace StorageCenter.Api.Proxy.Server.Utility
             {
                 //-- Specify the base url to contact MeldaRix with, as well as credentials used to authenticate as
                 //Passing in proxy config to configuration so that we can proxy on-prem if we need to do so.
-                var configuration = Configuration.Default();
+                var configuration = MeldaRix.Api.Client.Configuration.Default();
                 configuration.ProxyConfiguration = OnPremise.GetProxyObject(true);
 
                 var sfapiClient = new InternalMeldaRixClient(baseuri, configuration)

@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Web;
 using log4net;
+using LogManager = log4net.LogManager;
 using log4net.Appender;
 using log4net.Layout;
 using Microsoft.Win32;

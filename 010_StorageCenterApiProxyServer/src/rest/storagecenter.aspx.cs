@@ -8,6 +8,7 @@ using System.Web.UI;
 using System.Net.Http;
 using System.Threading.Tasks;
 using log4net;
+using LogManager = log4net.LogManager;
 using Newtonsoft.Json;
 using StorageCenter.Api.Proxy.Server.Utility;
 using MeldaRix.Api.Models;
@@ -243,7 +244,7 @@ namespace StorageCenter.Api.Proxy.Server.rest
             sfRequest.ContentType = "application/json";
             // A configured proxy replaces the default; if there is none, the request's own proxy
             // stays.
-            sfRequest.Proxy = GetProxyObject(checkForNoneString: true) ?? sfRequest.Proxy;
+            sfRequest.Proxy = GetProxyObject(true) ?? sfRequest.Proxy;
             var formatter = GlobalConfiguration.Configuration.Formatters.JsonFormatter;
 
             if ((body != null) && method != "GET")
@@ -251,7 +252,7 @@ namespace StorageCenter.Api.Proxy.Server.rest
                 var key = GetMetaEncryptionKey();
                 // Body fields are encrypted in place with the metadata key before writing; names
                 // in the blacklist are skipped.
-                var odataVisitor = new ODataProxyVisitor(doEncrypt: true, key: key, blacklist: ProxyServiceHelpers.BlackList);
+                var odataVisitor = new ODataProxyVisitor(true, key, ProxyServiceHelpers.BlackList);
                 body.Accept(odataVisitor, "/ODataObject");
 
                 await

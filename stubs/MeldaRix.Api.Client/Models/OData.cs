@@ -56,8 +56,9 @@ namespace MeldaRix.Api.Models
         }
 
         /// <summary>
-        /// Lets the visitor see this object (first as ODataObject, then as its own type) and then every
-        /// model it holds, with path growing by the member name.
+        /// Lets the visitor see this object (first as ODataObject, then as each type from its base down
+        /// to its own, e.g. Item then Folder) and then every model it holds, with path growing by the
+        /// member name.
         /// </summary>
         public virtual void Accept(ODataObjectVisitor visitor, string path)
         {
@@ -145,11 +146,21 @@ namespace MeldaRix.Api.Models
                 return;
             }
 
+            // The visitor sees the object at every level of its type chain, base first: as ODataObject,
+            // then e.g. as Item, then as Folder (each level that has a Visit of its own).
             visitor.Visit(o, path);
-            MethodInfo typed = typeof(ODataObjectVisitor).GetMethod("Visit", new[] { o.GetType(), typeof(string) });
-            if (typed != null && o.GetType() != typeof(ODataObject))
+            var chain = new List<Type>();
+            for (Type t = o.GetType(); t != null && t != typeof(ODataObject); t = t.BaseType)
             {
-                typed.Invoke(visitor, new object[] { o, path });
+                chain.Insert(0, t);
+            }
+            foreach (Type t in chain)
+            {
+                MethodInfo typed = typeof(ODataObjectVisitor).GetMethod("Visit", new[] { t, typeof(string) });
+                if (typed != null && typed.GetParameters()[0].ParameterType == t)
+                {
+                    typed.Invoke(visitor, new object[] { o, path });
+                }
             }
 
             foreach (PropertyInfo p in o.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))

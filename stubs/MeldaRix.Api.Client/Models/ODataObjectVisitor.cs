@@ -1,7 +1,7 @@
 // Stands in for the maker's API models (MeldaRix.Api.Models): the visitor that walks a model tree.
 namespace MeldaRix.Api.Models
 {
-    /// <summary>One Visit per model type; ODataObject.Accept calls the base one, then the one of the object's type.</summary>
+    /// <summary>One Visit per model type; ODataObject.Accept calls the base one, then the one of each level of the object's type chain (e.g. Item, then Folder).</summary>
     public interface ODataObjectVisitor
     {
         void Visit(AccessControl o, string path);

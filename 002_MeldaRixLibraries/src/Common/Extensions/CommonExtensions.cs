@@ -22,5 +22,13 @@ namespace MeldaRix.Libraries.Common.Extensions
         {
             return string.IsNullOrEmpty(value);
         }
+
+        /// <summary>
+        /// The string with value added at its end.
+        /// </summary>
+        public static string Append(this string text, string value)
+        {
+            return text + value;
+        }
     }
 }

@@ -1,4 +1,4 @@
-namespace MeldaRix.Storage.Wopi.Handlers {
+namespace MeldaRix.Api.Web.Common.MessageHandlers {
     using System;
     using System.Collections.Generic;
     using System.Linq;
