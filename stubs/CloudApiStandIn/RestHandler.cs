@@ -83,8 +83,8 @@ namespace CloudApiStandIn
             }
 
             // zone.aspx and storagecenter.aspx need a login (authid), except the zone-signed notices of
-            // finished recoveries and copies.
-            ZoneRecord signer = page == "storagecenter" && (op == "recoverycomplete" || op == "copycomplete") ? ZoneSignature.CheckRest(context, _store).Zone : null;
+            // finished recoveries, copies and uploads.
+            ZoneRecord signer = page == "storagecenter" && (op == "recoverycomplete" || op == "copycomplete" || op == "uploadcomplete") ? ZoneSignature.CheckRest(context, _store).Zone : null;
             if (signer != null)
             {
                 await Notice(context, values, op, signer, Encoding.UTF8.GetString(rawBody));
@@ -108,8 +108,9 @@ namespace CloudApiStandIn
 
         /// <summary>
         /// The zone's notices on storagecenter.aspx: recoverycomplete (body "SUCCESS" or, with error=1,
-        /// the reason) and copycomplete (an UploadNotification as XML, whose files are registered as new
-        /// items under the metadata's pid and acknowledged; or, with error={code}, the failure as text).
+        /// the reason), copycomplete and uploadcomplete (an UploadNotification as XML, whose files are
+        /// registered as new items under the metadata's pid, the root when there is none, and acknowledged;
+        /// or, with error={code}, the failure as text).
         /// Each is recorded as an event (read back through GET /sf/v3/EventPipeline).
         /// </summary>
         private async Task Notice(HttpContext context, Dictionary<string, string> values, string op, ZoneRecord zone, string body)

@@ -6,13 +6,14 @@ using Microsoft.AspNetCore.Http.Features;
 namespace CloudApiStandIn
 {
     /// <summary>
-    /// Checks the two signatures the on-premises side sends:
+    /// Checks the signatures the on-premises side sends:
     /// - API (/sf/v3) requests: query zoneid (a zone id, or "zoneid*bot"), optional zuid, timestamp
     ///   (UTC ticks, within five minutes of now) and, last, h = base64(HMAC-SHA256(zone secret, path and
     ///   query up to "&amp;h=")).
     /// - links the on-premises side builds itself (downloads, the WOPI bootstrapper) and v1 REST requests
-    ///   (queue.aspx): zoneid, an optional exp (Unix seconds, not yet passed) and h = base64(HMAC-SHA256(
-    ///   zone secret, path and query up to "&amp;h=")).
+    ///   (queue.aspx, file.aspx, storagecenter.aspx notices): zoneid (or zsid), an optional exp (Unix
+    ///   seconds, not yet passed) and h = base64(HMAC-SHA256(zone secret, path and query up to "&amp;h=")).
+    /// - URLs of the replacement's UrlSigner (zsid, exp required, h), see <see cref="CheckUrlSigned"/>.
     /// </summary>
     public static class ZoneSignature
     {
@@ -61,7 +62,8 @@ namespace CloudApiStandIn
 
         public static (ZoneRecord Zone, string Error) CheckRest(HttpContext context, Store store)
         {
-            string zoneId = ((string)context.Request.Query["zoneid"] ?? string.Empty).Split('*')[0];
+            // The zone is named by zoneid, or (links the zone's upload carried on) by zsid.
+            string zoneId = ((string)context.Request.Query["zoneid"] ?? (string)context.Request.Query["zsid"] ?? string.Empty).Split('*')[0];
             string h = context.Request.Query["h"];
             if (string.IsNullOrEmpty(zoneId) || string.IsNullOrEmpty(h) || !store.Zones.TryGetValue(zoneId, out ZoneRecord zone))
             {

@@ -5,9 +5,8 @@ using MeldaRix.Storage.Wopi.Models.BaseInfo;
 namespace MeldaRix.StorageCenter.Wopi.Tests;
 
 /// <summary>
-/// One request per route group, sent to the started site as Office Online sends it. The cloud API
-/// is not running here, so only the work the site does itself (tokens, gates, conversion, the lock
-/// store on disk) is checked.
+/// Routes answered from the access token itself (CheckContainerInfo, CheckEcosystem) and the
+/// ecosystem pointers, sent to the started site as Office Online sends them.
 /// </summary>
 [Collection("wopi site")]
 public class WopiRouteTests(WopiSite site)
@@ -16,45 +15,11 @@ public class WopiRouteTests(WopiSite site)
     {
         FileId = id, StreamId = id, FileName = "report.docx", FileSizeInBytes = "42", FileHash = "h1",
         UserId = "u1", UserName = "User One", CanUserEdit = true, FolderId = "fo1",
-        MeldaRixUrl = WopiSite.MeldaRixUrl, ZoneId = "z1", DateTimeRequestMade = DateTime.UtcNow,
+        MeldaRixUrl = WopiSite.MeldaRixUrl, ZoneId = WopiSite.ZoneId, DateTimeRequestMade = DateTime.UtcNow,
     };
 
     private static async Task<JsonElement> Json(HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
-
-    [Fact]
-    public async Task CheckFileInfo_answers_the_WOPI_file_description()
-    {
-        string token = WopiSite.Token(File("fi1"));
-        var response = await site.SendAsOffice(new HttpRequestMessage(HttpMethod.Get, WopiSite.Url("/wopi/files/fi1", token)), token);
-
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        var json = await Json(response);
-        Assert.Equal("report.docx", json.GetProperty("BaseFileName").GetString());
-        Assert.Equal(42, json.GetProperty("Size").GetInt64());
-        Assert.Equal("h1", json.GetProperty("Version").GetString());
-        Assert.True(json.GetProperty("SupportsLocks").GetBoolean());
-        Assert.True(json.GetProperty("UserCanWrite").GetBoolean());
-    }
-
-    [Fact]
-    public async Task Lock_with_another_lock_id_is_answered_409_with_the_current_lock()
-    {
-        string token = WopiSite.Token(File("fi2"));
-        async Task<HttpResponseMessage> Lock(string lockId)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, WopiSite.Url("/wopi/files/fi2", token));
-            request.Headers.Add("X-WOPI-Override", "LOCK");
-            request.Headers.Add("X-WOPI-Lock", lockId);
-            return await site.SendAsOffice(request, token);
-        }
-
-        await Lock("lock-A");
-        var response = await Lock("lock-B");
-
-        Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
-        Assert.Equal("lock-A", response.Headers.GetValues("X-WOPI-Lock").Single());
-    }
 
     [Fact]
     public async Task CheckContainerInfo_answers_the_WOPI_container_description()
@@ -62,7 +27,7 @@ public class WopiRouteTests(WopiSite site)
         string token = WopiSite.Token(new BaseContainerInfo
         {
             FolderName = "Reports", OwnerId = "u1", WopiEndpoint = "http://127.0.0.1:5085", UserCanCreateChildFolders = true,
-            UserCanRenameFolder = true, MeldaRixUrl = WopiSite.MeldaRixUrl, ZoneId = "z1", DateTimeRequestMade = DateTime.UtcNow,
+            UserCanRenameFolder = true, MeldaRixUrl = WopiSite.MeldaRixUrl, ZoneId = WopiSite.ZoneId, DateTimeRequestMade = DateTime.UtcNow,
         });
         var response = await site.SendAsOffice(new HttpRequestMessage(HttpMethod.Get, WopiSite.Url("/wopi/containers/fo1", token)), token);
 
@@ -74,7 +39,7 @@ public class WopiRouteTests(WopiSite site)
     }
 
     [Fact]
-    public async Task Ecosystem_pointer_of_a_file_leads_to_CheckEcosystem()
+    public async Task Ecosystem_pointer_of_a_file_leads_to_CheckEcosystem_and_the_root_container()
     {
         string token = WopiSite.Token(File("fi3"));
         var pointer = await site.SendAsOffice(new HttpRequestMessage(HttpMethod.Get, WopiSite.Url("/wopi/files/fi3/ecosystem_pointer", token)), token);
@@ -86,6 +51,11 @@ public class WopiRouteTests(WopiSite site)
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.True((await Json(response)).GetProperty("SupportsContainers").GetBoolean());
+
+        var root = await site.SendAsOffice(new HttpRequestMessage(HttpMethod.Get, WopiSite.Url(new Uri(ecosystemUrl).AbsolutePath + "/root_container_pointer", ecosystemToken)), ecosystemToken);
+
+        Assert.Equal(HttpStatusCode.OK, root.StatusCode);
+        Assert.Equal("Root", (await Json(root)).GetProperty("ContainerPointer").GetProperty("Name").GetString());
     }
 }
 
@@ -98,7 +68,7 @@ public class WopiRefusalTests(WopiSite site)
     private static BaseFileInfo File(DateTime made) => new()
     {
         FileId = "fi9", StreamId = "fi9", FileName = "report.docx", FileSizeInBytes = "1", UserId = "u1",
-        MeldaRixUrl = WopiSite.MeldaRixUrl, ZoneId = "z1", DateTimeRequestMade = made,
+        MeldaRixUrl = WopiSite.MeldaRixUrl, ZoneId = WopiSite.ZoneId, DateTimeRequestMade = made,
     };
 
     [Fact]

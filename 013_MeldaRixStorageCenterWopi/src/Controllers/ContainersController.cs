@@ -242,7 +242,7 @@ namespace MeldaRix.StorageCenter.Wopi.Controllers
                         if (statusCode.Equals(HttpStatusCode.OK))
                         {
                             this._logger.LogDebug("Rename successfull. Returning value (New Name): " + requestedNameHeader);
-                            return Results.Json(new { Name = renameContainerResponse.RequestedName });
+                            return HttpContext.OkJson(new { Name = renameContainerResponse.RequestedName });
                         }
                         else if (statusCode.Equals(HttpStatusCode.BadRequest))
                         {
