@@ -140,7 +140,7 @@ namespace S3UploaderService
                     // Configured in minutes: a value of 5 gives 5 * 60000 = 300000 ms. A value of
                     // zero or less makes the Interval setter throw, which is logged and rethrown
                     // below.
-                    timer.Interval = (1000 * 60) * Convert.ToDouble(MeldaRix.Libraries.Common.Configuration.Get("HeartBeat-Interval"));
+                    timer.Interval = (1000 * 60) * Convert.ToDouble(MeldaRix.Libraries.StorageCenter.Configuration.Get("HeartBeat-Interval"));
 
                     try
                     {
@@ -170,7 +170,7 @@ namespace S3UploaderService
                     recoveryTimer.AutoReset = true;
 
                     // Configured in seconds: a value of 30 gives 30 * 1000 = 30000 ms.
-                    recoveryTimer.Interval = 1000 * Convert.ToDouble(MeldaRix.Libraries.Common.Configuration.Get("Recovery-Interval"));
+                    recoveryTimer.Interval = 1000 * Convert.ToDouble(MeldaRix.Libraries.StorageCenter.Configuration.Get("Recovery-Interval"));
 
                     recoveryTimer.Elapsed += new ElapsedEventHandler(OnRecoveryTimedEvent);
 

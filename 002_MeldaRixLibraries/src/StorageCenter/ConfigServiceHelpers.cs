@@ -270,6 +270,61 @@ namespace MeldaRix.Libraries.StorageCenter
             return restrictedZonesConfig;
         }
 
+        /// <summary>
+        /// File preview/editing urls (owaUrl, wopiUrl) from the config service. Null when the config service is not
+        /// configured, cannot be signed for or does not answer.
+        /// </summary>
+        public static FilePreviewsConfig GetFilePreviewsConfig(ConfigServerType csType = ConfigServerType.Localhost, bool fromCache = true)
+        {
+            string cacheKey = "ConfigServiceHelpers_FilePreviewsConfig_" + csType.ToString();
+            var cachedValue = GetCachedConfigUtil<FilePreviewsConfig>(cacheKey, fromCache);
+            if (cachedValue != null)
+            {
+                return cachedValue;
+            }
+            FilePreviewsConfig filePreviewsConfig = null;
+            if (IsCSConfigured() && !string.IsNullOrEmpty(ConfigServiceUrl))
+            {
+                var configServiceUrl = GetConfigServiceUrl(csType);
+                if (string.IsNullOrEmpty(configServiceUrl))
+                {
+                    return null;
+                }
+                var signer = _configServiceUrlSignerFactory.GetConfigServiceUrlSigner(configServiceUrl);
+                HttpClient client = new HttpClient();
+                client.BaseAddress = new Uri(configServiceUrl);
+                client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
+
+                var request = configServiceUrl + "api/FilePreviewsConfig/GetFilePreviewsConfig";
+                var hash = signer.GetHash(request, null);
+                if (!string.IsNullOrEmpty(hash))
+                {
+                    var req = string.Format("{0}?&h={1}", request, hash);
+                    try
+                    {
+                        HttpResponseMessage response = client.GetAsync(req).Result;
+                        if (response.IsSuccessStatusCode)
+                        {
+                            filePreviewsConfig = response.Content.ReadAsAsync<FilePreviewsConfig>().Result;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("GetFilePreviewsConfig:: Failed to get config. Exception: {0}", ex));
+                    }
+                }
+                else
+                {
+                    LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("GetFilePreviewsConfig:: unable to sign {0}", request));
+                }
+            }
+            if (filePreviewsConfig != null)
+            {
+                ConfigServiceCache.Set(cacheKey, filePreviewsConfig);
+            }
+            return filePreviewsConfig;
+        }
+
         public static SharePointConfig GetSharePointConfigfromCS(ConfigServerType csType = ConfigServerType.PrimaryConfigServer, bool fromCache = true)
         {
             string cacheKey = "ConfigServiceHelpers_SharePointConfig_" + csType.ToString();
@@ -978,7 +1033,9 @@ namespace MeldaRix.Libraries.StorageCenter
             StorageCenterControlPanel = Localhost,
             // Names the proxy e-mail service (028) uses for the same two sources.
             LocalConfigServer = Localhost,
-            RemoteConfigServer = PrimaryConfigServer
+            RemoteConfigServer = PrimaryConfigServer,
+            // The old WOPI site's (021) name for the local config service.
+            OnPremises = Localhost
         };
 
         /// <summary>

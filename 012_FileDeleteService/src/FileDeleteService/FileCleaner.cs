@@ -3,7 +3,6 @@ using System.ServiceProcess;
 using System.Timers;
 using MeldaRix.Libraries.StorageCenter;
 using SCConfiguration = MeldaRix.Libraries.StorageCenter.Configuration;
-using MeldaRix.Libraries.StorageCenter.CrdtSyncSvc.BackgroundWorker;
 using System.Diagnostics;
 using MeldaRix.Libraries.Logging;
 using System.Threading;

@@ -15,6 +15,7 @@ using MeldaRix.Libraries.Common.Models;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Libraries.StorageCenter.V3APIUtils;
 using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+using Queue = MeldaRix.Libraries.StorageCenter.QueueSvcHelpers.Queue;
 
 namespace FileDeleteService
 {

@@ -1,6 +1,4 @@
-using MeldaRix.Libraries.StorageCenter.StorageConfig;
-
-namespace MeldaRix.Libraries.StorageCenter.StaticWrappers
+namespace MeldaRix.Libraries.StorageCenter.StorageConfig
 {
     public interface IStorageConfigWrapper
     {
@@ -14,7 +12,7 @@ namespace MeldaRix.Libraries.StorageCenter.StaticWrappers
     {
         public CloudStorageConfigSource GetSource()
         {
-            return StorageConfig.StorageConfig.GetSource();
+            return StorageConfig.GetSource();
         }
     }
 }
