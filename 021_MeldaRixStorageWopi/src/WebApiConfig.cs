@@ -1,4 +1,3 @@
-using MeldaRix.Storage.Wopi.Handlers;
 using System.Linq;
 using System.Web.Http;
 

@@ -3,7 +3,7 @@ using System.Web;
 
 namespace MeldaRix.Storage.Wopi
 {
-    public class WebUtils
+    public static class WebUtils
     {
         /// <summary>
         /// Removes a query parameter from a url and returns the url without the given query parameter.
@@ -11,7 +11,7 @@ namespace MeldaRix.Storage.Wopi
         /// <param name="url" value="Url" />
         /// <param name="key" value="Key of the query parameter to remove" />
         /// <returns>Returns url without the query parameter</returns>
-        public static string RemoveQueryString(string url, string key)
+        public static string RemoveQueryString(this string url, string key)
         {
             // A null url comes back as an empty string, and an empty key leaves the url untouched.
             if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(key))

@@ -48,7 +48,7 @@ public class AccessTokenValidator : IAccessTokenValidator
 
         // Query-string decoding turns '+' into a space, so spaces are mapped back to the Base64
         // '+'.
-        if (accessToken.Contains(' '))
+        if (accessToken.Contains(" "))
         {
             _log.Info($"Id: {itemId}, Updating access token, as the original contains SPACE");
             accessToken = accessToken.Replace(" ", "+");

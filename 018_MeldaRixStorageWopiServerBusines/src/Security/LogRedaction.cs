@@ -21,10 +21,16 @@ public static class LogRedaction
     public static string Fingerprint(string value)
     {
         // A null value throws; UTF-8 bytes make the fingerprint stable across platforms.
+#if NETFRAMEWORK
+        byte[] hash;
+        using (var sha = SHA256.Create()) hash = sha.ComputeHash(Encoding.UTF8.GetBytes(value));
+        return BitConverter.ToString(hash, 0, 8).Replace("-", string.Empty).ToLowerInvariant();
+#else
         byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(value));
         // The first 8 of 32 hash bytes give 16 hex characters, enough to correlate but not to
         // recover the value.
         return Convert.ToHexString(hash.AsSpan(0, 8)).ToLowerInvariant();
+#endif
     }
 
     /// <summary>

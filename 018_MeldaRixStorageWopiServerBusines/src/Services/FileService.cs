@@ -24,7 +24,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Services
     /// <summary>
     /// Works with files
     /// </summary>
-    public class FileService
+    public partial class FileService
     {
         /// <summary>
         /// Instance of required helper.

@@ -1,4 +1,7 @@
+using System.Linq;
+using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Configuration;
+using MeldaRix.StorageCenter.Common.Configuration;
 
 namespace MeldaRix.Storage.Wopi.Configuration
 {
@@ -35,12 +38,16 @@ namespace MeldaRix.Storage.Wopi.Configuration
 
 		/// <summary>
 		/// Builds a fresh Config on each call; controlPlane is accepted but not used here. The bot
-		/// zone secret comes through GetBotZoneSecret, so it is fetched once and then cached.
+		/// zone secret comes through GetBotZoneSecret, so it is fetched once and then cached. The
+		/// trusted domains and the storage center's url come from the storage center's settings.
 		/// </summary>
 		public IConfig ToDomainConfig(string controlPlane = null)
 		{
+			var storageCenterOptions = V6Config.Get<StorageCenterOptions>();
 			return new Config
 			{
+				TrustedDomains = storageCenterOptions.GetTrustedTLDsList().ToArray(),
+				StorageCenterUrl = storageCenterOptions.StorageCenterUrl,
 				DownloadUrlTTLInMinutes = DownloadUrlTTLInMinutes,
 				SignDownloadUrls = SignDownloadUrls,
 				SignatureTTLInMinutes = SignatureTTLInMinutes,

@@ -2,7 +2,7 @@ using System;
 using System.Configuration;
 using System.ComponentModel;
 using MeldaRix.Libraries.StorageCenter;
-using MeldaRix.Libraries.ConfigService.Models;
+using FilePreviewsConfig = MeldaRix.StorageCenter.Common.Configuration.FilePreviewsConfig;
 
 namespace MeldaRix.Storage.Wopi.Configuration
 {

@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.Http;
 using MeldaRix.Storage.Wopi.Configuration;
 using MeldaRix.Storage.Wopi.Context;
+using MeldaRix.Storage.Wopi.Extensions;
 using MeldaRix.Storage.Wopi.Models.Http;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Configuration;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Constants;
@@ -89,11 +90,8 @@ namespace MeldaRix.Storage.Wopi.Controllers
                 switch (fileOperation)
                 {
                     case WopiConstants.ContainerOperation.CreateChildContainer:
-                        return Request.CreateResponse(
-                            await ContainerService.CreateChildContainer(id, baseContainerInfo, logId));
                     case WopiConstants.ContainerOperation.CreateChildFile:
-                        return Request.CreateResponse(
-                            await ContainerService.CreateChildFile(id, baseContainerInfo, logId));
+                        return await CreateChildItem(id, fileOperation);
                 }
 
             // fileOperation may be unset here when the header was missing, so the log can show an
@@ -123,10 +121,7 @@ namespace MeldaRix.Storage.Wopi.Controllers
                 return Request.CreateResponse(ConversionHelper.GetHttpStatusCode(callingError.StatusCode));
 
             var ancestry = await ContainerService.EnumerateAncestors(id, baseContainerInfo, logId);
-            // The status code comes from the service result, so a failed lookup still returns its
-            // own code with the result body, which may be null.
-            return Request.CreateResponse(ConversionHelper.GetHttpStatusCode(ancestry.StatusCode),
-                ancestry.Result!);
+            return Request.CreateResponse(HttpStatusCode.OK, ancestry);
         }
 
         [AcceptVerbs("GET")]
@@ -141,10 +136,51 @@ namespace MeldaRix.Storage.Wopi.Controllers
             if (!callingError.Status)
                 return Request.CreateResponse(ConversionHelper.GetHttpStatusCode(callingError.StatusCode));
 
-            var childrenResult = await ContainerService.EnumerateChildren(id, baseContainerInfo, logId);
-            // The same pattern as ancestry: the service status passes through unchanged.
-            return Request.CreateResponse(ConversionHelper.GetHttpStatusCode(childrenResult.StatusCode),
-                childrenResult.Result!);
+            var filterList = Request.GetRequestHeaderCombinedValue("X-WOPI-FileExtensionFilterList") ?? string.Empty;
+            var childrenInfo = await ContainerService.EnumerateChildrenAsync(id, baseContainerInfo, filterList, logId);
+            // A null result from the service is reported as 500, not as an empty list.
+            return childrenInfo == null
+                ? Request.CreateResponse(HttpStatusCode.InternalServerError)
+                : Request.CreateResponse(HttpStatusCode.OK, childrenInfo);
+        }
+
+        /// <summary>
+        /// CREATE_CHILD_CONTAINER / CREATE_CHILD_FILE: the name comes from X-WOPI-SuggestedTarget or
+        /// X-WOPI-RelativeTarget (not both), the file contents from the request body.
+        /// </summary>
+        private async Task<HttpResponseMessage> CreateChildItem(string id, string operation)
+        {
+            var suggestedTarget = Request.GetRequestHeaderCombinedValue("X-WOPI-SuggestedTarget") ?? string.Empty;
+            var relativeTarget = Request.GetRequestHeaderCombinedValue("X-WOPI-RelativeTarget") ?? string.Empty;
+            var overwriteValue = Request.GetRequestHeaderCombinedValue("X-WOPI-OverwriteRelativeTarget");
+            var overwrite = !string.IsNullOrEmpty(overwriteValue) && bool.Parse(overwriteValue);
+            if (!string.IsNullOrEmpty(suggestedTarget) && !string.IsNullOrEmpty(relativeTarget))
+                return Request.CreateResponse(HttpStatusCode.NotImplemented);
+
+            var relativeMode = string.IsNullOrEmpty(suggestedTarget);
+            var body = await Request.Content.ReadAsStreamAsync();
+            var result = await ContainerService.CreateChildItem(body, id, logId, operation, baseContainerInfo,
+                relativeMode ? relativeTarget : suggestedTarget, overwrite, relativeMode);
+
+            var response = Request.CreateResponse(result.StatusCode);
+            if (result.StatusCode == HttpStatusCode.BadRequest)
+                response.Headers.Add("X-WOPI-InvalidContainerNameError", result.ExceptionMessage);
+            else if (result.StatusCode == HttpStatusCode.Conflict)
+            {
+                if (!string.IsNullOrWhiteSpace(result.ExistingLockId))
+                    response.Headers.Add("X-WOPI-Lock", result.ExistingLockId);
+                response.Content = new StringContent(result.ExceptionMessage ?? string.Empty);
+            }
+            else if (result.StatusCode == HttpStatusCode.OK)
+            {
+                object details = operation == WopiConstants.ContainerOperation.CreateChildContainer
+                    ? result.ContainerDetails
+                    : (object)result.FileDetails;
+                return details == null
+                    ? Request.CreateResponse(HttpStatusCode.InternalServerError)
+                    : Request.CreateResponse(HttpStatusCode.OK, details);
+            }
+            return response;
         }
     }
 }

@@ -12,6 +12,7 @@ using MeldaRix.Storage.Wopi.Models.BaseInfo;
 using MeldaRix.Storage.Wopi.Models.Http;
 using MeldaRix.Storage.Wopi.Models.OfficeModels;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic;
+using MeldaRix.Storage.Wopi.Server.BusinessLogic.Configuration;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Constants;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Context;
 using MeldaRix.Storage.Wopi.Server.BusinessLogic.Models;
@@ -96,9 +97,10 @@ namespace MeldaRix.Storage.Wopi.Controllers
                         var wopiSrcResult = await EcoSystemService.GetFileWopiSrc(
                             baseEcoSystemInfo,
                             xWopiHostNativeFileName, logId);
-                        return Request.CreateResponse(
-                            ConversionHelper.GetHttpStatusCode(wopiSrcResult.StatusCode),
-                            wopiSrcResult.Result!);
+                        // When no address can be resolved the response is 500, not 404.
+                        return wopiSrcResult == null
+                            ? Request.CreateResponse(HttpStatusCode.InternalServerError)
+                            : Request.CreateResponse(HttpStatusCode.OK, wopiSrcResult);
                 }
 
                 Log.ErrorFormat("Unknown X-WOPI-Override header value:{0} - GetFileWopiSrc, logId:{1}.",

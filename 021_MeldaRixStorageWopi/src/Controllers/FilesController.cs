@@ -150,13 +150,13 @@ namespace MeldaRix.Storage.Wopi.Controllers
 
             // When downloads are configured to come from the storage side, DownloadUrl is left
             // empty rather than pointing at the API.
-            var downloadUrl = Configuration.WopiConfigProvider.DownloadFileFromSC == true ? string.Empty : utils.CreateMeldaRixDownloadApiUrl(id, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, Configuration.WopiConfigProvider.BotId, baseFileInfo.MeldaRixCorrelationId);
+            var downloadUrl = Wopi.Configuration.WopiConfigProvider.DownloadFileFromSC == true ? string.Empty : utils.CreateMeldaRixDownloadApiUrl(id, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, Wopi.Configuration.WopiConfigProvider.BotId, baseFileInfo.MeldaRixCorrelationId);
 
             // A preview request downloads by FileId; every other action downloads by the stream id
             // passed in the route.
             var transactionId = FileAction.PreviewInBrowser.ToString().Equals(baseFileInfo.WopiAction, System.StringComparison.CurrentCultureIgnoreCase) ? baseFileInfo.FileId : id;
             // An empty FileUrl is what hides download and print when the account blocks them.
-            var fileUrl = baseFileInfo.BlockDownloadAndPrint ? string.Empty : utils.CreateMeldaRixDownloadApiUrl(transactionId, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, Configuration.WopiConfigProvider.BotIdSendNotifications, baseFileInfo.MeldaRixCorrelationId);
+            var fileUrl = baseFileInfo.BlockDownloadAndPrint ? string.Empty : utils.CreateMeldaRixDownloadApiUrl(transactionId, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, Wopi.Configuration.WopiConfigProvider.BotIdSendNotifications, baseFileInfo.MeldaRixCorrelationId);
 
             // This rewrite must come after the two download URLs are built, because they have to
             // use the host as it was received. Only the response model sees the rewritten host.
@@ -167,14 +167,14 @@ namespace MeldaRix.Storage.Wopi.Controllers
             responseModel.HostEmbeddedViewUrl = hostEmbeddedViewUrl;
 
             //Disable License check of files for whitelisted subdomains
-            if (Configuration.WopiConfigProvider.WhitelistedSubdomains.Split(';').Contains(baseFileInfo.MeldaRixSubDomain, StringComparer.OrdinalIgnoreCase))
+            if (Wopi.Configuration.WopiConfigProvider.WhitelistedSubdomains.Split(';').Contains(baseFileInfo.MeldaRixSubDomain, StringComparer.OrdinalIgnoreCase))
             {
                 Log.InfoFormat("Subdomain is whitelisted. Disabling O365 license checek. Id: {0}, LogId: {1}, SubDomain: {2}", id, logId, baseFileInfo.MeldaRixSubDomain);
                 responseModel.LicenseCheckForEditIsEnabled = false;
             }
 
             Log.Debug("File details for StreamId: " + id + "--> "+ "FileId: " + baseFileInfo.FileId + ", FileHash: " + responseModel.Version + ", FileSize: " + baseFileInfo.FileSizeInBytes + ", FileUrl: " + responseModel.FileUrl + @". DownloadUrl: " + responseModel.DownloadUrl + ", " + $"FolderId: {baseFileInfo.FolderId}, WopiAction: {baseFileInfo.WopiAction}, LogId: {logId}, HostEditUrl: {responseModel.HostEditUrl}, HostViewUrl: {responseModel.HostViewUrl}, ZoneId: {baseFileInfo.ZoneId}");
-            Log.Debug("Account details for StreamID: " + $"{id}--> {"\n\tSupportsCICO: "}{baseFileInfo.SupportsCICO}, SFSubDomain: {baseFileInfo.MeldaRixSubDomain}, MeldaRixControlPlane: {baseFileInfo.MeldaRixControlPlane}, " + $"{"BlockDownloadAndPrint: "}{baseFileInfo.BlockDownloadAndPrint}, CoauthEnabledAccount: {baseFileInfo.CoauthEnabled}, ServerSupportsCoauth: {Configuration.WopiConfigProvider.CoauthEnabled}, LogId: {logId}");
+            Log.Debug("Account details for StreamID: " + $"{id}--> {"\n\tSupportsCICO: "}{baseFileInfo.SupportsCICO}, SFSubDomain: {baseFileInfo.MeldaRixSubDomain}, MeldaRixControlPlane: {baseFileInfo.MeldaRixControlPlane}, " + $"{"BlockDownloadAndPrint: "}{baseFileInfo.BlockDownloadAndPrint}, CoauthEnabledAccount: {baseFileInfo.CoauthEnabled}, ServerSupportsCoauth: {Wopi.Configuration.WopiConfigProvider.CoauthEnabled}, LogId: {logId}");
             Log.Debug("User details for StreamID: " + $"{id}--> {"\n\tUserId: "}{baseFileInfo.UserId}, CanUserEdit: {baseFileInfo.CanUserEdit}, " + $"{"CanUserRename: "}{baseFileInfo.CanUserRename}, LogId: {logId}");
 
             return Request.CreateResponse(HttpStatusCode.OK, responseModel);

@@ -1,10 +1,10 @@
 namespace MeldaRix.Storage.Wopi.Operations
 {
     /// <summary>
-    /// Gives the proof key as its modulus and exponent parts.
+    /// Gives the current and the old proof key from the discovery page.
     /// </summary>
     public interface IWopiDiscoveryService
     {
-        (string modulus, string exponent) GetProofKeys();
+        (string proofKey, string oldProofKey) GetProofKeys();
     }
 }

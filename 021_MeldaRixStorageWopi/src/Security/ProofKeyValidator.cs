@@ -178,11 +178,11 @@ namespace MeldaRix.Storage.Wopi.Security {
         /// and x64 hosts. Reversing gives big-endian, so 5 is written as 00 00 00 05.
         /// </summary>
         private static byte[] EncodeNumber(int value) {
-            return BitConverter.GetBytes(value).Reverse().ToArray();
+            return Enumerable.Reverse(BitConverter.GetBytes(value)).ToArray();
         }
 
         private static byte[] EncodeNumber(long value) {
-            return BitConverter.GetBytes(value).Reverse().ToArray();
+            return Enumerable.Reverse(BitConverter.GetBytes(value)).ToArray();
         }
     }
 

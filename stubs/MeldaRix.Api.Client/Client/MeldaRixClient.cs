@@ -145,8 +145,7 @@ namespace MeldaRix.Api.Client
                 if (_httpClient == null)
                 {
                     var handler = new HttpClientHandler { AllowAutoRedirect = false };
-#if NETCOREAPP
-                    // As on .NET Framework (where the handler goes through ServicePointManager), a process-wide
+                    // Neither .NET's nor Mono's handler goes through ServicePointManager: a process-wide
                     // ServicePointManager.ServerCertificateValidationCallback decides about the server's
                     // certificate when one is set; otherwise the usual validation applies.
                     handler.ServerCertificateCustomValidationCallback = (message, certificate, chain, errors) =>
@@ -156,7 +155,6 @@ namespace MeldaRix.Api.Client
 #pragma warning restore SYSLIB0014
                         return check != null ? check(message, certificate, chain, errors) : errors == System.Net.Security.SslPolicyErrors.None;
                     };
-#endif
                     if (Configuration.ProxyConfiguration != null)
                     {
                         handler.Proxy = Configuration.ProxyConfiguration;

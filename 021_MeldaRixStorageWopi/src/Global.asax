@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="MeldaRix.Storage.Wopi.WebApiApplication" Language="C#" %>

@@ -1,0 +1,126 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web.Http;
+using MeldaRix.Api.Web.Common.MessageHandlers;
+using MeldaRix.Storage.Wopi.Models.BaseInfo;
+using MeldaRix.Storage.Wopi.Server.BusinessLogic.Configuration;
+using MeldaRix.Storage.Wopi.Server.BusinessLogic.Security;
+
+namespace MeldaRix.Storage.Wopi.Tests
+{
+    /// <summary>The site's Web API pipeline as Application_Start builds it, served in memory under Mono.</summary>
+    public class WopiSiteTests
+    {
+        static WopiSiteTests()
+        {
+            _ = WopiRig.ZoneSecret;
+        }
+
+        /// <summary>The pipeline with HttpContext.Current set for the request, as the ASP.NET host sets it.</summary>
+        private static Task<HttpResponseMessage> Send(HttpMethod method, string url)
+        {
+            var uri = new Uri(url);
+            var request = new System.Web.HttpRequest("", uri.GetLeftPart(UriPartial.Path), uri.Query.TrimStart('?'));
+            var context = new System.Web.HttpContext(request, new System.Web.HttpResponse(new System.IO.StringWriter()));
+            // Mono keeps HttpContext.Current in the call context under "c"; in the logical one it follows the request
+            // across the site's awaits.
+            System.Runtime.Remoting.Messaging.CallContext.LogicalSetData("c", context);
+            WopiRig.KeepAppSettings();
+            var config = new HttpConfiguration(new HttpRouteCollection("/WopiServer"));
+            WebApiConfig.Register(config);
+            config.MessageHandlers.Add(new CorsHandler());
+            return new HttpMessageInvoker(new HttpServer(config)).SendAsync(new HttpRequestMessage(method, url), System.Threading.CancellationToken.None);
+        }
+
+        private static BaseFileInfo FileOf(string id) => new BaseFileInfo
+        {
+            FileSizeInBytes = "42", MeldaRixSubDomain = "acme", FileId = id, StreamId = id, FileName = "report.docx",
+            UserId = "u1", UserName = "User One", FolderId = "fotop", MeldaRixUrl = WopiRig.MeldaRixUrl,
+            ZoneId = WopiRig.ZoneId, DateTimeRequestMade = DateTime.UtcNow,
+        };
+
+        [Fact]
+        public async Task CheckFileInfo_describes_the_file_as_the_cloud_has_it()
+        {
+            byte[] content = new byte[42];
+            string id = WopiRig.SeedFile("report.docx", content);
+            var info = FileOf(id);
+            info.FileSizeInBytes = "1";
+            string token = WopiRig.Token(info);
+
+            var response = await Send(HttpMethod.Get, $"http://localhost/WopiServer/wopi/files/{id}?access_token={token}");
+
+            Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+            var json = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
+            Assert.Equal("report.docx", (string)json["BaseFileName"]);
+            Assert.Equal(42L, (long)json["Size"]);
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                Assert.Equal(BitConverter.ToString(md5.ComputeHash(content)).Replace("-", "").ToLowerInvariant(), (string)json["Version"]);
+            }
+        }
+
+        [Fact]
+        public async Task GetFile_streams_the_cloud_content_with_its_version()
+        {
+            byte[] content = System.Text.Encoding.UTF8.GetBytes("quarterly numbers");
+            string id = WopiRig.SeedFile("numbers.docx", content);
+            string token = WopiRig.Token(FileOf(id));
+
+            var response = await Send(HttpMethod.Get, $"http://localhost/WopiServer/wopi/files/{id}/contents?access_token={token}");
+
+            Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+            Assert.Equal(content, await response.Content.ReadAsByteArrayAsync());
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                Assert.Equal(BitConverter.ToString(md5.ComputeHash(content)).Replace("-", "").ToLowerInvariant(), Assert.Single(response.Headers.GetValues("X-WOPI-ItemVersion")));
+            }
+        }
+
+        [Fact]
+        public async Task Container_children_list_the_files_the_cloud_holds_in_the_folder()
+        {
+            string id = WopiRig.SeedFile("minutes.docx", new byte[3]);
+            string token = WopiRig.Token(new BaseContainerInfo
+            {
+                FolderName = "root", OwnerId = "u1", ZoneId = WopiRig.ZoneId, MeldaRixUrl = WopiRig.MeldaRixUrl,
+                MeldaRixSubDomain = "acme", DateTimeRequestMade = DateTime.UtcNow,
+            });
+
+            var response = await Send(HttpMethod.Get, $"http://localhost/WopiServer/wopi/containers/fotop/children?access_token={token}");
+
+            Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+            var json = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
+            Assert.Contains(json["ChildFiles"], f => (string)f["Name"] == "minutes.docx");
+        }
+
+        [Fact]
+        public async Task Ecosystem_points_at_the_root_container()
+        {
+            string token = WopiRig.Token(new BaseEcoSystemInfo
+            {
+                OwnerId = "u1", ZoneId = WopiRig.ZoneId, MeldaRixUrl = WopiRig.MeldaRixUrl, DateTimeRequestMade = DateTime.UtcNow,
+            });
+
+            var response = await Send(HttpMethod.Get, $"http://localhost/WopiServer/wopi/ecosystem/root_container_pointer?access_token={token}");
+
+            Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+            var json = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
+            Assert.EndsWith("/sf/v3/Items(fotop)", (string)json["ContainerPointer"]["Url"]);
+        }
+
+        [Fact]
+        public async Task A_token_made_with_another_zone_secret_is_refused()
+        {
+            string id = "fi" + Guid.NewGuid().ToString("n").Substring(0, 12);
+            string otherSecret = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
+            string token = new AccessTokenGenerator(new Config(), new AccessTokenCrypter(otherSecret)).GenerateFullToken(FileOf(id));
+
+            var response = await Send(HttpMethod.Get, $"http://localhost/WopiServer/wopi/files/{id}?access_token={token}");
+
+            Assert.True(response.StatusCode == HttpStatusCode.Unauthorized, response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+        }
+    }
+}
