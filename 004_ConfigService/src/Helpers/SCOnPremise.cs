@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Net;
+using System.Net.Configuration;
 using System.Web.Configuration;
 
 namespace ConfigService.Helpers

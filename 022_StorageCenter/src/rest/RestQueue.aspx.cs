@@ -16,6 +16,7 @@ namespace StorageCenter.rest
     using System.Threading.Tasks;
     using System.Web;
     using System.Web.UI;
+    using Configuration = global::MeldaRix.StorageCenter.BusinessLogic.Configuration;
 
     /// <summary>
     /// Queue REST endpoint; the "op" query parameter selects one handler, and each handler writes
@@ -37,8 +38,8 @@ namespace StorageCenter.rest
         protected void Page_Load(object sender, EventArgs e)
         {
             // The handler runs as a page async task, so the page must be marked Async in its
-            // directive.
-            RegisterAsyncTask(new PageAsyncTask(QueueServiceAsync));
+            // directive. (PageTask gives it in the form Mono's System.Web also has.)
+            RegisterAsyncTask(SCUtils.PageTask.Create(QueueServiceAsync));
         }
 
         private async Task QueueServiceAsync()

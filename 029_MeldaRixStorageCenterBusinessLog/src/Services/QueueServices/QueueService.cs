@@ -306,12 +306,10 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices
             // checked against a fixed base.
             string baseDir = Path.GetFullPath(string.IsNullOrEmpty(queuesParentDir) ? "." : queuesParentDir);
             string queuePath = Path.GetFullPath(Path.Combine(baseDir, id));
-            // Comparing the relative path rather than string prefixes stops ids such as "../q2"
-            // from passing when a sibling folder shares the parent's name prefix.
-            string relative = Path.GetRelativePath(baseDir, queuePath);
-            if (relative == "." || relative == ".." || Path.IsPathRooted(relative)
-                || relative.StartsWith(".." + Path.DirectorySeparatorChar)
-                || relative.StartsWith(".." + Path.AltDirectorySeparatorChar))
+            // The parent is compared with a trailing separator, so ids such as "../q2" do not pass
+            // when a sibling folder shares the parent's name prefix, and the parent itself fails.
+            string basePrefix = baseDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!queuePath.StartsWith(basePrefix, StringComparison.Ordinal) || queuePath.Length == basePrefix.Length)
             {
                 return null;
             }

@@ -39,6 +39,10 @@ namespace MeldaRix.Api.Common
         Op_MissingParam            = 222,
         Op_InvalidParam            = 223,
         Op_InvalidForTarget        = 224,
+        /// <summary>
+        /// Name the queue page uses for an invalid queue or item id; the same code as Op_InvalidParam.
+        /// </summary>
+        PARAMETER_INCORRECT        = Op_InvalidParam,
 
         /// <summary>
         /// 25x codes mean the operation was refused by permission or quota.

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Async="true" AutoEventWireup="true" Inherits="StorageCenter.rest.RestQueue" %>
