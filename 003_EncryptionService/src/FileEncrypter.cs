@@ -47,7 +47,7 @@ namespace EncryptionService
                     using var os = new FileStream(outFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                     using (var output =
                            Encryption.GetEncryptionObject(
-                               os, encFileName, key, CryptoStreamMode.Encrypt))
+                               os, encFileName, key, CryptoStreamMode.Write))
                     {
                         // When the file already holds data, the new chunk is written at its end;
                         // on the first chunk the file is empty and no seek happens.

@@ -1,5 +1,5 @@
 using EncryptionService.Wrappers;
-using MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

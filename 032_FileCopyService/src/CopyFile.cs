@@ -1,6 +1,4 @@
 using MeldaRix.Libraries.StorageCenter;
-using MeldaRix.Libraries.StorageCenter.AsyncDownload;
-using MeldaRix.Libraries.StorageCenter.DataEncryption;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,10 +15,8 @@ using Newtonsoft.Json;
 using MeldaRix.Libraries.Common;
 using MeldaRix.Libraries.Common.Models;
 using MeldaRix.Libraries.RemoteStorage;
-using StorageCenter.Libraries.Utility;
 using MeldaRix.Libraries.StorageCenter.PathSelection;
 using MeldaRix.Libraries.StorageCenter.SplitFile;
-using MeldaRix.Libraries.StorageCenter.Logger;
 using MeldaRix.Libraries.Security.Cryptography;
 using System.Net;
 using System.Web;

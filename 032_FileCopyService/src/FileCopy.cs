@@ -4,7 +4,7 @@ using System.Web;
 using System.Configuration;
 using MeldaRix.Libraries.StorageCenter;
 using System.Threading;
-using MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 using MeldaRix.Libraries.Logging;
 using System.Net.Sockets;
 
@@ -24,8 +24,8 @@ namespace FileCopyService
         {
             var loggerconfig = new SzcLoggerConfiguration()
             {
-                EnableExtendedLogging = Configuration.EnableExtendedLogging,
-                LogFilesPath = Configuration.LogFile
+                EnableExtendedLogging = MeldaRix.Libraries.StorageCenter.Configuration.EnableExtendedLogging,
+                LogFilesPath = MeldaRix.Libraries.StorageCenter.Configuration.LogFile
             };
             SzcLoggerSetup.AddLogging(loggerconfig);
 

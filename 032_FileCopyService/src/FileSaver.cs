@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using MeldaRix.Libraries.StorageCenter;
-using MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 using StorageCenter.Libraries;
 
 namespace FileCopyService

@@ -6,10 +6,10 @@ namespace EncryptionService.Services
     using System.IO;
     using System.Linq;
     using System.Threading.Tasks;
-    using EncryptionService.Constants.Enums;
-    using EncryptionService.Helpers;
-    using EncryptionService.Models;
-    using MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+    using global::EncryptionService.Constants.Enums;
+    using global::EncryptionService.Helpers;
+    using global::EncryptionService.Models;
+    using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 
     /// <summary>
     /// Runs one enqueue pass: reports the previous batch's results, fetches the next page of

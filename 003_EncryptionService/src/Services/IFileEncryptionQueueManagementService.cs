@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using static EncryptionService.Constants.Enums;
+using EncryptionService.Constants.Enums;
 
 namespace EncryptionService.Services
 {

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
-using MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+using MeldaRix.Libraries.StorageCenter;
+using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 
 namespace EncryptionService.Wrappers
 {

@@ -20,6 +20,20 @@ namespace MeldaRix.StorageCenter.Web.Shared.HttpContextUtils
 
         public string Origin => CurrentHttpRequest.Headers.Origin;
 
+        public NameValueCollection QueryString
+        {
+            get
+            {
+                var queryCollection = new NameValueCollection();
+                foreach (var item in CurrentHttpRequest.Query)
+                {
+                    queryCollection.Set(item.Key, item.Value);
+                }
+
+                return queryCollection;
+            }
+        }
+
         public NameValueCollection Form
         {
             get

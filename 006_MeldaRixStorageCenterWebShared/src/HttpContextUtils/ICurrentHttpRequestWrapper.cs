@@ -17,6 +17,8 @@ namespace MeldaRix.StorageCenter.Web.Shared.HttpContextUtils
         Uri UrlReferrer { get; }
         string Origin { get; }
         NameValueCollection Form { get; }
+
+        NameValueCollection QueryString { get; }
         string this[string key] { get; }
         IHeaderContainer Headers { get; }
         ICurrentRequestCookieWrapper Cookies { get; }

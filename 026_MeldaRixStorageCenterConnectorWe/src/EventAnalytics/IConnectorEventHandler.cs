@@ -21,9 +21,9 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics
         /// <summary>
         /// oldStreamId identifies the content the update replaced.
         /// </summary>
-        Task PublishConnectorUpdateEvent(IInternalMeldaRixClient client, Item item, string connectorType, string oldStreamId, User sfUser = null);
+        Task PublishConnectorUpdateEvent(IInternalMeldaRixClient client, Item item, string connectorProtocol, string oldStreamId, User sfUser = null);
 
-        Task PublishConnectorDeleteEvent(IInternalMeldaRixClient client, Item item, string connectorType, User sfUser = null);
+        Task PublishConnectorDeleteEvent(IInternalMeldaRixClient client, Item item, string connectorProtocol, User ownerObj = null);
 
         /// <summary>
         /// startTime and endTime bound the download, so its duration can be derived from them.

@@ -9,7 +9,7 @@ using FileCopyService.Threading.Model;
 using System.IO;
 using System.Web;
 using Newtonsoft.Json;
-using MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 
 namespace FileCopyService.API
 {

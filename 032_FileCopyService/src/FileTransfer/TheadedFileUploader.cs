@@ -7,7 +7,7 @@ using FileCopyService.Threading.Model;
 using MeldaRix.Libraries.Common;
 using MeldaRix.Libraries.Common.Models;
 using MeldaRix.Libraries.StorageCenter;
-using MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 using StorageCenter.EncryptionLibrary;
 using StorageCenter.EncryptionLibrary.Extensions;
 using StorageCenter.Libraries;
@@ -309,7 +309,7 @@ namespace FileCopyService.FileTransfer
 
             var md5Hash = md5Object.HashFinal();
 
-            var hexHash = Utils.BytesToHex(md5Hash);
+            var hexHash = global::StorageCenter.EncryptionLibrary.Utils.BytesToHex(md5Hash);
 
             return hexHash;
         }

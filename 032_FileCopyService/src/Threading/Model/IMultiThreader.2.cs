@@ -1,4 +1,4 @@
-using MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
+using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 
 namespace FileCopyService.Threading.Model
 {
