@@ -21,6 +21,25 @@ namespace MeldaRix.Libraries.StorageCenter;
 public static class Utils
 {
     /// <summary>
+    /// Sanitizes each folder name of a relative folder path as SanitizeFilename does and joins them
+    /// again with the directory separator; names that sanitize to nothing (such as "..") are dropped.
+    /// </summary>
+    public static string SanitizeFolderPath(string folderPath)
+    {
+        if (string.IsNullOrEmpty(folderPath))
+        {
+            return string.Empty;
+        }
+
+        var names = folderPath
+            .Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(SanitizeFilename)
+            .Where(name => name.Length > 0);
+
+        return string.Join(Path.DirectorySeparatorChar.ToString(), names);
+    }
+
+    /// <summary>
     /// Sanitizes /filename by remove trailing whitespaces and dots and all illegal
     /// characters. Also replaces the double-quote with a one-quote.
     /// </summary>
