@@ -221,53 +221,7 @@ namespace MeldaRix.Libraries.StorageCenter
         /// </summary>
         public static MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig GetRestrictedZonesConfigfromCS(ConfigServerType csType = ConfigServerType.PrimaryConfigServer, bool fromCache = true)
         {
-            string cacheKey = "ConfigServiceHelpers_RestrictedZonesConfig_" + csType.ToString();
-            var cachedValue = GetCachedConfigUtil<MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig>(cacheKey, fromCache);
-            if (cachedValue != null)
-            {
-                return cachedValue;
-            }
-            MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig restrictedZonesConfig = null;
-            if (IsCSConfigured() && !string.IsNullOrEmpty(ConfigServiceUrl))
-            {
-                var configServiceUrl = GetConfigServiceUrl(csType);
-                if (string.IsNullOrEmpty(configServiceUrl))
-                {
-                    return null;
-                }
-                var signer = _configServiceUrlSignerFactory.GetConfigServiceUrlSigner(configServiceUrl);
-                HttpClient client = new HttpClient();
-                client.BaseAddress = new Uri(configServiceUrl);
-                client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-
-                var request = configServiceUrl + "api/RestrictedZonesConfig";
-                var hash = signer.GetHash(request, null);
-                if (!string.IsNullOrEmpty(hash))
-                {
-                    var req = string.Format("{0}?&h={1}", request, hash);
-                    try
-                    {
-                        HttpResponseMessage response = client.GetAsync(req).Result;
-                        if (response.IsSuccessStatusCode)
-                        {
-                            restrictedZonesConfig = response.Content.ReadAsAsync<MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig>().Result;
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("GetRestrictedZonesConfigfromCS:: Failed to get config. Exception: {0}", ex));
-                    }
-                }
-                else
-                {
-                    LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("GetRestrictedZonesConfigfromCS:: unable to sign {0}", request));
-                }
-            }
-            if (restrictedZonesConfig != null)
-            {
-                ConfigServiceCache.Set(cacheKey, restrictedZonesConfig);
-            }
-            return restrictedZonesConfig;
+            return GetSignedConfigFromCS<MeldaRix.Libraries.ConfigService.Models.RestrictedZonesConfig>("RestrictedZonesConfig", "api/RestrictedZonesConfig", "GetRestrictedZonesConfigfromCS", csType, fromCache);
         }
 
         /// <summary>
@@ -276,13 +230,22 @@ namespace MeldaRix.Libraries.StorageCenter
         /// </summary>
         public static FilePreviewsConfig GetFilePreviewsConfig(ConfigServerType csType = ConfigServerType.Localhost, bool fromCache = true)
         {
-            string cacheKey = "ConfigServiceHelpers_FilePreviewsConfig_" + csType.ToString();
-            var cachedValue = GetCachedConfigUtil<FilePreviewsConfig>(cacheKey, fromCache);
+            return GetSignedConfigFromCS<FilePreviewsConfig>("FilePreviewsConfig", "api/FilePreviewsConfig/GetFilePreviewsConfig", "GetFilePreviewsConfig", csType, fromCache);
+        }
+
+        /// <summary>
+        /// GETs apiPath from the config service with the &amp;h= signature and caches the answer under cacheName and
+        /// csType. Null when the config service is not configured, cannot be signed for or does not answer.
+        /// </summary>
+        private static T GetSignedConfigFromCS<T>(string cacheName, string apiPath, string caller, ConfigServerType csType, bool fromCache) where T : class
+        {
+            string cacheKey = "ConfigServiceHelpers_" + cacheName + "_" + csType.ToString();
+            var cachedValue = GetCachedConfigUtil<T>(cacheKey, fromCache);
             if (cachedValue != null)
             {
                 return cachedValue;
             }
-            FilePreviewsConfig filePreviewsConfig = null;
+            T config = null;
             if (IsCSConfigured() && !string.IsNullOrEmpty(ConfigServiceUrl))
             {
                 var configServiceUrl = GetConfigServiceUrl(csType);
@@ -295,7 +258,7 @@ namespace MeldaRix.Libraries.StorageCenter
                 client.BaseAddress = new Uri(configServiceUrl);
                 client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
-                var request = configServiceUrl + "api/FilePreviewsConfig/GetFilePreviewsConfig";
+                var request = configServiceUrl + apiPath;
                 var hash = signer.GetHash(request, null);
                 if (!string.IsNullOrEmpty(hash))
                 {
@@ -305,24 +268,24 @@ namespace MeldaRix.Libraries.StorageCenter
                         HttpResponseMessage response = client.GetAsync(req).Result;
                         if (response.IsSuccessStatusCode)
                         {
-                            filePreviewsConfig = response.Content.ReadAsAsync<FilePreviewsConfig>().Result;
+                            config = response.Content.ReadAsAsync<T>().Result;
                         }
                     }
                     catch (Exception ex)
                     {
-                        LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("GetFilePreviewsConfig:: Failed to get config. Exception: {0}", ex));
+                        LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("{0}:: Failed to get config. Exception: {1}", caller, ex));
                     }
                 }
                 else
                 {
-                    LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("GetFilePreviewsConfig:: unable to sign {0}", request));
+                    LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("{0}:: unable to sign {1}", caller, request));
                 }
             }
-            if (filePreviewsConfig != null)
+            if (config != null)
             {
-                ConfigServiceCache.Set(cacheKey, filePreviewsConfig);
+                ConfigServiceCache.Set(cacheKey, config);
             }
-            return filePreviewsConfig;
+            return config;
         }
 
         public static SharePointConfig GetSharePointConfigfromCS(ConfigServerType csType = ConfigServerType.PrimaryConfigServer, bool fromCache = true)
