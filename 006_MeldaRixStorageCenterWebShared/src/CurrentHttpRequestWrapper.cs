@@ -21,6 +21,9 @@ namespace MeldaRix.StorageCenter.Web.Shared
 
         NameValueCollection QueryString
         { get; }
+
+        string this[string key]
+        { get; }
     }
 
     public class CurrentHttpRequestWrapper : ICurrentHttpRequestWrapper
@@ -49,5 +52,10 @@ namespace MeldaRix.StorageCenter.Web.Shared
         public NameValueCollection Form => CurrentHttpRequest.Form;
 
         public NameValueCollection QueryString => CurrentHttpRequest.QueryString;
+
+        /// <summary>
+        /// Looks in the query string, form, cookies and server variables, in that order.
+        /// </summary>
+        public string this[string key] => CurrentHttpRequest[key];
     }
 }

@@ -17,6 +17,8 @@ namespace MeldaRix.StorageCenter.Web.Shared
         IPrincipal User { get; set; }
 
         IDictionary Items { get; }
+
+        HttpResponse Response { get; }
     }
 
     public class HttpContextWrapper : IHttpContextWrapper
@@ -44,5 +46,7 @@ namespace MeldaRix.StorageCenter.Web.Shared
         public ICurrentHttpRequestWrapper Request { get; } = new CurrentHttpRequestWrapper();
 
         public ICookiesWrapper Cookies { get; } = new CookiesWrapper();
+
+        public HttpResponse Response => Current.Response;
     }
 }

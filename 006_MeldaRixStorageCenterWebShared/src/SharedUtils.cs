@@ -2,14 +2,20 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using MeldaRix.Libraries.StorageCenter;
+#if NETFRAMEWORK
+using HttpRequest = System.Web.HttpRequest;
+using HttpContextWrappers = MeldaRix.StorageCenter.Web.Shared;
+#else
 using Microsoft.AspNetCore.Http;
+using HttpContextWrappers = MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
+#endif
 
 namespace MeldaRix.StorageCenter.Web.Shared
 {
     public static class SharedUtils
     {
-        private static readonly HttpContextUtils.IHttpContextWrapper _httpContext =
-            new HttpContextUtils.HttpContextWrapper();
+        private static readonly HttpContextWrappers.IHttpContextWrapper _httpContext =
+            new HttpContextWrappers.HttpContextWrapper();
 
         public static readonly HashSet<string> AllowedClientQueryStringParameters = new HashSet<string>(
             new[]
@@ -22,7 +28,7 @@ namespace MeldaRix.StorageCenter.Web.Shared
 
         public static string GetClientIpAddress()
         {
-            return RefineIpAddress(GetClientIpAddress(HttpContextUtils.HttpContextWrapper.Current.Request));
+            return RefineIpAddress(GetClientIpAddress(HttpContextWrappers.HttpContextWrapper.Current.Request));
         }
 
         private static string GetClientIpAddress(HttpRequest request)

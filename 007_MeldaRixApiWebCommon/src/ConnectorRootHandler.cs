@@ -132,7 +132,6 @@ namespace MeldaRix.Api.Web.Common
                         Path = request.GetRequestContext().VirtualPathRoot,
                         Secure = true,
                         HttpOnly = true,
-                        SameSite = SameSiteMode.None,
                         Expires = DateTime.Now.AddDays(1)
                     };
                     cookies.Add(cookie);

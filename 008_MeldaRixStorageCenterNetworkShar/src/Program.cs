@@ -5,12 +5,10 @@ using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.Extensions.Options;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.RemoteStorage;
-using MeldaRix.Libraries.StorageCenter.Configuration.V6;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Infrastructure;
 using MeldaRix.StorageCenter.Common.Infrastructure.Configuration;
 using MeldaRix.StorageCenter.Common.Infrastructure.ConfigurationExtensions;
-using MeldaRix.StorageCenter.Common.Infrastructure.Product.V6;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Extensions;
@@ -24,7 +22,6 @@ using MeldaRix.StorageCenter.Web.Shared.Extensions;
 using System.Net;
 using System.Security;
 using System.Security.Cryptography;
-using static MeldaRix.StorageCenter.Connector.Web.Shared.Storage.StorageCenterContextService;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector;
 
@@ -84,9 +81,9 @@ public static class Program
         HttpServiceCollectionExtensions.AddHttpContextAccessor(builder.Services);
         builder.Services.AddCifsConnector();
         builder.Services.AddCifsConnectorBusinessLogic();
-        builder.ConfigureForProductComponent(ProductComponent.NetworkShareConnector);
-        builder.AddConfigurationForProductComponent(ProductComponent.StorageCenter);
-        builder.AddConfigurationForProductComponent(ProductComponent.CicoService);
+        builder.ConfigureForProductComponent(Product.V6.NetworkShareConnector);
+        builder.AddConfigurationForProductComponent(Product.V6.StorageCenter);
+        builder.AddConfigurationForProductComponent(Product.V6.CicoService);
 
         WebApplication app = builder.Build();
         // The context accessor and the compatibility layer need the built provider, so these calls

@@ -195,7 +195,6 @@ namespace SharePointConnector
                         Path = request.GetRequestContext().VirtualPathRoot,
                         Secure = true,
                         HttpOnly = true,
-                        SameSite = SameSiteMode.None,
                         Expires = DateTime.Now.AddDays(1)
                     };
                     responseCookies.Add(knownHttpCookie);
@@ -235,7 +234,6 @@ namespace SharePointConnector
                         Path = request.GetRequestContext().VirtualPathRoot,
                         Secure = true,
                         HttpOnly = true,
-                        SameSite = SameSiteMode.None,
                         Expires = DateTime.Now.AddDays(1)
                     };
 

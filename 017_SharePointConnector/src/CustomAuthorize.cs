@@ -3,6 +3,7 @@ using System.Web.Http;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.StorageCenter;
 using SharePointConnector.Util;
+using OnPremise = MeldaRix.Libraries.StorageCenter.OnPremise;
 
 namespace SharePointConnector
 {

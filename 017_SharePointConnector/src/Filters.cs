@@ -14,16 +14,15 @@ using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Credentials;
 using MeldaRix.Api.Client.Security.Authentication.OAuth;
 using MeldaRix.Libraries.Logging;
-using MeldaRix.Libraries.Security.Cookies;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Api.Models;
 using MeldaRix.StorageCenter.Connector.Web.Shared;
-using MeldaRix.StorageCenter.Connector.Web.Shared.Security;
 using SharePointConnector.Util;
 using Microsoft.Extensions.Logging;
 using MeldaRix.StorageCenter.Common;
 using MeldaRix.StorageCenter.Common.Security;
 using MeldaRix.StorageCenter.Common.Utilities;
+using OnPremise = MeldaRix.Libraries.StorageCenter.OnPremise;
 
 namespace SharePointConnector
 {
@@ -37,9 +36,9 @@ namespace SharePointConnector
         private readonly bool _performZuidLookup;
         private static readonly ILogger<SetSessionCookieAttribute> _logger = new SzcLogger<SetSessionCookieAttribute>();
 
-        public SetSessionCookieAttribute(bool performZuidLookup = false)
+        public SetSessionCookieAttribute(bool enable = false)
         {
-            _performZuidLookup = performZuidLookup;
+            _performZuidLookup = enable;
         }
 
         public override async Task OnActionExecutingAsync(HttpActionContext actionContext, CancellationToken cancellationToken)
@@ -49,11 +48,11 @@ namespace SharePointConnector
                 return;
             SessionCookieAttribute session = GetOrCreateCurrentSession();
 
-            // The zone lookup runs only when the filter was built with the flag, the query has
-            // direct=true (case-insensitive) and a control plane exists.
-            if (_performZuidLookup && actionContext.Request.GetQueryNameValuePairs().Any(nvp => "direct".Equals(nvp.Key, StringComparison.OrdinalIgnoreCase) && "true".Equals(nvp.Value, StringComparison.OrdinalIgnoreCase)) && OnPremise.HasControlPlane())
+            // The zone lookup runs only when the filter was built with the flag, the query has no
+            // direct=true (case-insensitive; a direct link needs no cloud client) and a control plane exists.
+            if (_performZuidLookup && !actionContext.Request.GetQueryNameValuePairs().Any(nvp => "direct".Equals(nvp.Key, StringComparison.OrdinalIgnoreCase) && "true".Equals(nvp.Value, StringComparison.OrdinalIgnoreCase)) && OnPremise.HasControlPlane())
             {
-                string zoneUserId = await ShareUtility.GetZoneUserIdAsync(actionContext.Request, session.ZoneUserId);
+                string zoneUserId = await ShareUtility.GetZoneUserIdAsync(actionContext.Request);
                 // An empty lookup result keeps the zone user ID already on the session.
                 if (!String.IsNullOrEmpty(zoneUserId))
                     session.ZoneUserId = zoneUserId;

@@ -3,7 +3,7 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Mvc;
 using System.Web.Routing;
-using SharePointConnector.MessageHandlers;
+using MeldaRix.Api.Web.Common.MessageHandlers;
 using MeldaRix.Libraries.Logging;
 using SharePointConnector.Util;
 

@@ -22,7 +22,7 @@ namespace SharePointConnector
         public static void Register(HttpConfiguration config)
         {
             // Web API routes
-            config.MapHttpRoute(
+            config.Routes.MapHttpRoute(
                 name: "DefaultApi",
                 routeTemplate: "{*pathInfo}"
             );

@@ -12,6 +12,8 @@ using System.Web;
 using DocumentumConnector.Util;
 
 using System.Xml.Serialization;
+using OnPremise = DocumentumConnector.Util.OnPremise;
+using File = System.IO.File;
 
 namespace DocumentumConnector
 {

@@ -77,17 +77,11 @@ namespace NetworkShareConnector
 				authKey = Utils.GetRandomString(32);
 
 				// Add the forms cookie
-				authCookie = new HttpCookie(Auth.CookieName, authKey)
-				{
-					Path = HttpContext.Current.Request.ApplicationPath,
-					Secure = true,
-					HttpOnly = true,
-					SameSite = SameSiteMode.None
-				};
+				authCookie = NewAuthCookie(authKey);
 
 				// A value of zero or less leaves Expires unset, which makes this a browser-session
 				// cookie.
-				var configExpiration = Configuration.AuthCookieExpirationHours;
+				var configExpiration = (int)MeldaRix.Libraries.V6Compatibility.V6Config.Get<MeldaRix.StorageCenter.Common.Configuration.NetworkShareConnectorOptions>().AuthCookieTTL.TotalHours;
 				if (configExpiration > 0)
 				{
 					authCookie.Expires = DateTime.Now.AddHours(configExpiration); //custom cookie expiration GH-1449
@@ -132,6 +126,21 @@ namespace NetworkShareConnector
 				attributeObj.ZoneUserId = zoneUserId;
 			}
 			await base.OnActionExecutingAsync(actionContext, cancellationToken);			
+		}
+
+		/// <summary>
+		/// Built apart from OnActionExecutingAsync: Mono's System.Web has no SameSiteMode, and a request that already
+		/// carries the cookie must not need it.
+		/// </summary>
+		private static HttpCookie NewAuthCookie(string authKey)
+		{
+			return new HttpCookie(Auth.CookieName, authKey)
+			{
+				Path = HttpContext.Current.Request.ApplicationPath,
+				Secure = true,
+				HttpOnly = true,
+				SameSite = SameSiteMode.None
+			};
 		}
 
         /// <summary>

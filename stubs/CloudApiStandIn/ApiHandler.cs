@@ -163,7 +163,7 @@ namespace CloudApiStandIn
                 case ("upload", "POST"):
                     var spec = JObject.Parse(await Http.Body(c));
                     string uploadId = Store.NewId("up");
-                    _store.Uploads[uploadId] = (id, (string)spec["FileName"] ?? "upload.bin", r.UserId, (bool?)spec["Overwrite"] ?? false);
+                    _store.Uploads[uploadId] = (id, (string)spec["FileName"] ?? "upload.bin", r.UserId, (bool?)spec["Overwrite"] ?? false, (int?)spec["ExpirationDays"]);
                     string chunk = $"{c.Request.Scheme}://{c.Request.Host}/sf/v3/Upload({uploadId})";
                     await Http.Json(c, new UploadSpecification { Method = UploadMethod.Standard, ChunkUri = new Uri(chunk), FinishUri = new Uri(chunk + "?finish=true") });
                     return;
@@ -232,6 +232,7 @@ namespace CloudApiStandIn
             json.Remove("odata.type");
             JsonConvert.PopulateObject(json.ToString(), item);
             item.Id = Store.NewId(prefix);
+            item.StreamID ??= item.Id;
             item.Name = name;
             item.CreationDate = DateTime.UtcNow;
             var stored = new StoredItem { Item = item, ParentId = parentId, OwnerId = r.UserId };
@@ -333,6 +334,12 @@ namespace CloudApiStandIn
             byte[] content = ms.ToArray();
             string hash = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(content)).ToLowerInvariant();
             var file = new MeldaRix.Api.Models.File { Id = Store.NewId("fi"), Name = name, FileName = name, FileSizeBytes = content.Length, CreationDate = DateTime.UtcNow, StreamID = Store.NewId("st"), VirusStatus = FileVirusStatus.NotScanned };
+            if (upload.ExpirationDays != null)
+            {
+                // -1 (or any day count below 1): the file never expires.
+                file.ExpirationDays = upload.ExpirationDays;
+                file.ExpirationDate = upload.ExpirationDays > 0 ? file.CreationDate.Value.AddDays(upload.ExpirationDays.Value) : DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
+            }
             _store.Items[file.Id] = new StoredItem { Item = file, ParentId = upload.ParentId, OwnerId = upload.OwnerId ?? r.UserId, Content = content };
             await Http.Json(r.Context, new[] { new { Id = file.Id, Hash = hash, FileName = name, DisplayName = name, Size = content.LongLength, ParentID = upload.ParentId, StreamID = file.StreamID } });
         }
@@ -401,6 +408,16 @@ namespace CloudApiStandIn
                 case ("favorites", "POST"):
                     var favorite = JsonConvert.DeserializeObject<Favorite>(await Http.Body(c), new ODataConverter());
                     favorite.Id ??= Store.NewId("fv");
+                    if (favorite.Item != null && favorite.Item.Id == null && favorite.Item.url != null)
+                    {
+                        // An item given by its address (…/Items(id)) or its stream id.
+                        Match addressed = Regex.Match(favorite.Item.url.AbsolutePath, @"/Items\(([^)]+)\)", RegexOptions.IgnoreCase);
+                        favorite.Item.Id = addressed.Success ? Uri.UnescapeDataString(addressed.Groups[1].Value).Trim('\'') : null;
+                    }
+                    if (favorite.Item?.Id == null && favorite.Item?.StreamID != null)
+                    {
+                        favorite.Item.Id = _store.Items.Values.FirstOrDefault(i => string.Equals(i.Item.StreamID, favorite.Item.StreamID, StringComparison.OrdinalIgnoreCase))?.Item.Id;
+                    }
                     var favs = _store.Favorites.GetOrAdd(user.Id, _ => new List<Favorite>());
                     lock (favs)
                     {
@@ -446,6 +463,17 @@ namespace CloudApiStandIn
                 {
                     await Http.Error(c, HttpStatusCode.NotFound, "The share that you requested could not be found in the system.");
                     return;
+                }
+                // The mail itself is not sent; what it would carry is kept on the share.
+                var recipients = (resend["Recipients"] as JArray)?.Select(e => (string)e).Where(e => !string.IsNullOrEmpty(e)).ToList() ?? new List<string>();
+                resent.Recipients = (resent.Recipients ?? Enumerable.Empty<ShareAlias>())
+                    .Concat(recipients.Select(e => new ShareAlias { Id = Store.NewId("sa"), Email = e, User = _store.FindUserByEmail(e) })).ToList();
+                resent.SentMessageTitle = (string)resend["Subject"] ?? resent.SentMessageTitle;
+                resent.HasSentMessage = true;
+                if ((bool?)resend["NotifyOnUse"] != null)
+                {
+                    resent.Settings ??= new ShareSettings();
+                    resent.Settings.NotifyOnUse = (bool?)resend["NotifyOnUse"];
                 }
                 resent.LastDateSent = DateTime.UtcNow;
                 await Http.Json(c, resent);

@@ -98,7 +98,8 @@ namespace CloudApiStandIn
         public ConcurrentDictionary<string, Dictionary<string, string>> ConnectorSso { get; } = new ConcurrentDictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
         public ConcurrentQueue<Newtonsoft.Json.Linq.JObject> Events { get; } = new ConcurrentQueue<Newtonsoft.Json.Linq.JObject>();
         public List<CleanupEntry> Cleanup { get; } = new List<CleanupEntry>();
-        public ConcurrentDictionary<string, (string ParentId, string FileName, string OwnerId, bool Overwrite)> Uploads { get; } = new ConcurrentDictionary<string, (string, string, string, bool)>();
+        /// <summary>Uploads asked for (Upload/Upload2) and not yet sent; ExpirationDays as the request gave it (-1: never).</summary>
+        public ConcurrentDictionary<string, (string ParentId, string FileName, string OwnerId, bool Overwrite, int? ExpirationDays)> Uploads { get; } = new ConcurrentDictionary<string, (string, string, string, bool, int?)>();
         public Dictionary<string, PartedUpload> PartedUploads { get; } = new Dictionary<string, PartedUpload>();
         public ConcurrentDictionary<string, (string ItemId, DateTime Expires)> DownloadTokens { get; } = new ConcurrentDictionary<string, (string, DateTime)>();
         public Dictionary<string, string> AccountPreferences { get; } = new Dictionary<string, string> { ["EnableSharingConnectorItems"] = "true" };

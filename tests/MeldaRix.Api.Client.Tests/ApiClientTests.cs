@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using MeldaRix.Api.Client.Exceptions;
+using MeldaRix.Api.Client.Enums;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Transfers;

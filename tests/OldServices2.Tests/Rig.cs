@@ -18,7 +18,7 @@ using Newtonsoft.Json.Linq;
 namespace OldServices2.Tests;
 
 /// <summary>
-/// What 031 and 032 run against: the StorageCenter site (011, its queue service) and the cloud-API stand-in (HTTP and
+/// What 003, 031 and 032 run against: the StorageCenter site (011, its queue service) and the cloud-API stand-in (HTTP and
 /// HTTPS) as their own processes, azurite, a small config service handing out the storage center's and the cloud
 /// storage's settings, the settings files in a temporary common folder and the services' appSettings in this process.
 /// </summary>
@@ -39,6 +39,7 @@ public sealed class Rig : IDisposable
     public string QueueServiceUrl { get; private set; }
     public string UserId { get; private set; }
 
+    public string Repo => _repo;
     private readonly string _repo;
     private readonly List<Process> _processes = new List<Process>();
     private readonly HttpListener _configService = new HttpListener();
@@ -164,6 +165,12 @@ public sealed class Rig : IDisposable
         AppSetting("CopyTimer", "1000");
         AppSetting("BatchSize", "10");
         AppSetting("DownloadBufferSizeInMb", "1");
+        AppSetting("FileBatchSize", "10");
+        AppSetting("MaximumRetryCount", "3");
+        AppSetting("startup-timer-in-hours", "1");
+        AppSetting("EncryptionTimerValueInMs", "1000");
+        AppSetting("EnqueueItemMaximumRetryCount", "3");
+        AppSetting("QueueCreationMaximumRetryCount", "3");
     }
 
     /// <summary>Sets an appSettings value in the collection the services read (this process's, the test runner's).</summary>

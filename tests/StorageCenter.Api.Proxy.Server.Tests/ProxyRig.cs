@@ -27,6 +27,8 @@ namespace StorageCenter.Api.Proxy.Server.Tests
         public static readonly string ZoneSecret = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
         public static readonly string MetaKey;
         public static readonly string CloudUrl;
+        /// <summary>The stand-in's certificate, trusted by the site's requests.</summary>
+        public static readonly string CertificateHash;
         public const string ZoneUserId = "zu1234";
         private static readonly HttpListener ConfigService = new HttpListener();
         private static readonly Process StandIn;
@@ -90,7 +92,7 @@ namespace StorageCenter.Api.Proxy.Server.Tests
             Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {Root}/cert.key -out {Root}/cert.pem -days 1 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1");
             Run("openssl", $"pkcs12 -export -out {Root}/cert.pfx -inkey {Root}/cert.key -in {Root}/cert.pem -passout pass:rig");
             Run("openssl", $"x509 -in {Root}/cert.pem -outform der -out {Root}/cert.der");
-            string hash = new X509Certificate2(Path.Combine(Root, "cert.der")).GetCertHashString();
+            string hash = CertificateHash = new X509Certificate2(Path.Combine(Root, "cert.der")).GetCertHashString();
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
                 errors == System.Net.Security.SslPolicyErrors.None || (certificate != null && certificate.GetCertHashString() == hash);
 

@@ -234,6 +234,23 @@ namespace MeldaRix.Libraries.StorageCenter
         }
 
         /// <summary>
+        /// The network-share (CIFS) connector settings from the config service. Null when the config service is not
+        /// configured, cannot be signed for or does not answer.
+        /// </summary>
+        public static CIFSConfig GetCIFSConfigfromCS(ConfigServerType csType = ConfigServerType.PrimaryConfigServer, bool fromCache = true)
+        {
+            return GetSignedConfigFromCS<CIFSConfig>("CIFSConfig", "api/CIFSConfig/GetCIFSConfig", "GetCIFSConfigfromCS", csType, fromCache);
+        }
+
+        /// <summary>
+        /// The CIFS connector's encrypted key (TempData3), always asked of the service; empty on any failure.
+        /// </summary>
+        public static string GetCIFSEncryptionKey(ConfigServerType csType = ConfigServerType.PrimaryConfigServer)
+        {
+            return GetCIFSConfigfromCS(csType, false)?.TempData3 ?? string.Empty;
+        }
+
+        /// <summary>
         /// GETs apiPath from the config service with the &amp;h= signature and caches the answer under cacheName and
         /// csType. Null when the config service is not configured, cannot be signed for or does not answer.
         /// </summary>
@@ -998,7 +1015,12 @@ namespace MeldaRix.Libraries.StorageCenter
             LocalConfigServer = Localhost,
             RemoteConfigServer = PrimaryConfigServer,
             // The old WOPI site's (021) name for the local config service.
-            OnPremises = Localhost
+            OnPremises = Localhost,
+            // The Documentum connector's (020) name for the primary.
+            StorageZones = PrimaryConfigServer,
+            // The SharePoint connector's (017) names.
+            ConnectorConfigServer = PrimaryConfigServer,
+            System = Localhost
         };
 
         /// <summary>

@@ -24,7 +24,13 @@ namespace MeldaRix.Libraries.StorageCenter
         LOG_ERROR,
         LOG_INFORMATION,
         VERBOSE_INFO,
-        Errors
+        Errors,
+        // Names the Documentum connector (020) passes.
+        OPERATION_DETAILS,
+        Trace,
+        TRACE,
+        Medium,
+        Off
     }
 
     /// <summary>
@@ -61,6 +67,21 @@ namespace MeldaRix.Libraries.StorageCenter
         INFORMATION,
         DebugMessage,
         VERBOSE_LOGGING,
-        General
+        General,
+        // Names the Documentum connector (020) passes.
+        METHOD_BEGIN,
+        Response,
+        Outgoing,
+        Incoming,
+        EXCEPTION,
+        Unexpected,
+        OUTGOING_CALL,
+        INCOMING_CALL,
+        Debug,
+        DEBUG,
+        DATABASE,
+        TRACE,
+        // The SharePoint connector's (017) name.
+        Security
     }
 }

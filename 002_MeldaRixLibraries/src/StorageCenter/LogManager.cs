@@ -44,6 +44,8 @@ namespace MeldaRix.Libraries.StorageCenter
                     case LogMessageType.SecurityAuditFailure:
                     case LogMessageType.Exception:
                     case LogMessageType.ERROR:
+                    case LogMessageType.EXCEPTION:
+                    case LogMessageType.Unexpected:
                         _logger.LogError(message);
                         break;
                     case LogMessageType.Warning:
@@ -57,6 +59,10 @@ namespace MeldaRix.Libraries.StorageCenter
                     case LogMessageType.Trace:
                     case LogMessageType.DebugMessage:
                     case LogMessageType.VERBOSE_LOGGING:
+                    case LogMessageType.METHOD_BEGIN:
+                    case LogMessageType.Debug:
+                    case LogMessageType.DEBUG:
+                    case LogMessageType.TRACE:
                         _logger.LogDebug(message);
                         break;
                     case LogMessageType.Information:

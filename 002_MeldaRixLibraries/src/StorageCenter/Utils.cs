@@ -348,7 +348,7 @@ public static class Utils
         }
     }
 
-    public static void UpdateSupportedCultures(IMeldaRixClient sfClient, StringValues headerValueCollection)
+    public static void UpdateSupportedCultures(this IMeldaRixClient sfClient, StringValues headerValueCollection)
     {
         // An empty header leaves the existing SupportedCultures untouched. Otherwise the list is
         // replaced, even if every entry fails to parse and it ends up empty.
@@ -375,7 +375,7 @@ public static class Utils
     /// Same as the StringValues overload, but the quality weights are ignored and a null collection
     /// is treated as empty.
     /// </summary>
-    public static void UpdateSupportedCultures(IMeldaRixClient sfClient, HttpHeaderValueCollection<StringWithQualityHeaderValue> headerValueCollection)
+    public static void UpdateSupportedCultures(this IMeldaRixClient sfClient, HttpHeaderValueCollection<StringWithQualityHeaderValue> headerValueCollection)
     {
         if (headerValueCollection != null && headerValueCollection.Count > 0)
         {

@@ -197,14 +197,14 @@ namespace EncryptionService.Services
         }
 
         /// <summary>
-        /// Splits at the last platform separator and trims leading backslashes from the directory.
+        /// Splits at the last backslash (or platform separator) and trims leading backslashes from the directory.
         /// For example, "\a\b\f.txt" gives ("a\b", "f.txt"). A path with no separator makes
         /// Substring(0, -1) throw.
         /// </summary>
         private (string persistantStoragePath, string filename) SplitNameAndPathFromFilePath(string filePath)
         {
-            var lastIndexOfSlash = filePath.LastIndexOf(Path.DirectorySeparatorChar);
-            var path = filePath.Substring(0, lastIndexOfSlash).TrimStart('\\');
+            var lastIndexOfSlash = filePath.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar });
+            var path = filePath.Substring(0, lastIndexOfSlash).TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar);
             var name = filePath.Substring(lastIndexOfSlash + 1, filePath.Length - lastIndexOfSlash - 1);
             return (path, name);
         }

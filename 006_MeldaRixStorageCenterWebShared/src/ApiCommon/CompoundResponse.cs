@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 
 namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
@@ -6,7 +7,7 @@ namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
     /// Name/value response that keeps keys in insertion order, since the dictionary alone does not
     /// promise an order.
     /// </summary>
-    public class CompoundResponse
+    public class CompoundResponse : IEnumerable
     {
         private Dictionary<string, object> data;
         private List<string> keyOrder;
@@ -93,6 +94,14 @@ namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
         {
             var all = new CompoundResponse(ToArray());
             return all.data;
+        }
+
+        /// <summary>
+        /// Lets a collection initializer fill the response with Add(key, value) pairs.
+        /// </summary>
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetAll().GetEnumerator();
         }
 
         /// <summary>

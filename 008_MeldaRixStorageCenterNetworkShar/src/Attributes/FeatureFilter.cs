@@ -15,6 +15,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Attributes
     public class FeatureFilter(bool readFile = false, bool writeFile = false, bool lockFile = false)
         : ActionFilterAttribute
     {
+        /// <summary>
+        /// False marks a route that changes the share, so it needs the write switch.
+        /// </summary>
+        public bool AllowReadOnly { get => !writeFile; set => writeFile = !value; }
+
         public override void OnActionExecuting(ActionExecutingContext actionContext)
         {
             NetworkShareConnectorOptions networkShareConnectorOptions = MeldaRix.Libraries.V6Compatibility.V6Config.Get<NetworkShareConnectorOptions>();

@@ -264,7 +264,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Authentication
                     // pressure.
                     _cache.Set(authId, cifsSessionCookie, new MemoryCacheEntryOptions
                     {
-                        AbsoluteExpirationRelativeToNow = Utilities.SessionCacheLifetimePolicy.GetLifetime(authCookieTtl),
+                        AbsoluteExpirationRelativeToNow = Common.Utilities.SessionCacheLifetimePolicy.GetLifetime(authCookieTtl),
                         Priority = CacheItemPriority.High
                     });
                 }

@@ -86,7 +86,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
                 new Capability(Api.Models.CapabilityName.Search) { ScopedHostsAndProviders = new List<string>{"self"} },
             };
 
-            if (OnPremise.HasControlPlane())
+            if (Libraries.StorageCenter.OnPremise.HasControlPlane())
             {
                 capabilities.Add(new Capability(Api.Models.CapabilityName.GetAllCounts) { SupportedDataTypes=new List<string>{ "Folder" } });
             }

@@ -37,7 +37,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
         /// refer to the same value.
         /// </summary>
         [CifsAuthorize(new[] { "Cookie" }, PerformZuidLookup = true)]
-        [FeatureFilter(isPrepareUploadRequest: false, isPrepareDownloadRequest: true)]
+        [FeatureFilter(writeFile: false, readFile: true)]
         [Route("~/v3/Users({parentId})/Favorites")]
         [HttpPost]
         public async Task<Api.Models.Favorite> CreateByUser(string parentid, [FromBody] Api.Models.Favorite itemToMarkFavorite)

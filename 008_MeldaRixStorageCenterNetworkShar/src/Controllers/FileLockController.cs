@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 
 using MeldaRix.Libraries.Logging;
-using MeldaRix.Libraries.StorageCenter.Common.Labels;
 using MeldaRix.StorageCenter.Connector.Web.Shared;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.Attributes;

@@ -9,7 +9,6 @@ using MeldaRix.StorageCenter.Common;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.Web.Shared;
 
-using ODataException = MeldaRix.Api.Client.Models.ODataException;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
 {

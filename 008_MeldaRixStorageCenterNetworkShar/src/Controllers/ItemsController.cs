@@ -12,27 +12,20 @@ using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using RemoteStorage;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.Common;
 using MeldaRix.Libraries.StorageCenter;
+using MeldaRix.StorageCenter.Connector.Web.Shared;
 using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
-using MeldaRix.StorageCenter.Connector.Web.Shared.Util.Formatters;
-using MeldaRix.StorageCenter.Connector.Web.Shared.Util.Parsers;
-using MeldaRix.StorageCenter.Connector.Web.Shared.Util.Providers;
-using MeldaRix.StorageCenter.Connector.Web.Shared.Util.ReportGenerator;
-using MeldaRix.StorageCenter.Connector.Web.Shared.Util.Validators;
+using MeldaRix.StorageCenter.Common.Extensions;
 using MeldaRix.StorageCenter.NetworkShareConnector.Attributes;
 using MeldaRix.StorageCenter.NetworkShareConnector.Authentication;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic;
-using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cache;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Mappers;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Resources;
-using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Services;
-using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.SFClient;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.Models;
@@ -448,7 +441,7 @@ public class ItemsController : ControllerBase
                 details: details,
                 isSend: isSend,
                 sendGuid: sendGuid,
-                opid: opid,
+                opId: opid,
                 threadCount: threadCount,
                 responseFormat: responseFormat,
                 notify: notify,
@@ -480,6 +473,7 @@ public class ItemsController : ControllerBase
                     throw new ODataException(
                     HttpStatusCode.Conflict,
                     message,
+                    null,
                     reason: ExceptionReason.FileConflict);
             }
         }
@@ -631,9 +625,9 @@ public class ItemsController : ControllerBase
     #region private methods
     private async Task CommenceDownloadAnalyticEvent(FileSystemInfo sfItem, DateTime startTime, DateTime endTime, Uri requestUri)
     {
-        // The client is requested with includeAs false. The user details returned with it identify
+        // The client is requested without the zone user. The user details returned with it identify
         // who downloaded the file in the event, which is tagged with the "CIFS" source.
-        var (client, userDetails) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync(includeAs: false);
+        var (client, userDetails) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync(useZoneUser: false);
         // The file-system entry is first serialized to the API item shape, then mapped to the
         // client library's model that the event publisher expects.
         var odataSfItem = _networkShareSerializer.ToOData(sfItem, requestUri);

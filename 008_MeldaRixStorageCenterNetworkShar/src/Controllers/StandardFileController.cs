@@ -4,6 +4,7 @@ using MeldaRix.Api.Models;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Uploaders;
 using MeldaRix.StorageCenter.Connector.Web.Shared.WebUtils;
 using MeldaRix.StorageCenter.NetworkShareConnector.Authentication;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels;
 using MeldaRix.StorageCenter.NetworkShareConnector.Exceptions;
 using MeldaRix.StorageCenter.NetworkShareConnector.Services;
@@ -83,7 +84,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
                 _logger.LogError(ex, InvalidAuth);
 
                 // Auth failure is reported as HTTP 200 with an error body, not as an error status.
-                return ApiResult.Ok(ApiHelper.ConvertError(outputFormat, new ApiError(ApiErrorCode.FailedAuthentication, InvalidAuth)),
+                return ApiResult.Ok(ApiHelper.ConvertError(outputFormat, new ApiError(ApiErrorCode.Auth_LoginFail, InvalidAuth)),
                                 contentType);
             }
 

@@ -86,7 +86,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
             {
                 _logger.LogError(ex, InvalidAuth);
 
-                return ApiResult.Ok(ApiHelper.ConvertError(outputFormat, new ApiError(ApiErrorCode.FailedAuthentication, InvalidAuth)),
+                return ApiResult.Ok(ApiHelper.ConvertError(outputFormat, new ApiError(ApiErrorCode.Auth_LoginFail, InvalidAuth)),
                                 contentType);
             }
 

@@ -40,7 +40,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Middleware
                         Path = httpContext.Request.PathBase,
                         Secure = true,
                         HttpOnly = true,
-                        SameSite = SameSiteMode.None,
+                        SameSite = (int)SameSiteMode.None,
                         Expires = DateTime.Now.AddDays(1)
                     };
                     cookiesToAdd.Add(cookie);

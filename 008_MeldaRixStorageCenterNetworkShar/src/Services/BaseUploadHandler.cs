@@ -1,5 +1,6 @@
 #nullable enable
 using AutoMapper;
+using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.RemoteStorage;
@@ -106,7 +107,7 @@ public abstract class BaseUploadHandler
                 string path = FileUtility.GetDecryptedFolderPathById(itemUploaded.FileID);
                 FileSystemInfo sfItem = FileUtility.Get(path);
 
-                (IInternalMeldaRixClient client, MeldaRix.Api.Client.Models.User user) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync(includeUser: false).ConfigureAwait(continueOnCapturedContext: false);
+                (IInternalMeldaRixClient client, MeldaRix.Api.Client.Models.User user) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync(useZoneUser: false).ConfigureAwait(continueOnCapturedContext: false);
 
                 // Important to normalize other SF APIs to v3 before publishing to ConnectorUploadEvent. The ConnectorUploadEvent handler
                 // will convert to v1 and if v2 is used, the url's id will be encrypted to an incompatible encryption scheme.

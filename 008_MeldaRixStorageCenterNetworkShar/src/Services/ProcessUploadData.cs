@@ -106,7 +106,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                 }
                 catch (System.UnauthorizedAccessException)
                 {
-                    _authService.RunImpersonated(() => { NSOnPremise.DeleteDirectory(ConfigurationWrapper.GetTempDir(_job.UploadId)); });
+                    _authService.RunImpersonated(() => { NSOnPremise.DeleteDirectory(BusinessLogic.ConfigurationWrapper.GetTempDir(_job.UploadId)); });
                     throw new ODataException(HttpStatusCode.InternalServerError, $"ThreadedUpload::SaveJob: ID='{_uploadId}' The user doesn't have permissions write permission on the folder {_targetPath}");
                 }
                 UploadFile.UpdateRunningHash(_fileData, byteOffset, index, _job.NumberOfUploadThreads);
@@ -276,14 +276,14 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
 
             var exists = _authService.RunImpersonated<bool>(() =>
             {
-                return File.Exists(_finalFilePath);
+                return System.IO.File.Exists(_finalFilePath);
             });
 
             var uploaded = string.Empty;
             if (!exists)
             {
 
-                _authService.RunImpersonated(() => File.Move(_localPath, _finalFilePath));
+                _authService.RunImpersonated(() => System.IO.File.Move(_localPath, _finalFilePath));
             }
             else
             {

@@ -74,7 +74,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                 if (result.Status == UploadStatus.FileAlreadyExists)
                 {
                     Logger.LogError(FileAlreadyExistsError);
-                    return ErrorResponse(null, new ApiError(FileAlreadyExistsCode, FileAlreadyExistsError));
+                    return ErrorResponse(null, new ApiError(ApiErrorCode.Create_AlreadyExists, FileAlreadyExistsError));
                 }
 
                 finalStatus = $"({result.FileCount} file{(result.FileCount == 1 ? "" : "s")})";
@@ -86,7 +86,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                     return ErrorResponse(null, new ApiError(strError));
                 }
 
-                foreach (var file in result.Files.Keys)
+                foreach (string file in result.Files.Keys)
                 {
                     try
                     {

@@ -50,7 +50,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
         /// </summary>
         public async Task<FileUploadResponse> HandleUploadData(Uri requestUri,
             StreamingUploadParams uploadParams,
-            List<UploadModels.InputFile> files,
+            List<BusinessLogic.Uploaders.UploadModels.InputFile> files,
             int totalBytes,
             System.IO.Stream inputStream)
         {
@@ -67,7 +67,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                 uploadResult = _uploadService.UploadFiles(new StreamingUploadRequest(uploadParams, files.Any() ? files[0] : null, totalBytes, inputStream));
                 var response = await WriteResponse(requestUri, uploadResult, uploadParams.UploadId).ConfigureAwait(false);
 
-                if (uploadResult.Status == StreamingUploadStatus.Success)
+                if (uploadResult.Status == StreamingUploadStatus.Finish)
                 {
                     finalStatus = "(success)";
                 }
@@ -114,7 +114,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                         // This delete runs outside the impersonation, under the process identity.
                         // It targets the per-upload temp directory that the configuration derives
                         // from the job's upload id.
-                        NSOnPremiseWrapper.DeleteDirectory(ConfigurationWrapper.GetTempDir(uploadResult.Job.UploadId));
+                        NSOnPremiseWrapper.DeleteDirectory(BusinessLogic.ConfigurationWrapper.GetTempDir(uploadResult.Job.UploadId));
                     }
                     #endregion
                 }
@@ -150,11 +150,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
         {
             switch (uploadResult.Status)
             {
-                case StreamingUploadStatus.Partial:
+                case StreamingUploadStatus.ChunkReceived:
                     {
                         return SuccessResponse();
                     }
-                case StreamingUploadStatus.Success:
+                case StreamingUploadStatus.Finish:
                     {
                         var responses = await PublishUploadFinished(requestUri, uploadResult.ItemsUploaded, uploadResult.FileCount).ConfigureAwait(false);
 
@@ -166,25 +166,25 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                         // without a check.
                         switch (uploadResult.Exception.ErrorCode)
                         {
-                            case StreamingUploadErrorCode.FileNameNotSpecified:
+                            case StreamingUploadErrorCode.FileNameMissing:
                                 return ErrorResponse(null,
                                                 new Web.Shared.ApiCommon.ApiError(
                                                     $"upload-streaming-2.aspx: ID='{uploadId}' FileName is not specified"));
 
-                            case StreamingUploadErrorCode.FileHashNotSpecified:
+                            case StreamingUploadErrorCode.FileHashMissing:
                                 return ErrorResponse(null,
                                                 new Web.Shared.ApiCommon.ApiError(
                                                     $"upload-streaming-2.aspx: ID='{uploadId}' Cannot call upload-streaming-2 with finish=1 without having specified the fileHash!"));
 
-                            case StreamingUploadErrorCode.FileSizeNotSpecified:
+                            case StreamingUploadErrorCode.FileSizeMissing:
                                 return ErrorResponse(null,
                                                 new Web.Shared.ApiCommon.ApiError(
                                                     $"upload-streaming-2.aspx: ID='{uploadId}' Cannot call upload-streaming-2 with finish=1 without having specified the fileSize!"));
 
-                            case StreamingUploadErrorCode.TargetIdNotSpecified:
+                            case StreamingUploadErrorCode.TargetPathMissing:
                                 return ErrorResponse(null, new Web.Shared.ApiCommon.ApiError("File uploaded with no target id"));
 
-                            case StreamingUploadErrorCode.RuntimeException:
+                            case StreamingUploadErrorCode.UnexpectedException:
                                 return ErrorResponse(null,
                                                 new Web.Shared.ApiCommon.ApiError(
                                                     $"upload-streaming-2.aspx: ID='{uploadId}' {uploadResult.Exception.ErrorDetails}"));
@@ -197,19 +197,19 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
                             case StreamingUploadErrorCode.ChunkHashMismatch:
                                 return ErrorResponse(null, new Web.Shared.ApiCommon.ApiError("Chunk hash mismatch."));
 
-                            case StreamingUploadErrorCode.NoProcessedFiles:
+                            case StreamingUploadErrorCode.NoFilesProcessed:
                                 return ErrorResponse(null,
                                                 new Web.Shared.ApiCommon.ApiError(
                                                     $"upload-streaming-2.aspx: ID='{uploadId}' No files processed successfully!"));
 
                             case StreamingUploadErrorCode.FileAlreadyExists:
                                 return ErrorResponse(null,
-                                                new Web.Shared.ApiCommon.ApiError(Web.Shared.ApiCommon.ApiErrorCode.FileAlreadyExists,
+                                                new Web.Shared.ApiCommon.ApiError(Web.Shared.ApiCommon.ApiErrorCode.Create_AlreadyExists,
                                                     $"upload-streaming-2 :: FileData not saved, File already exists in target path"));
 
                             case StreamingUploadErrorCode.FileVersionNotAllowed:
                                 return ErrorResponse(null,
-                                                new Web.Shared.ApiCommon.ApiError(Web.Shared.ApiCommon.ApiErrorCode.Conflict,
+                                                new Web.Shared.ApiCommon.ApiError(Web.Shared.ApiCommon.ApiErrorCode.Edit_AlreadyExists,
                                                     uploadResult.Exception.ErrorDetails));
                         }
 

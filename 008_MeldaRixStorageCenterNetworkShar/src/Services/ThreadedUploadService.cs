@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Models;
-using MeldaRix.StorageCenter.Common.Debug;
 using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic;
@@ -17,7 +16,6 @@ using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.Web.Shared;
 using MeldaRix.StorageCenter.Web.Shared.ApiCommon;
-using MeldaRix.StorageCenter.Web.Shared.Http;
 using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.Services

@@ -3,7 +3,6 @@ using MeldaRix.Api.Client.Entities;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Models;
 using MeldaRix.StorageCenter.Common.Configuration;
-using MeldaRix.StorageCenter.Common.Infrastructure.Product;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Resources;
 using MeldaRix.StorageCenter.Web.Shared.Authentication;
@@ -43,7 +42,7 @@ public class Auth : IAuth
             _logger.LogDebug("GetMeldaRixUserIdForCurrentADUser: Username acquired - " + username);
         });
 
-        if (!MeldaRix.Libraries.StorageCenter.OnPremise.GetEmailIdFromADContext(ref email, username!, false))
+        if (!MeldaRix.Libraries.StorageCenter.OnPremise.GetEmailIdFromADContext(out email, username!, false))
             throw new ODataException(HttpStatusCode.BadRequest, AppResources.ErrMissingEmail, null!);
 
         // The user is looked up by email, so the directory email must match the cloud account

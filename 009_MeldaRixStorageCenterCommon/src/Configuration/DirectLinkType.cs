@@ -7,5 +7,6 @@ public enum DirectLinkType
     /// </summary>
     Uri,
     Unc,
-    None
+    None,
+    Client
 }

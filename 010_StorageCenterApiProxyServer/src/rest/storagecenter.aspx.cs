@@ -57,8 +57,8 @@ namespace StorageCenter.Api.Proxy.Server.rest
             {
                 case "uploadcomplete":
                     // Registered as a page async task so it runs before the page finishes and can
-                    // await.
-                    RegisterAsyncTask(new PageAsyncTask(UploadCompleteAsync));
+                    // await. (PageTask gives it in the form Mono's System.Web also has.)
+                    RegisterAsyncTask(SCUtils.PageTask.Create(UploadCompleteAsync));
                     break;
 
                 case "uploadloginit":

@@ -3,7 +3,6 @@ using MeldaRix.Libraries.Logging;
 using MeldaRix.Libraries.Security;
 using MeldaRix.Libraries.StorageCenter;
 using static MeldaRix.Libraries.StorageCenter.ConfigServiceHelpers;
-using MeldaRix.StorageCenter.ConfigService.BusinessLogic.Interfaces;
 using MeldaRix.Libraries.StorageCenter.StaticWrappers;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.StorageCenter.Common.Configuration;

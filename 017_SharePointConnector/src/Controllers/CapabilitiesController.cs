@@ -59,7 +59,7 @@ namespace SharePointConnector.Controllers
 					};
 			// Security capability is advertised only when a control plane exists, and only for
 			// folders.
-			if (StorageCenter.OnPremise.HasControlPlane())
+			if (MeldaRix.Libraries.StorageCenter.OnPremise.HasControlPlane())
 			{
 				capabilities.Add(new Capability(CapabilityName.Security) { SupportedDataTypes = new List<string>() { "Folder" } });
 			}

@@ -743,11 +743,9 @@ namespace SharePointConnector.Controllers
                     if (start < 0 || start >= fi.Stream.Length || start > end)
                         throw new ODataException(HttpStatusCode.InternalServerError, "Invalid Range header");
                     fi.Stream.Seek(start, System.IO.SeekOrigin.Begin);
-                    // SetLength is applied after Seek, so for start 100 and end 199 the stream is
-                    // cut to 99 bytes while the position is already 100. The resulting content
-                    // length depends on how the SharePoint stream handles SetLength, and the
-                    // Content-Length set below still comes from the full file size.
-                    fi.Stream.SetLength(end - start);
+                    // The range's end is inclusive: for start 100 and end 199 the stream ends after
+                    // byte 199 (or at the file's end), so bytes 100 to 199 are sent.
+                    fi.Stream.SetLength(Math.Min(end + 1, fi.Stream.Length));
                 }
 
 
@@ -757,10 +755,10 @@ namespace SharePointConnector.Controllers
                 fileName = spFile.Name;
                 result.Content.Headers.ContentDisposition.FileName = fileName;
                 result.Content.Headers.ContentType = new MediaTypeHeaderValue(MimeTypes.Get(fileName));
-                // Content-Length is taken from the list item's File_x0020_Size field, not from the
-                // stream, so it reports the whole file even when a Range header was applied.
+                // Content-Length is taken from the list item's File_x0020_Size field, or for a range
+                // from what is left of the stream.
                 var LengthInBytes = spFile.ListItemAllFields["File_x0020_Size"];
-                result.Content.Headers.ContentLength = Convert.ToInt64(LengthInBytes);
+                result.Content.Headers.ContentLength = rangeHeader != null ? fi.Stream.Length - fi.Stream.Position : Convert.ToInt64(LengthInBytes);
                 endTime = DateTime.Now;
             }
             catch (Exception e)

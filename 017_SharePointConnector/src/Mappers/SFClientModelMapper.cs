@@ -84,6 +84,8 @@ namespace SharePointConnector.Mappers
                 // ODataObject is the base of the other models, so its map lets polymorphic members
                 // that are typed as the base still be mapped.
                 config.CreateMap<SFApiModel.ODataObject, SFApiModelClient.ODataObject>().ReverseMap();
+                // Profiles in the assembly that builds this mapper join it (024 compiles this file with a profile of its own).
+                config.AddMaps(typeof(SFClientModelMapper).Assembly);
             });
             // Building the configuration is the expensive step. The resulting mapper is reused for
             // every later call.

@@ -47,7 +47,7 @@ namespace SharePointConnector.SSO
                 Secure = true,
                 HttpOnly = true
             };
-            int authCookieExpirationHours = MeldaRix.Libraries.Common.Configuration.AuthCookieExpirationHours;
+            int authCookieExpirationHours = SharePointConnector.Util.Configuration.AuthCookieExpirationHours;
             // A value of zero or less leaves Expires unset, making it a browser-session cookie.
             if (authCookieExpirationHours > 0)
             {

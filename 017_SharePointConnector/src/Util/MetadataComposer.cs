@@ -9,6 +9,7 @@ using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 using MeldaRix.Api.Models;
 using MeldaRix.StorageCenter.Common.MeldaRixSDK;
+using File = Microsoft.SharePoint.Client.File;
 
 
 namespace SharePointConnector.Util

@@ -3,7 +3,6 @@ using System.Security;
 using System.Linq;
 using System.Web.Configuration;
 using System.Collections.Generic;
-using SharePointConnector.Services;
 using MeldaRix.Libraries.Logging;
 
 using MeldaRix.StorageCenter.Common.Extensions;

@@ -598,7 +598,7 @@ internal class ShareUtility
                 _logger.LogDebug($"ShareUtility/GetMeldaRixClientAsync: Username acquired - {userName}");
             }
 
-            if (!OnPremise.GetEmailIdFromADContext(ref sfUsername, userName))
+            if (!MeldaRix.Libraries.StorageCenter.OnPremise.GetEmailIdFromADContext(out sfUsername, userName))
             {
                 throw new ODataException(System.Net.HttpStatusCode.Forbidden,
                     "Failed to get email address from Active Directory.");
@@ -609,7 +609,7 @@ internal class ShareUtility
 
         var sfUrl = MeldaRix.StorageCenter.Connector.Web.Shared.ConnectorUtils.GetSfApiUrl();
         var zoneId = V6Config.Get<StorageCenterOptions>().ZoneId;
-        var zoneSecret = OnPremise.GetZoneSecret();
+        var zoneSecret = MeldaRix.Libraries.StorageCenter.OnPremise.GetZoneSecret();
 
         IInternalMeldaRixClient sfClient;
         // Client construction is serialized so shared client configuration is not built by two
@@ -618,7 +618,7 @@ internal class ShareUtility
         {
             // Directly use sfUrl here since we resolved earlier
             var config = MeldaRix.Api.Client.Configuration.Default();
-            config.ProxyConfiguration = OnPremise.GetProxyObject();
+            config.ProxyConfiguration = MeldaRix.Libraries.StorageCenter.OnPremise.GetProxyObject();
             sfClient = new InternalMeldaRixClient(sfUrl, config)
             {
                 CustomAuthentication = new ZoneAuthentication(zoneId, zoneSecret)
@@ -651,7 +651,7 @@ internal class ShareUtility
     {
         try
         {
-            if (!OnPremise.HasControlPlane())
+            if (!MeldaRix.Libraries.StorageCenter.OnPremise.HasControlPlane())
             {
                 return false;
             }

@@ -4,6 +4,7 @@ using System.Web.Http;
 using DocumentumConnector.Util;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.StorageCenter;
+using OnPremise = MeldaRix.Libraries.StorageCenter.OnPremise;
 
 namespace DocumentumConnector.Controllers
 {
@@ -46,7 +47,7 @@ namespace DocumentumConnector.Controllers
 
             // Copy is offered for folders only, and only with a control plane and no proxy
             // service.
-            if (OnPremise.HasControlPlane() && !OnPremise.IsProxyServiceEnabled())
+            if (OnPremise.HasControlPlane() && !OnPremise.IsRZEnabled())
             {
                 requestedCapabilities.Add(new Capability(CapabilityName.Copy) { SupportedDataTypes = new List<string> { "Folder" } });
             }

@@ -1,4 +1,3 @@
-using DocumentumConnector.Filters;
 using DocumentumConnector.Util;
 using Emc.Documentum.Rest.Sample.Http;
 using Emc.Documentum.Rest.Sample.Http.DataModel;
@@ -6,7 +5,6 @@ using Emc.Documentum.Rest.Sample.Http.Net;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Client.FileSystem;
 using MeldaRix.Api.Models;
-using MeldaRix.Libraries.Exceptions.Core.Exceptions;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using System;
@@ -22,6 +20,7 @@ using System.Web.Http;
 using AutoMapper;
 using DocumentumConnector.Mappers;
 using Folder = MeldaRix.Api.Models.Folder;
+using Link = MeldaRix.Api.Models.Link;
 
 
 namespace DocumentumConnector.Controllers
@@ -77,10 +76,10 @@ namespace DocumentumConnector.Controllers
                 };
                 // The cookie is named "sfroot" plus the item id, so each root gets its own cookie.
                 // It is Secure, lasts one day, and is scoped to the application path.
-                Request.Properties["rootCookie"] = new CookieHeaderValue("sfroot" + item.Id, rr.Encode(false))
+                Request.Properties["rootCookie"] = new HttpCookie("sfroot" + item.Id, rr.Encode(false))
                 {
                     Secure = true,
-                    Expires = DateTimeOffset.Now.AddDays(1),
+                    Expires = DateTime.Now.AddDays(1),
                     Path = HttpContext.Current.Request.ApplicationPath                 
                 };
             }

@@ -20,6 +20,9 @@ using MeldaRix.Libraries.Filters;
 using MeldaRix.Libraries.RemoteStorage;
 using MeldaRix.Libraries.StorageCenter;
 using ItemUpload = MeldaRix.Libraries.RemoteStorage.ItemUpload;
+using Utils = StorageCenter.EncryptionLibrary.Utils;
+using Encryption = StorageCenter.Libraries.Encryption;
+using File = System.IO.File;
 
 
 namespace DocumentumConnector.Uploaders

@@ -26,7 +26,6 @@ namespace DocumentumConnector.Uploaders
     using MeldaRix.Libraries.Filters;
 
     using MeldaRix.Libraries.Common.Extensions;
-    using DocumentumConnector.RemoteStorage;
     using MeldaRix.Libraries.Security.Cryptography;
 
     using DocumentumConnector.Util;
@@ -37,6 +36,7 @@ namespace DocumentumConnector.Uploaders
     using MeldaRixUser = MeldaRix.Api.Models.User;
     using MeldaRixClientItem = MeldaRix.Api.Client.Models.Item;
     using MeldaRixClientUser = MeldaRix.Api.Client.Models.User;
+    using OnPremise = DocumentumConnector.Util.OnPremise;
 
     public partial class Upload : System.Web.UI.Page
     {
@@ -165,7 +165,7 @@ namespace DocumentumConnector.Uploaders
             string errorString = null;
             long size = fileControl.ContentLength;
 
-            if (!DocumentumUtility.Upload(actualFilename, parentid, fileControl.TmpFile.FullName.ToString(), out errorString))
+            if (!DocumentumUtility.Upload(actualFilename, parentid, fileControl.TmpFile.FullName.ToString(), out errorString, out string fileId))
             {
                 LogManager.WriteLog(LogLevel.ERROR, LogMessageType.EXCEPTION,
                     string.Format("upload-streaming-2.aspx.cs Page_Load(): Upload failed for File:({0}) Error:({1})", actualFilename, errorString));
@@ -181,19 +181,7 @@ namespace DocumentumConnector.Uploaders
                 HttpContext.Current.Response.End();
             }
 
-            //SFDKIT-153
-            string repositoryName = string.Empty;
-            string strPath = string.Empty;
-            string objectId = string.Empty;
-            DocumentumUtility.GetDecryptedPathById(parentid, out repositoryName, out strPath, out objectId);
-
-            //Appending the filename also, regardless the parentId is a file OR a folder.
-            strPath = (strPath.TrimEnd('/') + "/" + actualFilename);
-
-            string encryptionKey = OnPremise.GetEncryptionKey();
-            string encodedItemID = OnPremise.EncodeId(EncryptionService.Instance.EncryptToBase64(repositoryName + "?" + strPath + "?" + "file", encryptionKey));
-
-            ItemUpload itemUploaded = new ItemUpload(actualFilename, size, destinationPath, fileControl.FinalHash, encodedItemID, String.Empty);
+            ItemUpload itemUploaded = new ItemUpload(actualFilename, size, destinationPath, fileControl.FinalHash, fileId, String.Empty);
             itemsUploaded.Add(itemUploaded);
 
             return 1;
@@ -257,7 +245,7 @@ namespace DocumentumConnector.Uploaders
 
             string errorString = null;
 
-            if (!DocumentumUtility.Upload(filename, parentid, destinationPath, out errorString))
+            if (!DocumentumUtility.Upload(filename, parentid, destinationPath, out errorString, out string fileId))
             {
                 LogManager.WriteLog(LogLevel.ERROR, LogMessageType.EXCEPTION,
                     string.Format("upload-streaming-2.aspx.cs Page_Load(): Upload failed for File:({0}) Error:({1})", filename, errorString));
@@ -278,19 +266,7 @@ namespace DocumentumConnector.Uploaders
 
             NeatUploadUtils.DeleteDirectory(temporaryPath);
 
-            //SFDKIT-153
-            string repositoryName = string.Empty;
-            string strPath = string.Empty;
-            string objectId = string.Empty;
-            DocumentumUtility.GetDecryptedPathById(parentid, out repositoryName, out strPath, out objectId);
-
-            //Appending the filename also, regardless the parentId is a file OR a folder.
-            strPath = (strPath.TrimEnd('/') + "/" + filename);
-
-            string encryptionKey = OnPremise.GetEncryptionKey();
-            string encodedItemID = OnPremise.EncodeId(EncryptionService.Instance.EncryptToBase64(repositoryName + "?" + strPath + "?" + "file", encryptionKey));
-
-            ItemUpload itemUploaded = new ItemUpload(filename, bufferSize, targetFilepath, "", encodedItemID, String.Empty);
+            ItemUpload itemUploaded = new ItemUpload(filename, bufferSize, targetFilepath, "", fileId, String.Empty);
             itemsUploaded.Add(itemUploaded);
 
             return 1;

@@ -10,6 +10,7 @@ using MeldaRix.Api.Common;
 using MeldaRix.Extensions.Security.Hashing;
 using MeldaRix.Libraries.Common.Extensions;
 using StorageCenter.EncryptionLibrary;
+using File = System.IO.File;
 
 namespace DocumentumConnector.Uploaders
 {

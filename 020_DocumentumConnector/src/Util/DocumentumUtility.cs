@@ -15,7 +15,6 @@ using MeldaRix.Libraries.Security.Cryptography;
 using MeldaRix.Libraries.StorageCenter;
 using Emc.Documentum.Rest.Sample.Http.Utillity;
 using System.Security;
-using RemoteStorage;
 using Folder = Emc.Documentum.Rest.Sample.Http.DataModel.Folder;
 
 namespace DocumentumConnector.Util

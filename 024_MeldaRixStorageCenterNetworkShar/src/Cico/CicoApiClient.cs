@@ -97,7 +97,7 @@ public class CicoApiClient : ICicoApiClient
         
         
         var response = await cicoClient.PostAsync(url, JsonContent.Create(request));
-        var payload = await response.Content.ReadFromJsonAsync<Response<string>>();
+        var payload = await response.Content.ReadFromJsonAsync<Response<bool>>();
 
         if (payload.Success)
             return true;

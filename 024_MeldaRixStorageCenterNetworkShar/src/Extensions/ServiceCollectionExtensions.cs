@@ -31,7 +31,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Extensions
             services.AddHttpClient($"CicoHttpClient")
                     .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { UseDefaultCredentials = true });;
             
-            services.AddSingleton<IOnPremiseWrapper, OnPremiseWrapper>();
+            services.AddSingleton<IOnPremiseWrapper, MeldaRix.Libraries.StorageCenter.OnPremiseWrapper>();
             services.AddSingleton<ICapabilitiesService, CapabilitiesService>();
             services.AddSingleton<IFileUtility, FileUtilityWrapper>();
             services.AddSingleton<IShareUtility, ShareUtility>();

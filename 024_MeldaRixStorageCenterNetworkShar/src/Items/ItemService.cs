@@ -3,13 +3,11 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Extensions;
-using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Security.Authentication.OAuth2;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.Common.Extensions;
 using MeldaRix.Libraries.Filters;
 using MeldaRix.Libraries.Logging;
-using MeldaRix.Libraries.Shared.BusinessLogic.Communication;
 using MeldaRix.StorageCenter.Connector.Web.Shared;
 using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
@@ -17,13 +15,12 @@ using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Exceptions;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Mappers;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Resources;
-using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Serializer;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.Web.Shared;
 using MeldaRix.StorageCenter.Web.Shared.Authentication;
 using System.Net;
 using System.Security.Claims;
-using IHttpClientFactory = MeldaRix.StorageCenter.Web.Shared.Communication.IHttpClientFactory;
+using File = System.IO.File;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 {
@@ -81,7 +78,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             string fsPath = _fileUtility.GetDecryptedFolderPathById(id);
             FileSystemInfo fsItem = _fileUtility.Get(fsPath);
             KnownRootsContainer updatedKnownRoots = _fileUtility.SetCookiesForV1Call(id, fsItem, knownRoots);
-            Item itemResponse = _ns.ToOData(fsItem, requestUri, updatedKnownRoots, id: id);
+            Item itemResponse = _ns.ToOData(fsItem, requestUri, updatedKnownRoots, requestedId: id);
             _fileLockEnumeration.FillFileLockInfoForItem(itemResponse).ExecuteSync();
             return itemResponse;
         }
@@ -221,7 +218,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             FileSystemInfo fsItem = _fileUtility.Get(fsPath);
             ODataContext odataContext = new ODataContext(requestUri, "Parent");
             var updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, fsItem, knownRoots);
-            Item odataItem = _ns.ToOData(fsItem, requestUri, updatedKnownRoots, null, odataContext, id: parentId);
+            Item odataItem = _ns.ToOData(fsItem, requestUri, updatedKnownRoots, null, odataContext, requestedId: parentId);
             return odataItem.Parent;
         }
 
@@ -244,7 +241,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             FileSystemInfo fsItem = _fileUtility.Get(fsPath);
             ODataContext odataContext = new ODataContext(requestUri, "Children");
             var updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, fsItem, knownRoots);
-            var odataItem = _ns.ToOData(fsItem, requestUri, updatedKnownRoots, null, odataContext, null,id:parentId);
+            var odataItem = _ns.ToOData(fsItem, requestUri, updatedKnownRoots, null, odataContext, null,requestedId:parentId);
 
             _fileLockEnumeration.FillFileLockInfoForItem(odataItem).ExecuteSync();
 
@@ -413,7 +410,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                     {
                         throw new ODataException(HttpStatusCode.BadRequest, AppResources.ErrFileDeleteNotAllowedDuringLock);
                     }
-                    unlocked = await _cicoService.UnlockFile(decryptedFolderPath, delete: false);
+                    unlocked = await _cicoService.UnlockFile(decryptedFolderPath, temporaryOperation: false);
                 }
                 if (unlocked)
                 {
@@ -486,7 +483,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
             ODataContext odataContext = new ODataContext(requestUri, "Info");
             var updatedKnownRoots = _fileUtility.SetCookiesForV1Call(parentId, fsItem, knownRoots);
-            var odataItem = _ns.ToOData(fsItem, requestUri, updatedKnownRoots, null, odataContext, id: parentId);
+            var odataItem = _ns.ToOData(fsItem, requestUri, updatedKnownRoots, null, odataContext, requestedId: parentId);
 
             ItemInfo itemInfo =
                 (odataItem as Folder) != null ? ((Folder)odataItem).Info :

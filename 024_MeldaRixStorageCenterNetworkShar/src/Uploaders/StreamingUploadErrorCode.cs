@@ -17,6 +17,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders
         /// <summary>
         /// Catch-all for failures not covered by the specific codes above.
         /// </summary>
-        UnexpectedException
+        UnexpectedException,
+        /// <summary>
+        /// A new version of the file may not be written now (the site answers Conflict with the details).
+        /// </summary>
+        FileVersionNotAllowed
     }
 }

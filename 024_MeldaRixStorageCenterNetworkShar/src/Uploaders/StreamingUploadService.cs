@@ -13,6 +13,7 @@ using MeldaRix.StorageCenter.Web.Shared.Authentication;
 using StorageCenter.EncryptionLibrary;
 using StorageCenter.Libraries;
 using Encryption = StorageCenter.Libraries.Encryption;
+using Utils = StorageCenter.EncryptionLibrary.Utils;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 

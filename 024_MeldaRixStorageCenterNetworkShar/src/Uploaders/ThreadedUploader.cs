@@ -1,4 +1,4 @@
-using FileAlreadyExistsException = MeldaRix.Libraries.Common.Exceptions.FileAlreadyExistsException;
+using FileAlreadyExistsException = MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.FileAlreadyExistsException;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 
@@ -9,6 +9,10 @@ using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.StorageCenter.Connector.Web.Shared;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels;
 using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
+#if NETFRAMEWORK
+// On the old framework System.Web holds a class of this name too; the request wrapper meant is 006's.
+using HttpContextWrapper = MeldaRix.StorageCenter.Web.Shared.HttpContextWrapper;
+#endif
 
 /// <summary>
 /// Implements the Threaded <see cref="IUploader"/>.

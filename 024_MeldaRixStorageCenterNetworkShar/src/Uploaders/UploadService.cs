@@ -1,4 +1,4 @@
-using FileAlreadyExistsException = MeldaRix.Libraries.Common.Exceptions.FileAlreadyExistsException;
+using FileAlreadyExistsException = MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.FileAlreadyExistsException;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 

@@ -16,6 +16,7 @@ using System.Text.RegularExpressions;
 using MeldaRix.Libraries.V6Compatibility;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Security;
+using File = System.IO.File;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 
@@ -189,13 +190,13 @@ public class FileUtility
             if (!string.IsNullOrEmpty(domainName) && !string.IsNullOrEmpty(userName))
             {
                 var propertyName = "HomeDirectory";
-                var domainControllers = Configuration.DomainControllers;
+                var domainControllers = MeldaRix.Libraries.StorageCenter.Configuration.DomainControllers;
 
                 // Configured domain controllers are queried first; only when there are none is the
                 // user looked up by the WinNT provider on the user's own domain.
                 if (domainControllers.Count() > 0)
                 {
-                    value = OnPremise.GetUserPropertyFromDomainController(domainControllers, userName, propertyName);
+                    value = MeldaRix.Libraries.StorageCenter.OnPremise.GetUserPropertyFromDomainController(domainControllers, userName, propertyName);
                 }
                 else
                 {
@@ -225,11 +226,11 @@ public class FileUtility
 
                 string userParams = null;
                 var propertyName = "Parameters";
-                var domainControllers = Configuration.DomainControllers;
+                var domainControllers = MeldaRix.Libraries.StorageCenter.Configuration.DomainControllers;
 
                 if (domainControllers.Count() > 0)
                 {
-                    userParams = OnPremise.GetUserPropertyFromDomainController(domainControllers, userName, propertyName);
+                    userParams = MeldaRix.Libraries.StorageCenter.OnPremise.GetUserPropertyFromDomainController(domainControllers, userName, propertyName);
                 }
                 else
                 {

@@ -60,7 +60,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
         {
             if (string.IsNullOrEmpty(_encryptionKey))
             {
-                var encKey = ConfigServiceHelpers.GetCIFSEncryptionKey(ConfigServiceHelpers.ConfigServerType.local);
+                var encKey = ConfigServiceHelpers.GetCIFSEncryptionKey(ConfigServiceHelpers.ConfigServerType.Localhost);
                 var passPhrase = MeldaRix.Libraries.StorageCenter.OnPremise.GetPassPhraseFromRegistry();
 
                 _encryptionKey = EncryptionService.Instance.DecryptFromBase64(encKey, passPhrase);
@@ -72,14 +72,14 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
         {
             // The flag counts as enabled only when ReadEnabled equals "true" ignoring case; a
             // missing config or value reads as disabled.
-            var result = (ConfigServiceHelpers.GetCIFSConfigfromCS(ConfigServiceHelpers.ConfigServerType.local, true)?.ReadEnabled?.ToLower() == "true");
+            var result = (ConfigServiceHelpers.GetCIFSConfigfromCS(ConfigServiceHelpers.ConfigServerType.Localhost, true)?.ReadEnabled?.ToLower() == "true");
             return result;
         }
 
         public static bool IsCIFSWriteEnabled()
         {
             // Same rule as the read flag: only a case-insensitive "true" enables writing.
-            var result = (ConfigServiceHelpers.GetCIFSConfigfromCS(ConfigServiceHelpers.ConfigServerType.local, true)?.WriteEnabled?.ToLower() == "true");
+            var result = (ConfigServiceHelpers.GetCIFSConfigfromCS(ConfigServiceHelpers.ConfigServerType.Localhost, true)?.WriteEnabled?.ToLower() == "true");
             return result;
         }
 

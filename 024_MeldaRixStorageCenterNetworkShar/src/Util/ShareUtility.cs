@@ -584,7 +584,7 @@ public class ShareUtility : IShareUtility
     public async Task<Api.Models.Share> GetDirectLink(Api.Models.Share share, Uri requestUri)
     {
         var directLinkType = V6Config.Get<NetworkShareConnectorOptions>().DirectLinkType;
-        if (directLinkType == DirectLinkType.Disabled)
+        if (directLinkType == DirectLinkType.None)
         {
             throw new ODataException(HttpStatusCode.MethodNotAllowed, "This feature is disabled.");
         }
@@ -608,7 +608,7 @@ public class ShareUtility : IShareUtility
         _logger.LogDebug($"GetDirectLink(): url='{path}'");
 
         FileUtility.Get(path);
-        if (directLinkType == DirectLinkType.UNC)
+        if (directLinkType == DirectLinkType.Unc)
         {
             // Turns the network path into a file: URI string, which is used as the share link.
             path = new Uri(path).AbsoluteUri;

@@ -1,8 +1,6 @@
 using System;
 using AutoMapper;
 using CICOHostLibrary.Model;
-using CICOHostLibrary.Util;
-using CICOHostLibrary.Util.LockStore;
 using NetworkShareConnector.Mappers;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 

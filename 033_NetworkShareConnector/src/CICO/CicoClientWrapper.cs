@@ -24,7 +24,7 @@ namespace NetworkShareConnector.CICO
     /// and sends a payload encrypted with the zone secret, so a missing endpoint surfaces per call,
     /// not at construction.
     /// </summary>
-    public class CicoClientWrapper : ICicoClient
+    public class CicoClientWrapper : ICicoClient, ICicoApiClient
     {
         private readonly ICICOHostServiceClientFactory _cicoHostServiceClientFactory;
         private readonly IAuthService _authService;
@@ -37,6 +37,11 @@ namespace NetworkShareConnector.CICO
         /// the class can be created without a container.
         /// </summary>
         public CicoClientWrapper() : this(new CICOHostServiceClientFactory(), new AuthService(), new EncryptionService(new SzcLogger<EncryptionService>()), new SzcLogger<CicoClientWrapper>()) { }
+
+        /// <summary>
+        /// 024's CicoService over this WCF client (CicoService takes the task-shaped ICicoApiClient).
+        /// </summary>
+        public static CicoService CreateCicoService() => new CicoService(new CicoClientWrapper(), new CicoUtility(), new SzcLogger<CicoService>());
 
         public CicoClientWrapper(ICICOHostServiceClientFactory cicoHostServiceClientFactory, IAuthService authService, IEncryptionService encryptionService, ILogger<CicoClientWrapper> logger)
         {
@@ -269,6 +274,17 @@ namespace NetworkShareConnector.CICO
                 return null;
             }
         }
+
+        Task<LockedFileInfo> ICicoApiClient.GetLockedFileInfo(string filePath) => Task.FromResult(GetLockedFileInfo(filePath));
+
+        Task<LockedFileInfo> ICicoApiClient.LockFile(string filePath, string sfUserId, bool temporaryOperation, string oldFilePath) =>
+            Task.FromResult(LockFile(filePath, sfUserId, temporaryOperation, oldFilePath));
+
+        Task<bool> ICicoApiClient.UnlockFile(string filePath, bool temporaryOperation) => Task.FromResult(UnlockFile(filePath, temporaryOperation));
+
+        Task<Dictionary<string, LockedFileInfo>> ICicoApiClient.ReleaseLocksForFolderOps(string folderPath) => Task.FromResult(ReleaseLocksForFolderOps(folderPath));
+
+        Task<Dictionary<string, LockedFileInfo>> ICicoApiClient.GetCheckedOutFiles(string parentFolderPath) => Task.FromResult(GetCheckedOutFiles(parentFolderPath));
 
         /// <summary>
         /// Every request carries only the encrypted JSON payload; the auth tag and IV are sent as

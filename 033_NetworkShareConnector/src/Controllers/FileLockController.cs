@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.Logging;
+using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Resources;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
@@ -35,8 +36,10 @@ namespace NetworkShareConnector.Controllers
         /// instead of sharing one.
         /// </summary>
         public FileLockController()
-            : this(new CicoService(new CICO.CicoClientWrapper()),
-                new CicoEventHandler(new CicoService(new CICO.CicoClientWrapper())),
+            : this(CICO.CicoClientWrapper.CreateCicoService(),
+                new CicoEventHandler(new MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics.ConnectorEventHandler(), new NetworkShareSerializer(),
+                    new FileLockEnumeration(CICO.CicoClientWrapper.CreateCicoService(), new FileUtilityWrapper(), new SzcLogger<FileLockEnumeration>()),
+                    new MeldaRix.StorageCenter.Connector.Web.Shared.Util.MeldaRixClientFactory(), new SzcLogger<CicoEventHandler>()),
                 new FileUtilityWrapper(),
                 new AuthWrapper())
         { }
@@ -63,7 +66,7 @@ namespace NetworkShareConnector.Controllers
             // the file unlocked while the caller gets a 500.
             try
             {
-                this._cicoService.UnlockFile(filePath);
+                await this._cicoService.UnlockFile(filePath);
                 await this._cicoEventHandler.FileLockDiscardEvent(filePath, Request.RequestUri);
 
                 return new HttpResponseMessage(HttpStatusCode.OK);
@@ -91,7 +94,7 @@ namespace NetworkShareConnector.Controllers
                 string filePath = this._fileUtility.GetDecryptedFolderPathById(parentid);
                 _logger.LogDebug("CreateByItem: called for filePath:" + filePath + " and sfUserId:" + sfUserId);
 
-                var lockedFileInfo = this._cicoService.LockFile(filePath, sfUserId);
+                var lockedFileInfo = await this._cicoService.LockFile(filePath, sfUserId);
 
                 // The parent id doubles as the item id and the lock id, so a later DeleteByItem
                 // needs only the parent id to find the file.
@@ -128,7 +131,7 @@ namespace NetworkShareConnector.Controllers
 
             try
             {
-                this._cicoService.UnlockFile(filePath);
+                await this._cicoService.UnlockFile(filePath);
                 await this._cicoEventHandler.FileLockDeleteEvent(filePath, Request.RequestUri);
 
                 return new HttpResponseMessage(HttpStatusCode.OK);

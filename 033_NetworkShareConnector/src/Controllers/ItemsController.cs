@@ -13,6 +13,7 @@ using MeldaRix.Libraries;
 using MeldaRix.Libraries.Filters;
 using MeldaRix.Libraries.Logging;
 using MeldaRix.Libraries.StorageCenter;
+using MeldaRix.StorageCenter.Connector.Web.Shared;
 using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic;
@@ -49,23 +50,22 @@ namespace NetworkShareConnector.Controllers
             this(new ConnectorEventHandler(),
                 new NetworkShareSerializer(),
                 new FileUtilityWrapper(),
-                new FileLockEnumeration(new CicoService(new CicoClientWrapper())),
+                new FileLockEnumeration(CicoClientWrapper.CreateCicoService(), new FileUtilityWrapper(), new SzcLogger<FileLockEnumeration>()),
                 new AuthService(),
-                new OnPremiseWrapper(),
+                new MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util.OnPremiseWrapper(),
                 new MeldaRixClientFactory(),
                 new UploaderFactory(),
                 new ItemService(
                     new ConnectorEventHandler(),
                     new NetworkShareSerializer(),
-                    new CicoService(new CicoClientWrapper()),
+                    CicoClientWrapper.CreateCicoService(),
                     new CicoUtility(),
                     new FileUtilityWrapper(),
-                    new FileLockEnumeration(new CicoService(new CicoClientWrapper())),
+                    new FileLockEnumeration(CicoClientWrapper.CreateCicoService(), new FileUtilityWrapper(), new SzcLogger<FileLockEnumeration>()),
                     new AuthService(),
-                    new OnPremiseWrapper(),
+                    new NSOnPremiseWrapper(),
                     new MeldaRixClientFactory(),
                     new UserUtil(),
-                    SFClientModelMapper.GetMapper(),
                     new InputParameterValidator()))
         {
         }
@@ -93,18 +93,20 @@ namespace NetworkShareConnector.Controllers
             _itemService = itemService ?? new ItemService(
                 _eventHandler,
                 _ns,
-                new CicoService(new CicoClientWrapper()),
+                CicoClientWrapper.CreateCicoService(),
                 new CicoUtility(),
                 _fileUtility,
                 _fileLockEnumeration,
                 _authService,
-                _onPremise,
+                new NSOnPremiseWrapper(),
                 _meldaRixClientFactory,
                 new UserUtil(),
-                _mapper,
                 new InputParameterValidator());
         }
 
+
+        /// <summary>The share roots this session knows, as ConnectorRootHandler leaves them for the request.</summary>
+        private KnownRootsContainer KnownRoots => Request.Properties.TryGetValue("knownRoots", out var roots) ? roots as KnownRootsContainer : null;
 
         [ReadEnabled]
         public Item Get()
@@ -115,19 +117,19 @@ namespace NetworkShareConnector.Controllers
         [ReadEnabled]
         public Item Get(String id, Boolean setRoot = false)
         {
-            return _itemService.Get(id, setRoot, Request, HttpContext.Current.Request.ApplicationPath);
+            return _itemService.Get(id, Request.RequestUri, KnownRoots);
         }
 
         [ReadEnabled]
         public Item ByPath(String path)
         {
-            return _itemService.GetByPath(path, Request);
+            return _itemService.GetByPath(path, Request.RequestUri);
         }
         
         [ReadEnabled]
         public Item ByPath(String parentid, String path)
         {
-            return _itemService.GetByPath(parentid, path, Request);
+            return _itemService.GetByPath(parentid, path, Request.RequestUri, KnownRoots);
         }
 
         /// <summary>
@@ -136,7 +138,7 @@ namespace NetworkShareConnector.Controllers
         [WriteEnabled]
         public Item CreateFolder(String parentid, Item item, Boolean overwrite = false)
         {
-            return _itemService.CreateFolder(parentid, item, overwrite, Request);
+            return _itemService.CreateFolder(parentid, item, overwrite, Request.RequestUri, KnownRoots);
         }
         
         /// <summary>
@@ -154,7 +156,7 @@ namespace NetworkShareConnector.Controllers
         [ReadEnabled]
         public Item GetParent(String parentid)
         {
-            return _itemService.GetParent(parentid, Request);
+            return _itemService.GetParent(parentid, Request.RequestUri, KnownRoots);
         }
 
         /// <summary>
@@ -163,19 +165,19 @@ namespace NetworkShareConnector.Controllers
         [ReadEnabled]
         public ODataFeed<Item> GetChildren(String parentid)
         {
-            return _itemService.GetChildren(parentid, Request);
+            return _itemService.GetChildren(parentid, Request.RequestUri, KnownRoots);
         }
 
         [ReadEnabled]
         public ODataFeed<Item> Search(String parentid, String query, Boolean recursive = true)
         {
-            return _itemService.Search(parentid, query, recursive, Request);
+            return _itemService.Search(parentid, query, recursive, Request.RequestUri);
         }
 
         [WriteEnabled]
         public async Task<ODataObject> Patch(String id, Item item)
         {
-            return await _itemService.Update(id, item, Request);
+            return await _itemService.Update(id, item, Request.RequestUri, KnownRoots);
         }
 
         /// <summary>
@@ -184,7 +186,7 @@ namespace NetworkShareConnector.Controllers
         [WriteEnabled]
         public async Task Delete(String id)
         {
-            await _itemService.Delete(id, Request);
+            await _itemService.Delete(id, Request.RequestUri);
         }
 
         /// <summary>
@@ -193,13 +195,13 @@ namespace NetworkShareConnector.Controllers
         [WriteEnabled]
         public async Task<ODataObject> Copy(String parentid, String targetid)
         {
-            return await _itemService.Copy(parentid, targetid, Request);
+            return await _itemService.Copy(parentid, targetid, Request.RequestUri, KnownRoots);
         }
 
         [ReadEnabled]
         public ItemInfo GetInfo(String parentid)
         {
-            return _itemService.GetInfo(parentid, Request);
+            return _itemService.GetInfo(parentid, Request.RequestUri, KnownRoots);
         }
 
         /// <summary>
@@ -208,7 +210,7 @@ namespace NetworkShareConnector.Controllers
         [ReadEnabled]
         public ODataFeed<Item> GetBreadcrumbs(String parentid, String path = null, VRootType vroot = (VRootType)0xff)
         {
-            return _itemService.GetBreadcrumbs(parentid, path, Request);
+            return _itemService.GetBreadcrumbs(parentid, path, Request.RequestUri, KnownRoots);
         }
 
         [AcceptVerbs("POST")]

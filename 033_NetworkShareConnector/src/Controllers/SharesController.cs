@@ -3,9 +3,8 @@ using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Extensions;
 using MeldaRix.Api.Models;
 using MeldaRix.Libraries.Logging;
-using MeldaRix.Libraries.StorageCenter.Utils;
+using static MeldaRix.Libraries.StorageCenter.Utils;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
-using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Utils;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -33,7 +32,8 @@ namespace NetworkShareConnector.Controllers
         /// </summary>
         public SharesController()
         {
-            _shareUtility = new ShareUtility();
+            _shareUtility = new ShareUtility(new MeldaRix.StorageCenter.Web.Shared.Authentication.AuthService(), new MeldaRix.StorageCenter.Connector.Web.Shared.Util.MeldaRixClientFactory(),
+                new MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.NetworkShareSerializer(), new SzcLogger<ShareUtility>());
             _logger = new SzcLogger<SharesController>();
         }
 

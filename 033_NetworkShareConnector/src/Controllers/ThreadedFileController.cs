@@ -17,7 +17,7 @@ namespace NetworkShareConnector.Controllers
         protected IThreadedUploadService _uploadService;
 
         public ThreadedFileController() : this(new ThreadedUploadService(
-            new CicoService(new CICO.CicoClientWrapper()))) { }
+            CICO.CicoClientWrapper.CreateCicoService())) { }
 
         public ThreadedFileController(IThreadedUploadService threadedUploadService)
         {

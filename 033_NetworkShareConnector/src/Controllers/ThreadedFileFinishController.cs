@@ -18,7 +18,7 @@ namespace NetworkShareConnector.Controllers
         protected IThreadedUploadService _uploadService;
 
         public ThreadedFileFinishController(): 
-            this(new ThreadedUploadService( new CicoService(new CicoClientWrapper())))
+            this(new ThreadedUploadService( CicoClientWrapper.CreateCicoService()))
         {
         }
 

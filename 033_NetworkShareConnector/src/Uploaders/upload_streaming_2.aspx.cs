@@ -12,9 +12,7 @@ using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Internal;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Common;
-using MeldaRix.Api.Common.Models.Exceptions;
 using MeldaRix.Api.Models;
-using MeldaRix.Libraries.Clients.OAuth.Model;
 using MeldaRix.Libraries.Common.Extensions;
 using MeldaRix.Libraries.Filters;
 using MeldaRix.Libraries.RemoteStorage;
@@ -25,12 +23,9 @@ using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Mappers;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders;
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
-using MeldaRix.StorageCenter.NetworkShareConnector.CICO;
 using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.StorageCenter.Web.Shared.Authentication;
-using FilterAttribute = MeldaRix.Libraries.Filters.Authorization.FilterAttribute;
-using SFClientModelMapper = MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Mappers.SFClientModelMapper;
 using Microsoft.Extensions.Logging;
 
 namespace NetworkShareConnector.Uploaders
@@ -46,7 +41,7 @@ namespace NetworkShareConnector.Uploaders
         private readonly IConnectorEventHandler _eventHandler = new ConnectorEventHandler();
 
         private readonly INetworkShareSerializer _ns = new NetworkShareSerializer();
-        private readonly IStreamingUploadService _uploadService = new StreamingUploadService(new CicoService(new CicoClientWrapper()));
+        private readonly IStreamingUploadService _uploadService = new StreamingUploadService(NetworkShareConnector.CICO.CicoClientWrapper.CreateCicoService());
         private readonly IMeldaRixClientFactory _meldaRixClientFactory = new MeldaRixClientFactory();
         private readonly IAuthService _authService = new AuthService();
         private readonly IMapper _mapper = Mappers.NeatUploadMapper.GetMapper();
@@ -66,7 +61,7 @@ namespace NetworkShareConnector.Uploaders
                 Response.End();
             }
 
-            if (!MeldaRix.Libraries.StorageCenter.OnPremise.IsCIFSEnabled())
+            if (!MeldaRix.Libraries.V6Compatibility.V6Config.Get<MeldaRix.StorageCenter.Common.Configuration.NetworkShareConnectorOptions>().IsEnabled)
             {
                 throw new ODataException(System.Net.HttpStatusCode.Forbidden, "This functionality is disabled");
             }
@@ -83,21 +78,9 @@ namespace NetworkShareConnector.Uploaders
             StreamingUploadResult uploadResult = null;
             try
             {
-                HttpPostedFile chunk = Request.Files.Count > 0 ? Request.Files[0] : null;
-                
-                var uploadContext = new StreamingUploadRequest(uploadParams, _mapper.Map<MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels.InputFile>(Filedata),
-                    Request.TotalBytes, Request.InputStream,
-                    (path) => Filedata.MoveTo(path, MoveToOptions.Overwrite),
-                    chunk == null ? null : (Func<byte[]>)(() =>
-                    {
-                        int fileSize = chunk.ContentLength;
-                        var chunkBuffer = new byte[fileSize];
-                        System.IO.Stream inputStream = chunk.InputStream;
-                        inputStream.Read(chunkBuffer, 0, fileSize);
-                        inputStream.Close();
-
-                        return chunkBuffer;
-                    }));
+                var uploadContext = new StreamingUploadRequest(uploadParams,
+                    Filedata.HasFile ? _mapper.Map<MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels.InputFile>(Filedata) : null,
+                    Request.TotalBytes, Request.InputStream);
                 
                 uploadResult = _uploadService.UploadFiles(uploadContext);
                 
@@ -133,7 +116,7 @@ namespace NetworkShareConnector.Uploaders
                         // the configured per-upload temp folder is deleted under the process
                         // identity.
                         _authService.RunImpersonated(() => MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util.OnPremise.DeleteDirectory(uploadResult.Job.TempDir));
-                        MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util.OnPremise.DeleteDirectory(ConfigurationWrapper.GetTempDir(uploadResult.Job.UploadId));
+                        MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util.OnPremise.DeleteDirectory(MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.ConfigurationWrapper.GetTempDir(uploadResult.Job.UploadId));
                     }
                 }
             }
@@ -143,7 +126,7 @@ namespace NetworkShareConnector.Uploaders
         {
             // Continue means more chunks are expected. The client gets an acknowledgement and the
             // response ends, so finalStatus is returned unchanged only on the Finished path.
-            if (uploadResult.Status == StreamingUploadStatus.Continue)
+            if (uploadResult.Status == StreamingUploadStatus.ChunkReceived)
             {
                 // Any non-empty fmt value switches the acknowledgement to the API success format;
                 // otherwise the body is the bare text "true".
@@ -157,33 +140,33 @@ namespace NetworkShareConnector.Uploaders
                 }
                 Response.End();
             }
-            else if (uploadResult.Status == StreamingUploadStatus.Finished)
+            else if (uploadResult.Status == StreamingUploadStatus.Finish)
             {
                 // With unzip the status counts the extracted files, for example 3 gives "(3
                 // files)" and 1 gives "(1 file)"; without unzip it is "(success)".
-                finalStatus = uploadResult.Job.UnZip
+                finalStatus = MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels.StreamingUpload.UnZip
                     ? string.Format("({0} file{1})", uploadResult.FileCount, uploadResult.FileCount == 1 ? "" : "s")
                     : "(success)";
                 PublishUploadFinished(uploadResult.ItemsUploaded, uploadResult.FileCount);
             }
-            else if (uploadResult.Status == StreamingUploadStatus.Error)
+            else if (uploadResult.Status == StreamingUploadStatus.Failed)
             {
                 // An error code not listed here writes no body, but the response still ends.
                 switch (uploadResult.Exception.ErrorCode)
                 {
-                    case StreamingUploadErrorCode.NoFileName:
+                    case StreamingUploadErrorCode.FileNameMissing:
                         ApiHelper.WriteError("upload-streaming-2.aspx: ID='" + uploadId + "' FileName is not specified");
                         break;
-                    case StreamingUploadErrorCode.NoFileHash:
+                    case StreamingUploadErrorCode.FileHashMissing:
                         ApiHelper.WriteError("upload-streaming-2.aspx: ID='" + uploadId + "' Cannot call upload-streaming-2 with finish=1 without having specified the fileHash!");
                         break;
-                    case StreamingUploadErrorCode.NoFileSize:
+                    case StreamingUploadErrorCode.FileSizeMissing:
                         ApiHelper.WriteError("upload-streaming-2.aspx: ID='" + uploadId + "' Cannot call upload-streaming-2 with finish=1 without having specified the fileSize!");
                         break;
-                    case StreamingUploadErrorCode.NoTargetId:
+                    case StreamingUploadErrorCode.TargetPathMissing:
                         ApiHelper.WriteError("File uploaded with no target id");
                         break;
-                    case StreamingUploadErrorCode.UploadFailed:
+                    case StreamingUploadErrorCode.UnexpectedException:
                         ApiHelper.WriteError("upload-streaming-2.aspx: ID='" + uploadId + "' " + uploadResult.Exception.ErrorDetails);
                         break;
                     case StreamingUploadErrorCode.NullChunkReceived:
@@ -192,14 +175,14 @@ namespace NetworkShareConnector.Uploaders
                     case StreamingUploadErrorCode.ChunkHashMismatch:
                         ApiHelper.WriteError("Chunk hash mismatch.");
                         break;
-                    case StreamingUploadErrorCode.NoFilesProcesssed:
+                    case StreamingUploadErrorCode.NoFilesProcessed:
                         ApiHelper.WriteError("upload-streaming-2.aspx: ID='" + uploadId + "' No files processed successfully!");
                         break;
                     case StreamingUploadErrorCode.FileAlreadyExists:
-                        ApiHelper.WriteError(ApiErrorCode.FileAlreadyExist, "upload-streaming-2 :: FileData not saved, File already exists in target path");
+                        ApiHelper.WriteError(ApiErrorCode.Create_AlreadyExists, "upload-streaming-2 :: FileData not saved, File already exists in target path");
                         break;
-                    case StreamingUploadErrorCode.FileDetailsNotFound:
-                        ApiHelper.WriteError(ApiErrorCode.FileDetailsNotFound, uploadResult.Exception.ErrorDetails);
+                    case StreamingUploadErrorCode.FileVersionNotAllowed:
+                        ApiHelper.WriteError(ApiErrorCode.Edit_AlreadyExists, uploadResult.Exception.ErrorDetails);
                         break;
                 }
                 Response.End();
@@ -288,7 +271,7 @@ namespace NetworkShareConnector.Uploaders
             if (context == null)
             {
                 _logger.LogError(InvalidAuth);
-                ApiHelper.WriteError(ApiErrorCode.InvalidCredentials, InvalidAuth);
+                ApiHelper.WriteError(ApiErrorCode.Auth_Required, InvalidAuth);
                 Response.End();
                 return;
             }

@@ -3,7 +3,6 @@ using MeldaRix.Api.Client;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Security;
 using MeldaRix.Api.Models;
-using MeldaRix.Api.Web.Common.Logging;
 using MeldaRix.Libraries.Logging;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
@@ -142,14 +141,14 @@ namespace NetworkShareConnector.Util
 
 			string emailId = string.Empty;
 			// A user with no e-mail in the directory gets a 400 response with ErrMissingEmail.
-			if (!OnPremise.GetEmailIdFromADContext(ref emailId, username))
+			if (!OnPremise.GetEmailIdFromADContext(out emailId, username))
 				throw new ODataException(HttpStatusCode.BadRequest, AppResources.ErrMissingEmail);
 
 			// Looks up the cloud user by e-mail and returns that user's Id.
 			return (await _meldaRixClientFactory
 				.CreateSFClient().Users.Get(
 					null,
-					criteria: emailId
+					emailAddress: emailId
 				).ExecuteAsync()).Id;
 		}
     }

@@ -3,10 +3,11 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using MeldaRix.Api.Client.Enums;
 using MeldaRix.Api.Client.Models;
 using MeldaRix.Api.Client.Requests;
 
-namespace MeldaRix.Api.Client.Models
+namespace MeldaRix.Api.Client.Enums
 {
     /// <summary>Well-known item ids that stand for a user's special folders.</summary>
     public enum ItemAlias

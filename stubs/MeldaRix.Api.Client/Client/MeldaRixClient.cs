@@ -62,11 +62,11 @@ namespace MeldaRix.Api.Client
         void AddChangeDomainHandler(ChangeDomainCallback handler);
         void RegisterRequestExecutor(IRequestExecutor executor);
         FileUploader GetFileUploader(UploadSpecificationRequest uploadSpecificationRequest, Stream stream, FileUploaderConfig config = null, int? expirationDays = null);
+        FileUploader GetFileUploader(UploadSpecificationRequest uploadSpecificationRequest, FileStream stream, FileUploaderConfig config = null, int? fileExpirationDays = null);
     }
 
     public interface IInternalMeldaRixClient : IMeldaRixClient
     {
-        FileUploader GetFileUploader(UploadSpecificationRequest uploadSpecificationRequest, FileStream stream, FileUploaderConfig config = null, int? fileExpirationDays = null);
     }
 
     /// <summary>

@@ -2,7 +2,6 @@
 // from. Each holds one internal marker so that the namespace exists.
 namespace MeldaRix.Api.Client.Credentials { internal static class NamespaceMarker { } }
 namespace MeldaRix.Api.Client.Entities.Extensions { internal static class NamespaceMarker { } }
-namespace MeldaRix.Api.Client.Enums { internal static class NamespaceMarker { } }
 namespace MeldaRix.Api.Client.Events { internal static class NamespaceMarker { } }
 namespace MeldaRix.Api.Client.FileSystem { internal static class NamespaceMarker { } }
 namespace MeldaRix.Api.Client.Internal { internal static class NamespaceMarker { } }

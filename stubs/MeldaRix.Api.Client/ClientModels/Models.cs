@@ -553,8 +553,8 @@ namespace MeldaRix.Api.Client.Models
         public string SearchQuery { get; set; }
         public IEnumerable<string> ItemTypes { get; set; }
         public bool ItemNameOnly { get; set; }
-        public DateTime? CreateStartDate { get; set; }
-        public DateTime? CreateEndDate { get; set; }
+        public string CreateStartDate { get; set; }
+        public string CreateEndDate { get; set; }
     }
 
     public partial class QueryPaging : ODataObject
@@ -623,10 +623,10 @@ namespace MeldaRix.Api.Client.Models
         public DateTime? CreationDate { get; set; }
         public string CreatorFirstName { get; set; }
         public string CreatorLastName { get; set; }
-        public long? Size { get; set; }
+        public long Size { get; set; }
         public string StreamID { get; set; }
-        public int? Rank { get; set; }
-        public string Score { get; set; }
+        public int Rank { get; set; }
+        public decimal Score { get; set; }
         public string ItemID { get; set; }
         public string AccountID { get; set; }
     }
@@ -811,6 +811,7 @@ namespace MeldaRix.Api.Client.Models
         public string Email { get; set; }
         public string Username { get; set; }
         public bool? IsDeleted { get; set; }
+        public string FullName { get; set; }
         public IEnumerable<SafeEnum<UserRole>> Roles { get; set; }
     }
 

@@ -70,6 +70,22 @@ namespace MeldaRix.Api.Client.Models
             return new SafeEnum<TEnum>(value);
         }
 
+        /// <summary>
+        /// A lock type as the API models name it, matched by name. AutoMapper maps the API models'
+        /// FileLock onto the client's through this (and back through the operator below).
+        /// </summary>
+        public static explicit operator SafeEnum<TEnum>(MeldaRix.Api.Models.LockType value)
+        {
+            return Create(value.ToString());
+        }
+
+        /// <summary>The value as the API models' lock type, matched by name (Unknown when the text names none).</summary>
+        public static explicit operator MeldaRix.Api.Models.LockType(SafeEnum<TEnum> value)
+        {
+            MeldaRix.Api.Models.LockType parsed;
+            return value != null && System.Enum.TryParse(value.Object, true, out parsed) ? parsed : MeldaRix.Api.Models.LockType.Unknown;
+        }
+
         public static bool operator ==(SafeEnum<TEnum> left, TEnum right)
         {
             return !ReferenceEquals(left, null) && left.Enum.HasValue && EqualityComparer<TEnum>.Default.Equals(left.Enum.Value, right);
@@ -96,9 +112,10 @@ namespace MeldaRix.Api.Client.Models
             return new SafeEnum<TEnum> { Object = text, Enum = System.Enum.TryParse(text, true, out parsed) ? parsed : (TEnum?)null };
         }
 
+        /// <summary>The text as it came; for a value set only through Enum, that value's name.</summary>
         public override string ToString()
         {
-            return Object;
+            return Object ?? Enum?.ToString();
         }
 
         public override bool Equals(object obj)

@@ -637,6 +637,7 @@ namespace MeldaRix.Api.Models
         public User LockedBy { get; set; }
         public FileLock FileLockInfo { get; set; }
         public FileVirusStatus? VirusStatus { get; set; }
+        public int? FileSizeInKB { get; set; }
     }
 
     public partial class FileLock : ODataObject
@@ -755,6 +756,8 @@ namespace MeldaRix.Api.Models
         public DateTime? CreationDate { get; set; }
         public Favorite Favorite { get; set; }
         public DateTime? ProgenyEditDate { get; set; }
+        public DateTime? ExpirationDate { get; set; }
+        public int? ExpirationDays { get; set; }
     }
 
     public partial class ItemDlpInfo : ODataObject
@@ -1025,8 +1028,8 @@ namespace MeldaRix.Api.Models
         public string SearchQuery { get; set; }
         public IEnumerable<string> ItemTypes { get; set; }
         public bool ItemNameOnly { get; set; }
-        public DateTime? CreateStartDate { get; set; }
-        public DateTime? CreateEndDate { get; set; }
+        public string CreateStartDate { get; set; }
+        public string CreateEndDate { get; set; }
     }
 
     public partial class QueryPaging : ODataObject
@@ -1205,10 +1208,10 @@ namespace MeldaRix.Api.Models
         public DateTime? CreationDate { get; set; }
         public string CreatorFirstName { get; set; }
         public string CreatorLastName { get; set; }
-        public long? Size { get; set; }
+        public long Size { get; set; }
         public string StreamID { get; set; }
-        public int? Rank { get; set; }
-        public string Score { get; set; }
+        public int Rank { get; set; }
+        public decimal Score { get; set; }
         public string ItemID { get; set; }
         public string AccountID { get; set; }
     }
@@ -1440,12 +1443,12 @@ namespace MeldaRix.Api.Models
         public List<Item> Items { get; set; }
         public List<string> Emails { get; set; }
         public string Subject { get; set; }
-        public int? ExpirationDays { get; set; }
+        public int ExpirationDays { get; set; }
         public bool? IsViewOnly { get; set; }
         public int? MaxDownloads { get; set; }
         public bool? RequireLogin { get; set; }
         public bool? RequireUserInfo { get; set; }
-        public bool? NotifyOnDownload { get; set; }
+        public bool NotifyOnDownload { get; set; }
         public bool? UsesStreamIDs { get; set; }
         public ShareAccessRight ShareAccessRight { get; set; }
         public string Body { get; set; }
@@ -1603,6 +1606,7 @@ namespace MeldaRix.Api.Models
         public string Email { get; set; }
         public string Username { get; set; }
         public bool? IsDeleted { get; set; }
+        public string FullName { get; set; }
     }
 
     public partial class UserConfirmationSettings : ODataObject

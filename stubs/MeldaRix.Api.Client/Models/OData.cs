@@ -402,7 +402,8 @@ namespace MeldaRix.Api.Models
     /// <summary>Why a request failed, beyond its status code.</summary>
     public enum ExceptionReason
     {
-        None = 0
+        None = 0,
+        FileConflict
     }
 
     /// <summary>An error answered as {"code": ..., "message": {"lang": ..., "value": ...}}.</summary>
@@ -422,7 +423,7 @@ namespace MeldaRix.Api.Models
             this.message = new ODataExceptionMessage { value = message };
         }
 
-        public ODataException(HttpStatusCode code, string message, Exception inner, ExceptionReason reason) : this(code, message, inner)
+        public ODataException(HttpStatusCode code, string message, Exception inner = null, ExceptionReason reason = ExceptionReason.None) : this(code, message, inner)
         {
             this.reason = reason;
         }

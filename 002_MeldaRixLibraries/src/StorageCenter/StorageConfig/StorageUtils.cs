@@ -10,11 +10,16 @@ namespace MeldaRix.Libraries.StorageCenter.StorageConfig
     public static class StorageUtils
     {
         /// <summary>
-        /// A provider for the configured storage provider type and its stored credentials.
+        /// A provider for the configured storage provider type and its stored credentials; null when the zone keeps
+        /// its files on local storage only (the encryption service builds its cloud cleanup with it either way).
         /// </summary>
         public static ICloudStorageProvider GetNewCloudStorageProvider()
         {
             var providerType = OnPremise.GetStorageProviderType();
+            if (providerType != StorageProviderType.WindowsAzure && providerType != StorageProviderType.AmazonS3)
+            {
+                return null;
+            }
             var source = StorageConfig.GetSource(providerType);
             if (providerType == StorageProviderType.WindowsAzure)
             {

@@ -23,8 +23,10 @@ namespace EncryptionService.Services.CloudStorageOperations
 
         public string GetFileFromCloud(string basePath, string filePath, string bucket)
         {
+            // On disk the file name carries underscores where its id has hyphens (as FileEncryptionService reads it).
+            var relativePath = filePath.TrimStart('\\', '/').Replace('\\', Path.DirectorySeparatorChar);
             var localPath = Path.Combine(_onPremiseWrapper.GetStorageLocation(), "persistentstorage", bucket,
-                filePath.TrimStart('\\', '/').Replace('\\', Path.DirectorySeparatorChar));
+                Path.GetDirectoryName(relativePath), Path.GetFileName(relativePath).Replace("-", "_"));
             if (!_ioWrapper.IsFileExists(localPath))
             {
                 LogManager.WriteLog1(LogLevel.Informational, LogMessageType.DebugMessage, $"{nameof(GetFileFromCloud)}: copying {filePath} down from cloud storage");

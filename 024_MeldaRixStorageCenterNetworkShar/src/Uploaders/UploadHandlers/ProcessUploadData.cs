@@ -17,7 +17,8 @@ using MeldaRix.StorageCenter.Web.Shared.Authentication;
 using MeldaRix.StorageCenter.Web.Shared.HttpContextUtils;
 using MeldaRix.Libraries.Logging;
 using StorageCenter.Libraries;
-using StorageCenter.Libraries.Encryption;
+using static StorageCenter.Libraries.Encryption;
+using File = System.IO.File;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadHandlers
 {

@@ -12,7 +12,6 @@ using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.Uploa
 using MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util;
 using MeldaRix.StorageCenter.Web.Shared;
 using MeldaRix.StorageCenter.Web.Shared.ApiCommon;
-using MeldaRix.StorageCenter.Web.Shared.FileSystem;
 using MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics;
 using MeldaRix.StorageCenter.Connector.Web.Shared.Util;
 using MeldaRix.Libraries.Logging;

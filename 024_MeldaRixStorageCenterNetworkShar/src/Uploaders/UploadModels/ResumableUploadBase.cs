@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using MeldaRix.Libraries.Common.Extensions;
 using StorageCenter.EncryptionLibrary.Extensions;
-using StorageCenter.Libraries.Encryption;
+using static StorageCenter.Libraries.Encryption;
 
 namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.UploadModels;
 

@@ -198,7 +198,7 @@ namespace MeldaRix.Api.Common
         /// </summary>
         /// <param name="structureName">Name of each generated structure.</param>
         /// <param name="values">Values to include.</param>
-        public static void WriteSuccessCompoundArray(string structureName, CompoundResponse[] values)
+        public static void WriteSuccessCompoundArray(string structureName, params CompoundResponse[] values)
         {
             OutputFormat fmt = GetOutputFormat();
             if (fmt == OutputFormat.JsonP && !EnableJsonP)

@@ -88,6 +88,10 @@ namespace MeldaRix.Api.Common
         SF_OverCapacity            = 504,
         SF_HTTPSRequired           = 505,
         SF_InvalidResource         = 506,
+        /// <summary>
+        /// Name the Documentum connector uses for an unexpected server failure; the same code as SF_General.
+        /// </summary>
+        InternalServerError        = SF_General,
 
         /// <summary>
         /// 6xx codes are for storage-center failures such as upload preparation and invalid upload

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="NetworkShareConnector.WebApiApplication" Language="C#" %>
