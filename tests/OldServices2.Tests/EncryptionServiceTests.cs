@@ -91,7 +91,13 @@ public class EncryptionServiceTests
             service.End();
         }
 
-        var report = _rig.Cloud("GET", $"/sf/v3/Zones({Rig.ZoneId})/EncryptedFilesStatus");
+        // The status report is posted by the queue work, which may end after the done key is written.
+        JToken report = null;
+        Rig.WaitFor(() =>
+        {
+            try { report = _rig.Cloud("GET", $"/sf/v3/Zones({Rig.ZoneId})/EncryptedFilesStatus"); return (int)report["SuccessCount"] + (int)report["FailureCount"] == 3; }
+            catch (System.Net.WebException) { return false; }
+        }, "no status report", 30);
         Assert.Equal(2, (int)report["SuccessCount"]);
         Assert.Equal(1, (int)report["FailureCount"]);
         Assert.Equal(new[] { "zz-not-stored" }, File.ReadAllLines(Path.Combine(_rig.StorageLocation, "FailedItems.txt")));
