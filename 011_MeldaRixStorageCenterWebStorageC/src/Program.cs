@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
 using MeldaRix.Libraries.Filters;
+using MeldaRix.StorageCenter.BusinessLogic.Services.EncryptPathService;
+using MeldaRix.StorageCenter.BusinessLogic.Services.HealthService;
 using MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices;
 using MeldaRix.StorageCenter.BusinessLogic.Utils;
 using MeldaRix.StorageCenter.Web.Shared.Exceptions;
@@ -23,6 +25,8 @@ builder.Services.AddSingleton<IQueueUtility, QueueUtility>();
 builder.Services.AddSingleton<IQueueService, QueueService>();
 builder.Services.AddSingleton<IQueueItemService, QueueItemService>();
 builder.Services.AddSingleton<IStorageCenterUtility, StorageCenterUtility>();
+builder.Services.AddSingleton<IHealthService, HealthService>();
+builder.Services.AddSingleton<IEncryptPathService, EncryptPathService>();
 
 // ApiResult.Forbid() forbids through the default scheme; the storage center handler answers it
 // with a bare 403, as the old pages did.

@@ -51,6 +51,11 @@ public sealed class SiteFixture : IDisposable
                 ["TempData1"] = passPhrase.ProtectBase64()
             }
         }));
+        // The network-share connector's item-id key, kept protected (EncryptPath.ashx makes its ids with it).
+        File.WriteAllText(Path.Combine(CommonAppFolders.ConfigsFolder, "network-share-connector.settings.json"), JsonConvert.SerializeObject(new Dictionary<string, object>
+        {
+            ["network-share-connector"] = new Dictionary<string, object> { ["TempData3"] = Guid.NewGuid().ToString("n").ProtectBase64() }
+        }));
 
         var encryptedSecret = OnPremise.EncryptKeyAES(ZoneSecret, passPhrase);
         var configService = WebApplication.CreateBuilder();

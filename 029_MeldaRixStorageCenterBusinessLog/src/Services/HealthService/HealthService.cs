@@ -351,10 +351,12 @@ public class HealthService : IHealthService
     {
         var status = HealthStatus.Healthy;
         var statusString = HealthyStatusString;
-        if (!Directory.Exists("c:\\windows\\temp"))
+        // Off Windows the system's temp folder stands in for c:\windows\temp.
+        var tempDir = MeldaRix.Libraries.Compatibility.IsUnix ? Path.GetTempPath() : "c:\\windows\\temp";
+        if (!Directory.Exists(tempDir))
         {
             status = HealthStatus.Offline;
-            statusString = "Missing directory c:\\windows\\temp";
+            statusString = "Missing directory " + tempDir;
         }
 
         return new Models.HealthModels.Health(status, statusString);
