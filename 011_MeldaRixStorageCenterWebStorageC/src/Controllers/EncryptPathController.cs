@@ -26,7 +26,7 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
         }
 
         /// <summary>
-        /// Return the item id of "path" for the connector named by "provider" ("cifs" or "sp").
+        /// Return the item id of "path" for the connector named by "provider" ("cifs" or "sp"); empty for any other.
         /// </summary>
         [HttpGet]
         [Route("~/EncryptPath.ashx")]
@@ -36,10 +36,10 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
             ICurrentHttpRequestWrapper request = _httpContext.Request;
 
             var result = _encryptPathService.EncryptPath(request.Query["provider"].FirstOrDefault(), request.Query["path"].FirstOrDefault());
+            // The caller keeps the link as it was on an empty reply (e.g. a provider with no id scheme here).
             if (!result.IsSuccess)
             {
-                var format = ApiHelper.GetOutputFormat(request.Query["fmt"]);
-                return ApiResult.BadRequest(ApiHelper.ConvertError(format, new ApiError(result.Message)), ApiHelper.GetContentType(format));
+                return ApiResult.Ok(string.Empty, "text/plain");
             }
 
             // The id alone, as plain text: the caller puts the reply into an item link as it stands.
