@@ -1,10 +1,11 @@
 #!/usr/bin/env bash
 # Starts Debian's c-icap on 127.0.0.1:${1:-1344} with the virus-scan service (clamav, with a signature for the EICAR
 # test string made by clamav's own sigtool, since no signatures can be downloaded here) and the content-filtering
-# service (denies a request whose body holds the word CONFIDENTIAL, whatever its content type: the DLP worker's REQMOD
-# sends files as multipart/form-data or with a sniffed type, and the module only reads text/* bodies unless a profile
-# sets AnyContentType), for the scan workers and their tests. The content filter answers every body it reads with 200
-# (the unchanged request, or a 403 page when it blocks); 204 only for what it skips.
+# service (blocks a request whose body holds the word CONFIDENTIAL, whatever its content type), for the scan workers and
+# their tests. The content filter answers every body it reads with 200 (the unchanged request, or a 403 page when it
+# blocks) and 204 only for what it skips: it has no 204 for a clean body (no profile action or option gives one), so it
+# cannot serve 002's IcapClient, which takes 204 as allow and 200 as deny; the DLP worker (041) is pointed at
+# stubs/IcapDlpStandIn instead.
 # Needs: apt-get install c-icap libc-icap-mod-virus-scan libc-icap-mod-contentfiltering clamav
 set -eu
 port=${1:-1344}
