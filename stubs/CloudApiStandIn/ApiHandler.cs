@@ -240,14 +240,15 @@ namespace CloudApiStandIn
             await Http.Json(r.Context, Present(stored, r), 200);
         }
 
-        /// <summary>Removes the item and what it holds; a removed file's stream goes on the zone's file-cleanup list.</summary>
+        /// <summary>Removes the item and what it holds; a removed file that a zone stored goes on the zone's file-cleanup
+        /// list with the base path and path it was stored under.</summary>
         private void Delete(string id, string zoneId)
         {
             foreach (StoredItem child in _store.ChildrenOf(id).ToList())
             {
                 Delete(child.Item.Id, zoneId);
             }
-            if (_store.Items.TryRemove(id, out StoredItem removed) && removed.Item is MeldaRix.Api.Models.File file)
+            if (_store.Items.TryRemove(id, out StoredItem removed) && removed.Storage is { } stored)
             {
                 lock (_store.Cleanup)
                 {
@@ -255,7 +256,7 @@ namespace CloudApiStandIn
                     {
                         ZoneId = zoneId,
                         InsertDate = DateTime.Now.Ticks,
-                        Data = { ["PrimaryStorageBasePath"] = string.Empty, ["FilePath"] = file.StreamID ?? file.Id, ["Source"] = "FileCleanup" }
+                        Data = { ["PrimaryStorageBasePath"] = stored.BasePath, ["FilePath"] = stored.FilePath, ["Source"] = "FileCleanup" }
                     });
                 }
             }

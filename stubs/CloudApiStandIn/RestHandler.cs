@@ -110,7 +110,9 @@ namespace CloudApiStandIn
         /// The zone's notices on storagecenter.aspx: recoverycomplete (body "SUCCESS" or, with error=1,
         /// the reason), copycomplete and uploadcomplete (an UploadNotification as XML, whose files are
         /// registered as new items under the metadata's pid, the root when there is none, and acknowledged;
-        /// or, with error={code}, the failure as text).
+        /// or, with error={code}, the failure as text). Where the zone stored each file is kept for the file-cleanup
+        /// list: its FilePath below the base path of metadata bp (the bucket alone, as the copy services send it,
+        /// is named \s3\{bucket} as in the copy requests).
         /// Each is recorded as an event (read back through GET /sf/v3/EventPipeline).
         /// </summary>
         private async Task Notice(HttpContext context, Dictionary<string, string> values, string op, ZoneRecord zone, string body)
@@ -153,6 +155,8 @@ namespace CloudApiStandIn
             var metadata = root.SelectNodes("Metadata/Entry").OfType<XmlElement>()
                 .GroupBy(e => e.GetAttribute("Key"), StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Last().GetAttribute("Value"), StringComparer.OrdinalIgnoreCase);
             string parentId = _store.Resolve(metadata.GetValueOrDefault("pid"));
+            string basePath = metadata.GetValueOrDefault("bp");
+            basePath = string.IsNullOrEmpty(basePath) || basePath.Contains('\\') ? basePath : @"\s3\" + basePath;
             if (!_store.Items.TryGetValue(parentId, out StoredItem parent) || parent.Item is not Folder)
             {
                 await Text(context, "ERROR: parent folder not found", HttpStatusCode.NotFound);
@@ -188,7 +192,8 @@ namespace CloudApiStandIn
                     StreamID = Store.NewId("st"),
                     VirusStatus = FileVirusStatus.NotScanned
                 };
-                _store.Items[item.Id] = new StoredItem { Item = item, ParentId = parentId, Hash = file.GetAttribute("Hash") };
+                _store.Items[item.Id] = new StoredItem { Item = item, ParentId = parentId, Hash = file.GetAttribute("Hash"),
+                    Storage = string.IsNullOrEmpty(basePath) ? null : (basePath, file.GetAttribute("FilePath")) };
 
                 XmlElement id = ack.CreateElement("FileID");
                 id.InnerText = item.Id;

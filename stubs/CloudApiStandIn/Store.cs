@@ -32,6 +32,9 @@ namespace CloudApiStandIn
         public string Hash { get; set; }
         public ItemDlpInfo DlpInfo { get; set; }
         public FileLock Lock { get; set; }
+        /// <summary>Where a zone stored the file, as its upload or copy notice named it: the base path (storage provider
+        /// and bucket) and the file's path below it; null for a file that no zone stored.</summary>
+        public (string BasePath, string FilePath)? Storage { get; set; }
     }
 
     /// <summary>A file posted in parts (file.aspx op=upload-threaded), kept until it is finished.</summary>

@@ -1,3 +1,4 @@
+using MeldaRix.Libraries.RemoteStorage;
 using MeldaRix.Libraries.StorageCenter.PathSelection;
 using Newtonsoft.Json.Linq;
 
@@ -93,29 +94,49 @@ public class FileDeleteJobsTests
         Assert.Null(state["state.delete-queue-producer-task"]?["LastRunTime"]);
     }
 
+    /// <summary>Files a zone stored under bucket bk5 (their cache files here), registered at the stand-in with the
+    /// zone's upload notice as the zone sends it; returns their item ids and cache files.</summary>
+    private static async Task<(string Id, string Cache)[]> StoredCloudFiles(Backends backends, params string[] filePaths)
+    {
+        var notification = new MeldaRixUploadNotification { UploadID = "", UserAgent = "StorageCenter", UploadBatchID = "", IsLastFile = true };
+        var caches = filePaths.Select(filePath => CacheFile(@"\s3\bk5\" + filePath)).ToArray();
+        foreach (var filePath in filePaths)
+        {
+            notification.Add(new ItemUpload(filePath + ".txt", 6, filePath, ""));
+        }
+        notification.AddMetadata("bp", "bk5");
+        var notice = await backends.Cloud.PostAsync(backends.Signed($"http://127.0.0.1:{backends.CloudPort}/storagecenter.aspx?op=uploadcomplete"),
+            new StringContent(notification.ToXmlString(), System.Text.Encoding.UTF8, "text/xml"));
+        return MeldaRixUploadAcknowledgement.FromXmlString(await notice.Content.ReadAsStringAsync()).SavedFiles.Zip(caches).ToArray();
+    }
+
     [Fact]
-    public async Task Producer_PagesTheCloudsCleanupList_IntoTheDeleteQueue_AndClearsIt()
+    public async Task ProducerAndProcessor_DeleteTheCacheFilesOfTheFilesDeletedInTheCloud_AndClearTheCleanupList()
     {
         using var backends = new Backends(settings: b => new JObject { ["MeldaRixUrl"] = $"http://127.0.0.1:{b.CloudPort}/" });
         EnableOnly("delete-queue-producer-task",
             new JObject { ["PopulateQueueOnAllNodes"] = true, ["TopLimitItemsPerRequest"] = 100, ["RetrieveInterval"] = "1.00:00:00", ["HttpRequestTimeout"] = 10000 },
             new JObject { ["state.delete-queue-producer-task"] = new JObject { ["StartDate"] = DateTime.Now.AddHours(-1) } });
+        var settings = Servers.Read("file-delete-service.settings.json");
+        settings["delete-queue-processor-task"] = new JObject { ["IsEnabled"] = true, ["Period"] = "00:00:01", ["BatchSize"] = 10 };
+        Servers.Write("file-delete-service.settings.json", settings);
         await backends.CreateQueue(DeleteQueue, "delete");
-        var streamId = await backends.DeletedCloudFile("old.txt");
+        var files = await StoredCloudFiles(backends, "fi0000gone1", "fi0000gone2", "fi0000stays");
+        foreach (var (id, _) in files.Take(2))
+        {
+            (await backends.Cloud.DeleteAsync(backends.Signed($"http://127.0.0.1:{backends.CloudPort}/sf/v3/Items({id})"))).EnsureSuccessStatusCode();
+        }
 
         var cleanupList = $"http://127.0.0.1:{backends.CloudPort}/queue.aspx?op=list&id=filecleanup&fmt=json";
-        Assert.NotEmpty((JArray)JObject.Parse(await backends.Cloud.GetStringAsync(backends.Signed(cleanupList)))["value"]!);
-
         using (Servers.RunWorker(FileDeleteService.Program.Main))
         {
             // The window is acknowledged (op=clear) once its entries are queued.
-            Servers.WaitFor(() => ((JArray)backends.QueueGet($"op=getqitems&qid={DeleteQueue}").Result["value"]!).Count > 0
+            Servers.WaitFor(() => !files.Take(2).Any(f => File.Exists(f.Cache))
                     && !((JArray)JObject.Parse(backends.Cloud.GetStringAsync(backends.Signed(cleanupList)).Result)["value"]!).Any(),
-                TimeSpan.FromSeconds(30), "the cleanup list was not queued and cleared");
+                TimeSpan.FromSeconds(30), "the cloud's deletions did not reach the cache");
         }
 
-        var item = ((JArray)(await backends.QueueGet($"op=getqitems&qid={DeleteQueue}"))["value"]!).First();
-        Assert.Contains("filepath=" + streamId, (string)item["DataBlob"]!);
+        Assert.True(File.Exists(files[2].Cache));
     }
 
     [Fact]

@@ -267,23 +267,6 @@ public static class BackendsExtensions
     }
 }
 
-public static class CloudFiles
-{
-    /// <summary>Uploads a file to the stand-in and deletes it again, which puts its stream on the zone's file-cleanup list.</summary>
-    public static async Task<string> DeletedCloudFile(this Backends backends, string name)
-    {
-        var api = $"http://127.0.0.1:{backends.CloudPort}/sf/v3";
-        var spec = JObject.Parse(await (await backends.Cloud.PostAsync(backends.Signed($"{api}/Items(fotop)/Upload2"),
-            new StringContent(new JObject { ["FileName"] = name }.ToString()))).Content.ReadAsStringAsync());
-        var saved = JArray.Parse(await (await backends.Cloud.PostAsync(backends.Signed((string)spec["ChunkUri"]!),
-            new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("old content")))).Content.ReadAsStringAsync());
-        var id = (string)saved[0]["Id"]!;
-        var item = JObject.Parse(await backends.Cloud.GetStringAsync(backends.Signed($"{api}/Items({id})")));
-        (await backends.Cloud.DeleteAsync(backends.Signed($"{api}/Items({id})"))).EnsureSuccessStatusCode();
-        return (string?)item["StreamID"] ?? id;
-    }
-}
-
 /// <summary>
 /// npm's azurite (blob service) on a free port of 127.0.0.1, with its well-known development account; one per test run,
 /// since the library keeps the zone's cloud settings once read.
