@@ -59,9 +59,15 @@ namespace FileDeleteService.Monitoring
             long totalNumberOfFreeBytes = 0;
             long totalNumberOfBytes = 0;
 
-            var result = GetDiskFreeSpaceEx(path, ref freeBytesAvailable,
-                                         ref totalNumberOfBytes, ref totalNumberOfFreeBytes);
-            if (result == 0)
+            // kernel32 exists only on Windows; elsewhere (Mono) DriveInfo gives the same totals.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                var drive = new DriveInfo(path);
+                totalNumberOfFreeBytes = drive.TotalFreeSpace;
+                totalNumberOfBytes = drive.TotalSize;
+            }
+            else if (GetDiskFreeSpaceEx(path, ref freeBytesAvailable,
+                                         ref totalNumberOfBytes, ref totalNumberOfFreeBytes) == 0)
                 throw new IOException(String.Format("GetDiskFreeSpaceEx returned failure with an error code of {0}",
                                                     Marshal.GetLastWin32Error()));
 
