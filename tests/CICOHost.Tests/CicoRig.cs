@@ -24,7 +24,7 @@ namespace CICOHost.Tests;
 
 /// <summary>
 /// What the check-in/check-out host runs against, set up once per test process: the zone secret in a temporary
-/// settings folder (as the service reads it), a share folder, the host's own manager wired with a stand-in for the
+/// settings folder (as the service reads it), the service account in the run's own Mono registry, a share folder, the host's own manager wired with a stand-in for the
 /// Windows service-account sign-in (LogonUser and impersonation exist only on Windows), and the WCF service opened
 /// on net.tcp at 127.0.0.1 as 019 opens it.
 /// </summary>
@@ -55,6 +55,15 @@ public static class CicoRig
         var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "019_CICOService", "default.settings.json")));
         settings["storage-center"]["TempData2"] = ZoneSecret.ProtectBase64();
         File.WriteAllText(Path.Combine(CommonAppFolders.ConfigsFolder, "storage-center.settings.json"), settings.ToString());
+        // The service account the host reads from Mono's registry (README's CIFSConfig values), in a registry of this run's
+        // own: the account the tests run as, its password protected as the host expects it.
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+        using (var cifs = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Constants.CIFS_REGISTRY_SUBKEY))
+        {
+            cifs.SetValue(Constants.Domain_Value_Name, Environment.UserDomainName);
+            cifs.SetValue(Constants.UserName_Value_Name, Environment.UserName);
+            cifs.SetValue(Constants.Password_Value_Name, "service-account-password".ProtectBase64());
+        }
 
         Szc = SzcConfiguration.GetInstance();
         ApiUtil = new ApiUtil(new HttpClientService(), Szc);

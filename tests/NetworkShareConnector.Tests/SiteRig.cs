@@ -25,8 +25,9 @@ namespace NetworkShareConnector.Tests
     /// <summary>
     /// What the site runs against, set up once per test process: the settings in a temporary configs folder (connector
     /// enabled, its id key, the zone secret handed out by a small local config service, check-in/check-out on with the
-    /// host's endpoint), a share folder, the site's Web.config as the process configuration (its WCF client endpoint),
-    /// and the check-in/check-out host (025) opened on net.tcp at 127.0.0.1 as 019 opens it.
+    /// host's endpoint), the host's service account in the run's own Mono registry, a share folder, the site's Web.config
+    /// as the process configuration (its WCF client endpoint), and the check-in/check-out host (025) opened on net.tcp at
+    /// 127.0.0.1 as 019 opens it.
     /// </summary>
     public static class SiteRig
     {
@@ -39,7 +40,6 @@ namespace NetworkShareConnector.Tests
         public static readonly string ZoneSecret = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
         /// <summary>The cloud API stand-in (stubs/CloudApiStandIn) with the zone and one user, alice@example.com.</summary>
         public static readonly string CloudUrl;
-        private static readonly System.Diagnostics.Process StandIn;
         private static readonly object SettingsSystem;
         private static readonly HttpListener ConfigService = new HttpListener();
         private static readonly ServiceHost CicoHost;
@@ -65,8 +65,10 @@ namespace NetworkShareConnector.Tests
             SettingsSystem = Activator.CreateInstance(manager.Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true);
             KeepSettings();
 
-            Directory.CreateDirectory(Share);
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(Share, true);
+            // The exit handlers hold their own references: after a failed setup this class can no longer be read.
+            string share = Share;
+            Directory.CreateDirectory(share);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(share, true);
             var passPhrase = Guid.NewGuid().ToString("n");
             string configServiceUrl = "http://127.0.0.1:" + FreePort() + "/";
             CloudUrl = "http://127.0.0.1:" + FreePort() + "/";
@@ -97,6 +99,15 @@ namespace NetworkShareConnector.Tests
             Write("cico-service.settings.json", new JObject { ["cico-service"] = new JObject { ["IsEnabled"] = true } });
             // Written by the check-in/check-out service's heartbeat in a live run.
             Write("cico-service.state.json", new JObject { ["state.cico-service"] = new JObject { ["Endpoint"] = cicoEndpoint } });
+            // The service account the host reads from Mono's registry (README's CIFSConfig values), in a registry of this
+            // run's own: the account the tests run as, its password protected as the host expects it.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            using (var cifs = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Host.Common.Constants.CIFS_REGISTRY_SUBKEY))
+            {
+                cifs.SetValue(Host.Common.Constants.Domain_Value_Name, Environment.UserDomainName);
+                cifs.SetValue(Host.Common.Constants.UserName_Value_Name, Environment.UserName);
+                cifs.SetValue(Host.Common.Constants.Password_Value_Name, "service-account-password".ProtectBase64());
+            }
 
             var storageCenterConfig = Encoding.UTF8.GetBytes(new JObject { ["TempData2"] = OnPremise.EncryptKeyAES(ZoneSecret, passPhrase) }.ToString());
             // The connector's binding (its external address, which cloud links to its folders carry).
@@ -118,16 +129,16 @@ namespace NetworkShareConnector.Tests
                 }
             });
 
-            StandIn = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
+            var standIn = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
                 $"CloudApiStandIn.dll --StandIn:ZoneId=zcifs --StandIn:ZoneSecret={ZoneSecret} --StandIn:Users=alice@example.com --urls {CloudUrl.TrimEnd('/')}")
             { WorkingDirectory = Path.Combine(repo, "stubs", "CloudApiStandIn", "bin", "Debug", "net10.0"), UseShellExecute = false, RedirectStandardOutput = true });
-            StandIn.OutputDataReceived += (sender, e) => { };
-            StandIn.BeginOutputReadLine();
+            standIn.OutputDataReceived += (sender, e) => { };
+            standIn.BeginOutputReadLine();
             AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
             {
-                if (!StandIn.HasExited)
+                if (!standIn.HasExited)
                 {
-                    StandIn.Kill();
+                    standIn.Kill();
                 }
             };
             for (int i = 0; i < 100; i++)

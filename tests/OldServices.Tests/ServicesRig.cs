@@ -68,8 +68,17 @@ public sealed class ServicesRig : IDisposable
             _repo = Path.GetDirectoryName(_repo);
         }
 
-        WriteSettings();
-        Start();
+        try
+        {
+            WriteSettings();
+            Start();
+        }
+        catch
+        {
+            // xunit disposes only a fixture it could build: what the rig started stops here when its setup fails.
+            Dispose();
+            throw;
+        }
     }
 
     /// <summary>
@@ -174,7 +183,10 @@ public sealed class ServicesRig : IDisposable
 
         Run("bash", Path.Combine(_repo, "tests", "icap", "start-icap.sh") + " " + IcapPort);
 
-        WaitFor(() => Answers(QueueServiceUrl + "?op=list&fmt=json") && Answers(CloudUrl + "sf/v3/Items"), "the stand-in and the site did not start");
+        // Waits on the starts themselves: until both answer, or one of them has exited (a loaded machine may take minutes).
+        WaitFor(() => _processes.Any(p => p.HasExited) || Answers(QueueServiceUrl + "?op=list&fmt=json") && Answers(CloudUrl + "sf/v3/Items"),
+            "the stand-in and the site did not start", 300);
+        Assert.False(_processes.Any(p => p.HasExited), "the stand-in or the site exited at its start");
         UserId = (string)Cloud("POST", "/sf/v3/Users", new JObject { ["Email"] = "old.services@example.com" })["Id"];
 
         // Trusts the stand-in's certificate (and only it) for the recovery notices.

@@ -52,7 +52,16 @@ public sealed class Rig : IDisposable
             _repo = Path.GetDirectoryName(_repo);
         }
         CommonAppFolders.SetRoot(Root);
-        Start();
+        try
+        {
+            Start();
+        }
+        catch
+        {
+            // xunit disposes only a fixture it could build: what the rig started stops here when its setup fails.
+            Dispose();
+            throw;
+        }
     }
 
     /// <summary>Apart from the constructor, so the library's type initializers run after SetRoot (Mono runs them when it compiles a method).</summary>
@@ -141,8 +150,11 @@ public sealed class Rig : IDisposable
         }
         Start("unshare", "-m sh -c \"" + siteCommand + "\"", site);
 
-        WaitFor(() => Answers(QueueServiceUrl + "?op=list&fmt=json") && Answers(CloudUrl + "sf/v3/Items") && Answers($"http://127.0.0.1:{azurePort}/"),
-            "the site, the stand-in or azurite did not start");
+        // Waits on the starts themselves: until all answer, or one of them has exited (a loaded machine may take minutes).
+        WaitFor(() => _processes.Any(p => p.HasExited) ||
+            Answers(QueueServiceUrl + "?op=list&fmt=json") && Answers(CloudUrl + "sf/v3/Items") && Answers($"http://127.0.0.1:{azurePort}/"),
+            "the site, the stand-in or azurite did not start", 300);
+        Assert.False(_processes.Any(p => p.HasExited), "the site, the stand-in or azurite exited at its start");
         new Azure.Storage.Blobs.BlobContainerClient(new Uri($"http://127.0.0.1:{azurePort}/{AzureAccount}/{Container}"),
             new Azure.Storage.StorageSharedKeyCredential(AzureAccount, AzureKey)).CreateIfNotExists();
         UserId = (string)Cloud("POST", "/sf/v3/Users", new JObject { ["Email"] = "old2@example.com" })["Id"];
