@@ -6,12 +6,13 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 log=$(mktemp); reg=$(mktemp -d)
 # Runs a command in a session of its own, its output going to $log and shown as it comes; when it ends, whatever it left
-# running in its session is stopped (a leftover can neither keep running nor hold this script's output open).
+# running in its session is stopped, and killed a second later if still there (a leftover can neither keep running nor
+# hold this script's output open).
 run() {
   setsid "$@" >"$log" 2>&1 </dev/null & local pid=$!
   tail -n +1 -s 0.2 -f --pid=$pid "$log"
   wait $pid; local rc=$?
-  kill -- -$pid 2>/dev/null
+  kill -- -$pid 2>/dev/null && sleep 1 && kill -KILL -- -$pid 2>/dev/null
   return $rc
 }
 run dotnet build Backend.sln -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
