@@ -19,12 +19,12 @@ namespace MeldaRix.StorageCenter.Wopi.Tests;
 
 /// <summary>
 /// The WOPI site started through its own Program, with its settings in a temporary configs folder,
-/// the lock store in a temporary folder, and Office Online's discovery XML served by a plain
-/// stand-in on 127.0.0.1. The cloud API is the stand-in (in-process), reached as
+/// the lock store in a temporary folder, and Office Online's discovery stand-in (the shipped
+/// 013_MeldaRixStorageCenterWopi/standin/hosting/discovery) served on 127.0.0.1. The cloud API is the stand-in (in-process), reached as
 /// https://acme.meldarix.test/ through the proxy that the storage center's settings name (as 016's
 /// tests do, with the policy's https-only control-plane rule left in force); the zone secret comes from a plain config-service stand-in. Tokens are made
 /// with the code's own generator and the zone secret; requests are signed with the discovery
-/// stand-in's proof key, as Office Online signs them.
+/// stand-in's proof key (standin/proof-key.pem), as Office Online signs them.
 /// </summary>
 public sealed class WopiSite : IDisposable
 {
@@ -35,7 +35,7 @@ public sealed class WopiSite : IDisposable
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "wopi-tests-" + Guid.NewGuid().ToString("N"));
     private readonly HttpListener _discovery = new();
-    private readonly RSACryptoServiceProvider _proofKey = new(2048);
+    private readonly RSA _proofKey = RSA.Create();
     private readonly WebApplicationFactory<Program> _factory;
     private readonly WebApplication _cloud;
     private readonly WebApplication _configService;
@@ -98,12 +98,14 @@ public sealed class WopiSite : IDisposable
             }
         }.ToString());
 
-        string proofKey = Convert.ToBase64String(_proofKey.ExportCspBlob(false));
-        string discoveryXml =
-            "<wopi-discovery><net-zone name=\"external-https\"><app name=\"Word\">" +
-            "<action name=\"view\" ext=\"docx\" urlsrc=\"https://oos.meldarix.localhost/wv/wordviewerframe.aspx?&lt;ui=UI_LLCC&amp;&gt;\"/>" +
-            "<action name=\"edit\" ext=\"docx\" urlsrc=\"https://oos.meldarix.localhost/we/wordeditorframe.aspx?&lt;ui=UI_LLCC&amp;&gt;\"/>" +
-            $"</app></net-zone><proof-key value=\"{proofKey}\" oldvalue=\"{proofKey}\"/></wopi-discovery>";
+        string standIn = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(standIn, "Backend.sln")))
+        {
+            standIn = Path.GetDirectoryName(standIn);
+        }
+        standIn = Path.Combine(standIn, "013_MeldaRixStorageCenterWopi", "standin");
+        _proofKey.ImportFromPem(File.ReadAllText(Path.Combine(standIn, "proof-key.pem")));
+        byte[] discoveryXml = File.ReadAllBytes(Path.Combine(standIn, "hosting", "discovery"));
         _discovery.Prefixes.Add($"http://127.0.0.1:{port}/");
         _discovery.Start();
         _ = Task.Run(async () =>
@@ -111,9 +113,8 @@ public sealed class WopiSite : IDisposable
             while (_discovery.IsListening)
             {
                 var ctx = await _discovery.GetContextAsync();
-                byte[] body = Encoding.UTF8.GetBytes(discoveryXml);
                 ctx.Response.ContentType = "text/xml";
-                await ctx.Response.OutputStream.WriteAsync(body);
+                await ctx.Response.OutputStream.WriteAsync(discoveryXml);
                 ctx.Response.Close();
             }
         });
@@ -161,7 +162,7 @@ public sealed class WopiSite : IDisposable
         data.AddRange(BigEndian(tokenBytes.Length)); data.AddRange(tokenBytes);
         data.AddRange(BigEndian(urlBytes.Length)); data.AddRange(urlBytes);
         data.AddRange(BigEndian(8)); data.AddRange(BitConverter.GetBytes(ticks).Reverse());
-        byte[] signature = _proofKey.SignData(data.ToArray(), SHA256.Create());
+        byte[] signature = _proofKey.SignData(data.ToArray(), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         if (badProof)
         {
             signature[0] ^= 0xFF;
