@@ -235,6 +235,7 @@ namespace CloudApiStandIn
             item.StreamID ??= item.Id;
             item.Name = name;
             item.CreationDate = DateTime.UtcNow;
+            Store.MarkWopiEndpoint(item, r.Zone);
             var stored = new StoredItem { Item = item, ParentId = parentId, OwnerId = r.UserId };
             _store.Items[item.Id] = stored;
             await Http.Json(r.Context, Present(stored, r), 200);
@@ -325,22 +326,26 @@ namespace CloudApiStandIn
             }
             using var ms = new MemoryStream();
             await r.Context.Request.Body.CopyToAsync(ms);
-            StoredItem existing = _store.ChildrenOf(upload.ParentId).FirstOrDefault(i => string.Equals(i.Item.Name, upload.FileName, StringComparison.OrdinalIgnoreCase));
-            if (existing != null && upload.Overwrite)
-            {
-                Delete(existing.Item.Id, r.Zone.Id);
-            }
-            string name = existing != null && !upload.Overwrite ? Path.GetFileNameWithoutExtension(upload.FileName) + " (1)" + Path.GetExtension(upload.FileName) : upload.FileName;
+            // An upload onto a file of the same name is that file's new version (with or without overwrite, as an
+            // editor's first and later saves send it): the item keeps its Id and StreamID; no older version is kept here.
+            StoredItem existing = _store.ChildrenOf(upload.ParentId).FirstOrDefault(i => i.Item is MeldaRix.Api.Models.File && string.Equals(i.Item.Name, upload.FileName, StringComparison.OrdinalIgnoreCase));
+            string name = existing?.Item.Name ?? upload.FileName;
             byte[] content = ms.ToArray();
             string hash = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(content)).ToLowerInvariant();
-            var file = new MeldaRix.Api.Models.File { Id = Store.NewId("fi"), Name = name, FileName = name, FileSizeBytes = content.Length, CreationDate = DateTime.UtcNow, StreamID = Store.NewId("st"), VirusStatus = FileVirusStatus.NotScanned };
+            var file = (MeldaRix.Api.Models.File)existing?.Item ?? new MeldaRix.Api.Models.File { Id = Store.NewId("fi"), Name = name, FileName = name, CreationDate = DateTime.UtcNow, StreamID = Store.NewId("st") };
+            file.FileSizeBytes = content.Length;
+            file.VirusStatus = FileVirusStatus.NotScanned;
+            if (existing == null)
+            {
+                Store.MarkWopiEndpoint(file, r.Zone);
+            }
             if (upload.ExpirationDays != null)
             {
                 // -1 (or any day count below 1): the file never expires.
                 file.ExpirationDays = upload.ExpirationDays;
                 file.ExpirationDate = upload.ExpirationDays > 0 ? file.CreationDate.Value.AddDays(upload.ExpirationDays.Value) : DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc);
             }
-            _store.Items[file.Id] = new StoredItem { Item = file, ParentId = upload.ParentId, OwnerId = upload.OwnerId ?? r.UserId, Content = content };
+            _store.Items[file.Id] = new StoredItem { Item = file, ParentId = upload.ParentId, OwnerId = existing?.OwnerId ?? upload.OwnerId ?? r.UserId, Content = content, Lock = existing?.Lock };
             await Http.Json(r.Context, new[] { new { Id = file.Id, Hash = hash, FileName = name, DisplayName = name, Size = content.LongLength, ParentID = upload.ParentId, StreamID = file.StreamID } });
         }
 
@@ -788,6 +793,18 @@ namespace CloudApiStandIn
         /// reads (access token, lock id, latest file id and hash, a signed download link, the item's
         /// details, the root container); LOCK and UNLOCK change the item's lock.
         /// </summary>
+        /// <summary>
+        /// A WOPI access token as the zone's WOPI server reads it: eight random characters, an eight-character salt and
+        /// the URL-encoded AES ciphertext of the JSON info, keyed by the zone secret (WopiEncryption).
+        /// </summary>
+        private static string WopiAccessToken(JObject info, string zoneSecret)
+        {
+            const string letters = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
+            string random = System.Security.Cryptography.RandomNumberGenerator.GetString(letters, 8);
+            string salt = System.Security.Cryptography.RandomNumberGenerator.GetString(letters, 8);
+            return random + salt + System.Web.HttpUtility.UrlEncode(new MeldaRix.Storage.Wopi.Models.Auth.WopiEncryption().EncodeData(info.ToString(), salt, zoneSecret));
+        }
+
         private async Task WopiBootstrapper(ApiRequest r)
         {
             HttpContext c = r.Context;
@@ -811,14 +828,17 @@ namespace CloudApiStandIn
 
             string userId = r.UserId;
             string baseUrl = $"{_linkScheme ?? c.Request.Scheme}://{c.Request.Host}";
-            var result = new JObject
+            var result = new JObject { ["SFHostContext"] = baseUrl };
+            // What the access token describes: the file (as BaseFileInfo below), the folder, or the zone itself.
+            var tokenInfo = new JObject { ["OwnerId"] = userId, ["MeldaRixUrl"] = baseUrl, ["ZoneId"] = r.Zone.Id, ["DateTimeRequestMade"] = DateTime.UtcNow };
+            string wopiEndpoint = stored != null && stored.Item.ExtensionData.TryGetValue("Properties", out JToken properties) && properties is JObject bag ? (string)bag["WopiEndpoint"] : null;
+            if (stored?.Item is Folder)
             {
-                ["BootStrapAccessTokenInfo"] = new JObject
-                {
-                    ["AccessTokenInfo"] = new JObject { ["AccessToken"] = ZoneSignature.Sign(r.Zone.Secret, $"{r.Zone.Id}|{userId}|{wanted}|{DateTime.UtcNow.Ticks}") }
-                },
-                ["SFHostContext"] = baseUrl
-            };
+                tokenInfo["FolderName"] = stored.Item.Name;
+                tokenInfo["WopiEndpoint"] = wopiEndpoint;
+                tokenInfo["UserCanCreateChildFolders"] = tokenInfo["UserCanCreateChildFile"] = tokenInfo["UserCanDeleteFolder"] = tokenInfo["UserCanRenameFolder"] = true;
+                tokenInfo["MeldaRixSubDomain"] = c.Request.Host.Host.Split('.')[0];
+            }
 
             if (operation == "GET_ROOT_CONTAINER" || operation == "GET_WOPI_SRC_WITH_ACCESS_TOKEN")
             {
@@ -847,10 +867,11 @@ namespace CloudApiStandIn
                 result["SFItemStreamId"] = stored.Item.StreamID ?? stored.Item.Id;
                 result["ItemName"] = stored.Item.Name;
                 // The WOPI server the item is opened with: the endpoint in the item's own properties.
-                result["WopiEndpoint"] = stored.Item.ExtensionData.TryGetValue("Properties", out JToken properties) && properties is JObject bag ? (string)bag["WopiEndpoint"] : null;
+                result["WopiEndpoint"] = wopiEndpoint;
                 result["BaseFileInfo"] = new JObject
                 {
-                    ["FileId"] = stored.Item.Id,
+                    // The file as the WOPI server addresses it: by its stream (item ids change with versions).
+                    ["FileId"] = stored.Item.StreamID ?? stored.Item.Id,
                     ["ItemId"] = stored.Item.Id,
                     ["StreamId"] = stored.Item.StreamID ?? stored.Item.Id,
                     ["FileName"] = stored.Item.Name,
@@ -863,11 +884,19 @@ namespace CloudApiStandIn
                     ["UserName"] = userId != null && _store.Users.TryGetValue(userId, out User user) ? user.Email : null,
                     ["CanUserEdit"] = true,
                     ["CanUserRename"] = true,
+                    ["SupportsCICO"] = true,
                     ["ZoneId"] = r.Zone.Id,
                     ["MeldaRixUrl"] = baseUrl,
+                    ["MeldaRixSubDomain"] = c.Request.Host.Host.Split('.')[0],
+                    ["MeldaRixControlPlane"] = c.Request.Host.Host.Substring(c.Request.Host.Host.IndexOf('.') + 1),
                     ["DateTimeRequestMade"] = DateTime.UtcNow
                 };
+                if (stored.Item is MeldaRix.Api.Models.File)
+                {
+                    tokenInfo = (JObject)result["BaseFileInfo"];
+                }
             }
+            result["BootStrapAccessTokenInfo"] = new JObject { ["AccessTokenInfo"] = new JObject { ["AccessToken"] = WopiAccessToken(tokenInfo, r.Zone.Secret) } };
             await Http.Json(c, result);
         }
     }

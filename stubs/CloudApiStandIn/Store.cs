@@ -155,6 +155,18 @@ namespace CloudApiStandIn
             }
         }
 
+        /// <summary>
+        /// Records on a new item the zone's WOPI server (the "Wopi-Url" zone metadata the configuration service posts),
+        /// as the item property WopiEndpoint through which the WOPI server links the items it lists.
+        /// </summary>
+        public static void MarkWopiEndpoint(Item item, ZoneRecord zone)
+        {
+            if (zone != null && zone.Metadata.TryGetValue("Wopi-Url", out string wopiUrl) && !string.IsNullOrEmpty(wopiUrl))
+            {
+                item.ExtensionData["Properties"] = new Newtonsoft.Json.Linq.JObject { ["WopiEndpoint"] = wopiUrl };
+            }
+        }
+
         public IEnumerable<StoredItem> ChildrenOf(string id)
         {
             return Items.Values.Where(i => string.Equals(i.ParentId, id, StringComparison.OrdinalIgnoreCase)).OrderBy(i => i.Item.Name, StringComparer.OrdinalIgnoreCase);

@@ -77,19 +77,23 @@ public class WopiCloudJobTests(WopiSite site)
     }
 
     [Fact]
-    public async Task PutFile_under_the_lock_uploads_the_new_content_to_the_cloud()
+    public async Task Saves_under_the_lock_change_the_file_itself_and_unlock_follows_them()
     {
         string id = site.SeedFile("edit.docx", "old"u8.ToArray());
-        string token = WopiSite.Token(FileOf(id, "edit.docx"));
-        await Post(id, token, "LOCK", ("X-WOPI-Lock", "lock-P"));
+        string token = await site.TokenFromCloud(id);
+        Assert.Equal(HttpStatusCode.OK, (await Post(id, token, "LOCK", ("X-WOPI-Lock", "lock-P"))).StatusCode);
 
-        var request = new HttpRequestMessage(HttpMethod.Post, WopiSite.Url($"/wopi/files/{id}/contents", token)) { Content = new ByteArrayContent("new content"u8.ToArray()) };
-        request.Headers.Add("X-WOPI-Override", "PUT");
-        request.Headers.Add("X-WOPI-Lock", "lock-P");
-        var response = await site.SendAsOffice(request, token);
+        foreach (string saved in new[] { "first save", "second save" })
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, WopiSite.Url($"/wopi/files/{id}/contents", token)) { Content = new StringContent(saved) };
+            request.Headers.Add("X-WOPI-Override", "PUT");
+            request.Headers.Add("X-WOPI-Lock", "lock-P");
+            Assert.Equal(HttpStatusCode.OK, (await site.SendAsOffice(request, token)).StatusCode);
+            Assert.Equal(saved, Encoding.UTF8.GetString(site.Cloud.Items[id].Content));
+        }
 
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Contains(site.Cloud.ChildrenOf("fotop"), i => i.Content != null && i.Content.AsSpan().SequenceEqual("new content"u8));
+        Assert.Equal(HttpStatusCode.OK, (await Post(id, token, "UNLOCK", ("X-WOPI-Lock", "lock-P"))).StatusCode);
+        Assert.Null(site.Cloud.Items[id].Lock);
     }
 
     [Fact]

@@ -43,14 +43,14 @@ public class WopiContainerTests(WopiSite site)
     {
         string work = site.SeedFolder("Work");
         string sub = site.SeedFolder("Drafts", work);
-        site.SeedFile("plan.docx", "p"u8.ToArray(), work);
+        var uploaded = await site.UploadFile("plan.docx", "p"u8.ToArray(), work);
 
-        var children = await Json(await Get($"/wopi/containers/{work}/children", ContainerToken("Work")));
+        var children = await Json(await Get($"/wopi/containers/{work}/children", await site.TokenFromCloud(work)));
         var ancestry = await Json(await Get($"/wopi/containers/{sub}/ancestry", ContainerToken("Drafts")));
 
         var file = Assert.Single(children.GetProperty("ChildFiles").EnumerateArray());
         Assert.Equal("plan.docx", file.GetProperty("Name").GetString());
-        Assert.StartsWith("https://wopi.meldarix.test/WopiServer/wopi/files/fi", file.GetProperty("Url").GetString());
+        Assert.StartsWith($"https://wopi.meldarix.test/WopiServer/wopi/files/{uploaded["StreamID"]}?", file.GetProperty("Url").GetString());
         Assert.Equal("Drafts", Assert.Single(children.GetProperty("ChildContainers").EnumerateArray()).GetProperty("Name").GetString());
         Assert.Equal(new[] { "Root", "Work" }, ancestry.GetProperty("AncestorsWithRootFirst").EnumerateArray().Select(a => a.GetProperty("Name").GetString()));
     }

@@ -71,6 +71,8 @@ public sealed class WopiSite : IDisposable
         _cloud.StartAsync().GetAwaiter().GetResult();
         Cloud = _cloud.Services.GetRequiredService<Store>();
         Cloud.Items[Store.RootId].Item.ExtensionData["Properties"] = new JObject { ["WopiEndpoint"] = WopiEndpoint };
+        // The zone's WOPI server as the configuration service posts it to the cloud (zone metadata Wopi-Url).
+        Cloud.Zones[ZoneId].Metadata["Wopi-Url"] = WopiEndpoint;
         _front = new ProxyFront(cloudPort);
         ServicePointManager.ServerCertificateValidationCallback = (_, certificate, _, _) =>
             certificate != null && certificate.GetCertHashString() == _cloudCertificateHash;
@@ -143,6 +145,36 @@ public sealed class WopiSite : IDisposable
         item.ExtensionData["Properties"] = new JObject { ["WopiEndpoint"] = WopiEndpoint };
         Cloud.Items[item.Id] = new StoredItem { Item = item, ParentId = parentId, OwnerId = "u1", Content = content };
         return item.Id;
+    }
+
+    /// <summary>A zone-signed request to the cloud stand-in (zoneid, zuid, h), sent as the site sends it: through the proxy.</summary>
+    public async Task<JToken> CloudRequest(string pathAndQuery, HttpContent content, params (string Name, string Value)[] headers)
+    {
+        pathAndQuery += (pathAndQuery.Contains('?') ? "&" : "?") + $"zoneid={ZoneId}&zuid=u1";
+        var request = new HttpRequestMessage(HttpMethod.Post, MeldaRixUrl.TrimEnd('/') + pathAndQuery + "&h=" + Uri.EscapeDataString(ZoneSignature.Sign(ZoneSecret, pathAndQuery))) { Content = content };
+        foreach (var (name, value) in headers)
+        {
+            request.Headers.Add(name, value);
+        }
+        using var client = new HttpClient(new HttpClientHandler
+        {
+            Proxy = new WebProxy("127.0.0.1", _front.Port),
+            ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == _cloudCertificateHash
+        });
+        var response = await client.SendAsync(request);
+        return JToken.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>The access token the cloud's WOPI bootstrapper hands out for the item.</summary>
+    public async Task<string> TokenFromCloud(string itemId) =>
+        (string)(await CloudRequest("/sf/v3/WopiEcosystem/wopibootstrapper", new ByteArrayContent([]), ("X-WOPI-EcosystemOperation", "GET_NEW_ACCESS_TOKEN"), ("X-WOPI-WopiSrc", itemId)))
+            ["BootStrapAccessTokenInfo"]["AccessTokenInfo"]["AccessToken"];
+
+    /// <summary>Uploads a file into a cloud folder as a user's upload does; gives the new item (Id, StreamID).</summary>
+    public async Task<JToken> UploadFile(string name, byte[] content, string parentId)
+    {
+        var spec = await CloudRequest($"/sf/v3/Items({parentId})/Upload", new StringContent(new JObject { ["FileName"] = name }.ToString()));
+        return (await CloudRequest(new Uri((string)spec["ChunkUri"]).PathAndQuery, new ByteArrayContent(content)))[0];
     }
 
     /// <summary>A full access token for the given session info, made by the WOPI code's generator.</summary>
