@@ -55,8 +55,8 @@ namespace MeldaRix.Storage.Wopi.Tests
             CloudUrl = "https://127.0.0.1:" + cloudPort + "/";
             var front = new ProxyFront(cloudPort);
 
-            // The storage-center defaults (021 ships none; 019's are the same section).
-            var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "019_CICOService", "default.settings.json")));
+            // The site's own defaults (beside it in its folder), with this machine's values.
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "021_MeldaRixStorageWopi", "src", "default.settings.json")));
             var sc = (JObject)settings["storage-center"];
             sc["StorageLocation"] = storage;
             sc["TempData1"] = passPhrase.ProtectBase64();

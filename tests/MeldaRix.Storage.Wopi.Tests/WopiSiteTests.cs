@@ -112,6 +112,36 @@ namespace MeldaRix.Storage.Wopi.Tests
         }
 
         [Fact]
+        public async Task Heartbeat_answers_OK_when_the_site_at_localhost_refuses_the_unsigned_request()
+        {
+            // The site as the heartbeat reaches it, at http://localhost/WopiServer (port 80), answering with its own status and reason.
+            var site = new HttpListener();
+            site.Prefixes.Add("http://localhost:80/WopiServer/");
+            site.Start();
+            try
+            {
+                var served = Task.Run(async () =>
+                {
+                    var context = await site.GetContextAsync();
+                    var answer = await Send(HttpMethod.Get, context.Request.Url.AbsoluteUri);
+                    context.Response.StatusCode = (int)answer.StatusCode;
+                    context.Response.StatusDescription = answer.ReasonPhrase;
+                    context.Response.Close();
+                });
+
+                var response = await Send(HttpMethod.Get, "http://localhost/WopiServer/wopi/heartbeat.aspx");
+
+                Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+                Assert.Equal("\"**OK**\"", await response.Content.ReadAsStringAsync());
+                await served;
+            }
+            finally
+            {
+                site.Close();
+            }
+        }
+
+        [Fact]
         public async Task A_token_made_with_another_zone_secret_is_refused()
         {
             string id = "fi" + Guid.NewGuid().ToString("n").Substring(0, 12);

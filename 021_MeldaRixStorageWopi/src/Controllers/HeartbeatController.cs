@@ -44,8 +44,9 @@ namespace MeldaRix.Storage.Wopi.Controllers
             {
                 /* A 401 is expected. This error check means that the api
                  endpoint is running, a request was made to MeldaRix, and the MeldaRix client has
-                 contacted MeldaRix, but without the auth headers.*/
-                if (ex.Message.Contains("(401) Unauthorized."))
+                 contacted MeldaRix, but without the auth headers. The status code is compared, not
+                 the message, which carries the server's reason phrase.*/
+                if ((ex as WebException)?.Response is HttpWebResponse refused && refused.StatusCode == HttpStatusCode.Unauthorized)
                     return Ok(SUCCESS);
 
                 /* if the first request attempt fails, don't make
