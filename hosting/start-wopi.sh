@@ -3,8 +3,10 @@
 # HTTP on 127.0.0.1 and passes every /WopiServer/ request to it (routes: /WopiServer/wopi/files/{id}?access_token=...).
 #   hosting/start-wopi.sh [http-port=8091] [fastcgi-port=9011]     (stop: hosting/stop-wopi.sh)
 # Build first: dotnet build 021_MeldaRixStorageWopi (the site's bin/ is 021_MeldaRixStorageWopi/src/bin).
-# Settings: the storage center's settings (StorageLocation, TempData1, ConfigServiceUrl, TrustedTLDs) under
-# CommonAppFolders' configs folder, as for the other parts; the config service gives owaUrl/wopiUrl and the zone secret.
+# Settings: the site's own defaults (021_MeldaRixStorageWopi/src/default.settings.json) and the storage center's settings
+# (StorageLocation, TempData1, ConfigServiceUrl, TrustedTLDs) under CommonAppFolders' configs folder, as for the other
+# parts; the config service gives owaUrl/wopiUrl and the zone secret. The heartbeat calls http://localhost/WopiServer:
+# start on port 80 for it.
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
 SITE=$(cd "$HERE/../021_MeldaRixStorageWopi/src" && pwd)

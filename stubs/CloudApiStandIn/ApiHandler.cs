@@ -564,9 +564,13 @@ namespace CloudApiStandIn
                     await Http.Json(c, Feed(zone.Metadata.Select(kv => new Metadata { Name = kv.Key, Value = kv.Value }), r));
                     return;
                 case ("metadata", "POST"):
-                    var md = JsonConvert.DeserializeObject<Metadata>(await Http.Body(c));
-                    zone.Metadata[md.Name] = md.Value;
-                    await Http.Json(c, md);
+                    // One entry, or a list of them (the configuration service posts the zone's WOPI and Office urls so).
+                    JToken entries = JToken.Parse(await Http.Body(c));
+                    foreach (Metadata md in (entries as JArray ?? new JArray(entries)).Select(e => e.ToObject<Metadata>()))
+                    {
+                        zone.Metadata[md.Name] = md.Value;
+                    }
+                    await Http.Json(c, entries);
                     return;
                 case ("expiredsecrets", "GET"):
                     await Http.Json(c, Feed(ListOf(zone, "ExpiredSecrets"), r));
