@@ -2,6 +2,8 @@ using System.Web.Http;
 using System.Web.Mvc;
 using System.Web.Routing;
 using MeldaRix.Api.Web.Common.MessageHandlers;
+using MeldaRix.Libraries.Logging;
+using DocumentumConnector.Util;
 
 namespace DocumentumConnector
 {
@@ -12,6 +14,13 @@ namespace DocumentumConnector
     {
         protected void Application_Start()
         {
+            // Logging first, so that everything after it can log (to <logs>/documentum-<date>.log unless Web.config sets logFile).
+            SzcLoggerSetup.AddLogging(new SzcLoggerConfiguration
+            {
+                EnableExtendedLogging = Configuration.EnableExtendedLogging,
+                LogFilesPath = Configuration.LogFile
+            });
+
             WebApiConfig.Register(GlobalConfiguration.Configuration);
             RouteConfig.RegisterRoutes(RouteTable.Routes);
 

@@ -58,7 +58,7 @@ namespace DocumentumConnector.Tests
             Directory.CreateDirectory(CommonAppFolders.ConfigsFolder);
             Directory.CreateDirectory(Cabinet);
             string configServiceUrl = "http://127.0.0.1:" + FreePort() + "/";
-            var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "019_CICOService", "default.settings.json")));
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "020_DocumentumConnector", "src", "default.settings.json")));
             var sc = (JObject)settings["storage-center"];
             sc["StorageLocation"] = Path.Combine(Root, "storage");
             sc["TempData1"] = Guid.NewGuid().ToString("n").ProtectBase64();

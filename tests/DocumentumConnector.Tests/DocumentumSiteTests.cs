@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
-using DocumentumConnector.Uploaders;
 using DocumentumConnector.Util;
 using MeldaRix.Api.Web.Common.MessageHandlers;
 
@@ -157,7 +156,7 @@ namespace DocumentumConnector.Tests
         }
 
         [Fact]
-        public async Task Threaded_upload_puts_the_chunks_into_the_folder()
+        public async Task Threaded_upload_runs_from_the_specification_to_the_folder()
         {
             var folder = NewName("Up");
             Directory.CreateDirectory(Path.Combine(DocumentumRig.Cabinet, folder));
@@ -168,20 +167,16 @@ namespace DocumentumConnector.Tests
             {
                 hash = BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
             }
-            // The upload job as the storage center's upload request leaves it.
-            var job = new ThreadedUpload("rsu-" + Guid.NewGuid().ToString("n"))
-            {
-                Filename = "chunked.txt", FileSize = data.Length, FileHash = hash, NewFileName = "fi" + Guid.NewGuid().ToString("n"), NumberOfUploadThreads = 1,
-                BatchId = "", LogUpdatesBaseUrl = "", Tool = "", UserId = "", ParentId = parentId,
-            };
-            Directory.CreateDirectory(job.TempDir);
-            job.Save();
-            var query = $"?uploadid={job.UploadId}&parentid={parentId}";
 
-            await Ok(await Send(HttpMethod.Post, Site + "ThreadedFile" + query + $"&hash={hash}&byteOffset=0&index=0", new ByteArrayContent(data)));
-            var finish = await Ok(await Send(HttpMethod.Post, Site + "ThreadedFileFinish" + query, new StringContent("")));
+            var spec = Newtonsoft.Json.Linq.JObject.Parse(await Ok(await Send(HttpMethod.Post,
+                Site + $"Items({parentId})/Upload?method=Threaded&fileName=chunked.txt&fileSize={data.Length}&threadCount=1")));
+            // The specification's URIs name this site's v3 routes (https, as a client reaches it); the test sends them in memory.
+            var chunk = (string)spec["ChunkUri"];
+            var finish = (string)spec["FinishUri"];
+            await Ok(await Send(HttpMethod.Post, Site + chunk.Substring(chunk.IndexOf("/v3/") + 4) + $"&hash={hash}&byteOffset=0&index=0", new ByteArrayContent(data)));
+            var done = await Ok(await Send(HttpMethod.Post, Site + finish.Substring(finish.IndexOf("/v3/") + 4), new StringContent("")));
 
-            Assert.Contains("chunked.txt", finish);
+            Assert.Contains("chunked.txt", done);
             Assert.Equal("uploaded in one chunk", File.ReadAllText(Path.Combine(DocumentumRig.Cabinet, folder, "chunked.txt")));
         }
 

@@ -31,6 +31,19 @@ namespace NetworkShareConnector.Tests
         }
 
         [Fact]
+        public async Task An_upload_into_a_share_folder_gets_its_specification()
+        {
+            var folderId = SiteRig.IdOf(SiteRig.FolderOf(SiteRig.NewFile()));
+
+            var response = await SiteRig.Send(HttpMethod.Post, $"http://localhost/cifs/v3/Items({folderId})/Upload?method=Threaded&fileName=new.txt&fileSize=3", SiteRig.SignIn());
+
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, body);
+            Assert.Contains("/v3/ThreadedFile?uploadid=", body);
+            Assert.Contains("/v3/ThreadedFileFinish?uploadid=", body);
+        }
+
+        [Fact]
         public async Task A_direct_share_links_the_file_on_the_share()
         {
             var path = SiteRig.NewFile("report.txt");

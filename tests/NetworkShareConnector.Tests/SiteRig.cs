@@ -72,7 +72,7 @@ namespace NetworkShareConnector.Tests
             CloudUrl = "http://127.0.0.1:" + FreePort() + "/";
             string cicoEndpoint = $"net.tcp://127.0.0.1:{FreePort()}/Obrotro/StorageCenter/CICOService";
 
-            var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "019_CICOService", "default.settings.json")));
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "033_NetworkShareConnector", "src", "default.settings.json")));
             var sc = (JObject)settings["storage-center"];
             sc["StorageLocation"] = Path.Combine(Root, "storage");
             sc["TempData1"] = passPhrase.ProtectBase64();

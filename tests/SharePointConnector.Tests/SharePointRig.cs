@@ -126,7 +126,7 @@ namespace SharePointConnector.Tests
             Directory.CreateDirectory(storage);
             CloudUrl = "http://127.0.0.1:" + FreePort() + "/";
             string configServiceUrl = "http://127.0.0.1:" + FreePort() + "/";
-            var settings = JObject.Parse(System.IO.File.ReadAllText(Path.Combine(repo, "019_CICOService", "default.settings.json")));
+            var settings = JObject.Parse(System.IO.File.ReadAllText(Path.Combine(repo, "017_SharePointConnector", "src", "default.settings.json")));
             var sc = (JObject)settings["storage-center"];
             sc["StorageLocation"] = storage;
             sc["TempData1"] = passPhrase.ProtectBase64();

@@ -55,8 +55,8 @@ namespace StorageCenter.Api.Proxy.Server.Tests
             CloudUrl = "https://127.0.0.1:" + FreePort() + "/";
             string configServiceUrl = "http://127.0.0.1:" + FreePort() + "/";
 
-            // The storage-center defaults the site's settings file holds (010 ships none; 019's are the same section).
-            var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "019_CICOService", "default.settings.json")));
+            // The storage-center defaults of the site's own settings file, with this zone's values.
+            var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "010_StorageCenterApiProxyServer", "src", "default.settings.json")));
             var sc = (JObject)settings["storage-center"];
             sc["StorageLocation"] = storage;
             sc["TempData1"] = passPhrase.ProtectBase64();

@@ -19,6 +19,7 @@ using System.Web;
 using System.Web.Http;
 using AutoMapper;
 using DocumentumConnector.Mappers;
+using DocumentumConnector.Uploaders;
 using Folder = MeldaRix.Api.Models.Folder;
 using Link = MeldaRix.Api.Models.Link;
 
@@ -384,6 +385,25 @@ namespace DocumentumConnector.Controllers
                 LogManager.WriteLog(LogLevel.Error, LogMessageType.Exception, "Failed to publish Download event. " + ex);
             }
             return response;
+        }
+
+        /// <summary>
+        /// Hands out the upload specification for a file into the folder: the uploader of the requested method is
+        /// configured for the folder and the file, and its chunk and finish URIs point back at this site.
+        /// </summary>
+        [WriteEnabled]
+        public UploadSpecification Upload(string parentid, string method = "Standard", bool raw = false, string fileName = null, long fileSize = 0, string batchId = null, bool batchLast = false, bool canResume = false, bool startOver = false, bool unzip = false, string tool = "apiv3", bool overwrite = false, string title = null, string details = null, bool isSend = false, string sendGuid = null, string opid = null, int threadCount = 4, string responseFormat = "json", bool notify = false)
+        {
+            var uploader = UploaderFactory.Create(method);
+            if (uploader == null)
+            {
+                throw new ODataException(HttpStatusCode.BadRequest, "Unknown upload method: " + method);
+            }
+            if (!uploader.Configure(parentid, fileName, fileSize, raw, batchId, batchLast, canResume, startOver, unzip, tool, overwrite, title, details, isSend, sendGuid, opid, threadCount, responseFormat, notify))
+            {
+                throw new ODataException(HttpStatusCode.NotFound, NOT_FOUND_MSG);
+            }
+            return uploader.GetSpecification(new ODataContext(HttpContext.Current.Request.Url));
         }
 
         [WriteEnabled]

@@ -1,5 +1,7 @@
 using System;
 using System.Configuration;
+using System.IO;
+using MeldaRix.StorageCenter.Common.Infrastructure;
 
 namespace DocumentumConnector.Util
 {
@@ -33,6 +35,11 @@ namespace DocumentumConnector.Util
         public static bool EnableExtendedLogging
         {
             get { return Get("enable-extended-logging", "") == "1"; }
+        }
+
+        public static string LogFile
+        {
+            get { return Get("logFile", Path.Combine(CommonAppFolders.LogsFolder, "documentum-")); }
         }
 
         public static int AuthCookieExpirationHours

@@ -213,6 +213,53 @@ namespace NetworkShareConnector.Controllers
             return _itemService.GetBreadcrumbs(parentid, path, Request.RequestUri, KnownRoots);
         }
 
+        /// <summary>
+        /// Hands out the upload specification for a file into the folder: the uploader of the requested method is
+        /// configured for the folder and the file, and its URIs point back at this site.
+        /// </summary>
+        [AcceptVerbs("GET", "POST")]
+        [WriteEnabled]
+        public UploadSpecification Upload(String parentid, String method = "Standard", Boolean raw = false, String fileName = null, Int64 fileSize = 0,
+            String batchId = null, Boolean batchLast = false, Boolean canResume = false, Boolean startOver = false, String tool = "apiv3",
+            Boolean overwrite = false, String title = null, String details = null, Boolean isSend = false, String sendGuid = null,
+            String opid = null, Int32 threadCount = 4, String responseFormat = "json", Boolean notify = false)
+        {
+            IUploader uploader = _uploaderFactory.Create(method);
+            if (uploader == null)
+            {
+                throw new ODataException(HttpStatusCode.BadRequest, "Unknown upload method: " + method);
+            }
+
+            var configuration = new UploaderConfiguration()
+            {
+                SfItemId = parentid,
+                FileName = fileName,
+                FileSize = fileSize,
+                Raw = raw,
+                BatchId = batchId,
+                IsBatchLast = batchLast,
+                CanResume = canResume,
+                StartOver = startOver,
+                Tool = tool,
+                Overwrite = overwrite,
+                Title = title,
+                Details = details,
+                IsSend = isSend,
+                SendGuid = sendGuid,
+                OpId = opid,
+                ThreadCount = threadCount,
+                ResponseFormat = responseFormat,
+                Notify = notify,
+            };
+
+            if (!uploader.Configure(configuration))
+            {
+                throw new ODataException(HttpStatusCode.NotFound, "The item that you requested could not be found in the system.");
+            }
+
+            return uploader.GetSpecification(new ODataContext(Request.RequestUri, null));
+        }
+
         [AcceptVerbs("POST")]
         [WriteEnabled]
         public void CheckIn(String parentid, String message)
