@@ -2,18 +2,16 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using MeldaRix.StorageCenter.Common.Infrastructure;
-#if !NETFRAMEWORK
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
-#endif
 
 namespace MeldaRix.StorageCenter.Common.Security;
 
 /// <summary>
 /// Protects secrets kept in settings (passphrases, keys, account names) for this machine, as
-/// Base64 text. Uses DPAPI (machine scope) where the platform has it: Windows, and Mono for the
-/// .NET Framework build. The modern build off Windows uses ASP.NET Core data protection with its
-/// key ring in the configs folder, shared by every program of the product.
+/// Base64 text. Uses DPAPI (machine scope) on Windows. Off Windows both builds (the .NET Framework
+/// one under Mono too) use ASP.NET Core data protection with its key ring in the configs folder,
+/// shared by every program of the product.
 /// </summary>
 public static class PlatformEncryption
 {
@@ -40,11 +38,6 @@ public static class PlatformEncryption
         return Encoding.UTF8.GetString(Unprotect(Convert.FromBase64String(b64String)));
     }
 
-#if NETFRAMEWORK
-    private static byte[] Protect(byte[] data) => DpapiProtect(data);
-
-    private static byte[] Unprotect(byte[] data) => DpapiUnprotect(data);
-#else
     private static bool UseDpapi => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
     private static byte[] Protect(byte[] data) =>
@@ -52,9 +45,8 @@ public static class PlatformEncryption
 
     private static byte[] Unprotect(byte[] data) =>
         UseDpapi ? DpapiUnprotect(data) : GetDataProtector().Unprotect(data);
-#endif
 
-    // Kept apart so the modern build only touches ProtectedData on Windows.
+    // Kept apart so ProtectedData is touched only on Windows.
     private static byte[] DpapiProtect(byte[] data) =>
 #pragma warning disable CA1416
         ProtectedData.Protect(data, null, DataProtectionScope.LocalMachine);
@@ -65,7 +57,6 @@ public static class PlatformEncryption
         ProtectedData.Unprotect(data, null, DataProtectionScope.LocalMachine);
 #pragma warning restore CA1416
 
-#if !NETFRAMEWORK
     private static readonly object Sync = new();
     private static string? _keyFolder;
     private static IDataProtector? _protector;
@@ -98,5 +89,4 @@ public static class PlatformEncryption
             return _protector;
         }
     }
-#endif
 }
