@@ -40,7 +40,8 @@ public class AdminTests(SiteFixture site)
     public async Task Edit_saves_the_zone_configuration_to_the_settings_files()
     {
         var client = await site.SignedInClientAsync();
-        string location = Path.Combine(site.Root, "storage-edited");
+        // Beside the program's folder, which is protected: the location itself is tested and gets the zone's folders.
+        string location = Path.Combine(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!, "storage-edited");
         Directory.CreateDirectory(location);
 
         var response = await site.PostFormAsync(client, "Admin", EditForm(location, connectors: false));
@@ -49,6 +50,7 @@ public class AdminTests(SiteFixture site)
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Contains("StorageZone has been configured successfully!", admin);
         Assert.Contains("\"StorageLocation\": \"" + location + "/\"", File.ReadAllText(site.SettingsFile("storage-center")));
+        Assert.True(Directory.Exists(Path.Combine(location, "Queue")));
     }
 
     [Fact]

@@ -104,16 +104,37 @@ public class PageTests(SiteFixture site)
     }
 
     [Fact]
+    public async Task Monitoring_counts_the_items_of_the_antivirus_queue()
+    {
+        var settings = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(site.SettingsFile("storage-center")));
+        string queue = Path.Combine((string)settings["storage-center"]!["StorageLocation"]!, "Queue", "914DF171-825A-4E0A-B622-384C0778386F");
+        Directory.CreateDirectory(queue);
+        File.WriteAllText(Path.Combine(queue, Guid.NewGuid().ToString("n")), "item");
+        try
+        {
+            string html = await site.CreateClient().GetStringAsync("Monitoring");
+
+            Assert.Contains("[&#x27;Antivirus Scan Queue&#x27;, 1]", html);
+        }
+        finally
+        {
+            Directory.Delete(queue, true);
+        }
+    }
+
+    [Fact]
     public async Task Networking_edit_then_save_writes_the_proxy_settings()
     {
         var client = await site.SignedInClientAsync();
         var edit = await site.PostFormAsync(client, "Networking", new() { ["SaveClicked"] = "true", ["ReadMode"] = "true" });
-        Assert.Contains(">Save</button>", await edit.Content.ReadAsStringAsync());
+        string editHtml = await edit.Content.ReadAsStringAsync();
+        Assert.Contains(">Save</button>", editHtml);
 
+        // The form posts back the mode its hidden field holds.
         var save = await site.PostFormAsync(client, "Networking", new()
         {
             ["SaveClicked"] = "true",
-            ["ReadMode"] = "false",
+            ["ReadMode"] = System.Text.RegularExpressions.Regex.Match(editHtml, "name=\"ReadMode\"[^>]*value=\"([^\"]*)\"").Groups[1].Value,
             ["NetworkConfig.IsProxyEnabled"] = "true",
             ["NetworkConfig.ProxyAddress"] = "proxy.example.test",
             ["NetworkConfig.ProxyPort"] = "3128",

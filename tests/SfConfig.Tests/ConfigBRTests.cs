@@ -1,4 +1,8 @@
 using System.Collections;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using MeldaRix.StorageCenter.Common.Configuration;
 using Newtonsoft.Json;
 
@@ -65,4 +69,44 @@ public class ConfigBRTests(ZoneFixture zone)
         Assert.Contains("Error retrieving zone details", run.Console);
         Assert.False(run.StoppedAtRegistry);
     }
+
+    [Fact]
+    public void Join_SfConfig_takes_an_ordinary_zone_then_stops_at_the_registry()
+    {
+        // The cmdlet reads the zone from https://<subdomain>: a stand-in for the zone serves HTTPS with a
+        // certificate that this process trusts alone (SSL_CERT_FILE, read when .NET first checks a chain here).
+        // The stand-in's zone is an ordinary one (ZoneType "Zone").
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllBytes(zone.TempFile("cloud.pfx"), certificate.Export(X509ContentType.Pfx, "rig"));
+        File.WriteAllText(zone.TempFile("cloud.pem"), certificate.ExportCertificatePem());
+        setenv("SSL_CERT_FILE", zone.TempFile("cloud.pem"), 1);
+        string subdomain = "127.0.0.1:" + ZoneFixture.FreePort();
+        var cloud = CloudApiStandIn.StandInApp.Build(["--urls", "https://" + subdomain, "--Kestrel:Certificates:Default:Path=" + zone.TempFile("cloud.pfx"),
+            "--Kestrel:Certificates:Default:Password=rig", "--StandIn:ZoneId", ZoneFixture.ZoneId, "--StandIn:AdminUser", "admin", "--StandIn:AdminPassword", "right"]);
+        try
+        {
+            cloud.StartAsync().GetAwaiter().GetResult();
+            var run = ZoneFixture.Invoke("ConfigBR.psd1", "Join-SfConfig", new Hashtable
+            {
+                ["MeldaRixUserName"] = "admin", ["MeldaRixPassword"] = "right", ["subdomain"] = subdomain,
+                ["ZoneId"] = ZoneFixture.ZoneId, ["SCID"] = "sc1", ["Passphrase"] = ZoneFixture.PassPhrase
+            });
+
+            Assert.DoesNotContain("Error retrieving zone details", run.Console);
+            Assert.True(run.StoppedAtRegistry);
+        }
+        finally
+        {
+            cloud.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        }
+    }
+
+    /// <summary>The process's own environment, which OpenSSL reads (Environment.SetEnvironmentVariable does not reach it).</summary>
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 }

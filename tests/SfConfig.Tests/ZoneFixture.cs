@@ -118,7 +118,7 @@ public sealed class ZoneFixture : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -102,6 +102,8 @@ namespace MeldaRix.Libraries.StorageCenter
             ObrotroManaged,
             PrivateObrotroManaged,
             StorageAccelerator,
+            Zone,
+            CloudZone,
         }
 
         /// <summary>
@@ -1839,7 +1841,7 @@ namespace MeldaRix.Libraries.StorageCenter
         }
 
         /// <summary>
-        /// Subfolders are appended by plain string concatenation with a leading backslash. Existing
+        /// Subfolders are appended by plain string concatenation with a leading separator. Existing
         /// folders are kept. After the folders, the copy and delete queues are created with the
         /// same ids as CreateSystemQueues.
         /// </summary>
@@ -1858,56 +1860,56 @@ namespace MeldaRix.Libraries.StorageCenter
             // Create folder structure and add QSvc structure
             try
             {
-                sPath = @"\persistentstorage";
+                sPath = Path.DirectorySeparatorChar + "persistentstorage";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);
                 }
 
-                sPath = @"\uploadqueue";
+                sPath = Path.DirectorySeparatorChar + "uploadqueue";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);
                 }
 
-                sPath = @"\files";
+                sPath = Path.DirectorySeparatorChar + "files";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);
                 }
 
-                sPath = @"\tokens";
+                sPath = Path.DirectorySeparatorChar + "tokens";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);
                 }
 
-                sPath = @"\savedzips";
+                sPath = Path.DirectorySeparatorChar + "savedzips";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);
                 }
 
-                sPath = @"\splittemp";
+                sPath = Path.DirectorySeparatorChar + "splittemp";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);
                 }
 
-                sPath = @"\testtokens";
+                sPath = Path.DirectorySeparatorChar + "testtokens";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);
                 }
 
-                sPath = @"\resumableuploads";
+                sPath = Path.DirectorySeparatorChar + "resumableuploads";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);
                 }
 
                 // Folder for queue services
-                sPath = @"\Queue";
+                sPath = Path.DirectorySeparatorChar + "Queue";
                 if (!Directory.Exists(sBaseFolder + sPath))
                 {
                     Directory.CreateDirectory(sBaseFolder + sPath);

@@ -778,7 +778,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
             // Builds the probe file name. For example, @"\\srv\share" becomes @"\\srv\share\" plus
             // a 32-digit hex GUID with no hyphens (format "n") plus "_SFTest.txt". The random part
             // keeps concurrent probes from colliding.
-            var tempFileName = $"{storageLoc}\\{Guid.NewGuid():n}_SFTest.txt";
+            var tempFileName = Path.Combine(storageLoc, $"{Guid.NewGuid():n}_SFTest.txt");
             // Check if UNC Path/User Name/Password is changed
             if (connectionChanged)
             {

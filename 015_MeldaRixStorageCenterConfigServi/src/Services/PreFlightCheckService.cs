@@ -551,7 +551,7 @@ public class PreFlightCheckService : IPreFlightCheckService
 
             if (!string.IsNullOrWhiteSpace(nwLocation))
             {
-                var queueFolder = "Queue\\";
+                var queueFolder = "Queue";
 
                 var copyQdir = Path.Combine(nwLocation, queueFolder, "17CC9C70-0486-4D5E-BD25-42C6F8074482");
                 var copyQueueSize = GetBoundedFileCountInDir(copyQdir, maxQueueDisplaySize);
