@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
 
 namespace MeldaRix.StorageCenter.Web.Configuration.Tests;
 
@@ -51,6 +52,28 @@ public class AdminTests(SiteFixture site)
         Assert.Contains("StorageZone has been configured successfully!", admin);
         Assert.Contains("\"StorageLocation\": \"" + location + "/\"", File.ReadAllText(site.SettingsFile("storage-center")));
         Assert.True(Directory.Exists(Path.Combine(location, "Queue")));
+    }
+
+    [Fact]
+    public async Task Antivirus_and_DLP_switched_on_get_scan_task_settings_the_workers_can_run()
+    {
+        var client = await site.SignedInClientAsync();
+        var form = EditForm(Path.Combine(site.Root, "storage"), connectors: false);
+        form["ViewModel.Config.ZoneConfig.StorageRepositoryConfig.AntivirusService.IsEnabled"] = "true";
+        form["ViewModel.Config.ZoneConfig.StorageRepositoryConfig.AntivirusService.URL"] = "icap://127.0.0.1:1344/avscan";
+        form["ViewModel.Config.ZoneConfig.StorageRepositoryConfig.DLPService.IsEnabled"] = "true";
+        form["ViewModel.Config.ZoneConfig.StorageRepositoryConfig.DLPService.URL"] = "icap://127.0.0.1:1345/dlp";
+
+        var response = await site.PostFormAsync(client, "Admin", form);
+
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        foreach (var (component, section) in new[] { ("antivirus-service", "antivirus-file-scan-task"), ("dlp-service", "dlp-file-scan-task") })
+        {
+            var task = JObject.Parse(File.ReadAllText(site.SettingsFile(component)))[section]!;
+            Assert.True((bool)task["IsEnabled"]!);
+            Assert.NotEqual(TimeSpan.Zero, TimeSpan.Parse((string)task["Period"]!));
+            Assert.True((int)task["QueueSettings"]!["MaxQueueProcessingThreads"]! > 0);
+        }
     }
 
     [Fact]

@@ -63,6 +63,8 @@ public sealed class SiteFixture : IDisposable
             ["PrimaryConfigServiceUrl"] = BaseUrl + "configservice/",
             ["IsPrimaryConfigServer"] = true,
             ["MeldaRixUrl"] = MeldaRixUrl,
+            // No queue service: zone saves reach none of this machine's.
+            ["QueueServiceUrl"] = "http://127.0.0.1:" + FreePort() + "/rest/queue.aspx",
             ["StorageLocation"] = Path.Combine(Root, "storage"),
             ["TempData1"] = PassPhrase.ProtectBase64()
         });
