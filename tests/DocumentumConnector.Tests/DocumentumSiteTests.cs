@@ -208,7 +208,11 @@ namespace DocumentumConnector.Tests
             var form = new MultipartFormDataContent("----documentum");
             form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes("posted with the form")), "Filedata", "form.txt");
 
-            var upload = site.Send("POST", "/documentum/Uploaders/Upload.aspx", $"uploadid=up{Guid.NewGuid():n}&parentid={parentId}",
+            var spec = site.Send("POST", $"/documentum/v3/Items({parentId})/Upload", "method=Standard", null, null, basic, cookie);
+            Assert.True(spec[0] == "200", spec[0] + " " + spec[1]);
+            var chunk = new Uri((string)Newtonsoft.Json.Linq.JObject.Parse(spec[1])["ChunkUri"]);
+
+            var upload = site.Send("POST", chunk.AbsolutePath, chunk.Query.TrimStart('?'),
                 form.ReadAsByteArrayAsync().Result, form.Headers.ContentType.ToString(), basic, cookie);
 
             Assert.True(upload[1].Contains("form.txt"), upload[0] + " " + upload[1]);

@@ -8,7 +8,7 @@ namespace DocumentumConnector.Tests
 {
     /// <summary>
     /// The site as the ASP.NET host runs it: its own application domain over a copy of the site folder (Web.config,
-    /// Global.asax, Uploaders/Upload.aspx and bin/), every request through HttpRuntime (modules, Global.asax's start,
+    /// Global.asax, upload.aspx and bin/), every request through HttpRuntime (modules, Global.asax's start,
     /// Web API routing and the compiled page).
     /// </summary>
     public class HostedSite : MarshalByRefObject
@@ -24,10 +24,9 @@ namespace DocumentumConnector.Tests
                     var site = Path.Combine(DocumentumRig.Root, "hosted");
                     var source = Path.Combine(DocumentumRig.Repo, "020_DocumentumConnector", "src");
                     Directory.CreateDirectory(Path.Combine(site, "bin"));
-                    Directory.CreateDirectory(Path.Combine(site, "Uploaders"));
                     // The site's Web.config as the test uses it (its temp folder under the test's root).
                     File.Copy(Path.Combine(DocumentumRig.SiteFolder, "Web.config"), Path.Combine(site, "Web.config"));
-                    foreach (var file in new[] { "Global.asax", Path.Combine("Uploaders", "Upload.aspx") })
+                    foreach (var file in new[] { "Global.asax", "upload.aspx" })
                     {
                         File.Copy(Path.Combine(source, file), Path.Combine(site, file));
                     }
