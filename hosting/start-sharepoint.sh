@@ -7,7 +7,7 @@
 #   (stop: hosting/stop-sharepoint.sh)
 # Build first: dotnet build 017_SharePointConnector stubs/SharePointStandIn (the site's bin/ is 017_SharePointConnector/src/bin).
 # Settings: sharepoint-connector.settings.json in CommonAppFolders' configs folder ("sharepoint-connector": IsEnabled,
-# IsReadEnabled, IsWriteEnable, WhiteList with http://127.0.0.1:<stand-in-port>, BlackList, TempData4 = the DPAPI-protected
+# IsReadEnabled, IsWriteEnable, WhiteList with http://127.0.0.1:<stand-in-port>, BlackList, TempData4 = the PlatformEncryption-protected
 # id key) beside the storage center's settings, as for the other parts.
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
