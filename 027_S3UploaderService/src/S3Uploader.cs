@@ -200,7 +200,8 @@ namespace S3UploaderService
             _logger.LogDebug(string.Format("The RecoveryTimer event was raised at {0}", e.SignalTime));
 
             // Disabled for the whole pass so AutoReset cannot start an overlapping one.
-            // StartRecovery turns it back on, or the catch below does on failure.
+            // StartRecovery turns it back on; a pass without configuration, or the catch below on
+            // failure, does so itself.
             recoveryTimer.Enabled = false;
 
             Thread.CurrentThread.IsBackground = true;
@@ -237,6 +238,7 @@ namespace S3UploaderService
                     //SCConfig is not configured, Ignore for Recovery
                     _logger.LogDebug("Could not obtain the SC Config values");
                     doContinue = false;
+                    recoveryTimer.Enabled = true;
                 }
                 else
                 {
@@ -257,6 +259,7 @@ namespace S3UploaderService
                     if (localInstallDir == "" || localZoneID == "" || stContainerName == "" || objSCConfig.MeldaRixUrl == "" || objSCConfig.StorageCenterID == "")
                     {
                         _logger.LogDebug("Storage Center configuration not found");
+                        recoveryTimer.Enabled = true;
                         return;
                     }
 

@@ -64,6 +64,32 @@ public class S3UploaderTests
     }
 
     [Fact]
+    public void Recovery_RunsAgain_AfterPassesWithoutConfiguration()
+    {
+        string queue = Guid.NewGuid().ToString().ToUpperInvariant();
+        _rig.CreateQueue(queue, "recovery");
+        _rig.CreateItem(queue, "late", "recovery", Blob(1, "op7" + ServicesRig.RunId));
+        ServicesRig.KeepAppSettings();
+        var service = new Service();
+        _rig.ConfigServiceDown = true;
+        try
+        {
+            service.Start();
+            // Recovery passes every second find no configuration while the config service is down.
+            Thread.Sleep(3000);
+            _rig.ConfigServiceDown = false;
+            ServicesRig.WaitFor(() => !_rig.ItemIds(queue).Contains("late"), "the recovery timer stayed off after a pass without configuration");
+        }
+        finally
+        {
+            _rig.ConfigServiceDown = false;
+            service.Halt();
+        }
+
+        Assert.Contains(Notices(), e => (string)e["OpId"] == "op7" + ServicesRig.RunId);
+    }
+
+    [Fact]
     public void Recovery_KeepsAnItemWithoutARecoveredFlag_AndNotifiesNothing()
     {
         string queue = Guid.NewGuid().ToString().ToUpperInvariant();

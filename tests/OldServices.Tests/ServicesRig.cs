@@ -52,6 +52,9 @@ public sealed class ServicesRig : IDisposable
     public string QueueServiceUrl { get; private set; }
     public string UserId { get; private set; }
 
+    /// <summary>While set, the local config service answers 503 (a config service that is down or restarting).</summary>
+    public bool ConfigServiceDown { get; set; }
+
     private readonly string _repo;
     private const string PassPhrase = "old-services-pass-phrase";
     private string _certificateHash;
@@ -203,6 +206,12 @@ public sealed class ServicesRig : IDisposable
         var context = _configService.EndGetContext(result);
         _configService.BeginGetContext(AnswerConfigRequest, result.AsyncState);
         var body = (byte[])result.AsyncState;
+        if (ConfigServiceDown)
+        {
+            context.Response.StatusCode = 503;
+            context.Response.Close();
+            return;
+        }
         context.Response.ContentType = "application/json";
         context.Response.OutputStream.Write(body, 0, body.Length);
         context.Response.Close();
