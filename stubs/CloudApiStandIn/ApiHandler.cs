@@ -655,7 +655,7 @@ namespace CloudApiStandIn
             };
         }
 
-        /// <summary>Keeps what a zone's services post or patch: its name, type and the other fields as sent.</summary>
+        /// <summary>Keeps what a zone's services post or patch: its name, its type (as the API names it) and the other fields as sent.</summary>
         private static void MergeZone(ZoneRecord zone, JObject posted)
         {
             foreach (var p in posted.Properties().Where(p => p.Name != "Id" && p.Name != "odata.type" && p.Name != "Secret"))
@@ -667,7 +667,9 @@ namespace CloudApiStandIn
                 }
                 else if (p.Name.Equals("ZoneType", StringComparison.OrdinalIgnoreCase))
                 {
-                    zone.ZoneType = value;
+                    // The API reports its own zone types (Zone, CloudZone, StorageAccelerator): a zone a storage
+                    // center creates as "Private" is a Zone.
+                    zone.ZoneType = value.Equals("StorageAccelerator", StringComparison.OrdinalIgnoreCase) ? "StorageAccelerator" : "Zone";
                 }
                 else
                 {
