@@ -52,6 +52,8 @@ public class AdminTests(SiteFixture site)
         Assert.Contains("StorageZone has been configured successfully!", admin);
         Assert.Contains("\"StorageLocation\": \"" + location + "/\"", File.ReadAllText(site.SettingsFile("storage-center")));
         Assert.True(Directory.Exists(Path.Combine(location, "Queue")));
+        // The StorageCenter site's health report (healthstats.ashx) reads the saved thresholds; a null one fails it.
+        Assert.NotNull((string?)JObject.Parse(File.ReadAllText(site.SettingsFile("storage-center")))["storage-center"]!["HealthCheck"]!["HeartbeatSpace"]);
     }
 
     [Fact]
