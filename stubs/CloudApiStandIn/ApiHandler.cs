@@ -794,13 +794,6 @@ namespace CloudApiStandIn
         }
 
         /// <summary>
-        /// POST WopiEcosystem/wopibootstrapper: the operation is in X-WOPI-EcosystemOperation, the item (id
-        /// or stream id) in X-WOPI-WopiSrc, SF_STREAM_ID/SF_FILE_ID or X-WOPI-HostNativeFileName (also a share
-        /// link). Answers the fields the WOPI server
-        /// reads (access token, lock id, latest file id and hash, a signed download link, the item's
-        /// details, the root container); LOCK and UNLOCK change the item's lock.
-        /// </summary>
-        /// <summary>
         /// A WOPI access token as the zone's WOPI server reads it: eight random characters, an eight-character salt and
         /// the URL-encoded AES ciphertext of the JSON info, keyed by the zone secret (WopiEncryption).
         /// </summary>
@@ -812,6 +805,13 @@ namespace CloudApiStandIn
             return random + salt + System.Web.HttpUtility.UrlEncode(new MeldaRix.Storage.Wopi.Models.Auth.WopiEncryption().EncodeData(info.ToString(), salt, zoneSecret));
         }
 
+        /// <summary>
+        /// POST WopiEcosystem/wopibootstrapper: the operation is in X-WOPI-EcosystemOperation, the item (id
+        /// or stream id) in X-WOPI-WopiSrc, SF_STREAM_ID/SF_FILE_ID or X-WOPI-HostNativeFileName (also a share
+        /// link). Answers the fields the WOPI server
+        /// reads (access token, lock id, latest file id and hash, a signed download link, the item's
+        /// details, the root container); LOCK and UNLOCK change the item's lock.
+        /// </summary>
         private async Task WopiBootstrapper(ApiRequest r)
         {
             HttpContext c = r.Context;
