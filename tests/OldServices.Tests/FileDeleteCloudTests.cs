@@ -115,47 +115,24 @@ public class FileDeleteCloudTests
         string settingsFile = Path.Combine(CommonAppFolders.ConfigsFolder, "storage-center.settings.json");
         string rigSettings = File.ReadAllText(settingsFile);
         var configRoot = (IConfigurationRoot)V6Config.ServiceProvider.GetService(typeof(IConfiguration));
-        int azurePort = FreePort(), configPort = FreePort();
+        int azurePort = ServicesRig.FreePort();
+        // A zone that keeps its files in the cloud (azurite): its storage provider, and the rig's config service handing
+        // out the cloud storage settings besides the storage center's.
+        string passPhrase = OnPremise.GetPassPhraseFromRegistry();
+        var cloudFields = new JObject
+        {
+            ["AzureAccountName"] = account,
+            ["AzureSecretKey"] = OnPremise.EncryptKeyAES(key, passPhrase),
+            ["AzureContainerName"] = OnPremise.EncryptKeyAES(container, passPhrase),
+            ["AzureEndpointSuffix"] = $"http://127.0.0.1:{azurePort}/{account}"
+        };
         var azurite = Process.Start(new ProcessStartInfo("azurite-blob",
             $"--blobHost 127.0.0.1 --blobPort {azurePort} --location {ServicesRig.Root}/azurite --silent --skipApiVersionCheck") { UseShellExecute = false, RedirectStandardOutput = true });
-        var configService = new HttpListener();
         try
         {
-            // A zone that keeps its files in the cloud (azurite): its storage provider and a config service handing out
-            // the cloud storage settings besides the storage center's.
-            string passPhrase = OnPremise.GetPassPhraseFromRegistry();
-            var zone = new JObject
-            {
-                ["MeldaRixUrl"] = _rig.CloudUrl,
-                ["ZoneID"] = ServicesRig.ZoneId,
-                ["StorageLocation"] = ServicesRig.StorageLocation,
-                ["TempData2"] = OnPremise.EncryptKeyAES(_rig.ZoneSecret, passPhrase),
-                ["AzureAccountName"] = account,
-                ["AzureSecretKey"] = OnPremise.EncryptKeyAES(key, passPhrase),
-                ["AzureContainerName"] = OnPremise.EncryptKeyAES(container, passPhrase),
-                ["AzureEndpointSuffix"] = $"http://127.0.0.1:{azurePort}/{account}"
-            };
-            configService.Prefixes.Add($"http://127.0.0.1:{configPort}/");
-            configService.Start();
-            new Thread(() =>
-            {
-                while (configService.IsListening)
-                {
-                    try
-                    {
-                        var context = configService.GetContext();
-                        byte[] body = Encoding.UTF8.GetBytes(zone.ToString());
-                        context.Response.ContentType = "application/json";
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                    catch (HttpListenerException) { }
-                    catch (ObjectDisposedException) { }
-                }
-            }) { IsBackground = true }.Start();
+            _rig.ConfigAnswer.Merge(cloudFields);
             var settings = JObject.Parse(rigSettings);
             settings["storage-center"]["StorageProvider"] = "WindowsAzure";
-            settings["storage-center"]["ConfigServiceUrl"] = settings["storage-center"]["PrimaryConfigServiceUrl"] = $"http://127.0.0.1:{configPort}/";
             File.WriteAllText(settingsFile, settings.ToString());
             configRoot.Reload();
             ServicesRig.WaitFor(OnPremise.IsCloudStorageEnabled, "the storage provider was not read");
@@ -177,17 +154,11 @@ public class FileDeleteCloudTests
         {
             File.WriteAllText(settingsFile, rigSettings);
             configRoot.Reload();
-            configService.Close();
+            foreach (var field in cloudFields.Properties())
+            {
+                _rig.ConfigAnswer.Remove(field.Name);
+            }
             try { azurite.Kill(); } catch (InvalidOperationException) { }
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -52,6 +52,9 @@ public sealed class ServicesRig : IDisposable
     public string QueueServiceUrl { get; private set; }
     public string UserId { get; private set; }
 
+    /// <summary>What the local config service answers for every request (a test may add fields while it runs).</summary>
+    public JObject ConfigAnswer { get; private set; }
+
     /// <summary>While set, the local config service answers 503 (a config service that is down or restarting).</summary>
     public bool ConfigServiceDown { get; set; }
 
@@ -155,16 +158,16 @@ public sealed class ServicesRig : IDisposable
     private void Start()
     {
         string configServiceUrl = "http://127.0.0.1:" + _configPort + "/";
-        var storageCenterConfig = Encoding.UTF8.GetBytes(new JObject
+        ConfigAnswer = new JObject
         {
             ["MeldaRixUrl"] = CloudUrl,
             ["ZoneID"] = ZoneId,
             ["StorageLocation"] = StorageLocation,
             ["TempData2"] = OnPremise.EncryptKeyAES(ZoneSecret, PassPhrase)
-        }.ToString());
+        };
         _configService.Prefixes.Add(configServiceUrl);
         _configService.Start();
-        _configService.BeginGetContext(AnswerConfigRequest, storageCenterConfig);
+        _configService.BeginGetContext(AnswerConfigRequest, null);
 
         // The stand-in answers the recovery notices on HTTPS too, with a certificate made here.
         Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {Root}/cert.key -out {Root}/cert.pem -days 1 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1");
@@ -204,8 +207,8 @@ public sealed class ServicesRig : IDisposable
             return;
         }
         var context = _configService.EndGetContext(result);
-        _configService.BeginGetContext(AnswerConfigRequest, result.AsyncState);
-        var body = (byte[])result.AsyncState;
+        _configService.BeginGetContext(AnswerConfigRequest, null);
+        var body = Encoding.UTF8.GetBytes(ConfigAnswer.ToString());
         if (ConfigServiceDown)
         {
             context.Response.StatusCode = 503;
@@ -340,7 +343,7 @@ public sealed class ServicesRig : IDisposable
         }
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
