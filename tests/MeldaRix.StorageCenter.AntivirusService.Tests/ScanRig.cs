@@ -18,7 +18,7 @@ using Newtonsoft.Json.Linq;
 namespace MeldaRix.StorageCenter.ScanWorkers.Tests;
 
 /// <summary>
-/// What a scan worker runs against, started for the tests: c-icap (tests/icap/start-icap.sh), the StorageCenter site
+/// What a scan worker runs against, started for the tests: c-icap (tests/icap/start-icap.sh) when a port is given, the StorageCenter site
 /// (011) for its queue service, the cloud-API stand-in holding the files' items, and a minimal local config service
 /// handing out the zone secret as the site's own tests do. Settings go to a temporary common folder
 /// (configs/storage-center.settings.json and the worker's own settings file).
@@ -31,7 +31,7 @@ public abstract class ScanRig : IDisposable
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "scan-rig-" + Guid.NewGuid().ToString("n"));
     public string StorageLocation => Path.Combine(Root, "storage");
     public string QueueServiceUrl { get; }
-    public int IcapPort { get; }
+    public int? IcapPort { get; }
     public Store Cloud { get; }
     public User User { get; }
     public HttpClient Http { get; } = new HttpClient();
@@ -39,13 +39,16 @@ public abstract class ScanRig : IDisposable
     private readonly WebApplication _standIn;
     private readonly WebApplication _configService;
 
-    protected ScanRig(int icapPort)
+    protected ScanRig(int? icapPort)
     {
         CommonAppFolders.SetRoot(Root);
         Directory.CreateDirectory(Path.Combine(StorageLocation, "Queue"));
         Directory.CreateDirectory(CommonAppFolders.ConfigsFolder);
         IcapPort = icapPort;
-        StartIcap(icapPort);
+        if (icapPort != null)
+        {
+            StartIcap(icapPort.Value);
+        }
 
         string zoneSecret = Convert.ToBase64String(Guid.NewGuid().ToByteArray().Concat(Guid.NewGuid().ToByteArray()).ToArray());
         const string passPhrase = "scan-rig-pass-phrase";

@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 namespace MeldaRix.StorageCenter.DataLossPreventionService.Tests;
 
-public sealed class DlpRig() : ScanRig(13442), IDisposable
+public sealed class DlpRig() : ScanRig(null), IDisposable
 {
     public const string QueueId = "B86DF0CF-0D75-42DD-ACC2-F03E8FAAAD75";
 
