@@ -835,6 +835,7 @@ namespace CloudApiStandIn
 
             string userId = r.UserId;
             string baseUrl = $"{_linkScheme ?? c.Request.Scheme}://{c.Request.Host}";
+            string subdomain = c.Request.Host.Host.Split('.')[0];
             var result = new JObject { ["SFHostContext"] = baseUrl };
             // What the access token describes: the file (as BaseFileInfo below), the folder, or the zone itself.
             var tokenInfo = new JObject { ["OwnerId"] = userId, ["MeldaRixUrl"] = baseUrl, ["ZoneId"] = r.Zone.Id, ["DateTimeRequestMade"] = DateTime.UtcNow };
@@ -844,7 +845,7 @@ namespace CloudApiStandIn
                 tokenInfo["FolderName"] = stored.Item.Name;
                 tokenInfo["WopiEndpoint"] = wopiEndpoint;
                 tokenInfo["UserCanCreateChildFolders"] = tokenInfo["UserCanCreateChildFile"] = tokenInfo["UserCanDeleteFolder"] = tokenInfo["UserCanRenameFolder"] = true;
-                tokenInfo["MeldaRixSubDomain"] = c.Request.Host.Host.Split('.')[0];
+                tokenInfo["MeldaRixSubDomain"] = subdomain;
             }
 
             if (operation == "GET_ROOT_CONTAINER" || operation == "GET_WOPI_SRC_WITH_ACCESS_TOKEN")
@@ -894,7 +895,7 @@ namespace CloudApiStandIn
                     ["SupportsCICO"] = true,
                     ["ZoneId"] = r.Zone.Id,
                     ["MeldaRixUrl"] = baseUrl,
-                    ["MeldaRixSubDomain"] = c.Request.Host.Host.Split('.')[0],
+                    ["MeldaRixSubDomain"] = subdomain,
                     ["MeldaRixControlPlane"] = c.Request.Host.Host.Substring(c.Request.Host.Host.IndexOf('.') + 1),
                     ["DateTimeRequestMade"] = DateTime.UtcNow
                 };
