@@ -7,10 +7,12 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Tests;
 public class QueueTests
 {
     private readonly HttpClient _client;
+    private readonly string _queueFolder;
 
     public QueueTests(SiteFixture site)
     {
         _client = site.CreateClient();
+        _queueFolder = Path.Combine(site.StorageLocation, "Queue");
     }
 
     private async Task<JObject> PostJson(string op, params (string Key, string Value)[] form)
@@ -77,6 +79,44 @@ public class QueueTests
         Assert.True((bool)(await PostJson("updateqitem", Update("sc-b")))["error"]);
 
         Assert.Equal("sc-a", (string)(await GetJson("op=getqitem&qid=q-ver&itemID=i1"))["value"]!["LockServerID"]!);
+    }
+
+    [Fact]
+    public async Task GetDuringUpdates_WaitsForThem_AndAnItemDeletedMeanwhileReadsAsMissing()
+    {
+        await PostJson("create", ("qid", "q-race"), ("name", "n"), ("operation", "copy"));
+        await PostJson("createqitem", ("qid", "q-race"), ("itemID", "i1"), ("Operation", "copy"),
+            ("CreateTimeStamp", "1"), ("ErrorCode", "0"), ("ItemBlob", "b"));
+        var version = 1;
+        var updates = Task.Run(async () =>
+        {
+            for (var i = 0; i < 200; i++)
+            {
+                var update = await PostJson("updateqitem", ("qid", "q-race"), ("itemID", "i1"), ("Operation", "copy"),
+                    ("CreateTimeStamp", "1"), ("LockTimeStamp", "2"), ("LockServerID", "sc-a"), ("ErrorCode", "0"),
+                    ("RetryTimeStamp", "3"), ("ItemBlob", "b"), ("Version", version.ToString()));
+                version += (bool)update["error"] ? 0 : 1;
+            }
+        });
+        async Task Reads()
+        {
+            while (!updates.IsCompleted)
+            {
+                Assert.Equal("i1", (string)(await GetJson("op=getqitem&qid=q-race&itemID=i1"))["value"]!["id"]!);
+            }
+        }
+        await Task.WhenAll(Reads(), Reads(), Reads(), updates);
+        Assert.True(version > 1);
+
+        // Its file held as an update holds it, the item is deleted while a read waits for it.
+        Task<JObject> read;
+        using (new FileStream(Path.Combine(_queueFolder, "q-race", "i1"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            read = GetJson("op=getqitem&qid=q-race&itemID=i1");
+            await Task.Delay(300);
+            Assert.False((bool)(await PostJson("deleteqitem", ("qid", "q-race"), ("itemID", "i1")))["error"]);
+        }
+        Assert.Equal("Item i1 not found in Queue q-race", (string)(await read)["errorMessage"]!);
     }
 
     [Fact]

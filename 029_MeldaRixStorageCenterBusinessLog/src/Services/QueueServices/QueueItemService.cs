@@ -40,7 +40,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices
                 return null;
             }
 
-            return ToQueueItem(queueId, await _fileUtility.ReadFromFileAsync(itemPath, null));
+            return ToQueueItem(queueId, await ReadItemAsync(itemPath));
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices
             {
                 try
                 {
-                    var item = ToQueueItem(queueId, await _fileUtility.ReadFromFileAsync(file.FullName, null));
+                    var item = ToQueueItem(queueId, await ReadItemAsync(file.FullName));
                     if (item != null)
                     {
                         items.Add(item);
@@ -78,7 +78,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices
                 }
                 catch (IOException ex)
                 {
-                    // An item deleted or rewritten while the list is read is left out of this list.
+                    // An item still held by an update when the read stops waiting is left out of this list.
                     _logger.LogDebug(ex, "GetItemsAsync - Could not read item {ItemFile}", file.Name);
                 }
             }
@@ -184,6 +184,27 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices
         {
             string queuePath = GetQueuePath(queueId);
             return Directory.Exists(queuePath) ? Directory.GetFiles(queuePath).Length : -1;
+        }
+
+        /// <summary>
+        /// An update holds the item's file with FileShare.None from its read to its write, and an
+        /// item may be deleted after its File.Exists check: a read meanwhile fails with an
+        /// IOException and is tried again, briefly, so it waits for the update, and an item deleted
+        /// meanwhile reads as missing (an empty string, as for any missing file).
+        /// </summary>
+        private async Task<string> ReadItemAsync(string itemPath)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    return await _fileUtility.ReadFromFileAsync(itemPath, null);
+                }
+                catch (IOException) when (attempt < 50)
+                {
+                    await Task.Delay(100);
+                }
+            }
         }
 
         private string GetQueuePath(string queueId)
