@@ -30,7 +30,7 @@ namespace MeldaRix.Storage.Wopi.Tests
         private static readonly HttpListener ConfigService = new HttpListener();
         private static readonly object SettingsSystem;
         private static readonly Process StandIn;
-        private static readonly string CloudUrl;
+        private static readonly ProxyFront Front;
         public const string MeldaRixUrl = "https://acme.meldarix.test/";
 
         static WopiRig()
@@ -52,8 +52,8 @@ namespace MeldaRix.Storage.Wopi.Tests
             }
             string configServiceUrl = "http://127.0.0.1:" + FreePort() + "/";
             int cloudPort = FreePort();
-            CloudUrl = "https://127.0.0.1:" + cloudPort + "/";
-            var front = new ProxyFront(cloudPort);
+            string cloudUrl = "https://127.0.0.1:" + cloudPort;
+            Front = new ProxyFront(cloudPort);
 
             // The site's own defaults (beside it in its folder), with this machine's values.
             var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "021_MeldaRixStorageWopi", "src", "default.settings.json")));
@@ -65,7 +65,7 @@ namespace MeldaRix.Storage.Wopi.Tests
             sc["ConfigServiceUrl"] = configServiceUrl;
             sc["PrimaryConfigServiceUrl"] = configServiceUrl;
             sc["TrustedTLDs"] = "meldarix.test";
-            sc["Proxy"] = new JObject { ["IsEnabled"] = true, ["Address"] = "127.0.0.1", ["Port"] = front.Port, ["BypassOnLocal"] = true };
+            sc["Proxy"] = new JObject { ["IsEnabled"] = true, ["Address"] = "127.0.0.1", ["Port"] = Front.Port, ["BypassOnLocal"] = true };
             File.WriteAllText(Path.Combine(CommonAppFolders.ConfigsFolder, "storage-center.settings.json"), settings.ToString());
 
             // One answer serves both requests the site makes: StorageCenterConfig (TempData2) and FilePreviewsConfig.
@@ -104,7 +104,7 @@ namespace MeldaRix.Storage.Wopi.Tests
                 certificate != null && certificate.GetCertHashString() == hash;
             var standIn = Path.Combine(repo, "stubs", "CloudApiStandIn", "bin", "Debug", "net10.0");
             StandIn = Process.Start(new ProcessStartInfo("dotnet",
-                $"CloudApiStandIn.dll --StandIn:ZoneId={ZoneId} --StandIn:ZoneSecret={ZoneSecret} --Kestrel:Endpoints:Https:Url={CloudUrl.TrimEnd('/')} " +
+                $"CloudApiStandIn.dll --StandIn:ZoneId={ZoneId} --StandIn:ZoneSecret={ZoneSecret} --Kestrel:Endpoints:Https:Url={cloudUrl} " +
                 $"--Kestrel:Endpoints:Https:Certificate:Path={Root}/cert.pfx --Kestrel:Endpoints:Https:Certificate:Password=rig")
             { WorkingDirectory = standIn, UseShellExecute = false, RedirectStandardOutput = true });
             StandIn.OutputDataReceived += (sender, e) => { };
@@ -128,33 +128,41 @@ namespace MeldaRix.Storage.Wopi.Tests
                     System.Threading.Thread.Sleep(200);
                 }
             }
+            // The zone's WOPI server, as the configuration service posts it to the cloud once the zone is made.
+            Cloud("POST", "/sf/v3/Zones(" + ZoneId + ")/Metadata", Encoding.UTF8.GetBytes("[{\"Name\":\"Wopi-Url\",\"Value\":\"https://wopi.meldarix.test/WopiServer\"}]"));
         }
 
-        /// <summary>
-        /// Uploads a file into the stand-in's root folder, as a user's upload leaves it, with the WOPI endpoint the cloud
-        /// records on the zone's items; gives its id.
-        /// </summary>
+        /// <summary>Uploads a file into the stand-in's root folder, as a user's upload leaves it; gives its id.</summary>
         public static string SeedFile(string name, byte[] content)
         {
             var spec = Cloud("POST", "/sf/v3/Items(fotop)/Upload", Encoding.UTF8.GetBytes(new JObject { ["FileName"] = name }.ToString()));
             var chunk = new Uri((string)spec["ChunkUri"]);
-            string id = (string)Cloud("POST", chunk.PathAndQuery, content)[0]["Id"];
-            var properties = new JObject { ["Properties"] = new JObject { ["WopiEndpoint"] = "https://wopi.meldarix.test/WopiServer" } };
-            Cloud("PATCH", "/sf/v3/Items(" + id + ")", Encoding.UTF8.GetBytes(properties.ToString()));
-            return id;
+            return (string)Cloud("POST", chunk.PathAndQuery, content)[0]["Id"];
         }
 
-        /// <summary>A request straight to the stand-in, zone-signed (zoneid and h over the path and query).</summary>
-        private static JToken Cloud(string method, string pathAndQuery, byte[] body)
+        /// <summary>The access token the cloud's WOPI bootstrapper hands out for the item.</summary>
+        public static string TokenFromCloud(string itemId) =>
+            (string)Cloud("POST", "/sf/v3/WopiEcosystem/wopibootstrapper", new byte[0], "X-WOPI-EcosystemOperation: GET_NEW_ACCESS_TOKEN", "X-WOPI-WopiSrc: " + itemId)
+                ["BootStrapAccessTokenInfo"]["AccessTokenInfo"]["AccessToken"];
+
+        /// <summary>
+        /// A request to the stand-in as the site sends it, to the cloud's name through the proxy, zone-signed for the
+        /// user u1 (zoneid, zuid and h over the path and query).
+        /// </summary>
+        public static JToken Cloud(string method, string pathAndQuery, byte[] body, params string[] headers)
         {
-            string signed = pathAndQuery + (pathAndQuery.Contains("?") ? "&" : "?") + "zoneid=" + ZoneId;
+            string signed = pathAndQuery + (pathAndQuery.Contains("?") ? "&" : "?") + "zoneid=" + ZoneId + "&zuid=u1";
             using (var hmac = new HMACSHA256(Convert.FromBase64String(ZoneSecret)))
             {
                 signed += "&h=" + Uri.EscapeDataString(Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(signed))));
             }
-            using (var client = new WebClient())
+            using (var client = new WebClient { Proxy = new WebProxy("127.0.0.1", Front.Port) })
             {
-                string url = CloudUrl.TrimEnd('/') + signed;
+                foreach (string header in headers)
+                {
+                    client.Headers.Add(header);
+                }
+                string url = MeldaRixUrl.TrimEnd('/') + signed;
                 return JToken.Parse(body == null ? client.DownloadString(url) : Encoding.UTF8.GetString(client.UploadData(url, method, body)));
             }
         }

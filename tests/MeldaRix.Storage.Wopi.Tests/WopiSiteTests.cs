@@ -18,20 +18,23 @@ namespace MeldaRix.Storage.Wopi.Tests
             _ = WopiRig.ZoneSecret;
         }
 
-        /// <summary>The pipeline with HttpContext.Current set for the request, as the ASP.NET host sets it.</summary>
-        private static Task<HttpResponseMessage> Send(HttpMethod method, string url)
+        /// <summary>The pipeline with HttpContext.Current set for the request, as the ASP.NET host sets it: on the
+        /// request's thread, so code that resumes elsewhere after an await finds none.</summary>
+        private static Task<HttpResponseMessage> Send(HttpMethod method, string url, params (string Name, string Value)[] headers)
         {
             var uri = new Uri(url);
             var request = new System.Web.HttpRequest("", uri.GetLeftPart(UriPartial.Path), uri.Query.TrimStart('?'));
-            var context = new System.Web.HttpContext(request, new System.Web.HttpResponse(new System.IO.StringWriter()));
-            // Mono keeps HttpContext.Current in the call context under "c"; in the logical one it follows the request
-            // across the site's awaits.
-            System.Runtime.Remoting.Messaging.CallContext.LogicalSetData("c", context);
+            System.Web.HttpContext.Current = new System.Web.HttpContext(request, new System.Web.HttpResponse(new System.IO.StringWriter()));
             WopiRig.KeepAppSettings();
             var config = new HttpConfiguration(new HttpRouteCollection("/WopiServer"));
             WebApiConfig.Register(config);
             config.MessageHandlers.Add(new CorsHandler());
-            return new HttpMessageInvoker(new HttpServer(config)).SendAsync(new HttpRequestMessage(method, url), System.Threading.CancellationToken.None);
+            var message = new HttpRequestMessage(method, url) { Content = new ByteArrayContent(new byte[0]) };
+            foreach (var (name, value) in headers)
+            {
+                message.Headers.Add(name, value);
+            }
+            return new HttpMessageInvoker(new HttpServer(config)).SendAsync(message, System.Threading.CancellationToken.None);
         }
 
         private static BaseFileInfo FileOf(string id) => new BaseFileInfo
@@ -94,6 +97,37 @@ namespace MeldaRix.Storage.Wopi.Tests
             Assert.True(response.StatusCode == HttpStatusCode.OK, response.StatusCode + " " + await response.Content.ReadAsStringAsync());
             var json = Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync());
             Assert.Contains(json["ChildFiles"], f => (string)f["Name"] == "minutes.docx");
+        }
+
+        [Fact]
+        public async Task PutRelative_with_a_suggested_or_a_relative_target_makes_the_new_file_in_the_cloud()
+        {
+            string id = WopiRig.SeedFile("draft.docx", new byte[2]);
+            string token = WopiRig.Token(FileOf(id));
+            foreach (string target in new[] { "X-WOPI-SuggestedTarget", "X-WOPI-RelativeTarget" })
+            {
+                string name = Guid.NewGuid().ToString("n") + ".docx";
+
+                var response = await Send(HttpMethod.Post, $"http://localhost/WopiServer/wopi/files/{id}?access_token={token}", ("X-WOPI-Override", "PUT_RELATIVE"), (target, name));
+
+                Assert.True(response.StatusCode == HttpStatusCode.OK, target + ": " + response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+                Assert.Contains(WopiRig.Cloud("GET", "/sf/v3/Items(fotop)/Children", null)["value"], i => (string)i["Name"] == name);
+            }
+        }
+
+        [Fact]
+        public async Task Child_file_and_container_are_made_in_the_root_folder_with_the_token_the_cloud_gives()
+        {
+            string token = WopiRig.TokenFromCloud("fotop");
+            foreach (string operation in new[] { "CREATE_CHILD_FILE", "CREATE_CHILD_CONTAINER" })
+            {
+                string name = Guid.NewGuid().ToString("n");
+
+                var response = await Send(HttpMethod.Post, $"http://localhost/WopiServer/wopi/containers/fotop?access_token={token}", ("X-WOPI-Override", operation), ("X-WOPI-SuggestedTarget", name));
+
+                Assert.True(response.StatusCode == HttpStatusCode.OK, operation + ": " + response.StatusCode + " " + await response.Content.ReadAsStringAsync());
+                Assert.Contains(WopiRig.Cloud("GET", "/sf/v3/Items(fotop)/Children", null)["value"], i => (string)i["Name"] == name);
+            }
         }
 
         [Fact]

@@ -60,6 +60,7 @@ namespace MeldaRix.Storage.Wopi.Controllers
                     return Request.CreateResponse(HttpStatusCode.OK, new { Name = wopiResponse.RequestedName });
 
                 case "PUT_RELATIVE":
+                    var body = HttpContext.Current.Request.InputStream;
                     wopiResponse = await FileService.ValidateFileLock(id, meldaRixBaseUri, baseFileInfo.UserId, baseFileInfo.ZoneId, currentTime, lockInfo.OfficeLockId, baseFileInfo.MeldaRixCorrelationId).ConfigureAwait(continueOnCapturedContext: false);
                     if (wopiResponse.StatusCode == HttpStatusCode.Conflict)
                         return LockMismatch(response, wopiResponse);
@@ -76,7 +77,7 @@ namespace MeldaRix.Storage.Wopi.Controllers
                     }
 
                     var isRelative = string.IsNullOrWhiteSpace(suggestedTarget);
-                    wopiResponse = await FileService.CreateChildFile(HttpContext.Current.Request.InputStream, id, meldaRixBaseUri, isRelative ? relativeTarget : suggestedTarget, isRelative,
+                    wopiResponse = await FileService.CreateChildFile(body, id, meldaRixBaseUri, isRelative ? relativeTarget : suggestedTarget, isRelative,
                         overwriteRelativeTarget, baseFileInfo.FileName, baseFileInfo.FolderId, baseFileInfo.UserId, baseFileInfo.MeldaRixSubDomain, baseFileInfo.ZoneId, _domainConfig.WopiServerUrl, logId).ConfigureAwait(continueOnCapturedContext: false);
                     if (wopiResponse.StatusCode == HttpStatusCode.BadRequest)
                         return WopiHttpResponse.ReturnBadRequest(response, null);
