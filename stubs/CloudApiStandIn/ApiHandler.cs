@@ -235,7 +235,6 @@ namespace CloudApiStandIn
             item.StreamID ??= item.Id;
             item.Name = name;
             item.CreationDate = DateTime.UtcNow;
-            Store.MarkWopiEndpoint(item, r.Zone);
             var stored = new StoredItem { Item = item, ParentId = parentId, OwnerId = r.UserId };
             _store.Items[item.Id] = stored;
             await Http.Json(r.Context, Present(stored, r), 200);
@@ -269,6 +268,7 @@ namespace CloudApiStandIn
             Item item = Copy(stored.Item);
             item.url = new Uri($"{r.Context.Request.Scheme}://{r.Context.Request.Host}/sf/v3/Items({item.Id})");
             item.Path = PathOf(stored);
+            Store.MarkWopiEndpoint(item, r.Zone);
             if (item is Folder folder)
             {
                 folder.Children = expand && r.Expands("Children") ? _store.ChildrenOf(stored.Item.Id).Select(ch => Present(ch, r, false)).ToList() : null;
@@ -336,10 +336,6 @@ namespace CloudApiStandIn
             var file = (MeldaRix.Api.Models.File)existing?.Item ?? new MeldaRix.Api.Models.File { Id = Store.NewId("fi"), Name = name, FileName = name, CreationDate = DateTime.UtcNow, StreamID = Store.NewId("st") };
             file.FileSizeBytes = content.Length;
             file.VirusStatus = FileVirusStatus.NotScanned;
-            if (existing == null)
-            {
-                Store.MarkWopiEndpoint(file, r.Zone);
-            }
             if (upload.ExpirationDays != null)
             {
                 // -1 (or any day count below 1): the file never expires.
@@ -839,7 +835,8 @@ namespace CloudApiStandIn
             var result = new JObject { ["SFHostContext"] = baseUrl };
             // What the access token describes: the file (as BaseFileInfo below), the folder, or the zone itself.
             var tokenInfo = new JObject { ["OwnerId"] = userId, ["MeldaRixUrl"] = baseUrl, ["ZoneId"] = r.Zone.Id, ["DateTimeRequestMade"] = DateTime.UtcNow };
-            string wopiEndpoint = stored != null && stored.Item.ExtensionData.TryGetValue("Properties", out JToken properties) && properties is JObject bag ? (string)bag["WopiEndpoint"] : null;
+            Item shown = stored == null ? null : Present(stored, r, false);
+            string wopiEndpoint = shown != null && shown.ExtensionData.TryGetValue("Properties", out JToken properties) && properties is JObject bag ? (string)bag["WopiEndpoint"] : null;
             if (stored?.Item is Folder)
             {
                 tokenInfo["FolderName"] = stored.Item.Name;

@@ -192,7 +192,6 @@ namespace CloudApiStandIn
                     StreamID = Store.NewId("st"),
                     VirusStatus = FileVirusStatus.NotScanned
                 };
-                Store.MarkWopiEndpoint(item, zone);
                 _store.Items[item.Id] = new StoredItem { Item = item, ParentId = parentId, Hash = file.GetAttribute("Hash"),
                     Storage = string.IsNullOrEmpty(basePath) ? null : (basePath, file.GetAttribute("FilePath")) };
 
@@ -509,7 +508,6 @@ namespace CloudApiStandIn
                 name = Path.GetFileNameWithoutExtension(name) + " (1)" + Path.GetExtension(name);
             }
             var file = new MeldaRix.Api.Models.File { Id = Store.NewId("fi"), Name = name, FileName = name, FileSizeBytes = content.LongLength, CreationDate = DateTime.UtcNow, StreamID = Store.NewId("st"), VirusStatus = FileVirusStatus.NotScanned };
-            Store.MarkWopiEndpoint(file, _store.Zones.GetValueOrDefault(upload.ZoneId ?? string.Empty));
             _store.Items[file.Id] = new StoredItem { Item = file, ParentId = upload.ParentId, Content = content };
             await V1Json(context, new[] { new { file.Id, Name = name, ParentId = upload.ParentId, ZoneId = upload.ZoneId, Size = content.LongLength, MD5 = md5 } });
         }

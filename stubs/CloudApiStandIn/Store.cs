@@ -159,8 +159,9 @@ namespace CloudApiStandIn
         }
 
         /// <summary>
-        /// Records on a new item the zone's WOPI server (the "Wopi-Url" zone metadata the configuration service posts),
-        /// as the item property WopiEndpoint through which the WOPI server links the items it lists.
+        /// Gives an item as it is handed out the zone's current WOPI server (the "Wopi-Url" zone metadata the
+        /// configuration service posts), as the item property WopiEndpoint through which the WOPI server links the
+        /// items it lists: the cloud gives every item its zone's endpoint, whenever the item was made.
         /// </summary>
         public static void MarkWopiEndpoint(Item item, ZoneRecord zone)
         {

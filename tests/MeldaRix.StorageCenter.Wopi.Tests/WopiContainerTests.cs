@@ -56,15 +56,16 @@ public class WopiContainerTests(WopiSite site)
     }
 
     [Fact]
-    public async Task Child_file_and_container_are_created_and_the_container_renamed_and_deleted_in_the_cloud()
+    public async Task Child_file_and_container_are_created_in_the_root_folder_and_the_container_renamed_and_deleted_in_the_cloud()
     {
-        string work = site.SeedFolder("Projects");
+        string work = CloudApiStandIn.Store.RootId;
+        string token = await site.TokenFromCloud(work);
 
-        var file = await Json(await Post(work, ContainerToken("Projects"), "CREATE_CHILD_FILE", ("X-WOPI-SuggestedTarget", "notes.docx")));
+        var file = await Json(await Post(work, token, "CREATE_CHILD_FILE", ("X-WOPI-SuggestedTarget", "notes.docx")));
         Assert.Equal("notes.docx", file.GetProperty("Name").GetString());
         Assert.Contains(site.Cloud.ChildrenOf(work), i => i.Item.Name == "notes.docx");
 
-        var created = await Json(await Post(work, ContainerToken("Projects"), "CREATE_CHILD_CONTAINER", ("X-WOPI-SuggestedTarget", "Q3")));
+        var created = await Json(await Post(work, token, "CREATE_CHILD_CONTAINER", ("X-WOPI-SuggestedTarget", "Q3")));
         var child = Assert.Single(site.Cloud.ChildrenOf(work), i => i.Item.Name == "Q3");
         Assert.Equal("Q3", created.GetProperty("ContainerPointer").GetProperty("Name").GetString());
 

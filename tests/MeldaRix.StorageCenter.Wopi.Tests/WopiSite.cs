@@ -70,7 +70,6 @@ public sealed class WopiSite : IDisposable
             $"--Kestrel:Certificates:Default:Password={PassPhrase}", $"--StandIn:ZoneId={ZoneId}", $"--StandIn:ZoneSecret={ZoneSecret}" });
         _cloud.StartAsync().GetAwaiter().GetResult();
         Cloud = _cloud.Services.GetRequiredService<Store>();
-        Cloud.Items[Store.RootId].Item.ExtensionData["Properties"] = new JObject { ["WopiEndpoint"] = WopiEndpoint };
         // The zone's WOPI server as the configuration service posts it to the cloud (zone metadata Wopi-Url).
         Cloud.Zones[ZoneId].Metadata["Wopi-Url"] = WopiEndpoint;
         _front = new ProxyFront(cloudPort);
@@ -128,7 +127,7 @@ public sealed class WopiSite : IDisposable
         Client = _factory.CreateClient();
     }
 
-    /// <summary>The WOPI endpoint the cloud records on items of this storage center's zone.</summary>
+    /// <summary>The WOPI endpoint the cloud gives the items of this storage center's zone.</summary>
     public const string WopiEndpoint = "https://wopi.meldarix.test/WopiServer";
 
     /// <summary>Puts a file into the cloud stand-in, as a user's upload leaves it.</summary>
@@ -142,7 +141,6 @@ public sealed class WopiSite : IDisposable
     private string Seed(MeldaRix.Api.Models.Item item, string parentId, byte[] content)
     {
         item.StreamID = item.Id;
-        item.ExtensionData["Properties"] = new JObject { ["WopiEndpoint"] = WopiEndpoint };
         Cloud.Items[item.Id] = new StoredItem { Item = item, ParentId = parentId, OwnerId = "u1", Content = content };
         return item.Id;
     }
