@@ -24,11 +24,11 @@ public class FileDeleteJobsTests
         Servers.Write("file-delete-service.state.json", state ?? new JObject());
     }
 
-    /// <summary>The cache file that the site keeps for a cloud path, where the worker looks for it.</summary>
+    /// <summary>The cache file of a cloud path, where the copy worker keeps it (each folder of the path a folder here).</summary>
     private static string CacheFile(string sfPath)
     {
         var path = Path.Combine(Servers.Storage, PathSelector.PersistentStorageDirName,
-            SFPathUtils.MakeLocalCacheFilenameForSFFilePath(SFPathUtils.StripStorageProvider(sfPath).Trim('\\')));
+            SFPathUtils.StripStorageProvider(sfPath).Trim('\\').Replace('\\', Path.DirectorySeparatorChar));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, "cached");
         return path;
@@ -111,17 +111,26 @@ public class FileDeleteJobsTests
     }
 
     [Fact]
-    public async Task ProducerAndProcessor_DeleteTheCacheFilesOfTheFilesDeletedInTheCloud_AndClearTheCleanupList()
+    public async Task ProducerAndProcessor_DeleteTheCloudCopiesAndCacheFilesOfTheFilesDeletedInTheCloud_AndClearTheCleanupList()
     {
-        using var backends = new Backends(settings: b => new JObject { ["MeldaRixUrl"] = $"http://127.0.0.1:{b.CloudPort}/" });
+        using var backends = new Backends(settings: b => new JObject { ["MeldaRixUrl"] = $"http://127.0.0.1:{b.CloudPort}/", ["StorageProvider"] = "WindowsAzure" });
+        var container = await Azurite.Shared.Container();
+        backends.CloudSettings = Azurite.Shared.Settings();
         EnableOnly("delete-queue-producer-task",
             new JObject { ["PopulateQueueOnAllNodes"] = true, ["TopLimitItemsPerRequest"] = 100, ["RetrieveInterval"] = "1.00:00:00", ["HttpRequestTimeout"] = 10000 },
             new JObject { ["state.delete-queue-producer-task"] = new JObject { ["StartDate"] = DateTime.Now.AddHours(-1) } });
         var settings = Servers.Read("file-delete-service.settings.json");
-        settings["delete-queue-processor-task"] = new JObject { ["IsEnabled"] = true, ["Period"] = "00:00:01", ["BatchSize"] = 10 };
+        // The pass's cache cleanup (of files the cloud holds) leaves recent files alone.
+        settings["delete-queue-processor-task"] = new JObject { ["IsEnabled"] = true, ["Period"] = "00:00:01", ["BatchSize"] = 10, ["CacheCleanupFileThresholdPeriodNormal"] = "30.00:00:00" };
         Servers.Write("file-delete-service.settings.json", settings);
         await backends.CreateQueue(DeleteQueue, "delete");
-        var files = await StoredCloudFiles(backends, "fi0000gone1", "fi0000gone2", "fi0000stays");
+        // One file at <bucket>\<file id>, one at <bucket>\<account>\<file id>; the cloud copies' keys drop the bucket.
+        string[] keys = { "fi0000gone1", "acc5/fi0000gone2", "fi0000stays" };
+        var files = await StoredCloudFiles(backends, keys.Select(k => k.Replace('/', '\\')).ToArray());
+        foreach (var key in keys)
+        {
+            await container.UploadBlobAsync(key, BinaryData.FromString("cloud copy"));
+        }
         foreach (var (id, _) in files.Take(2))
         {
             (await backends.Cloud.DeleteAsync(backends.Signed($"http://127.0.0.1:{backends.CloudPort}/sf/v3/Items({id})"))).EnsureSuccessStatusCode();
@@ -131,12 +140,13 @@ public class FileDeleteJobsTests
         using (Servers.RunWorker(FileDeleteService.Program.Main))
         {
             // The window is acknowledged (op=clear) once its entries are queued.
-            Servers.WaitFor(() => !files.Take(2).Any(f => File.Exists(f.Cache))
+            Servers.WaitFor(() => !files.Take(2).Any(f => File.Exists(f.Cache)) && !keys.Take(2).Any(k => container.GetBlobClient(k).Exists().Value)
                     && !((JArray)JObject.Parse(backends.Cloud.GetStringAsync(backends.Signed(cleanupList)).Result)["value"]!).Any(),
-                TimeSpan.FromSeconds(30), "the cloud's deletions did not reach the cache");
+                TimeSpan.FromSeconds(30), "the cloud's deletions did not reach its copies and the cache");
         }
 
         Assert.True(File.Exists(files[2].Cache));
+        Assert.True((await container.GetBlobClient(keys[2]).ExistsAsync()).Value);
     }
 
     [Fact]

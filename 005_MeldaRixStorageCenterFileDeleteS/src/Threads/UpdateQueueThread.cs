@@ -4,6 +4,7 @@ using MeldaRix.Libraries.Common;
 using MeldaRix.Libraries.Common.Models;
 using MeldaRix.Libraries.Security;
 using MeldaRix.Libraries.StorageCenter;
+using MeldaRix.Libraries.StorageCenter.PathSelection;
 using MeldaRix.StorageCenter.Common;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Common.Infrastructure.Configuration.WritableOptions;
@@ -368,7 +369,7 @@ namespace MeldaRix.StorageCenter.FileDeleteService.Threads
                     $"Could not add queue item with insertDate: {insertDate}, primaryStorageBasePath: {primaryStorageBasePath}, relativePath: {relativePath}");
                 return false;
             }
-            item.AddToItemBlob("filepath", filePath);
+            item.AddToItemBlob("filepath", SFPathUtils.CombineSFPath(primaryStorageBasePath, relativePath));
 
             foreach (Queue queue in queues)
             {

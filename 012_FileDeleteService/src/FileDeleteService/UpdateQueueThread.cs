@@ -13,6 +13,7 @@ using MeldaRix.Libraries;
 using MeldaRix.Libraries.Common;
 using MeldaRix.Libraries.Common.Models;
 using MeldaRix.Libraries.StorageCenter;
+using MeldaRix.Libraries.StorageCenter.PathSelection;
 using MeldaRix.Libraries.StorageCenter.V3APIUtils;
 using static MeldaRix.Libraries.StorageCenter.QueueSvcHelpers;
 using Queue = MeldaRix.Libraries.StorageCenter.QueueSvcHelpers.Queue;
@@ -365,7 +366,7 @@ namespace FileDeleteService
             string itemId = "fi" + Guid.NewGuid().ToString().Substring(2);
             SFQItem sfQItem = new SFQItem(itemId, "delete", insertDate.ToString(), "None", "None", 
                 string.Empty, string.Empty, "0", string.Empty, "None", "1");
-            string legacyFilePath = Path.Combine(primaryStorageBasePath, relativePath);
+            string legacyFilePath = SFPathUtils.CombineSFPath(primaryStorageBasePath, relativePath);
             sfQItem.AddToItemBlob("filepath", legacyFilePath);
             foreach (Queue queue in queueList)
             {

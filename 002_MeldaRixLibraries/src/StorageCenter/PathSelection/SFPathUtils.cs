@@ -179,7 +179,7 @@ namespace MeldaRix.Libraries.StorageCenter.PathSelection
 				
 			var directoryPath = GetSFFilePathWithoutFileName(path);
 			var fileName = makeSafeName(GetFileNameFromSFPath(path));
-			return Path.Combine(directoryPath, fileName);
+			return Path.Combine(directoryPath.Replace(PathSelector.SFPathSeparatorChar, Path.DirectorySeparatorChar), fileName);
 		}
 
 		public static string MakeLocalCacheFilenameForSFFilePath(string bucket, string filePath)
