@@ -161,12 +161,16 @@ namespace CloudApiStandIn
         /// <summary>
         /// Gives an item as it is handed out the zone's current WOPI server (the "Wopi-Url" zone metadata the
         /// configuration service posts), as the item property WopiEndpoint through which the WOPI server links the
-        /// items it lists: the cloud gives every item its zone's endpoint, whenever the item was made.
+        /// items it lists: the cloud gives every item its zone's endpoint, whenever the item was made. The endpoint is
+        /// the zone's address without the "/WopiServer" the configuration service appends, as the WOPI server's
+        /// links add it again.
         /// </summary>
         public static void MarkWopiEndpoint(Item item, ZoneRecord zone)
         {
             if (zone != null && zone.Metadata.TryGetValue("Wopi-Url", out string wopiUrl) && !string.IsNullOrEmpty(wopiUrl))
             {
+                wopiUrl = wopiUrl.TrimEnd('/');
+                wopiUrl = wopiUrl.EndsWith("/WopiServer", StringComparison.OrdinalIgnoreCase) ? wopiUrl[..^"/WopiServer".Length] : wopiUrl;
                 item.ExtensionData["Properties"] = new Newtonsoft.Json.Linq.JObject { ["WopiEndpoint"] = wopiUrl };
             }
         }

@@ -55,8 +55,17 @@ public class WopiContainerTests(WopiSite site)
         Assert.Equal(new[] { "Root", "Work" }, ancestry.GetProperty("AncestorsWithRootFirst").EnumerateArray().Select(a => a.GetProperty("Name").GetString()));
     }
 
+    /// <summary>Follows a link the site answered (on the zone's WOPI server, which the test site is), signed as Office Online signs it.</summary>
+    private Task<HttpResponseMessage> Follow(JsonElement link)
+    {
+        var url = new Uri(link.GetProperty("Url").GetString());
+        Assert.Equal(new Uri(WopiSite.WopiEndpoint).Host, url.Host);
+        string token = url.Query.Split("access_token=")[1].Split('&')[0];
+        return site.SendAsOffice(new HttpRequestMessage(HttpMethod.Get, url.PathAndQuery), token);
+    }
+
     [Fact]
-    public async Task Child_file_and_container_are_created_in_the_root_folder_and_the_container_renamed_and_deleted_in_the_cloud()
+    public async Task Child_file_and_container_are_created_in_the_root_folder_with_links_that_open_them_and_the_container_renamed_and_deleted_in_the_cloud()
     {
         string work = CloudApiStandIn.Store.RootId;
         string token = await site.TokenFromCloud(work);
@@ -64,10 +73,12 @@ public class WopiContainerTests(WopiSite site)
         var file = await Json(await Post(work, token, "CREATE_CHILD_FILE", ("X-WOPI-SuggestedTarget", "notes.docx")));
         Assert.Equal("notes.docx", file.GetProperty("Name").GetString());
         Assert.Contains(site.Cloud.ChildrenOf(work), i => i.Item.Name == "notes.docx");
+        Assert.Equal("notes.docx", (await Json(await Follow(file))).GetProperty("BaseFileName").GetString());
 
         var created = await Json(await Post(work, token, "CREATE_CHILD_CONTAINER", ("X-WOPI-SuggestedTarget", "Q3")));
         var child = Assert.Single(site.Cloud.ChildrenOf(work), i => i.Item.Name == "Q3");
         Assert.Equal("Q3", created.GetProperty("ContainerPointer").GetProperty("Name").GetString());
+        Assert.Equal("Q3", (await Json(await Follow(created.GetProperty("ContainerPointer")))).GetProperty("Name").GetString());
 
         var renamed = await Json(await Post(child.Item.Id, ContainerToken("Q3"), "RENAME_CONTAINER", ("X-WOPI-RequestedName", "Q4")));
         Assert.Equal("Q4", renamed.GetProperty("Name").GetString());
