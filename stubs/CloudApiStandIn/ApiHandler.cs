@@ -835,8 +835,7 @@ namespace CloudApiStandIn
             var result = new JObject { ["SFHostContext"] = baseUrl };
             // What the access token describes: the file (as BaseFileInfo below), the folder, or the zone itself.
             var tokenInfo = new JObject { ["OwnerId"] = userId, ["MeldaRixUrl"] = baseUrl, ["ZoneId"] = r.Zone.Id, ["DateTimeRequestMade"] = DateTime.UtcNow };
-            Item shown = stored == null ? null : Present(stored, r, false);
-            string wopiEndpoint = shown != null && shown.ExtensionData.TryGetValue("Properties", out JToken properties) && properties is JObject bag ? (string)bag["WopiEndpoint"] : null;
+            string wopiEndpoint = stored == null ? null : Store.WopiEndpoint(r.Zone);
             if (stored?.Item is Folder)
             {
                 tokenInfo["FolderName"] = stored.Item.Name;

@@ -167,12 +167,22 @@ namespace CloudApiStandIn
         /// </summary>
         public static void MarkWopiEndpoint(Item item, ZoneRecord zone)
         {
-            if (zone != null && zone.Metadata.TryGetValue("Wopi-Url", out string wopiUrl) && !string.IsNullOrEmpty(wopiUrl))
+            string wopiEndpoint = WopiEndpoint(zone);
+            if (wopiEndpoint != null)
             {
-                wopiUrl = wopiUrl.TrimEnd('/');
-                wopiUrl = wopiUrl.EndsWith("/WopiServer", StringComparison.OrdinalIgnoreCase) ? wopiUrl[..^"/WopiServer".Length] : wopiUrl;
-                item.ExtensionData["Properties"] = new Newtonsoft.Json.Linq.JObject { ["WopiEndpoint"] = wopiUrl };
+                item.ExtensionData["Properties"] = new Newtonsoft.Json.Linq.JObject { ["WopiEndpoint"] = wopiEndpoint };
             }
+        }
+
+        /// <summary>The zone's WOPI endpoint as items and tokens carry it; null while the zone has no "Wopi-Url".</summary>
+        public static string WopiEndpoint(ZoneRecord zone)
+        {
+            if (zone == null || !zone.Metadata.TryGetValue("Wopi-Url", out string wopiUrl) || string.IsNullOrEmpty(wopiUrl))
+            {
+                return null;
+            }
+            wopiUrl = wopiUrl.TrimEnd('/');
+            return wopiUrl.EndsWith("/WopiServer", StringComparison.OrdinalIgnoreCase) ? wopiUrl[..^"/WopiServer".Length] : wopiUrl;
         }
 
         public IEnumerable<StoredItem> ChildrenOf(string id)
