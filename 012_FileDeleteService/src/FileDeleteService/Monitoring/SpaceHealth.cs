@@ -60,7 +60,7 @@ namespace FileDeleteService.Monitoring
             long totalNumberOfBytes = 0;
 
             // kernel32 exists only on Windows; elsewhere (Mono) DriveInfo gives the same totals.
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            if (Compatibility.IsUnix)
             {
                 var drive = new DriveInfo(path);
                 totalNumberOfFreeBytes = drive.TotalFreeSpace;
