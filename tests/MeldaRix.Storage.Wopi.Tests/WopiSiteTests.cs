@@ -116,7 +116,7 @@ namespace MeldaRix.Storage.Wopi.Tests
         }
 
         [Fact]
-        public async Task Child_file_and_container_are_made_in_the_root_folder_with_the_token_the_cloud_gives()
+        public async Task Child_file_and_container_are_made_in_the_root_folder_with_the_token_the_cloud_gives_and_the_new_folder_listed_with_its_own_link()
         {
             string token = WopiRig.TokenFromCloud("fotop");
             foreach (string operation in new[] { "CREATE_CHILD_FILE", "CREATE_CHILD_CONTAINER" })
@@ -127,6 +127,12 @@ namespace MeldaRix.Storage.Wopi.Tests
 
                 Assert.True(response.StatusCode == HttpStatusCode.OK, operation + ": " + response.StatusCode + " " + await response.Content.ReadAsStringAsync());
                 Assert.Contains(WopiRig.Cloud("GET", "/sf/v3/Items(fotop)/Children", null)["value"], i => (string)i["Name"] == name);
+                if (operation == "CREATE_CHILD_CONTAINER")
+                {
+                    var pointer = new Uri((string)Newtonsoft.Json.Linq.JObject.Parse(await response.Content.ReadAsStringAsync())["ContainerPointer"]["Url"]);
+                    var children = await Send(HttpMethod.Get, $"http://localhost/WopiServer/wopi/containers/{pointer.Segments[pointer.Segments.Length - 1]}/children{pointer.Query}");
+                    Assert.True(children.StatusCode == HttpStatusCode.OK, "children of the new folder: " + children.StatusCode + " " + await children.Content.ReadAsStringAsync());
+                }
             }
         }
 

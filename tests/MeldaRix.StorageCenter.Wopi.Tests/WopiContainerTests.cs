@@ -65,7 +65,7 @@ public class WopiContainerTests(WopiSite site)
     }
 
     [Fact]
-    public async Task Child_file_and_container_are_created_in_the_root_folder_with_links_that_open_them_and_the_container_renamed_and_deleted_in_the_cloud()
+    public async Task Child_file_and_container_are_created_in_the_root_folder_with_links_that_open_them_the_container_link_creating_a_file_in_it_and_the_container_renamed_and_deleted_in_the_cloud()
     {
         string work = CloudApiStandIn.Store.RootId;
         string token = await site.TokenFromCloud(work);
@@ -79,6 +79,9 @@ public class WopiContainerTests(WopiSite site)
         var child = Assert.Single(site.Cloud.ChildrenOf(work), i => i.Item.Name == "Q3");
         Assert.Equal("Q3", created.GetProperty("ContainerPointer").GetProperty("Name").GetString());
         Assert.Equal("Q3", (await Json(await Follow(created.GetProperty("ContainerPointer")))).GetProperty("Name").GetString());
+        string folderToken = created.GetProperty("ContainerPointer").GetProperty("Url").GetString().Split("access_token=")[1];
+        var inner = await Json(await Post(child.Item.Id, folderToken, "CREATE_CHILD_FILE", ("X-WOPI-SuggestedTarget", "inner.docx")));
+        Assert.Equal("inner.docx", (await Json(await Follow(inner))).GetProperty("BaseFileName").GetString());
 
         var renamed = await Json(await Post(child.Item.Id, ContainerToken("Q3"), "RENAME_CONTAINER", ("X-WOPI-RequestedName", "Q4")));
         Assert.Equal("Q4", renamed.GetProperty("Name").GetString());

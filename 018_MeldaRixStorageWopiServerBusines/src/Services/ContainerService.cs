@@ -204,8 +204,8 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Services
         }
 
         /// <summary>
-        /// The token is built from a copy of the parent's info with only the folder name replaced,
-        /// so it grants the same owner, zone and rights as the parent.
+        /// The token is built from a copy of the parent's info with the folder name replaced and
+        /// the time it is made, so it grants the same owner, zone, endpoint and rights as the parent.
         /// </summary>
         private string GetContainerAccessToken(string streamId, string newFolderName, BaseContainerInfo parentBasecontainerInfo)
         {
@@ -215,6 +215,8 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Services
                 OwnerId = parentBasecontainerInfo.OwnerId,
                 MeldaRixSubDomain = parentBasecontainerInfo.MeldaRixSubDomain,
                 MeldaRixUrl = parentBasecontainerInfo.MeldaRixUrl,
+                WopiEndpoint = parentBasecontainerInfo.WopiEndpoint,
+                DateTimeRequestMade = DateTime.UtcNow,
                 UserCanCreateChildFolders = parentBasecontainerInfo.UserCanCreateChildFolders,
 
                 UserCanCreateChildFile = parentBasecontainerInfo.UserCanCreateChildFile,
