@@ -55,13 +55,15 @@ public class WopiContainerTests(WopiSite site)
         Assert.Equal(new[] { "Root", "Work" }, ancestry.GetProperty("AncestorsWithRootFirst").EnumerateArray().Select(a => a.GetProperty("Name").GetString()));
     }
 
+    /// <summary>The access token a link the site answered carries.</summary>
+    private static string TokenOf(JsonElement link) => link.GetProperty("Url").GetString().Split("access_token=")[1].Split('&')[0];
+
     /// <summary>Follows a link the site answered (on the zone's WOPI server, which the test site is), signed as Office Online signs it.</summary>
     private Task<HttpResponseMessage> Follow(JsonElement link)
     {
         var url = new Uri(link.GetProperty("Url").GetString());
         Assert.Equal(new Uri(WopiSite.WopiEndpoint).Host, url.Host);
-        string token = url.Query.Split("access_token=")[1].Split('&')[0];
-        return site.SendAsOffice(new HttpRequestMessage(HttpMethod.Get, url.PathAndQuery), token);
+        return site.SendAsOffice(new HttpRequestMessage(HttpMethod.Get, url.PathAndQuery), TokenOf(link));
     }
 
     [Fact]
@@ -79,8 +81,7 @@ public class WopiContainerTests(WopiSite site)
         var child = Assert.Single(site.Cloud.ChildrenOf(work), i => i.Item.Name == "Q3");
         Assert.Equal("Q3", created.GetProperty("ContainerPointer").GetProperty("Name").GetString());
         Assert.Equal("Q3", (await Json(await Follow(created.GetProperty("ContainerPointer")))).GetProperty("Name").GetString());
-        string folderToken = created.GetProperty("ContainerPointer").GetProperty("Url").GetString().Split("access_token=")[1];
-        var inner = await Json(await Post(child.Item.Id, folderToken, "CREATE_CHILD_FILE", ("X-WOPI-SuggestedTarget", "inner.docx")));
+        var inner = await Json(await Post(child.Item.Id, TokenOf(created.GetProperty("ContainerPointer")), "CREATE_CHILD_FILE", ("X-WOPI-SuggestedTarget", "inner.docx")));
         Assert.Equal("inner.docx", (await Json(await Follow(inner))).GetProperty("BaseFileName").GetString());
 
         var renamed = await Json(await Post(child.Item.Id, ContainerToken("Q3"), "RENAME_CONTAINER", ("X-WOPI-RequestedName", "Q4")));

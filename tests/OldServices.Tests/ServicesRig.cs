@@ -208,13 +208,13 @@ public sealed class ServicesRig : IDisposable
         }
         var context = _configService.EndGetContext(result);
         _configService.BeginGetContext(AnswerConfigRequest, null);
-        var body = Encoding.UTF8.GetBytes(ConfigAnswer.ToString());
         if (ConfigServiceDown)
         {
             context.Response.StatusCode = 503;
             context.Response.Close();
             return;
         }
+        var body = Encoding.UTF8.GetBytes(ConfigAnswer.ToString());
         context.Response.ContentType = "application/json";
         context.Response.OutputStream.Write(body, 0, body.Length);
         context.Response.Close();
