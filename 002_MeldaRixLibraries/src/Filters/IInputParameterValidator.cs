@@ -39,7 +39,7 @@ namespace MeldaRix.Libraries.Filters
         /// <summary>
         /// Accepts http, https, ftp and ftps schemes.
         /// </summary>
-        private static readonly Regex _refreshUrlRegex = new Regex(@"^(ht|f)tp(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&%\$#_]*)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _refreshUrlRegex = new Regex(@"^(ht|f)tp(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])?(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&%\$#_]*)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         /// <summary>
         /// Account IDs must start with 'a' or 'A' and file IDs with 'f' or 'F', each followed by at
         /// least one more character, so "a" alone fails.
