@@ -18,7 +18,7 @@ namespace MeldaRix.Libraries.Filters
                 /// Accepts the http, https, ftp or ftps scheme, followed by a host that begins and
                 /// ends with a letter or digit.
                 /// </summary>
-                static readonly Regex _refreshUrlRegex = new Regex(@"^(ht|f)tp(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])*(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&%\$#_]*)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                static readonly Regex _refreshUrlRegex = new Regex(@"^(ht|f)tp(s?)\:\/\/[0-9a-zA-Z]([-.\w]*[0-9a-zA-Z])?(:(0-9)*)*(\/?)([a-zA-Z0-9\-\.\?\,\'\/\\\+&%\$#_]*)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
                 /// <summary>
                 /// Account ids must start with 'a' and file ids with 'f', in either case, and need
                 /// at least one more character, so "a" alone fails.
