@@ -87,6 +87,7 @@ namespace MeldaRix.Libraries.ScanService.ICAP
             // Served from the shared cache when possible. The following Disconnect then ensures
             // the scan request starts on a fresh connection, so unread bytes from an earlier
             // exchange cannot be read as this reply.
+            Disconnect();
             ParseOptionsResponse(GetOptions(true));
 
             Disconnect();
@@ -457,9 +458,9 @@ namespace MeldaRix.Libraries.ScanService.ICAP
                     // Scanning Completed, and content was modified.
                     if (flushHeader)
                     {
-                        // After a full send, a 200 reply carries a modified body. This reads past
-                        // its final zero chunk.
-                        GetResponseHeaders(HttpHeaderTerminator);
+                        // After a full send, a 200 reply carries a modified body. The connection
+                        // is dropped so that body is never read.
+                        Disconnect();
                     }
                     return false;
                 case (int)HttpStatusCode.NoContent:
