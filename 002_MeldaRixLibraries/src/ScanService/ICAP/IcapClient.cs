@@ -606,9 +606,9 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         private string GetAuthenticatedUser(string userEmail)
         {
             // If user identity is not sent, then assume this is a service that does not require a directory server
-            if (!_sendIetfCompatibleUserIdentity && !string.IsNullOrEmpty(_istag) && _istag.IndexOf("Vontu", StringComparison.OrdinalIgnoreCase) > -1)
+            if (_sendIetfCompatibleUserIdentity || (!string.IsNullOrEmpty(_istag) && _istag.IndexOf("Vontu", StringComparison.OrdinalIgnoreCase) > -1))
             {
-                // Reached only in down-level mode when the ISTag contains "Vontu"; the email is
+                // Reached in IETF-compatible mode, or when the ISTag contains "Vontu"; the email is
                 // then sent as is, with no directory lookup and no WinNT path.
                 WriteLogFormat(LogLevel.Normal, LogMessageType.Information, "Symantec DLP detected. Skipping Active Directory lookup for email \"{0}\".", userEmail);
                 return userEmail;
