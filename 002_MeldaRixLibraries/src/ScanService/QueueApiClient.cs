@@ -96,7 +96,7 @@ namespace MeldaRix.Libraries.ScanService
 
                 qitem = GetQueueItem( qitem.id );
                 // check there is a queue lock now for this item.
-                hasLock = qitem.LockServerID.Equals( storageCenterId, StringComparison.InvariantCultureIgnoreCase );
+                hasLock = string.Equals( qitem.LockServerID, storageCenterId, StringComparison.InvariantCultureIgnoreCase );
             }
 
             _logger.LogDebug( "exit. {0} locked? {1}", qitem.id, hasLock );
