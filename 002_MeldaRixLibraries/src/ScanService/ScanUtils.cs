@@ -159,6 +159,15 @@ namespace MeldaRix.Libraries.ScanService
             catch (Exception e)
             {
                 _logger.LogError(e, "Failed to decrypt file: filePath:{0} bucket:{1}", filePath, bucket);
+                if (outFile != null) outFile.Close();
+                try
+                {
+                    if (Directory.Exists(tmpFoldername)) Directory.Delete(tmpFoldername, true);
+                }
+                catch (Exception deleteEx)
+                {
+                    _logger.LogError(deleteEx, "Failed to delete temp folder {0}", tmpFoldername);
+                }
             }
             finally
             {
