@@ -468,6 +468,10 @@ namespace MeldaRix.Libraries.StorageCenter
                     catch (Exception ex)
                     {
                         LogManager.WriteLog(LogLevel.High, LogMessageType.Error, "GetAllConfigfromCS:: Failed to get config");
+                        if (ex.Message == updatePassExceptionString)
+                        {
+                            throw;
+                        }
                     }
                 }
                 else
@@ -835,11 +839,13 @@ namespace MeldaRix.Libraries.StorageCenter
                 catch (Exception ex)
                 {
                     LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("SetInfoUsingCS:: Failed to set config on Primary, Request {0}", req));
+                    bSuccess = false;
                 }
             }
             else
             {
                 LogManager.WriteLog(LogLevel.High, LogMessageType.Warning, string.Format("SetInfoUsingCS:: unable to sign {0}", url));
+                bSuccess = false;
             }
             return bSuccess;
         }

@@ -1158,7 +1158,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
             // passphrase. A null result covers both an unreachable address and a wrong passphrase.
             if (context.IsJoin)
             {
-                szConfig = ConfigServiceHelpers.GetAllConfigfromCS(ConfigServiceHelpers.ConfigServerType.CSOnly, true, passphrase, primaryCS);
+                szConfig = ConfigServiceHelpers.GetAllConfigfromCS(ConfigServiceHelpers.ConfigServerType.CSOnly, false, passphrase, primaryCS);
                 if (szConfig == null)
                 {
                     return ErrorActionResult(
@@ -1300,7 +1300,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                 // change.
                 if (primaryCS != primaryCSsSaved)
                 {
-                    szConfig = ConfigServiceHelpers.GetAllConfigfromCS(ConfigServiceHelpers.ConfigServerType.CSOnly, true, passphrase, primaryCS);
+                    szConfig = ConfigServiceHelpers.GetAllConfigfromCS(ConfigServiceHelpers.ConfigServerType.CSOnly, false, passphrase, primaryCS);
                     if (szConfig == null)
                     {
                         return ErrorActionResult("Unable to get config settings from the Primary Zone Controller, Please check the Configuration Address( " + primaryCS + " ) and Passphrase");
