@@ -132,12 +132,15 @@ namespace MeldaRix.Libraries.StorageCenter.Connectors
             favoriteDict = new Dictionary<string, Favorite>();
             foreach (var sfFavorite in favoritesFeed.Feed)
             {
-                // Only items whose id starts with "for" are taken as symbolic links. If that cast
-                // fails, Link throws, and a duplicate link URI makes Add throw.
+                // Only items whose id starts with "for" are taken as symbolic links. Items that are
+                // not symbolic links are skipped, and a duplicate link URI keeps the last favorite.
                 if (sfFavorite.Item.Id.StartsWith("for"))
                 {
                     var symbolicLink = sfFavorite.Item as SymbolicLink;
-                    favoriteDict.Add(symbolicLink.Link.AbsoluteUri, sfFavorite);
+                    if (symbolicLink != null)
+                    {
+                        favoriteDict[symbolicLink.Link.AbsoluteUri] = sfFavorite;
+                    }
                 }
             }
             favoritesCache.Set<Dictionary<string, Favorite>>(favoritesKey + emailAddress, favoriteDict, TimeSpan.FromSeconds(15));
