@@ -13,7 +13,7 @@ namespace StorageCenter
 
         private const string GuidFileName = "RetrieveSC2SCKey.txt";
 
-        readonly object initializationVectorLock = new();
+        static readonly object initializationVectorLock = new();
 
         #endregion
 
@@ -54,20 +54,20 @@ namespace StorageCenter
 
                 InitializationVector initializationVector = new InitializationVector();
 
-                if (IsFileExists(guidFilePath))
+                lock (initializationVectorLock)
                 {
-                    // Only the first line is used. An empty file makes First() throw, which ends
-                    // in the empty-string result.
-                    iV = File.ReadLines(guidFilePath).First();
-                    iV = iV.Trim();
-                }
-                else
-                {
-                    // The 36-character hyphenated GUID text is saved as is, so later calls read
-                    // back the same value.
-                    iV = Guid.NewGuid().ToString();
-                    lock (initializationVector.initializationVectorLock)
+                    if (IsFileExists(guidFilePath))
                     {
+                        // Only the first line is used. An empty file makes First() throw, which ends
+                        // in the empty-string result.
+                        iV = File.ReadLines(guidFilePath).First();
+                        iV = iV.Trim();
+                    }
+                    else
+                    {
+                        // The 36-character hyphenated GUID text is saved as is, so later calls read
+                        // back the same value.
+                        iV = Guid.NewGuid().ToString();
                         File.WriteAllText(guidFilePath, iV);
                     }
                 }
