@@ -290,11 +290,11 @@ namespace MeldaRix.Libraries.StorageCenter
         /// </summary>
         private static string GetFileExtension(string filename)
         {
-            // Removes path separators, wildcards, quotes and angle brackets, then trims spaces and
-            // dots from both ends. For example, "report.pdf." becomes "report.pdf", and "a/b.txt"
+            // Removes path separators, wildcards, quotes and angle brackets, then trims spaces from
+            // both ends and dots from the end. For example, "report.pdf." becomes "report.pdf", and "a/b.txt"
             // becomes "ab.txt". The trim means a trailing dot can never produce an empty
             // extension.
-            filename = Regex.Replace(filename, @"[\\\/:\*\?""'<>|]", "").Trim(new[] { ' ', '.' });
+            filename = Regex.Replace(filename, @"[\\\/:\*\?""'<>|]", "").TrimStart(' ').TrimEnd(new[] { ' ', '.' });
             
             var filteredName = new StringBuilder();
         
