@@ -854,7 +854,7 @@ namespace MeldaRix.Libraries.StorageCenter
             try
             {
                 List<Zone> cachedZoneList;
-                cachedZoneList = OnPremiseCache.Get<List<Zone>>(ZoneListCacheKey);
+                cachedZoneList = OnPremiseCache.Get<List<Zone>>(ZoneListCacheKey + "_" + multiTenant);
                 if (cachedZoneList != null)
                 {
                     return cachedZoneList;
@@ -869,7 +869,7 @@ namespace MeldaRix.Libraries.StorageCenter
                 if (httpResponse.IsSuccessStatusCode)
                 {
                     List<Zone> zoneList = ParseZoneList(httpResponse.Content.ReadAsStringAsync().Result, multiTenant);
-                    OnPremiseCache.Set<List<Zone>>(ZoneListCacheKey, zoneList);
+                    OnPremiseCache.Set<List<Zone>>(ZoneListCacheKey + "_" + multiTenant, zoneList);
                     return zoneList;
                 }
                 else
@@ -2523,9 +2523,9 @@ namespace MeldaRix.Libraries.StorageCenter
                 if (success)
                 {
                     var newGuid = Guid.NewGuid().ToString("N");
-                    // The name is appended without a separator. The file lands inside
-                    // StorageLocation only when that value ends with a path separator.
-                    filePath = $@"{storageLocation}ConfigTest-{scid}-{newGuid}.txt";
+                    // The test file is created inside StorageLocation, with or without a
+                    // trailing path separator on that value.
+                    filePath = Path.Combine(storageLocation, $"ConfigTest-{scid}-{newGuid}.txt");
 
                     using (StreamWriter writer = new StreamWriter(filePath, false))
                     {
