@@ -150,7 +150,7 @@ namespace MeldaRix.Libraries.StorageCenter.PathSelection
                 var path = key.Replace(PathSelector.FileKeySeparatorChar, PathSelector.SFPathSeparatorChar);
                 var directoryPath = GetSFFilePathWithoutFileName(path);
                 var fileName = makeSafeName(GetFileNameFromSFPath(path));
-                if (String.IsNullOrEmpty(fileName))
+                if (String.IsNullOrEmpty(fileName) || Path.IsPathRooted(directoryPath))
                 {
                     throw new InvalidPathException("key");
                 }
