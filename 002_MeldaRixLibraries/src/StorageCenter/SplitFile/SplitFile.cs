@@ -96,6 +96,7 @@ public class SplitFile
             // input gives 0, the loop never runs, and an empty array is returned with no files
             // written.
             var totalChunks = CountChunks(inFile.Length, chunkSize);
+            var fileSetId = GenerateChunkFileSetId();
 
             //
             // Split into outputs
@@ -113,7 +114,7 @@ public class SplitFile
                 header.ChunkNumber = (ushort)chunkNumber;
                 // Payload length only. The file on disk is ChunkSize + HeaderSize bytes.
                 header.ChunkSize = (uint)chunkActualSize;
-                header.FileSetId = GenerateChunkFileSetId();
+                header.FileSetId = fileSetId;
                 header.TotalChunks = (ushort)totalChunks;
                 header.TotalFileSize = (ulong)totalFileSize;
 
@@ -505,9 +506,9 @@ public class SplitFile
                         throw new System.InvalidOperationException($"File '{cachedFile.FilePath}' has an invalid chunk number.");
                     }
 
-                    // Unlike the other overload, this check is one-sided. It rejects only a piece
-                    // longer than header plus ChunkSize.
-                    if (fileheader.ChunkSize + SplitFileHeader.HeaderSize < inFileSize)
+                    // Like the other overload, this check is an exact match. It rejects a piece
+                    // shorter or longer than header plus ChunkSize.
+                    if (fileheader.ChunkSize + SplitFileHeader.HeaderSize != inFileSize)
                     {
                         // For now, we require file to exactly match chunk size
                         throw new System.InvalidOperationException($"Piece '{cachedFile.FilePath}' appears to be truncated.");
