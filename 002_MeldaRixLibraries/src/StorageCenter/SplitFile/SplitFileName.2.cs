@@ -39,8 +39,8 @@ namespace MeldaRix.Libraries.StorageCenter.SplitFile
 			}
 
 			// After the split, parts[1] is the chunk number, parts[2] the count and parts[3] the
-			// file name up to its first underscore.
-			string[] parts = path.Split('_');
+			// whole file name.
+			string[] parts = path.Split(new char[] {'_'}, 4);
 
 			int count = int.Parse(parts[2]);
 			ArrayList file_names = new ArrayList();
