@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.IO;
 
@@ -7,12 +8,18 @@ public class SplitFileName
 {
     private SplitFileName() { }
 
+    private static int ChunkPrefixIndex(string path)
+    {
+        int start = path.LastIndexOfAny(new[] { '/', '\\' }) + 1;
+        return path.Substring(start).StartsWith("ch_", StringComparison.OrdinalIgnoreCase) ? start : -1;
+    }
+
 
     public static bool IsMultiPartFilename(string filename)
     {
-        // Case-insensitive match anywhere in the string, so "ch_" inside a folder name also
-        // counts.
-        return (filename.ToLower().IndexOf("ch_") != -1);
+        // Case-insensitive match at the start of the file name only, so "ch_" inside a folder
+        // name does not count.
+        return (ChunkPrefixIndex(filename) != -1);
     }
 
     public static string[] GetMultiPartFilePaths(string path)
@@ -22,16 +29,15 @@ public class SplitFileName
             string buckPath = "";
 
             // With i == 0 there is no prefix, and path is used whole.
-            int i = path.ToLower().IndexOf("ch_");
+            int i = ChunkPrefixIndex(path);
             if (i > 0)
             {
                 buckPath = path.Substring(0, i);
                 path = path.Substring(i);
             }
 
-            // Only parts[3] is kept as the file name, so any text after a further underscore is
-            // not carried into the results.
-            string[] parts = path.Split('_'); //0=ch  1=chunk number 2=total chunks 3=fileName
+            // parts[3] holds the whole file name, including any further underscores.
+            string[] parts = path.Split(new[] { '_' }, 4); //0=ch  1=chunk number 2=total chunks 3=fileName
 
             // Throws FormatException if the third field is not a number.
             int totalChunks = int.Parse(parts[2]);
@@ -55,14 +61,14 @@ public class SplitFileName
     {
         if (IsMultiPartFilename(chunkPath))
         {
-            int i = chunkPath.ToLower().IndexOf("ch_");
+            int i = ChunkPrefixIndex(chunkPath);
             if (i > 0)
             {
                 var buckPath = chunkPath.Substring(0, i);
                 chunkPath = chunkPath.Substring(i);
             }
 
-            string[] parts = chunkPath.Split('_'); //0=ch  1=chunk number 2=total chunks 3=fileName
+            string[] parts = chunkPath.Split(new[] { '_' }, 4); //0=ch  1=chunk number 2=total chunks 3=fileName
 
             // Short name: the hash of the file name, then "$", then the chunk number, placed in
             // localFile's folder. For example, "ch_2_3_a" gives "3t3a$2".
