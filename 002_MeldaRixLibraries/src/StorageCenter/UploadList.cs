@@ -407,7 +407,7 @@ public class UploadList
                         (int)((bytesUploaded * 100) / bytesTotal), bytesTotal, message));
                 }
 
-                if (found) uploadInfo.Remove(uploadID);
+                if (found) { activeUploads.Remove(uploadID); uploadInfo.Remove(uploadID); }
             }
         }
         catch (Exception e)
