@@ -52,6 +52,7 @@ namespace MeldaRix.Libraries.Viewers.Wopi
             catch (Exception ex)
             {
                 LogManager.WriteLog(LogLevel.High, LogMessageType.Error, "WopiHelper::UpdateZoneMetadata: exception: " + ex.ToString());
+                return false;
             }
             return true;
         }
