@@ -390,7 +390,7 @@ namespace EncryptionService
             {
                 // New items are enqueued only when the queue is empty, so a batch that is still
                 // pending is never enqueued twice.
-                if (this.QueueManager.GetQueueItems(Configurations.FileBatchSize).Count == 0)
+                if (this.QueueManager.GetQueueItems(Configurations.FileBatchSize)?.Count == 0)
                 {
                     // We would want to enqueue only when the previous items in queue are done.
                     this.EncryptionStatus =
@@ -406,7 +406,7 @@ namespace EncryptionService
                 // Done only when enqueueing reports Completed and the queue has also drained; the
                 // flag on disk then stops later runs.
                 if (this.EncryptionStatus.Equals(EncryptionStatus.Completed) &&
-                    this.QueueManager.GetQueueItems(Configurations.FileBatchSize).Count == 0)
+                    this.QueueManager.GetQueueItems(Configurations.FileBatchSize)?.Count == 0)
                 {
                     this.IsEncryptionComplete = true;
                     _onPremiseWrapper.StoreKeyOnDisk("encryptionServiceDone", "true",
@@ -464,10 +464,9 @@ namespace EncryptionService
                             // stopping the service, once the core issue is fixed and the service would be manually
                             // restarted after then
                             LogManager.WriteLog(LogLevel.LOG_INFORMATION, LogMessageType.ERROR, $"ServiceInitAsync Unable to create queue for encryption service. Stopping encryption service, restart it to try again");
-                            // OnStop is called directly, so the lock is released and the timer
-                            // disposed, but the service state seen by the service manager does not
-                            // change.
-                            this.OnStop();
+                            // Stop runs OnStop, so the lock is released and the timer
+                            // disposed, and the service manager sees the service as stopped.
+                            this.Stop();
                         }
                     }
                     else
@@ -515,13 +514,16 @@ namespace EncryptionService
             LogManager.WriteLog(LogLevel.LOG_INFORMATION, LogMessageType.INFORMATION, $"{nameof(StartTimer)} EncryptionService:StartTimer - {state}");
             if (state.Equals(TimerState.InIt))
             {
-                // Handlers are added with += every time and never removed, so each InIt or Restart
-                // call adds another handler that runs when the timer fires.
+                // Earlier handlers are removed first, so only one handler runs when the timer fires.
+                EncryptionTimer.Elapsed -= OnTimedEventInit;
+                EncryptionTimer.Elapsed -= OnTimedEventStartService;
                 EncryptionTimer.Elapsed += OnTimedEventInit;
                 EncryptionTimer.Interval = TimeSpan.FromHours(Configurations.TimerInHours).TotalMilliseconds;
             }
             else if (state.Equals(TimerState.Restart))
             {
+                EncryptionTimer.Elapsed -= OnTimedEventInit;
+                EncryptionTimer.Elapsed -= OnTimedEventStartService;
                 EncryptionTimer.Elapsed += OnTimedEventStartService;
                 EncryptionTimer.Interval = TimeSpan.FromSeconds(15).TotalMilliseconds; //15 seconds is time interval to restart the service
             }
