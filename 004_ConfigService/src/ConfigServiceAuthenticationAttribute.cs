@@ -67,8 +67,9 @@ namespace ConfigService
                     index = queryUrl.IndexOf("?&h=") > 0 ? queryUrl.IndexOf("?&h=") : queryUrl.IndexOf("&h=");
 
                     // An index of zero or -1 means no signed address precedes the signature, so
-                    // the call is refused.
-                    if (index <= 0)
+                    // the call is refused. Parameters after the signature are not signed, so
+                    // they are refused too.
+                    if (index <= 0 || queryUrl.IndexOf('&', index + 2) >= 0)
                     {
                         _logger.LogError("OnActionExecuting - Index of Hash on query string is less than zero");
                         isValid = false;
