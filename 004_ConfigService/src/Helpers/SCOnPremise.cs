@@ -61,7 +61,7 @@ namespace ConfigService.Helpers
 
             try
             {
-                var config = WebConfigurationManager.OpenWebConfiguration("/");
+                var config = WebConfigurationManager.OpenWebConfiguration("~");
                 // Replace mode removes the key before adding it, so the saved value is exactly the
                 // given one and not a merge with the old value.
                 if (!append)
