@@ -141,9 +141,9 @@ namespace MeldaRix.StorageCenter.FileDeleteService.Threads
 
                         // Halve the window and retry the same start. For example, 3600 becomes
                         // 1800, then 900, and so on. The "continue" skips advancing startTicks.
-                        if (itemsCount >= topLimit && currentInterval > 1)
+                        if (itemsCount >= topLimit && (currentInterval > 1 || applyTopToListUrl))
                         {
-                            currentInterval /= 2;
+                            currentInterval = Math.Max(1, currentInterval / 2);
                             _logger.LogInformation($"UpdateQueueThread::Start - Received {itemsCount} items >= topLimit({topLimit}). " +
                                 $"Reducing interval to {currentInterval} seconds and retrying.");
                             // At 1 second the window cannot shrink further, so the retry fetches
@@ -312,7 +312,7 @@ namespace MeldaRix.StorageCenter.FileDeleteService.Threads
                             _latestArchiveItemTimeStamp = insertDate;
                         }
 
-                        populatedFcqItems = source.Equals("FileCleanup", StringComparison.OrdinalIgnoreCase);
+                        populatedFcqItems |= source.Equals("FileCleanup", StringComparison.OrdinalIgnoreCase);
                     }
                     else
                     {
@@ -507,8 +507,8 @@ namespace MeldaRix.StorageCenter.FileDeleteService.Threads
         {
             try
             {
-                // Blocks synchronously on the async call. Any failure yields an empty path, which
-                // later resolves relative to the current directory.
+                // Blocks synchronously on the async call. Any failure is logged and rethrown, so
+                // items needing this path are not queued.
                 var account = new MeldaRix.Libraries.StorageCenter.V3APIUtils.MeldaRixAuthService().GetMeldaRixClient().Accounts.GetPreferences().ExecuteAsync().ConfigureAwait(false);
                 var accountResult = account.GetAwaiter().GetResult();
                 return accountResult.PrimaryStorageBasePath ?? string.Empty;
@@ -516,6 +516,7 @@ namespace MeldaRix.StorageCenter.FileDeleteService.Threads
             catch (Exception e)
             {
                 _logger.LogError(e, "UpdateQueueThread::GetAccountBasePath Exception");
+                throw;
             }
 
             return string.Empty;
