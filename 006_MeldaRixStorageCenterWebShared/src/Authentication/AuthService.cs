@@ -45,17 +45,38 @@ namespace MeldaRix.StorageCenter.Web.Shared.Authentication
         }
 
         /// <summary>
-        /// The Func&lt;Task&gt; binds to the generic RunImpersonated&lt;T&gt;, so only the start of
-        /// the task, up to its first await, runs impersonated; later parts of the task do not.
+        /// The Func&lt;Task&gt; is run through WindowsIdentity.RunImpersonatedAsync with the token in
+        /// effect, so the whole task, including the parts after each await, runs impersonated.
+        /// .NET Framework lacks that method; there the impersonation flows with the execution context.
         /// </summary>
         public Task RunImpersonatedAsync(Func<Task> func, WindowsIdentity identity = null)
         {
+#if NETFRAMEWORK
             return RunImpersonated(func, identity);
+#else
+            return RunImpersonated(() =>
+            {
+                using (var current = WindowsIdentity.GetCurrent())
+                {
+                    return WindowsIdentity.RunImpersonatedAsync(current.AccessToken, func);
+                }
+            }, identity);
+#endif
         }
 
         public Task<T> RunImpersonatedAsync<T>(Func<Task<T>> func, WindowsIdentity identity = null)
         {
+#if NETFRAMEWORK
             return RunImpersonated(func, identity);
+#else
+            return RunImpersonated(() =>
+            {
+                using (var current = WindowsIdentity.GetCurrent())
+                {
+                    return WindowsIdentity.RunImpersonatedAsync(current.AccessToken, func);
+                }
+            }, identity);
+#endif
         }
 
         private WindowsIdentity GetUserIdentity()
