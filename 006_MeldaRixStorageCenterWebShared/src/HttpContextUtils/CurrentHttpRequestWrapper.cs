@@ -74,7 +74,9 @@ namespace MeldaRix.StorageCenter.Web.Shared.HttpContextUtils
         }
 
         public Stream InputStream => CurrentHttpRequest.Body;
-        public int TotalBytes => (int)CurrentHttpRequest.Body.Length;
+        public int TotalBytes => CurrentHttpRequest.Body.CanSeek
+            ? (int)CurrentHttpRequest.Body.Length
+            : (int)(CurrentHttpRequest.ContentLength ?? 0);
         public IQueryCollection Query => CurrentHttpRequest.Query;
 
         public BrowserInfo Browser => BrowserHelper.Get(Headers["User-Agent"]);
