@@ -87,7 +87,7 @@ namespace MeldaRix.Api.Web.Common
             {
                 actionPrefix = last.Name;
             }
-            else if (last.TypeCast != null && actions[actionPrefix + last.TypeCast] != null)
+            else if (last.TypeCast != null && actions.Contains(actionPrefix + last.TypeCast))
             {
                 actionPrefix += last.TypeCast;
             }
@@ -130,8 +130,7 @@ namespace MeldaRix.Api.Web.Common
 
             var actionsToCheck = actions[actionPrefix];
 
-            // These flags are never reset between candidates, so a parameter seen on an earlier
-            // method still counts for later ones.
+            // These flags are reset for each candidate, so only that method's own parameters count.
             bool hasId = false;
             bool hasParentId = false;
             bool hasGrandParentId = false;
@@ -147,6 +146,9 @@ namespace MeldaRix.Api.Web.Common
             foreach (HttpActionDescriptor method_ in actionsToCheck)
             {
                 int matchCount = 0;
+                hasId = false;
+                hasParentId = false;
+                hasGrandParentId = false;
                 var acceptableMethodTypes = method_.GetCustomAttributes<AcceptVerbsAttribute>();
                 if (acceptableMethodTypes != null && acceptableMethodTypes.Count > 0)
                 {
