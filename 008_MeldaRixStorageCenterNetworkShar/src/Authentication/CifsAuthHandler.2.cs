@@ -236,7 +236,7 @@ public class CifsAuthHandler : AuthenticationHandler<CifsAuthSchemeOptions>
         // The signed part is everything before "&h=", so "h" must come after at least one other
         // parameter; an index of 0 or missing fails.
         var baseUri = uri.IndexOf("&h=");
-        if (baseUri <= 0 || hash.HasNoValue())
+        if (baseUri <= 0 || hash.HasNoValue() || uri.IndexOf('&', baseUri + 3) >= 0)
         {
             Logger.LogError("ValidateHash - Query does not contain hash");
             return false;
@@ -341,6 +341,12 @@ public class CifsAuthHandler : AuthenticationHandler<CifsAuthSchemeOptions>
 
     private void ReleaseSafeHandleCallback(object key, object? value, EvictionReason reason, object? state)
     {
+        // Re-caching the same object under the same key must not release the token still in use.
+        if (reason == EvictionReason.Replaced && _cache.TryGetValue(key, out object? current) && ReferenceEquals(current, value))
+        {
+            return;
+        }
+
         CifsSessionCookie cookie = (CifsSessionCookie)value!;
         WindowsIdentity windowsIdentity = (WindowsIdentity)(cookie.Principal.Identity!);
 
