@@ -247,7 +247,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Authentication
                     // settings go together. The path is scoped to the app's PathBase.
                     var cookieOptions = new CookieOptions
                     {
-                        Path = Context.Request.PathBase,
+                        Path = Context.Request.PathBase.HasValue ? Context.Request.PathBase.Value : "/",
                         Secure = true,
                         HttpOnly = true,
                         SameSite = SameSiteMode.None
