@@ -112,7 +112,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
 					FileSize = uploadRequest.filesize == null ? -1 : Int64.Parse(uploadRequest.filesize),
 					Finish = uploadRequest.finish == null ? false : (uploadRequest.finish == "1" || uploadRequest.finish == "true"),
 					Overwrite = IsOverwrite(uploadRequest.overwrite),
-					SkipMD5 = (uploadRequest.tool.ToLower() == "widget" || uploadRequest.filehash.ToLower() == "none")
+					SkipMD5 = (uploadRequest.tool?.ToLower() == "widget" || uploadRequest.filehash?.ToLower() == "none")
 				};
 
 				// The hash is normalised to "none" so the handler sees one value whenever the hash
