@@ -162,7 +162,7 @@ public static class Program
                 // charset=utf-8" skips body logging.
                 if (contentType != null && contentType == "application/json")
                 {
-                    // This relies on the body being the seekable MemoryStream installed by the
+                    // This relies on the body being the seekable stream installed by the
                     // buffering middleware; the cast assumes the body fits in an int.
                     int bodyLength = (int)context.Request.Body.Length;
                     byte[] content = new byte[bodyLength];
@@ -234,21 +234,16 @@ public static class Program
             options.RequestCultureProviders.Insert(0, new Microsoft.AspNetCore.Localization.AcceptLanguageHeaderRequestCultureProvider());
         });
 
-        // Copies the whole request body into memory so later code, including the exception
+        // Enables buffering of the request body so later code, including the exception
         // handler, can seek and reread it.
         app.Use(async (context, next) =>
         {
-            MemoryStream body = new();
-            await context.Request.Body.CopyToAsync(body);
-            body.Seek(0, SeekOrigin.Begin);
-
-            // REM: Body is disposed by .NET when it is no longer in use.
-            // .NET uses IDisposable for cleanup and ObjectDisposedException 
-            // will occur if I've disposed of the stream (Body)
-            context.Request.Body = body;
-            // The buffer is freed when the response completes, not here, because downstream code
-            // still reads it.
-            context.Response.RegisterForDispose(body);
+            // REM: Body is buffered as it is read; larger bodies spill to a temporary file
+            // instead of memory, and the buffer is disposed by .NET when the response completes.
+            // It is read through once here so that its Length is the whole body for later code.
+            context.Request.EnableBuffering();
+            await context.Request.Body.CopyToAsync(Stream.Null);
+            context.Request.Body.Seek(0, SeekOrigin.Begin);
 
             await next(context);
         });
