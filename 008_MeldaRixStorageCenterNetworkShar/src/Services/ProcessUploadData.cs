@@ -248,10 +248,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Services
             var calculatedFinalHash = fileChunks.ComputeFinalHash();
 
             if ((_job.FileSize > 0) && 
+                (!String.IsNullOrEmpty(_job.FileHash)) && 
                 (_job.FileHash.ToLower() != "none") && 
-                (calculatedFinalHash != _job.FileHash) && 
-                (!String.IsNullOrEmpty(computedFinalHash)) && 
-                (computedFinalHash != _job.FileHash))
+                ((calculatedFinalHash != _job.FileHash) || 
+                ((!String.IsNullOrEmpty(computedFinalHash)) && 
+                (computedFinalHash != _job.FileHash))))
             {
                 String errorString = "File hash does not match.";
                 if (calculatedFinalHash != _job.FileHash)
