@@ -40,11 +40,13 @@ namespace MeldaRix.StorageCenter.Common.Infrastructure.ConfigurationExtensions
                     .Configure<IServiceProvider>((c, sp) =>
                     {
                         // Keyed by type, so two storage items with the same type keep only the
-                        // last delegate. The delegate only resolves the options monitor for the
-                        // type.
+                        // last delegate. The delegate reads the current value of the options
+                        // monitor for the type, which runs its validators.
                         c.OptionValidators[type] = () =>
                         {
-                            sp.GetService(typeof(IOptionsMonitor<>).MakeGenericType(type));
+                            var monitorType = typeof(IOptionsMonitor<>).MakeGenericType(type);
+                            var monitor = sp.GetRequiredService(monitorType);
+                            monitorType.GetProperty("CurrentValue")!.GetValue(monitor);
                         };
                     });
             }
