@@ -50,7 +50,7 @@ namespace StorageCenter.Api.Proxy.Server.Controllers
             // body is passed on, because the request stream has been consumed.
             if (await RequestPreprocessor.FolderExistsAsync(parentid, folder))
             {
-                throw new ODataException(HttpStatusCode.NotFound, "A folder with this name already exists.");
+                throw new ODataException(HttpStatusCode.Conflict, "A folder with this name already exists.");
             }
             return await _ps.ProxyAsync(Request, folder);
         }
