@@ -232,15 +232,16 @@ namespace StorageCenter.Api.Proxy.Server
             var itemFlatArray = MeldaRix.Libraries.RemoteStorage.ItemFlatArray.FromXml(axml, false);
             string replacedXml = o.PrepareXmlInfo;
 
-            // Replaces every occurrence of the sanitized name in the raw XML text, so a name that
-            // also appears inside another value is replaced there too.
+            // Replaces the sanitized name in the raw XML text only where it forms a whole element
+            // text or attribute value, optionally followed by ".zip".
             Func<string, string, string> lambdaEncryptXmlNames = (text, filename) =>
             {
                 string saneFilename = Utils.SanitizeFilename(filename);
                 // Decoding and then encoding HTML leaves the encrypted text as valid XML content.
                 string encryptedFilename = HttpUtility.HtmlEncode(HttpUtility.HtmlDecode(ProxyServiceHelpers.EncryptAES(saneFilename, _encryptionKey, _toMeldaRix)));
 
-                return text.Replace(saneFilename, encryptedFilename);
+                string pattern = "(?<=[>\"'])" + System.Text.RegularExpressions.Regex.Escape(saneFilename) + "(?=(?i:\\.zip)?[<\"'])";
+                return System.Text.RegularExpressions.Regex.Replace(text, pattern, m => encryptedFilename);
             };
 
             // ZipFileName is not mandatory tag
