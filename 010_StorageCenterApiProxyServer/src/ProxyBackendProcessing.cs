@@ -739,7 +739,9 @@ namespace StorageCenter.Api.Proxy.Server
 
                     // The auth cookie is read from the Response, not the Request, so a cookie set
                     // earlier in this same request is forwarded.
-                    var myAuthCookie = context.Response.Cookies["SFAPI_AuthId"];
+                    var myAuthCookie = context.Response.Cookies.AllKeys.Contains("SFAPI_AuthId")
+                        ? context.Response.Cookies["SFAPI_AuthId"]
+                        : null;
                     if (myAuthCookie != null)
                     {
                         service.AddCookie(myAuthCookie);
