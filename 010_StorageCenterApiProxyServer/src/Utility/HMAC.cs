@@ -133,7 +133,17 @@ namespace StorageCenter.Api.Proxy.Server.Utility
             string hmac = dict[SignatureKey];
             string calculatedHMAC = CalculateDictionaryHMAC(dict, sharedSecret);
 
-            return (hmac == calculatedHMAC);
+            return FixedTimeEquals(hmac, calculatedHMAC);
+        }
+
+        private static bool FixedTimeEquals(string a, string b)
+        {
+            if (a == null || b == null)
+                return a == b;
+            int diff = a.Length ^ b.Length;
+            for (int i = 0; i < a.Length && i < b.Length; i++)
+                diff |= a[i] ^ b[i];
+            return diff == 0;
         }
 
         public static String CalculateDictionaryHMAC(Dictionary<string, string> dict, byte[] sharedSecret)
