@@ -55,7 +55,7 @@ namespace StorageCenter.Api.Proxy.Server.Utility
                 var collection = HttpUtility.ParseQueryString(value);
                 foreach (var key in collection.AllKeys)
                 {
-                    AddParam(key, HttpUtility.UrlDecode(collection[key]));
+                    AddParam(key, collection[key]);
                 }
             }
         }
