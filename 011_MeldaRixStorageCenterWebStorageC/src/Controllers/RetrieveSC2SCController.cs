@@ -204,6 +204,8 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
                         SaveStats(1, fileContents.Length);
 
                         wasFinalShot = true;
+                        AppStatus.DeleteTask(pendingTask, string.Format("finished in {0:0.00}sec; entire file ({1:0.00}MB)",
+                            DateTime.Now.Subtract(timerStart).TotalSeconds, fileContents.Length / 1024.0 / 1024.0));
                     }
 
                     else
@@ -275,6 +277,9 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
             catch (Exception e)
             {
                 _logger.LogError(e, "Exception thrown.");
+                if (pendingTask != -1)
+                    AppStatus.DeleteTask(pendingTask, "error - " + e.Message);
+                return ApiResult.InternalServerError("Request failed.");
             }
 
             // A streamed file has already started the response; there is nothing left to write.
