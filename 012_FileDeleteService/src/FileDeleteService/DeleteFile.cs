@@ -217,6 +217,7 @@ namespace FileDeleteService
                 bool bContinue = true;
 
                 SFQItem sfq = deleteQItems.First();
+                lockedQItem = null;
 
                 LogManager.WriteLog1(LogLevel.Info, LogMessageType.ApplicationInformation, "processing the QItem " + sfq.QItemID);
 
