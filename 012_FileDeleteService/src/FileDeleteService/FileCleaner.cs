@@ -317,8 +317,8 @@ namespace FileDeleteService
             try
             {
                 // The timer is turned off before the work. The catch handles only
-                // NullReferenceException, so any other exception leaves the timer off and escapes
-                // the handler.
+                // NullReferenceException, so any other exception escapes the handler; the finally
+                // block turns the timer back on.
                 GetFilesTimer.Enabled = false;
                 // The single & makes TryParse run every time. The thread starts only on a primary
                 // config server, unless ProducerRunOnAllNodes is set. An unparsable registry value
@@ -336,11 +336,14 @@ namespace FileDeleteService
                     LogManager.WriteLog1(LogLevel.Info, LogMessageType.EnterExit, $"Not starting UpdateQueue Thread");
                 }
 
-                GetFilesTimer.Enabled = true;
             }
             catch (NullReferenceException exNullReferenceException)
             {
                 LogManager.WriteLog(LogLevel.Error, LogMessageType.Error, string.Format($"{exNullReferenceException.Message.ToString()}"));
+            }
+            finally
+            {
+                GetFilesTimer.Enabled = true;
             }
             
             LogManager.WriteLog1(LogLevel.Info, LogMessageType.EnterExit, String.Format("FileCleaner::OnGetFilesTimedEvent - Exit"));
@@ -363,7 +366,11 @@ namespace FileDeleteService
             }
             else if (startTime > endTime)
             {
-                // Account for off-peak overnight starting tonight.
+                // Account for off-peak overnight starting tonight, or started last night.
+                if (now < endTime)
+                {
+                    now += TimeSpan.FromDays(1);
+                }
                 endTime += TimeSpan.FromDays(1);
             }
 
