@@ -27,7 +27,7 @@ namespace FileDeleteService
     /// </summary>
     public class UpdateQueueThread
     {
-        private readonly Lazy<string> _accountBasePath = new Lazy<string>(GetAccountBasePath);
+        private readonly Lazy<string> _accountBasePath = new Lazy<string>(GetAccountBasePath, LazyThreadSafetyMode.PublicationOnly);
         /// <summary>
         /// Holds the newest InsertDate among successfully queued Archive items, or -1 if there were
         /// none. It is never reset, so it only grows for the life of this instance.
@@ -156,6 +156,7 @@ namespace FileDeleteService
                         originalInterval /= 2;
                         LogManager.WriteLog(LogLevel.DebugExtra, LogMessageType.DebugWarning, "UpdateQueueThread::Start - There was error or timeout in response. "
                             + $"Reducing interval to {originalInterval} and trying again");
+                        addTopParam = originalInterval > 1;
                         continue;
                     }
                     else if (earliestErrorTimeStamp == TimeStampSentinelValue)
@@ -295,9 +296,8 @@ namespace FileDeleteService
                     string primaryStorageBasePath = item.PrimaryStorageBasePath;
                     if (string.IsNullOrEmpty(primaryStorageBasePath))
                     {
-                        // The account path is fetched once, on first need, through the Lazy. A
-                        // failed fetch caches an empty string, and Path.Combine then yields just
-                        // the relative path.
+                        // The account path is fetched on first need through the Lazy and kept
+                        // once it succeeds. A failed fetch throws and is tried again on the next need.
                         primaryStorageBasePath = _accountBasePath.Value;
                     }
 
@@ -308,14 +308,14 @@ namespace FileDeleteService
                         successfulItemCount++;
                         // Only Archive items move the resume point forward. Items from other
                         // sources never affect where the next run starts.
-                        if (insertDate > latestArchiveItemTimeStamp && source.Equals("Archive", StringComparison.OrdinalIgnoreCase))
+                        if (insertDate > latestArchiveItemTimeStamp && string.Equals(source, "Archive", StringComparison.OrdinalIgnoreCase))
                         {
                             latestArchiveItemTimeStamp = insertDate;
                         }
 
-                        // Each success overwrites the flag, so it reflects only the last
-                        // successful item, not any item in the batch.
-                        populatedFcqItems = source.Equals("FileCleanup", StringComparison.OrdinalIgnoreCase);
+                        // The flag is set once any successful item in the batch is a
+                        // FileCleanup item.
+                        populatedFcqItems |= string.Equals(source, "FileCleanup", StringComparison.OrdinalIgnoreCase);
                     }
                     else if (earliestErrorTimeStamp == TimeStampSentinelValue)
                     {
@@ -486,14 +486,15 @@ namespace FileDeleteService
         {
             try
             {
-                // Blocks synchronously on the async call. It runs at most once, through the Lazy
-                // in the caller.
+                // Blocks synchronously on the async call. It runs through the Lazy in the caller
+                // until it succeeds.
                 var result = new MeldaRixAuthService(null).GetMeldaRixClient().Accounts.GetPreferences().ExecuteAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 return result.PrimaryStorageBasePath ?? string.Empty;
             } 
             catch(Exception ex)
             {
                 LogManager.WriteLog(LogLevel.Error, LogMessageType.ErrorInfo, $"UpdateQueueThread::GetAccountBasePath Exception: {ex}");
+                throw;
             }
             return string.Empty;
         }
