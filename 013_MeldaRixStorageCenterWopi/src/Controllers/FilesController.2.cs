@@ -353,6 +353,17 @@ namespace MeldaRix.StorageCenter.Wopi.Controllers
                                 return HttpContext.Conflict();
                             }
 
+                            if (wopiResponse.StatusCode.Equals(HttpStatusCode.NotFound))
+                            {
+                                _logger.LogError("Sending back 404 for streamId - " + id + ", logId: " + logId);
+                                return HttpContext.NotFound();
+                            }
+                            if (wopiResponse.StatusCode.Equals(HttpStatusCode.InternalServerError))
+                            {
+                                _logger.LogError($"There was a an internal error in LOCK operation for streamId - {id}, logId: {logId}. Sending back 500");
+                                return HttpContext.InternalServerError();
+                            }
+
                             _logger.LogDebug($"UnlockAndRelockFile executed successfully. StreamId: {id}, sfLockId: {lockInfo.SfLockId}, officeLockIdNew: {lockInfo.OfficeLockId}, logId: {logId}");
 
                         }
@@ -378,6 +389,16 @@ namespace MeldaRix.StorageCenter.Wopi.Controllers
                                 Response.Headers.Append("X-WOPI-LockFailureReason", "There is a LockMismatch. This item is locked with a different LockId.");
                                 _logger.LogDebug("Existing LockId " + wopiResponse.ExistingLockId + " sent in response with 409. logId: " + logId);
                                 return HttpContext.Conflict();
+                            }
+                            if (wopiResponse.StatusCode.Equals(HttpStatusCode.NotFound))
+                            {
+                                _logger.LogError("Sending back 404 for streamId - " + id + ", logId: " + logId);
+                                return HttpContext.NotFound();
+                            }
+                            if (wopiResponse.StatusCode.Equals(HttpStatusCode.InternalServerError))
+                            {
+                                _logger.LogError($"There was a an internal error in LOCK operation for streamId - {id}, logId: {logId}. Sending back 500");
+                                return HttpContext.InternalServerError();
                             }
                         }
                         break;
