@@ -69,7 +69,16 @@ public class Program
             {
                 var TrustedTLDs = scOptions.CurrentValue.GetTrustedTLDsList();
                 var normalizedOrigin = origin?.ToLowerInvariant().TrimEnd('/');
-                return !string.IsNullOrWhiteSpace(normalizedOrigin) && TrustedTLDs.Any(x => normalizedOrigin.EndsWith(x));
+                if (string.IsNullOrWhiteSpace(normalizedOrigin) || !Uri.TryCreate(normalizedOrigin, UriKind.Absolute, out var originUri))
+                {
+                    return false;
+                }
+                var host = originUri.Host;
+                return TrustedTLDs.Any(x =>
+                {
+                    var domain = x.ToLowerInvariant().TrimStart('.');
+                    return domain.Length > 0 && (host == domain || host.EndsWith("." + domain));
+                });
             })
                .WithMethods("GET", "POST", "PATCH", "DELETE", "OPTIONS")
                .WithHeaders(AllowHeaders)
