@@ -1077,8 +1077,10 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
             if (!string.IsNullOrEmpty(storageCenterIdSaved))
             {
                 zoneName = context.ZoneNameSaved;
+                var secretsReencrypted = false;
                 if (OnPremise.IsStorageCenterConfigured())
                 {
+                    secretsReencrypted = context.ChangePassphrase;
                     // The ref values filled in here are consumed by the StoreKeyOnDisk calls below
                     // and by HandleFeaturesSelection.
                     var updatePassPhraseHandler = UpdatePassphrase(szcp, storageLoc, passphrase, context.PassphraseSaved,
@@ -1142,8 +1144,8 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                                     return ErrorActionResult("Failed to save Passphrase");
                                 }
                                 // szcp was replaced with a new instance near the start of Save
-                                // when it was null, so this check always passes here.
-                                if (szcp != null)
+                                // when it was null; UpdatePassphrase may already have re-encrypted it.
+                                if (szcp != null && !secretsReencrypted)
                                 {
                                     if (!String.IsNullOrEmpty(szcp.TempData2))
                                     {
@@ -1583,11 +1585,12 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
             }
 
             // On a join, a failure to write the local config deletes the new controller record,
-            // but Save still reports success.
+            // and Save reports the failure.
             if (context.IsJoin && !ConfigServiceHelpers.UpdateSCConfigRegistry(szcp))
             {
                 this._logger.LogError("Failed to save StorageCenter Config Settings:: Deleting StorageCenter");
                 OnPremise.DeleteStorageCenter(storageCenterIdSaved);
+                return ErrorActionResult("Failed to save StorageCenter Configuration Settings");
             }
 
             // Queues and storage folders are created only by the controller that owns the
