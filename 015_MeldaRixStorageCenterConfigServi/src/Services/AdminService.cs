@@ -1320,6 +1320,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
             {
                 // Update passphrase                    
                 zoneName = context.ZoneNameSaved;
+                var secretsReEncrypted = false;
                 if (OnPremise.IsStorageCenterConfigured(ConfigServiceHelpers.ConfigServerType.CSOnly))
                 {
                     var result = UpdatePassphrase(szcp, storageLocFromState, passphrase, context.PassphraseSaved, context.ChangePassphrase, storageLocationType, context.ZoneIdSaved, ref testKey, ref encryptedTestKey,
@@ -1328,6 +1329,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                     {
                         return result;
                     }
+                    secretsReEncrypted = context.ChangePassphrase;
                 }
 
                 // Make sure Storage Center is configured above                    
@@ -1383,7 +1385,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                                     return ErrorActionResult("Failed to save Passphrase");
                                 }
 
-                                if (szcp != null)
+                                if (szcp != null && !secretsReEncrypted)
                                 {
                                     if (!string.IsNullOrEmpty(szcp.TempData2))
                                     {
@@ -1855,6 +1857,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
             {
                 _logger.LogError("Failed to save StorageCenter Config Settings:: Deleting StorageCenter");
                 OnPremise.DeleteStorageCenter(storageCenterIdFromState);
+                return ErrorActionResult("Failed to save StorageCenter Configuration Settings");
             }
 
             if (isStorageCenterEnabled)
