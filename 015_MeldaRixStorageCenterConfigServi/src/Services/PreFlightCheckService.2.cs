@@ -100,10 +100,9 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                     request.Proxy = _onPremiseWrapper.GetProxyObject(true);
                 }
 
-                HttpWebResponse response = null;
                 // GetResponse throws a WebException for error status codes, so the non-OK branch
                 // below only sees other non-error codes; the throw goes to the catch.
-                response = (HttpWebResponse)request.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     status = "OK";
@@ -133,7 +132,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                 var storageCenterUrl = V6Config.Get<StorageCenterOptions>().StorageCenterUrl;
                 // Trailing slashes are trimmed so the path joins with a single slash.
                 var request = (HttpWebRequest)WebRequest.Create(storageCenterUrl.TrimEnd('/') + "/ProxyService/v3/Capabilities");
-                var response = (HttpWebResponse) request.GetResponse();
+                using var response = (HttpWebResponse) request.GetResponse();
                 // Non-error codes other than 200 are reported with the server's own description.
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
