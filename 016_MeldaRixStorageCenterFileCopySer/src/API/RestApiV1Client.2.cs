@@ -66,9 +66,13 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.API
                 req.Proxy = Libraries.StorageCenter.OnPremise.GetProxyObject();
             }
 
-            Stream responseStreamData = req.GetResponse().GetResponseStream();
-            var reader = new StreamReader(responseStreamData);
-            string result = reader.ReadToEnd();
+            string result;
+            using (WebResponse resp = req.GetResponse())
+            using (Stream responseStreamData = resp.GetResponseStream())
+            using (var reader = new StreamReader(responseStreamData))
+            {
+                result = reader.ReadToEnd();
+            }
 
             Newtonsoft.Json.JsonSerializerSettings settings = SafeJsonConverter.GetDefaultSettings();
             // Dates arrive as compact timestamps such as 20240131235959, parsed with the invariant
