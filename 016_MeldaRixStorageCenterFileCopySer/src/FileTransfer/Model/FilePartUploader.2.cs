@@ -105,7 +105,7 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.FileTransfer.Mo
                 }
             }
 
-            if (num <= 0 || text != "true")
+            if (text != "true")
             {
                 throw new ApplicationException($"Chunk {_index} failed after 3 retries");
             }
