@@ -100,7 +100,7 @@ internal class FilePartUploader : IThreadQueueItem, IDisposable
             if (response != "true")
                 OnUpdateProgress(-bytes.Length);
         }
-        if (retryAttempts <= 0 || response != "true")
+        if (response != "true")
         {
             string exceptionText = lastException == null
                 ? string.Empty
