@@ -75,10 +75,9 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.FileTransfer
         private StatusHandler? _statusHandler;
 
         /// <summary>
-        /// Static, so it is shared by every uploader in the process; the most recent Execute call
-        /// sets it.
+        /// Queue item of this uploader; set by each Execute call.
         /// </summary>
-        private static MeldaRixAPILibrary.QueueSvcHelpers.SFQItem sfqitem;
+        private MeldaRixAPILibrary.QueueSvcHelpers.SFQItem sfqitem;
 
         public ThreadedFileUploader(
                                     ILogger logger,
@@ -142,6 +141,8 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.FileTransfer
                 }
 
                 _fileIndex++;
+                bytesRead = _fileOffset;
+                index = _fileIndex;
                 OnUpdateProgressEvent(this,
                     new FileUploadProgressArgs
                     {
@@ -219,6 +220,10 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.FileTransfer
                     if (num > 0)
                     {
                         md.HashCore(buffer, 0, num);
+                    }
+                    else
+                    {
+                        break;
                     }
                     count -= num;
                 } while (count > 0);
