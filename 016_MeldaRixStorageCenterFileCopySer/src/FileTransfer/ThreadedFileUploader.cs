@@ -70,10 +70,10 @@ public class ThreadedFileUploader : MultiThreader<string>, IMultiThreader<string
     private StatusHandler _statusHandler = null;
 
     /// <summary>
-    /// This field is static, so every uploader in the process shares it. The latest Execute call
-    /// decides which queue item the progress handler reads and updates.
+    /// Each uploader keeps its own queue item. The latest Execute call on this instance decides
+    /// which queue item the progress handler reads and updates.
     /// </summary>
-    private static SFQItem sfqitem;
+    private SFQItem sfqitem;
     /// <summary>
     /// Initializes the ThreadedFileUploader.
     /// </summary>
@@ -153,6 +153,8 @@ public class ThreadedFileUploader : MultiThreader<string>, IMultiThreader<string
             }
 
             _fileIndex++;
+            offset = _fileOffset;
+            index = _fileIndex;
             // Counts the resumed bytes as uploaded, so the progress total and the stored
             // uploadedsize start from the resume point.
             OnUpdateProgressEvent(this, new FileUploadProgressArgs { BytesUploaded = _fileOffset });
@@ -241,6 +243,10 @@ public class ThreadedFileUploader : MultiThreader<string>, IMultiThreader<string
                 if (readSize > 0)
                 {
                     md5.HashCore(data, 0, readSize);
+                }
+                else
+                {
+                    break;
                 }
 
                 count -= readSize;
