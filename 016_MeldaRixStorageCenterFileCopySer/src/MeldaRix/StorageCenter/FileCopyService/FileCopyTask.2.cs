@@ -415,6 +415,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
                         // Returns before the removal block at the end, so the item is neither
                         // deleted nor unlocked from here.
                         _logger.LogError($"Direction '{direction}' is not supported. AsyncOperation ID: {opId}.");
+                        UpdateRetryCountAndError(qitem, retryCount, 20, $"CopyFile: Direction '{direction}' is not supported. AsyncOperation ID: {opId}.");
                         sfq.toBeRemoved = true;
                         return;
                     }
@@ -425,6 +426,11 @@ namespace MeldaRix.StorageCenter.FileCopyService
             {
                 // This path also skips the delete and unlock at the end of the method.
                 _logger.LogError(ex, "Item processing failed.");
+                if (lockedQItem && qitem != null)
+                {
+                    int.TryParse(qitem.GetFromItemBlob("retrycount"), out int failedRetryCount);
+                    UpdateRetryCountAndError(qitem, failedRetryCount, 20, "CopyFile: Caught " + ex.GetType().Name + " while processing QItem " + qitem.QItemID);
+                }
                 sfq.toBeRemoved = true;
                 return;
             }
