@@ -110,7 +110,10 @@ public abstract class MultiThreaderBase
     {
         lock (WAIT_FOR_COMPLETION_LOCK)
         {
-            _activeThreadItems.Remove(item);
+            lock (QUEUE_ACCESS_LOCK)
+            {
+                _activeThreadItems.Remove(item);
+            }
             _numberOfItemsProcessed++;
         }
     }
