@@ -122,8 +122,8 @@ namespace SharePointConnector
             foreach (string cookieName in HttpContext.Current.Request.Cookies.AllKeys)
             {
                 // Only names of the form "sfroot<id>" are read; the bare "sfroot" cookie is
-                // skipped. This runs after the query roots, so a cookie with a matching id
-                // replaces that entry.
+                // skipped. This runs after the query roots, and a cookie never replaces an
+                // entry already held under a matching id.
                 if (cookieName.StartsWith("sfroot") && !cookieName.EndsWith("sfroot"))
                 {
                     try
@@ -135,7 +135,10 @@ namespace SharePointConnector
                         {
                             // For example, "sfrootabc" gives the key "abc".
                             var knownrootId = cookieName.Substring("sfroot".Length);
-                            knownRoots[knownrootId] = knownroot;
+                            if (!knownRoots.ContainsKey(knownrootId))
+                            {
+                                knownRoots[knownrootId] = knownroot;
+                            }
                         }
                     }
                     catch
