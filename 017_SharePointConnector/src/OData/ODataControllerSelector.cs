@@ -59,8 +59,8 @@ namespace SharePointConnector.OData
         public HttpControllerDescriptor SelectController(HttpRequestMessage request)
         {
             ODataQuery query = new ODataQuery();
-            // The path is unescaped before matching, so the patterns see decoded characters.
-            string path = Uri.UnescapeDataString(request.RequestUri.PathAndQuery);
+            // The path is matched while still escaped; names and ids are unescaped afterwards.
+            string path = request.RequestUri.PathAndQuery;
 
             // Each "/segment" is one capture. For example, "/p/v3/Items(a1)/Children?x=1" gives
             // "/p", "/v3", "/Items(a1)", "/Children".
@@ -76,7 +76,7 @@ namespace SharePointConnector.OData
                     Match submatch = Regex.Match(element.ToString(), @"/(?<name>[^\(/]+)(\((?<id>[^\)]*))?", RegexOptions.None);
                     if (submatch.Success && submatch.Groups["name"].Success)
                     {
-                        string name = submatch.Groups["name"].Value;
+                        string name = Uri.UnescapeDataString(submatch.Groups["name"].Value);
                         // Skipped segments do not advance index, so provider, version and
                         // controller positions ignore them.
                         if (name == "$links")
@@ -85,7 +85,7 @@ namespace SharePointConnector.OData
                             // Note that MeldaRix clients shouldn't be querying these anyway.
                             continue;
                         }
-                        string id = submatch.Groups["id"].Success ? submatch.Groups["id"].Value : null;
+                        string id = submatch.Groups["id"].Success ? Uri.UnescapeDataString(submatch.Groups["id"].Value) : null;
                         Dictionary<string, string> parameters = null;
                         // An id such as "path=a,b=c" becomes key/value parameters. "k=" yields an
                         // empty value, and a repeated key makes Add throw.
