@@ -81,7 +81,7 @@ namespace SharePointConnector.Util
             // FieldNumber, and FieldChoice derives from FieldMultiChoice. Each subtype must
             // therefore be tested before its base, or currency fields become plain numbers and
             // single choices become multi-choice.
-            if (spField.FieldTypeKind.Equals(FieldType.File))
+            if (spField.FieldTypeKind.Equals(FieldType.Attachments))
             {
                 // Illustrates what to do when the name on the sharepoint field isn't obvious
                 // (this is really a yes no field, and should be shown as a switch in the UI
