@@ -67,7 +67,7 @@ namespace SharePointConnector.Util
             // and Equals on it.
             var valueToUpdate = allFields?[spField.InternalName] ?? string.Empty;
 
-            if (spField.FieldTypeKind.Equals(FieldType.File))
+            if (spField.FieldTypeKind.Equals(FieldType.Boolean))
             {
                 metadataTag.Value = valueToUpdate.ToString();
                 metadataTag.FieldType = MetadataTagType.Boolean;
