@@ -61,6 +61,10 @@ namespace SharePointConnector.Util
 			{
 				Init(sp, ascending);
 			}
+			else
+			{
+				this.Property = sp;
+			}
 		}
 
 		private void Init(SortProperty property, bool ascending)
