@@ -400,7 +400,13 @@ namespace SharePointConnector.Util
 						if (!(filepath.EndsWith("aspx") || filepath.Contains(viewFormsStr)))
 						{
 							// Get the relative url
-							string relativeUrl = filepath.Remove(filepath.IndexOf(siteUrl), siteUrl.Length);
+							int siteIndex = filepath.IndexOf(siteUrl, StringComparison.OrdinalIgnoreCase);
+							if (siteIndex < 0)
+							{
+								_logger.LogDebug("SearchUtility::GetSearchQueryResults Site url not found in path:" + filepath);
+								continue;
+							}
+							string relativeUrl = filepath.Remove(siteIndex, siteUrl.Length);
 							var hit = new SearchHit(rank, isDocument);
 							hit.writeDate = writeDate;
 							hit.author = (writer != null && writer.Length > 0) ? writer[0] : "";
