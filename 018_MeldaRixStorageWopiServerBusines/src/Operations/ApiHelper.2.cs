@@ -610,6 +610,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             catch (Exception ex)
             {
                 Log.ErrorFormat("GetSfWopiBootStrapperResponse. Exception thrown. logId: {0}, streamId: {1}, exception: {2}", logId, streamId, ex.ToString());
+                (ex as WebException)?.Response?.Dispose();
             }
             Log.ErrorFormat("GetSfWopiBootStrapperResponse. Returning empty string. logId: {0}, streamId: {1}", logId, streamId);
             return string.Empty;
