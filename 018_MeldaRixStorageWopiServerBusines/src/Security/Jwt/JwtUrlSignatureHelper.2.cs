@@ -92,7 +92,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Security.Jwt
             // Decode checks the HS256 signature before the claims are compared.
             var decodedJwt = JwsEncoder.Decode<JwtUrlSignaturePayload>(token);
             if (!decodedJwt.Verb.Equals(verb, StringComparison.OrdinalIgnoreCase)
-                || !decodedJwt.Url.Equals(uriBuilder.Uri.AbsoluteUri, StringComparison.OrdinalIgnoreCase))
+                || !NormalizeUrl(new Uri(decodedJwt.Url)).Equals(uriBuilder.Uri.AbsoluteUri, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Invalid token");
             }
@@ -104,6 +104,15 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Security.Jwt
             }
 
             return decodedJwt;
+        }
+
+        private static string NormalizeUrl(Uri url)
+        {
+            var builder = new UriBuilder(url.Scheme, url.Host, url.Port, url.AbsolutePath)
+            {
+                Query = HttpUtility.ParseQueryString(url.Query).ToString()
+            };
+            return builder.Uri.AbsoluteUri;
         }
     }
 }
