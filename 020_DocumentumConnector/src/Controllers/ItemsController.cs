@@ -341,7 +341,7 @@ namespace DocumentumConnector.Controllers
                     // is read; anything after the third piece is ignored.
                     var rangeValues = requestHeaders.Split(new char[] { '=', '-' });
                     int start = Convert.ToInt32(rangeValues[1]);
-                    int end = Convert.ToInt32(rangeValues[2]);
+                    int end = string.IsNullOrEmpty(rangeValues[2]) ? (int)stream.Length - 1 : Convert.ToInt32(rangeValues[2]);
                     // The start must fall inside the stream and must not be after the end. Because
                     // this throw happens inside the try, the catch below rethrows it as a new 500
                     // ODataException carrying the same message.
@@ -352,9 +352,9 @@ namespace DocumentumConnector.Controllers
                     // The stream is positioned at the start offset before it is handed to
                     // StreamContent, so the response body begins at that offset.
                     stream.Seek(start, System.IO.SeekOrigin.Begin);
-                    stream.SetLength(end - start);
+                    stream.SetLength(Math.Min(end + 1, stream.Length));
                 }
-                response.StatusCode = HttpStatusCode.OK;
+                response.StatusCode = requestHeaders != null ? HttpStatusCode.PartialContent : HttpStatusCode.OK;
                 // StreamContent uses a 262144-byte (256 * 1024) buffer while copying the stream to
                 // the response.
                 response.Content = new StreamContent(stream, 256 * 1024);
@@ -363,9 +363,13 @@ namespace DocumentumConnector.Controllers
                 response.Content.Headers.ContentDisposition.FileName = displayName;
                 response.Content.Headers.ContentType = new MediaTypeHeaderValue(MimeTypes.Get(displayName));
                 var fileSize = DocumentumUtility.GetFileSizeInBytes(documentumItem);
-                // Content-Length is the full file size from the repository, taken after any Range
-                // handling.
-                response.Content.Headers.ContentLength = Convert.ToInt64(fileSize);
+                // Content-Length is the full file size from the repository, or the width of the
+                // requested range when a Range header was given.
+                response.Content.Headers.ContentLength = requestHeaders != null ? stream.Length - stream.Position : Convert.ToInt64(fileSize);
+                if (requestHeaders != null)
+                {
+                    response.Content.Headers.ContentRange = new ContentRangeHeaderValue(stream.Position, stream.Length - 1, Convert.ToInt64(fileSize));
+                }
                 downloadEndTime = DateTime.Now;
             }
             catch (Exception ex)
