@@ -115,8 +115,15 @@ namespace DocumentumConnector
 			{
 				DirectoryInfo item = new DirectoryInfo(path);
 				WindowsImpersonationContext context = DocumentumConnector.Util.Auth.Impersonate();
-				FileSystemInfo[] files = item.GetFileSystemInfos();
-				DocumentumConnector.Util.Auth.UnImpersonate(context);
+				FileSystemInfo[] files;
+				try
+				{
+					files = item.GetFileSystemInfos();
+				}
+				finally
+				{
+					DocumentumConnector.Util.Auth.UnImpersonate(context);
+				}
 				children = files.ToList();
 			}
 			else
@@ -143,7 +150,17 @@ namespace DocumentumConnector
 			LogManager.WriteLog1(LogLevel.Info, LogMessageType.Outgoing, string.Format("GetItem Enter."));
 			string itemPath = path;
 			WindowsImpersonationContext context = DocumentumConnector.Util.Auth.Impersonate();
-			if (isFolder(path))
+			bool folderPath;
+			try
+			{
+				folderPath = isFolder(path);
+			}
+			catch
+			{
+				DocumentumConnector.Util.Auth.UnImpersonate(context);
+				throw;
+			}
+			if (folderPath)
 			{
 				DirectoryInfo folder = new DirectoryInfo(itemPath);
 				DocumentumConnector.Util.Auth.UnImpersonate(context);
@@ -181,10 +198,12 @@ namespace DocumentumConnector
 		{
 			var request = context.Request;
 			int totalBytesRead = 0;
+			WindowsImpersonationContext imper_context = null;
+			System.IO.FileStream inputStream = null;
 			try
 			{
-				WindowsImpersonationContext imper_context = DocumentumConnector.Util.Auth.Impersonate();
-				var inputStream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+				imper_context = DocumentumConnector.Util.Auth.Impersonate();
+				inputStream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
 				int startPos = 0;
 				int endPos = 0;
@@ -195,14 +214,14 @@ namespace DocumentumConnector
 				{
 					string[] sRange = request.Headers["Range"].Split('=', '-');
 					startPos = Convert.ToInt32(sRange[1]);
-					endPos = Convert.ToInt32(sRange[2]);
+					endPos = sRange[2].Length > 0 ? Convert.ToInt32(sRange[2]) : (int)Math.Min(length - 1, int.MaxValue);
 					if (startPos < 0 || startPos >= length || startPos > endPos)
 					{
 						inputStream.Close();
 						DocumentumConnector.Util.Auth.UnImpersonate(imper_context);
 						return 0;
 					}
-					contentLength = (endPos - startPos);
+					contentLength = (endPos - startPos + 1);
 				}
 				else
 				{
@@ -237,6 +256,10 @@ namespace DocumentumConnector
 			}
 			catch (Exception ex)
 			{
+				if (inputStream != null)
+					inputStream.Close();
+				if (imper_context != null)
+					DocumentumConnector.Util.Auth.UnImpersonate(imper_context);
 				throw new ODataException(HttpStatusCode.NotFound, ex.Message);
 			}
 			return totalBytesRead;
@@ -300,9 +323,10 @@ namespace DocumentumConnector
 		{
 			LogManager.WriteLog1(LogLevel.Info, LogMessageType.Outgoing, string.Format("Rest.folder::GetDirectorySize Enter."));
 			long size = 0;
+			WindowsImpersonationContext context = null;
 			try
 			{
-				WindowsImpersonationContext context = DocumentumConnector.Util.Auth.Impersonate();
+				context = DocumentumConnector.Util.Auth.Impersonate();
 				// Calculate All Files Size In Current Folder
 				string[] files = Directory.GetFiles(path, "*.*");
 
@@ -316,6 +340,8 @@ namespace DocumentumConnector
 			catch (Exception ex)
 			{
 				LogManager.WriteLog(LogLevel.Trace, LogMessageType.Response, string.Format("Exception: \n{0} \n{1}.", ex.Message, ex.StackTrace));
+				if (context != null)
+					DocumentumConnector.Util.Auth.UnImpersonate(context);
 				size = 0;
 			}
 			LogManager.WriteLog1(LogLevel.Info, LogMessageType.Outgoing, string.Format("Rest.folder::GetDirectorySize Exit."));
