@@ -12,14 +12,15 @@ namespace MeldaRix.Api.Common
 
         public static object ObtainLockerFor(string key)
         {
-            // Double-checked insert: the outer check skips locking once a key exists, and the
-            // inner check keeps two racing callers from both adding it.
-            if (!S3CacheLock.Contains(key))
-                lock (S3CacheLock)
-                    if (!S3CacheLock.Contains(key))
-                        S3CacheLock.Add(key, new object());
+            // Check, insert and read happen under one lock, so racing callers share one locker
+            // and a concurrent removal cannot leave a caller without one.
+            lock (S3CacheLock)
+            {
+                if (!S3CacheLock.Contains(key))
+                    S3CacheLock.Add(key, new object());
 
-            return S3CacheLock[key];
+                return S3CacheLock[key];
+            }
         }
 
         public static void RemoveLockerFor(string key)
