@@ -30,12 +30,12 @@ namespace DocumentumConnector.Uploaders
         public JobUpdater(JobUpdater jobu, int minPercent, int maxPercent)
         {
             _job = jobu._job;
-            // Scales against the parent's maximum, not its span: with a parent of 20 to 60, asking
-            // for 50 to 100 gives 30 to 60.
+            // Scales against the parent's span: with a parent of 20 to 60, asking
+            // for 50 to 100 gives 40 to 60.
             _minPercent = minPercent == 0 ?
                 jobu._minPercent :  //we're already at 0%, so continue using the original starting point.
-                jobu._maxPercent * minPercent / 100; //respect the percent that this job represents in the original job.
-            _maxPercent = jobu._maxPercent * maxPercent / 100;
+                jobu._minPercent + (jobu._maxPercent - jobu._minPercent) * minPercent / 100; //respect the percent that this job represents in the original job.
+            _maxPercent = jobu._minPercent + (jobu._maxPercent - jobu._minPercent) * maxPercent / 100;
             _taskId = jobu._taskId;
         }
 
