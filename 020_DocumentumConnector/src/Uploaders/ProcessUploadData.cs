@@ -250,12 +250,12 @@ namespace DocumentumConnector.Uploaders
             var uploadWrapper = new UploadFileWrapper(_job);
             var computedHash = uploadWrapper.ComputeFinalHash();
 
-            // This stays empty, so the condition below is always false and no mismatch is ever
-            // thrown. The computed hash is stored either way.
+            // This stays empty, so only the computed hash can cause a mismatch. The computed hash
+            // is stored either way.
             var calculatedFileHash = "";
 
-            if (_job.FileSize > 0 && _job.FileHash.ToLower() != "none" && computedHash != _job.FileHash &&
-                !calculatedFileHash.IsNullOrEmpty() && calculatedFileHash != _job.FileHash)
+            if (_job.FileSize > 0 && !_job.FileHash.IsNullOrEmpty() && _job.FileHash.ToLower() != "none" && (computedHash != _job.FileHash ||
+                (!calculatedFileHash.IsNullOrEmpty() && calculatedFileHash != _job.FileHash)))
             {
                 var baseMsg = "File hash does not match.";
 
@@ -335,9 +335,9 @@ namespace DocumentumConnector.Uploaders
             public CustomMultipartFormDataStreamProvider(string path) : base(path) { }
             public override string GetLocalFileName(System.Net.Http.Headers.HttpContentHeaders headers)
             {
-                // The part is saved under the client's file name with quotes stripped.
-                // Path.GetFileName drops any directory parts.
-                return Path.GetFileName(headers.ContentDisposition.FileName.Replace("\"", string.Empty));
+                // The part is saved under a unique prefix plus the client's file name with quotes
+                // stripped. Path.GetFileName drops any directory parts.
+                return Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(headers.ContentDisposition.FileName.Replace("\"", string.Empty));
             }
         }
     }
