@@ -236,11 +236,20 @@ namespace DocumentumConnector.Uploaders
 
             Stream stream = Request.InputStream;
 
-            stream.Read(streamBuffer, 0, bufferSize);
+            int totalRead = 0;
+            while (totalRead < bufferSize)
+            {
+                int read = stream.Read(streamBuffer, totalRead, bufferSize - totalRead);
+                if (read <= 0)
+                {
+                    break;
+                }
+                totalRead += read;
+            }
             stream.Close();
 
             FileStream fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.ReadWrite);
-            fileStream.Write(streamBuffer, 0, bufferSize);
+            fileStream.Write(streamBuffer, 0, totalRead);
             fileStream.Close();
 
             string errorString = null;
@@ -279,6 +288,7 @@ namespace DocumentumConnector.Uploaders
                 string msg = string.Format("upload-streaming-2.aspx: ID='{0}' Missing or invalid parameters.", uploadID);
                 LogManager.WriteLog(LogLevel.ERROR, LogMessageType.EXCEPTION, msg);
                 ApiHelper.WriteError(msg);
+                Response.End();
             }
         }
         #region Web Form Designer generated code
