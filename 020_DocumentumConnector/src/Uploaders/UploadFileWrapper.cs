@@ -175,6 +175,10 @@ namespace DocumentumConnector.Uploaders
                 }
                 ComputeRunningHash(nextMd5HashOffsetStart, byteDelta, md5);
             }
+            else
+            {
+                return;  // the skipped bytes were not hashed, so no state can be advanced past them
+            }
 
             if (isLastHash)
             {
