@@ -1142,7 +1142,15 @@ namespace DocumentumConnector.Util
                 try
                 {
                     username = HttpContext.Current.Cache.Get(authKey + "_user").ToString();
-                    strPassword = System.Runtime.InteropServices.Marshal.PtrToStringUni(System.Runtime.InteropServices.Marshal.SecureStringToBSTR((SecureString)(HttpContext.Current.Cache.Get(authKey + "_pswd"))));                    
+                    IntPtr bstr = System.Runtime.InteropServices.Marshal.SecureStringToBSTR((SecureString)(HttpContext.Current.Cache.Get(authKey + "_pswd")));
+                    try
+                    {
+                        strPassword = System.Runtime.InteropServices.Marshal.PtrToStringUni(bstr);
+                    }
+                    finally
+                    {
+                        System.Runtime.InteropServices.Marshal.ZeroFreeBSTR(bstr);
+                    }
                     password = strPassword;
                 }
                 catch(Exception)
