@@ -74,8 +74,8 @@ namespace MeldaRix.Storage.Wopi.Controllers
         public async Task<HttpResponseMessage> PerformContainerOperations(string id)
         {
             var context = _operationContextService.Get(Request).WithId(id);
-            // The null-conditional chain lets this endpoint run with no authenticated user, while
-            // the two GET endpoints below dereference directly and would throw instead.
+            // The null-conditional chain lets this endpoint run with no authenticated user, as do
+            // the two GET endpoints below.
             MetricsUtils.LogDataForMetrics(context.WithUserId(httpContext?.GetAuthenticatedUser()?.UserId)
                 .WithOperation("PerformContainerOperations"));
             // Authentication is checked after metrics are logged, so rejected calls still appear
@@ -112,9 +112,9 @@ namespace MeldaRix.Storage.Wopi.Controllers
         public async Task<HttpResponseMessage> EnumerateAncestors(string id)
         {
             var context = _operationContextService.Get(Request).WithId(id);
-            // This throws when httpContext or the authenticated user is null, unlike the POST
+            // This tolerates a null httpContext or authenticated user, like the POST
             // endpoint above.
-            MetricsUtils.LogDataForMetrics(context.WithUserId(httpContext.GetAuthenticatedUser().UserId)
+            MetricsUtils.LogDataForMetrics(context.WithUserId(httpContext?.GetAuthenticatedUser()?.UserId)
                 .WithOperation("EnumerateAncestors"));
             var callingError = await WopiRequestHelper.CheckMeldaRixAuthentication(baseContainerInfo, context);
             if (!callingError.Status)
@@ -130,7 +130,7 @@ namespace MeldaRix.Storage.Wopi.Controllers
         public async Task<HttpResponseMessage> EnumerateChildrenAsync(string id)
         {
             var context = _operationContextService.Get(Request).WithId(id);
-            MetricsUtils.LogDataForMetrics(context.WithUserId(httpContext.GetAuthenticatedUser().UserId)
+            MetricsUtils.LogDataForMetrics(context.WithUserId(httpContext?.GetAuthenticatedUser()?.UserId)
                 .WithOperation("EnumerateChildren"));
             var callingError = await WopiRequestHelper.CheckMeldaRixAuthentication(baseContainerInfo, context);
             if (!callingError.Status)
