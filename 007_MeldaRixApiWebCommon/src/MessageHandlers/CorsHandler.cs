@@ -99,9 +99,12 @@ namespace MeldaRix.Api.Web.Common.MessageHandlers {
             }
 
             string origin = request.Headers.GetValues("Origin").First();
-            // The Uri constructor throws on an Origin value that is not an absolute URI, for
-            // example "null".
-            var originUri = new Uri(origin);
+            // An Origin value that is not an absolute URI, for example "null", passes through
+            // without CORS headers.
+            Uri originUri;
+            if (!Uri.TryCreate(origin, UriKind.Absolute, out originUri)) {
+                return base.SendAsync(request, cancellationToken);
+            }
             bool isPotentiallyTrustedDomain = false;
             if (originUri.Scheme == Uri.UriSchemeHttps) {
                 isPotentiallyTrustedDomain = TrustedAppTLDs.Any(originUri.Host.EndsWith);
