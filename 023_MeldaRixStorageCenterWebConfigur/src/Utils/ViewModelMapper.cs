@@ -34,10 +34,9 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Utils
                 }
 
                 var sourceValue = targetProperty.GetValue(source);
-                if (sourceValue != null)
+                if (sourceValue != null && !IsNestedObject(targetProperty.PropertyType))
                 {
-                    // Non-null nested objects are assigned by reference here, so target ends up
-                    // sharing them with source.
+                    // Nested objects are merged below instead of being assigned by reference.
                     targetProperty.SetValue(target, sourceValue);
                 }
             }
@@ -47,7 +46,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Utils
             {
                 // Strings are classes but are copied as plain values above, so they are skipped
                 // here.
-                if (!targetProperty.CanWrite || !targetProperty.PropertyType.IsClass || targetProperty.PropertyType == typeof(string))
+                if (!targetProperty.CanWrite || !IsNestedObject(targetProperty.PropertyType))
                 {
                     continue;
                 }
@@ -65,9 +64,16 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Utils
                         targetProperty.SetValue(target, targetNestedObject);
                     }
 
-                    UpdateNonNullProperties(targetNestedObject, sourceValue);
+                    typeof(ViewModelMapper).GetMethod(nameof(UpdateNonNullProperties))
+                        .MakeGenericMethod(targetProperty.PropertyType)
+                        .Invoke(null, new[] { targetNestedObject, sourceValue });
                 }
             }
+        }
+
+        private static bool IsNestedObject(Type type)
+        {
+            return type.IsClass && type != typeof(string) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(type);
         }
 
 
