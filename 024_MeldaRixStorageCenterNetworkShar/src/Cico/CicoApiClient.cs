@@ -217,8 +217,8 @@ public class CicoApiClient : ICicoApiClient
             TimeStamp = DateTime.UtcNow,
             ParentPath = folderPath,
         });
-        // The catch below also swallows the ODataExceptions thrown inside the try, so every
-        // failure reaches the caller as null.
+        // ODataExceptions thrown inside the try reach the caller; any other failure reaches the
+        // caller as null.
         try
         {
             var response = await _authService.RunImpersonated(() =>
@@ -242,6 +242,10 @@ public class CicoApiClient : ICicoApiClient
             }
 
             throw new ODataException(HttpStatusCode.BadRequest, payload.ErrorMessage);
+        }
+        catch (ODataException)
+        {
+            throw;
         }
         catch (Exception)
         {
