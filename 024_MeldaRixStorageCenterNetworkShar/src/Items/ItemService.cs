@@ -331,15 +331,33 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
                 string newFilePath = Path.Combine(newParentPath, newName);
                 // Throw an error if there's already a file with the same name in the new destination.
-                _authService.RunImpersonated(() =>
+                try
                 {
-                    if (!newName.Equals(fsItem.Name))
+                    _authService.RunImpersonated(() =>
                     {
-                        _fileUtility.ThrowExceptionOnFileExists(newFilePath);
+                        if (!newName.Equals(fsItem.Name))
+                        {
+                            _fileUtility.ThrowExceptionOnFileExists(newFilePath);
+                        }
+                        file.MoveTo(newFilePath);
+                        file.Refresh();
+                    });
+                }
+                catch
+                {
+                    if (fileLockInfo != null)
+                    {
+                        try
+                        {
+                            await _cicoService.LockFile(decryptedFolderPath, fileLockInfo.UserId, true, decryptedFolderPath);
+                        }
+                        catch (Exception lockEx)
+                        {
+                            _logger.LogWarning(lockEx, "Patch - Could not reacquire lock for file " + decryptedFolderPath);
+                        }
                     }
-                    file.MoveTo(newFilePath);
-                    file.Refresh();
-                });
+                    throw;
+                }
 
                 if (fileLockInfo != null)
                 {
@@ -415,6 +433,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
                 if (unlocked)
                 {
                     _authService.RunImpersonated(() => fsItem.Delete());
+                }
+                else
+                {
+                    throw new ODataException(HttpStatusCode.InternalServerError, "Lock on the file could not released");
                 }
             }
 
