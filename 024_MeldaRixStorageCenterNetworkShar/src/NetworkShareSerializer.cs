@@ -350,9 +350,8 @@ public class NetworkShareSerializer : INetworkShareSerializer
             return new List<FileSystemInfo>();
         }
 
-        // Root keys are matched with EncryptToBase64 without IV or S, which is a different call
-        // from the one used to build item ids.
-        string itemId = ConnectorUtils.EncodeId(EncryptionService.Instance.EncryptToBase64(_fileUtility.GetFullNameWithImpersonation(fileItem), encryptionKey));
+        // Root keys are matched with the same IV and S based call used to build item ids.
+        string itemId = ConnectorUtils.EncodeId(EncryptionService.Instance.EncryptToBase64Extended(_fileUtility.GetFullNameWithImpersonation(fileItem), encryptionKey, _connectorSession.IV, _connectorSession.S));
         if (knownRoots.ContainsKey(itemId))
         {
             reference = knownRoots[itemId];
@@ -493,7 +492,7 @@ public class NetworkShareSerializer : INetworkShareSerializer
                 parentFolderPath = rootRef.ItemIdPath;
             }
 
-            foreach (FileSystemInfo item in pathToRoot)
+            foreach (FileSystemInfo item in pathToRoot ?? new List<FileSystemInfo>())
             {
                 Item odItem = ToOData(item, requestUri, knownRoots, parentFolderPath);
                 string encodedNameWithImpersonation = EncryptionService.Instance.EncryptToBase64Extended(_fileUtility.GetFullNameWithImpersonation(item), encryptionKey, _connectorSession.IV, _connectorSession.S);
