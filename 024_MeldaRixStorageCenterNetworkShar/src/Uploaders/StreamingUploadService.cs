@@ -101,6 +101,8 @@ public class StreamingUploadService : IStreamingUploadService
         if (job.Filename == "")
         {
             _logger.LogInformation($"upload-streaming-2: ID='{uploadId}' Unrecognized Upload ID");
+            FileUtility.AssertPathWithinRoot(FileUtility.GetDecryptedFolderPathById(parentId).TrimEnd(Path.DirectorySeparatorChar)
+                                             + Path.DirectorySeparatorChar, targetPath);
             
             _authService.RunImpersonated(() =>
             {
@@ -313,6 +315,10 @@ public class StreamingUploadService : IStreamingUploadService
                 // This needs to be first, because it's going to be caught by the catch all logic below.
                 throw;
             }
+            catch (StreamingUploadException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 _logger.LogError(e, "upload-streaming-2 :: Exception thrown");
@@ -386,7 +392,10 @@ public class StreamingUploadService : IStreamingUploadService
     {
         var data = new byte[contentLength];
         fileContentStream.Seek(0, SeekOrigin.Begin);
-        fileContentStream.Read(data, 0, contentLength);
+        var offset = 0;
+        int read;
+        while (offset < contentLength && (read = fileContentStream.Read(data, offset, contentLength - offset)) > 0)
+            offset += read;
         return data;
     }
 
