@@ -232,8 +232,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.U
             var computedHex = fileWrapper.ComputeFinalHash();
             var computedData = "";
 
-            if (_job.FileSize > 0 && _job.FileHash.ToLower() != "none" && computedHex != _job.FileHash &&
-                !computedData.IsNullOrEmpty() && computedData != _job.FileHash)
+            if (_job.FileSize > 0 && !_job.FileHash.IsNullOrEmpty() && _job.FileHash.ToLower() != "none" && (computedHex != _job.FileHash ||
+                (!computedData.IsNullOrEmpty() && computedData != _job.FileHash)))
             {
                 var message = "File hash does not match.";
                 if (computedHex != _job.FileHash)
