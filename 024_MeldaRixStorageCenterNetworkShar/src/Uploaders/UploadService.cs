@@ -82,8 +82,8 @@ public class UploadService : IUploadService
         string targetPath,
         string finalFilePath)
     {
-        // When this option is set, a copy that fails with an IOException is retried under a " -
-        // Copy (n)" name instead of failing.
+        // When this option is set, a copy onto an existing file that fails with an IOException is
+        // retried under a " - Copy (n)" name instead of failing.
         var renameFileOnUploadConflict = V6Config.Get<MeldaRix.StorageCenter.Common.Configuration.NetworkShareConnectorOptions>().RenameFileOnUploadConflict;
         // The fileName argument is always replaced by the job's filename.
         fileName = job.Filename;
@@ -109,14 +109,15 @@ public class UploadService : IUploadService
 
                     do
                     {
+                        var targetExisted = File.Exists(targetPath + fileName);
                         try
                         {
-                            // Copies with overwrite. On an IOException the loop retries with the
-                            // next unused name and repeats until a copy succeeds.
+                            // Copies with overwrite. On an IOException against an existing file the
+                            // loop retries with the next unused name; other failures propagate.
                             File.Copy(localFile, targetPath + fileName, true);
                             copied = true;
                         }
-                        catch (IOException)
+                        catch (IOException) when (targetExisted)
                         {
                             copied = false;
                         }
@@ -274,6 +275,7 @@ public class UploadService : IUploadService
         {
             _logger.LogError(ex, "ProcessFileControl :: Exception thrown");
             fileControl.FileContent.Close();
+            throw;
         }
 
         return 1;
@@ -333,13 +335,17 @@ public class UploadService : IUploadService
         // Reads from position 0 whatever the stream's current position, so the stream must be
         // seekable.
         inputStream.Seek(0, SeekOrigin.Begin);
-        inputStream.Read(fileData, 0, bufferSize);
+        int totalRead = 0, bytesRead;
+        while (totalRead < bufferSize && (bytesRead = inputStream.Read(fileData, totalRead, bufferSize - totalRead)) > 0)
+        {
+            totalRead += bytesRead;
+        }
 
         try
         {
             _authService.RunImpersonated(() => {
                 // Writes when the file is absent or overwrite is set; otherwise it throws, and the
-                // catch below logs that exception.
+                // catch below logs and rethrows that exception.
                 if (!File.Exists(finalFilePath) | overwrite)
                 {
                     // write to file
@@ -361,6 +367,7 @@ public class UploadService : IUploadService
         catch (Exception ex)
         {
             _logger.LogError(ex, "ProcessRawPostedFile :: Exception thrown");
+            throw;
         }
 
         return 1;
