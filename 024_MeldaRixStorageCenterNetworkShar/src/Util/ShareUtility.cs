@@ -278,8 +278,8 @@ public class ShareUtility : IShareUtility
             {
                 _logger.LogError(ex, $"An error occurred");
                 // An upload failure is logged and the method stops. The share stays empty and no
-                // email is sent; the caller gets no exception.
-                return;
+                // email is sent; the exception is passed on to the caller.
+                throw;
             }
             finally
             {
