@@ -168,6 +168,8 @@ namespace CICOHostLibrary.BackgroundWorkers
                 if(item != null)
                 {
                     item.Processed = result;
+                    if (result)
+                        _refreshQueueCache.Remove(parentFolderPath);
                 }
             }
             Log.Info("Exit");
