@@ -60,7 +60,7 @@ namespace CICOHostLibrary.CicoCache
 
         public override int GetHashCode()
         {
-            return FileName!.GetHashCode() + FilePath!.GetHashCode() + LockOwner!.GetHashCode() + LockedTime.GetHashCode() + SFUserId!.GetHashCode();
+            return (FileName?.GetHashCode() ?? 0) + (FilePath?.GetHashCode() ?? 0) + (LockOwner?.GetHashCode() ?? 0) + (SFUserId?.GetHashCode() ?? 0);
         }
     }
    
