@@ -54,8 +54,13 @@ namespace CICOHostLibrary.CicoCache
         private CicoParentItem GetParentItemForFolder(string parentFolderPath)
         {
             CicoParentItem parentItem;
+            bool found;
+            lock (_cicoMap)
+            {
+                found = _cicoMap.TryGetValue(parentFolderPath, out parentItem);
+            }
             // first try to fetch info from the cicoMap cache
-            if(_cicoMap.TryGetValue(parentFolderPath, out parentItem))
+            if(found)
             {
                 if(parentItem != null)
                 {
@@ -68,7 +73,7 @@ namespace CICOHostLibrary.CicoCache
             }
             // cache miss, get lock info from SZC and create structure and save it
             parentItem = new CicoParentItem(_lockInfoFileManager.GetAllLockInfoForFolderAsync(parentFolderPath).GetAwaiter().GetResult());
-            // Reads above happen without this lock; only writes to the map are serialised here.
+            // The lookup above takes the same lock; the write to the map is serialised here.
             lock (_cicoMap)
             {
                 _cicoMap[parentFolderPath] = parentItem;
@@ -206,9 +211,12 @@ namespace CICOHostLibrary.CicoCache
             }
                         
             // Checks the cache only, not storage, and does not stop the add.
-            if (_cicoMap.ContainsKey(parentFolder) && _cicoMap[parentFolder].ChildrenList.ContainsKey(fileName))
+            lock (_cicoMap)
             {
-                log.Warn($"Item already exists");
+                if (_cicoMap.ContainsKey(parentFolder) && _cicoMap[parentFolder].ChildrenList.ContainsKey(fileName))
+                {
+                    log.Warn($"Item already exists");
+                }
             }
             var cicoItem = new CicoItem
             {
@@ -301,7 +309,13 @@ namespace CICOHostLibrary.CicoCache
             {
                 log.Error("Unable to remove lock info from lockInfofile. Will just remove from cache");
             }
-            if (!_cicoMap.TryGetValue(parentFolder, out CicoParentItem parentItem))
+            CicoParentItem parentItem;
+            bool found;
+            lock (_cicoMap)
+            {
+                found = _cicoMap.TryGetValue(parentFolder, out parentItem);
+            }
+            if (!found)
             {
                 log.Warn("No checked out items for given path");
                 return true;
@@ -407,7 +421,7 @@ namespace CICOHostLibrary.CicoCache
                 return false;
             }
             //// wherever it is updated, consider it uptodate and save with new time
-            var parentItem = _cicoMap.ContainsKey(cicoItem.FilePath) ? _cicoMap[cicoItem.FilePath] : new CicoParentItem();
+            var parentItem = GetParentItemForFolder(cicoItem.FilePath);
             lock (_cicoMap)
             {
                 parentItem.ChildrenList[cicoItem.FileName] = cicoItem;
