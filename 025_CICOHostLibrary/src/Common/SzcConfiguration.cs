@@ -92,6 +92,7 @@ namespace CICOHostLibrary.Common
             catch (Exception exp)
             {
                 log.Error($"GetServiceAccount failed with Exception : {exp}");
+                cicoServiceAccount = null;
                 throw exp;
             }
         }
