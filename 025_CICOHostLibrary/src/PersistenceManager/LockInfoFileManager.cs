@@ -3,6 +3,7 @@ using CICOHostLibrary.CicoCache;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CICOHostLibrary.Common;
 using System.IO;
@@ -18,9 +19,8 @@ namespace CICOHostLibrary.PersistenceManager
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(LockInfoFileManager));
         /// <summary>
-        /// The field is static, but every constructor replaces it. Instances then share whichever
-        /// region was built last, so serialization only holds across instances that use that same
-        /// region.
+        /// The field is static and set once, by the first constructor, so every instance
+        /// serializes through the same region.
         /// </summary>
         private static LockedExecutionRegion LockedExecutionRegion;
         private readonly string _currentSzLockInfoFile;
@@ -35,7 +35,7 @@ namespace CICOHostLibrary.PersistenceManager
             _currentSzLockInfoFile = ".szclocks_" + uniqueName;
             _fsWrapper = fsWrapper;
             _apiUtil = apiUtil ?? new ApiUtil(new HttpClientService());
-            LockedExecutionRegion = _lockedExecutionRegion ?? new LockedExecutionRegion();
+            Interlocked.CompareExchange(ref LockedExecutionRegion, _lockedExecutionRegion ?? new LockedExecutionRegion(), null);
         }
 
         /// <summary>
