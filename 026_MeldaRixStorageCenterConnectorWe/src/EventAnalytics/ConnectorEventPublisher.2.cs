@@ -138,7 +138,9 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics
             if (client == null)
                 return null;
 
-            string userId = (client.CustomAuthentication as ZoneAuthentication).UserId;
+            string userId = (client.CustomAuthentication as ZoneAuthentication)?.UserId;
+            if (string.IsNullOrEmpty(userId))
+                return userId;
             if (!userAccountDictionary.TryGetValue(userId, out string accountId))
             {
                 accountId = (await client.Accounts.Get().ExecuteAsync()).Id;
