@@ -205,7 +205,7 @@ namespace ProxyEmailService
                             smtpClient.Credentials = credential;
                         }
                     }
-                    smtpClient.Timeout = SmtpSendEmailTimeoutSeconds;
+                    smtpClient.Timeout = SmtpSendEmailTimeoutSeconds * 1000;
                     await smtpClient.SendMailAsync(message);
                     Logger.InfoFormat("EmailManager.SendAsync() sent to: {0}", To);
                 }
