@@ -343,10 +343,14 @@ namespace MeldaRix.StorageCenter.BusinessLogic
 
                 // UNC paths (starting with "\\") are passed whole; otherwise only the drive prefix
                 // is used, e.g. "D:\\data" becomes "D:".
-                GetDiskFreeSpaceEx( path.StartsWith("\\") ? path : path.Substring(0, 2),
+                if ((int)GetDiskFreeSpaceEx( path.StartsWith("\\") ? path : path.Substring(0, 2),
                                     out var uCall,
                                     out var uTotal,
-                                    out var uFree);
+                                    out var uFree) == 0)
+                {
+                    _logger.LogError("Could not get free space for {Path}", path);
+                    return -1;
+                }
 
                 TotalSpace = uTotal;
                 // Returns total free bytes on the volume, not the caller-quota figure.
