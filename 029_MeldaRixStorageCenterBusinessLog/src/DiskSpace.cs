@@ -49,7 +49,8 @@ namespace MeldaRix.StorageCenter.BusinessLogic
             }
 
             // On Windows use the native library call
-            GetDiskFreeSpaceEx(path.StartsWith("\\") ? path : path.Substring(0, 2), out var free, out var total, out var totalFree);
+            if ((int)GetDiskFreeSpaceEx(path.StartsWith("\\") ? path : path.Substring(0, 2), out var free, out var total, out var totalFree) == 0)
+                return -1;
             // TotalSpace is only updated here, so it stays 0 until this Windows branch has run.
             TotalSpace = total;
             return totalFree;
