@@ -107,9 +107,9 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
         private string GetItemFilename(string filePath)
         {
             filePath = Path.GetFileNameWithoutExtension(filePath);
-            // Names containing "ch_" are split on '_' and the fourth field is used, so such names
-            // need at least four fields.
-            if (filePath.ToLower().IndexOf("ch_", System.StringComparison.Ordinal) > -1)
+            // Names containing "ch_" that have at least four fields are split on '_' and the
+            // fourth field is used.
+            if (filePath.ToLower().IndexOf("ch_", System.StringComparison.Ordinal) > -1 && filePath.Split('_').Length > 3)
                 filePath = filePath.Split('_')[3];
             if (filePath.IndexOf('\\') == -1)
             {
@@ -140,6 +140,10 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
                 try
                 {
                     ret = CopyToLocalFileOnce(basePath, filePath, localFile, statusUpdater);
+                    if (ret == -1)
+                    {
+                        throw new StorageProviderException($"Copy from cache did not complete for {basePath}\\{filePath}");
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1000,6 +1004,10 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
             // filePath is passed back through ref, renamed to the first part's file name, so the
             // caller records the split path.
             filePath = GetSplitFilePath(filePath, tempFiles[0]);
+            foreach (var tempFile in tempFiles)
+            {
+                _fileUtility.DeleteFileIfExists(tempFile);
+            }
             return size;
         }
 
