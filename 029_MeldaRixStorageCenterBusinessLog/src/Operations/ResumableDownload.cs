@@ -161,11 +161,12 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
       S3CacheLock.TryGetValue(key, out paramEvent);
 
       // Returns null without removing anything while the semaphore is held or the key is absent.
-      if (paramEvent == null || paramEvent.CurrentCount == 0)
+      if (paramEvent == null || !paramEvent.Wait(0))
       {  
           return null;
       }
       S3CacheLock.TryRemove(key, out SemaphoreSlim removedParamEvent);
+      paramEvent.Release();
       return removedParamEvent;
 
     }
@@ -235,12 +236,32 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
 
     public void Enter()
     {
-      _locker.Wait();
+      while (true)
+      {
+        _locker.Wait();
+        var current = _keyLevelSafeCache.ObtainLockerFor(_key);
+        if (ReferenceEquals(current, _locker))
+        {
+          return;
+        }
+        _locker.Release();
+        _locker = current;
+      }
     }
 
-    public Task EnterAsync()
+    public async Task EnterAsync()
     {
-      return _locker.WaitAsync();
+      while (true)
+      {
+        await _locker.WaitAsync().ConfigureAwait(false);
+        var current = _keyLevelSafeCache.ObtainLockerFor(_key);
+        if (ReferenceEquals(current, _locker))
+        {
+          return;
+        }
+        _locker.Release();
+        _locker = current;
+      }
     }
 
     private void Leave()
