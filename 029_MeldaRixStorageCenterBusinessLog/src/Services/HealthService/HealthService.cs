@@ -377,7 +377,7 @@ public class HealthService : IHealthService
             DateTime.Now.Subtract(task.Started).TotalSeconds > Configuration.LongPrepTaskWarning);
         var countSeriousLongPrep = prepTasks.Count(task =>
             DateTime.Now.Subtract(task.Started).TotalSeconds > Configuration.LongPrepTaskOffline);
-        var oldestPrep = prepTasks.Count > 0 ? (int)DateTime.Now.Subtract(prepTasks.Max(i => i.Started)).TotalSeconds : 0;
+        var oldestPrep = prepTasks.Count > 0 ? (int)DateTime.Now.Subtract(prepTasks.Min(i => i.Started)).TotalSeconds : 0;
         // The stricter offline threshold is tested first, so a serious count wins over the busy
         // count.
         if (countSeriousLongPrep >= Configuration.LongPrepTaskCountDropout)
