@@ -342,7 +342,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices
             // try to get from cache
             if (QueueCache.Get<List<MeldaRixApiV1Queue>>("rest_queue_ExistingQueueList") is List<MeldaRixApiV1Queue> list)
             {
-                return list;
+                return new List<MeldaRixApiV1Queue>(list);
             }
 
             // The reader is passed in by callers that already hold the file open exclusively, so
@@ -359,7 +359,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices
 
             // A file that parses to null caches an empty list, so later calls get an empty list
             // while this call still returns null.
-            QueueCache.Set("rest_queue_ExistingQueueList", existingQueues ?? [], _queueUtility.GetQueueCacheTTL());
+            QueueCache.Set("rest_queue_ExistingQueueList", new List<MeldaRixApiV1Queue>(existingQueues ?? []), _queueUtility.GetQueueCacheTTL());
 
             return existingQueues;
         }
@@ -396,8 +396,8 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Services.QueueServices
             }
 
             await _fileUtility.WriteToFileAsync(jsonData, listOfQueuesPath, writer);
-            // Length in characters of the JSON, which callers use to truncate the file.
-            return jsonData.Length;
+            // Length in bytes of the encoded JSON, which callers use to truncate the file.
+            return writer.Encoding.GetByteCount(jsonData);
         }
 
     }
