@@ -26,7 +26,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Utils
             var retString = new StringBuilder();
             try
             {
-                if (File.Exists(path))
+                if (System.IO.File.Exists(path))
                 {
                     if (reader != null)
                     {
@@ -74,7 +74,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Utils
         {
             try
             {
-                if (File.Exists(path))
+                if (System.IO.File.Exists(path))
                 {
                     if (writer == null)
                     {
