@@ -390,6 +390,10 @@ namespace MeldaRix.StorageCenter.CloudStorageUploaderService
                             sendQSvcRequest("updateQItem", "8118EBBD-89F7-4B76-8DDA-9181AE9067F1", itemToUpdate, action: "unlock");
                         }
                     }
+                    else if (lockedQItem != null && errorType == UploadError.NoError)
+                    {
+                        sendQSvcRequest("updateQItem", "8118EBBD-89F7-4B76-8DDA-9181AE9067F1", lockedQItem, action: "unlock");
+                    }
                 }
             }
         }
