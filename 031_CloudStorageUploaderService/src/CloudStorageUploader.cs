@@ -379,6 +379,8 @@ namespace CloudStorageUploaderService {
                     // Items with no error are uploaded only in pass 1. In pass 2 this is false,
                     // which also skips the whole finally block.
                     umlockQItemIfNecessary = !isFailedRetryMode;
+                    if (isFailedRetryMode)
+                        return;
                 }
 
                 var lockResult = QueueSvcHelpers.GetValuesFromJSON(
@@ -485,7 +487,9 @@ namespace CloudStorageUploaderService {
                 Log("Trying to remove QItem ID {0}", lockedQItem.QItemID);
                 QueueSvcHelpers.sendQSvcRequest("deleteQItem", uploadQid, lockedQItem);
                 // Removal compares against sfq, the instance held in the list, not lockedQItem.
-                uploadQItems.Remove(sfq);
+                lock (uploadQItems) {
+                    uploadQItems.Remove(sfq);
+                }
             } else {
                 Log("File doesn't exist in Cloud. Instead of remove, Unlock QItem ID:{0} Error:{1} {2}", lockedQItem.QItemID,
                     errorType, lockedQItem.ErrorCode);
