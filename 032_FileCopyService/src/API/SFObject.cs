@@ -64,8 +64,12 @@ namespace FileCopyService.API
             }
 
             // A non-success HTTP status throws a WebException here, before any JSON is read.
-            var response = request.GetResponse();
-            var rawResponse = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            string rawResponse;
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                rawResponse = reader.ReadToEnd();
+            }
 
             JsonSerializerSettings jsonSettings = SafeJsonConverter.GetDefaultSettings();
             // Replaces every default converter; dates arrive as, for example, "20240131235959".
