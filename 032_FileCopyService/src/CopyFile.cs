@@ -260,7 +260,7 @@ namespace FileCopyService
                         string remoteFilepath = sfqNewQItem.GetFromItemBlob("filepath");
                         string filename = sfqNewQItem.GetFromItemBlob("filename");
                         // Missing "retrycount" means first attempt. A non-numeric value throws
-                        // here, and the outer catch then marks the item done without unlocking it.
+                        // here, and the outer catch then records a retry with the error.
                         int retryCount = sfqNewQItem.GetFromItemBlob("retrycount") == null ? 0 : int.Parse(sfqNewQItem.GetFromItemBlob("retrycount"));
                         string zoneSecret = OnPremise.GetZoneSecret();
                         string originalBucketPath = bucket;
@@ -403,9 +403,9 @@ namespace FileCopyService
                             // folder such as "persistent2" does not pass a prefix check against
                             // "persistent". The comparison ignores case to match Windows paths.
                             var rootDir = Path.GetFullPath(Path.Combine(fileLocation, PathSelector.PersistentStorageDirName)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                            // Throwing here is caught by the outer handler. The item is then
-                            // marked done but neither deleted nor unlocked, and the downloaded
-                            // temp file is left in place.
+                            // Throwing here is caught by the outer handler. The item's retry
+                            // count and error are then updated, and the downloaded temp file is
+                            // left in place.
                             if (!fullDest.StartsWith(rootDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                 throw new UnauthorizedAccessException("FileCopy destination escapes storage root: '" + fullDest + "'");
 
@@ -619,6 +619,13 @@ namespace FileCopyService
                 catch (Exception ex)
                 {
                     Libraries.LogManager.WriteLog(Libraries.LogLevel.Error, Libraries.LogMessageType.Exception, $"Task {Task.CurrentId} - Exception: \n{ex.Message} \n{ex.StackTrace}");
+                    if (sfqNewQItem != null)
+                    {
+                        int.TryParse(sfqNewQItem.GetFromItemBlob("retrycount"), out int failedRetryCount);
+                        updateRetryCountAndError(sfqNewQItem, failedRetryCount < 0 ? 0 : failedRetryCount,
+                                                 (ex is IOException) ? ERROR_getFile_IOException : ERROR_getFile_Exception,
+                                                 $"CopyFile: Caught {ex.GetType().Name} while copying file");
+                    }
                     sfq.toBeRemoved = true;
                     Libraries.LogManager.WriteLog1(Libraries.LogLevel.Debug, Libraries.LogMessageType.Information, $"Task {Task.CurrentId} Exit");
                     return;
