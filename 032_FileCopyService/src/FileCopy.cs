@@ -151,6 +151,8 @@ namespace FileCopyService
             {
                 LogManager.WriteLog(LogLevel.WARN, LogMessageType.ERROR, $"Exception: \n{ex.Message} \n{ex.StackTrace}");
             }
+            // Resume Timer
+            CopyTimer.Enabled = true;
             LogManager.WriteLog1(LogLevel.DEBUG, LogMessageType.INFO, $"FileCopy::OnCopyTimedEvent Exit");
 
         }
