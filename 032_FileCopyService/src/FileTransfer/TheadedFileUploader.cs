@@ -61,10 +61,9 @@ namespace FileCopyService.FileTransfer
         private StatusHandler _statusHandler;
 
         /// <summary>
-        /// This field is static, so every uploader instance shares the last queue item passed to
-        /// Execute.
+        /// Holds the queue item passed to Execute for this uploader instance.
         /// </summary>
-        private static SFQItem sfqitem;
+        private SFQItem sfqitem;
 
         /// <summary>
         /// Constructor for Uploading file in chunks
@@ -200,6 +199,8 @@ namespace FileCopyService.FileTransfer
 
                 // keep track of the next index by incrementing _fileIndex
                 _fileIndex = _fileIndex + 1;
+                pointer = _fileOffset;
+                index = _fileIndex;
 
                 // Send event to move progress bar - resume will pass parameters on how much bytes to directly set progress at.
                 OnUpdateProgressEvent(this, new FileUploadProgressArgs { BytesUploaded = _fileOffset });
@@ -207,7 +208,7 @@ namespace FileCopyService.FileTransfer
 
             int partSize = _partSize;
 
-            // Parts always start from pointer 0, even on resume. Example: 20 MB in 8 MB parts
+            // Parts start from the resume offset on resume, else from 0. Example: 20 MB in 8 MB parts
             // gives ceil(2.5) = 3 parts.
             long countOfPartsTobeUploaded = (int)Math.Ceiling(((double)(_fileSize - pointer) / ((double)partSize)));
 
@@ -301,8 +302,8 @@ namespace FileCopyService.FileTransfer
                     if (count < buffer.Length) {buffer = new byte[count];}
 
                     int read = fs.Read(buffer, 0, buffer.Length);
-                    if (read > 0) {md5Object.HashCore(buffer, 0, read);}
-                    // A read that returns 0 before count reaches 0 would loop here forever.
+                    if (read > 0) {md5Object.HashCore(buffer, 0, read);} else {break;}
+                    // A read that returns 0 before count reaches 0 ends the loop early.
                     count = count - read;
                 } while (count > 0);
             }
