@@ -104,9 +104,11 @@ namespace FileCopyService.Threading
         {
             lock (WAIT_FOR_COMPLETION_LOCK)
             {
-                // The active list is changed here under WAIT_FOR_COMPLETION_LOCK, but under
-                // QUEUE_ACCESS_LOCK elsewhere.
-                _activeThreadItems.Remove(item);
+                // The active list is changed only under QUEUE_ACCESS_LOCK.
+                lock (QUEUE_ACCESS_LOCK)
+                {
+                    _activeThreadItems.Remove(item);
+                }
                 _numberOfItemsProcessed++;
             }
         }
