@@ -59,9 +59,16 @@ namespace NetworkShareConnector.CICO
             {
                 throw new CicoClientException("Cico client object creation failed");
             }
-            // A null response counts as not alive rather than throwing.
-            var response = await client.IsAliveAsync(PrepareAuthenticatedRequest(new CICORequestsPayload()));
-            return response?.Success ?? false;
+            try
+            {
+                // A null response counts as not alive rather than throwing.
+                var response = await client.IsAliveAsync(PrepareAuthenticatedRequest(new CICORequestsPayload()));
+                return response?.Success ?? false;
+            }
+            finally
+            {
+                CloseClient(client);
+            }
         }
 
         public async Task<bool> UnlockFileWithServiceAccountAsync(RequestedFile requestedFile)
@@ -125,6 +132,10 @@ namespace NetworkShareConnector.CICO
                 _logger.LogError(enf, "Cico service is not running");
                 return null;
             }
+            finally
+            {
+                CloseClient(client);
+            }
         }
 
         public LockedFileInfo LockFile(string filePath, string sfUserId, bool temporaryOperation, string oldFilePath)
@@ -147,7 +158,7 @@ namespace NetworkShareConnector.CICO
                 TemporaryOperation = temporaryOperation,
                 OldFilePath = oldFilePath
             });
-            var response = _authService.RunImpersonated(() => cicoClient.LockFile(cicoRequest));
+            var response = _authService.RunImpersonated(() => { try { return cicoClient.LockFile(cicoRequest); } finally { CloseClient(cicoClient); } });
             _logger.LogDebug($"LockFile: Returned Response Success: {response.Success}");
 
 
@@ -177,7 +188,7 @@ namespace NetworkShareConnector.CICO
                 TemporaryOperation = temporaryOperation
             });
 
-            var response = _authService.RunImpersonated(() => cicoClient.UnlockFile(cicoRequest));
+            var response = _authService.RunImpersonated(() => { try { return cicoClient.UnlockFile(cicoRequest); } finally { CloseClient(cicoClient); } });
             _logger.LogDebug($"UnlockFile: Returned Response Success: {response.Success}");
 
             if (response.Success)
@@ -236,6 +247,10 @@ namespace NetworkShareConnector.CICO
                 _logger.LogWarning("ReleaseLocksForFolderOps - Cico service is not running");
                 return null;
             }
+            finally
+            {
+                CloseClient(cicoClient);
+            }
         }
 
         /// <summary>
@@ -272,6 +287,23 @@ namespace NetworkShareConnector.CICO
             {
                 _logger.LogWarning("GetCheckedOutFiles - Cico service is not running");
                 return null;
+            }
+            finally
+            {
+                CloseClient(client);
+            }
+        }
+
+        private static void CloseClient(object client)
+        {
+            if (client is ICommunicationObject channel)
+            {
+                try
+                {
+                    if (channel.State == CommunicationState.Faulted) channel.Abort(); else channel.Close();
+                }
+                catch (CommunicationException) { channel.Abort(); }
+                catch (TimeoutException) { channel.Abort(); }
             }
         }
 
