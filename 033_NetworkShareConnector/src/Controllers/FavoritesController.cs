@@ -77,7 +77,7 @@ namespace NetworkShareConnector.Controllers
             // The knownRoots entry is expected to be placed in the request properties before the
             // action runs; the cast throws if it is absent or of another type.
             Dictionary<string, RemoteReference> knownRoots = (Dictionary<string, RemoteReference>)Request.Properties["knownRoots"];
-            RemoteReference remoteReference = GetRemoteReference(knownRoots);
+            RemoteReference remoteReference = GetRemoteReferenceForPath(knownRoots, path);
             if (remoteReference == null)
             {
                 throw new ODataException(HttpStatusCode.NotFound,
@@ -128,6 +128,38 @@ namespace NetworkShareConnector.Controllers
             }
 
             return remoteReference;
+        }
+
+        /// <summary>
+        /// Same lookup as GetRemoteReference, but only roots whose decrypted path contains the
+        /// given folder path are considered.
+        /// </summary>
+        private RemoteReference GetRemoteReferenceForPath(Dictionary<string, RemoteReference> knownRoots, string path)
+        {
+            string folderPath = path.TrimEnd('\\', '/');
+            foreach (KeyValuePair<string, RemoteReference> remoteReferenceKvp in knownRoots)
+            {
+                string parentPath = _fileUtility.GetDecryptedFolderPathById(remoteReferenceKvp.Key);
+                if (string.IsNullOrEmpty(parentPath))
+                {
+                    continue;
+                }
+                string rootPath = parentPath.TrimEnd('\\', '/');
+                bool isUnderRoot = string.Equals(folderPath, rootPath, StringComparison.OrdinalIgnoreCase)
+                    || folderPath.StartsWith(rootPath + "\\", StringComparison.OrdinalIgnoreCase)
+                    || folderPath.StartsWith(rootPath + "/", StringComparison.OrdinalIgnoreCase);
+                if (!isUnderRoot)
+                {
+                    continue;
+                }
+                string remoteReferenceId = FileUtility.GetEncryptedPath(parentPath).Id;
+                if (!String.IsNullOrEmpty(remoteReferenceId) && knownRoots.ContainsKey(remoteReferenceId))
+                {
+                    return knownRoots[remoteReferenceId];
+                }
+            }
+
+            return null;
         }
     }
 }
