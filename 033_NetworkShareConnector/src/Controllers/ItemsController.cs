@@ -402,6 +402,7 @@ namespace NetworkShareConnector.Controllers
             throw new ODataException(HttpStatusCode.NotImplemented, "Send not implemented.");
         }
 
+        [ReadEnabled]
         public String Decrypt()
         {
             string data = HttpContext.Current.Request["id"];            
