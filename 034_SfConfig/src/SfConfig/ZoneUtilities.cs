@@ -58,16 +58,16 @@ namespace SfConfig
             var isPrimaryCS = MeldaRix.Libraries.StorageCenter.OnPremise.getRegistryValue("isPrimaryConfigServer", null);
 
             // The comparison ignores case, so "True" and "TRUE" also count as primary.
-            return "true" == isPrimaryCS.ToLower();
+            return "true" == isPrimaryCS?.ToLower();
         }
 
         public static bool ResetSCConfiguration()
         {
-            if (!MeldaRix.Libraries.StorageCenter.OnPremise.setRegistryValue("StorageCenterID",
+            if (MeldaRix.Libraries.StorageCenter.OnPremise.setRegistryValue("StorageCenterID",
                     string.Empty) &&
-                !MeldaRix.Libraries.StorageCenter.OnPremise.setRegistryValue("PrimaryConfigServiceUrl",
+                MeldaRix.Libraries.StorageCenter.OnPremise.setRegistryValue("PrimaryConfigServiceUrl",
                     string.Empty) &&
-                    !MeldaRix.Libraries.StorageCenter.OnPremise.setRegistryValue("isPrimaryConfigServer",
+                    MeldaRix.Libraries.StorageCenter.OnPremise.setRegistryValue("isPrimaryConfigServer",
                         string.Empty))
             {
                 return true;
