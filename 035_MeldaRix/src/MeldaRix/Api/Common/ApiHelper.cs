@@ -591,6 +591,12 @@ namespace MeldaRix.Api.Common
                 }
                 json.WriteEndArray();
             }
+            else if (value is uint || value is UInt16 || value is sbyte)
+                json.WriteValue(Convert.ToInt64(value));
+            else if (value is ulong)
+                json.WriteValue((ulong)value);
+            else
+                json.WriteValue(value.ToString());
         }
 
         /// <summary>Converts the given value to the XML representation.
@@ -599,9 +605,8 @@ namespace MeldaRix.Api.Common
         /// <returns>String XML representation.</returns>
         public static string ConvertSuccessSingleToXml(object value)
         {
-            // Throws NullReferenceException on a null value, unlike WriteOneXML, which writes an
-            // empty element.
-            return "<MeldaRixResponse><error>false</error><value>" + SecurityElement.Escape(value.ToString()) + "</value></MeldaRixResponse>";
+            // A null value becomes an empty element, as in WriteOneXML.
+            return "<MeldaRixResponse><error>false</error><value>" + SecurityElement.Escape(value == null ? "" : value.ToString()) + "</value></MeldaRixResponse>";
         }
 
         /// <summary>Converts the given errorMessage to XML representation.
