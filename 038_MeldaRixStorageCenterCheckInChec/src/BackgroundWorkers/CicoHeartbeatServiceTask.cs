@@ -26,6 +26,8 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
         private readonly IApiUtil _apiUtil;
         private readonly ICicoManager _cicoManager;
         private readonly ILogger<CicoHeartbeatServiceTask> _logger;
+        // Static because a new task instance is built for each run.
+        private static bool _endpointRefreshFailed;
 
         /// <summary>
         /// Ctor
@@ -118,7 +120,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
             // First throws if the server reports no addresses, so this task expects the server to
             // be listening already.
             var ipv4 = new Uri(System.Linq.Enumerable.First(addressFeature.Addresses));
-            if (cachedIp != ipv4.ToString())
+            if (cachedIp != ipv4.ToString() || _endpointRefreshFailed)
             {
                 // Reloading just before the update writes onto the newest state file contents
                 // rather than a stale copy.
@@ -126,8 +128,17 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
                 _state.TryUpdate(x => x.SetEndpoint(ipv4));
                 _logger.LogInformation($"CICO endpoint set to: {ipv4}");
 
-                await _apiUtil.MakeCicoEndpointRefreshRequestAsync();
-                _logger.LogInformation($"Called CICO Endpoint Refresh with the base address: {ipv4}");
+                // The endpoint stays saved, since the connector reads it from the state file; a
+                // failed refresh is tried again on the next run.
+                _endpointRefreshFailed = !await _apiUtil.MakeCicoEndpointRefreshRequestAsync();
+                if (!_endpointRefreshFailed)
+                {
+                    _logger.LogInformation($"Called CICO Endpoint Refresh with the base address: {ipv4}");
+                }
+                else
+                {
+                    _logger.LogWarning($"CICO Endpoint Refresh failed for the base address: {ipv4}");
+                }
             }
         }
     }
