@@ -59,6 +59,8 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
                     }
                 };
 
+                BackgroundTask backgroundTask;
+
                 // The check for an existing entry and the insert share one lock so two callers
                 // cannot queue the same folder twice.
                 lock (_lockObj)
@@ -71,7 +73,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
                         return true;
                     }
 
-                    var backgroundTask = new BackgroundTask
+                    backgroundTask = new BackgroundTask
                     {
                         WorkItem = async cancelToken =>
                             {
@@ -87,10 +89,11 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
                     };
 
                     _refreshQueueCache.Set(parentFolderPath, queueItem, cacheItemPolicy);
-                    // Queueing is awaited synchronously inside the lock, so the entry and the
-                    // queued task appear together.
-                    _backgroundTaskQueue.QueueBackgroundWorkItemAsync(backgroundTask).ConfigureAwait(false).GetAwaiter().GetResult();
                 }
+
+                // Queueing is awaited synchronously outside the lock, so a full queue does not
+                // hold up a running cleanup that records its result.
+                _backgroundTaskQueue.QueueBackgroundWorkItemAsync(backgroundTask).ConfigureAwait(false).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -131,6 +134,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
         {
             _logger.LogDebug("QueueItemRemovalCallBack Entry");
 
+            QueueItem retryItem = null;
             lock (_lockObj)
             {
                 if (arguments.CacheItem?.Value is QueueItem item)
@@ -140,11 +144,18 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
                     if (item.Processed == false && item.Retries < 3)
                     {
                         item.Retries++;
-                        // The new entry starts with a fresh count, so the count is copied over to
-                        // keep the three-retry limit.
-                        if (EnqueueRefreshQueue(item.FolderPath, options) && _refreshQueueCache[item.FolderPath] is QueueItem requeuedItem)
-                            requeuedItem.Retries = item.Retries;
+                        retryItem = item;
                     }
+                }
+            }
+
+            // The new entry starts with a fresh count, so the count is copied over to
+            // keep the three-retry limit.
+            if (retryItem != null && EnqueueRefreshQueue(retryItem.FolderPath, options) && _refreshQueueCache[retryItem.FolderPath] is QueueItem requeuedItem)
+            {
+                lock (_lockObj)
+                {
+                    requeuedItem.Retries = retryItem.Retries;
                 }
             }
         }
