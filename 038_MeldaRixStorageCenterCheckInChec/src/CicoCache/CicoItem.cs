@@ -35,12 +35,15 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
 
         public string LockInfoFileFullPath { get; set; }
 
+        [JsonProperty]
         public DateTime LockedTime { get; private set; } = DateTime.UtcNow;
 
         public string SFUserId { get; set; }
 
+        [JsonProperty]
         public CicoItemStatus Status { get; private set; }
 
+        [JsonProperty]
         public DateTime StatusUpdateTime { get; private set; } = DateTime.UtcNow;
 
         /// <summary>
