@@ -172,11 +172,14 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
 
             // An existing lock is only logged; the new item still replaces it in the cache and
             // lock file below.
-            if (_cicoMap.ContainsKey(parentFolderPath))
+            lock (_cicoMap)
             {
-                if (_cicoMap[parentFolderPath].ChildrenList.ContainsKey(fileName))
+                if (_cicoMap.ContainsKey(parentFolderPath))
                 {
-                    _logger.LogWarning("Item already exists");
+                    if (_cicoMap[parentFolderPath].ChildrenList.ContainsKey(fileName))
+                    {
+                        _logger.LogWarning("Item already exists");
+                    }
                 }
             }
 
@@ -277,7 +280,14 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
 
             // Missing cache entries count as success, so removing something already gone returns
             // true.
-            if (!_cicoMap.TryGetValue(parentFolderPath, out var parentItem))
+            CicoParentItem parentItem;
+            bool found;
+            lock (_cicoMap)
+            {
+                found = _cicoMap.TryGetValue(parentFolderPath, out parentItem);
+            }
+
+            if (!found)
             {
                 _logger.LogWarning("No checked out items for given path");
                 return true;
@@ -377,7 +387,13 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
 
         private CicoParentItem GetParentItemForFolder(string parentFolderPath, CicoServiceOptions options)
         {
-            if (this._cicoMap.TryGetValue(parentFolderPath, out var parentItem) && (parentItem != null))
+            CicoParentItem parentItem;
+            lock (this._cicoMap)
+            {
+                this._cicoMap.TryGetValue(parentFolderPath, out parentItem);
+            }
+
+            if (parentItem != null)
             {
                 // A cached folder is reused for up to 30 seconds; after that, or if missing, it is
                 // rebuilt from the lock files and replaces the cached entry.
@@ -410,11 +426,9 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
                 return false;
             }
 
-            // A new parent made here gets a fresh LastUpdated, so it is trusted for 30 seconds
-            // even though it only contains this item.
-            CicoParentItem parentItem = this._cicoMap.ContainsKey(cicoItem.FilePath)
-                                                ? this._cicoMap[cicoItem.FilePath]
-                                                : new CicoParentItem();
+            // A parent not yet cached is loaded from the lock files, so it also holds the
+            // folder's other locks.
+            CicoParentItem parentItem = GetParentItemForFolder(cicoItem.FilePath, options);
 
             lock (_cicoMap)
             {
