@@ -63,8 +63,8 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Services
                     }
                     else
                     {
-                        // We did a TryAdd but it failed, so unlock the file.
-                        UnlockFile(requestedFile);
+                        // We did a TryAdd but it failed, so close the handle this call opened.
+                        lockInfo.Dispose();
                     }
                 }
                 // NOTE: At this point we already had a lockInfo present or we tried to add it
