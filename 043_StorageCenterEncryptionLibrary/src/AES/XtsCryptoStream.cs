@@ -178,7 +178,7 @@ namespace StorageCenter.EncryptionLibrary.AES
                     // A loaded sector leaves the base stream just past it. Its start is found by
                     // rounding the base position up to a sector boundary and stepping back one:
                     // base 1024 gives 512, and base 1100 gives 1024. _bufferPos is added to that.
-                    return (int) Math.Ceiling(_baseStream.Position/(double) SectorSize - 1)*SectorSize + _bufferPos;
+                    return (long) Math.Ceiling(_baseStream.Position/(double) SectorSize - 1)*SectorSize + _bufferPos;
                 }
                 // With no sector loaded, the base stream sits where the next sector to read
                 // begins.
