@@ -22,7 +22,7 @@ namespace StorageCenter.EncryptionLibrary
 
         public static void SaveKey(string id, FileEncryptionKey key)
         {
-            _store.AddOrUpdate(id, key, (i, k) => k);
+            _store.AddOrUpdate(id, key, (i, k) => key);
         }
 
         public static void RemoveKey(string id)
