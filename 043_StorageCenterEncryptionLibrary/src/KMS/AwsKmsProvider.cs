@@ -127,7 +127,7 @@ namespace StorageCenter.EncryptionLibrary.KMS
         /// Gives "aws:&lt;region&gt;", which GetNewProviderFromProviderId splits back on ':' to
         /// recover the region.
         /// </summary>
-        public string GetProviderInfo(string keyId) => $"{_providerId}:" + GetAwsKmsKeyRegion(keyId);
+        public string GetProviderInfo(string keyId) => $"{_providerId}:" + (_kmsKeyRegionRegex.IsMatch(keyId) ? GetAwsKmsKeyRegion(keyId) : _region);
 
         /// <summary>
         /// A disabled key, or any service error such as not found or access denied, gives false.
