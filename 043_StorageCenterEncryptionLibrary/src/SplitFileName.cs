@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections;
+using System.Text.RegularExpressions;
 
 namespace StorageCenter.EncryptionLibrary
 {
@@ -12,7 +13,7 @@ namespace StorageCenter.EncryptionLibrary
 
         public static bool IsMultiPartFilename(string filename)
         {
-            return filename.ToLower().IndexOf("ch_") != -1;
+            return Regex.IsMatch(filename, @"(^|[\\/])ch_[0-9]+_[0-9]+_", RegexOptions.IgnoreCase);
         }
 
         public static string GetFileIdFromMultiPartFilename(string fileName)
@@ -49,7 +50,7 @@ namespace StorageCenter.EncryptionLibrary
                     path = path.Substring(chunkStart);
                 }
 
-                string[] parts = path.Split(cSeparator);
+                string[] parts = path.Split(new char[] { cSeparator }, 4);
                 int numOfChunks = int.Parse(parts[2]);
                 ArrayList paths = new ArrayList();
 
@@ -77,7 +78,7 @@ namespace StorageCenter.EncryptionLibrary
                     chunkPath = chunkPath.Substring(chunkStart);
                 }
 
-                string[] parts = chunkPath.Split(cSeparator);
+                string[] parts = chunkPath.Split(new char[] { cSeparator }, 4);
                 return Path.Combine(
                     Path.GetDirectoryName(localFile)
                         ?? throw new ArgumentException("not a local file path", nameof(localFile)),
