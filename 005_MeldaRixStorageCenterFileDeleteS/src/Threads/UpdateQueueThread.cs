@@ -307,12 +307,12 @@ namespace MeldaRix.StorageCenter.FileDeleteService.Threads
                     {
                         totalDequeued++;
                         // Only archive items move the resume cursor forward.
-                        if ((insertDate > _latestArchiveItemTimeStamp) && source.Equals("Archive", StringComparison.OrdinalIgnoreCase))
+                        if ((insertDate > _latestArchiveItemTimeStamp) && string.Equals(source, "Archive", StringComparison.OrdinalIgnoreCase))
                         {
                             _latestArchiveItemTimeStamp = insertDate;
                         }
 
-                        populatedFcqItems |= source.Equals("FileCleanup", StringComparison.OrdinalIgnoreCase);
+                        populatedFcqItems |= string.Equals(source, "FileCleanup", StringComparison.OrdinalIgnoreCase);
                     }
                     else
                     {
