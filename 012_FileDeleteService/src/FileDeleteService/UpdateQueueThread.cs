@@ -140,9 +140,9 @@ namespace FileDeleteService
                         
                         // If we are received topLimit items, it is unclear how many more may be queued so
                         // we need to reduce the request interval
-                        if (itemCount >= topLimit && originalInterval > 1)
+                        if (itemCount >= topLimit && (originalInterval > 1 || addTopParam))
                         {
-                            originalInterval /= 2;
+                            originalInterval = Math.Max(1, originalInterval / 2);
                             LogManager.WriteLog1(LogLevel.DebugExtra, LogMessageType.DebugInfo, $"UpdateQueueThread::Start - Received {itemCount} items >= topLimit({topLimit}). "
                                 + $"Reducing interval to {originalInterval} seconds and retrying.");
                             // At 1 second the interval can shrink no further, so the next request
