@@ -56,9 +56,8 @@ namespace MeldaRix.Api.Web.Common
         {
             ODataQuery queryData = new ODataQuery();
 
-            // The path is unescaped before matching, so encoded slashes or parentheses inside ids
-            // split segments.
-            Match m = Regex.Match(Uri.UnescapeDataString(request.RequestUri.PathAndQuery), @"(?<element>\/[^\/\?]+)+(?<query>\?.+)?");
+            // The path is matched while still escaped; names and ids are unescaped afterwards.
+            Match m = Regex.Match(request.RequestUri.PathAndQuery, @"(?<element>\/[^\/\?]+)+(?<query>\?.+)?");
             if (m.Success && m.Groups["element"].Success)
             {
                 int count = 0;
@@ -70,10 +69,10 @@ namespace MeldaRix.Api.Web.Common
                     Match submatch = Regex.Match(e.ToString(), @"\/(?<name>[^\(\/]+)(\((?<id>[^\)]*))?");
                     if (submatch.Success && submatch.Groups["name"].Success)
                     {
-                        string name = submatch.Groups["name"].Value;
+                        string name = Uri.UnescapeDataString(submatch.Groups["name"].Value);
                         if (name != "$links")
                         {
-                            String id = submatch.Groups["id"].Success ? submatch.Groups["id"].Value : null;
+                            String id = submatch.Groups["id"].Success ? Uri.UnescapeDataString(submatch.Groups["id"].Value) : null;
                             Dictionary<string, string> parameters = null;
                             // A value such as "a=1,b=2" becomes parameters {a:1, b:2}. An '=' at
                             // position 0 leaves it as a plain id.
