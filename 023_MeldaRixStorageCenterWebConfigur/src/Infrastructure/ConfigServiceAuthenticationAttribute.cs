@@ -123,7 +123,8 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Infrastructure
 				queryStartIndex = urlToSign.IndexOf("&h=", StringComparison.OrdinalIgnoreCase);
 			}
 
-			if (queryStartIndex <= 0)
+			// Parameters after the signature are not signed, so they are refused.
+			if (queryStartIndex <= 0 || urlToSign.IndexOf('&', queryStartIndex + 2) >= 0)
 			{
 				return false;
 			}
