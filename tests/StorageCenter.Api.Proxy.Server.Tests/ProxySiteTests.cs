@@ -95,7 +95,7 @@ namespace StorageCenter.Api.Proxy.Server.Tests
 
             var again = await CreateFolder(session, name.ToUpperInvariant());
 
-            Assert.Equal(HttpStatusCode.NotFound, again.StatusCode);
+            Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
             Assert.Contains("already exists", await again.Content.ReadAsStringAsync());
         }
 
