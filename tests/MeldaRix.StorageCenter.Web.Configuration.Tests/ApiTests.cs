@@ -41,6 +41,14 @@ public class ApiTests(SiteFixture site)
         Assert.Equal(HttpStatusCode.Forbidden, wrongPassPhrase.StatusCode);
     }
 
+    [Fact]
+    public async Task Config_reads_refuse_parameters_added_after_the_hash()
+    {
+        var appended = await site.CreateClient().GetAsync(site.HashedUrl("api/StorageCenterConfig") + "&id=2");
+
+        Assert.Equal(HttpStatusCode.Forbidden, appended.StatusCode);
+    }
+
     public static TheoryData<string, string, string, string> ConfigUpdates => new()
     {
         { "api/ConnectorsConfig", Body(new { WhiteList = @"\\files\share", BlackList = @"\\files\private" }), "api/ConnectorsConfig", @"\\\\files\\private" },
