@@ -128,6 +128,17 @@ namespace DocumentumConnector.Tests
         }
 
         [Fact]
+        public async Task A_folder_read_through_its_type_cast_is_answered_by_the_plain_get()
+        {
+            var folder = NewName("Cast");
+            Directory.CreateDirectory(Path.Combine(DocumentumRig.Cabinet, folder));
+
+            var body = await Ok(await Send(HttpMethod.Get, Site + $"Items/Folder({DocumentumRig.ItemId("Folder", "Alice/" + folder)})"));
+
+            Assert.Contains("\"Name\":\"" + folder + "\"", body);
+        }
+
+        [Fact]
         public async Task Delete_removes_a_document_and_a_non_empty_folder()
         {
             var doc = NewName("Gone") + ".txt";
