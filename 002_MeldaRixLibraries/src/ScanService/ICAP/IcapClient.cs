@@ -95,6 +95,7 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         /// </summary>
         private void Initialize()
         {
+            this.Disconnect();
             var optionsResponse = this.GetOptions(true);
             this.ParseOptionsResponse(optionsResponse);
             this.Disconnect();
@@ -297,8 +298,8 @@ namespace MeldaRix.Libraries.ScanService.ICAP
             responseHeaders = this.GetResponseHeaders();
             icapResponseStatusCode = this.GetStatusCode(this.GetHeaderValues(responseHeaders));
 
-            // The final reply may be a 200 carrying a rewritten message, so its encapsulated body
-            // is drained before the verdict is returned.
+            // The final reply may be a 200 carrying a rewritten message, so the connection is
+            // dropped before the verdict is returned.
             return this.IsRequestAccepted(icapResponseStatusCode, true);
         }
 
@@ -515,15 +516,15 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         private bool IsRequestAccepted(int statusCode, bool flushHeader)
         {
             // 204 means the server left the content unmodified, which counts as passing. 200 means
-            // it returned a modified message, which counts as failing; when asked, that message is
-            // read up to its terminating zero-length chunk so it does not remain on the stream.
+            // it returned a modified message, which counts as failing; when asked, the connection
+            // is dropped so that message does not remain on the stream.
             // Any other code, including a late 100, throws.
             switch (statusCode)
             {
                 case 200:
                     if (flushHeader)
                     {
-                        this.GetResponseHeaders(HttpHeaderTerminator);
+                        this.Disconnect();
                     }
                     return false;
 
