@@ -266,9 +266,9 @@ namespace MeldaRix.Libraries.StorageCenter
         {
             // A null filename throws here. Separators are removed, not split on, so text before a
             // slash joins the name: "v1.2/readme" becomes "v1.2readme", giving ".2readme". Dots
-            // and spaces are trimmed at both ends, so "file.txt. " gives ".txt", but a bare ".txt"
-            // becomes "txt" with no extension.
-            filename = Regex.Replace(filename, @"[\\\/:\*\?""'<>|]", "").Trim(new char[] { ' ', '.' });
+            // are trimmed at the end and spaces at both ends, so "file.txt. " gives ".txt", and a
+            // bare ".txt" stays ".txt".
+            filename = Regex.Replace(filename, @"[\\\/:\*\?""'<>|]", "").TrimStart(' ').TrimEnd(new char[] { ' ', '.' });
 
             // Keeps only printable ASCII (32 to 126). For example, "résumé.pdf" becomes
             // "rsum.pdf", giving ".pdf". With the removal above, this clears the characters that
