@@ -168,8 +168,12 @@ namespace MeldaRix.Libraries.StorageCenter.Connectors
                 if (f.Item.Id.StartsWith("for")) //Process only folders as meldarix client doesn't support mark files as favorite
                 {
                     SymbolicLink symlink = f.Item as SymbolicLink;
-                    // A duplicate link URI makes Add throw.
-                    favorites.Add(symlink.Link.AbsoluteUri, f);
+                    // Items that are not symbolic links are skipped, and a duplicate link URI
+                    // keeps the last favorite.
+                    if (symlink != null)
+                    {
+                        favorites[symlink.Link.AbsoluteUri] = f;
+                    }
                 }
             }           
             // The short lifetime lets favorites created outside MarkItemAsFavorite show up within
