@@ -30,6 +30,13 @@ public class StorageTests
     }
 
     [Fact]
+    public void SplitFileName_lists_the_chunks_of_a_name_with_underscores_and_leaves_other_paths_whole()
+    {
+        Assert.Equal(new[] { @"bk\ch_1_2_my_report.bin", @"bk\ch_2_2_my_report.bin" }, Split.SplitFileName.GetMultiPartFilePaths(@"bk\ch_2_2_my_report.bin"));
+        Assert.Equal(new[] { @"research_notes\a.bin" }, Split.SplitFileName.GetMultiPartFilePaths(@"research_notes\a.bin"));
+    }
+
+    [Fact]
     public void PathSelector_puts_a_file_under_its_account_and_refuses_a_bad_account()
     {
         const string account = "a1b2c3d4-0000-4000-8000-123456789abc";
