@@ -6,6 +6,7 @@ using MeldaRix.StorageCenter.Common.Infrastructure.Configuration.WritableOptions
 using MeldaRix.StorageCenter.Common.Infrastructure.ConfigurationExtensions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
 namespace MeldaRix.StorageCenter.Common.Tests;
@@ -89,5 +90,22 @@ public class WritableOptionsTests
 
         Assert.False(broken);
         Assert.Equal("not json", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void Startup_validation_refuses_a_missing_required_option()
+    {
+        using var root = new TempRoot();
+        var product = new Product(CommonAppFolders.ConfigsFolder);
+        Directory.CreateDirectory(CommonAppFolders.ConfigsFolder);
+        // StorageCenterUrl is required; the component's file empties it.
+        File.WriteAllText(Path.Combine(CommonAppFolders.ConfigsFolder, "storage-center.settings.json"), "{ \"storage-center\": { \"StorageCenterUrl\": \"\" } }");
+        using var sp = Build(product);
+        var validator = new StartupValidator(sp.GetRequiredService<ILogger<StartupValidator>>(), sp.GetRequiredService<IOptionsManager>(),
+            sp.GetRequiredService<IStateManager>(), sp.GetRequiredService<IOptions<ComponentRegistrationOptions>>());
+
+        var error = Assert.ThrowsAny<Exception>(validator.Validate);
+
+        Assert.Contains("StorageCenterUrl", error.ToString());
     }
 }
