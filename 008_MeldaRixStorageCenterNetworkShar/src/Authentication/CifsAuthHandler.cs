@@ -315,7 +315,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Authentication
             //Extract the presigned request
             var requestUri = uri.IndexOf("&h=", StringComparison.Ordinal);
 
-            if ((requestUri <= 0) || hash.HasNoValue())
+            if ((requestUri <= 0) || hash.HasNoValue() || uri.IndexOf('&', requestUri + 3) >= 0)
             {
                 Logger.LogError("ValidateHash - Query does not contain hash");
                 return false;
