@@ -93,6 +93,18 @@ public class SiteTests(SiteFixture connector)
     }
 
     [Fact]
+    public async Task Admin_routes_refuse_a_timestamp_added_after_the_hash()
+    {
+        var url = "http://localhost/v3/CICO/GetHeartbeat?zoneid=z1";
+        var link = url + "&h=" + System.Web.HttpUtility.UrlEncode(MeldaRix.Libraries.StorageCenter.OnPremise.Sign(new Uri(url), connector.ZoneSecret))
+                   + "&timestamp=" + DateTime.UtcNow.Ticks;
+
+        using var response = await connector.CreateClient().GetAsync(link);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    [Fact]
     public async Task Item_upload_share_and_favorite_routes_stop_at_the_windows_sign_in()
     {
         var client = connector.CreateClient();
