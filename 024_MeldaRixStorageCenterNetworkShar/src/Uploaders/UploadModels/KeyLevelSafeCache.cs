@@ -13,20 +13,17 @@ public class KeyLevelSafeCache
 
     public static object ObtainLockerFor(string key)
     {
-        // The outer check skips the lock once a key exists. The inner check stops two threads from
-        // both adding the same key, which would throw.
-        if (!S3CacheLock.Contains(key))
+        // Check, insert and read happen under one lock, so racing callers share one locker and a
+        // concurrent removal cannot leave a caller without one.
+        lock (S3CacheLock)
         {
-            lock (S3CacheLock)
+            if (!S3CacheLock.Contains(key))
             {
-                if (!S3CacheLock.Contains(key))
-                {
-                    S3CacheLock.Add(key, new object());
-                }
+                S3CacheLock.Add(key, new object());
             }
-        }
 
-        return S3CacheLock[key];
+            return S3CacheLock[key];
+        }
     }
 
     /// <summary>
