@@ -304,7 +304,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.U
 
             public override string GetLocalFileName(HttpContentHeaders headers)
             {
-                return Path.GetFileName(headers.ContentDisposition.FileName.Replace("\"", string.Empty));
+                return Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(headers.ContentDisposition.FileName.Replace("\"", string.Empty));
             }
         }
 
