@@ -26,7 +26,7 @@ namespace DocumentumConnector.Tests
         /// One request through the pipeline with HttpContext.Current set, as the ASP.NET host sets it, and the caller
         /// authenticated with Basic credentials, as IIS authenticates it.
         /// </summary>
-        private static Task<HttpResponseMessage> Send(HttpMethod method, string url, HttpContent content = null, string password = "secret")
+        private static Task<HttpResponseMessage> Send(HttpMethod method, string url, HttpContent content = null, string password = "secret", string range = null)
         {
             System.Runtime.Remoting.Messaging.CallContext.FreeNamedDataSlot("c");
             var uri = new Uri(url);
@@ -47,6 +47,10 @@ namespace DocumentumConnector.Tests
             // A request from this machine, as nginx passes it on.
             message.Properties["MS_IsLocal"] = new Lazy<bool>(() => true);
             message.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:" + password)));
+            if (range != null)
+            {
+                message.Headers.TryAddWithoutValidation("Range", range);
+            }
             return new HttpMessageInvoker(new HttpServer(config)).SendAsync(message, System.Threading.CancellationToken.None);
         }
 
@@ -164,6 +168,18 @@ namespace DocumentumConnector.Tests
 
             Assert.Equal("report body", await Ok(response));
             Assert.Equal(doc, response.Content.Headers.ContentDisposition.FileName);
+        }
+
+        [Fact]
+        public async Task Download_of_a_range_sends_only_those_bytes_as_partial_content()
+        {
+            var doc = NewName("Part") + ".txt";
+            File.WriteAllText(Path.Combine(DocumentumRig.Cabinet, doc), "report body");
+
+            var response = await Send(HttpMethod.Get, Site + $"Items({DocumentumRig.ItemId("Document", "Alice/" + doc)})/Download", range: "bytes=2-5");
+
+            Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+            Assert.Equal("port", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
