@@ -121,7 +121,10 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.Threading
         {
             lock (WAIT_FOR_COMPLETION_LOCK)
             {
-                _activeThreadItems.Remove(item);
+                lock (QUEUE_ACCESS_LOCK)
+                {
+                    _activeThreadItems.Remove(item);
+                }
                 _numberOfItemsProcessed++;
             }
         }
