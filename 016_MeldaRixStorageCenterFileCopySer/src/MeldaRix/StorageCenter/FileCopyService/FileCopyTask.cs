@@ -511,9 +511,10 @@ namespace MeldaRix.StorageCenter.FileCopyService
                         }
                         else
                         {
-                            // Unsupported directions return without a retry update, delete or
-                            // unlock.
+                            // Unsupported directions record a retry and the error, then return
+                            // without a delete or unlock.
                             _logger.LogError($"Direction '{direction}' is not supported. AsyncOperation ID: {asyncOpId}.");
+                            UpdateRetryCountAndError(_sfq, retryCount, 20, $"CopyFile: Direction '{direction}' is not supported. AsyncOperation ID: {asyncOpId}.");
                             //Remove From Collection?
                             sfq.toBeRemoved = true;
                             return;
@@ -522,9 +523,14 @@ namespace MeldaRix.StorageCenter.FileCopyService
             }
             catch (Exception ex)
             {
-                // Any exception that reaches here also skips the final delete/unlock. The item
-                // keeps whatever retry state it already had.
+                // Any exception that reaches here also skips the final delete/unlock. A locked
+                // item gets a retry and the error recorded.
                 _logger.LogError("Item processing failed: {Error} {StackTrace}", FileCopyRequestPolicy.GetSafeError(ex), ex.StackTrace);
+                if (result && _sfq != null)
+                {
+                    int.TryParse(_sfq.GetFromItemBlob("retrycount"), out int failedRetryCount);
+                    UpdateRetryCountAndError(_sfq, failedRetryCount, 20, "CopyFile: Caught " + ex.GetType().Name + " while processing QItem " + _sfq.QItemID);
+                }
                 sfq.toBeRemoved = true;
                 return;
             }
