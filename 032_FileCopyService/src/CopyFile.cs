@@ -608,6 +608,7 @@ namespace FileCopyService
                         else
                         {
                             Libraries.LogManager.WriteLog(Libraries.LogLevel.Error, Libraries.LogMessageType.Exception, $"Task {Task.CurrentId} - Unknown direction");
+                            updateRetryCountAndError(sfqNewQItem, retryCount, ERROR_getFileEx_Exception, $"CopyFile: Direction '{direction}' is not supported. AsyncOperation ID: {opid}.");
                             sfq.toBeRemoved = true;
                             Libraries.LogManager.WriteLog1(Libraries.LogLevel.Debug, Libraries.LogMessageType.Information, $"Task {Task.CurrentId} Exit");
                             return;
