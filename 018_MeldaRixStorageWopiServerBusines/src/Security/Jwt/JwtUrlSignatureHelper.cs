@@ -121,7 +121,7 @@ public class JwtUrlSignatureHelper
 
         // Verb and URL are compared ignoring case.
         if (!decodedToken.Verb.Equals(verb, StringComparison.OrdinalIgnoreCase) ||
-            !decodedToken.Url.Equals(cleanedUrl.Uri.AbsoluteUri, StringComparison.OrdinalIgnoreCase))
+            !NormalizeUrl(new Uri(decodedToken.Url)).Equals(cleanedUrl.Uri.AbsoluteUri, StringComparison.OrdinalIgnoreCase))
         {
             throw new UnauthorizedAccessException("Invalid token");
         }
@@ -133,5 +133,14 @@ public class JwtUrlSignatureHelper
         }
 
         return decodedToken;
+    }
+
+    private static string NormalizeUrl(Uri url)
+    {
+        var builder = new UriBuilder(url.Scheme, url.Host, url.Port, url.AbsolutePath)
+        {
+            Query = HttpUtility.ParseQueryString(url.Query).ToString()
+        };
+        return builder.Uri.AbsoluteUri;
     }
 }
