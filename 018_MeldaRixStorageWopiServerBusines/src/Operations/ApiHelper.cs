@@ -504,6 +504,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             catch (Exception ex)
             {
                 Log.ErrorFormat("GetSfWopiBootStrapperResponse. Exception thrown. logId: {0}, streamId: {1}, Exception: {2}", logId, streamId, LogRedaction.DescribeException(ex));
+                (ex as WebException)?.Response?.Dispose();
             }
             Log.ErrorFormat("GetSfWopiBootStrapperResponse. Returning empty string. logId: {0}, streamId: {1}", logId, streamId);
             return String.Empty;
