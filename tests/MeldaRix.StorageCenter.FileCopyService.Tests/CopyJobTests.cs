@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using MeldaRix.Libraries.StorageCenter;
@@ -136,6 +137,39 @@ public sealed class CopyJobTests : IDisposable
         Assert.NotEqual(string.Empty, extension);
         Assert.NotEqual(content, File.ReadAllBytes(stored).Take(content.Length).ToArray());
         Assert.Equal(content, decrypted.Take(content.Length).ToArray());
+    }
+
+    [Fact]
+    public async Task ItemWithAnUnsupportedDirection_GetsARetryAndItsErrorRecorded()
+    {
+        using (new Worker())
+        {
+            // The other copy test leaves the queue behind; this one starts without it and takes it away after.
+            await _queue.PostAsync("rest/queue.aspx?op=delete&fmt=json", new FormUrlEncodedContent(new[] { KeyValuePair.Create("qid", CopyQueue) }));
+            await QueueCall("create", ("qid", CopyQueue), ("name", "copy"), ("operation", "copy"));
+            try
+            {
+                await QueueCall("createqitem", ("qid", CopyQueue), ("itemID", "cp2"), ("Operation", "copy"),
+                    ("CreateTimeStamp", DateTime.UtcNow.Ticks.ToString()), ("UserID", ""), ("ErrorCode", "0"), ("ErrorMsg", ""),
+                    ("ItemBlob", $"subdomain={CloudHost}|zoneid={ZoneId}|opid=op2|bp=\\s3\\bk3|direction=sideways|fileid=fi2|accountid={Account}|pid=fotop|filename=a.txt|"));
+
+                var end = DateTime.UtcNow.AddSeconds(30);
+                JObject item;
+                while ((string?)(item = await QueueGet($"op=getqitem&qid={CopyQueue}&itemID=cp2"))["value"]?["ErrorCode"] != "20")
+                {
+                    Assert.True(DateTime.UtcNow < end, "no error was recorded: " + item);
+                    await Task.Delay(250);
+                }
+                Assert.Contains("retrycount=1", item.ToString());
+            }
+            finally
+            {
+                await QueueCall("deleteqitem", ("qid", CopyQueue), ("itemID", "cp2"));
+                await QueueCall("delete", ("qid", CopyQueue));
+                // The process keeps the zone secret this test's config service handed out; the next test brings its own.
+                typeof(OnPremise).GetField("_zoneSecret", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+            }
+        }
     }
 
     private string Signed(string url)
