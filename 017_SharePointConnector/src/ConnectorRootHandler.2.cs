@@ -108,8 +108,8 @@ namespace SharePointConnector
 
 			#region Process Cookies
 
-			// Cookies are read after the query string, so a cookie with the same root id
-			// overwrites the query-string value.
+			// Cookies are read after the query string, and a cookie never replaces a root
+			// already held under the same id.
 			foreach (string key in HttpContext.Current.Request.Cookies.AllKeys)
 			{
 				// The check on the end skips the bare "sfroot" cookie, because it would give an
@@ -122,7 +122,10 @@ namespace SharePointConnector
 						if (rr != null)
 						{
 							var rootId = key.Substring("sfroot".Length);
-							knownRootsContainer[rootId] = rr;
+							if (!knownRootsContainer.ContainsKey(rootId))
+							{
+								knownRootsContainer[rootId] = rr;
+							}
 						}
 					}
 					catch { /* no op */ }
