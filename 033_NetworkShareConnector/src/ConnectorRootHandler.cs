@@ -48,7 +48,7 @@ namespace NetworkShareConnector
                 try
                 {
                     var remoteReference = RemoteReference.Decode(cookies[cookieName].Value);
-                    if (remoteReference != null)
+                    if (remoteReference != null && !knownRoots.ContainsKey(cookieName.Substring(RootCookiePrefix.Length)))
                     {
                         knownRoots[cookieName.Substring(RootCookiePrefix.Length)] = remoteReference;
                     }
