@@ -26,16 +26,14 @@ public class ViewModelMapper
             if (!property.CanWrite) continue;
 
             var sourceValue = property.GetValue(source);
-            if (sourceValue != null)
+            if (sourceValue != null && !IsNestedObject(property.PropertyType))
                 property.SetValue(target, sourceValue);
         }
 
-        // The second pass walks into class-typed properties. The first pass already assigned the
-        // source reference, so here the target usually shares the source object and the recursion
-        // copies it onto itself.
+        // The second pass merges nested objects, which the first pass leaves alone.
         foreach (var property in properties)
         {
-            if (!property.CanWrite || !property.PropertyType.IsClass || property.PropertyType == typeof(string))
+            if (!property.CanWrite || !IsNestedObject(property.PropertyType))
                 continue;
 
             var sourceValue = property.GetValue(source);
@@ -51,7 +49,14 @@ public class ViewModelMapper
                 property.SetValue(target, targetValue);
             }
 
-            UpdateNonNullProperties(targetValue, sourceValue);
+            typeof(ViewModelMapper).GetMethod(nameof(UpdateNonNullProperties))
+                .MakeGenericMethod(property.PropertyType)
+                .Invoke(null, new[] { targetValue, sourceValue });
         }
+    }
+
+    private static bool IsNestedObject(Type type)
+    {
+        return type.IsClass && type != typeof(string) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(type);
     }
 }
