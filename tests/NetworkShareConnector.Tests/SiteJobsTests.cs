@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -67,6 +68,26 @@ namespace NetworkShareConnector.Tests
             var favorite = new StringContent("{\"Item\":{\"StreamID\":\"" + folderId + "\"}}", System.Text.Encoding.UTF8, "application/json");
 
             var response = await SiteRig.Send(HttpMethod.Post, $"http://localhost/cifs/v3/Users({userId})/Favorites?root={root}", SiteRig.SignIn(), favorite);
+
+            Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
+            var favorites = SiteRig.Cloud($"/sf/v3/Users({userId})/Favorites")["value"];
+            Assert.Contains(favorites, f => ((string)f["Alias"]) == folder.Substring(folder.LastIndexOf('\\') + 1));
+        }
+
+        [Fact]
+        public async Task A_favorite_takes_the_root_its_folder_lies_under()
+        {
+            var folder = SiteRig.FolderOf(SiteRig.NewFile());
+            var folderId = SiteRig.IdOf(folder);
+            var otherId = SiteRig.IdOf(SiteRig.FolderOf(SiteRig.NewFile()));
+            var userId = (string)SiteRig.Cloud("/sf/v3/Users?emailaddress=alice@example.com")["Id"];
+            // The user came in through two roots: another share folder (in the query), and this folder (kept in a cookie).
+            var other = new MeldaRix.Api.Models.RemoteReference { ZoneId = "zcifs", UserId = userId, ChildItemId = otherId, SymbolicLinkId = "fo-elsewhere" }.Encode(true);
+            var root = new MeldaRix.Api.Models.RemoteReference { ZoneId = "zcifs", UserId = userId, ChildItemId = folderId, SymbolicLinkId = "fotop" }.Encode(true);
+            var favorite = new StringContent("{\"Item\":{\"StreamID\":\"" + folderId + "\"}}", System.Text.Encoding.UTF8, "application/json");
+
+            var response = await SiteRig.Send(HttpMethod.Post, $"http://localhost/cifs/v3/Users({userId})/Favorites?root={other}", SiteRig.SignIn(), favorite,
+                new Dictionary<string, string> { ["sfroot" + folderId] = root });
 
             Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
             var favorites = SiteRig.Cloud($"/sf/v3/Users({userId})/Favorites")["value"];

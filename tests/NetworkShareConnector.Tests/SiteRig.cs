@@ -1,5 +1,6 @@
 extern alias cicohost;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -208,9 +209,9 @@ namespace NetworkShareConnector.Tests
         /// The site's Web API pipeline as Application_Start builds it, served in memory, with HttpContext.Current set for
         /// the request as the ASP.NET host sets it; session: the caller's session cookie (none: an anonymous caller).
         /// </summary>
-        public static Task<HttpResponseMessage> Send(HttpMethod method, string url, string session, HttpContent content = null)
+        public static Task<HttpResponseMessage> Send(HttpMethod method, string url, string session, HttpContent content = null, IDictionary<string, string> cookies = null)
         {
-            Enter(url, session);
+            Enter(url, session, cookies);
             var config = new HttpConfiguration(new HttpRouteCollection("/cifs"));
             config.MessageHandlers.Add(new CorsHandler());
             config.MessageHandlers.Add(new MethodOverrideHandler());
@@ -221,7 +222,7 @@ namespace NetworkShareConnector.Tests
         }
 
         /// <summary>HttpContext.Current for a request to url, with the session cookie if any.</summary>
-        private static void Enter(string url, string session)
+        private static void Enter(string url, string session, IDictionary<string, string> cookies = null)
         {
             System.Runtime.Remoting.Messaging.CallContext.FreeNamedDataSlot("c");
             var uri = new Uri(url);
@@ -229,6 +230,10 @@ namespace NetworkShareConnector.Tests
             if (session != null)
             {
                 request.Cookies.Add(new System.Web.HttpCookie("CIFSConnector_AuthId", session));
+            }
+            foreach (var cookie in cookies ?? new Dictionary<string, string>())
+            {
+                request.Cookies.Add(new System.Web.HttpCookie(cookie.Key, cookie.Value));
             }
             var context = new System.Web.HttpContext(request, new System.Web.HttpResponse(new StringWriter()));
             context.User = new GenericPrincipal(new GenericIdentity(""), new string[0]);
