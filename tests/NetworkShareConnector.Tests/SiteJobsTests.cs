@@ -95,6 +95,22 @@ namespace NetworkShareConnector.Tests
         }
 
         [Fact]
+        public async Task A_root_in_the_query_wins_over_an_older_cookie_for_the_same_folder()
+        {
+            var folder = SiteRig.FolderOf(SiteRig.NewFile());
+            var folderId = SiteRig.IdOf(folder);
+            var userId = (string)SiteRig.Cloud("/sf/v3/Users?emailaddress=alice@example.com")["Id"];
+            var root = new MeldaRix.Api.Models.RemoteReference { ZoneId = "zcifs", UserId = userId, ChildItemId = folderId, SymbolicLinkId = "fotop" }.Encode(true);
+            var older = new MeldaRix.Api.Models.RemoteReference { ZoneId = "zcifs", UserId = userId, ChildItemId = folderId, SymbolicLinkId = "fo-gone" }.Encode(true);
+            var favorite = new StringContent("{\"Item\":{\"StreamID\":\"" + folderId + "\"}}", System.Text.Encoding.UTF8, "application/json");
+
+            var response = await SiteRig.Send(HttpMethod.Post, $"http://localhost/cifs/v3/Users({userId})/Favorites?root={root}", SiteRig.SignIn(), favorite,
+                new Dictionary<string, string> { ["sfroot" + folderId] = older });
+
+            Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task Only_folders_can_become_favorites()
         {
             var fileId = SiteRig.IdOf(SiteRig.NewFile());
