@@ -47,9 +47,9 @@ namespace CICOHostLibrary.FileLock
                     AddFileHandleCallbackForCacheExpiry(requestedFile);
                     return true;
                 }
-                else //unlock the file if tryAdd fails
+                else //close the handle this call opened if tryAdd fails
                 {
-                    UnlockFile(requestedFile);
+                    lockInfo.Dispose();
                 }
             }
             return false;
