@@ -87,12 +87,11 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
 
         public override int GetHashCode()
         {
-            // Throws if any of the four fields is null, so items must have them set before being
-            // used as hash keys.
-            return FileName.GetHashCode()
-                    + FilePath.GetHashCode()
-                    + LockOwner.GetHashCode()
-                    + SFUserId.GetHashCode();
+            // A null field counts as 0.
+            return (FileName?.GetHashCode() ?? 0)
+                    + (FilePath?.GetHashCode() ?? 0)
+                    + (LockOwner?.GetHashCode() ?? 0)
+                    + (SFUserId?.GetHashCode() ?? 0);
         }
     }
 }
