@@ -16,9 +16,10 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Common
         public SemaphoreSlim RemoveLockerFor(string key)
         {
             S3CacheLock.TryGetValue(key, out SemaphoreSlim semaphoreSlim);
-            if (semaphoreSlim != null && semaphoreSlim.CurrentCount != 0)
+            if (semaphoreSlim != null && semaphoreSlim.Wait(0))
             {
                 S3CacheLock.TryRemove(key, out SemaphoreSlim semaphoreSlimForRemoveKey);
+                semaphoreSlim.Release();
                 return semaphoreSlimForRemoveKey;
             }
 
