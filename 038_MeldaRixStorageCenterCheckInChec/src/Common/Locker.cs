@@ -30,12 +30,32 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Common
 
         public void Enter()
         {
-            _locker.Wait();
+            while (true)
+            {
+                _locker.Wait();
+                var current = _keyLevelSafeCache.ObtainLockerFor(_key);
+                if (ReferenceEquals(current, _locker))
+                {
+                    return;
+                }
+                _locker.Release();
+                _locker = current;
+            }
         }
 
-        public Task EnterAsync()
+        public async Task EnterAsync()
         {
-            return _locker.WaitAsync();
+            while (true)
+            {
+                await _locker.WaitAsync().ConfigureAwait(false);
+                var current = _keyLevelSafeCache.ObtainLockerFor(_key);
+                if (ReferenceEquals(current, _locker))
+                {
+                    return;
+                }
+                _locker.Release();
+                _locker = current;
+            }
         }
 
         private void Leave()
