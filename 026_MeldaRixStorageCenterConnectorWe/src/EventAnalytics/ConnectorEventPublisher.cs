@@ -115,7 +115,9 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics
       }
       else
       {
-        string key = (((IMeldaRixClient) client).CustomAuthentication as ZoneAuthentication).UserId;
+        string key = (((IMeldaRixClient) client).CustomAuthentication as ZoneAuthentication)?.UserId;
+        if (string.IsNullOrEmpty(key))
+          return key;
         string orAdd;
         if (!ConnectorEventPublisher.userAccountDictionary.TryGetValue(key, out orAdd))
         {
