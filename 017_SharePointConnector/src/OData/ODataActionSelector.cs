@@ -158,6 +158,9 @@ namespace SharePointConnector.OData
             foreach (HttpActionDescriptor descriptor in descriptors)
             {
                 int currentParamsCount = 0;
+                id_exists = false;
+                parent_id_exists = false;
+                grandparent_id_exists = false;
 
                 var methods = descriptor.GetCustomAttributes<AcceptVerbsAttribute>();
                 // A candidate with AcceptVerbs is skipped unless it lists the request method. A
