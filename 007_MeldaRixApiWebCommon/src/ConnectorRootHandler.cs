@@ -89,8 +89,8 @@ namespace MeldaRix.Api.Web.Common
                 }
 
             }
-            // Cookies are read after the query values, so an sfroot cookie overrides a query root
-            // that has the same key.
+            // Cookies are read after the query values, and an sfroot cookie never replaces a
+            // query root that has the same key.
             foreach (String cookieName in HttpContext.Current.Request.Cookies.AllKeys)
             {
                 // The bare name "sfroot" is skipped because its key would be empty. Any name that
@@ -103,7 +103,10 @@ namespace MeldaRix.Api.Web.Common
                         if (root != null)
                         {
                             String url = cookieName.Substring("sfroot".Length);
-                            knownRoots[url] = root;
+                            if (!knownRoots.ContainsKey(url))
+                            {
+                                knownRoots[url] = root;
+                            }
                         }
                     }
                     catch
