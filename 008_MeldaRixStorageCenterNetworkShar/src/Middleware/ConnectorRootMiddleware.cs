@@ -24,8 +24,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Middleware
 
         /// <summary>
         /// Builds a new container per request and fills it in order: the root query, then iospath,
-        /// then cookies. Each later source overwrites an entry with the same id, so a cookie wins
-        /// over the query for that id. SaveConnectorRootsFilter reads the container from Items.
+        /// then cookies. iospath overwrites an entry with the same id, but a cookie never replaces
+        /// one from the query. SaveConnectorRootsFilter reads the container from Items.
         /// </summary>
         public async Task InvokeAsync(HttpContext context)
         {
@@ -121,7 +121,10 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Middleware
                         {
                             // For example, cookie "sfroot123" gives id "123".
                             var id = key.Substring("sfroot".Length);
-                            knownRoots[id] = remoteReference;
+                            if (!knownRoots.ContainsKey(id))
+                            {
+                                knownRoots[id] = remoteReference;
+                            }
                         }
                     }
                     catch
