@@ -74,7 +74,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
             var knownRoots = HttpContext.Items["knownRoots"] as KnownRootsContainer;
             // Favorites need a remote reference to a known root. The request fails with NotFound
             // rather than creating a favorite without one.
-            Api.Models.RemoteReference remoteReference = GetRemoteReference(knownRoots);
+            Api.Models.RemoteReference remoteReference = GetRemoteReference(knownRoots, folderPath);
 
             if (remoteReference == null)
             {
@@ -91,12 +91,13 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
         }
         
         /// <summary>
-        /// Returns the first known root whose id, decoded to a folder path and encoded again, gives
-        /// an id that is also a key in the container. Returns null when none matches. Roots whose
+        /// Returns the first known root that the item's folder lies under (or is) and whose id,
+        /// decoded to a folder path and encoded again, gives an id that is also a key in the
+        /// container. Returns null when none matches. Roots whose
         /// id decodes to an empty path or encodes to an empty id are skipped. A null container
         /// throws on enumeration.
         /// </summary>
-        private Api.Models.RemoteReference GetRemoteReference(KnownRootsContainer knownRoots)
+        private Api.Models.RemoteReference GetRemoteReference(KnownRootsContainer knownRoots, string itemPath)
         {
             Api.Models.RemoteReference remoteReference = null;
 
@@ -105,6 +106,14 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
                 var knownRootId = item.Key;
                 var folderPath = _fileUtility.GetDecryptedFolderPathById(knownRootId);
                 if (string.IsNullOrEmpty(folderPath))
+                {
+                    continue;
+                }
+                var rootPath = folderPath.TrimEnd('\\', '/');
+                var itemFolder = itemPath.TrimEnd('\\', '/');
+                if (!string.Equals(itemFolder, rootPath, StringComparison.OrdinalIgnoreCase)
+                    && !itemFolder.StartsWith(rootPath + "\\", StringComparison.OrdinalIgnoreCase)
+                    && !itemFolder.StartsWith(rootPath + "/", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
