@@ -86,6 +86,8 @@ namespace SharePointConnector.Controllers
             // the cookies that the v1 call relies on.
             KnownRootsContainer itemStreamIdToRemoteReference = SharePointUtility.SetCookiesForV1Call(parentid, obj, Request);
             RemoteReference remoteReference = null;
+            // Only a root whose site is the folder's own site, or a site above it, can be its parent.
+            string folderUrl = serverUrl.TrimEnd('/') + "/";
             foreach (KeyValuePair<string, RemoteReference> pair in itemStreamIdToRemoteReference)
             {
                 string streamId = pair.Key;
@@ -93,7 +95,7 @@ namespace SharePointConnector.Controllers
                 string spUrl = serverUrl + (string.IsNullOrEmpty(sitePath) ? "" : "/" + sitePath);
                 _logger.LogDebug("Key : " + streamId + ", URL : " + spUrl);
                 // Encryption runs only on a non-empty URL.
-                if (!string.IsNullOrEmpty(spUrl))
+                if (!string.IsNullOrEmpty(spUrl) && folderUrl.StartsWith(spUrl.TrimEnd('/') + "/", System.StringComparison.OrdinalIgnoreCase))
                 {
                     // Encrypt the URL, using the encryption key
                     string encryptionKey = SPOnPremise.GetEncryptionKey();
