@@ -426,8 +426,8 @@ namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
         }
 
         /// <summary>
-        /// When value is null, the null is written and the chain below then falls through to the
-        /// empty else, so exactly one token is written.
+        /// When value is null, the null is written and nothing else, so exactly one token is written.
+        /// A type not listed below is written as its string form.
         /// </summary>
         private static void WriteOneJson(JsonWriter json, object value)
         {
@@ -435,6 +435,7 @@ namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
             {
                 // Default value
                 json.WriteValue((string)null);
+                return;
             }
             // int, byte and Int16 are widened to Int32; Int64 has its own branch.
             if (value is int || value is byte || value is Int16)
@@ -478,18 +479,26 @@ namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
                 }
                 json.WriteEndArray();
             }
+            else if (value is uint || value is UInt16 || value is sbyte)
+            {
+                json.WriteValue(Convert.ToInt64(value));
+            }
+            else if (value is ulong)
+            {
+                json.WriteValue((ulong)value);
+            }
             else
             {
-                // unknown type; unable to encode.
+                json.WriteValue(value.ToString());
             }
         }
 
         /// <summary>
-        /// A null value throws NullReferenceException here.
+        /// A null value becomes an empty element, as in WriteOneXML.
         /// </summary>
         public static string ConvertSuccessSingleToXml(object value)
         {
-            return "<MeldaRixResponse><error>false</error><value>" + SecurityElement.Escape(value.ToString()) +
+            return "<MeldaRixResponse><error>false</error><value>" + SecurityElement.Escape(value == null ? "" : value.ToString()) +
                    "</value></MeldaRixResponse>";
         }
 
