@@ -26,13 +26,17 @@ namespace DocumentumConnector.Tests
         /// One request through the pipeline with HttpContext.Current set, as the ASP.NET host sets it, and the caller
         /// authenticated with Basic credentials, as IIS authenticates it.
         /// </summary>
-        private static Task<HttpResponseMessage> Send(HttpMethod method, string url, HttpContent content = null, string password = "secret", string range = null)
+        private static Task<HttpResponseMessage> Send(HttpMethod method, string url, HttpContent content = null, string password = "secret", string range = null, string rootCookie = null)
         {
             System.Runtime.Remoting.Messaging.CallContext.FreeNamedDataSlot("c");
             var uri = new Uri(url);
             var request = new System.Web.HttpRequest("", uri.GetLeftPart(UriPartial.Path), uri.Query.TrimStart('?'));
             // The session cookie the site set on the caller's first request.
             request.Cookies.Add(new System.Web.HttpCookie("DocumentumConnector_AuthId", Guid.NewGuid().ToString("n")));
+            if (rootCookie != null)
+            {
+                request.Cookies.Add(new System.Web.HttpCookie(rootCookie.Substring(0, rootCookie.IndexOf('=')), rootCookie.Substring(rootCookie.IndexOf('=') + 1)));
+            }
             var context = new System.Web.HttpContext(request, new System.Web.HttpResponse(new StringWriter()));
             var principal = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity("DOMAIN\\alice", "Basic"), new string[0]);
             context.User = principal;
@@ -205,6 +209,19 @@ namespace DocumentumConnector.Tests
 
             Assert.Contains("chunked.txt", done);
             Assert.Equal("uploaded in one chunk", File.ReadAllText(Path.Combine(DocumentumRig.Cabinet, folder, "chunked.txt")));
+        }
+
+        [Fact]
+        public async Task A_root_in_the_query_wins_over_an_older_root_cookie()
+        {
+            var id = DocumentumRig.ItemId("Cabinet", "Alice");
+            var root = new MeldaRix.Api.Models.RemoteReference { ZoneId = "z1", UserId = "u123", ChildItemId = id, SymbolicLinkId = "fotop" }.Encode(true);
+            var older = new MeldaRix.Api.Models.RemoteReference { ZoneId = "z1", UserId = "u123", ChildItemId = id, SymbolicLinkId = "fo-gone" }.Encode(true);
+
+            await Ok(await Send(HttpMethod.Get, Site + $"Items({id})/Children?root={root}", rootCookie: "sfroot" + id + "=" + older));
+
+            // The root cookie written back holds the root the request named.
+            Assert.Contains("sfroot" + id + "=" + root + ";", System.Web.HttpContext.Current.Response.Headers["Set-Cookie"]);
         }
 
         [Fact]
