@@ -89,5 +89,25 @@ namespace SharePointConnector.Tests
             Assert.NotNull((string)favorite["Id"]);
             Assert.Contains(folder.Substring(folder.LastIndexOf('/') + 1), CloudApi("/sf/v3/Users(" + userId + ")/Favorites").ToString());
         }
+
+        [Fact]
+        public async Task A_favorite_takes_the_site_root_its_folder_lies_under()
+        {
+            string folder = "/Shared Documents/" + Unique("Favorite");
+            System.IO.Directory.CreateDirectory(Disk(folder));
+            string userId = (string)CloudApi("/sf/v3/Users?emailaddress=alice@example.com")["Id"];
+            string box = (string)CloudApi("/sf/v3/Items(box)")["Id"];
+            // The client came in through two site roots: another site (in the query), and this site (kept in a cookie).
+            string otherSite = MeldaRix.StorageCenter.Connector.Web.Shared.ConnectorUtils.EncodeId(
+                MeldaRix.Libraries.Security.Cryptography.EncryptionService.Instance.EncryptToBase64(SiteUrl + "/sites/other", SharePointConnector.Util.SPOnPremise.GetEncryptionKey()));
+            var other = new MeldaRix.Api.Models.RemoteReference { ItemIdPath = "/", ChildItemId = otherSite, SymbolicLinkId = "fo-elsewhere", SymbolicLinkParent = new Uri(CloudUrl + "sf/v3/Items(fo-elsewhere)") };
+            var root = new MeldaRix.Api.Models.RemoteReference { ItemIdPath = "/", ChildItemId = await IdOf("/"), SymbolicLinkId = box, SymbolicLinkParent = new Uri(CloudUrl + "sf/v3/Items(" + box + ")") };
+
+            var favorite = await Json(await Send(HttpMethod.Post, Api + "Users(" + userId + ")/Favorites?root=" + Uri.EscapeDataString(other.Encode(false)),
+                "{\"Item\":{\"StreamID\":\"" + await IdOf(folder) + "\"}}", cookie: new System.Web.HttpCookie("sfroot" + root.ChildItemId, root.Encode(true))));
+
+            Assert.NotNull((string)favorite["Id"]);
+            Assert.Contains(folder.Substring(folder.LastIndexOf('/') + 1), CloudApi("/sf/v3/Users(" + userId + ")/Favorites").ToString());
+        }
     }
 }

@@ -248,12 +248,16 @@ namespace SharePointConnector.Tests
         /// authentication (which the site's CustomAuthorize and SetSessionCookie check, and which Mono cannot give:
         /// WindowsIdentity.User and AccessToken are not implemented there) is stood in for by a filter that admits it.
         /// </summary>
-        public static Task<HttpResponseMessage> Send(HttpMethod method, string url, string json = null, bool signedIn = true, string range = null, byte[] bytes = null)
+        public static Task<HttpResponseMessage> Send(HttpMethod method, string url, string json = null, bool signedIn = true, string range = null, byte[] bytes = null, System.Web.HttpCookie cookie = null)
         {
             System.Runtime.Remoting.Messaging.CallContext.FreeNamedDataSlot("c");
             var uri = new Uri(url);
             var request = new System.Web.HttpRequest("", uri.GetLeftPart(UriPartial.Path), uri.Query.TrimStart('?'));
             var context = new System.Web.HttpContext(request, new System.Web.HttpResponse(new StringWriter()));
+            if (cookie != null)
+            {
+                request.Cookies.Add(cookie);
+            }
             if (signedIn)
             {
                 // The session the site's cache holds for the signed-in user, with the zone user it found for them.
