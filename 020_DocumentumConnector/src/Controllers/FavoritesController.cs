@@ -93,9 +93,15 @@ namespace DocumentumConnector.Controllers
                 throw new ODataException(HttpStatusCode.NotFound, "Unable to find URI for the given item.");
             }
 
-            // Roots are matched by scheme, host and port only, so the first root on the same
-            // server wins.
+            // Roots are matched by scheme, host and port; a server root matches any item on it.
             var documentumItemAuthority = documentumItemUri.GetLeftPart(System.UriPartial.Authority);
+            // A root naming a repository, cabinet or folder matches only if it is the item itself
+            // or lies above it.
+            var ancestorNames = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            for (var ancestor = documentumItem; ancestor != null; ancestor = DocumentumUtility.GetParent(ancestor))
+            {
+                ancestorNames.Add(DocumentumUtility.GetNameFromId(DocumentumUtility.GetId(ancestor)));
+            }
 
             foreach (var knownRootId in knownRoots.Keys)
             {
@@ -104,7 +110,7 @@ namespace DocumentumConnector.Controllers
                 // throws.
                 var knownRootUri = new System.Uri(knownRootName);
                 var authority = knownRootUri.GetLeftPart(System.UriPartial.Authority);
-                if (authority.Equals(documentumItemAuthority))
+                if (authority.Equals(documentumItemAuthority) && (DocumentumUtility.RedirectionFromRoot(knownRootName) || ancestorNames.Contains(knownRootName)))
                 {
                     remoteReference = knownRoots[knownRootId];
                     break;
