@@ -10,18 +10,14 @@ namespace MeldaRix.Api.Common
 
 		public static object ObtainLockerFor(string key)
 		{
-			if (!KeyLevelSafeCache.S3CacheLock.Contains((object) key))
+			// Check, insert and read happen under one lock, so racing callers share one locker
+			// and a concurrent removal cannot leave a caller without one.
+			lock (KeyLevelSafeCache.S3CacheLock)
 			{
-				lock (KeyLevelSafeCache.S3CacheLock)
-				{
-					// Checked again under the lock because another caller may have added the key
-					// after the unlocked check. Without this, a second Add on the same key would
-					// throw.
-					if (!KeyLevelSafeCache.S3CacheLock.Contains((object) key))
-						KeyLevelSafeCache.S3CacheLock.Add((object) key, new object());
-				}
+				if (!KeyLevelSafeCache.S3CacheLock.Contains((object) key))
+					KeyLevelSafeCache.S3CacheLock.Add((object) key, new object());
+				return KeyLevelSafeCache.S3CacheLock[(object) key];
 			}
-			return KeyLevelSafeCache.S3CacheLock[(object) key];
 		}
 
 		public static void RemoveLockerFor(string key)
