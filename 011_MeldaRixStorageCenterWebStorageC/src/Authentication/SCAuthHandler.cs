@@ -76,7 +76,9 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Authentication
         {
             string pathAndQuery = Context.Request.GetEncodedPathAndQuery();
             string hash = Context.Request.Query["h"].FirstOrDefault();
-            if (pathAndQuery.IndexOf("&h=", StringComparison.Ordinal) <= 0 || string.IsNullOrEmpty(hash))
+            int hashIndex = pathAndQuery.IndexOf("&h=", StringComparison.Ordinal);
+            // Parameters after the signature are not signed, so they are refused.
+            if (hashIndex <= 0 || string.IsNullOrEmpty(hash) || pathAndQuery.IndexOf('&', hashIndex + 3) >= 0)
             {
                 Logger.LogError("ZoneHash - Query does not contain hash");
                 return false;
