@@ -36,4 +36,14 @@ public class UploadStatusTests
 
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
+
+    [Fact]
+    public async Task ParameterAfterTheHash_IsRefused()
+    {
+        UploadList.AddUpload("up-appended", 100);
+
+        var response = await _client.GetAsync(Signed("/uploadstatus.ashx?fmt=json") + "&uploadid=up-appended");
+
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
 }
