@@ -247,7 +247,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Authentication
                     // settings go together. The path is scoped to the app's PathBase.
                     var cookieOptions = new CookieOptions
                     {
-                        Path = Context.Request.PathBase,
+                        Path = Context.Request.PathBase.HasValue ? Context.Request.PathBase.Value : "/",
                         Secure = true,
                         HttpOnly = true,
                         SameSite = SameSiteMode.None
@@ -315,7 +315,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Authentication
             //Extract the presigned request
             var requestUri = uri.IndexOf("&h=", StringComparison.Ordinal);
 
-            if ((requestUri <= 0) || hash.HasNoValue())
+            if ((requestUri <= 0) || hash.HasNoValue() || uri.IndexOf('&', requestUri + 3) >= 0)
             {
                 Logger.LogError("ValidateHash - Query does not contain hash");
                 return false;

@@ -35,12 +35,15 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
 
         public string LockInfoFileFullPath { get; set; }
 
+        [JsonProperty]
         public DateTime LockedTime { get; private set; } = DateTime.UtcNow;
 
         public string SFUserId { get; set; }
 
+        [JsonProperty]
         public CicoItemStatus Status { get; private set; }
 
+        [JsonProperty]
         public DateTime StatusUpdateTime { get; private set; } = DateTime.UtcNow;
 
         /// <summary>
@@ -84,12 +87,11 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache
 
         public override int GetHashCode()
         {
-            // Throws if any of the four fields is null, so items must have them set before being
-            // used as hash keys.
-            return FileName.GetHashCode()
-                    + FilePath.GetHashCode()
-                    + LockOwner.GetHashCode()
-                    + SFUserId.GetHashCode();
+            // A null field counts as 0.
+            return (FileName?.GetHashCode() ?? 0)
+                    + (FilePath?.GetHashCode() ?? 0)
+                    + (LockOwner?.GetHashCode() ?? 0)
+                    + (SFUserId?.GetHashCode() ?? 0);
         }
     }
 }

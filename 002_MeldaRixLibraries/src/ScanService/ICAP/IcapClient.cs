@@ -95,6 +95,7 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         /// </summary>
         private void Initialize()
         {
+            this.Disconnect();
             var optionsResponse = this.GetOptions(true);
             this.ParseOptionsResponse(optionsResponse);
             this.Disconnect();
@@ -297,8 +298,8 @@ namespace MeldaRix.Libraries.ScanService.ICAP
             responseHeaders = this.GetResponseHeaders();
             icapResponseStatusCode = this.GetStatusCode(this.GetHeaderValues(responseHeaders));
 
-            // The final reply may be a 200 carrying a rewritten message, so its encapsulated body
-            // is drained before the verdict is returned.
+            // The final reply may be a 200 carrying a rewritten message, so the connection is
+            // dropped before the verdict is returned.
             return this.IsRequestAccepted(icapResponseStatusCode, true);
         }
 
@@ -515,15 +516,15 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         private bool IsRequestAccepted(int statusCode, bool flushHeader)
         {
             // 204 means the server left the content unmodified, which counts as passing. 200 means
-            // it returned a modified message, which counts as failing; when asked, that message is
-            // read up to its terminating zero-length chunk so it does not remain on the stream.
+            // it returned a modified message, which counts as failing; when asked, the connection
+            // is dropped so that message does not remain on the stream.
             // Any other code, including a late 100, throws.
             switch (statusCode)
             {
                 case 200:
                     if (flushHeader)
                     {
-                        this.GetResponseHeaders(HttpHeaderTerminator);
+                        this.Disconnect();
                     }
                     return false;
 
@@ -606,9 +607,9 @@ namespace MeldaRix.Libraries.ScanService.ICAP
         private string GetAuthenticatedUser(string userEmail)
         {
             // If user identity is not sent, then assume this is a service that does not require a directory server
-            if (!_sendIetfCompatibleUserIdentity && !string.IsNullOrEmpty(_istag) && _istag.IndexOf("Vontu", StringComparison.OrdinalIgnoreCase) > -1)
+            if (_sendIetfCompatibleUserIdentity || (!string.IsNullOrEmpty(_istag) && _istag.IndexOf("Vontu", StringComparison.OrdinalIgnoreCase) > -1))
             {
-                // Reached only in down-level mode when the ISTag contains "Vontu"; the email is
+                // Reached in IETF-compatible mode, or when the ISTag contains "Vontu"; the email is
                 // then sent as is, with no directory lookup and no WinNT path.
                 WriteLogFormat(LogLevel.Normal, LogMessageType.Information, "Symantec DLP detected. Skipping Active Directory lookup for email \"{0}\".", userEmail);
                 return userEmail;
