@@ -54,7 +54,7 @@ namespace AVScanService
                 MaxFileSizeBytes = _commonConfig.MaxFileSizeBytes,
                 FileClassificationProviderBase = _avProviderFactory.Create(GetAVProviderType()),
                 MaxQueueItemRetries = _commonConfig.MaxQueueItemRetries,
-            }, _queueApiClient, (IMeldaRixAuthService)null);
+            }, _queueApiClient, null);
         }
 
         protected override void OnStart(string[] args)
