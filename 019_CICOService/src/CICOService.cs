@@ -66,7 +66,7 @@ namespace CICOService
             while (!IsCicoEnabled())
             {
                 //checking every minute
-                Thread.Sleep(60000);
+                Thread.Sleep(Constants.CICO_ENABLE_CHECK_DURATION_MILLI_SECS);
             }
 
             //host service here
@@ -118,7 +118,7 @@ namespace CICOService
             }
             // Reuses the port of the stored endpoint address. If the stored value isn't an
             // absolute URI, 8090 is used.
-            int port = parsedPort != 0 ? parsedPort : 8090;
+            int port = parsedPort != 0 ? parsedPort : Constants.DEFAULT_PORT;
             // Up to five opening attempts. Each AddressAlreadyInUseException uses one and picks a
             // new port; after the fifth the counter is 0 and the method throws. Success breaks out
             // with the counter still above 0.
