@@ -133,7 +133,7 @@ namespace CICOService
                     // host for the newly chosen port.
                     host = new ServiceHost(typeof(CICOHostService), baseAddress);
                     host.Open();
-                    SetEndpoinRegistryAndPerformAction(registryHelper, apiUtil, "CICOEndpoint",
+                    SetEndpointRegistryAndPerformAction(registryHelper, apiUtil, "CICOEndpoint",
                         baseAddress.ToString());
                     log.Info($"CICO host service started at port: {port}");
                 }
@@ -165,12 +165,12 @@ namespace CICOService
             SpawnBGThreads.Process(apiUtil);
         }
 
-        private void SetEndpoinRegistryAndPerformAction(IRegistryHelper registryHelper, IApiUtil apiUtil, string key, string val)
+        private void SetEndpointRegistryAndPerformAction(IRegistryHelper registryHelper, IApiUtil apiUtil, string key, string val)
         {
-            var curentValue = registryHelper.GetRegistryValue(key, String.Empty, "Software\\Obrotro\\StorageCenter");
+            var currentValue = registryHelper.GetRegistryValue(key, String.Empty, "Software\\Obrotro\\StorageCenter");
             // The registry write and the refresh request happen only when the address changed, so
             // a restart on the same port sends no refresh.
-            if(!curentValue.Equals(val))
+            if(!currentValue.Equals(val))
             {
                 registryHelper.SetRegistryValue(key, val, "Software\\Obrotro\\StorageCenter");
                 log.Info($"Updated CICO Endpoint registry key: {key} with base address: {val}");
