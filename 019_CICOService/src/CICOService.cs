@@ -217,8 +217,7 @@ namespace CICOService
                     // can be used again once the service is restarted however it is again read only from CICO till a kill client request is made.
                     log.Info("Clearing all lockinfo files, whole file handle is kept by CICO service as this service is going to restart");
                     // Lock info files are removed before the host closes.
-                    var cicoManager = CicoManager.GetInstance(null);
-                    cicoManager.RemoveAllLockInfoFiles();
+                    CicoManager.GetInstance(null).RemoveAllLockInfoFiles();
                     host.Close();
                     log.Info("CICO host service stopped");
                 }
