@@ -249,14 +249,14 @@ namespace S3UploaderService
                 {
                     string localInstallDir = objSCConfig.InstallDir;
                     string localZoneID = objSCConfig.ZoneID;
-                    string stContainerName = objSCConfig.StorageCenterUrl;
+                    string storageCenterUrl = objSCConfig.StorageCenterUrl;
 
                     // Trailing spaces and backslashes are trimmed first, so a path made only of
                     // those characters counts as empty below.
                     localInstallDir = localInstallDir.TrimEnd(new char[] { ' ', '\\' });
 
                     // All five values must be non-empty before recovery runs.
-                    if (localInstallDir == "" || localZoneID == "" || stContainerName == "" || objSCConfig.MeldaRixUrl == "" || objSCConfig.StorageCenterID == "")
+                    if (localInstallDir == "" || localZoneID == "" || storageCenterUrl == "" || objSCConfig.MeldaRixUrl == "" || objSCConfig.StorageCenterID == "")
                     {
                         _logger.LogDebug("Storage Center configuration not found");
                         recoveryTimer.Enabled = true;
