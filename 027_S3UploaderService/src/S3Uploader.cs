@@ -20,7 +20,7 @@ namespace S3UploaderService
     /// </summary>
     public class S3Uploader : ServiceBase
     {
-        private Timer timer;
+        private Timer heartbeatTimer;
 
         internal IHeartbeatService HeartbeatService
         {
@@ -87,7 +87,7 @@ namespace S3UploaderService
                 InitializeTimer();
 
                 // Sends the first heartbeat now instead of one full interval after start.
-                Task.Run(() => HeartbeatService.SendHeartBeatAsync(timer).ConfigureAwait(false));
+                Task.Run(() => HeartbeatService.SendHeartBeatAsync(heartbeatTimer).ConfigureAwait(false));
             }
             catch (Exception e)
             {
@@ -109,10 +109,10 @@ namespace S3UploaderService
         protected void ShutdownService()
         {
             // Stops both timers so that no further heartbeat or recovery pass begins.
-            if (timer != null)
+            if (heartbeatTimer != null)
             {
-                timer.Stop();
-                timer.Dispose();
+                heartbeatTimer.Stop();
+                heartbeatTimer.Dispose();
             }
 
             if (recoveryTimer != null)
@@ -132,15 +132,15 @@ namespace S3UploaderService
             {
                 // The null checks keep a repeated call from creating a second timer or adding a
                 // second Elapsed handler.
-                if (timer == null)
+                if (heartbeatTimer == null)
                 {
-                    timer = new Timer();
-                    timer.AutoReset = true;
+                    heartbeatTimer = new Timer();
+                    heartbeatTimer.AutoReset = true;
 
                     // Configured in minutes: a value of 5 gives 5 * 60000 = 300000 ms. A value of
                     // zero or less makes the Interval setter throw, which is logged and rethrown
                     // below.
-                    timer.Interval = (1000 * 60) * Convert.ToDouble(MeldaRix.Libraries.StorageCenter.Configuration.Get("HeartBeat-Interval"));
+                    heartbeatTimer.Interval = (1000 * 60) * Convert.ToDouble(MeldaRix.Libraries.StorageCenter.Configuration.Get("HeartBeat-Interval"));
 
                     try
                     {
@@ -148,7 +148,7 @@ namespace S3UploaderService
                         // is not SUCCESS.
                         if (OnPremise.getRegistryValue("HeartBeatStatus", null) != "SUCCESS")
                         {
-                            OnPremise.setRegistryValue("HeartBeatLastSent", "Next Attempt will be at " + DateTime.Now.AddMilliseconds(timer.Interval).ToString("yyyy-MM-dd HH:mm:ss"));
+                            OnPremise.setRegistryValue("HeartBeatLastSent", "Next Attempt will be at " + DateTime.Now.AddMilliseconds(heartbeatTimer.Interval).ToString("yyyy-MM-dd HH:mm:ss"));
                         }
                     }
                     catch (Exception e)
@@ -156,12 +156,12 @@ namespace S3UploaderService
                         _logger.LogError("S3UploaderService::InitializeTimer - Unable to update the Next Heartbeat Attempt time Exception:" + e.Message + " " + e.StackTrace);
                     }
 
-                    timer.Elapsed += new ElapsedEventHandler(async (object s, ElapsedEventArgs e) =>
+                    heartbeatTimer.Elapsed += new ElapsedEventHandler(async (object s, ElapsedEventArgs e) =>
                     {
-                        await timer_ElapsedAsync().ConfigureAwait(false);
+                        await heartbeatTimer_ElapsedAsync().ConfigureAwait(false);
                     });
 
-                    timer.Start();
+                    heartbeatTimer.Start();
                 }
 
                 if (recoveryTimer == null)
@@ -185,9 +185,9 @@ namespace S3UploaderService
             _logger.LogDebug("--- InitializeTimer called:Exit");
         }
 
-        private async Task timer_ElapsedAsync()
+        private async Task heartbeatTimer_ElapsedAsync()
         {
-            await HeartbeatService.SendHeartBeatAsync(timer).ConfigureAwait(false);
+            await HeartbeatService.SendHeartBeatAsync(heartbeatTimer).ConfigureAwait(false);
         }
 
         /// <summary>
