@@ -169,7 +169,7 @@ namespace S3UploaderService
                     LogManager.WriteLog1(LogLevel.debug, LogMessageType.Trace, string.Format("Trying to remove QItem ID {0}", recoverQItem.QItemID));
                     // Deletion happens only when the backend request returned without throwing.
                     // The deleteQItem response is not checked.
-                    string objOutput = QueueSvcHelpers.sendQSvcRequest("deleteQItem", recoverQId, recoverQItem);
+                    QueueSvcHelpers.sendQSvcRequest("deleteQItem", recoverQId, recoverQItem);
                 }
 
                 recoveryQItems.Remove(recoverQItem);

@@ -263,8 +263,7 @@ namespace S3UploaderService
                         return;
                     }
 
-                    RecoverFile pRecover = new RecoverFile();
-                    pRecover.StartRecovery();
+                    new RecoverFile().StartRecovery();
                 }
             }
             catch (Exception ex)
