@@ -63,13 +63,13 @@ namespace MeldaRix.Storage.Wopi.Models.Auth
             return encrypted;
         }
 
-        public string DecodeData(string dataToBeEncoded, string salt, string password)
+        public string DecodeData(string dataToBeDecoded, string salt, string password)
         {
             using (var deriveBytes = new Rfc2898DeriveBytes(password, Encoding.ASCII.GetBytes(salt)))
             {
                 using (var aesCryptoServiceProvider = new AesCryptoServiceProvider())
                 {
-                    var encodedBytes = Convert.FromBase64String(dataToBeEncoded);
+                    var encodedBytes = Convert.FromBase64String(dataToBeDecoded);
 
                     return DecryptStringFromBytes_Aes(
                                     encodedBytes, deriveBytes.GetBytes(
