@@ -38,8 +38,8 @@ MeldaRix.Libraries.V6Compatibility.V6Config.SetServiceProvider(app.Services);
 app.HandleSettingsInitCommand();
 
 // The first argument picks the mode case-insensitively; with no arguments it is empty.
-var serviceTask = args.Length > 0 ? args[0].ToLower() : "";
-if (PlatformUtils.IsRunAsService() || serviceTask == "service")
+var runMode = args.Length > 0 ? args[0].ToLower() : "";
+if (PlatformUtils.IsRunAsService() || runMode == "service")
 {
     await app.RunAsync();
 }
@@ -47,7 +47,7 @@ else
 {
     // Outside a service host the task runs once in its own scope, resolved by the component id
     // key.
-    if (!PlatformUtils.IsRunAsService() || serviceTask == "tool")
+    if (!PlatformUtils.IsRunAsService() || runMode == "tool")
     {
         using var scope = app.Services.CreateScope();
 
