@@ -68,22 +68,17 @@ namespace SfConfigBR
                 // Overwrites any existing file at the path.
                 using (StreamWriter outputFile = new StreamWriter(Filepath, false))
                 {
-                    String strjson = SafeJsonConverter.Serialize(settings);
-                    outputFile.WriteLine(strjson);
+                    outputFile.WriteLine(SafeJsonConverter.Serialize(settings));
 
                     // These values come from the local registry, not from the primary controller
                     // named in the parameter.
-                    strjson = SafeJsonConverter.Serialize(Utils.getRegistryValue("StorageCenterID"));
-                    outputFile.WriteLine(strjson);
+                    outputFile.WriteLine(SafeJsonConverter.Serialize(Utils.getRegistryValue("StorageCenterID")));
 
-                    strjson = SafeJsonConverter.Serialize(Utils.getRegistryValue("DeleteSvcStartTick"));
-                    outputFile.WriteLine(strjson);
+                    outputFile.WriteLine(SafeJsonConverter.Serialize(Utils.getRegistryValue("DeleteSvcStartTick")));
 
-                    strjson = SafeJsonConverter.Serialize(Utils.getRegistryValue("ProductVersion"));
-                    outputFile.WriteLine(strjson);
+                    outputFile.WriteLine(SafeJsonConverter.Serialize(Utils.getRegistryValue("ProductVersion")));
 
-                    strjson = SafeJsonConverter.Serialize(Utils.getRegistryValue("StorageCenterVersion"));
-                    outputFile.WriteLine(strjson);
+                    outputFile.WriteLine(SafeJsonConverter.Serialize(Utils.getRegistryValue("StorageCenterVersion")));
 
                     //export registry settings in a filepath except InstallDir since package has new PSCMD and Version is exported seperatly
                     var registryKeys = Utils.getRegistryValueNames();
@@ -99,8 +94,7 @@ namespace SfConfigBR
                             additionalRegistryConfig.Add(registryKeys[i], Utils.getRegistryValue(registryKeys[i]));
                         }
                     }
-                    String strregistryjson = SafeJsonConverter.Serialize(additionalRegistryConfig);
-                    outputFile.WriteLine(strregistryjson);
+                    outputFile.WriteLine(SafeJsonConverter.Serialize(additionalRegistryConfig));
 
                 }
             }
