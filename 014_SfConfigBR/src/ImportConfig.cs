@@ -59,7 +59,7 @@ namespace SfConfigBR
             string SCID = null;
             string DelSCTick = null;
             string szcVersion = string.Empty;
-            Dictionary<String, string> addConfigJson = new Dictionary<string, string>();
+            Dictionary<String, string> additionalRegistryConfig = new Dictionary<string, string>();
             //registry keys matching those are never imported from the backup file into the target storage zone
             HashSet<string> excludedSettings = new HashSet<string>(StringComparer.OrdinalIgnoreCase) 
             {
@@ -81,7 +81,7 @@ namespace SfConfigBR
                     szcVersion = SafeJsonConverter.Deserialize<string>(file.ReadLine());
                     // Older backups may lack the sixth line; an empty map is kept then.
                     string addSettingsJson = file.ReadLine();
-                    addConfigJson = !String.IsNullOrEmpty(addSettingsJson) ? SafeJsonConverter.Deserialize<Dictionary<String, string>>(addSettingsJson) : addConfigJson;
+                    additionalRegistryConfig = !String.IsNullOrEmpty(addSettingsJson) ? SafeJsonConverter.Deserialize<Dictionary<String, string>>(addSettingsJson) : additionalRegistryConfig;
                 }
             }
             catch (Exception ex)
@@ -173,11 +173,11 @@ namespace SfConfigBR
             }
 
             //save the other registry settings from the backup file except the excluded keys
-            if (addConfigJson != null && addConfigJson.Count >0 )
+            if (additionalRegistryConfig != null && additionalRegistryConfig.Count >0 )
             {
                 // Runs last so backed-up values overwrite any of the same keys set above, except
                 // the encrypted secrets listed in excludedSettings.
-                foreach (var key in addConfigJson)
+                foreach (var key in additionalRegistryConfig)
                 {
                     if (!excludedSettings.Contains(key.Key) && !setRegistryValue(key.Key, key.Value))
                     {
