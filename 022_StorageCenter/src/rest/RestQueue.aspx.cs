@@ -494,7 +494,7 @@ namespace StorageCenter.rest
             }
         }
 
-        #region utilitries
+        #region utilities
 
         private CompoundResponse QueueToCompoundResponse(MeldaRixApiV1Queue queue)
         {
