@@ -49,15 +49,15 @@ public class MonitoringTask : IServiceTask
     public static readonly Dictionary<string, List<string>> _excludeAllExceptList = new()
     {
         {
-            ((ProductComponent)Product.V6.AntivirusService.FileScanTask).Id,
+            Product.V6.AntivirusService.FileScanTask.Id,
             [nameof(AntivirusFileScanTaskOptions.UseCommandLineScanner), nameof(AntivirusFileScanTaskOptions.IsEnabled)]
         },
         {
-            ((ProductComponent)Product.V6.CicoService).Id, [nameof(CicoServiceOptions.IsEnabled)]
+            Product.V6.CicoService.Id, [nameof(CicoServiceOptions.IsEnabled)]
         },
         // Cloud
         {
-            ((ProductComponent)Product.V6.CloudStorageUploaderService).Id,
+            Product.V6.CloudStorageUploaderService.Id,
             [
                 nameof(CloudStorageUploaderServiceOptions.AzureEndpointSuffix), nameof(CloudStorageUploaderServiceOptions.AzureNumberOfRetries),
                 nameof(CloudStorageUploaderServiceOptions.AzureRetryBackoffTime), nameof(CloudStorageUploaderServiceOptions.S3EndpointAddress),
@@ -65,26 +65,26 @@ public class MonitoringTask : IServiceTask
             ]
         },
         {
-            ((ProductComponent)Product.V6.DataLossPreventionService.FileScanTask).Id,
+            Product.V6.DataLossPreventionService.FileScanTask.Id,
             [nameof(DlpFileScanTaskOptions.IsEnabled)]
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":Proxy", [nameof(HttpProxyConfiguration.IsEnabled)]
+            Product.V6.StorageCenter.Id + ":Proxy", [nameof(HttpProxyConfiguration.IsEnabled)]
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":StorageCenterInfo", []
+            Product.V6.StorageCenter.Id + ":StorageCenterInfo", []
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":CIFSInfo", []
+            Product.V6.StorageCenter.Id + ":CIFSInfo", []
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":SharePointInfo", []
+            Product.V6.StorageCenter.Id + ":SharePointInfo", []
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":QueueServerInfo", []
+            Product.V6.StorageCenter.Id + ":QueueServerInfo", []
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":SharedEncryption", []
+            Product.V6.StorageCenter.Id + ":SharedEncryption", []
         },
     };
     /// <summary>
@@ -94,21 +94,21 @@ public class MonitoringTask : IServiceTask
     public static readonly Dictionary<string, List<string>> _includeAllExceptList = new()
     {
         {
-            ((ProductComponent)Product.V6.NetworkShareConnector).Id, [
+            Product.V6.NetworkShareConnector.Id, [
                 nameof(NetworkShareConnectorOptions.BlackList), 
                 nameof(NetworkShareConnectorOptions.WhiteList),
                 nameof(NetworkShareConnectorOptions.TempData3)
             ]
         },
         {
-            ((ProductComponent)Product.V6.SharePointShareConnector).Id, [
+            Product.V6.SharePointShareConnector.Id, [
                 nameof(SharePointConnectorOptions.BlackList), 
                 nameof(SharePointConnectorOptions.WhiteList),
                 nameof(SharePointConnectorOptions.TempData4)
             ]
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id, [
+            Product.V6.StorageCenter.Id, [
                 nameof(StorageCenterOptions.IsEnabled), nameof(StorageCenterOptions.IsHighConcurrencyEnabled),
                 nameof(StorageCenterOptions.IsMultiTenant), nameof(StorageCenterOptions.IsPrimaryConfigServer),
                 nameof(StorageCenterOptions.MeldaRixUrl), nameof(StorageCenterOptions.StorageUserName),
@@ -118,7 +118,7 @@ public class MonitoringTask : IServiceTask
             ]
         },
         {
-            ((ProductComponent)Product.V6.WopiServer).Id, [
+            Product.V6.WopiServer.Id, [
                 nameof(WopiServerOptions.OfficeOnlineServerUri), 
                 nameof(WopiServerOptions.ServerUri)
             ]
