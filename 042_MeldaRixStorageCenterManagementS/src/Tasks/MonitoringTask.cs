@@ -161,7 +161,7 @@ public class MonitoringTask : IServiceTask
         // keeps its result from the previous run.
         _state.AddUpdate(x => x.ResetStatuses());
 
-        var cfgCheck = SaveInvokeAndLogResult(CheckConfiguration);
+        var cfgCheck = SafeInvokeAndLogResult(CheckConfiguration);
 
         _state.AddUpdate(x => x.ConfigurationCheck = cfgCheck ? new(MonitoringResult.OK, cfgCheck.Result) : new(MonitoringResult.Warning, cfgCheck.FailureMessage ?? string.Empty));
         
@@ -182,21 +182,21 @@ public class MonitoringTask : IServiceTask
             return;
         }
 
-        var storageCheck = SaveInvokeAndLogResult(MapStorage);
+        var storageCheck = SafeInvokeAndLogResult(MapStorage);
 
         _state.AddUpdate(x => x.StorageConnectionCheck = storageCheck ? new(MonitoringResult.OK, storageCheck.Result) : new(MonitoringResult.Severe, storageCheck.FailureMessage ?? string.Empty));
         
         // This check catches its own exceptions and returns its own status, so it bypasses
-        // SaveInvokeAndLogResult.
+        // SafeInvokeAndLogResult.
         var cloudUploaderCheck = await CheckCloudUploader();
         
         _state.AddUpdate(x => x.CloudUploaderStatusCheck = cloudUploaderCheck);
 
-        var scHealth = SaveInvokeAndLogResult(GetStorageCenterHealth);
+        var scHealth = SafeInvokeAndLogResult(GetStorageCenterHealth);
 
         _state.AddUpdate(x => x.StorageCenterHealthCheck = scHealth ? new(MonitoringResult.OK, scHealth.Result) : new(MonitoringResult.Critical, scHealth.FailureMessage ?? string.Empty));
 
-        var sfConnection = SaveInvokeAndLogResult(OnPremise.IsMeldaRixReachable);
+        var sfConnection = SafeInvokeAndLogResult(OnPremise.IsMeldaRixReachable);
 
         _state.AddUpdate(x => x.MeldaRixConnectionCheck = sfConnection ? new(MonitoringResult.OK, sfConnection.Result) : new(MonitoringResult.Major, sfConnection.FailureMessage ?? string.Empty));
         
@@ -208,11 +208,11 @@ public class MonitoringTask : IServiceTask
             return;
         }
 
-        var szReporting = SaveInvokeAndLogResult(SendUpdateZoneServicesToMeldaRix);
+        var szReporting = SafeInvokeAndLogResult(SendUpdateZoneServicesToMeldaRix);
 
         _state.AddUpdate(x => x.MeldaRixZoneServicesReportingCheck = szReporting ? new(MonitoringResult.OK, szReporting.Result) : new(MonitoringResult.Severe, szReporting.FailureMessage ?? string.Empty));
 
-        var sfReporting = await SaveInvokeAndLogResult(SendStatusToMeldaRix);
+        var sfReporting = await SafeInvokeAndLogResult(SendStatusToMeldaRix);
 
         _state.AddUpdate(x => x.MeldaRixStatusReportingCheck = sfReporting ? new(MonitoringResult.OK, sfReporting.Result) : new(MonitoringResult.Severe, sfReporting.FailureMessage ?? string.Empty));
         AddTimestampAndWriteState();
@@ -449,7 +449,7 @@ public class MonitoringTask : IServiceTask
     /// success with an empty message is logged at Error level too. Exceptions become a failed
     /// result, so one check can never abort Execute.
     /// </summary>
-    private CallResult<string> SaveInvokeAndLogResult(Func<CallResult<string>> action)
+    private CallResult<string> SafeInvokeAndLogResult(Func<CallResult<string>> action)
     {
         try
         {
@@ -475,7 +475,7 @@ public class MonitoringTask : IServiceTask
     /// <returns>
     ///     Successfully stored result for monitoring web app.
     /// </returns>
-    private async Task<CallResult<string>> SaveInvokeAndLogResult(Func<Task<CallResult<string>>> action)
+    private async Task<CallResult<string>> SafeInvokeAndLogResult(Func<Task<CallResult<string>>> action)
     {
         try
         {
