@@ -539,8 +539,6 @@ public class MonitoringTask : IServiceTask
         }
 
 
-        var storageLocation = _scOptions.StorageLocation;
-
         return new()
         {
             ["ScIsEnabled"] = _scOptions.IsEnabled,
@@ -553,7 +551,7 @@ public class MonitoringTask : IServiceTask
             ["ScStorageProvider"] = _scOptions.StorageProvider.ToString(),
             
             // storage related key checks
-            ["SCData1Length"] = SafeInsightValue("SCData1Length", () => OnPremise.ReadKeyFromFile("SCData1", storageLocation).Length),
+            ["SCData1Length"] = SafeInsightValue("SCData1Length", () => OnPremise.ReadKeyFromFile("SCData1", _scOptions.StorageLocation).Length),
             ["ScIsEncryptionEnabled"] = SafeInsightValue("ScIsEncryptionEnabled", () => !OnPremise.IsEncrDisabled()),
 
             // encryption related
