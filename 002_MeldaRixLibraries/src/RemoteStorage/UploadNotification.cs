@@ -89,7 +89,7 @@ namespace MeldaRix.Libraries.RemoteStorage
             var folder = new ItemFolder { Name = element.GetAttribute("Name") };
             foreach (var child in element.ChildNodes.OfType<XmlElement>())
             {
-                folder.Items.Add(child.Name == ElementName ? (IDownloadItem)FromXml(child) : ItemUpload.FromXml(child));
+                folder.Items.Add(child.Name == ElementName ? FromXml(child) : ItemUpload.FromXml(child));
             }
             return folder;
         }
@@ -192,7 +192,7 @@ namespace MeldaRix.Libraries.RemoteStorage
             }
             foreach (var item in root.SelectNodes("Items/*").OfType<XmlElement>())
             {
-                notification.Add(item.Name == ItemFolder.ElementName ? (IDownloadItem)ItemFolder.FromXml(item) : ItemUpload.FromXml(item));
+                notification.Add(item.Name == ItemFolder.ElementName ? ItemFolder.FromXml(item) : ItemUpload.FromXml(item));
             }
             return notification;
         }

@@ -65,7 +65,7 @@ namespace MeldaRix.Libraries.ScanService
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, (string)null);
+                _logger.LogError(ex, null);
             }
             finally
             {

@@ -41,7 +41,7 @@ namespace MeldaRix.Libraries.Common.Caching
             _entries[key] = new Entry
             {
                 Value = value,
-                ExpiresUtc = timeToLive.HasValue ? DateTime.UtcNow.Add(timeToLive.Value) : (DateTime?)null
+                ExpiresUtc = timeToLive.HasValue ? DateTime.UtcNow.Add(timeToLive.Value) : null
             };
         }
 

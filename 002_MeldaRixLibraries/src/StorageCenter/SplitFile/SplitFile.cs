@@ -460,7 +460,7 @@ public class SplitFile
 
                 // Disposing the wrapper or the file stream here also leaves the outer using to
                 // close inFile.
-                using (var sourceStream = inputStream ?? (Stream)inFile)
+                using (var sourceStream = inputStream ?? inFile)
                 {
                     var inFileSize = sourceStream.Length;
 
@@ -571,7 +571,7 @@ public class SplitFile
                             ? global::StorageCenter.Libraries.Encryption.GetEncryptionObject(inF, currentChunk.FilePath, encryptionKey, CryptoStreamMode.Read)
                             : null;
 
-                    using (var sourceStream = inputStream ?? (Stream)inF)
+                    using (var sourceStream = inputStream ?? inF)
                     {
                         // Read header, ignore, just advance past it
                         headerBytes = new byte[SplitFileHeader.HeaderSize];

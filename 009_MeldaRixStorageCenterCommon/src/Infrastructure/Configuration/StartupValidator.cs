@@ -51,8 +51,7 @@ public class StartupValidator(
 
     private void ReportConfigurationSourcesInfo(IConfigurationManager manager)
     {
-        // The cast throws InvalidCastException when the manager is not an IConfigurationBuilder.
-        foreach (var source in ((IConfigurationBuilder)manager).Sources)
+        foreach (var source in manager.Sources)
         {
             if (source is JsonConfigurationSource jsonSource)
             {

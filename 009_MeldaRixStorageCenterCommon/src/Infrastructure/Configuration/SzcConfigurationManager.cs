@@ -70,7 +70,7 @@ public class SzcConfigurationManager : IOptionsManager, IStateManager, IDisposab
 
     public IDictionary<string, object> Properties => ((IConfigurationBuilder)_manager).Properties;
 
-    public IList<IConfigurationSource> Sources => ((IConfigurationBuilder)_manager).Sources;
+    public IList<IConfigurationSource> Sources => _manager.Sources;
 
     public IConfigurationBuilder Add(IConfigurationSource source)
     {
