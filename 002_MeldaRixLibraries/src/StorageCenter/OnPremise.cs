@@ -1310,8 +1310,8 @@ namespace MeldaRix.Libraries.StorageCenter
                 }
                 else
                 {
-                    var mysz = SzcJsonConverter.Deserialize<ErrorContent>(httpResponse.Content.ReadAsStringAsync().Result);
-                    lastErrorMsg = mysz.message.value;                    
+                    var errorContent = SzcJsonConverter.Deserialize<ErrorContent>(httpResponse.Content.ReadAsStringAsync().Result);
+                    lastErrorMsg = errorContent.message.value;                    
 
                     LogManager.WriteLog(LogLevel.High, LogMessageType.Error, string.Format("Failed to Create StorageCenter: {0}", lastErrorMsg));
 

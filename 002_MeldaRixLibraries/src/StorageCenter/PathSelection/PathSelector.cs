@@ -117,10 +117,10 @@ namespace MeldaRix.Libraries.StorageCenter.PathSelection
 				return;
 			}
 
-			Guid guasi;
+			Guid accountGuid;
 			if (SFPathUtils.ContainsTraversalOrSeparatorCharacters(accountId) ||
 				accountId.Length < 2 || accountId[0] != 'a' ||
-				! Guid.TryParse(accountId, out guasi))
+				! Guid.TryParse(accountId, out accountGuid))
 			{
 				throw new InvalidPathException("accountId");
 			}

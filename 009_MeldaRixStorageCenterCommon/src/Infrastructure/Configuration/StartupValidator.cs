@@ -61,9 +61,9 @@ public class StartupValidator(
                 {
                     // Path is relative to the provider root. Only physical providers give an
                     // absolute location; others log it as given.
-                    if (fileSource.FileProvider is PhysicalFileProvider ppp && fileSource.Path is not null)
+                    if (fileSource.FileProvider is PhysicalFileProvider physicalProvider && fileSource.Path is not null)
                     {
-                        path = Path.Combine(ppp.Root, fileSource.Path);
+                        path = Path.Combine(physicalProvider.Root, fileSource.Path);
                     }
                 }
 
