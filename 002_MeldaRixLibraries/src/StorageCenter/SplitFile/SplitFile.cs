@@ -24,7 +24,7 @@ public class SplitFile
     public static bool IsSplitFile(string filename)
     {
         var f = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-        var header = new byte[40];
+        var header = new byte[SplitFileHeader.HeaderSize];
         using (f)
         {
             f.Read(header, 0, header.Length);
@@ -41,7 +41,7 @@ public class SplitFile
     public static bool HasMagicConstant(string filename)
     {
         var f = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-        var header = new byte[40];
+        var header = new byte[SplitFileHeader.HeaderSize];
         using (f)
         {
             f.Read(header, 0, header.Length);
@@ -536,8 +536,8 @@ public class SplitFile
 
 
         // Total payload used for progress reporting: the sum of FileSize minus 40 per chunk. For
-        // example, sizes 1040, 1040 and 540 give 2620 - 120 = 2500. The 40 here equals HeaderSize.
-        long totalSizeFromHeader = chunksFoundByChunkIndex.Sum(p => p.FileSize) - (chunksFoundByChunkIndex.Count() * 40);
+        // example, sizes 1040, 1040 and 540 give 2620 - 120 = 2500.
+        long totalSizeFromHeader = chunksFoundByChunkIndex.Sum(p => p.FileSize) - (chunksFoundByChunkIndex.Count() * SplitFileHeader.HeaderSize);
         // Running byte count across all chunks, reported against totalSizeFromHeader.
         long inSize = 0;
         //
