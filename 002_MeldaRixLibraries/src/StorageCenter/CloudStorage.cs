@@ -34,9 +34,7 @@ namespace MeldaRix.Libraries.StorageCenter
                 return kdVector.GetBytes(16);
             }
 
-            var kd = KeyDerivation.Pbkdf2(randomizedPassphrase, System.Text.Encoding.UTF8.GetBytes(initializationVector), KeyDerivationPrf.HMACSHA256, 10000, 16);
-
-            return kd;
+            return KeyDerivation.Pbkdf2(randomizedPassphrase, System.Text.Encoding.UTF8.GetBytes(initializationVector), KeyDerivationPrf.HMACSHA256, 10000, 16);
         }
 
         public void CopyFileToLocalCache(string basePath, string filePath)

@@ -294,8 +294,7 @@ namespace MeldaRix.Libraries.StorageCenter
         /// <returns></returns>
         public static StorageProviderType GetStorageProviderType()
         {
-            StorageProviderType storageProviderType = V6Config.Get<StorageCenterOptions>().StorageProvider;
-            return storageProviderType;
+            return V6Config.Get<StorageCenterOptions>().StorageProvider;
         }
 
         /// <summary>

@@ -409,7 +409,6 @@ public static class Utils
     private static IQueryDecrypter GetQueryDecrypter(string zoneSecret, string zoneId)
     {
         IZoneSecretFinder repository = new ZoneSecretFinder(new ZoneSecretRepository(zoneId, zoneSecret));
-        IQueryDecrypter QueryDecrypter = new AesQueryDecrypter(repository);
-        return QueryDecrypter;
+        return new AesQueryDecrypter(repository);
     }
 }

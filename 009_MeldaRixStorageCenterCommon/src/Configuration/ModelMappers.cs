@@ -26,11 +26,9 @@ namespace MeldaRix.StorageCenter.Common.Configuration
 		/// </summary>
 		public static CallResult UpdateFrom(this IWritableOptions<WopiServerOptions> options, FilePreviewsConfig source)
 		{
-			var result = options.TryUpdate(
+			return options.TryUpdate(
 				x => x.SetServerUri(source.wopiUrl),
 				x => x.SetOfficeOnlineServerUri(source.owaUrl));
-
-			return result;
 		}
 
 		/// <summary>

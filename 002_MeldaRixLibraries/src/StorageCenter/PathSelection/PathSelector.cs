@@ -155,8 +155,7 @@ namespace MeldaRix.Libraries.StorageCenter.PathSelection
 				}
 			}
 
-			GuidBasedPathSelectionStrategy strategy = new GuidBasedPathSelectionStrategy(splitValues ?? GuidBasedPathSelectionStrategy.DefaultSplitValues);
-			return strategy;
+			return new GuidBasedPathSelectionStrategy(splitValues ?? GuidBasedPathSelectionStrategy.DefaultSplitValues);
 		}
 	}
 }

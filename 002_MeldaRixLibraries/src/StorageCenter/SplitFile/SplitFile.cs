@@ -46,8 +46,7 @@ public class SplitFile
         {
             f.Read(header, 0, header.Length);
 
-            var h = SplitFileHeader.MatchesMagicConstant(header, 0);
-            return h;
+            return SplitFileHeader.MatchesMagicConstant(header, 0);
         }
     }
 
