@@ -70,7 +70,7 @@ namespace StorageCenter.Api.Proxy.Server.Utility
 
         public static DateTime UnixTimeToDateTime(long unixTime)
         {
-            return HMAC.unixEpoch.AddSeconds((double)unixTime);
+            return HMAC.unixEpoch.AddSeconds(unixTime);
         }
 
         public long UnixTimeUtcNow()

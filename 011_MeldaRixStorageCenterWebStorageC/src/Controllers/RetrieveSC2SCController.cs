@@ -236,7 +236,7 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
                         wasFinalShot = endByte == (fileContents.Length - 1);
 
                         SaveStats(wasFinalShot ? 1 : 0, endByte - startByte + 1);
-                        _logger.LogDebug($"RetrieveSC2SC END-- {(endByte - startByte + 1) / (float)1024 / (float)1024:0.00}mb {DateTime.Now.Subtract(timerStart).TotalSeconds:0.00}sec {filePath}");
+                        _logger.LogDebug($"RetrieveSC2SC END-- {(endByte - startByte + 1) / (float)1024 / 1024:0.00}mb {DateTime.Now.Subtract(timerStart).TotalSeconds:0.00}sec {filePath}");
                         AppStatus.DeleteTask(pendingTask, string.Format("finished in {0:0.00}sec; block {1}/{2} ({3:0.00}MB)",
                             DateTime.Now.Subtract(timerStart).TotalSeconds, partNum, lastblock, fileContents.Length / 1024.0 / 1024.0));
 

@@ -517,7 +517,7 @@ namespace Cleanup
                 catch (Exception ex)
                 {
                     LogManager.WriteLog(LogLevel.Error, LogMessageType.AuditSecurity,
-                        string.Format("FileCleaner::DoFolders dir: {0}, exception: {1} {2}", (object)dir, (object)ex.Message, (object)ex.StackTrace));
+                        string.Format("FileCleaner::DoFolders dir: {0}, exception: {1} {2}", dir, ex.Message, ex.StackTrace));
                 }
                 finally
                 {
