@@ -75,9 +75,7 @@ namespace StorageCenter.Api.Proxy.Server.Utility
 
         public long UnixTimeUtcNow()
         {
-            var dateTimeUtcNow = DateTime.UtcNow;
-
-            return HMAC.DateTimeToUnixTime(dateTimeUtcNow);
+            return HMAC.DateTimeToUnixTime(DateTime.UtcNow);
         }
 
         public static string DictionaryToQueryString(Dictionary<string, string> dict)

@@ -69,11 +69,10 @@ namespace StorageCenter.Api.Proxy.Server.Utility
                 var configuration = MeldaRix.Api.Client.Configuration.Default();
                 configuration.ProxyConfiguration = OnPremise.GetProxyObject(true);
 
-                var sfapiClient = new InternalMeldaRixClient(baseuri, configuration)
+                return new InternalMeldaRixClient(baseuri, configuration)
                 {
                     CustomAuthentication = new ZoneAuthentication(zoneId, zoneSecret, null, userid)
                 };
-                return sfapiClient;
             }
         }
     }
