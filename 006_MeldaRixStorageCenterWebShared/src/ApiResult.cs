@@ -13,12 +13,12 @@ namespace MeldaRix.StorageCenter.Web.Shared
 
         public static IResult Forbid(string content = null)
         {
-            return content.HasValue() ? Results.Content(content, null, null, 403) : Results.Forbid();
+            return content.HasValue() ? Results.Content(content, null, null, StatusCodes.Status403Forbidden) : Results.Forbid();
         }
 
         public static IResult Ok(string content = null, string contentType = null)
         {
-            return content.HasValue() ? Results.Content(content, contentType, null, 200) : Results.Ok();
+            return content.HasValue() ? Results.Content(content, contentType, null, StatusCodes.Status200OK) : Results.Ok();
         }
 
         public static IResult OkJson(object content)
@@ -48,27 +48,27 @@ namespace MeldaRix.StorageCenter.Web.Shared
 
         public static IResult BadRequest(string content, string contentType = null)
         {
-            return Results.Content(content, contentType, null, 400);
+            return Results.Content(content, contentType, null, StatusCodes.Status400BadRequest);
         }
 
         public static IResult NotFound(string content = null)
         {
-            return content.HasValue() ? Results.Content(content, null, null, 404) : Results.NotFound();
+            return content.HasValue() ? Results.Content(content, null, null, StatusCodes.Status404NotFound) : Results.NotFound();
         }
 
         public static IResult RequestEntityTooLarge(string content, string contentType = null)
         {
-            return Results.Content(content, contentType, null, 413);
+            return Results.Content(content, contentType, null, StatusCodes.Status413PayloadTooLarge);
         }
 
         public static IResult ServiceUnavailable(string content)
         {
-            return Results.Content(content, null, null, 503);
+            return Results.Content(content, null, null, StatusCodes.Status503ServiceUnavailable);
         }
 
         public static IResult InternalServerError(string content, string contentType = null)
         {
-            return Results.Content(content, contentType, null, 500);
+            return Results.Content(content, contentType, null, StatusCodes.Status500InternalServerError);
         }
 
         public static IResult Bytes(byte[] buffer, string contentType)

@@ -188,7 +188,7 @@ namespace MeldaRix.StorageCenter.Web.StorageCenter.Controllers
                 {
                     fileContents = new FileStream(tempfile, FileMode.Open, FileAccess.Read, FileShare.Read);
 
-                    _httpContext.Response.StatusCode = 200;
+                    _httpContext.Response.StatusCode = StatusCodes.Status200OK;
                     _httpContext.Response.ContentType = "application/octet-stream";
 
                     _httpContext.Response.AppendHeader("Content-Disposition", "attachment; filename=file.dat");
