@@ -1086,7 +1086,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
             var isStorageCenterEnabled = context.IsStorageCenterEnabled;
             var isSPEnabled = context.IsSPEnabled;
             var isCifsEnabled = context.IsCifsEnabled;
-            var storageLocFromsState = context.StorageLocationSaved;
+            var storageLocationSaved = context.StorageLocationSaved;
             var primaryCSsSaved = context.PrimaryCSSaved;
             var storageCenterIdFromState = context.StorageCenterIdSaved;
             var owaUrlFromState = context.OwaUrlSaved;
@@ -1266,7 +1266,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                     }
                 }
 
-                var storageParamsValidationResult = ValidateStorageParams(storageLocFromState, storageLocFromsState, storageUserName, storagePassword, context.StorageUserNameSaved, context.StoragePasswordSaved, passphrase, storageLocationType);
+                var storageParamsValidationResult = ValidateStorageParams(storageLocFromState, storageLocationSaved, storageUserName, storagePassword, context.StorageUserNameSaved, context.StoragePasswordSaved, passphrase, storageLocationType);
                 if (!storageParamsValidationResult.IsSuccess)
                 {
                     return storageParamsValidationResult;
@@ -1277,10 +1277,10 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
 
                 szcp.StorageTempData = storageParamsValidationResult.StorageTempData;
                 szcp.StorageUserName = storageParamsValidationResult.StorageUserName;
-                if (storageLocFromState != storageLocFromsState)
+                if (storageLocFromState != storageLocationSaved)
                 {                    
                     storageLocationChanged = true;
-                    storageLocFromsState = storageLocFromState;
+                    storageLocationSaved = storageLocFromState;
                     szcp.StorageLocation = storageLocFromState;
                 }
             }
@@ -1389,14 +1389,14 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                                 {
                                     if (!string.IsNullOrEmpty(szcp.TempData2))
                                     {
-                                        var srp1 = OnPremise.DecryptKeyAES(szcp.TempData2, context.PassphraseSaved, true);
-                                        szcp.TempData2 = OnPremise.EncryptKeyAES(srp1, passphrase, true);
+                                        var plainTempData2 = OnPremise.DecryptKeyAES(szcp.TempData2, context.PassphraseSaved, true);
+                                        szcp.TempData2 = OnPremise.EncryptKeyAES(plainTempData2, passphrase, true);
                                     }
 
                                     if (!string.IsNullOrEmpty(szcp.StorageTempData))
                                     {
-                                        var srp = OnPremise.DecryptKeyAES(szcp.StorageTempData, context.PassphraseSaved, true);
-                                        szcp.StorageTempData = OnPremise.EncryptKeyAES(srp, passphrase, true);
+                                        var plainStorageTempData = OnPremise.DecryptKeyAES(szcp.StorageTempData, context.PassphraseSaved, true);
+                                        szcp.StorageTempData = OnPremise.EncryptKeyAES(plainStorageTempData, passphrase, true);
                                     }
                                 }
                             }
@@ -1929,7 +1929,7 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
                 IsPrimaryConfigServer = isPrimaryCS,
                 StorageUserName = storageUserNameFromState,
                 StoragePassword = storagePasswordFromState,
-                StorageLocation = storageLocFromsState,
+                StorageLocation = storageLocationSaved,
                 PrimaryCS = primaryCSsSaved,
                 StorageCenterId = storageCenterIdFromState,
                 OwaUrl = owaUrlFromState,
@@ -1939,13 +1939,13 @@ namespace MeldaRix.StorageCenter.ConfigService.BusinessLogic.Services
 
         private BaseActionResult ConfigureConnectors(string whiteList, string blackList)
         {
-            var socFile = new ConnectorsConfig()
+            var connectorsConfig = new ConnectorsConfig()
             {
                 WhiteList = whiteList,
                 BlackList = blackList
             };
 
-            if (!ConfigServiceHelpers.UpdateConnectorsConfigUsingCS(socFile))
+            if (!ConfigServiceHelpers.UpdateConnectorsConfigUsingCS(connectorsConfig))
             {                
                 return ErrorActionResult("Failed to save ConnectorsConfig Settings");
             }
