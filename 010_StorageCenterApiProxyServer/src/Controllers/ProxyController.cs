@@ -22,10 +22,10 @@ namespace StorageCenter.Api.Proxy.Server.Controllers
         /// <summary>
         /// A single shared backend processor from GetInstance, reused by every controller instance.
         /// </summary>
-        private readonly ProxyBackendProcessing _ps;    
+        private readonly ProxyBackendProcessing _proxyBackendProcessing;    
         public ProxyController()
         {
-            _ps = ProxyBackendProcessing.GetInstance();
+            _proxyBackendProcessing = ProxyBackendProcessing.GetInstance();
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace StorageCenter.Api.Proxy.Server.Controllers
         [AcceptVerbs("GET", "POST", "PATCH", "DELETE")]
         public async Task<HttpResponseMessage> GenericProxyHandlerAsync()
         {
-            return await _ps.ProxyAsync(Request);
+            return await _proxyBackendProcessing.ProxyAsync(Request);
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace StorageCenter.Api.Proxy.Server.Controllers
             {
                 throw new ODataException(HttpStatusCode.Conflict, "A folder with this name already exists.");
             }
-            return await _ps.ProxyAsync(Request, folder);
+            return await _proxyBackendProcessing.ProxyAsync(Request, folder);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace StorageCenter.Api.Proxy.Server.Utility
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(ShareHelper));
         private static IMeldaRixAuthService _meldaRixAuthService = new MeldaRixAuthService();
-        private static readonly object SpinLock = new object();
+        private static readonly object ClientConfigurationLock = new object();
 
         /// <summary>
         /// The HMAC covers the share Id, recipient Ids, parent Id and item Ids. The list is sorted
@@ -55,14 +55,14 @@ namespace StorageCenter.Api.Proxy.Server.Utility
         /// </summary>
         private static MeldaRix.Api.Client.InternalMeldaRixClient GetMeldaRixClient(string userid)
         {
-            var secretactoryProvider = new HmacSha256Provider();
+            var hmacProvider = new HmacSha256Provider();
             // Configure other client settings
             var baseuri = _meldaRixAuthService.GetMeldaRixV3ApiBaseUrl();
             var zoneId = OnPremise.GetZoneID();
             var zoneSecret = OnPremise.GetZoneSecret();
             // Configuration.Default() and the proxy assignment happen under the lock, so
             // concurrent callers do not interleave setup of the shared defaults.
-            lock (SpinLock)
+            lock (ClientConfigurationLock)
             {
                 //-- Specify the base url to contact MeldaRix with, as well as credentials used to authenticate as
                 //Passing in proxy config to configuration so that we can proxy on-prem if we need to do so.
