@@ -143,13 +143,13 @@ namespace MeldaRix.Api.Web.Common
                 // parameter.
                 parametersAndQuery.Add(keyValuePair.Key, keyValuePair.Value);
             }
-            foreach (HttpActionDescriptor method_ in actionsToCheck)
+            foreach (HttpActionDescriptor descriptor in actionsToCheck)
             {
                 int matchCount = 0;
                 hasId = false;
                 hasParentId = false;
                 hasGrandParentId = false;
-                var acceptableMethodTypes = method_.GetCustomAttributes<AcceptVerbsAttribute>();
+                var acceptableMethodTypes = descriptor.GetCustomAttributes<AcceptVerbsAttribute>();
                 if (acceptableMethodTypes != null && acceptableMethodTypes.Count > 0)
                 {
                     bool foundHttpMethodMatch = false;
@@ -166,7 +166,7 @@ namespace MeldaRix.Api.Web.Common
                         continue;
                     }
                 }
-                foreach (HttpParameterDescriptor param in method_.GetParameters())
+                foreach (HttpParameterDescriptor param in descriptor.GetParameters())
                 {
                     if (param.ParameterBinderAttribute is FromBodyAttribute)
                     {
@@ -211,7 +211,7 @@ namespace MeldaRix.Api.Web.Common
                     && (grandparentid == null || hasGrandParentId)
                     && bestMatchCount < matchCount)
                 {
-                    bestMatchMethod = method_;
+                    bestMatchMethod = descriptor;
                     bestMatchCount = matchCount;
                 }
             }
