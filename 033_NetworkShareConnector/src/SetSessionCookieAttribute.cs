@@ -84,7 +84,7 @@ namespace NetworkShareConnector
 				var configExpiration = (int)MeldaRix.Libraries.V6Compatibility.V6Config.Get<MeldaRix.StorageCenter.Common.Configuration.NetworkShareConnectorOptions>().AuthCookieTTL.TotalHours;
 				if (configExpiration > 0)
 				{
-					authCookie.Expires = DateTime.Now.AddHours(configExpiration); //custom cookie expiration GH-1449
+					authCookie.Expires = DateTime.Now.AddHours(configExpiration); //custom cookie expiration
 				}
 				HttpContext.Current.Response.SetCookie(authCookie);
 			} else 

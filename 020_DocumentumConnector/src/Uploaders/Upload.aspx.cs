@@ -69,7 +69,6 @@ namespace DocumentumConnector.Uploaders
                 try
                 {
                     DocumentumSerializer ds = DocumentumSerializer.GetInstance();
-                    //SFDKIT-149
                     string uploadedFolderPath = FileUtility.GetDecryptedFolderPathById(ItemUploaded.FileID);
                     System.IO.FileSystemInfo sfItem = FileUtility.Get(uploadedFolderPath);
                     ConnectorEventHandler eventHandler = new ConnectorEventHandler();
