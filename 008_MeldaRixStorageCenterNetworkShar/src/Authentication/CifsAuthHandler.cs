@@ -366,7 +366,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Authentication
         private async Task GetZoneUserIdAsync(CifsSessionCookie session)
         {
             var client = await _meldaRixClientFactory.GetMeldaRixClientAsync(false, session.ZoneUserId);
-            session.ZoneUserId = (((IMeldaRixClient) client).CustomAuthentication as ZoneAuthentication).UserId;
+            session.ZoneUserId = (client.CustomAuthentication as ZoneAuthentication).UserId;
             Context.Items.Add("CIFSConnector_ZoneUserId", session.ZoneUserId);
             Logger.LogInformation("Zuid acquired: " + session.ZoneUserId);
         }
