@@ -79,7 +79,7 @@ namespace DocumentumConnector.Uploaders
                     strURL = strURL.Replace("upload.aspx", "v3");
                     odataItem.url = new Uri(strURL);
                     IMapper mapper = SFClientModelMapper.GetMapper();
-                    await eventHandler.PublishConnectorUploadEvent(client, mapper.Map<MeldaRixClientItem>(odataItem), ItemUploaded.Size, ItemUploaded.Hash, "CIFS", (MeldaRixClientUser)null);
+                    await eventHandler.PublishConnectorUploadEvent(client, mapper.Map<MeldaRixClientItem>(odataItem), ItemUploaded.Size, ItemUploaded.Hash, "CIFS", null);
                 }
                 catch (Exception ex)
                 {
