@@ -72,9 +72,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico
             {
                 Item itemWithFileLockInfo = GetItemWithFileLockInfo(path, requestUri, lockedFileInfo);
                 IInternalMeldaRixClient client = await _meldaRixClientFactory.GetMeldaRixClientAsync();
-                // The cast to object selects the runtime-typed Map overload, converting the API
-                // model Item into the client model Item.
-                await _eventHandler.PublishConnectorFileLockCreateEvent(client, _mapper.Map<MeldaRix.Api.Client.Models.Item>((object)itemWithFileLockInfo), "CIFS", lockedFileInfo.UserName);
+                await _eventHandler.PublishConnectorFileLockCreateEvent(client, _mapper.Map<MeldaRix.Api.Client.Models.Item>(itemWithFileLockInfo), "CIFS", lockedFileInfo.UserName);
             }
             catch (Exception ex)
             {
@@ -90,7 +88,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico
                 IInternalMeldaRixClient sfClient = await _meldaRixClientFactory.GetMeldaRixClientAsync();
                 // An empty user name is passed because no lock info is available once the lock has
                 // been released.
-                await _eventHandler.PublishConnectorFileLockDeleteEvent(sfClient, _mapper.Map<MeldaRix.Api.Client.Models.Item>((object)item), "CIFS", "");
+                await _eventHandler.PublishConnectorFileLockDeleteEvent(sfClient, _mapper.Map<MeldaRix.Api.Client.Models.Item>(item), "CIFS", "");
             }
             catch (Exception ex)
             {
@@ -104,7 +102,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Cico
             {
                 var item = GetItemWithFileLockInfo(path, requestUri);
                 IInternalMeldaRixClient sfClient = await _meldaRixClientFactory.GetMeldaRixClientAsync();
-                await _eventHandler.PublishConnectorFileLockDiscardEvent(sfClient, _mapper.Map<MeldaRix.Api.Client.Models.Item>((object)item), "CIFS", "");
+                await _eventHandler.PublishConnectorFileLockDiscardEvent(sfClient, _mapper.Map<MeldaRix.Api.Client.Models.Item>(item), "CIFS", "");
             }
             catch (Exception ex)
             {

@@ -189,7 +189,7 @@ public class UploadService : IUploadService
         // Rejects sanitized names that would resolve outside the target folder.
         FileUtility.AssertPathWithinRoot(targetPath, finalFilePath);
 
-        var fileSize = (long)fileControl.FileContent.Length;
+        var fileSize = fileControl.FileContent.Length;
 
         var fileAlreadyExists = _authService.RunImpersonated(() => {
             return File.Exists(finalFilePath);
