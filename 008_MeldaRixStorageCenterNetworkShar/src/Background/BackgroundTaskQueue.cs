@@ -52,8 +52,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Background
         {
             // Throws OperationCanceledException when the token fires, and ChannelClosedException
             // once the queue is completed and empty.
-            var workItem = await _queue.Reader.ReadAsync(cancellationToken);
-            return workItem;
+            return await _queue.Reader.ReadAsync(cancellationToken);
         }
 
         /// <summary>
