@@ -190,8 +190,7 @@ namespace DocumentumConnector.Uploaders
             {
                 // This is the hex MD5 of the chunk bytes. SaveJob compares it with the query
                 // string hash as plain strings.
-                var md5 = Utils.BytesToHex(EncryptionExtensions.GetBytes(Encryption.Wrapper.CreateMD5Object(), fileData));
-                return md5;
+                return Utils.BytesToHex(EncryptionExtensions.GetBytes(Encryption.Wrapper.CreateMD5Object(), fileData));
             }
 
             return "";

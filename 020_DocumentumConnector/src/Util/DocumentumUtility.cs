@@ -345,8 +345,7 @@ namespace DocumentumConnector.Util
             {
                 return null;
             }
-            long size = stream.Length;
-            return size;
+            return stream.Length;
         }
         
         /// <summary>
@@ -1168,8 +1167,7 @@ namespace DocumentumConnector.Util
 
         private static List<Item> EnumerateRepositoryRootFolder(string serverUrl, string p)
     {
-        var children = new List<Item>();  
-        return children;
+        return new List<Item>();
     }
 
     internal static bool IsRepositoriesFolder(string cmisId)
