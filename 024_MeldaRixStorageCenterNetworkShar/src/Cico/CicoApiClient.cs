@@ -130,8 +130,7 @@ public class CicoApiClient : ICicoApiClient
                 _logger.LogDebug($"GetLockedFileInfo" +
                                  $" - FilePath: {filePath} , Success: {payload.Success} , Data: {payload.Data}");
                 // Converts the service model to this layer's LockedFileInfo.
-                var mappedObj = _mapper.Map<LockedFileInfo>(payload.Data);
-                return mappedObj;
+                return _mapper.Map<LockedFileInfo>(payload.Data);
             }
 
             _logger.LogInformation("GetLockedFileInfo: No LockedFileInfo found for the FilePath '" + filePath + "'");
@@ -169,8 +168,7 @@ public class CicoApiClient : ICicoApiClient
         _logger.LogDebug($"LockFile: Returned Response Success: {payload.Success}");
         if (payload.Success)
         {
-            var mappedObj = _mapper.Map<LockedFileInfo>(payload.Data);
-            return mappedObj;
+            return _mapper.Map<LockedFileInfo>(payload.Data);
         }
 
         _logger.LogError("LockFile: failed with Error:" +payload.ErrorMessage + " for filePath:" + filePath);

@@ -268,8 +268,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
 
             ODataContext odataContext = new ODataContext(requestUri, "Search");
 
-            var searchItems = _ns.ToODataSearchFeed(fsPath, query, requestUri, recursive, odataContext);
-            return searchItems;
+            return _ns.ToODataSearchFeed(fsPath, query, requestUri, recursive, odataContext);
         }
 
         /// <summary>

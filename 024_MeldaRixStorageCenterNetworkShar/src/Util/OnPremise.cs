@@ -72,15 +72,13 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Util
         {
             // The flag counts as enabled only when ReadEnabled equals "true" ignoring case; a
             // missing config or value reads as disabled.
-            var result = (ConfigServiceHelpers.GetCIFSConfigfromCS(ConfigServiceHelpers.ConfigServerType.Localhost, true)?.ReadEnabled?.ToLower() == "true");
-            return result;
+            return ConfigServiceHelpers.GetCIFSConfigfromCS(ConfigServiceHelpers.ConfigServerType.Localhost, true)?.ReadEnabled?.ToLower() == "true";
         }
 
         public static bool IsCIFSWriteEnabled()
         {
             // Same rule as the read flag: only a case-insensitive "true" enables writing.
-            var result = (ConfigServiceHelpers.GetCIFSConfigfromCS(ConfigServiceHelpers.ConfigServerType.Localhost, true)?.WriteEnabled?.ToLower() == "true");
-            return result;
+            return ConfigServiceHelpers.GetCIFSConfigfromCS(ConfigServiceHelpers.ConfigServerType.Localhost, true)?.WriteEnabled?.ToLower() == "true";
         }
 
         // Retry count expanded to handled the documented Windows issues with rmdir and Virus scanners

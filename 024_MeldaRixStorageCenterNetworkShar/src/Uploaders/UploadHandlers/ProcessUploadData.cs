@@ -292,8 +292,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.U
         private string GetUploadedFileId()
         {
             var targetPath = FileUtility.GetDecryptedFolderPathById(_parentId).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
-            var fileId = FileUtility.GetFileId(targetPath + _job.Filename);
-            return fileId;
+            return FileUtility.GetFileId(targetPath + _job.Filename);
         }
 
         public class CustomMultipartFormDataStreamProvider : MultipartFormDataStreamProvider
