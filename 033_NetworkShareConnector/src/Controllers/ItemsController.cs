@@ -299,8 +299,7 @@ namespace NetworkShareConnector.Controllers
                 {
                     DownloadUrl = new Uri(Request.RequestUri.GetLeftPart(UriPartial.Path).Replace("http://", "https://"))
                 };
-                var link = Request.CreateResponse(spec);
-                return link;
+                return Request.CreateResponse(spec);
             }
 
             DateTime startTime = DateTime.Now;
