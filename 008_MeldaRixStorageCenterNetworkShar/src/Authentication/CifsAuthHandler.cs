@@ -343,15 +343,15 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Authentication
         private bool ValidateTimestamp(long timeTicks)
         {
             // Allow requests made within the expiry window up to the current server time
-            var t1 = new DateTime(timeTicks);
+            var requestTime = new DateTime(timeTicks);
             var serverTime = DateTime.UtcNow;
             var minAllowedTime = serverTime.AddSeconds(-CifsConstants.RequestExpiryTimeInSeconds);
             var maxAllowedTime = serverTime;
 
-            if (t1 < minAllowedTime || t1 > maxAllowedTime) 
+            if (requestTime < minAllowedTime || requestTime > maxAllowedTime) 
             {
                 Logger.LogError($"ValidateTimestamp - Invalid request timestamp. " +
-                    $"Time of Request: {t1:yyyy-MM-dd HH:mm:ss.fffffff}, " +
+                    $"Time of Request: {requestTime:yyyy-MM-dd HH:mm:ss.fffffff}, " +
                     $"Current time: {serverTime:yyyy-MM-dd HH:mm:ss.fffffff}, " +
                     $"Minimum Allowed Time: {minAllowedTime:yyyy-MM-dd HH:mm:ss.fffffff}");
                 return false;

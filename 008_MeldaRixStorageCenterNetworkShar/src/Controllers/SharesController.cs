@@ -73,11 +73,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
 
             // Set by CifsAuthorize when PerformZuidLookup is true. The "as" cast yields null if
             // the item is missing or is not a string.
-            var zoneId = HttpContext.Items["CIFSConnector_ZoneUserId"] as string;
+            var zoneUserId = HttpContext.Items["CIFSConnector_ZoneUserId"] as string;
 
             StringValues languageHeader;
 
-            var sfClient = await _meldaRixClientFactory.GetMeldaRixClientAsync(false, zoneId);
+            var sfClient = await _meldaRixClientFactory.GetMeldaRixClientAsync(false, zoneUserId);
             HttpContext.Request.Headers.TryGetValue("Accept-Language", out languageHeader);
             Utils.UpdateSupportedCultures(sfClient, languageHeader);
 
@@ -137,11 +137,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
 
             var files = _shareUtility.GetFiles(shareSendParams.Items);
 
-            var zoneId = HttpContext.Items["CIFSConnector_ZoneUserId"] as string;
+            var zoneUserId = HttpContext.Items["CIFSConnector_ZoneUserId"] as string;
 
             StringValues languageHeader;
 
-            var sfClient = await _meldaRixClientFactory.GetMeldaRixClientAsync(false, zoneId);
+            var sfClient = await _meldaRixClientFactory.GetMeldaRixClientAsync(false, zoneUserId);
             HttpContext.Request.Headers.TryGetValue("Accept-Language", out languageHeader);
             Utils.UpdateSupportedCultures(sfClient, languageHeader);
 
