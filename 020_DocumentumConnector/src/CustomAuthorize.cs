@@ -17,7 +17,7 @@ namespace DocumentumConnector
         public override void OnAuthorization(HttpActionContext actionContext)
         {
             // Sets the principal before the base check, because that check reads the principal.
-            Auth.SetCurrentPrinicalFromSessionCookie();
+            Auth.SetCurrentPrincipalFromSessionCookie();
 
             if (!IsDocumentumEnabled())
             {

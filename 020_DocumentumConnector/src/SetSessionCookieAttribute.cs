@@ -15,7 +15,7 @@ namespace DocumentumConnector
 {
     /// <summary>
     /// Keeps the caller's session under the DocumentumConnector_AuthId cookie: the principal is cached under the
-    /// cookie value (read back by Auth.SetCurrentPrinicalFromSessionCookie), and the Basic credentials of the request
+    /// cookie value (read back by Auth.SetCurrentPrincipalFromSessionCookie), and the Basic credentials of the request
     /// under "&lt;value&gt;_user" / "&lt;value&gt;_pswd" (read back by DocumentumUtility.RetrieveCredsForBasicAuth for
     /// the repository calls).
     /// </summary>

@@ -51,7 +51,7 @@ namespace DocumentumConnector.Util
 
 		}
 
-		public static void SetCurrentPrinicalFromSessionCookie()
+		public static void SetCurrentPrincipalFromSessionCookie()
 		{
 			HttpCookie sessionCookie = HttpContext.Current.Request.Cookies[CookieName];
 			if (sessionCookie != null)
