@@ -27,16 +27,16 @@ namespace DocumentumConnector.Uploaders
             _maxPercent = maxPercent;
             _taskId = taskID;
         }
-        public JobUpdater(JobUpdater jobu, int minPercent, int maxPercent)
+        public JobUpdater(JobUpdater parentUpdater, int minPercent, int maxPercent)
         {
-            _job = jobu._job;
+            _job = parentUpdater._job;
             // Scales against the parent's span: with a parent of 20 to 60, asking
             // for 50 to 100 gives 40 to 60.
             _minPercent = minPercent == 0 ?
-                jobu._minPercent :  //we're already at 0%, so continue using the original starting point.
-                jobu._minPercent + (jobu._maxPercent - jobu._minPercent) * minPercent / 100; //respect the percent that this job represents in the original job.
-            _maxPercent = jobu._minPercent + (jobu._maxPercent - jobu._minPercent) * maxPercent / 100;
-            _taskId = jobu._taskId;
+                parentUpdater._minPercent :  //we're already at 0%, so continue using the original starting point.
+                parentUpdater._minPercent + (parentUpdater._maxPercent - parentUpdater._minPercent) * minPercent / 100; //respect the percent that this job represents in the original job.
+            _maxPercent = parentUpdater._minPercent + (parentUpdater._maxPercent - parentUpdater._minPercent) * maxPercent / 100;
+            _taskId = parentUpdater._taskId;
         }
 
         public void Update(long amountComplete, long amountTotal)

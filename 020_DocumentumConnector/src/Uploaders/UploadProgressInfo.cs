@@ -18,14 +18,14 @@ namespace DocumentumConnector.Uploaders
             // from Convert.
             var tok = serialized.Split('|');
             if (tok.Length != 4) throw new ApplicationException("invalid serialized string!");
-            var mszdesc = new UploadProgressInfo
+            var progressInfo = new UploadProgressInfo
                               {
                                   Index = Convert.ToInt32(tok[0]),
                                   ByteOffset = Convert.ToInt64(tok[1]),
                                   Length = Convert.ToInt64(tok[2]),
                                   TimestampInTicks = Convert.ToInt64(tok[3])
                               };
-            return mszdesc;
+            return progressInfo;
         }
 
         /// <summary>

@@ -143,20 +143,20 @@ namespace DocumentumConnector.Util
 
         private static void ClearCachedCredentials()
         {
-            var cookie2 = HttpContext.Current.Request.Cookies["DocumentumConnector_AuthId"];
-            if (cookie2 == null)
+            var authCookie = HttpContext.Current.Request.Cookies["DocumentumConnector_AuthId"];
+            if (authCookie == null)
             {
                 return;
             }
 
-            string authKey = cookie2.Value;
+            string authKey = authCookie.Value;
             HttpContext.Current.Cache.Remove(authKey);
             HttpContext.Current.Cache.Remove(authKey + "_user");
             HttpContext.Current.Cache.Remove(authKey + "_pswd");
             HttpContext.Current.Response.Cookies.Remove("DocumentumConnector_AuthId");
-            cookie2.Expires = DateTime.Now.AddDays(-1d);
-            cookie2.Value = null;
-            HttpContext.Current.Response.SetCookie(cookie2);
+            authCookie.Expires = DateTime.Now.AddDays(-1d);
+            authCookie.Value = null;
+            HttpContext.Current.Response.SetCookie(authCookie);
         }
 
         private static string SanitizeId(string id)
@@ -1133,10 +1133,10 @@ namespace DocumentumConnector.Util
 
         public static void RetrieveCredsForBasicAuth(out string username, out string password)
         {
-            var cookie2 = HttpContext.Current.Request.Cookies["DocumentumConnector_AuthId"];
-            if (cookie2 != null)
+            var authCookie = HttpContext.Current.Request.Cookies["DocumentumConnector_AuthId"];
+            if (authCookie != null)
             {
-                string authKey = cookie2.Value;
+                string authKey = authCookie.Value;
                 String strPassword = null;                
                 try
                 {
