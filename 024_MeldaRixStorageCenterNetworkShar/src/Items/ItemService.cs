@@ -528,8 +528,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Items
             // Use the connector identity.
             return this._authService.RunImpersonated(() =>
             {
-                var itens = _ns.GetBreadcrumbs(fsItem, updatedKnownRoots, encryptionKey, requestUri);
-                return _ns.CreateFeed(itens, "Items", requestUri);
+                var breadcrumbs = _ns.GetBreadcrumbs(fsItem, updatedKnownRoots, encryptionKey, requestUri);
+                return _ns.CreateFeed(breadcrumbs, "Items", requestUri);
             });
         }
 

@@ -75,8 +75,8 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.BusinessLogic.Uploaders.U
                 var fsItem = FileUtility.Get(relativePath);
                 var (client, user) = await _meldaRixClientFactory.GetMeldaRixClientDetailsAsync();
 
-                var item2 = serializer.ToOData(fsItem, request.RequestUri);
-                await _eventHandler.PublishConnectorUploadEvent(client, SFClientModelMapper.GetMapper().Map<MeldaRix.Api.Client.Models.Item>(item2), uploadedItem.Size, uploadedItem.Hash, "CIFS", user);
+                var odataItem = serializer.ToOData(fsItem, request.RequestUri);
+                await _eventHandler.PublishConnectorUploadEvent(client, SFClientModelMapper.GetMapper().Map<MeldaRix.Api.Client.Models.Item>(odataItem), uploadedItem.Size, uploadedItem.Hash, "CIFS", user);
             }
             catch (Exception e)
             {

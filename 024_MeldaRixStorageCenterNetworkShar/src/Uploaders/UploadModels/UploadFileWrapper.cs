@@ -373,9 +373,9 @@ public class UploadFileWrapper
     /// Walks indexes in order from the first entry and stops at the first gap. A repeated index
     /// also stops the walk, and an empty list throws from First.
     /// </summary>
-    private static UploadProgressInfo GetLastConsecutiveUploadChunk(IEnumerable<UploadProgressInfo> list, bool ascen = true)
+    private static UploadProgressInfo GetLastConsecutiveUploadChunk(IEnumerable<UploadProgressInfo> list, bool ascending = true)
     {
-        int inc = ascen ? 1 : -1;
+        int inc = ascending ? 1 : -1;
 
         list = inc == -1 ? list.OrderByDescending(x => x.Index) : list.OrderBy(x => x.Index);
         var oldValue = list.First();
