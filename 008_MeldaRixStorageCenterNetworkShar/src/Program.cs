@@ -117,7 +117,7 @@ public static class Program
                     {
                         // A 403 is reported the same as a 404, with a generic message, so a caller
                         // cannot tell a forbidden item from a missing one.
-                        if ((int)odataEx.code == 403 || (int)odataEx.code == 404)
+                        if (odataEx.code == HttpStatusCode.Forbidden || odataEx.code == HttpStatusCode.NotFound)
                         {
                             odataEx.code = HttpStatusCode.NotFound;
                             odataEx.message.value = "Resource Not Found OR Invalid Request";

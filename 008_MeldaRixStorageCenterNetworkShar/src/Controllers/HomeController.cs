@@ -25,7 +25,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
         {
             // A fixed HTML body with status 200 lets callers check that the service answers at the
             // root without authentication attributes.
-            return ApiResult.Html("<html><body>CifsConnector</body></html>", 200);
+            return ApiResult.Html("<html><body>CifsConnector</body></html>", StatusCodes.Status200OK);
         }
     }
 }
