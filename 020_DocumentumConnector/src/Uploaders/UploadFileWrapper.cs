@@ -264,8 +264,7 @@ namespace DocumentumConnector.Uploaders
                 return 0;
             }
 
-            var di = new FileInfo(FilePath);
-            return di.Length;
+            return new FileInfo(FilePath).Length;
         }
 
         #region Private Hashing Functions
