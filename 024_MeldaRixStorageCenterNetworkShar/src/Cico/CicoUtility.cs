@@ -81,7 +81,6 @@ public class CicoUtility : ICicoUtility
     /// </summary>
     public bool IsCICOEnabled()
     {
-        var cicoServiceOptions = V6Config.Get<CicoServiceOptions>();
-        return cicoServiceOptions.IsEnabled;
+        return V6Config.Get<CicoServiceOptions>().IsEnabled;
     }
 }

@@ -462,8 +462,7 @@ public class FileUtility
             throw new ODataException(HttpStatusCode.NotFound, "Target folder not found");
         }
 
-        bool flag = (source.Attributes & FileAttributes.Directory) == FileAttributes.Directory;
-        if (flag)
+        if ((source.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
         {
             DirectoryInfo targetDirInfo = null;
             if ((target.Attributes & FileAttributes.Directory) != FileAttributes.Directory)

@@ -263,8 +263,7 @@ public class UploadFileWrapper
         // A zero-byte upload short-circuits without touching the file.
         if (FileSize == 0)
             return 0;
-        var fi = new FileInfo(FilePath);
-        return fi.Length;
+        return new FileInfo(FilePath).Length;
     }
 
     private void HashAndSave(long offset, MD5Managed md5, byte[] fileData, int uploadIndex)
