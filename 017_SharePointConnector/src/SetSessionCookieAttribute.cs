@@ -84,7 +84,7 @@ namespace SharePointConnector
 
             if (sessionCookieAttrib == null)
             {
-                // SPEC-220 - hold on to the token if we ever want to create a new WindowsIdentity with Impersonation
+                // Hold on to the token if we ever want to create a new WindowsIdentity with Impersonation
                 var handle = ((WindowsIdentity)currPrincipal.Identity).AccessToken;
                 var success = true;
                 ((WindowsIdentity)currPrincipal.Identity).AccessToken.DangerousAddRef(ref success);

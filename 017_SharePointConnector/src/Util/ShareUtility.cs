@@ -759,7 +759,7 @@ internal class ShareUtility
 
         share.Uri = new Uri(fullUri);
 
-        // SP-723: MeldaRix Analytics
+        // MeldaRix Analytics
         try
         {
             var serializer = SharePointSerializer.GetInstance();
