@@ -61,8 +61,7 @@ namespace SharePointConnector.Controllers
 
 			if (direct)
 			{
-				var directShareFromInput = await ShareUtility.GetDirectLink(share);
-				return directShareFromInput;
+				return await ShareUtility.GetDirectLink(share);
 			}
 
 			var files = ShareUtility.GetFiles(share.Items);
