@@ -51,7 +51,7 @@ namespace SharePointConnector.SSO
             // A value of zero or less leaves Expires unset, making it a browser-session cookie.
             if (authCookieExpirationHours > 0)
             {
-                cookie.Expires = DateTime.Now.AddHours((double) authCookieExpirationHours);
+                cookie.Expires = DateTime.Now.AddHours(authCookieExpirationHours);
             }
             // SameSite None is accepted by browsers only alongside Secure, which is set above.
             cookie.SameSite = SameSiteMode.None;
