@@ -56,7 +56,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Pages
 
                     NetworkConfig beforeConfiguration = _storageNetworkService.GetModel();
 					MeldaRix.StorageCenter.Common.Utilities.CallResult callResult = _storageNetworkService.SaveProxyData(NetworkConfig);
-					if (!(bool)callResult)
+					if (!callResult)
 					{
 						ModelState.AddModelError(string.Empty, callResult.FailureMessage ?? "Invalid Proxy Configuration.");
 						return;
