@@ -11,7 +11,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Constants
         public const string TooltipClass = "d-flex align-items-center gap-2";
         public const string ZoneName = "Create a new Zone: MeldaRix StorageZones Controllers must be registered to a Zone to serve file requests. Multiple StorageZones Controllers inside a zone need to have access to the same file storage.";
         public const string JoinZone = "Join a existing Zone: MeldaRix StorageZones Controllers must be registered to a Zone to serve file requests. Multiple StorageZones Controllers inside a zone need to have access to the same file storage.";
-        public const string PrymaryZoneController = "Enter the name of the Primary Zone Controller, by default this is the first StorageZones Controller Server created for the selected Zone. This may be in the format \"servername\" or \"serverip\" or \"http://servername.subdomain.com/configservice\" or \"http://serverip/configservice\"";
+        public const string PrimaryZoneController = "Enter the name of the Primary Zone Controller, by default this is the first StorageZones Controller Server created for the selected Zone. This may be in the format \"servername\" or \"serverip\" or \"http://servername.subdomain.com/configservice\" or \"http://serverip/configservice\"";
         public const string HostName = "An unique identifier for your StorageZones Controller server. This name will be displayed in the MeldaRix Administrator console. (recommended: server hostname)";
         public const string ExternalAddress = "Externally resolvable (Internet accessible) URL for this StorageZones Controller server. This may be in the format \"https://servername.subdomain.com\" or \"servername.subdomain.com\". If an external load balancer is used, this will be the external address of the load balancer.";
 
@@ -32,7 +32,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Constants
         public const string AzureConfigContainerName = "Click Validate to validate your credentials and enumerate container list";
         public const string AmazonConfigAccessKey = "Access Key ID for Amazon S3 Storage";
         public const string AmazonConfigSecretKey = "Secret Access Key for Amazon S3 Storage";
-        public const string AmazonConfigBuketName = "Click Validate to validate your credentials and enumerate bucket list";
+        public const string AmazonConfigBucketName = "Click Validate to validate your credentials and enumerate bucket list";
 
         public const string StorageZoneConnectors = "Enables access to existing Network File Shares and Microsoft SharePoint";
         public const string CIFSConnectorEnabled = "Enable access to existing Network File Shares";

@@ -21,7 +21,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Constants
         /// <summary>
         /// The escaped quotes render as literal quotes around each example format.
         /// </summary>
-        public const string PrymaryZoneController = "Enter the name of the Primary Zone Controller, by default this is the first StorageZones Controller Server created for the selected Zone. This may be in the format \"servername\" or \"serverip\" or \"http://servername.subdomain.com/configservice\" or \"http://serverip/configservice\"";
+        public const string PrimaryZoneController = "Enter the name of the Primary Zone Controller, by default this is the first StorageZones Controller Server created for the selected Zone. This may be in the format \"servername\" or \"serverip\" or \"http://servername.subdomain.com/configservice\" or \"http://serverip/configservice\"";
 
         public const string HostName = "An unique identifier for your StorageZones Controller server. This name will be displayed in the MeldaRix Administrator console. (recommended: server hostname)";
 
@@ -86,7 +86,7 @@ namespace MeldaRix.StorageCenter.Web.Configuration.Constants
         /// <summary>
         /// Same pattern as the Azure container text: the bucket list fills only after validation.
         /// </summary>
-        public const string AmazonConfigBuketName = "Click Validate to validate your credentials and enumerate bucket list";
+        public const string AmazonConfigBucketName = "Click Validate to validate your credentials and enumerate bucket list";
 
         #endregion "Amazon S3"
 
