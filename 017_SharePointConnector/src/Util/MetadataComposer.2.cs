@@ -19,7 +19,7 @@ namespace SharePointConnector.Util
         /// request URL, so this needs a live HttpContext. It also needs file.ListItemAllFields to
         /// be loaded.
         /// </summary>
-        public static List<Metadata> ComposeMetdataListForItem(List<Field> itemFields, Microsoft.SharePoint.Client.File file)
+        public static List<Metadata> ComposeMetadataListForItem(List<Field> itemFields, Microsoft.SharePoint.Client.File file)
         {
             List<Metadata> metadataList = new List<Metadata>();
             var context = new ODataContext(HttpContext.Current.Request.Url, null);

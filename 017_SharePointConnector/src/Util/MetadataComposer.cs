@@ -20,7 +20,7 @@ namespace SharePointConnector.Util
         /// Skips hidden, read-only and computed fields. Every tag shares one OData context built
         /// from the current request URL, so this needs HttpContext.Current.
         /// </summary>
-        public static List<Metadata> ComposeMetdataListForItem(List<Field> itemFields, File file)
+        public static List<Metadata> ComposeMetadataListForItem(List<Field> itemFields, File file)
         {
             var meta = new List<Metadata>();
             var oDataContext = new ODataContext(HttpContext.Current.Request.Url, null);
