@@ -24,7 +24,7 @@ namespace SharePointConnector.Mappers
             // Every type that can appear in the object graph of a Favorite or Item needs its own
             // map. AutoMapper throws at map time when a nested member's type has no map, so a new
             // nested model type must be added here.
-            var configAB = new MapperConfiguration(config =>
+            var mapperConfiguration = new MapperConfiguration(config =>
             {
                 // ReverseMap registers the client-to-server direction as well. The controller maps
                 // the response back to the server model using exactly that direction.
@@ -89,7 +89,7 @@ namespace SharePointConnector.Mappers
             });
             // Building the configuration is the expensive step. The resulting mapper is reused for
             // every later call.
-            _mapper = configAB.CreateMapper();
+            _mapper = mapperConfiguration.CreateMapper();
         }
         /// <summary>
         /// Returns the shared mapper, building it on first use.
