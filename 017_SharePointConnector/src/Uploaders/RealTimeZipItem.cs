@@ -47,20 +47,20 @@ namespace SharePointConnector.Uploaders
 
         public static RealTimeZipItem FromString(string serialized)
         {
-            var temp = serialized.Split('|');
+            var fields = serialized.Split('|');
             // Requires exactly seven fields. A "|" inside a file name, path, bucket or key changes
             // the count and throws.
-            if (temp.Length != "FileName|FilePath|Bucket|Key|IsEncrypted|FileSize|IsFolder".Split('|').Length)
+            if (fields.Length != "FileName|FilePath|Bucket|Key|IsEncrypted|FileSize|IsFolder".Split('|').Length)
                 throw new ApplicationException("invalid serialized string!");
 
             // Convert.ToBoolean accepts "True"/"False". A non-numeric size throws FormatException.
-            return new RealTimeZipItem(temp[0], temp[1])
+            return new RealTimeZipItem(fields[0], fields[1])
             {
-                Bucket = temp[2],
-                Key = temp[3],
-                IsEncrypted = Convert.ToBoolean(temp[4]),
-                FileSize = Convert.ToInt64(temp[5]),
-                IsFolder = Convert.ToBoolean(temp[6]),
+                Bucket = fields[2],
+                Key = fields[3],
+                IsEncrypted = Convert.ToBoolean(fields[4]),
+                FileSize = Convert.ToInt64(fields[5]),
+                IsFolder = Convert.ToBoolean(fields[6]),
             };
         }
 
