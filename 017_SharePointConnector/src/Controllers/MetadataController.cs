@@ -113,8 +113,7 @@ namespace SharePointConnector.Controllers
 			metadataCache.RemoveKeysWithPrefix(grandparentid);
 
 			// The item is read again so the returned OData item carries the values just written.
-			var updatedSharePointObject = SharePointUtility.GetSharePointObject(grandparentid);
-			return this.ss.ToOData(updatedSharePointObject);
+			return this.ss.ToOData(SharePointUtility.GetSharePointObject(grandparentid));
 		}
 
 		/// <summary>
