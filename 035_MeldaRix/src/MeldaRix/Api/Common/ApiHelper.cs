@@ -280,8 +280,7 @@ namespace MeldaRix.Api.Common
             {
                 case OutputFormat.Text:
                     // The text format ignores the error code; only the message is sent.
-                    string msg = (err.Message ?? err.DefaultMessage);
-                    return "ERROR: " + msg;
+                    return "ERROR: " + (err.Message ?? err.DefaultMessage);
                 case OutputFormat.Json:
                     return ConvertErrorToJson(err);
                 case OutputFormat.JsonP:
