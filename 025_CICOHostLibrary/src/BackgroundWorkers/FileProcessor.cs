@@ -103,7 +103,7 @@ namespace CICOHostLibrary.BackgroundWorkers
             {
                 var policy = new CacheItemPolicy
                 {
-                    AbsoluteExpiration = DateTimeOffset.UtcNow.AddSeconds(300),
+                    AbsoluteExpiration = DateTimeOffset.UtcNow.AddSeconds(Constants.CLEANUP_INTERVAL),
                     RemovedCallback = QueueItemRemovalCallBack
                 };
 

@@ -113,8 +113,8 @@ namespace CICOHostLibrary.BackgroundWorkers
             // below.
             var liveSpan =(DateTime.UtcNow - HeartbeatTime).TotalSeconds;
             log.Debug($"Seconds elapsed since last HB: {(DateTime.UtcNow - HeartbeatTime).TotalSeconds} " +
-                      $"/ Inactivespan(in seconds): {180}");
-            if (liveSpan > 180)
+                      $"/ Inactivespan(in seconds): {Constants.HEARTBEAT_INACTIVESPAN}");
+            if (liveSpan > Constants.HEARTBEAT_INACTIVESPAN)
             {
                 // Expectation is that NSSM will restart the service as per its config, we just need to kill it gracefully.
                 // If we remove lock infos then user might be editing a doc while thinking that he has the lock, meanwhile other CO will also happen from other SZC/user

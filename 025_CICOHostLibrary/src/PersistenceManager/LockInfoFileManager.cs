@@ -147,7 +147,7 @@ namespace CICOHostLibrary.PersistenceManager
                     if (lockStatusFileInfo != null)
                     {
                         var timeDiff = DateTime.UtcNow - lockStatusFileInfo.LastModifiedUTC;
-                        if (timeDiff.TotalSeconds < 900)
+                        if (timeDiff.TotalSeconds < Constants.CLEANUP_INTERVAL_OTHER)
                         {
                             log.Debug($"CleanupAllPossibleOrphanLocksAsync - LockInfo file is already cleaned at:{lockStatusFileInfo.LastModifiedUTC} for filepath:{lockInfoFilePath}");
                             continue;
@@ -174,7 +174,7 @@ namespace CICOHostLibrary.PersistenceManager
                     // Entries marked TemporarilyUnlocked within the last 600 seconds (10 minutes)
                     // are kept even though the file is open for no one. Example: updated 300 s ago
                     // is kept; 601 s ago it gets checked.
-                    if (cicoItem.Status == CicoItemStatus.TemporarilyUnlocked && (DateTime.UtcNow - cicoItem.StatusUpdateTime).TotalSeconds <= 600)
+                    if (cicoItem.Status == CicoItemStatus.TemporarilyUnlocked && (DateTime.UtcNow - cicoItem.StatusUpdateTime).TotalSeconds <= Constants.TEMPORARY_UNLOCK_DURATION)
                     {
                         continue;
                     }
