@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using MeldaRix.StorageCenter.CheckInCheckOutService.ApiHelpers;
 using MeldaRix.StorageCenter.CheckInCheckOutService.Common;
 using MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache;
+using MeldaRix.StorageCenter.CheckInCheckOutService.Constants;
 using MeldaRix.StorageCenter.CheckInCheckOutService.Enums;
 using MeldaRix.StorageCenter.CheckInCheckOutService.SystemWrapper;
 using MeldaRix.StorageCenter.Common;
@@ -172,7 +173,7 @@ public class LockInfoFileManager : ILockInfoFileManager
                 if (lockStatus != null)
                 {
                     // INFO: if file has been updated recently (in last 15 mins), then skip this for now
-                    if ((DateTime.UtcNow - lockStatus.LastModifiedUTC).TotalSeconds < 900.0)
+                    if ((DateTime.UtcNow - lockStatus.LastModifiedUTC).TotalSeconds < CicoConstants.CLEANUP_INTERVAL_OTHER_IN_SECONDS)
                     {
                         _logger.LogDebug("{Method} - LockInfo file is already cleaned at:{UtcTime} for filepath:{FilePath}", nameof(CleanupAllPossibleOrphanLocksAsync), lockStatus.LastModifiedUTC, lockInfoFilePath);
                         continue;
@@ -206,7 +207,7 @@ public class LockInfoFileManager : ILockInfoFileManager
             {
                 // if locked by TU(temporarily-unlocked), lets not override it for about 10 min
                 if ((cicoItem.Status == CicoItemStatus.TemporarilyUnlocked)
-                    && ((DateTime.UtcNow - cicoItem.StatusUpdateTime).TotalSeconds <= 600.0))
+                    && ((DateTime.UtcNow - cicoItem.StatusUpdateTime).TotalSeconds <= CicoConstants.TEMPORARY_UNLOCK_DURATION_IN_SECONDS))
                 {
                     continue;
                 }

@@ -6,6 +6,7 @@ using System.Runtime.Caching;
 using System.Security.Principal;
 using Microsoft.Extensions.Logging;
 using MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache;
+using MeldaRix.StorageCenter.CheckInCheckOutService.Constants;
 using MeldaRix.StorageCenter.CheckInCheckOutService.Models;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Web.Shared.Authentication;
@@ -152,7 +153,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Services
             // Specify the cache item policy in order to have the concerned CacheEntryRemoved delegate
             CacheItemPolicy cip = new CacheItemPolicy
             {
-                AbsoluteExpiration = DateTimeOffset.UtcNow.AddSeconds(600), // Cache the element for 600 seconds
+                AbsoluteExpiration = DateTimeOffset.UtcNow.AddSeconds(CicoConstants.FILE_HANDLE_CALLBACK_INTERVAL_IN_SECONDS), // Cache the element for 600 seconds
                 RemovedCallback = (arguments) => LockFileHandleMemCacheRemovalCallBack(arguments, options)
             };
             _fileHandleLockCache.Set(requestedFile.FilePath, requestedFile, cip);
