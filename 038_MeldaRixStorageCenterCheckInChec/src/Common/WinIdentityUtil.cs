@@ -75,18 +75,18 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Common
 
                 // TempData4 holds the protected password; it stays protected until after the
                 // empty-field checks below.
-                var temdData4 = options.TempData4;
+                var tempData4 = options.TempData4;
 
                 if (string.IsNullOrEmpty(account.Domain)
                     || string.IsNullOrEmpty(account.UserName)
-                    || string.IsNullOrEmpty(temdData4))
+                    || string.IsNullOrEmpty(tempData4))
                 {
                     throw new ApplicationException("Could not fetch Service Account credentials from settings");
                 }
 
                 // Unprotect runs only after all three settings are present, so a missing setting
                 // surfaces as a settings error rather than a decryption error.
-                account.Password = _encryption.Unprotect(temdData4);
+                account.Password = _encryption.Unprotect(tempData4);
 
                 _logger.LogDebug("GetServiceAccount Exit");
                 return account;
