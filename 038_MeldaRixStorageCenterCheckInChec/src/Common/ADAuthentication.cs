@@ -30,8 +30,8 @@ public class ADAuthentication : IADAuthentication
             {
                 domain = null;
             }
-            var token = LogonUser(username, domain, password, logonSessionType, logonProvider, out tokenHandle);
-            if (!token)
+            var loggedOn = LogonUser(username, domain, password, logonSessionType, logonProvider, out tokenHandle);
+            if (!loggedOn)
             {
                 var errorCode = Marshal.GetLastWin32Error();
                 throw new Exception($"Login Validation failed, returned error code: {errorCode}.");
