@@ -277,8 +277,8 @@ public class LockInfoFileManager : ILockInfoFileManager
 
     public bool RemoveLockInfoFileAsync(string parentFolderPath, CicoServiceOptions options)
     {
-        var dotNotTouchDir = Path.Combine(parentFolderPath, ".szclockinfo_donotdelete");
-        var lockInfoFile = Path.Combine(dotNotTouchDir, _currentSzLockInfoFile);
+        var lockInfoDir = Path.Combine(parentFolderPath, ".szclockinfo_donotdelete");
+        var lockInfoFile = Path.Combine(lockInfoDir, _currentSzLockInfoFile);
         var lockInfoStatusFile = lockInfoFile + "_status";
 
         _logger.LogDebug("Enter - parentFolderpath: {parentFolderPath}, LockInfoFile: {LockInfoFile}, LockInfoStatusFile: {LockInfoStatusFile}", parentFolderPath, lockInfoFile, lockInfoStatusFile);
@@ -291,7 +291,7 @@ public class LockInfoFileManager : ILockInfoFileManager
         {
             // Only attempted after both deletes succeed; the result is ignored since other nodes'
             // files may still be in the folder.
-            _fsWrapper.DeleteFolder(dotNotTouchDir, options);
+            _fsWrapper.DeleteFolder(lockInfoDir, options);
         }
 
         return result;
