@@ -114,30 +114,30 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
         {
             // A missing endpoint gives null, which never equals the server address, so the first
             // run always stores it and asks for a refresh.
-            var cachedIp = _state.Value.Endpoint?.ToString();
+            var cachedEndpoint = _state.Value.Endpoint?.ToString();
 
             var addressFeature = _server.Features.Get<IServerAddressesFeature>();
             // First throws if the server reports no addresses, so this task expects the server to
             // be listening already.
-            var ipv4 = new Uri(System.Linq.Enumerable.First(addressFeature.Addresses));
-            if (cachedIp != ipv4.ToString() || _endpointRefreshFailed)
+            var serverAddress = new Uri(System.Linq.Enumerable.First(addressFeature.Addresses));
+            if (cachedEndpoint != serverAddress.ToString() || _endpointRefreshFailed)
             {
                 // Reloading just before the update writes onto the newest state file contents
                 // rather than a stale copy.
                 _state.Reload();
-                _state.TryUpdate(x => x.SetEndpoint(ipv4));
-                _logger.LogInformation($"CICO endpoint set to: {ipv4}");
+                _state.TryUpdate(x => x.SetEndpoint(serverAddress));
+                _logger.LogInformation($"CICO endpoint set to: {serverAddress}");
 
                 // The endpoint stays saved, since the connector reads it from the state file; a
                 // failed refresh is tried again on the next run.
                 _endpointRefreshFailed = !await _apiUtil.MakeCicoEndpointRefreshRequestAsync();
                 if (!_endpointRefreshFailed)
                 {
-                    _logger.LogInformation($"Called CICO Endpoint Refresh with the base address: {ipv4}");
+                    _logger.LogInformation($"Called CICO Endpoint Refresh with the base address: {serverAddress}");
                 }
                 else
                 {
-                    _logger.LogWarning($"CICO Endpoint Refresh failed for the base address: {ipv4}");
+                    _logger.LogWarning($"CICO Endpoint Refresh failed for the base address: {serverAddress}");
                 }
             }
         }
