@@ -30,9 +30,9 @@ namespace CICOHostLibrary.ApiHelpers
         /// Any exception is logged and reported as false, so the heartbeat loop treats it as a
         /// missed beat.
         /// </summary>
-        public async Task<bool> MakeHearbeatRequestAsync(string host = "localhost")
+        public async Task<bool> MakeHeartbeatRequestAsync(string host = "localhost")
         {
-            log.Debug("MakeHearbeatRequestAsync Enter.");
+            log.Debug("MakeHeartbeatRequestAsync Enter.");
             try
             {
                 //http must always be supported
@@ -44,7 +44,7 @@ namespace CICOHostLibrary.ApiHelpers
             }
             catch (Exception exc)
             {
-                log.Error($"MakeHearbeatRequestAsync Failed to get Hertbeat from https://localhost/{CifsEndpoints.CIFS_HEARTBEAT}. Exception: {exc}");
+                log.Error($"MakeHeartbeatRequestAsync Failed to get Hertbeat from https://localhost/{CifsEndpoints.CIFS_HEARTBEAT}. Exception: {exc}");
                 return false;
             }
         }

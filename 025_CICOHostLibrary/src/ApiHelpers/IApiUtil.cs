@@ -6,7 +6,7 @@ namespace CICOHostLibrary.ApiHelpers
 {
     public interface IApiUtil
     {
-        Task<bool> MakeHearbeatRequestAsync(string host = "localhost");
+        Task<bool> MakeHeartbeatRequestAsync(string host = "localhost");
         Task<bool> MakeCicoEndpointRefreshRequestAsync(string host = "localhost");
         Task<bool> MakeReleaseLockRequestAsync(CicoItem cicoItem);
         Task<bool> MakeCleanUpRequestAsync(CicoItem cicoItem);

@@ -90,7 +90,7 @@ namespace CICOHostLibrary.BackgroundWorkers
             log.Info("HeartBeatThread started");
             while (!_stopSendingHeartBeat)
             {
-                if (apiUtil.MakeHearbeatRequestAsync().GetAwaiter().GetResult())
+                if (apiUtil.MakeHeartbeatRequestAsync().GetAwaiter().GetResult())
                 {
                     log.Debug("HeartbeatTime updated");
                     HeartbeatTime = DateTime.UtcNow;

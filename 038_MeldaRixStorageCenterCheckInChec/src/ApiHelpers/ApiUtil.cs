@@ -41,9 +41,9 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.ApiHelpers
         /// Makes request to CICO GetHeartbeat api
         /// </summary>
         /// <returns>True when the call was successful</returns>
-        public async Task<bool> MakeHearbeatRequestAsync(string host = "localhost")
+        public async Task<bool> MakeHeartbeatRequestAsync(string host = "localhost")
         {
-            _logger.LogDebug("MakeHearbeatRequestAsync Enter.");
+            _logger.LogDebug("MakeHeartbeatRequestAsync Enter.");
 
             var requestUri = new Uri($@"http://{host}/{CifsEndpoints.CIFS_HEARTBEAT}");
             try
@@ -52,7 +52,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.ApiHelpers
             }
             catch (Exception exc)
             {
-            _logger.LogError(exc, $"{nameof(MakeHearbeatRequestAsync)} Failed to get Hertbeat from '{requestUri}'.");
+            _logger.LogError(exc, $"{nameof(MakeHeartbeatRequestAsync)} Failed to get Hertbeat from '{requestUri}'.");
             return false;
         }
         }

@@ -7,7 +7,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.ApiHelpers
         /// <summary>
         /// Both endpoint calls default to the local host and report failure as false.
         /// </summary>
-        Task<bool> MakeHearbeatRequestAsync(string host = "localhost");
+        Task<bool> MakeHeartbeatRequestAsync(string host = "localhost");
         Task<bool> MakeCicoEndpointRefreshRequestAsync(string host = "localhost");
 
         Task<bool> MakeReleaseLockRequestAsync(CicoCache.CicoItem cicoItem);

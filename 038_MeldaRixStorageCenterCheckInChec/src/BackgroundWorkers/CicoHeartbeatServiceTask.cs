@@ -87,7 +87,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
 
                 // On failure heartbeatTime keeps the last recorded value, so the gap keeps growing
                 // until the call succeeds again.
-                if (await _apiUtil.MakeHearbeatRequestAsync())
+                if (await _apiUtil.MakeHeartbeatRequestAsync())
                 {
                     _logger.LogDebug("HeartbeatTime updated");
                     _heartBeatState.TryUpdate(x => x.SetReportedAt(now));
