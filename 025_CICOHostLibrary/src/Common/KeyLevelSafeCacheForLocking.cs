@@ -9,24 +9,24 @@ namespace CICOHostLibrary.Common
     /// </summary>
     public class KeyLevelSafeCacheForLocking
     {
-        private readonly ConcurrentDictionary<string, SemaphoreSlim> S3CacheLock = new ConcurrentDictionary<string, SemaphoreSlim>();
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> _lockers = new ConcurrentDictionary<string, SemaphoreSlim>();
 
         // Use to get locker against any key.
         public SemaphoreSlim ObtainLockerFor(string key)
         {
             // GetOrAdd returns the existing semaphore when the key is present, so all callers
             // share one and the newly built one is discarded.
-            return S3CacheLock.GetOrAdd(key, new SemaphoreSlim(1));
+            return _lockers.GetOrAdd(key, new SemaphoreSlim(1));
         }
 
         public SemaphoreSlim? RemoveLockerFor(string key)
         {
-            S3CacheLock.TryGetValue(key, out SemaphoreSlim? semaphoreSlim);
+            _lockers.TryGetValue(key, out SemaphoreSlim? semaphoreSlim);
             // Removes only when nobody holds the semaphore (count not 0). A missing key also gets
             // here because null != 0, and TryRemove then returns null.
             if (semaphoreSlim?.CurrentCount != 0)
             {
-                S3CacheLock.TryRemove(key, out SemaphoreSlim? semaphoreSlimNew);
+                _lockers.TryRemove(key, out SemaphoreSlim? semaphoreSlimNew);
                 return semaphoreSlimNew;
             }
             return null;
@@ -34,17 +34,17 @@ namespace CICOHostLibrary.Common
 
         public int GetSize()
         {
-            return S3CacheLock.Count;
+            return _lockers.Count;
         }
 
         public bool ContainsKey(string key)
         {
-            return S3CacheLock.ContainsKey(key);
+            return _lockers.ContainsKey(key);
         }
 
         public void Clear()
         {
-            S3CacheLock.Clear();
+            _lockers.Clear();
         }
 
     }

@@ -5,20 +5,20 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Common
 {
     public class KeyLevelSafeCacheForLocking
     {
-        private readonly ConcurrentDictionary<string, SemaphoreSlim> S3CacheLock = new ConcurrentDictionary<string, SemaphoreSlim>();
+        private readonly ConcurrentDictionary<string, SemaphoreSlim> _lockers = new ConcurrentDictionary<string, SemaphoreSlim>();
 
         public SemaphoreSlim ObtainLockerFor(string key)
         {
-            SemaphoreSlim semaphoreSlim = S3CacheLock.GetOrAdd(key, new SemaphoreSlim(1));
+            SemaphoreSlim semaphoreSlim = _lockers.GetOrAdd(key, new SemaphoreSlim(1));
             return semaphoreSlim;
         }
 
         public SemaphoreSlim RemoveLockerFor(string key)
         {
-            S3CacheLock.TryGetValue(key, out SemaphoreSlim semaphoreSlim);
+            _lockers.TryGetValue(key, out SemaphoreSlim semaphoreSlim);
             if (semaphoreSlim != null && semaphoreSlim.Wait(0))
             {
-                S3CacheLock.TryRemove(key, out SemaphoreSlim semaphoreSlimForRemoveKey);
+                _lockers.TryRemove(key, out SemaphoreSlim semaphoreSlimForRemoveKey);
                 semaphoreSlim.Release();
                 return semaphoreSlimForRemoveKey;
             }
@@ -28,17 +28,17 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Common
 
         public int GetSize()
         {
-            return S3CacheLock.Count;
+            return _lockers.Count;
         }
 
         public bool ContainsKey(string key)
         {
-            return S3CacheLock.ContainsKey(key);
+            return _lockers.ContainsKey(key);
         }
 
         public void Clear()
         {
-            S3CacheLock.Clear();
+            _lockers.Clear();
         }
 
     }
