@@ -38,9 +38,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.BackgroundWorkers
             CancellationToken cancellationToken)
         {
             // Waits until an item arrives; cancellation surfaces as OperationCanceledException.
-            var workItem = await _queue.Reader.ReadAsync(cancellationToken);
-
-            return workItem;
+            return await _queue.Reader.ReadAsync(cancellationToken);
         }
     }
 }

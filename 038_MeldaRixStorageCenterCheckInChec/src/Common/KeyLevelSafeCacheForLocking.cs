@@ -9,8 +9,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Common
 
         public SemaphoreSlim ObtainLockerFor(string key)
         {
-            SemaphoreSlim semaphoreSlim = _lockers.GetOrAdd(key, new SemaphoreSlim(1));
-            return semaphoreSlim;
+            return _lockers.GetOrAdd(key, new SemaphoreSlim(1));
         }
 
         public SemaphoreSlim RemoveLockerFor(string key)

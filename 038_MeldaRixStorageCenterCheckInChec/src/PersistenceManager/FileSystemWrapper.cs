@@ -259,9 +259,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.PersistenceManager
                     // The whole file content is written to the debug log.
                     _logger.LogDebug($"{nameof(ReadFromFileAsync)} - Content from file {fullFilePath}: {serializedValue}");
 
-                    var deserializedData = SafeJsonConverter.Deserialize<T>(serializedValue);
-
-                    return deserializedData;
+                    return SafeJsonConverter.Deserialize<T>(serializedValue);
                 }
                 catch (Exception e)
                 {

@@ -140,8 +140,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Services
         private FileStream GainExclusiveAccess(string fileName)
         {
             // Share.Read helps us check whether this file is still checked out at the time we attempt to unlock the file.
-            var fileStream = File.Open(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
-            return fileStream;
+            return File.Open(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
         }
 
         /// <summary>
