@@ -152,8 +152,7 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
     public System.Threading.SemaphoreSlim ObtainLockerFor(string key)
     {
       // Each semaphore has one slot, so one holder per key at a time.
-      var locker = S3CacheLock.GetOrAdd(key, new System.Threading.SemaphoreSlim(1));
-      return locker;
+      return S3CacheLock.GetOrAdd(key, new System.Threading.SemaphoreSlim(1));
     }
     public System.Threading.SemaphoreSlim RemoveLockerFor(string key)
     {
