@@ -79,7 +79,7 @@ namespace CloudStorageUploaderService {
             MonitorCloudStatusNow();
             // The check runs once right away so the registry has a status before the first
             // interval elapses.
-            _monitorTimer = new Timer(Configuration.MonitoringItervalInMS);
+            _monitorTimer = new Timer(Configuration.MonitoringIntervalInMS);
             _monitorTimer.Elapsed += OnMonitorTimerEvent;
             _monitorTimer.Enabled = true;
             base.InitializeService();
@@ -343,7 +343,7 @@ namespace CloudStorageUploaderService {
             var status = string.Empty;
             var scID = OnPremise.getRegistryValue("StorageCenterID");
             SFQItem lockedQItem = null;
-            bool umlockQItemIfNecessary = true;
+            bool unlockQItemIfNecessary = true;
             string filename = string.Empty;
             string fileId = string.Empty;
             string filepath = string.Empty;
@@ -378,7 +378,7 @@ namespace CloudStorageUploaderService {
                 else {
                     // Items with no error are uploaded only in pass 1. In pass 2 this is false,
                     // which also skips the whole finally block.
-                    umlockQItemIfNecessary = !isFailedRetryMode;
+                    unlockQItemIfNecessary = !isFailedRetryMode;
                     if (isFailedRetryMode)
                         return;
                 }
@@ -414,7 +414,7 @@ namespace CloudStorageUploaderService {
                     return;
                 }
 
-                if (umlockQItemIfNecessary) {
+                if (unlockQItemIfNecessary) {
                     bool deleteAfterUpload = Configuration.DeleteAfterUpload;
                     filename = lockedQItem.GetFromItemBlob("filename");
                     fileId = lockedQItem.GetFromItemBlob("fileid");
@@ -464,7 +464,7 @@ namespace CloudStorageUploaderService {
                 // in the cloud, and unlock it otherwise. FailedToLockItem leaves the item alone
                 // because it is not ours. Any other error unlocks it with the error code recorded.
                 // Unknown keeps the existing code.
-                if (umlockQItemIfNecessary) {
+                if (unlockQItemIfNecessary) {
                     if (errorType == UploadError.NoError)
                     {
                         DeleteQItemIfExistsInCloud(lockedQItem, sfq, filepath, errorType);
@@ -508,8 +508,8 @@ namespace CloudStorageUploaderService {
             }
             try {
                 if (SplitFileName.IsMultiPartFilename(filepath)) {
-                    foreach (var multiParFilepath in SplitFileName.GetMultiPartFilePaths(filepath)) {
-                        if (!ExistsWithExtCheck(multiParFilepath.Replace("\\", "/")))
+                    foreach (var multiPartFilepath in SplitFileName.GetMultiPartFilePaths(filepath)) {
+                        if (!ExistsWithExtCheck(multiPartFilepath.Replace("\\", "/")))
                             return false;
                     }
                     return true;

@@ -21,7 +21,7 @@ namespace CloudStorageUploaderService.Libraries
 
         public static bool DeleteAfterUpload => GetBool("DeleteAfterUpload", true);
 
-        public static int MonitoringItervalInMS => GetInt("MonitoringItervalInMS", 60000);
+        public static int MonitoringIntervalInMS => GetInt("MonitoringItervalInMS", 60000);
 
         private static int GetInt(string key, int defaultValue)
         {
