@@ -473,11 +473,11 @@ namespace CloudStorageUploaderService {
                         DeleteQItemIfExistsInCloud(lockedQItem, sfq, filepath, errorType);
                     } else if (errorType != UploadError.FailedToLockItem) {
                         // Falls back to the unlocked sfq when the locked copy was never fetched.
-                        var temp = lockedQItem ?? sfq;
+                        var itemToUpdate = lockedQItem ?? sfq;
                         if (errorType != UploadError.Unknown)
-                            temp.ErrorCode = errorType.ToString();
-                        Log("Update Failed QItem ID: {0} Error: {1} {2}", temp.QItemID, errorType, temp.ErrorCode);
-                        QueueSvcHelpers.sendQSvcRequest("updateQItem", uploadQid, temp, null, "unlock");
+                            itemToUpdate.ErrorCode = errorType.ToString();
+                        Log("Update Failed QItem ID: {0} Error: {1} {2}", itemToUpdate.QItemID, errorType, itemToUpdate.ErrorCode);
+                        QueueSvcHelpers.sendQSvcRequest("updateQItem", uploadQid, itemToUpdate, null, "unlock");
                     }
                 }
             }
