@@ -554,24 +554,24 @@ namespace MeldaRix.StorageCenter.CloudStorageUploaderService
             {
                 try
                 {
-                    var fileExtension = file.ObjectKey;
+                    var objectKey = file.ObjectKey;
                     // The suffix is taken from the local path, so an encrypted cache file keeps
                     // its .aenc or .s3enc suffix in the cloud key. This is the key that
                     // ExistsWithExtCheck probes for.
                     if (file.FilePath.Contains(".aenc"))
                     {
-                        fileExtension = fileExtension + ".aenc";
+                        objectKey = objectKey + ".aenc";
                     }
                     else if (file.FilePath.Contains(".s3enc"))
                     {
-                        fileExtension = fileExtension + ".s3enc";
+                        objectKey = objectKey + ".s3enc";
                     }
 
                     var fileUploadRequest = new FileUploadRequest
                     {
                         FilePath = file.FilePath,
                         BucketName = cloudContainerName,
-                        Key = fileExtension
+                        Key = objectKey
                     };
 
                     var cloudStorageProvider = StorageUtils.GetNewCloudStorageProvider();
