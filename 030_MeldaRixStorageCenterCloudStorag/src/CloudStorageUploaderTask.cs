@@ -432,9 +432,9 @@ namespace MeldaRix.StorageCenter.CloudStorageUploaderService
                 // Backslashes are turned into forward slashes to form blob names.
                 if (SplitFileName.IsMultiPartFilename(filepath))
                 {
-                    foreach (var multiPathFile in SplitFileName.GetMultiPartFilePaths(filepath))
+                    foreach (var multiPartFilepath in SplitFileName.GetMultiPartFilePaths(filepath))
                     {
-                        if (!ExistsWithExtCheck(multiPathFile.Replace("\\", "/")))
+                        if (!ExistsWithExtCheck(multiPartFilepath.Replace("\\", "/")))
                         {
                             return false;
                         }
