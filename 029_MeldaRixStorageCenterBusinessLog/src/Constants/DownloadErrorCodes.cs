@@ -14,10 +14,10 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Constants
         /// </summary>
         public const string PrepCeasedToExist = "105-B";
 
-        public const string UnkownDownloadRequest = "106";
-        public const string FileNotExistsing = "107";
+        public const string UnknownDownloadRequest = "106";
+        public const string FileNotExisting = "107";
         public const string SharingViolation = "108";
-        public const string IPAddrssBlock = "109";
+        public const string IPAddressBlock = "109";
 
         public const string CachedFileNotFound = "110";
         public const string HttpsIsRequired = "111";
