@@ -421,8 +421,8 @@ public class HealthService : IHealthService
         var statusString = HealthyStatusString;
         // With an empty queue, mostBehind stays at now and the queue is Healthy.
         var mostBehind = DateTime.Now;
-        var riseAndShine = new DirectoryInfo(Configuration.DeferredS3UploadDir);
-        var queueFiles =  riseAndShine.EnumerateFiles().ToList();
+        var deferredUploadDir = new DirectoryInfo(Configuration.DeferredS3UploadDir);
+        var queueFiles =  deferredUploadDir.EnumerateFiles().ToList();
         if (queueFiles.Count > 0)
         {
             // The oldest file write time measures how far behind the uploader is.
