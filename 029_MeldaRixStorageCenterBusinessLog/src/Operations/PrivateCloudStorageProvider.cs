@@ -1354,20 +1354,20 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
                 }
 
                 long size = new System.IO.FileInfo(cachedFilename).Length;
-                long oorSize = new System.IO.FileInfo(localFile).Length;
+                long originalSize = new System.IO.FileInfo(localFile).Length;
 
                 // An ".aenc" copy may be larger than the source but never smaller. Any other copy
                 // must match the source size exactly.
                 if (cachedFilename.EndsWith(".aenc"))
                 {
                     // Encrypted file - size should be greater than or equal to original file
-                    if (size < oorSize)
-                        throw new FileSizeMismatchException(cachedFilename, size, oorSize);
+                    if (size < originalSize)
+                        throw new FileSizeMismatchException(cachedFilename, size, originalSize);
                 }
-                else if (size != oorSize)
+                else if (size != originalSize)
                 {
                     // Unencrypted file - size should be same as original file
-                    throw new FileSizeMismatchException(cachedFilename, size, oorSize);
+                    throw new FileSizeMismatchException(cachedFilename, size, originalSize);
                 }
 
 
