@@ -21,7 +21,7 @@ namespace CICOHostLibrary
         /// the zone secret and manager seen by every instance.
         /// </summary>
         private static log4net.ILog log = log4net.LogManager.GetLogger(typeof(CICOHostService));
-        private static ICicoManager ciCoManager = CicoManager.GetInstance();
+        private static ICicoManager cicoManager = CicoManager.GetInstance();
         private IRequestValidator requestValidator;
         private IEncryptionService encryptionService;
         public static string ZoneSecret { get; set; }
@@ -32,7 +32,7 @@ namespace CICOHostLibrary
         public CICOHostService()
         {
             ZoneSecret = SzcConfiguration.GetInstance().GetZoneSecret();
-            ciCoManager = CicoManager.GetInstance();
+            cicoManager = CicoManager.GetInstance();
             requestValidator = new RequestValidator();
             encryptionService = new EncryptionService(NullLogger<EncryptionService>.Instance);
         }
@@ -45,7 +45,7 @@ namespace CICOHostLibrary
         public CICOHostService(ISzcConfiguration szcConfiguration = null, ICicoManager _cicoManager = null, IRequestValidator _requestValidator = null)
         {
             ZoneSecret = szcConfiguration.GetZoneSecret();
-            ciCoManager = _cicoManager ?? CicoManager.GetInstance();
+            cicoManager = _cicoManager ?? CicoManager.GetInstance();
             requestValidator = _requestValidator ?? new RequestValidator();
         }
 
@@ -77,7 +77,7 @@ namespace CICOHostLibrary
                 string errorMessage;
                 // A null item means the lock was refused, and errorMessage then holds the reason
                 // to pass back to the caller.
-                CicoCache.CicoItem cicoItem = ciCoManager.LockFile(requestedFile, cicoRequestPayload.TemporaryOperation, out errorMessage);
+                CicoCache.CicoItem cicoItem = cicoManager.LockFile(requestedFile, cicoRequestPayload.TemporaryOperation, out errorMessage);
                 if (cicoItem == null)
                 {
                     response.Success = false;
@@ -122,7 +122,7 @@ namespace CICOHostLibrary
                 log.Info($"Enter. FilePath: {cicoRequestPayload.FilePath}");
                 // Only the shared checked-out list is read here, so a lock held by another machine
                 // is still reported.
-                LockedFileInfo cicoItem = ciCoManager.GetLockFile(cicoRequestPayload.FilePath);
+                LockedFileInfo cicoItem = cicoManager.GetLockFile(cicoRequestPayload.FilePath);
                 if (cicoItem == null)
                 {
                     response.Success = false;
@@ -172,7 +172,7 @@ namespace CICOHostLibrary
 
                 // This is always a permanent unlock; the temporary-unlock flag is never passed
                 // through this entry point.
-                if (ciCoManager.UnlockFile(requestedFile, false, out string errorMessage))
+                if (cicoManager.UnlockFile(requestedFile, false, out string errorMessage))
                 {
                     log.Info($"File unlocked, FilePath : {cicoRequestPayload.FilePath}");
                 }
@@ -213,7 +213,7 @@ namespace CICOHostLibrary
                 // is the calling user.
                 RequestedFile requestedFile = new RequestedFile { FilePath = cicoRequestPayload.FilePath };
 
-                if (ciCoManager.UnlockFile(requestedFile, cicoRequestPayload.TemporaryOperation, out string errorMessage))
+                if (cicoManager.UnlockFile(requestedFile, cicoRequestPayload.TemporaryOperation, out string errorMessage))
                 {
                     log.Info($"File unlocked, FilePath : {cicoRequestPayload.FilePath}");
                 }
@@ -250,7 +250,7 @@ namespace CICOHostLibrary
                 log.Debug($"ParentFolder: {cicoRequestPayload.ParentPath}");
                 // The returned map may not yet include changes queued for refresh by this same
                 // call, since the manager enqueues a refresh after reading.
-                Dictionary<string, LockedFileInfo> CheckedOutFiles = ciCoManager.GetListOfLockedFile(cicoRequestPayload.ParentPath);
+                Dictionary<string, LockedFileInfo> CheckedOutFiles = cicoManager.GetListOfLockedFile(cicoRequestPayload.ParentPath);
                 response.Data = CheckedOutFiles;
             }
             catch (Exception ex)
@@ -281,7 +281,7 @@ namespace CICOHostLibrary
                 // lock in the folder tree must belong to that name for the release to go ahead.
                 string username = WindowsIdentity.GetCurrent().Name;
                 log.Debug($"ParentFolder: {cicoRequestPayload.ParentPath} , Requested by user: {username}");
-                Dictionary<string, LockedFileInfo> lockedFileInfos = ciCoManager.ReleaseLocksForFolderOps(cicoRequestPayload.ParentPath, username, out CICOStatusCode statusCode);
+                Dictionary<string, LockedFileInfo> lockedFileInfos = cicoManager.ReleaseLocksForFolderOps(cicoRequestPayload.ParentPath, username, out CICOStatusCode statusCode);
                 if (lockedFileInfos == null)
                 {
                     response.Success = false;

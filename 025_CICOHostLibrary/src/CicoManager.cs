@@ -25,7 +25,7 @@ namespace CICOHostLibrary
     {
         private static log4net.ILog log = log4net.LogManager.GetLogger(typeof(CicoManager));
         private static object synchronize = new Object();
-        private readonly CicoCache.ICicoList ciCoList;
+        private readonly CicoCache.ICicoList cicoList;
         private readonly FileLock.ILockedData lockedData;
         private readonly MemoryCache lockMemCache;
         private readonly BackgroundWorkers.IFileProcessor fileProcessor;
@@ -55,12 +55,12 @@ namespace CICOHostLibrary
             IFileSystemWrapper _fileSystemWrapper = null)
         {
             // The dependencies are built in this order because each later default takes an earlier
-            // one as input: ciCoList needs apiUtil, lockedData needs ciCoList, and the lock info
+            // one as input: cicoList needs apiUtil, lockedData needs cicoList, and the lock info
             // file manager needs the local IP, fileSystemWrapper and apiUtil.
             _szcConfiguration = _szcConfiguration ?? SzcConfiguration.GetInstance();
             this.apiUtil    = _apiUtil   ?? new ApiUtil(new HttpClientService(), _szcConfiguration);
-            this.ciCoList   =  _cicoList  ?? new CicoList(_szcConfiguration, apiUtil);
-            this.lockedData =  _lockedData ?? new LockedData(ciCoList);
+            this.cicoList   =  _cicoList  ?? new CicoList(_szcConfiguration, apiUtil);
+            this.lockedData =  _lockedData ?? new LockedData(cicoList);
             // This in-memory cache drives only the 24-hour expiry callbacks and is lost on
             // restart, so expiry timers for locks taken before a restart are not re-armed here.
             this.lockMemCache = new MemoryCache("LockMemCache");
@@ -172,7 +172,7 @@ namespace CICOHostLibrary
                 return null;
             }
 
-            cicoItem = ciCoList.GetCheckedOutItem(requestedFile.FilePath);
+            cicoItem = cicoList.GetCheckedOutItem(requestedFile.FilePath);
 
             // On a temporary relock, an existing entry is expected and must not be treated as a
             // conflict, so this owner check is skipped.
@@ -198,16 +198,16 @@ namespace CICOHostLibrary
             {
                 if(!string.IsNullOrEmpty(requestedFile.OldFilePath))
                 {
-                    cicoItem = ciCoList.MoveCheckedOutItem(requestedFile);
+                    cicoItem = cicoList.MoveCheckedOutItem(requestedFile);
                 }
                 else
                 {
-                    cicoItem = ciCoList.UpdateCicoItemStatus(requestedFile.FilePath, CicoItemStatus.Locked);
+                    cicoItem = cicoList.UpdateCicoItemStatus(requestedFile.FilePath, CicoItemStatus.Locked);
                 }
             }
             else
             {
-                cicoItem = ciCoList.AddCheckedOutItem(requestedFile.FilePath, requestedFile.Owner, requestedFile.SFUserId);
+                cicoItem = cicoList.AddCheckedOutItem(requestedFile.FilePath, requestedFile.Owner, requestedFile.SFUserId);
             }
             // If the bookkeeping step fails, the file-system lock just taken is rolled back so the
             // two never disagree.
@@ -330,16 +330,16 @@ namespace CICOHostLibrary
                  if (temporaryUnlock)
                 {
                     // If the lock was released for storing into a temp file, we need to update the cicoItem to reflect this information.
-                    return ciCoList.UpdateCicoItemStatus(requestedFile.FilePath, CicoItemStatus.TemporarilyUnlocked) != null;
+                    return cicoList.UpdateCicoItemStatus(requestedFile.FilePath, CicoItemStatus.TemporarilyUnlocked) != null;
                 }
 
-                ciCoList.RemoveCheckedOutItem(requestedFile.FilePath);
+                cicoList.RemoveCheckedOutItem(requestedFile.FilePath);
                 log.Debug($"UnlockFile - unlock succeeded for {requestedFile.FilePath}");
 
                 return true;
 
             } //If lock was not made after CICO installation
-            else if ((cachedItem = ciCoList.GetCheckedOutItem(requestedFile.FilePath)) != null)
+            else if ((cachedItem = cicoList.GetCheckedOutItem(requestedFile.FilePath)) != null)
             {
                 // A cache entry recorded with this machine's IP but holding no live file-system
                 // lock needs only its bookkeeping cleared.
@@ -348,9 +348,9 @@ namespace CICOHostLibrary
                     if (temporaryUnlock)
                     {
                         // If the lock was released for storing into a temp file, we need to update the cicoItem to reflect this information.
-                        return ciCoList.UpdateCicoItemStatus(requestedFile.FilePath, CicoItemStatus.TemporarilyUnlocked) != null;
+                        return cicoList.UpdateCicoItemStatus(requestedFile.FilePath, CicoItemStatus.TemporarilyUnlocked) != null;
                     }
-                    ciCoList.RemoveCheckedOutItem(requestedFile.FilePath);
+                    cicoList.RemoveCheckedOutItem(requestedFile.FilePath);
                     log.Debug($"FIle was not locked so cleared Cache for {requestedFile.FilePath}");
 
                     return true;
@@ -373,7 +373,7 @@ namespace CICOHostLibrary
                             // On a temporary unlock, the item is taken over by this SZC so that
                             // the later relock happens here.
                             cachedItem.UpdateStatus(CicoItemStatus.TemporarilyUnlocked);
-                            if (!ciCoList.AddLockInfoToThisSzc(cachedItem))
+                            if (!cicoList.AddLockInfoToThisSzc(cachedItem))
                             {
                                 log.Error($"Couldn't Persist the cicoItem in file and cache, released from other machine[IP:{cachedItem.Ip}, FilePath:{cachedItem.GetFullPath}] requested Owner: {requestedFile.Owner}");
                                 return false;
@@ -412,7 +412,7 @@ namespace CICOHostLibrary
                 log.Error("folderPath is null or empty");
                 throw new ArgumentException("FolderPath is null or empty");
             }
-            Dictionary<string, LockedFileInfo> checkedoutFiles = ciCoList.GetCheckedOutMapForFolder(folderPath);
+            Dictionary<string, LockedFileInfo> checkedoutFiles = cicoList.GetCheckedOutMapForFolder(folderPath);
 
             // The refresh is queued after the map is read, so this call returns the state from
             // before the refresh.
@@ -488,7 +488,7 @@ namespace CICOHostLibrary
             directoriesTobeChecked.Add(folderPath);
             foreach (string folder in directoriesTobeChecked)
             {
-                foreach (KeyValuePair<string, LockedFileInfo> fileInfo in ciCoList.GetCheckedOutMapForFolder(folder))
+                foreach (KeyValuePair<string, LockedFileInfo> fileInfo in cicoList.GetCheckedOutMapForFolder(folder))
                 {
                     if (!username.Equals(fileInfo.Value.UserName))
                     {
@@ -534,7 +534,7 @@ namespace CICOHostLibrary
                 return null;
             }
             log.Debug($"GetLockFile called with params[FilePath: {filePath}]");
-            CicoItem cicoItem = ciCoList.GetCheckedOutItem(filePath);
+            CicoItem cicoItem = cicoList.GetCheckedOutItem(filePath);
             if (cicoItem == null)
             {
                 return null;

@@ -16,7 +16,7 @@ namespace CICOHostLibrary.SystemWrapper
         /// This is cached in a static for the life of the process, so later address changes are not
         /// picked up; a failed lookup is not cached and is retried on the next call.
         /// </summary>
-        private static string _LocalIPAddress = null;
+        private static string _localIPAddress = null;
         /// <summary>
         /// Get host entry
         /// </summary>
@@ -44,7 +44,7 @@ namespace CICOHostLibrary.SystemWrapper
         /// <returns>(IPv4) for the localhost</returns>
         public string GetLocalIpAddress()
         {
-            if (_LocalIPAddress == null)
+            if (_localIPAddress == null)
             {
                 try
                 {
@@ -55,11 +55,11 @@ namespace CICOHostLibrary.SystemWrapper
                         // addresses are skipped.
                         if (ip.AddressFamily == AddressFamily.InterNetwork)
                         {
-                            _LocalIPAddress = ip.ToString();
+                            _localIPAddress = ip.ToString();
                             break;
                         }
                     }
-                    if (_LocalIPAddress == null)
+                    if (_localIPAddress == null)
                     {
                         // Thrown inside the try so that it is logged by the catch below and then
                         // rethrown to the caller.
@@ -73,7 +73,7 @@ namespace CICOHostLibrary.SystemWrapper
                 }
 
             }
-            return _LocalIPAddress;
+            return _localIPAddress;
         }
     }
 }
