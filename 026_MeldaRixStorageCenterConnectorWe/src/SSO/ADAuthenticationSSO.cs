@@ -118,8 +118,8 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.SSO
 				{
 					// This must be read right after the failed call, before any other interop call
 					// can overwrite the thread's last error.
-					int ret = Marshal.GetLastWin32Error();
-					throw new Exception((String.Format("Login Validation failed, returned error code: {0}.", ret)));
+					int errorCode = Marshal.GetLastWin32Error();
+					throw new Exception((String.Format("Login Validation failed, returned error code: {0}.", errorCode)));
 				}
 
 				// manufacture an identity object to assign to the thread
@@ -160,8 +160,8 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.SSO
 				{
 					// This must be read right after the failed call, before any other interop call
 					// can overwrite the thread's last error.
-					int ret = Marshal.GetLastWin32Error();
-					throw new Exception((String.Format("Login Validation failed, returned error code: {0}.", ret)));
+					int errorCode = Marshal.GetLastWin32Error();
+					throw new Exception((String.Format("Login Validation failed, returned error code: {0}.", errorCode)));
 				}
 
 				// manufacture an identity object to assign to the thread
