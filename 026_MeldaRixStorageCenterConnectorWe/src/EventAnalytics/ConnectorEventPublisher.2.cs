@@ -748,9 +748,9 @@ namespace MeldaRix.StorageCenter.Connector.Web.Shared.EventAnalytics
 
                 await client.EventPipeline.PublishEvent(connectorEvent).ExecuteAsync().ConfigureAwait(false);
             }
-            catch (Exception exec)
+            catch (Exception ex)
             {
-                _logger.LogError(exec, "Event connector 'Publish Event' error");
+                _logger.LogError(ex, "Event connector 'Publish Event' error");
             }
         }
     }
