@@ -269,17 +269,17 @@ namespace MeldaRix.StorageCenter.Wopi.Controllers
                         // Every other type, including an absent header, gets 501.
                         if (urlType.Equals("readonly", StringComparison.OrdinalIgnoreCase))
                         {
-                            WopiResponse response2 = await helper.GetShareUrlAsync(id, baseContainerInfo.MeldaRixUrl,
+                            WopiResponse shareUrlResponse = await helper.GetShareUrlAsync(id, baseContainerInfo.MeldaRixUrl,
                                 baseContainerInfo.OwnerId, baseContainerInfo.ZoneId, logId);
 
                             // A non-OK result is passed back with its own status code and reason
                             // phrase, or an empty reason when none is given.
-                            var httpResponse = helper.CheckWopiResponse(response2, id, logId);
+                            var httpResponse = helper.CheckWopiResponse(shareUrlResponse, id, logId);
                             if (httpResponse.StatusCode != HttpStatusCode.OK)
                             {
                                 return HttpContext.BuildResponse((int)httpResponse.StatusCode, httpResponse.ReasonPhrase ?? string.Empty);
                             }
-                            var shareInfoResult = response2.ShareDetails;
+                            var shareInfoResult = shareUrlResponse.ShareDetails;
                             // An OK response without share details still counts as a failure and
                             // returns 500.
                             if (shareInfoResult is null)

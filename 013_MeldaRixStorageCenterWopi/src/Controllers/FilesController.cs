@@ -155,17 +155,17 @@ public class FilesController : ControllerBase
     }
     
     // When DownloadFileFromSC is set, the download URL is left empty.
-    var downloadUrlFromAPInew = _wopiOptions.DownloadFileFromSC == true ? string.Empty : _utils.CreateMeldaRixDownloadApiUrl(id, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, "*wopi-onprem", baseFileInfo.MeldaRixCorrelationId);
+    var downloadUrl = _wopiOptions.DownloadFileFromSC == true ? string.Empty : _utils.CreateMeldaRixDownloadApiUrl(id, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, "*wopi-onprem", baseFileInfo.MeldaRixCorrelationId);
     // The Enum.Parse round trip yields ACCESS_SHARE itself. For share access, the save URL targets
     // FileId; otherwise it targets the stream id from the route.
     var fileId = ((FileAction)Enum.Parse(typeof(FileAction), FileAction.ACCESS_SHARE.ToString())).ToString().Equals(baseFileInfo.WopiAction, StringComparison.OrdinalIgnoreCase) ? baseFileInfo.FileId : id;
     // The save URL is empty when download and print are blocked.
-    var saveUrlFromAPInew = baseFileInfo.BlockDownloadAndPrint ? string.Empty : _utils.CreateMeldaRixDownloadApiUrl(fileId, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, "*wopi-onprem-sendnotifications", baseFileInfo.MeldaRixCorrelationId);
+    var saveUrl = baseFileInfo.BlockDownloadAndPrint ? string.Empty : _utils.CreateMeldaRixDownloadApiUrl(fileId, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, "*wopi-onprem-sendnotifications", baseFileInfo.MeldaRixCorrelationId);
     // This host rewrite must come after the two URLs above are built, so that they keep the
     // original host. For example, "acme.sf-api.com" becomes "acme.meldarix.com".
     baseFileInfo.MeldaRixUrl = _utils.ValidateUrl(baseFileInfo.MeldaRixUrl.Replace(".sf-api", ".meldarix"));
 
-    var wopiFile = SFToWopiConverter.CreateWopiFileFromRawFileData(id, downloadUrlFromAPInew, saveUrlFromAPInew, baseFileInfo, new List<string> { "ReadOnly" }, null, null, bootStrapOperationsResult?.SFHostContext);
+    var wopiFile = SFToWopiConverter.CreateWopiFileFromRawFileData(id, downloadUrl, saveUrl, baseFileInfo, new List<string> { "ReadOnly" }, null, null, bootStrapOperationsResult?.SFHostContext);
     wopiFile.HostEmbeddedViewUrl = hostEmbeddedViewUrl;
 
     // WhitelistedSubdomains is a semicolon-separated list, such as "a;b", matched without regard
