@@ -156,9 +156,9 @@ public class FilesController : ControllerBase
     
     // When DownloadFileFromSC is set, the download URL is left empty.
     var downloadUrl = _wopiOptions.DownloadFileFromSC == true ? string.Empty : _utils.CreateMeldaRixDownloadApiUrl(id, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, "*wopi-onprem", baseFileInfo.MeldaRixCorrelationId);
-    // The Enum.Parse round trip yields ACCESS_SHARE itself. For share access, the save URL targets
-    // FileId; otherwise it targets the stream id from the route.
-    var fileId = ((FileAction)Enum.Parse(typeof(FileAction), FileAction.ACCESS_SHARE.ToString())).ToString().Equals(baseFileInfo.WopiAction, StringComparison.OrdinalIgnoreCase) ? baseFileInfo.FileId : id;
+    // For share access, the save URL targets FileId; otherwise it targets the stream id from the
+    // route.
+    var fileId = FileAction.ACCESS_SHARE.ToString().Equals(baseFileInfo.WopiAction, StringComparison.OrdinalIgnoreCase) ? baseFileInfo.FileId : id;
     // The save URL is empty when download and print are blocked.
     var saveUrl = baseFileInfo.BlockDownloadAndPrint ? string.Empty : _utils.CreateMeldaRixDownloadApiUrl(fileId, baseFileInfo.MeldaRixUrl, baseFileInfo.ZoneId, baseFileInfo.UserId, "*wopi-onprem-sendnotifications", baseFileInfo.MeldaRixCorrelationId);
     // This host rewrite must come after the two URLs above are built, so that they keep the
