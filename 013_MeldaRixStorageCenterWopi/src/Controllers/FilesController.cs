@@ -223,8 +223,7 @@ public class FilesController : ControllerBase
       // without a lock header.
       if (SecondaryOperations.Contains(context.WopiOverride))
       {
-        var secondaryOperation = await PerformSecondaryOperation(context, baseFileInfo, logId!);
-        return secondaryOperation;
+        return await PerformSecondaryOperation(context, baseFileInfo, logId!);
       }
       else if (context.WopiOverride == "PUT_USER_INFO")
       {
