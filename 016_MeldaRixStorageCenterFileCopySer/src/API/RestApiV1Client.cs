@@ -28,8 +28,7 @@ public class RestApiV1Client
             }, postStream =>
                 postStream.Write(postBytes, 0, postBytes.Length)); // write encoded POST data out to the server
             using var reader = new StreamReader(response.GetResponseStream()!);
-            var result = reader.ReadToEnd();
-            return result;
+            return reader.ReadToEnd();
         }
 
         public static T GetSDKResponse<T>(SFContext context, string api, string operation, Dictionary<string, string> parameters)
