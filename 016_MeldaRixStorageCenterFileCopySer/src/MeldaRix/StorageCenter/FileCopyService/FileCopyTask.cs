@@ -93,14 +93,14 @@ namespace MeldaRix.StorageCenter.FileCopyService
             _state.TryUpdate(x => x.LastRunTime = DateTime.Now);
 
 
-            var responseString1 = sendQSvcRequest("getQItems", QueueServiceId, null, null, null, _options.BatchSize);
+            var responseString = sendQSvcRequest("getQItems", QueueServiceId, null, null, null, _options.BatchSize);
 
 
 
             string outMessage = string.Empty;
             // A null result means the response was not a list of items, which is treated as a
             // server error.
-            var getReturnObj = GetValuesFromJSON(responseString1, "getQItems", null, out outMessage) as List<SFQItem>;
+            var getReturnObj = GetValuesFromJSON(responseString, "getQItems", null, out outMessage) as List<SFQItem>;
 
 
 
