@@ -29,9 +29,9 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.API;
       // When encryption is enabled, the wrapper is disposed at the end of this block, before the
       // success response is returned. When it is disabled, stream is null and only the caller's
       // file stream is used.
-      using (var stream = isEncryptionDisabled ? null : global::StorageCenter.Libraries.Encryption.GetDefaultEncryptionStream((Stream)outputFileStream, encryptionKeyBytes, CryptoStreamMode.Write))
+      using (var stream = isEncryptionDisabled ? null : global::StorageCenter.Libraries.Encryption.GetDefaultEncryptionStream(outputFileStream, encryptionKeyBytes, CryptoStreamMode.Write))
       {
-        var outputStream = (Stream)stream ?? outputFileStream;
+        var outputStream = stream ?? outputFileStream;
         // The queue item is fetched before any bytes are copied, so a removed item stops the copy
         // before anything is written.
         var refreshedFromServer = QueueSvcHelpers.GetValuesFromJSON(QueueSvcHelpers.sendQSvcRequest("getQItem", FileCopyTask.QueueServiceId, localDiskQueueItem), "getQItem", null, out string states) as MeldaRix.Libraries.StorageCenter.QueueSvcHelpers.SFQItem;
