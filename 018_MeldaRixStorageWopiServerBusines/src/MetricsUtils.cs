@@ -13,7 +13,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic
         public static void LogDataForMetrics(IOperationContext context)
         {
             // THESE ARE THE ONLY PROPERTIES THAT SHOULD BE LOGGED FOR METRICS DO NOT ADD OTHER PROPERTIES HERE
-            string dataForMetricsInstrumentaion = $"Event Name: {context.Operation}, User Id: {context.UserId}, User Agent: {context.UserAgent}, " +
+            string dataForMetricsInstrumentation = $"Event Name: {context.Operation}, User Id: {context.UserId}, User Agent: {context.UserAgent}, " +
                 $"Wopi LogId: {context.WopiCorrelationId}, Wopi Session Id: {context.WopiSessionId}, Wopi Device Id: {context.WopiDeviceId}, " +
                 $"Wopi Telementry Activity Id: {context.WopiTelemetryActivityId}, Wopi Client Version: {context.WopiClientVersion}";
 
@@ -21,15 +21,15 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic
             // empty fields.
             if (!string.IsNullOrWhiteSpace(context.ItemId))
             {
-                dataForMetricsInstrumentaion += $", Item Id: {context.ItemId}";
+                dataForMetricsInstrumentation += $", Item Id: {context.ItemId}";
             }
 
             if (!string.IsNullOrWhiteSpace(context.OfficeLockId))
             {
-                dataForMetricsInstrumentaion += $", OfficeLockId: {context.OfficeLockId}";
+                dataForMetricsInstrumentation += $", OfficeLockId: {context.OfficeLockId}";
             }
 
-            Log.Info(dataForMetricsInstrumentaion);
+            Log.Info(dataForMetricsInstrumentation);
         }
     }
 }

@@ -59,7 +59,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             };
 
             var request = CreateSfWopiBootStrapperRequest(sfBootStrapperApiUrl, streamId, "LOCK");
-            request = AddAddtionalHeadersForSfWopiBootStrapper(request, fileId, streamId, null, null, false);
+            request = AddAdditionalHeadersForSfWopiBootStrapper(request, fileId, streamId, null, null, false);
             request.Headers.Add("LOCK", SafeJsonConverter.Serialize(fileLock, Newtonsoft.Json.Formatting.None));
 
             Log.DebugFormat("LockFile(). MeldaRix File URL is {0}. ZoneId: {1}, LockType: {2}, fileId: {3}", LogRedaction.RedactUrl(sfBootStrapperApiUrl), zoneId, lockType, fileId);
@@ -126,7 +126,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
                     new CreateBootstrapperUrlRequest(zoneId, ownerId, streamId, shareId, logId, parentStreamId: null, meldaRixCorrelationId: CorrelationId));
             if (string.IsNullOrWhiteSpace(sfBootStrapperApiUrl)) return null;
             var request = CreateSfWopiBootStrapperRequest(sfBootStrapperApiUrl, streamId, "UNLOCK");
-            request = AddAddtionalHeadersForSfWopiBootStrapper(request, fileId, streamId, null, null, false);
+            request = AddAdditionalHeadersForSfWopiBootStrapper(request, fileId, streamId, null, null, false);
             request.Headers.Add("UNLOCK", sfLockId);
             Log.DebugFormat("UnlockFile(). MeldaRix File URL is {0}. ZoneId: {1}, streamId: {2}, fileId: {3}, logId: {4}", 
                 LogRedaction.RedactUrl(sfBootStrapperApiUrl), zoneId, streamId, fileId, logId);
@@ -331,7 +331,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             var sfBootStrapperApiUrl = utils.CreateMeldaRixWopiBootStrapperApiUrl(meldaRixUrl, zoneId, userId, streamId, logId, default, CorrelationId);
             if (string.IsNullOrWhiteSpace(sfBootStrapperApiUrl)) return null;
             var request = CreateSfWopiBootStrapperRequest(sfBootStrapperApiUrl, utils.IsShareViewRequest(isShareRequest, action) ? fileId : streamId, "GET_DOWNLOAD_INFO");
-            request = AddAddtionalHeadersForSfWopiBootStrapper(request, fileId, streamId, action,shareId, isShareRequest);
+            request = AddAdditionalHeadersForSfWopiBootStrapper(request, fileId, streamId, action,shareId, isShareRequest);
             Log.DebugFormat("GetDownloadInfo(). MeldaRix URL is {0}. streamId: {1}, wopiAction: {2}, shareId: {3}, fileId: {4}, logId: {5}", LogRedaction.RedactUrl(sfBootStrapperApiUrl), streamId, action, shareId, fileId, logId);
             var downloadInfoResponse = await GetSfWopiBootStrapperResponseAsync(request, logId, streamId);
             if (!string.IsNullOrWhiteSpace(downloadInfoResponse))
@@ -347,7 +347,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
                     new CreateBootstrapperUrlRequest(zoneId, userId, streamId, shareId, logId, parentStreamId: null, meldaRixCorrelationId: CorrelationId));
             if (string.IsNullOrWhiteSpace(sfBootStrapperApiUrl)) return null;
             var request = CreateSfWopiBootStrapperRequest(sfBootStrapperApiUrl, isShareViewRequest ? fileId : streamId, "GET_FILE_HASH");
-            request = AddAddtionalHeadersForSfWopiBootStrapper(request, fileId, streamId,string.Empty, shareId, isShareRequest);
+            request = AddAdditionalHeadersForSfWopiBootStrapper(request, fileId, streamId,string.Empty, shareId, isShareRequest);
             Log.DebugFormat("GetFileHash(). MeldaRix URL is {0}. streamId: {1}, shareId: {2}, fileId: {3}, logId: {4}", LogRedaction.RedactUrl(sfBootStrapperApiUrl), streamId, shareId, fileId, logId);
             var fileHashResponse = await GetSfWopiBootStrapperResponseAsync(request, logId, streamId);
             if (!string.IsNullOrWhiteSpace(fileHashResponse))
@@ -362,7 +362,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             var sfBootStrapperApiUrl = utils.CreateMeldaRixWopiBootStrapperApiUrl(meldaRixUrl, zoneId, userId, streamId, logId, default, CorrelationId);
             if (string.IsNullOrWhiteSpace(sfBootStrapperApiUrl)) return null;
             var request = CreateSfWopiBootStrapperRequest(sfBootStrapperApiUrl, utils.IsShareViewRequest(isShareRequest, wopiAction) ? fileId : streamId, "CHECK_FILE_INFO");
-            request = AddAddtionalHeadersForSfWopiBootStrapper(request, fileId, streamId, wopiAction, shareId, isShareRequest); 
+            request = AddAdditionalHeadersForSfWopiBootStrapper(request, fileId, streamId, wopiAction, shareId, isShareRequest); 
             Log.DebugFormat("GetBaseFileInfo(). MeldaRix URL is {0}. ZoneId: {1}, wopiAction: {2}, streamId: {3}, shareId: {4}, fileId: {5}, logId: {6}", LogRedaction.RedactUrl(sfBootStrapperApiUrl), zoneId, wopiAction, streamId, shareId, fileId, logId);
             var baseFileInfoResponse = await GetSfWopiBootStrapperResponseAsync(request, logId, streamId);
             if (!string.IsNullOrWhiteSpace(baseFileInfoResponse))
@@ -461,7 +461,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             return request;
         }
 
-        private HttpWebRequest AddAddtionalHeadersForSfWopiBootStrapper(HttpWebRequest request, string fileId, string streamId,
+        private HttpWebRequest AddAdditionalHeadersForSfWopiBootStrapper(HttpWebRequest request, string fileId, string streamId,
             string wopiAction, string shareId, bool isShareRequest)
         {
             request.Headers.Add("SKIP_SECURITY_SETTINGS_CHECK", "true");

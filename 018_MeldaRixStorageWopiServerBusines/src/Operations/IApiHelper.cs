@@ -77,6 +77,6 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
 
         HttpResponseMessage CheckWopiResponse(WopiResponse wopiResponse, string id, string logId);
 
-        void SetCorrelationId(string corrleationId);
+        void SetCorrelationId(string correlationId);
     }
 }

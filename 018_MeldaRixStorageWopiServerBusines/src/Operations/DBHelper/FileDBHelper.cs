@@ -105,8 +105,8 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations.DBHelper
 
                 var updatedItemInfoString = SafeJsonConverter.Serialize(itemInfoDict);
                 // Truncate empties the existing file before the merged JSON is written into it.
-                using (FileStream writerSTream = new FileStream(filePath, FileMode.Truncate, FileAccess.ReadWrite, FileShare.None))
-                using (StreamWriter expStream = new StreamWriter(writerSTream))
+                using (FileStream writerStream = new FileStream(filePath, FileMode.Truncate, FileAccess.ReadWrite, FileShare.None))
+                using (StreamWriter expStream = new StreamWriter(writerStream))
                 {
                     await expStream.WriteAsync(updatedItemInfoString);
                 }
