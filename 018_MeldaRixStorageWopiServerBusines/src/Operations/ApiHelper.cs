@@ -86,8 +86,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             var url = $"{(apiUrl.TrimEnd('\\', '/'))}/Shares({shareId})";
             Log.DebugFormat("GetShareAsync(). MeldaRix Share URL is {0}. StreamId: {1}, ZoneId: {2}, userId: {3}, LogId: {4}", LogRedaction.RedactUrl(url), streamId, zoneId, userId, logId);
             sfClient.CustomAuthentication = new ZoneAuthentication(zoneId, _config.BotZoneSecret, null, userId);
-            var share = await sfClient.Shares.Get(new Uri(url)).Expand("Creator").AddHeader(CorrelationIdHeaderName, CorrelationId).ExecuteAsync().ConfigureAwait(false);
-            return share;
+            return await sfClient.Shares.Get(new Uri(url)).Expand("Creator").AddHeader(CorrelationIdHeaderName, CorrelationId).ExecuteAsync().ConfigureAwait(false);
         }
 
         public async Task UpdateFileLockAsync(string streamId, string sfLockId, string ownerId, string meldaRixUrl, string zoneId, LockType lockType)
@@ -115,8 +114,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             var fileUrl = $"{(apiUrl.TrimEnd('\\', '/'))}/Items({streamId})";
             Log.DebugFormat("GetItem(). MeldaRix File URL is {0}. ZoneId: {1}", LogRedaction.RedactUrl(fileUrl), zoneId);
             sfClient.CustomAuthentication = new ZoneAuthentication(zoneId, _config.BotZoneSecret, null, ownerId);
-            var item = await sfClient.Items.Get(new Uri(fileUrl)).AddHeader(CorrelationIdHeaderName, CorrelationId).ExecuteAsync().ConfigureAwait(false);
-            return item;
+            return await sfClient.Items.Get(new Uri(fileUrl)).AddHeader(CorrelationIdHeaderName, CorrelationId).ExecuteAsync().ConfigureAwait(false);
         }
 
         public async Task<BootStrapOperationsResult> UnlockFileAsync(string streamId, string sfLockId, string ownerId, string meldaRixUrl, string zoneId, string fileId, string shareId, string logId)
@@ -160,8 +158,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             sfClient.CustomAuthentication = new ZoneAuthentication(zoneId, _config.BotZoneSecret, null, ownerId);
             var item = new Item { Name = newName };
             var q = sfClient.Items.Update(new Uri(fileUrl), item).AddHeader(CorrelationIdHeaderName, CorrelationId);
-            var updateResult = await q.ExecuteAsync().ConfigureAwait(false);
-            return updateResult;
+            return await q.ExecuteAsync().ConfigureAwait(false);
         }
 
         public async Task<Folder> CreateFolderAsync(string streamId, string name, string meldaRixUrl, string zoneId, string ownerId)
@@ -173,8 +170,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             sfClient.CustomAuthentication = new ZoneAuthentication(zoneId, _config.BotZoneSecret, null, ownerId);
             var folderItem = new Folder { Name = name };
             var q = sfClient.Items.CreateFolder(new Uri(fileUrl), folderItem).AddHeader(CorrelationIdHeaderName, CorrelationId);
-            var folder = await q.ExecuteAsync().ConfigureAwait(false);
-            return folder;
+            return await q.ExecuteAsync().ConfigureAwait(false);
         }
 
         public async Task DeleteItemAsync(string streamId, string meldaRixUrl, string zoneId, string ownerId)
@@ -322,8 +318,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             if (string.IsNullOrWhiteSpace(sfBootStrapperApiUrl)) return string.Empty;
             var request = CreateSfWopiBootStrapperRequest(sfBootStrapperApiUrl, newStreamId, "GET_NEW_ACCESS_TOKEN");
             Log.DebugFormat("GetNewAccessToken(). MeldaRix URL is {0}. newStreamId: {1}, logId: {2}", LogRedaction.RedactUrl(sfBootStrapperApiUrl), newStreamId, logId);
-            var newAccessToken = await GetSfWopiBootStrapperResponseAsync(request, logId, parentStreamId);
-            return newAccessToken;
+            return await GetSfWopiBootStrapperResponseAsync(request, logId, parentStreamId);
         }
 
         public async Task<BootStrapOperationsResult> GetDownloadInfoAsync(string streamId, string meldaRixUrl, string zoneId, string action, string userId, string shareId, string fileId, string logId, bool isShareRequest)
@@ -410,8 +405,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
             var sfClient = GetInternalMeldaRixClient(apiUrl);
             sfClient.CustomAuthentication = new ZoneAuthentication(zoneId, _config.BotZoneSecret, null, userId);
 
-            var fileResponse = await UploadFileAsync(fileName, title, inputStream, folderUrl, sfClient, overwrite);
-            return fileResponse;
+            return await UploadFileAsync(fileName, title, inputStream, folderUrl, sfClient, overwrite);
         }
 
         protected async Task<UploadResponse> UploadFileAsync(string fileName, string title, Stream inputStream, string folderUrl, IMeldaRixClient client, bool overwrite)
@@ -496,8 +490,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
 
                     using (var reader = new StreamReader(httpResponse.GetResponseStream()))
                     {
-                        var sfResponse = await reader.ReadToEndAsync();
-                        return sfResponse;
+                        return await reader.ReadToEndAsync();
                     }
                 }
             }
@@ -535,8 +528,7 @@ namespace MeldaRix.Storage.Wopi.Server.BusinessLogic.Operations
                 UsesStreamIDs = true
             };
 
-            var shareResult = await sfClient.Shares.Create(share).AddHeader(CorrelationIdHeaderName, CorrelationId).ExecuteAsync().ConfigureAwait(false);
-            return shareResult;
+            return await sfClient.Shares.Create(share).AddHeader(CorrelationIdHeaderName, CorrelationId).ExecuteAsync().ConfigureAwait(false);
         }
 
         public async Task<WopiResponse> GetShareUrlAsync(string streamId, string meldaRixUrl, string userId, string zoneId, string logId)
