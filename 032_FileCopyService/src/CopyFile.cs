@@ -1171,8 +1171,8 @@ namespace FileCopyService
                         {
                             // Each chunk's first 40 bytes are read and thrown away before its data
                             // is appended. The single-file path below does not skip anything.
-                            var mem1 = new byte[40];
-                            decryptobj.Read(mem1, 0, 40);
+                            var skippedPrefix = new byte[40];
+                            decryptobj.Read(skippedPrefix, 0, 40);
                             while ((read = decryptobj.Read(mem, 0, mem.Length)) > 0)
                             {
                                 writer.Write(mem, 0, read);
