@@ -11,20 +11,20 @@ namespace FileCopyService
     {
         public FileCleanupSvcInstllr()
         {
-            ServiceProcessInstaller cleanupSvcProcessInstaller = new ServiceProcessInstaller();
-            ServiceInstaller cleanupSvcInstaller = new ServiceInstaller();
+            ServiceProcessInstaller copySvcProcessInstaller = new ServiceProcessInstaller();
+            ServiceInstaller copySvcInstaller = new ServiceInstaller();
 
             // The service runs as LocalSystem and has to be started manually.
-            cleanupSvcProcessInstaller.Account = ServiceAccount.LocalSystem;
-            cleanupSvcInstaller.DisplayName = "MeldaRix File Copy Service";
-            cleanupSvcInstaller.Description = "MeldaRix File Copy Service";
-            cleanupSvcInstaller.StartType = ServiceStartMode.Manual;
+            copySvcProcessInstaller.Account = ServiceAccount.LocalSystem;
+            copySvcInstaller.DisplayName = "MeldaRix File Copy Service";
+            copySvcInstaller.Description = "MeldaRix File Copy Service";
+            copySvcInstaller.StartType = ServiceStartMode.Manual;
             // ServiceName is the key the service control manager uses, so changing it registers a
             // separate service.
-            cleanupSvcInstaller.ServiceName = "SCFileCopySvc";
+            copySvcInstaller.ServiceName = "SCFileCopySvc";
 
-            Installers.Add(cleanupSvcProcessInstaller);
-            Installers.Add(cleanupSvcInstaller);
+            Installers.Add(copySvcProcessInstaller);
+            Installers.Add(copySvcInstaller);
         }
     }	
 }
