@@ -210,7 +210,7 @@ namespace FileCopyService.FileTransfer
 
             // Parts start from the resume offset on resume, else from 0. Example: 20 MB in 8 MB parts
             // gives ceil(2.5) = 3 parts.
-            long countOfPartsTobeUploaded = (int)Math.Ceiling(((double)(_fileSize - pointer) / ((double)partSize)));
+            long countOfPartsTobeUploaded = (int)Math.Ceiling(((double)(_fileSize - pointer) / partSize));
 
             // Special Case: 0 length file passed - set the count of parts to be uploaded to 0 instead of 1
             if (_fileSize == 0)
@@ -222,7 +222,7 @@ namespace FileCopyService.FileTransfer
             if (countOfPartsTobeUploaded > 1 && countOfPartsTobeUploaded < _numberOfThreads)
             {
                 countOfPartsTobeUploaded = _numberOfThreads;
-                partSize = (int)Math.Ceiling(((double)(_fileSize - pointer) / ((double)_numberOfThreads)));
+                partSize = (int)Math.Ceiling(((double)(_fileSize - pointer) / _numberOfThreads));
             }
             
             
