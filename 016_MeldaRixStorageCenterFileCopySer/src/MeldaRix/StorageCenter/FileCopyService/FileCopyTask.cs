@@ -343,13 +343,13 @@ namespace MeldaRix.StorageCenter.FileCopyService
                                 // for the same failure. The code tells the two apart in the error
                                 // report.
                                 if (ex is SDKException)
-                                    errorCode = 28;
+                                    errorCode = StatusCode.ERROR_getFileEx_Platform_Failure;
                                 else if (ex is IOException)
-                                    errorCode = 21;
+                                    errorCode = StatusCode.ERROR_getFileEx_IOException;
                                 else if (ex is OutOfMemoryException)
-                                    errorCode = 22;
+                                    errorCode = StatusCode.ERROR_getFileEx_OutOfMemoryException;
                                 else
-                                    errorCode = 20;
+                                    errorCode = StatusCode.ERROR_getFileEx_Exception;
 
                                 fallbackErrorCode = errorCode;
                                 fallbackErrorMsg = "CopyFile.getFileEx: Caught " + ex.GetType().Name + " while retrieving file info for FileID " + fileId;
@@ -365,7 +365,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
                                 // 29.
                                 if (fallbackErrorCode == 0)
                                 {
-                                    fallbackErrorCode = 29;
+                                    fallbackErrorCode = StatusCode.ERROR_getFileEx_Other_Failure;
                                     fallbackErrorMsg = "CopyFile.getFileEx: Could not retrieve file info. File ID: " + fileId;
                                 }
 
@@ -387,7 +387,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
                             {
                                 // Code 80 means GetFile already logged a path-rejection warning,
                                 // so the generic error is not logged again.
-                                if (fallbackErrorCode != 80)
+                                if (fallbackErrorCode != StatusCode.ERROR_InvalidQueueItem)
                                     _logger.LogError("Could not download file. File ID " + file.Id);
 
                                 try
@@ -416,7 +416,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
                                 // came with no code.
                                 if (fallbackErrorCode == 0)
                                 {
-                                    fallbackErrorCode = 69;
+                                    fallbackErrorCode = StatusCode.ERROR_getFile_Other_Failure;
                                     fallbackErrorMsg = "Could not get the file. Direction = down. File ID: " + fileId;
                                 }
 
@@ -601,13 +601,13 @@ namespace MeldaRix.StorageCenter.FileCopyService
                         // The code is set before rethrowing. The outer catch fills a code only
                         // when it is still 0, so this specific code is what the caller sees.
                         if (ex is SDKException)
-                            errorCode = 38;
+                            errorCode = StatusCode.ERROR_getFile_GetById_Platform_Failure;
                         else if (ex is IOException)
-                            errorCode = 31;
+                            errorCode = StatusCode.ERROR_getFile_GetById_IOException;
                         else if (ex is OutOfMemoryException)
-                            errorCode = 32;
+                            errorCode = StatusCode.ERROR_getFile_GetById_OutOfMemoryException;
                         else
-                            errorCode = 30;
+                            errorCode = StatusCode.ERROR_getFile_GetById_Exception;
 
                         errorMsg = "CopyFile.getFile: Caught " + ex.GetType().Name + " while retrieving file info for FileID " + fileid;
                         throw;
@@ -616,7 +616,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
 
                 if (file == null)
                 {
-                    errorCode = 39;
+                    errorCode = StatusCode.ERROR_getFile_GetById_Other_Failure;
                     errorMsg = "CopyFile.getFile: Could not retrieve file info. File ID: " + fileid;
                     return null;
                 }
@@ -639,7 +639,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
                 {
                     if (!isEncDisabled && key == null)
                     {
-                        errorCode = 49;
+                        errorCode = StatusCode.ERROR_getFile_GetEncKey_Failure;
                         errorMsg = "CopyFile.getFile: Caught " + ex.GetType().Name + " while retrieving encryption key. File ID: " + fileid;
                     }
                     throw;
@@ -654,14 +654,14 @@ namespace MeldaRix.StorageCenter.FileCopyService
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    errorCode = 80;
+                    errorCode = StatusCode.ERROR_InvalidQueueItem;
                     errorMsg = "FileCopy path rejected: UnsafeTemporaryPath";
                     _logger.LogWarning("FileCopy path rejected. QItemId: {QItemId}, reason: {Reason}", sfq.QItemID, "UnsafeTemporaryPath");
                     return null;
                 }
                 catch (Exception ex)
                 {
-                    errorCode = 57;
+                    errorCode = StatusCode.ERROR_getFile_TempDirCreation_Failure;
                     errorMsg = "CopyFile.getFile: Caught " + ex.GetType().Name + " while creating temporary folder.";
                     throw;
                 }
@@ -674,7 +674,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    errorCode = 80;
+                    errorCode = StatusCode.ERROR_InvalidQueueItem;
                     errorMsg = "FileCopy path rejected: UnsafeTemporaryPath";
                     _logger.LogWarning("FileCopy path rejected. QItemId: {QItemId}, reason: {Reason}", sfq.QItemID, "UnsafeTemporaryPath");
                     return null;
@@ -699,14 +699,14 @@ namespace MeldaRix.StorageCenter.FileCopyService
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    errorCode = 80;
+                    errorCode = StatusCode.ERROR_InvalidQueueItem;
                     errorMsg = "FileCopy path rejected: UnsafeTemporaryPath";
                     _logger.LogWarning("FileCopy path rejected. QItemId: {QItemId}, reason: {Reason}", sfq.QItemID, "UnsafeTemporaryPath");
                     return null;
                 }
                 catch (Exception ex)
                 {
-                    errorCode = 55;
+                    errorCode = StatusCode.ERROR_getFile_FileStream_Exception;
                     errorMsg = "CopyFile.getFile: Caught " + ex.GetType().Name + " while trying to create FileStream. File ID: " + fileid;
                     throw;
                 }
@@ -814,7 +814,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
         {
             _logger.LogWarning("FileCopy path rejected. QItemId: {QItemId}, reason: {Reason}", item.QItemID, reason);
             // Code 80 marks every path rejection, with the reason kept in the message.
-            UpdateRetryCountAndError(item, retryCount, 80, "FileCopy path rejected: " + reason);
+            UpdateRetryCountAndError(item, retryCount, StatusCode.ERROR_InvalidQueueItem, "FileCopy path rejected: " + reason);
         }
 
         /// <summary>
