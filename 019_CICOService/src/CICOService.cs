@@ -66,7 +66,7 @@ namespace CICOService
             while (!IsCicoEnabled())
             {
                 //checking every minute
-                Thread.Sleep(60000);
+                Thread.Sleep(Constants.CICO_ENABLE_CHECK_DURATION_MILLI_SECS);
             }
 
             //host service here
@@ -118,7 +118,7 @@ namespace CICOService
             }
             // Reuses the port of the stored endpoint address. If the stored value isn't an
             // absolute URI, 8090 is used.
-            int port = parsedPort != 0 ? parsedPort : 8090;
+            int port = parsedPort != 0 ? parsedPort : Constants.DEFAULT_PORT;
             // Up to five opening attempts. Each AddressAlreadyInUseException uses one and picks a
             // new port; after the fifth the counter is 0 and the method throws. Success breaks out
             // with the counter still above 0.
@@ -133,7 +133,7 @@ namespace CICOService
                     // host for the newly chosen port.
                     host = new ServiceHost(typeof(CICOHostService), baseAddress);
                     host.Open();
-                    SetEndpoinRegistryAndPerformAction(registryHelper, apiUtil, "CICOEndpoint",
+                    SetEndpointRegistryAndPerformAction(registryHelper, apiUtil, "CICOEndpoint",
                         baseAddress.ToString());
                     log.Info($"CICO host service started at port: {port}");
                 }
@@ -165,12 +165,12 @@ namespace CICOService
             SpawnBGThreads.Process(apiUtil);
         }
 
-        private void SetEndpoinRegistryAndPerformAction(IRegistryHelper registryHelper, IApiUtil apiUtil, string key, string val)
+        private void SetEndpointRegistryAndPerformAction(IRegistryHelper registryHelper, IApiUtil apiUtil, string key, string val)
         {
-            var curentValue = registryHelper.GetRegistryValue(key, String.Empty, "Software\\Obrotro\\StorageCenter");
+            var currentValue = registryHelper.GetRegistryValue(key, String.Empty, "Software\\Obrotro\\StorageCenter");
             // The registry write and the refresh request happen only when the address changed, so
             // a restart on the same port sends no refresh.
-            if(!curentValue.Equals(val))
+            if(!currentValue.Equals(val))
             {
                 registryHelper.SetRegistryValue(key, val, "Software\\Obrotro\\StorageCenter");
                 log.Info($"Updated CICO Endpoint registry key: {key} with base address: {val}");
@@ -217,8 +217,7 @@ namespace CICOService
                     // can be used again once the service is restarted however it is again read only from CICO till a kill client request is made.
                     log.Info("Clearing all lockinfo files, whole file handle is kept by CICO service as this service is going to restart");
                     // Lock info files are removed before the host closes.
-                    var cicoManager = CicoManager.GetInstance(null);
-                    cicoManager.RemoveAllLockInfoFiles();
+                    CicoManager.GetInstance(null).RemoveAllLockInfoFiles();
                     host.Close();
                     log.Info("CICO host service stopped");
                 }

@@ -70,14 +70,12 @@ namespace StorageCenter.Api.Proxy.Server.Utility
 
         public static DateTime UnixTimeToDateTime(long unixTime)
         {
-            return HMAC.unixEpoch.AddSeconds((double)unixTime);
+            return HMAC.unixEpoch.AddSeconds(unixTime);
         }
 
         public long UnixTimeUtcNow()
         {
-            var dateTimeUtcNow = DateTime.UtcNow;
-
-            return HMAC.DateTimeToUnixTime(dateTimeUtcNow);
+            return HMAC.DateTimeToUnixTime(DateTime.UtcNow);
         }
 
         public static string DictionaryToQueryString(Dictionary<string, string> dict)

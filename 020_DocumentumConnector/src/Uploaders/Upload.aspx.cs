@@ -69,7 +69,6 @@ namespace DocumentumConnector.Uploaders
                 try
                 {
                     DocumentumSerializer ds = DocumentumSerializer.GetInstance();
-                    //SFDKIT-149
                     string uploadedFolderPath = FileUtility.GetDecryptedFolderPathById(ItemUploaded.FileID);
                     System.IO.FileSystemInfo sfItem = FileUtility.Get(uploadedFolderPath);
                     ConnectorEventHandler eventHandler = new ConnectorEventHandler();
@@ -80,7 +79,7 @@ namespace DocumentumConnector.Uploaders
                     strURL = strURL.Replace("upload.aspx", "v3");
                     odataItem.url = new Uri(strURL);
                     IMapper mapper = SFClientModelMapper.GetMapper();
-                    await eventHandler.PublishConnectorUploadEvent(client, mapper.Map<MeldaRixClientItem>(odataItem), ItemUploaded.Size, ItemUploaded.Hash, "CIFS", (MeldaRixClientUser)null);
+                    await eventHandler.PublishConnectorUploadEvent(client, mapper.Map<MeldaRixClientItem>(odataItem), ItemUploaded.Size, ItemUploaded.Hash, "CIFS", null);
                 }
                 catch (Exception ex)
                 {

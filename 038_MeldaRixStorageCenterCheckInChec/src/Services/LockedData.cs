@@ -6,6 +6,7 @@ using System.Runtime.Caching;
 using System.Security.Principal;
 using Microsoft.Extensions.Logging;
 using MeldaRix.StorageCenter.CheckInCheckOutService.CicoCache;
+using MeldaRix.StorageCenter.CheckInCheckOutService.Constants;
 using MeldaRix.StorageCenter.CheckInCheckOutService.Models;
 using MeldaRix.StorageCenter.Common.Configuration;
 using MeldaRix.StorageCenter.Web.Shared.Authentication;
@@ -139,8 +140,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Services
         private FileStream GainExclusiveAccess(string fileName)
         {
             // Share.Read helps us check whether this file is still checked out at the time we attempt to unlock the file.
-            var fileStream = File.Open(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
-            return fileStream;
+            return File.Open(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Services
             // Specify the cache item policy in order to have the concerned CacheEntryRemoved delegate
             CacheItemPolicy cip = new CacheItemPolicy
             {
-                AbsoluteExpiration = DateTimeOffset.UtcNow.AddSeconds(600), // Cache the element for 600 seconds
+                AbsoluteExpiration = DateTimeOffset.UtcNow.AddSeconds(CicoConstants.FILE_HANDLE_CALLBACK_INTERVAL_IN_SECONDS), // Cache the element for 600 seconds
                 RemovedCallback = (arguments) => LockFileHandleMemCacheRemovalCallBack(arguments, options)
             };
             _fileHandleLockCache.Set(requestedFile.FilePath, requestedFile, cip);

@@ -49,15 +49,15 @@ public class MonitoringTask : IServiceTask
     public static readonly Dictionary<string, List<string>> _excludeAllExceptList = new()
     {
         {
-            ((ProductComponent)Product.V6.AntivirusService.FileScanTask).Id,
+            Product.V6.AntivirusService.FileScanTask.Id,
             [nameof(AntivirusFileScanTaskOptions.UseCommandLineScanner), nameof(AntivirusFileScanTaskOptions.IsEnabled)]
         },
         {
-            ((ProductComponent)Product.V6.CicoService).Id, [nameof(CicoServiceOptions.IsEnabled)]
+            Product.V6.CicoService.Id, [nameof(CicoServiceOptions.IsEnabled)]
         },
         // Cloud
         {
-            ((ProductComponent)Product.V6.CloudStorageUploaderService).Id,
+            Product.V6.CloudStorageUploaderService.Id,
             [
                 nameof(CloudStorageUploaderServiceOptions.AzureEndpointSuffix), nameof(CloudStorageUploaderServiceOptions.AzureNumberOfRetries),
                 nameof(CloudStorageUploaderServiceOptions.AzureRetryBackoffTime), nameof(CloudStorageUploaderServiceOptions.S3EndpointAddress),
@@ -65,26 +65,26 @@ public class MonitoringTask : IServiceTask
             ]
         },
         {
-            ((ProductComponent)Product.V6.DataLossPreventionService.FileScanTask).Id,
+            Product.V6.DataLossPreventionService.FileScanTask.Id,
             [nameof(DlpFileScanTaskOptions.IsEnabled)]
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":Proxy", [nameof(HttpProxyConfiguration.IsEnabled)]
+            Product.V6.StorageCenter.Id + ":Proxy", [nameof(HttpProxyConfiguration.IsEnabled)]
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":StorageCenterInfo", []
+            Product.V6.StorageCenter.Id + ":StorageCenterInfo", []
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":CIFSInfo", []
+            Product.V6.StorageCenter.Id + ":CIFSInfo", []
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":SharePointInfo", []
+            Product.V6.StorageCenter.Id + ":SharePointInfo", []
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":QueueServerInfo", []
+            Product.V6.StorageCenter.Id + ":QueueServerInfo", []
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id + ":SharedEncryption", []
+            Product.V6.StorageCenter.Id + ":SharedEncryption", []
         },
     };
     /// <summary>
@@ -94,21 +94,21 @@ public class MonitoringTask : IServiceTask
     public static readonly Dictionary<string, List<string>> _includeAllExceptList = new()
     {
         {
-            ((ProductComponent)Product.V6.NetworkShareConnector).Id, [
+            Product.V6.NetworkShareConnector.Id, [
                 nameof(NetworkShareConnectorOptions.BlackList), 
                 nameof(NetworkShareConnectorOptions.WhiteList),
                 nameof(NetworkShareConnectorOptions.TempData3)
             ]
         },
         {
-            ((ProductComponent)Product.V6.SharePointShareConnector).Id, [
+            Product.V6.SharePointShareConnector.Id, [
                 nameof(SharePointConnectorOptions.BlackList), 
                 nameof(SharePointConnectorOptions.WhiteList),
                 nameof(SharePointConnectorOptions.TempData4)
             ]
         },
         {
-            ((ProductComponent)Product.V6.StorageCenter).Id, [
+            Product.V6.StorageCenter.Id, [
                 nameof(StorageCenterOptions.IsEnabled), nameof(StorageCenterOptions.IsHighConcurrencyEnabled),
                 nameof(StorageCenterOptions.IsMultiTenant), nameof(StorageCenterOptions.IsPrimaryConfigServer),
                 nameof(StorageCenterOptions.MeldaRixUrl), nameof(StorageCenterOptions.StorageUserName),
@@ -118,7 +118,7 @@ public class MonitoringTask : IServiceTask
             ]
         },
         {
-            ((ProductComponent)Product.V6.WopiServer).Id, [
+            Product.V6.WopiServer.Id, [
                 nameof(WopiServerOptions.OfficeOnlineServerUri), 
                 nameof(WopiServerOptions.ServerUri)
             ]
@@ -161,7 +161,7 @@ public class MonitoringTask : IServiceTask
         // keeps its result from the previous run.
         _state.AddUpdate(x => x.ResetStatuses());
 
-        var cfgCheck = SaveInvokeAndLogResult(CheckConfiguration);
+        var cfgCheck = SafeInvokeAndLogResult(CheckConfiguration);
 
         _state.AddUpdate(x => x.ConfigurationCheck = cfgCheck ? new(MonitoringResult.OK, cfgCheck.Result) : new(MonitoringResult.Warning, cfgCheck.FailureMessage ?? string.Empty));
         
@@ -182,21 +182,21 @@ public class MonitoringTask : IServiceTask
             return;
         }
 
-        var storageCheck = SaveInvokeAndLogResult(MapStorage);
+        var storageCheck = SafeInvokeAndLogResult(MapStorage);
 
         _state.AddUpdate(x => x.StorageConnectionCheck = storageCheck ? new(MonitoringResult.OK, storageCheck.Result) : new(MonitoringResult.Severe, storageCheck.FailureMessage ?? string.Empty));
         
         // This check catches its own exceptions and returns its own status, so it bypasses
-        // SaveInvokeAndLogResult.
+        // SafeInvokeAndLogResult.
         var cloudUploaderCheck = await CheckCloudUploader();
         
         _state.AddUpdate(x => x.CloudUploaderStatusCheck = cloudUploaderCheck);
 
-        var scHealth = SaveInvokeAndLogResult(GetStorageCenterHealth);
+        var scHealth = SafeInvokeAndLogResult(GetStorageCenterHealth);
 
         _state.AddUpdate(x => x.StorageCenterHealthCheck = scHealth ? new(MonitoringResult.OK, scHealth.Result) : new(MonitoringResult.Critical, scHealth.FailureMessage ?? string.Empty));
 
-        var sfConnection = SaveInvokeAndLogResult(OnPremise.IsMeldaRixReachable);
+        var sfConnection = SafeInvokeAndLogResult(OnPremise.IsMeldaRixReachable);
 
         _state.AddUpdate(x => x.MeldaRixConnectionCheck = sfConnection ? new(MonitoringResult.OK, sfConnection.Result) : new(MonitoringResult.Major, sfConnection.FailureMessage ?? string.Empty));
         
@@ -208,11 +208,11 @@ public class MonitoringTask : IServiceTask
             return;
         }
 
-        var szReporting = SaveInvokeAndLogResult(SendUpdateZoneServicesToMeldaRix);
+        var szReporting = SafeInvokeAndLogResult(SendUpdateZoneServicesToMeldaRix);
 
         _state.AddUpdate(x => x.MeldaRixZoneServicesReportingCheck = szReporting ? new(MonitoringResult.OK, szReporting.Result) : new(MonitoringResult.Severe, szReporting.FailureMessage ?? string.Empty));
 
-        var sfReporting = await SaveInvokeAndLogResult(SendStatusToMeldaRix);
+        var sfReporting = await SafeInvokeAndLogResult(SendStatusToMeldaRix);
 
         _state.AddUpdate(x => x.MeldaRixStatusReportingCheck = sfReporting ? new(MonitoringResult.OK, sfReporting.Result) : new(MonitoringResult.Severe, sfReporting.FailureMessage ?? string.Empty));
         AddTimestampAndWriteState();
@@ -449,7 +449,7 @@ public class MonitoringTask : IServiceTask
     /// success with an empty message is logged at Error level too. Exceptions become a failed
     /// result, so one check can never abort Execute.
     /// </summary>
-    private CallResult<string> SaveInvokeAndLogResult(Func<CallResult<string>> action)
+    private CallResult<string> SafeInvokeAndLogResult(Func<CallResult<string>> action)
     {
         try
         {
@@ -475,7 +475,7 @@ public class MonitoringTask : IServiceTask
     /// <returns>
     ///     Successfully stored result for monitoring web app.
     /// </returns>
-    private async Task<CallResult<string>> SaveInvokeAndLogResult(Func<Task<CallResult<string>>> action)
+    private async Task<CallResult<string>> SafeInvokeAndLogResult(Func<Task<CallResult<string>>> action)
     {
         try
         {
@@ -539,8 +539,6 @@ public class MonitoringTask : IServiceTask
         }
 
 
-        var storageLocation = _scOptions.StorageLocation;
-
         return new()
         {
             ["ScIsEnabled"] = _scOptions.IsEnabled,
@@ -553,7 +551,7 @@ public class MonitoringTask : IServiceTask
             ["ScStorageProvider"] = _scOptions.StorageProvider.ToString(),
             
             // storage related key checks
-            ["SCData1Length"] = SafeInsightValue("SCData1Length", () => OnPremise.ReadKeyFromFile("SCData1", storageLocation).Length),
+            ["SCData1Length"] = SafeInsightValue("SCData1Length", () => OnPremise.ReadKeyFromFile("SCData1", _scOptions.StorageLocation).Length),
             ["ScIsEncryptionEnabled"] = SafeInsightValue("ScIsEncryptionEnabled", () => !OnPremise.IsEncrDisabled()),
 
             // encryption related

@@ -24,7 +24,7 @@ public class SplitFile
     public static bool IsSplitFile(string filename)
     {
         var f = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-        var header = new byte[40];
+        var header = new byte[SplitFileHeader.HeaderSize];
         using (f)
         {
             f.Read(header, 0, header.Length);
@@ -41,13 +41,12 @@ public class SplitFile
     public static bool HasMagicConstant(string filename)
     {
         var f = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
-        var header = new byte[40];
+        var header = new byte[SplitFileHeader.HeaderSize];
         using (f)
         {
             f.Read(header, 0, header.Length);
 
-            var h = SplitFileHeader.MatchesMagicConstant(header, 0);
-            return h;
+            return SplitFileHeader.MatchesMagicConstant(header, 0);
         }
     }
 
@@ -460,7 +459,7 @@ public class SplitFile
 
                 // Disposing the wrapper or the file stream here also leaves the outer using to
                 // close inFile.
-                using (var sourceStream = inputStream ?? (Stream)inFile)
+                using (var sourceStream = inputStream ?? inFile)
                 {
                     var inFileSize = sourceStream.Length;
 
@@ -536,8 +535,8 @@ public class SplitFile
 
 
         // Total payload used for progress reporting: the sum of FileSize minus 40 per chunk. For
-        // example, sizes 1040, 1040 and 540 give 2620 - 120 = 2500. The 40 here equals HeaderSize.
-        long totalSizeFromHeader = chunksFoundByChunkIndex.Sum(p => p.FileSize) - (chunksFoundByChunkIndex.Count() * 40);
+        // example, sizes 1040, 1040 and 540 give 2620 - 120 = 2500.
+        long totalSizeFromHeader = chunksFoundByChunkIndex.Sum(p => p.FileSize) - (chunksFoundByChunkIndex.Count() * SplitFileHeader.HeaderSize);
         // Running byte count across all chunks, reported against totalSizeFromHeader.
         long inSize = 0;
         //
@@ -571,7 +570,7 @@ public class SplitFile
                             ? global::StorageCenter.Libraries.Encryption.GetEncryptionObject(inF, currentChunk.FilePath, encryptionKey, CryptoStreamMode.Read)
                             : null;
 
-                    using (var sourceStream = inputStream ?? (Stream)inF)
+                    using (var sourceStream = inputStream ?? inF)
                     {
                         // Read header, ignore, just advance past it
                         headerBytes = new byte[SplitFileHeader.HeaderSize];
