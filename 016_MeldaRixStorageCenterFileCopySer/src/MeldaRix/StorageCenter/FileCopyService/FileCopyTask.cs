@@ -514,7 +514,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
                             // Unsupported directions record a retry and the error, then return
                             // without a delete or unlock.
                             _logger.LogError($"Direction '{direction}' is not supported. AsyncOperation ID: {asyncOpId}.");
-                            UpdateRetryCountAndError(_sfq, retryCount, 20, $"CopyFile: Direction '{direction}' is not supported. AsyncOperation ID: {asyncOpId}.");
+                            UpdateRetryCountAndError(_sfq, retryCount, StatusCode.ERROR_getFileEx_Exception, $"CopyFile: Direction '{direction}' is not supported. AsyncOperation ID: {asyncOpId}.");
                             //Remove From Collection?
                             sfq.toBeRemoved = true;
                             return;
@@ -529,7 +529,7 @@ namespace MeldaRix.StorageCenter.FileCopyService
                 if (result && _sfq != null)
                 {
                     int.TryParse(_sfq.GetFromItemBlob("retrycount"), out int failedRetryCount);
-                    UpdateRetryCountAndError(_sfq, failedRetryCount, 20, "CopyFile: Caught " + ex.GetType().Name + " while processing QItem " + _sfq.QItemID);
+                    UpdateRetryCountAndError(_sfq, failedRetryCount, StatusCode.ERROR_getFileEx_Exception, "CopyFile: Caught " + ex.GetType().Name + " while processing QItem " + _sfq.QItemID);
                 }
                 sfq.toBeRemoved = true;
                 return;
