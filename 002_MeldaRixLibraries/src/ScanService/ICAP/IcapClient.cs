@@ -33,7 +33,6 @@ namespace MeldaRix.Libraries.ScanService.ICAP
 
         // AppendLine writes Environment.NewLine, which is "\n" off Windows; ICAP and HTTP lines end in CRLF.
         private static string Crlf(string text) => text.Replace(IcapNewlineDelimiter, "\n").Replace("\n", IcapNewlineDelimiter);
-        private const string HttpHeaderTerminator = "0\r\n\r\n";
         private const string IcapReqmod = "REQMOD";
         private const string IcapRespmod = "RESPMOD";
         private const string LdapObjectSid = "objectSid";
