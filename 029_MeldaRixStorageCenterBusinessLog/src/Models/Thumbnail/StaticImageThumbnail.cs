@@ -27,12 +27,12 @@ public class StaticImageThumbnail : IThumbnail
             image.Resize(maxWidth, maxHeight, Aspose.Imaging.ResizeType.NearestNeighbourResample);
         }
 
-        // Saves back through the loaded image's own stream, so the bytes are then read from that
-        // container.
-        image.Save();
+        // Saves to a stream of its own in the source format, so the source file stays as it was.
+        using MemoryStream outputStream = new MemoryStream();
+        image.Save(outputStream);
 
-        // Returns the whole data container in the source format.
-        return image.DataStreamContainer.ToBytes();
+        // Returns the resized image in the source format.
+        return outputStream.ToArray();
     }
 
 }
