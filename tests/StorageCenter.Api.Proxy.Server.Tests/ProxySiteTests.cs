@@ -114,6 +114,21 @@ namespace StorageCenter.Api.Proxy.Server.Tests
         }
 
         [Fact]
+        public void Query_values_come_back_whole_when_the_receiver_parses_the_decrypted_query()
+        {
+            using (var request = new Utility.SfApiRequest<User>("Users", HttpMethod.Get))
+            {
+                request.AddParam("emailaddress", "jane+docs@example.com");
+                request.AddParam("$filter", "Name eq 'R&D=2026'");
+
+                var parsed = MeldaRix.Security.ZoneAuthentication.AuthenticatedQueryString.ParseQueryString(request.Query);
+
+                Assert.Equal("jane+docs@example.com", parsed["emailaddress"]);
+                Assert.Equal("Name eq 'R&D=2026'", parsed["$filter"]);
+            }
+        }
+
+        [Fact]
         public void Names_are_encrypted_towards_the_cloud_and_decrypted_on_the_way_back()
         {
             var key = ProxyRig.MetaKey;

@@ -45,9 +45,9 @@ namespace StorageCenter.Api.Proxy.Server.Utility
 
         public string Query
         {
-            // Values are joined without URL encoding. They are encrypted as a whole in
-            // CreateRequest.
-            get { return String.Join("&", _uriParams.Select(u => u.Key + "=" + u.Value)); }
+            // Values are URL-encoded, so the receiver's parse of the decrypted query gives them
+            // back whole. The query is encrypted as a whole in CreateRequest.
+            get { return String.Join("&", _uriParams.Select(u => u.Key + "=" + HttpUtility.UrlEncode(u.Value))); }
             set
             {
                 // Parsing a string like "a=1&b=2" adds a and b. A key already present makes Add
