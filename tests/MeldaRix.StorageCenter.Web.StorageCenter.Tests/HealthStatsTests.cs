@@ -24,4 +24,12 @@ public class HealthStatsTests
         Assert.False(SafeJsonConverter.Deserialize<MeldaRixApiResponse<object>>(body).Error, body);
         Assert.Contains("\"status\":\"Healthy\"", body);
     }
+
+    [Fact]
+    public void Xml_WritesTheItemsOfAListOfStringsOrNumbers()
+    {
+        var xml = MeldaRix.StorageCenter.Web.Shared.ApiCommon.ApiHelper.ConvertSuccessMultiToXml("names", new[] { "a", "b" }, "sizes", new List<int> { 1, 2 });
+
+        Assert.Equal("<MeldaRixResponse><error>false</error><value><names><name>a</name><name>b</name></names><sizes><size>1</size><size>2</size></sizes></value></MeldaRixResponse>", xml);
+    }
 }

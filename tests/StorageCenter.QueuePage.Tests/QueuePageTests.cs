@@ -26,6 +26,14 @@ namespace StorageCenter.QueuePage.Tests
         }
 
         [Fact]
+        public void Xml_writes_the_items_of_a_list_of_strings_or_numbers()
+        {
+            var xml = MeldaRix.Api.Common.ApiHelper.ConvertSuccessMultiToXml("names", new[] { "a", "b" }, "sizes", new System.Collections.Generic.List<int> { 1, 2 });
+
+            Assert.Equal("<MeldaRixResponse><error>false</error><value><names><name>a</name><name>b</name></names><sizes><size>1</size><size>2</size></sizes></value></MeldaRixResponse>", xml);
+        }
+
+        [Fact]
         public void Missing_queue_id_is_refused()
         {
             var reply = JObject.Parse(Host.Get("op=getqitem&itemID=i1&fmt=json"));

@@ -581,7 +581,7 @@ namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
             {
                 _ConvertCompoundToXml(sb, key, (CompoundResponse)value);
             }
-            else if (value is System.Collections.Generic.IEnumerable<CompoundResponse>)
+            else if (value is IEnumerable && !(value is string))
             {
                 // Pluralize structures
                 if (string.IsNullOrEmpty(structureName))
@@ -593,9 +593,9 @@ namespace MeldaRix.StorageCenter.Web.Shared.ApiCommon
                 }
 
                 sb.AppendFormat("<{0}>", key);
-                foreach (CompoundResponse cr in (System.Collections.Generic.IEnumerable<CompoundResponse>)value)
+                foreach (object item in (IEnumerable)value)
                 {
-                    WriteOneXML(sb, structureName, cr);
+                    WriteOneXML(sb, structureName, item);
                 }
                 sb.AppendFormat("</{0}>", key);
                 return;

@@ -704,7 +704,7 @@ namespace MeldaRix.Api.Common
             {
                 _ConvertCompoundToXml(sb, key, (CompoundResponse)value);
             }
-            else if (value is IEnumerable<CompoundResponse>)
+            else if (value is IEnumerable && !(value is string))
             {
                 if (String.IsNullOrEmpty(structureName))
                 {
@@ -714,9 +714,9 @@ namespace MeldaRix.Api.Common
                         structureName = key;
                 }
                 sb.AppendFormat("<{0}>", key);
-                foreach (CompoundResponse cr in (IEnumerable<CompoundResponse>)value)
+                foreach (object item in (IEnumerable)value)
                 {
-                    WriteOneXML(sb, structureName, cr);
+                    WriteOneXML(sb, structureName, item);
                 }
                 sb.AppendFormat("</{0}>", key);
             }
