@@ -36,6 +36,24 @@ public class EncryptedStreamTests
     }
 
     [Fact]
+    public void XtsAesStream_SeeksFromEndWithNegativeOffset()
+    {
+        var encryption = EncryptionFixture.Create();
+        var plain = EncryptionFixture.Data(1000);
+        var encrypted = new MemoryStream();
+        using (var stream = encryption.GetEncryptionObject(encrypted, "bucket", "doc.aenc", FileKey, CryptoStreamMode.Write))
+        {
+            stream.Write(plain, 0, plain.Length);
+        }
+
+        using var reader = encryption.GetEncryptionObject(new MemoryStream(encrypted.ToArray()), "bucket", "doc.aenc", FileKey, CryptoStreamMode.Read);
+        Assert.Equal(990, reader.Seek(-10, SeekOrigin.End));
+        var tail = new byte[10];
+        Assert.Equal(10, reader.Read(tail, 0, tail.Length));
+        Assert.Equal(plain.Skip(990), tail);
+    }
+
+    [Fact]
     public void XtsAes128_MatchesIeee1619Vector1()
     {
         // IEEE 1619-2007 annex B, vector 1: both keys zero, data unit 0, 32 zero bytes.

@@ -239,9 +239,9 @@ namespace StorageCenter.EncryptionLibrary.AES
                     targetPosition = offset;
                     break;
                 case SeekOrigin.End:
-                    // Measured from BaseLength, the stored length; a positive offset moves back
+                    // Measured from BaseLength, the stored length; a negative offset moves back
                     // from the end.
-                    targetPosition = BaseLength - offset;
+                    targetPosition = BaseLength + offset;
                     break;
                 default: //SeekOrigin.Current
                     targetPosition = Position + offset;
@@ -256,7 +256,7 @@ namespace StorageCenter.EncryptionLibrary.AES
             // When seeking from the end, the buffer position is relative to the loaded bytes.
             if (origin == SeekOrigin.End)
             {
-                _bufferPos = _bufferBytesLoaded - (int) offset;
+                _bufferPos = _bufferBytesLoaded + (int) offset;
             }
 
             return Position;
