@@ -2,6 +2,7 @@ using MeldaRix.Libraries.Common;
 using MeldaRix.Libraries.Common.Models;
 using MeldaRix.Libraries.Security.Cryptography;
 using MeldaRix.Libraries.Exceptions;
+using MeldaRix.Libraries.Filters;
 
 namespace MeldaRix.Libraries.Tests;
 
@@ -31,5 +32,14 @@ public class CommonTests
         Assert.NotEqual("zone secret", cipher);
         Assert.Equal("zone secret", service.DecryptFromBase64(cipher, "pass phrase"));
         Assert.Throws<EncryptionException>(() => service.DecryptFromBase64(cipher, "another phrase"));
+    }
+
+    [Fact]
+    public void InputParameterValidator_refuses_a_missing_file_name()
+    {
+        var validator = new InputParameterValidator();
+
+        Assert.True(validator.IsFileNameValid("report.txt"));
+        Assert.False(validator.IsFileNameValid(null));
     }
 }

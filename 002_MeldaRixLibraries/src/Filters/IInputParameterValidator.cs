@@ -86,9 +86,14 @@ namespace MeldaRix.Libraries.Filters
 
         public bool IsFileNameValid(string fileName)
         {
-            // A null fileName throws from Trim inside SanitizeFileName. A name is valid only if
-            // sanitizing leaves it unchanged and its length is 1 to 256. Leading or trailing
-            // spaces or dots, double quotes, or invalid file-name characters all fail it.
+            // A null fileName is invalid. A name is valid only if sanitizing leaves it unchanged
+            // and its length is 1 to 256. Leading or trailing spaces or dots, double quotes, or
+            // invalid file-name characters all fail it.
+            if (fileName == null)
+            {
+                return false;
+            }
+
             var sanitizedFileName = SanitizeFileName(fileName);
             return (sanitizedFileName.Length > 0 &&
                     sanitizedFileName.Length <= 256 &&

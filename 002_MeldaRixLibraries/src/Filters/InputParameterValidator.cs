@@ -83,8 +83,11 @@ namespace MeldaRix.Libraries.Filters
                 /// </summary>
                 public bool IsFileNameValid(string fileName)
                 {
-                        // Unlike the id checks, a null name is not turned into false here, because
-                        // SanitizeFileName calls Trim on it.
+                        // Like the id checks, a null name is invalid.
+                        if (fileName == null)
+                        {
+                                return false;
+                        }
                         var sanitizedName = SanitizeFileName(fileName);
                         // A name is valid only if sanitizing leaves it unchanged and 1 to 256
                         // characters long. " a.txt" fails because the leading space is trimmed,
