@@ -70,7 +70,7 @@ namespace MeldaRix.Libraries.StorageCenter.SplitFile
 				chunkPath = chunkPath.Substring(prefix_pos);
 			}
 
-			string[] parts = chunkPath.Split('_');
+			string[] parts = chunkPath.Split(new char[] {'_'}, 4);
 
 			// The result is "{hash}${chunk number}" placed in the folder of localFile.
 			return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(localFile), GetHashString(parts[3]) + "$" + parts[1]);
