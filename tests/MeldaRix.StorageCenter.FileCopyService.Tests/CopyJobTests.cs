@@ -9,6 +9,8 @@ using MeldaRix.Libraries.StorageCenter.Model;
 using MeldaRix.Libraries.StorageCenter.PathSelection;
 using MeldaRix.StorageCenter.Common.Security;
 using MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.API;
+using MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.Threading;
+using MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.Threading.Model;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -223,5 +225,62 @@ public sealed class CopyJobTests : IDisposable
         _standIn.Kill(true);
         _standIn.WaitForExit(10000);
         _standIn.Dispose();
+    }
+}
+
+/// <summary>
+/// The threaded uploader's pool of part workers, stopped as the upload stops it when a part fails.
+/// </summary>
+public class UploadWorkerPoolTests
+{
+    private sealed class Pool() : MultiThreader(new MultiThreaderConfig { NumberOfThreads = 1 }), IMultiThreader
+    {
+        public Thread[] Threads => ExecutedThreads;
+
+        public void Execute()
+        {
+        }
+    }
+
+    private sealed class Part(ManualResetEventSlim started, ManualResetEventSlim gate, Action ran) : IThreadQueueItem
+    {
+#pragma warning disable CS0067 // the pool raises none of them
+        public event EventHandler? Starting, UpdateProgress, Completed, Error;
+#pragma warning restore CS0067
+
+        public void Execute()
+        {
+            started.Set();
+            gate.Wait();
+            ran();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    [Fact]
+    public void Shutdown_ReturnsOnlyOnceTheWorkersHaveStopped_WithoutStartingTheQueuedParts()
+    {
+        var pool = new Pool();
+        using var started = new ManualResetEventSlim();
+        using var gate = new ManualResetEventSlim();
+        var ran = 0;
+        for (var i = 0; i < 3; i++)
+        {
+            pool.EnqueueThreadQueueItem(new Part(started, gate, () => Interlocked.Increment(ref ran)));
+        }
+        pool.StartInvokerPool(pool);
+        Assert.True(started.Wait(TimeSpan.FromSeconds(10)));
+
+        // The part in flight ends a moment after Shutdown is called.
+        var finish = Task.Run(async () => { await Task.Delay(300); gate.Set(); });
+        pool.Shutdown();
+
+        Assert.All(pool.Threads, thread => Assert.False(thread.IsAlive));
+        finish.Wait();
+        Thread.Sleep(300);
+        Assert.Equal(1, Volatile.Read(ref ran));
     }
 }

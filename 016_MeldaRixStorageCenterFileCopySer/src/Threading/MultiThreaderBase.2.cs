@@ -159,11 +159,14 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.Threading
 
         /// <summary>
         /// Tries up to five passes, repeating while any thread was still alive on the last pass;
-        /// per-thread errors are swallowed so one thread cannot stop the rest.
+        /// per-thread errors are swallowed so one thread cannot stop the rest. This runtime cannot
+        /// abort a thread, so the queued items are dropped and each live thread is awaited as it
+        /// ends after its current item.
         /// </summary>
         public virtual void Shutdown()
         {
             bool arg = true;
+            ClearThreadQueue();
             for (int i = 0; arg && i < 5; i++)
             {
                 arg = false;
@@ -174,7 +177,7 @@ namespace MeldaRix.StorageCenter.FileCopyService.RestApiV1Client.Threading
                     {
                         if (thread.IsAlive)
                         {
-                            thread.Abort();
+                            thread.Join();
                             arg = true;
                         }
                     }

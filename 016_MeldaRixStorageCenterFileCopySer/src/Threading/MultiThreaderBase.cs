@@ -148,7 +148,10 @@ public abstract class MultiThreaderBase
     {
         var threadsAlive = true;
 
-        // Makes up to five passes over the threads. Exceptions from each attempt are ignored.
+        // This runtime cannot abort a thread, so the queued items are dropped and each live thread
+        // is awaited as it ends after its current item. Makes up to five passes over the threads.
+        // Exceptions from each attempt are ignored.
+        ClearThreadQueue();
         for (int attempt = 0; (threadsAlive && attempt < 5); attempt++)
         {
             threadsAlive = false;
@@ -159,8 +162,8 @@ public abstract class MultiThreaderBase
                 {
                     if (thread.IsAlive)
                     {
-                        thread.Abort();
-                        threadsAlive = true; // if any thread is alive, mark the variable true in order to attempt abort again.
+                        thread.Join();
+                        threadsAlive = true; // if any thread is alive, mark the variable true in order to check again.
                     }
                 }
                 catch (Exception)
