@@ -1,5 +1,6 @@
 using CICOHostLibrary.BackgroundWorkers;
 using CICOHostLibrary.CicoCache;
+using CICOHostLibrary.Common;
 using CICOHostLibrary.Model;
 using System.Net;
 using System.Security.Cryptography;
@@ -126,5 +127,25 @@ public class CicoHostJobsTests
 
         Assert.False(stale.Success);
         Assert.False(badlySigned.Success);
+    }
+
+    [Fact]
+    public void ALockerThatFetchedTheKeyBeforeItWasDroppedStillWaitsForTheKeysHolder()
+    {
+        var cache = new KeyLevelSafeCacheForLocking();
+        var first = new Locker("lockinfo", cache, true);
+        first.Enter();
+        // Fetched while the key is held, entered only after the holder let go and dropped it.
+        var late = new Locker("lockinfo", cache);
+        first.Dispose();
+        var next = new Locker("lockinfo", cache);
+        next.Enter();
+
+        var lateEntered = Task.Run(late.Enter);
+
+        Assert.False(lateEntered.Wait(300), "two lockers hold the same key");
+        next.Dispose();
+        Assert.True(lateEntered.Wait(TimeSpan.FromSeconds(10)));
+        late.Dispose();
     }
 }

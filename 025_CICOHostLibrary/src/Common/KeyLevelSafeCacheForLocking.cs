@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace CICOHostLibrary.Common
@@ -22,12 +23,14 @@ namespace CICOHostLibrary.Common
         public SemaphoreSlim? RemoveLockerFor(string key)
         {
             _lockers.TryGetValue(key, out SemaphoreSlim? semaphoreSlim);
-            // Removes only when nobody holds the semaphore (count not 0). A missing key also gets
-            // here because null != 0, and TryRemove then returns null.
-            if (semaphoreSlim?.CurrentCount != 0)
+            // Removes only when nobody holds the semaphore, taken here so that no one enters it
+            // meanwhile, and only while the key still maps to it; a locker that fetched it before
+            // finds it gone and moves to the key's current one.
+            if (semaphoreSlim != null && semaphoreSlim.Wait(0))
             {
-                _lockers.TryRemove(key, out SemaphoreSlim? semaphoreSlimNew);
-                return semaphoreSlimNew;
+                bool removed = ((ICollection<KeyValuePair<string, SemaphoreSlim>>)_lockers).Remove(new KeyValuePair<string, SemaphoreSlim>(key, semaphoreSlim));
+                semaphoreSlim.Release();
+                return removed ? semaphoreSlim : null;
             }
             return null;
         }

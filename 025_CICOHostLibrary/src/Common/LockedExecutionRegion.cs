@@ -58,19 +58,39 @@ namespace CICOHostLibrary.Common
             _key = key;
             _removeFromCacheOnDispose = removeFromCacheOnDispose;
             _keyLevelSafeCache = keyLevelSafeCache ?? throw new ArgumentNullException(nameof(keyLevelSafeCache));
-            // Fetched at construction, so Enter and Dispose use the same semaphore even if the
-            // cache entry is removed in between.
+            // Fetched at construction; Enter moves to the key's current semaphore if this one was
+            // removed from the cache before it was entered, and Dispose releases the one entered.
             _locker = _keyLevelSafeCache.ObtainLockerFor(_key);
         }
 
         public void Enter()
         {
-            _locker!.Wait();
+            while (true)
+            {
+                _locker!.Wait();
+                SemaphoreSlim current = _keyLevelSafeCache.ObtainLockerFor(_key);
+                if (ReferenceEquals(current, _locker))
+                {
+                    return;
+                }
+                _locker.Release();
+                _locker = current;
+            }
         }
 
-        public Task EnterAsync()
+        public async Task EnterAsync()
         {
-            return _locker!.WaitAsync();
+            while (true)
+            {
+                await _locker!.WaitAsync().ConfigureAwait(false);
+                SemaphoreSlim current = _keyLevelSafeCache.ObtainLockerFor(_key);
+                if (ReferenceEquals(current, _locker))
+                {
+                    return;
+                }
+                _locker.Release();
+                _locker = current;
+            }
         }
 
         private void Leave()
