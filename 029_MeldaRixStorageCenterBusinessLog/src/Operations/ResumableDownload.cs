@@ -164,9 +164,11 @@ namespace MeldaRix.StorageCenter.BusinessLogic.Operations
       {  
           return null;
       }
-      S3CacheLock.TryRemove(key, out SemaphoreSlim removedParamEvent);
+      // Removes the entry only while it is still the semaphore taken here, not a newer one that
+      // another caller may hold.
+      var removed = S3CacheLock.TryRemove(new KeyValuePair<string, SemaphoreSlim>(key, paramEvent));
       paramEvent.Release();
-      return removedParamEvent;
+      return removed ? paramEvent : null;
 
     }
 

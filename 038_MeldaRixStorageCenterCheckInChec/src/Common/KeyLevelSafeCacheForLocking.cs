@@ -17,9 +17,11 @@ namespace MeldaRix.StorageCenter.CheckInCheckOutService.Common
             _lockers.TryGetValue(key, out SemaphoreSlim semaphoreSlim);
             if (semaphoreSlim != null && semaphoreSlim.Wait(0))
             {
-                _lockers.TryRemove(key, out SemaphoreSlim semaphoreSlimForRemoveKey);
+                // Removes the entry only while it is still the semaphore taken here, not a newer
+                // one that another caller may hold.
+                var removed = _lockers.TryRemove(new KeyValuePair<string, SemaphoreSlim>(key, semaphoreSlim));
                 semaphoreSlim.Release();
-                return semaphoreSlimForRemoveKey;
+                return removed ? semaphoreSlim : null;
             }
 
             return null;
