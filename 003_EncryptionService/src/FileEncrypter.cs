@@ -47,10 +47,12 @@ namespace EncryptionService
                     using var os = new FileStream(outFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                     using (var output =
                            Encryption.GetEncryptionObject(
-                               os, encFileName, key, CryptoStreamMode.Write))
+                               os, encFileName, key, CryptoStreamMode.ReadAndWrite))
                     {
                         // When the file already holds data, the new chunk is written at its end;
-                        // on the first chunk the file is empty and no seek happens.
+                        // on the first chunk the file is empty and no seek happens. The stream is
+                        // opened for reading too, so the stored last sector is decrypted before it is
+                        // extended.
                         if (os.Length > 0)
                         {
                             output.Seek(0, SeekOrigin.End);

@@ -7,6 +7,7 @@ using EncryptionService.Wrappers;
 using MeldaRix.Libraries.Common.Extensions;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.Libraries.StorageCenter.Model;
+using MeldaRix.Libraries.StorageCenter.PathSelection;
 using MeldaRix.Libraries.StorageCenter.StaticWrappers;
 using MeldaRix.Libraries.StorageCenter.StorageConfig;
 using MeldaRix.Libraries.StorageInterfaces.Model;
@@ -106,5 +107,24 @@ public class EncryptionServiceTests
         Assert.Equal(new[] { "fi_enc1.s3enc", "fi_enc2.s3enc" }, stored.Select(Path.GetFileName).OrderBy(n => n));
         Assert.All(stored, f => Assert.DoesNotContain("stored file", Encoding.UTF8.GetString(File.ReadAllBytes(f))));
         Assert.False(StorageUtils.GetNewCloudStorageProvider().FileExists(Rig.Container, "acc1/fi-enc1").ExecuteSync<bool>());
+    }
+
+    [Fact]
+    public void FileEncrypter_AesFileOverOneChunk_ReadsBackEqual()
+    {
+        string folder = Path.Combine(_rig.Root, "aes-chunks");
+        Directory.CreateDirectory(folder);
+        var plain = Enumerable.Range(0, 150000).Select(i => (byte)(i * 7)).ToArray();
+        File.WriteAllBytes(Path.Combine(folder, "big.bin"), plain);
+
+        string name = new FileEncrypter().Encrypt(Path.Combine(folder, "big.bin"), folder, "bke", "acc1", "big", true);
+
+        string path = Path.Combine(folder, name);
+        byte[] key = global::StorageCenter.Libraries.Encryption.CreateEncryptionKey("bke", SFPathUtils.MakeKeyEncrPart("acc1", "big"), path);
+        using var file = File.OpenRead(path);
+        using var decrypted = global::StorageCenter.Libraries.Encryption.GetEncryptionObject(file, name, key, global::StorageCenter.EncryptionLibrary.Model.CryptoStreamMode.Read);
+        var read = new MemoryStream();
+        decrypted.CopyTo(read);
+        Assert.Equal(plain, read.ToArray());
     }
 }
