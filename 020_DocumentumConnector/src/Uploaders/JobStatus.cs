@@ -180,8 +180,8 @@ namespace DocumentumConnector.Uploaders
                     rangeString = rangeString + "~";
                 }
                 rangeString = rangeString + low.ToString() + "-" + high.ToString();
+                DoAutoPersist();
             }
-            DoAutoPersist();
         }
         /// <summary>
         /// Returns null when the file is missing, unreadable, too short, does not start with
