@@ -7,6 +7,7 @@ namespace DocumentumConnector.Uploaders
     using System.ComponentModel;
     using System.Drawing;
     using System.IO;
+    using System.Linq;
     using System.Threading.Tasks;
     using System.Web;
     using System.Web.SessionState;
@@ -31,12 +32,14 @@ namespace DocumentumConnector.Uploaders
     using DocumentumConnector.Util;
     using DocumentumConnector.Mappers;
     using MeldaRix.Libraries;
+    using MeldaRix.Libraries.V6Compatibility;
 
     using MeldaRixItem = MeldaRix.Api.Models.Item;
     using MeldaRixUser = MeldaRix.Api.Models.User;
     using MeldaRixClientItem = MeldaRix.Api.Client.Models.Item;
     using MeldaRixClientUser = MeldaRix.Api.Client.Models.User;
     using OnPremise = DocumentumConnector.Util.OnPremise;
+    using StorageCenterOptions = MeldaRix.StorageCenter.Common.Configuration.StorageCenterOptions;
 
     public partial class Upload : System.Web.UI.Page
     {
@@ -102,10 +105,43 @@ namespace DocumentumConnector.Uploaders
                 {
                     _redirectOnErrorPage = data["redirectonerror"];
                 }
+                if (!IsTrustedRedirect(_redirectOnErrorPage))
+                {
+                    _redirectOnErrorPage = "";
+                }
             }
             catch
             {
+                _redirectOnErrorPage = "";
             }
+        }
+
+        /// <summary>
+        /// A path on this site, or an http(s) page on this site's host or on a host under the storage center's trusted
+        /// domains (the web app that posts the form). Any other address is not followed, and the error is written.
+        /// </summary>
+        private bool IsTrustedRedirect(string url)
+        {
+            if (url == "")
+            {
+                return true;
+            }
+            if (url.Any(c => char.IsWhiteSpace(c) || char.IsControl(c)))
+            {
+                return false;
+            }
+            if (url.StartsWith("/"))
+            {
+                return !url.StartsWith("//") && !url.StartsWith("/\\");
+            }
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
+            {
+                return false;
+            }
+            string host = uri.Host.ToLowerInvariant();
+            return host == Request.Url.Host.ToLowerInvariant()
+                || V6Config.Get<StorageCenterOptions>().GetTrustedTLDsList().Select(tld => tld.TrimStart('.')).Any(tld => tld != "" && (host == tld || host.EndsWith("." + tld)));
         }
 
         private void ValidateIsPost(string uploadID)
