@@ -97,12 +97,11 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
 				{
 					if (file != null)
 					{
-						// A file of 2 GB or more overflows the int cast. MeldaRixFileId is "fi"
-						// plus a GUID with its first two characters removed, so it stays 36
-						// characters long.
+						// MeldaRixFileId is "fi" plus a GUID with its first two characters
+						// removed, so it stays 36 characters long.
 						uploadingFiles.Add(new InputFile()
 						{
-							ContentLength = (int)file.Length,
+							ContentLength = file.Length,
 							FileContent = file.OpenReadStream(),
 							FileName = file.FileName,
 							HasFile = true,

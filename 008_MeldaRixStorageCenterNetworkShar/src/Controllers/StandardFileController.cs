@@ -100,7 +100,7 @@ namespace MeldaRix.StorageCenter.NetworkShareConnector.Controllers
                     {
                         uploadingFiles.Add(new InputFile
                         {
-                            ContentLength = (int)file.Length,
+                            ContentLength = file.Length,
                             FileContent = file.OpenReadStream(),
                             FileName = file.FileName,
                             HasFile = true,

@@ -231,7 +231,8 @@ public class UploadService : IUploadService
                 const int bufferSize = 32768;
 
                 byte[] buffer = new byte[bufferSize];
-                int TempPos = 0, read;
+                long TempPos = 0;
+                int read;
 
                 var fileCopied = false;
 
@@ -389,7 +390,7 @@ public class UploadService : IUploadService
     /// Opens the file on every call. OpenOrCreate keeps the existing bytes, so each write overlays
     /// the file at tempPos; a count of zero only creates or opens the file.
     /// </summary>
-    private void WriteToFile(byte[] buffer, int tempPos, int count, string finalFilePath)
+    private void WriteToFile(byte[] buffer, long tempPos, int count, string finalFilePath)
     {
         using var fileWriter = new FileStream(finalFilePath, FileMode.OpenOrCreate);
 
