@@ -356,9 +356,9 @@ public class StreamingUploadService : IStreamingUploadService
 
         if (job.FileSize > 0)
         {
-            if (job.FileHash.ToLower() != "none" && computedHash != job.FileHash &&
-                !calculatedHash.IsNullOrEmpty() && calculatedHash !=
-                job.FileHash) //We check both our computed hash as well as the hash computed by the Web App.
+            if (!job.FileHash.IsNullOrEmpty() && job.FileHash.ToLower() != "none" && (computedHash != job.FileHash ||
+                (!calculatedHash.IsNullOrEmpty() && calculatedHash !=
+                job.FileHash))) //We check both our computed hash as well as the hash computed by the Web App.
             {
                 try
                 {
@@ -374,8 +374,10 @@ public class StreamingUploadService : IStreamingUploadService
                         throw new ApplicationException(hashMismatchErrorMessage);
                     }
                 }
-                catch
+                catch (ApplicationException e)
                 {
+                    // Reported as the upload's failure, so the caller answers the error and removes the temp folders.
+                    throw new StreamingUploadException(StreamingUploadErrorCode.UnexpectedException, e.Message);
                 }
             }
         }
