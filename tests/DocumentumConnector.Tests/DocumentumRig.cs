@@ -152,13 +152,6 @@ namespace DocumentumConnector.Tests
             KeepAppSettings();
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        private static int FreePort() => FreePorts.Next();
     }
 }

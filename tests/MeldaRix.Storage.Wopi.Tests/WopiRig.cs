@@ -190,13 +190,6 @@ namespace MeldaRix.Storage.Wopi.Tests
         public static string Token(object info) =>
             new AccessTokenGeneratorFactory(new Config { BotZoneSecret = ZoneSecret }).Create().GenerateFullToken(info);
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        private static int FreePort() => FreePorts.Next();
     }
 }

@@ -13,14 +13,7 @@ namespace MeldaRix.StorageCenter.CloudStorageUploaderService.Tests;
 /// </summary>
 internal static class Servers
 {
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    public static int FreePort() => FreePorts.Next();
 
     public static Process StartTool(string tool, string arguments, int port)
     {

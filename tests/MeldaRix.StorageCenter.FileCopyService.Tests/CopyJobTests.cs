@@ -204,14 +204,7 @@ public sealed class CopyJobTests : IDisposable
 
     private async Task<JObject> QueueGet(string query) => JObject.Parse(await _queue.GetStringAsync("rest/queue.aspx?" + query + "&fmt=json"));
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static int FreePort() => FreePorts.Next();
 
     public void Dispose()
     {

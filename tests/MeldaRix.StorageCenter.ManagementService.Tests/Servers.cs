@@ -52,14 +52,7 @@ public static class Servers
         };
     }
 
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    public static int FreePort() => FreePorts.Next();
 
     public static void WaitFor(Func<bool> condition, TimeSpan timeout, string what)
     {

@@ -151,14 +151,7 @@ public sealed class ConnectorFixture : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static int FreePort() => FreePorts.Next();
 
     private static void WriteSettings(string component, Dictionary<string, object> sections) =>
         File.WriteAllText(Path.Combine(CommonAppFolders.ConfigsFolder, component + ".settings.json"), JsonConvert.SerializeObject(sections));

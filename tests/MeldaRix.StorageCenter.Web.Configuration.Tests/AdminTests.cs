@@ -108,14 +108,7 @@ public class AdminTests(SiteFixture site)
         ["ViewModel.Config.ZoneConfig.AllowedPaths"] = "*"
     };
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static int FreePort() => FreePorts.Next();
 
     private static int StartIcap()
     {

@@ -150,12 +150,5 @@ public sealed class SiteFixture : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static int FreePort() => FreePorts.Next();
 }

@@ -205,14 +205,7 @@ public sealed class WopiSite : IDisposable
 
     private static byte[] BigEndian(int value) => BitConverter.GetBytes(value).Reverse().ToArray();
 
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static int FreePort() => FreePorts.Next();
 
     public void Dispose()
     {

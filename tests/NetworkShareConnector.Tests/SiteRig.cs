@@ -271,14 +271,7 @@ namespace NetworkShareConnector.Tests
         private static void Write(string file, JObject settings) =>
             File.WriteAllText(Path.Combine(CommonAppFolders.ConfigsFolder, file), settings.ToString());
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        private static int FreePort() => FreePorts.Next();
 
         /// <summary>The request context as ASP.NET's host gives it: the principal is the HttpContext's user.</summary>
         private sealed class HostRequestContext : System.Web.Http.Controllers.HttpRequestContext

@@ -343,14 +343,7 @@ public sealed class ServicesRig : IDisposable
         }
     }
 
-    internal static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    internal static int FreePort() => FreePorts.Next();
 
     public void Dispose()
     {

@@ -118,14 +118,7 @@ public sealed class ZoneFixture : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    public static int FreePort() => FreePorts.Next();
 }
 
 public sealed class Run

@@ -299,14 +299,7 @@ namespace SharePointConnector.Tests
             return new HttpMessageInvoker(new HttpServer(config)).SendAsync(message, CancellationToken.None);
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        private static int FreePort() => FreePorts.Next();
 
         /// <summary>Stands in for IIS's Windows authentication: the site's sign-in filters admit the request's Windows identity.</summary>
         /// <summary>A request straight to the cloud-API stand-in, zone-signed (zoneid and h over the path and query).</summary>

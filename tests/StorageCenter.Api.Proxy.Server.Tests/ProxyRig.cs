@@ -158,14 +158,7 @@ namespace StorageCenter.Api.Proxy.Server.Tests
             }
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        private static int FreePort() => FreePorts.Next();
 
         private static void Run(string file, string arguments)
         {
