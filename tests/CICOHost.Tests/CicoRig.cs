@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Principal;
 using System.ServiceModel;
 using CICOHostLibrary;
@@ -73,10 +72,7 @@ public static class CicoRig
         var list = new CicoList(Szc, ApiUtil, null, LockInfoFiles, new DnsService());
         Manager = CicoManager.GetInstance(ApiUtil, list, new LockedData(list), Processor, LockInfoFiles, new DnsService(), Szc, fileSystem);
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = FreePorts.Next();
         Endpoint = $"net.tcp://127.0.0.1:{port}/Obrotro/StorageCenter/CICOService";
         Host = new ServiceHost(typeof(CICOHostService), new Uri(Endpoint));
         Host.AddServiceEndpoint(typeof(ICICOHostService), new NetTcpBinding(SecurityMode.None), "");

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using CloudApiStandIn;
 using MeldaRix.Api.Models;
@@ -140,14 +139,7 @@ public abstract class ScanRig : IDisposable
     public static Task RunProgram(Assembly worker, params string[] args) =>
         worker.EntryPoint!.Invoke(null, [args]) as Task ?? Task.CompletedTask;
 
-    private static string FreeUrl()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return "http://127.0.0.1:" + port + "/";
-    }
+    private static string FreeUrl() => "http://127.0.0.1:" + FreePorts.Next() + "/";
 
     private static void StartIcap(int port)
     {

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using MeldaRix.Libraries.Common;
@@ -46,10 +45,7 @@ public sealed class CicoServiceFixture : IDisposable
         CommonAppFolders.SetRoot(Root);
         Directory.CreateDirectory(CommonAppFolders.ConfigsFolder);
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var configServiceUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-        listener.Stop();
+        var configServiceUrl = "http://127.0.0.1:" + FreePorts.Next() + "/";
         const string passPhrase = "cico-test-pass-phrase";
         WriteSettings("storage-center.settings.json", "storage-center", new Dictionary<string, object>
         {

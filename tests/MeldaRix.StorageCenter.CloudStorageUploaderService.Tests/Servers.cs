@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using MeldaRix.Libraries.V6Compatibility;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Web;
 using MeldaRix.Libraries.Security.Cryptography;
 using MeldaRix.Libraries.StorageCenter;
@@ -41,10 +40,7 @@ public sealed class SiteFixture : IDisposable
         CommonAppFolders.SetRoot(Root);
         Directory.CreateDirectory(CommonAppFolders.ConfigsFolder);
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var configServiceUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-        listener.Stop();
+        var configServiceUrl = "http://127.0.0.1:" + FreePorts.Next() + "/";
         const string passPhrase = "cifs-test-pass-phrase";
         WriteSettings("storage-center.settings.json", "storage-center", new Dictionary<string, object>
         {

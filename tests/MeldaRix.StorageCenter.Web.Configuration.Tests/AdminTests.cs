@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 
 namespace MeldaRix.StorageCenter.Web.Configuration.Tests;

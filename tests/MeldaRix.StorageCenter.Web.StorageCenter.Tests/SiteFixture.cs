@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using MeldaRix.Libraries.StorageCenter;
 using MeldaRix.StorageCenter.Common.Security;
 using Newtonsoft.Json;
@@ -34,10 +33,7 @@ public sealed class SiteFixture : IDisposable
 
         // The zone secret reaches the site the way it does in production: the local config
         // service hands it out encrypted with the pass phrase, kept protected in TempData1.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var configServiceUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-        listener.Stop();
+        var configServiceUrl = "http://127.0.0.1:" + FreePorts.Next() + "/";
         const string passPhrase = "site-test-pass-phrase";
         File.WriteAllText(Path.Combine(CommonAppFolders.ConfigsFolder, "storage-center.settings.json"), JsonConvert.SerializeObject(new Dictionary<string, object>
         {

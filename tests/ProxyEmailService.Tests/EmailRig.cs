@@ -46,10 +46,7 @@ public static class EmailRig
         Smtp.Start();
         int smtpPort = ((IPEndPoint)Smtp.LocalEndpoint).Port;
         Task.Run(ServeSmtp);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        string configServiceUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-        probe.Stop();
+        string configServiceUrl = "http://127.0.0.1:" + FreePorts.Next() + "/";
 
         const string passPhrase = "proxy-email-pass-phrase";
         var settings = JObject.Parse(File.ReadAllText(Path.Combine(repo, "028_ProxyEmailService", "default.settings.json")));

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Management.Automation;
 using System.Net;
-using System.Net.Sockets;
 using MeldaRix.StorageCenter.Common.Infrastructure;
 using MeldaRix.StorageCenter.Common.Security;
 using Microsoft.AspNetCore.Builder;
